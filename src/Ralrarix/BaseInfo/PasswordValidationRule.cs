@@ -1,0 +1,17 @@
+using Carpa.Web.Validation;
+
+namespace Ralrarix.BaseInfo
+{
+    /// <summary>
+    /// 密码验证规则
+    /// </summary>
+    public class PasswordValidationRule : ValidationRule
+    {
+        /// <summary>
+        /// 密码验证规则实例
+        /// </summary>
+        public PasswordValidationRule()
+        {
+        }
+    }
+}

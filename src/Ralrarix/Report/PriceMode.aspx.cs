@@ -1,0 +1,16 @@
+using Carpa.Web.Script;
+namespace Ralrarix.Report
+{
+    [NeedLogin]
+    public class PriceMode : Page
+    {
+        public override void Initialize()
+        {
+            // This flag is set before base initialisation, so it is ready to use while the page
+            // builds.
+            Context["Op_IsG3Verion"] = (ProductController.Product == Product.G3);
+            base.Initialize();
+            
+        }
+    }
+}

@@ -1,0 +1,16 @@
+using Carpa.Web.Script;
+namespace Ralrarix.Report
+{
+    [NeedLoginAttribute]
+    public class ProductsSaleMonthChartViewCondition : Page
+    {
+
+        /// <summary>
+        /// Only needs a logged-in user; there is no report permission check here.
+        /// </summary>
+        public override void Initialize()
+        {
+            base.Initialize();
+        }
+    }
+}
