@@ -372,6 +372,8 @@ namespace Narnia
         BorrowBill, //借出单据
         OutAccountBill, //未出单据
         EShopBill, //易商单据
+        ConsignBill, //寄售单据
+        OtherBill, //其他单据
 
         /// <summary>
         /// Subtypes are grouped: bills from 0, reports from 10, other settings from 20, and All is
@@ -386,6 +388,7 @@ namespace Narnia
         borrowReport, //借出报表
         OtherReport, //其他报表
         EShopReport,	// 易商统计
+        ConsignReport, //寄售报表
 
         BaseInfo = 20, //基础信息
         IniPeriod, //初始化信息

@@ -541,6 +541,7 @@ namespace Narnia
 
             //基础资料
             InitLimit("网店注册", "1110", LimitType.Other, LimitSubType.BaseInfo, 1, LimitName.EShopBaseInfo);
+            InitLimit("商品配置", "1000", LimitType.Other, LimitSubType.BaseInfo, 2, LimitName.PTypeConfig);
             InitLimit("下载淘宝商品", "1000", LimitType.Other, LimitSubType.BaseInfo, 3, LimitName.PTypeDownload);
             InitLimit("商品对应关系", "1000", LimitType.Other, LimitSubType.BaseInfo, 17, LimitName.PTypeRelation);
             InitLimit("商品信息", "1111", LimitType.Other, LimitSubType.BaseInfo, 4, LimitName.PTypeBaseInfo);

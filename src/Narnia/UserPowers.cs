@@ -28,5 +28,6 @@ namespace Narnia
         LookCostPrice,
         GoodsBuyQuery,
         YearProcInfo,
+        EShopManage,
     }
 }

@@ -3,24 +3,24 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Text;
 using Carpa.Web.Script;
-using Ralrarix.TaoBaoApis;
+using Narnia.TaoBaoApis;
 using System.Configuration;
 using System.Reflection;
 using Carpa.Web.Common;
 using System.Web;
 using RalrarixUtils;
-using Ralrarix.Common;
+using Narnia.Common;
 using System.Data;
 using Top4Net;
 using Carpa.Common;
 using System.Xml.Schema;
-using Ralrarix.Common.Tmall;
-namespace Ralrarix
+using Narnia.Common.Tmall;
+namespace Narnia
 {
     /// <summary>
     /// 公共工具类
     /// </summary>
-    public static class AppUtils
+    public static partial class AppUtils
     {
         public const int MaxDetailCount = 200;
         public const int DefaultDetailCount = 20;
@@ -952,7 +952,7 @@ namespace Ralrarix
             // concatenated in that exact order with no separators. Callers must build the string
             // the same way.
             string data = agentId + version + timestamp + p + GetSignKey(agentId);
-            string sign2 = RalrarixUtils.EncryptUtils.MD5(data);
+            string sign2 = NarniaUtils.EncryptUtils.MD5(data);
             if (sign2 != sign) throw new Exception("无效的方法调用！");
 
             // The signature is checked before the timestamp, so a bad signature is reported even

@@ -7,7 +7,7 @@ using System.Web.Script.Serialization;
 using Carpa.Web.Ajax;
 using RalrarixWeb.UI.Controls.ReportGrid;
 
-namespace Ralrarix
+namespace Narnia
 {
     /// <summary>
     /// Navigation page; it exposes the broad input, report and other permissions and the product

@@ -1,4 +1,4 @@
-namespace Ralrarix {
+namespace Narnia {
     public class UserPowerHelper {
         public static bool GetLoginUserPower(UserPowers userPower) {
             string userPowerString = GetUserPowerString();

@@ -4,10 +4,6 @@ namespace Narnia.AQSms {
     using System.ComponentModel;
     using System.Web.Services.Protocols;
     
-    [System.CodeDom.Compiler.GeneratedCodeAttribute("System.Web.Services", "2.0.50727.1433")]
-    [System.Diagnostics.DebuggerStepThroughAttribute()]
-    [System.ComponentModel.DesignerCategoryAttribute("code")]
-    [System.Web.Services.WebServiceBindingAttribute(Name="AQService2Soap", Namespace="http://sms.provider.example/")]
     public partial class AQService2 : System.Web.Services.Protocols.SoapHttpClientProtocol {
         
         private System.Threading.SendOrPostCallback AQUserGroupDisableOperationCompleted;

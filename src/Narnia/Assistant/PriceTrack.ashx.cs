@@ -227,6 +227,7 @@ namespace Narnia.Assistant
         public ulong btypeid;
         public string ucodefilter = string.Empty;
         public int isprintfilter;
+        public string orderstr = string.Empty;
     }
 
 

@@ -56,8 +56,8 @@ using Narnia.Common;
             Context["infotype"] = this.Request["infotype"];
             Context["dataSource"] = new BTypePagerSource(AppUtils.ConnectionString, parId, this.Request["infotype"]);
             
-            Context["Op_IsShowOwnArea"] = Carpa.Web.ProductController.SupportOp(Carpa.Web.ProductOp.AreaInfo);
-            Context["isG3"] = Carpa.Web.ProductController.Product == Carpa.Web.Product.G3;
+            Context["Op_IsShowOwnArea"] = ProductController.SupportOp(ProductOp.AreaInfo);
+            Context["isG3"] = ProductController.Product == Product.G3;
 
             base.Initialize();
         }

@@ -51,7 +51,7 @@ namespace Narnia.BaseInfo
 
             list.AddRange(extendList);
             foreach (IHashObject o in defaultList) {
-                string findkey = o.GetValue<string>(new string[] { "findkey" });
+                string findkey = o.GetValue<string>("findkey");
                 IHashObject obj = list.Find("findkey", findkey);
                 if (obj != null)
                 {

@@ -1,5 +1,4 @@
 using System;
-using System.Web.Services;
 using Carpa.Web.Script;
 using Carpa.Web.Ajax;
 using Narnia.Common;

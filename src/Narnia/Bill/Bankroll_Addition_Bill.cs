@@ -28,6 +28,8 @@ namespace Narnia.Bill
     }
     public class Bankroll_Addition_AccountBillHelper : AccountBillHelper
     {
+        private const int debitFlag = 1;
+
         public Bankroll_Addition_AccountBillHelper(DbHelper dbHelper)
             : base(dbHelper, BillVchType.Bankroll_Addition)
         {

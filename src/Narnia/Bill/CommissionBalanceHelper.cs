@@ -117,7 +117,7 @@ namespace Narnia.Bill
             IHashObjectList leveledDetails = BillUtils.LoadDlybuy(dbHelper, vchcode);
             // Stored rows are turned back into level rows with their property details so that
             // stock can be reversed per property.
-            leveledDetails = BillDataConvertor.DetailToLevel(leveledDetails);
+            leveledDetails = BillDataConvertor.DetailToLevel((IList)leveledDetails);
             CommissionPoster sp = new CommissionPoster(dbHelper);
             foreach (IHashObject detail in leveledDetails)
             {

@@ -101,8 +101,8 @@ namespace Narnia.Bill {
                 } else {
                     // The unit number is cast to PriceType, so the price track is kept per unit
                     // level.
-                    if (recordPriceTrack) BillUtils.WriteBuyPriceTrack(dbHelper, ptypeid, btypeid, assprice, (PriceType)unit);
-                    if (recordDiscountTrack) BillUtils.WriteBuyDiscountTrack(dbHelper, ptypeid, btypeid, discount, (PriceType)unit);
+                    if (recordPriceTrack) BillUtils.WriteBuyPriceTrack(dbHelper, ptypeid, btypeid, assprice, unit);
+                    if (recordDiscountTrack) BillUtils.WriteBuyDiscountTrack(dbHelper, ptypeid, btypeid, discount, unit);
                 }
             }
         }
@@ -115,7 +115,7 @@ namespace Narnia.Bill {
             IHashObjectList dlyotherdetails = BillUtils.LoadDlyCommisstionPriceOther(dbHelper, vchcode);
             // Details are regrouped to levels so each row carries its propdetails list, which the
             // loop below needs.
-            dlyotherdetails = BillDataConvertor.DetailToLevel(dlyotherdetails);
+            dlyotherdetails = BillDataConvertor.DetailToLevel((System.Collections.IList)dlyotherdetails);
 
             //委托付款
             CommissionPoster commissionPoster = new CommissionPoster(dbHelper);

@@ -155,7 +155,7 @@ namespace Narnia.Bill
 			IHashObjectList salesList = BillUtils.LoadDlyConsignPriceOther(dbHelper, vchcode);
 			// Reverses the consignment cost rows of the original bill; amounts are negated so the
 			// red bill cancels the original.
-			salesList = BillDataConvertor.DetailToLevel(salesList);
+			salesList = BillDataConvertor.DetailToLevel((IList)salesList);
 
 			CommissionPoster commissionPoster = new CommissionPoster(dbHelper);
 			foreach (IHashObject item in salesList)

@@ -199,7 +199,7 @@ namespace Narnia.Bill
 
             //红冲明细
             IHashObjectList dlypays = BillUtils.LoadDlysale(dbHelper, vchcode);
-            dlypays = BillDataConvertor.DetailToLevel(dlypays);
+            dlypays = BillDataConvertor.DetailToLevel((IList)dlypays);
 
             CommissionPoster commissionPoster = new CommissionPoster(dbHelper);
 

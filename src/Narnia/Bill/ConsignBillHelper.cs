@@ -23,8 +23,8 @@ namespace Narnia.Bill {
             UserLimitPower.CheckLoginUserPower(LimitName.ConsignBill, LimitAction.Post);
 
             GoodsBillPostChecker checker = new GoodsBillPostChecker(dbHelper, this);
-            checker.CheckNegStock(bill);
-            checker.CheckInputCostPrice(bill);
+            checker.CheckNegStock(bill, 0);
+            checker.CheckInputCostPrice(bill, 1);
 
             BillUtils.WriteDlyndx(dbHelper, bill, VCHTYPE);
             // 商品销售
@@ -94,7 +94,7 @@ namespace Narnia.Bill {
                 }
             }
 
-            CheckPTypes(Check_bill);
+            CheckPTypes(Check_bill, "details");
         }
 
         protected override ulong DoRedword(ulong vchcode) {
@@ -159,7 +159,7 @@ namespace Narnia.Bill {
         protected override void DoValidate(IHashObject bill) {
             base.DoValidate(bill);
 
-            CheckQtyPriceTotal(bill);
+            CheckQtyPriceTotal(bill, "details");
         }
     }
 }

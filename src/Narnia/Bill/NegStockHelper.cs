@@ -90,7 +90,7 @@ namespace Narnia.Bill
                     {
                         // Falls back to the product's recent purchase price; zero means the user
                         // must enter one, a negative price stops the save.
-                        ktypePrice = BillUtils.ReadPTypeRecprice(dbHelper, detailptypeid);
+                        ktypePrice = BillUtils.ReadPTypeRecpriceBase(dbHelper, detailptypeid);
                         if (ktypePrice < 0)
                             throw new Exception(string.Format("商品【{0}】的最近进价【{1}】小于0，请与示例软件公司联系！", detail["pfullname"],ktypePrice));
 
@@ -147,7 +147,7 @@ namespace Narnia.Bill
                     detail["qty"] = qty;
                     detail["qtystock"] = ktypeqty;
                     if (ktypePrice <= 0)
-                        ktypePrice = BillUtils.ReadPTypeRecprice(dbHelper, billdetail.ptypeid);
+                        ktypePrice = BillUtils.ReadPTypeRecpriceBase(dbHelper, billdetail.ptypeid);
                     detail["needinputcostprice"] = (ktypePrice == 0);
                     detail["inputcostprice"] = ktypePrice;
                     detail["isnegstock"] = true;

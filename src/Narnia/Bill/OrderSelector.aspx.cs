@@ -3,6 +3,8 @@ using System.Data;
 using System.Linq;
 using System.Web.UI;
 using System.Web.UI.WebControls;
+using Carpa.Web.Ajax;
+using Page = Carpa.Web.Script.Page;
 using Carpa.Web.Script;
 using Narnia.Common;
 

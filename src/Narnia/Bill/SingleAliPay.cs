@@ -6,6 +6,7 @@ using System.Web.UI;
 using Carpa.Web.Script;
 using Carpa.Web.Ajax;
 using CommonAliPay;
+using Page = Carpa.Web.Script.Page;
 
 
 namespace Narnia.Bill
@@ -88,7 +89,8 @@ namespace Narnia.Bill
             data["details"] = hol;
             #endregion
 
-            return bill.SaveBill(data);
+            bill.SaveBill(data);
+            return true;
         }
 
     }

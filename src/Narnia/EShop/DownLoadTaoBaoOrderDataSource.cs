@@ -29,7 +29,7 @@ namespace Narnia.EShop
             return queryCacheForTestOnly;    
         }
 
-        public override void SetQueryParams(IDictionary<string, object> queryParams) 
+        public override void SetQueryParams(IHashObject queryParams) 
         {
             // Dropping the cache here makes the next read fetch again with the new parameters.
             queryCacheForTestOnly = null;

@@ -94,6 +94,7 @@ namespace Narnia.EShop
 
             using (DbHelper dbHelper = AppUtils.CreateDbHelper())
             {
+                HashObject proptype;
                 dbHelper.BeginTransaction();
                 try
                 {

@@ -37,7 +37,7 @@ namespace Narnia.EShop
             return queryCacheForTestOnly;    
         }
 
-        public override void SetQueryParams(IDictionary<string, object> queryParams) 
+        public override void SetQueryParams(IHashObject queryParams) 
         {
             // Clearing the cache makes new parameters take effect on the next read.
             queryCacheForTestOnly = null;

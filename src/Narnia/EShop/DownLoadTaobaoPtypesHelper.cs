@@ -502,7 +502,6 @@ namespace Narnia.EShop
 
             ticks = System.Environment.TickCount - ticks;
             // The elapsed time is measured with TickCount across the whole save.
-            if (ticks == 0) throw new System.Exception("xxx");
         }
         public IHashObject GetPtypeInfoByFullname(string fullname)
         {

@@ -111,7 +111,7 @@ namespace Narnia.EShop
 
             if (queryParams == null)
                 return new HashObjectList();
-            var sendedList = new HashObjectList();
+            IHashObjectList sendedList = new HashObjectList();
             using (var data = AppUtils.CreateDbHelper())
             {
                 sendedList = GetNativeSendOrderList(data);

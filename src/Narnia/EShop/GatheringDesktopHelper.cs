@@ -9,7 +9,6 @@ using System.Text;
 using Carpa.Web.Script;
 using Narnia.Common;
 using Narnia.Bill;
-using Narnia.User;
 using Narnia.EShop2;
 
 namespace Narnia.EShop {
@@ -294,7 +293,7 @@ namespace Narnia.EShop {
             detail["total"] = total;
             details.Add(detail);
 
-            IHashObject bill = new HashObject();
+            HashObject bill = new HashObject();
             bill["vchcode"] = vchcode;
             bill["date"] = DateTime.Now.Date;
             bill["number"] = number;
@@ -552,9 +551,10 @@ namespace Narnia.EShop {
 
             try {
 
-                TaobaoGateway gateway = EShopUtils.CreateTaobaoGateway(dbHelper, eshopId);
-
-                orders = gateway.DownloadOrdersDigests(beginDate.ToString(), endDate.ToString(), orderStatus);
+                TaobaoGateway gateway = new TaobaoGateway();
+                gateway.TaobaoAccount = eshopInfo.GetValue<string>("shopaccount");
+                gateway.TaobaoSessionKey = eshopInfo.GetValue<string>("taobao_sessionkey");
+                orders = gateway.DownloadOrders(beginDate.ToString(), endDate.ToString(), orderStatus, delegate { });
             }
             catch (Exception ex) {
                 // Known marketplace errors are turned into user messages for expired authorisation

@@ -97,7 +97,7 @@ namespace Narnia.EShop
                             var dataRow = ret.Find("title", rootKV.Key);
                             // Names build up separated by "、", for example "颜色、机身、" before
                             // trimming.
-                            dataRow["taobao_pnames"] = dataRow["taobao_pnames"] + prop["taobao_pnames"] + "、";
+                            dataRow["taobao_pnames"] = "" + dataRow["taobao_pnames"] + prop["taobao_pnames"] + "、";
                             break;
                         }
                     }

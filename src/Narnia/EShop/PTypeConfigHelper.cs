@@ -390,8 +390,6 @@ namespace Narnia.EShop
                 throw ex;
             }
             time = Environment.TickCount - time;
-            if (time == 0)
-                throw new Exception("xxx");
         }
 
         /// <summary>

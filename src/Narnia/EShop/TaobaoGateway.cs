@@ -262,12 +262,12 @@ namespace Narnia.EShop
             req.Fields = "id,name,parent_id,type";
 
             // Areas are fetched without a session key, using only the app credentials.
-            PageList<Area> areas = tc.AreasGet(req);
+            PageList<global::Taobao.Top.Api.Domain.Area> areas = tc.AreasGet(req);
 
             HashObjectList result = new HashObjectList();
             IHashObject row;
 
-            foreach (Area h in areas.Content)
+            foreach (global::Taobao.Top.Api.Domain.Area h in areas.Content)
             {
                 row = new HashObject();
                 row["id"] = h.Id;

@@ -140,9 +140,9 @@ namespace Narnia.EShop
         /// </summary>
         /// <param name="num_iids"></param>
         /// <returns></returns>
-        public List<EShopPType> GetSinglePtypeDigest(string[] num_iids)
+        public List<Narnia.EShop2.EShopPType> GetSinglePtypeDigest(string[] num_iids)
         {
-            List<EShopPType> result = new List<EShopPType>();
+            List<Narnia.EShop2.EShopPType> result = new List<Narnia.EShop2.EShopPType>();
             string session = this.SessionKey;
             ArrayList tasks = new ArrayList();
             //'生成任务
@@ -168,7 +168,7 @@ namespace Narnia.EShop
             }
             foreach (Object temp in tempTaoBaoData.Values)
             {
-                EShopPType one = (EShopPType)temp;
+                Narnia.EShop2.EShopPType one = (Narnia.EShop2.EShopPType)temp;
                 result.Add(one);
             }
             return result;
@@ -181,15 +181,15 @@ namespace Narnia.EShop
                 TaskParam taskParam = (TaskParam)task;
                 ItemGetRequest itemGetRequest = (ItemGetRequest)taskParam.requestParam;
                 Item item = taskParam.topClient.ItemGet(itemGetRequest, this.SessionKey);
-                EShopPType enity = new EShopPType();
+                Narnia.EShop2.EShopPType enity = new Narnia.EShop2.EShopPType();
                 enity.OutId = item.OuterId;
                 enity.Num_Iid = item.NumIid.ToString();
                 if (item.Skus != null && item.Skus.Count > 0)
                 {
-                    List<EShopPTypeSku> _skus = new List<EShopPTypeSku>();
+                    List<Narnia.EShop2.EShopPTypeSku> _skus = new List<Narnia.EShop2.EShopPTypeSku>();
                     foreach (Sku sku in item.Skus)
                     {
-                        EShopPTypeSku _sku = new EShopPTypeSku();
+                        Narnia.EShop2.EShopPTypeSku _sku = new Narnia.EShop2.EShopPTypeSku();
                         _sku.Properties = sku.Properties;
                         _sku.OuterSkuId = sku.OuterId;
                         _sku.NumIId = sku.NumIid;

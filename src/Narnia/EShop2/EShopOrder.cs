@@ -102,6 +102,8 @@ namespace Narnia.EShop2
         //隐藏物品套装id
         public ulong Ptype_Suite_Id;
         public int LinkType;
+        /// <summary>对应方式（LinkType）：1 商品（单品），其余为套餐</summary>
+        public enum Lk_Keys { Ptype_Sku = 1 }
         public int Unit;
         public decimal Urate;
 

@@ -841,7 +841,7 @@ namespace Narnia.EShop2
             }
             // sendStatus must be the name of a FlowStatus member. Enum.Parse throws for any other
             // text.
-            int sendStatus = Convert.ToInt32(Enum.Parse(typeof(FlowStatus), queryParams.sendStatus));
+            int sendStatus = Convert.ToInt32(Enum.Parse(typeof(EShop.FlowStatus), queryParams.sendStatus));
             // In the full process, bills are filtered on the exact requested status. In the
             // simplified process, any status other than shipped shows statuses 1, 5 and 10
             // together.
@@ -851,7 +851,7 @@ namespace Narnia.EShop2
             }
             else
             {
-                if (sendStatus == (int)FlowStatus.已发货)
+                if (sendStatus == (int)EShop.FlowStatus.已发货)
                     condition += @" and es.sendstatus=" + sendStatus;
                 else
                     condition += " and (es.sendstatus=1 or es.sendstatus=5 or es.sendstatus=10)";

@@ -94,8 +94,8 @@ namespace Narnia.EShop2
         private void AuthorizeCheck(string shopid)
         {
             IHashObject vn= GetProductVersionInfo();
-            int count = EShopUtils.GetEShopCountAuthorized(shopid);
-            int maxcount = AppUtils.FetchValue(vn, "shopmaxcount", 1);
+            int count = EShop.EShopUtils.GetEShopCountAuthorized(shopid);
+            int maxcount = AppUtils.FetchValue<int>(vn, "shopmaxcount", 1);
             if (count >= maxcount)
             {
                 throw new Exception(string.Format("重要提示：您使用的是{0}，已经授权了{1}个网店，如果想添加新的网店，请升级到高版本，联系电话：000-00000000-0000/0001", vn["vname"], count));

@@ -87,7 +87,7 @@ namespace Narnia.EShop2
             // for null.
             if (string.IsNullOrEmpty(cids)) return null;
             IHashObjectList hashobjectlist = new HashObjectList();
-            ItemcatsGetRequest request = new Taobao.Top.Api.Request.ItemcatsGetRequest();
+            ItemcatsGetRequest request = new global::Taobao.Top.Api.Request.ItemcatsGetRequest();
             // Only cid and name are requested, so no other ItemCat fields are filled in.
             request.Fields = "cid,name";
             request.Cids = cids;

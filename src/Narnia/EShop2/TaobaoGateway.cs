@@ -225,9 +225,9 @@ namespace Narnia.EShop2
             TopJsonRestClient client = new TopJsonRestClient(taobaoGetway, taobaoAppKey, taobaoAppSecret);
             AreasGetRequest request = new AreasGetRequest();
             request.Fields = "id,name,parent_id,type";
-            PageList<Area> list = client.AreasGet(request);
+            PageList<global::Taobao.Top.Api.Domain.Area> list = client.AreasGet(request);
             IHashObjectList datasource = new HashObjectList();
-            foreach (Area area in list.Content)
+            foreach (global::Taobao.Top.Api.Domain.Area area in list.Content)
             {
                 IHashObject value = new HashObject();
                 value["id"] = area.Id;

@@ -9,9 +9,9 @@ namespace Narnia.EShop2
     public class ObjSku_OuterId
     {
         TaobaoGateway gateway;
-        Taobao.Top.Api.TopJsonRestClient client;
+        global::Taobao.Top.Api.TopJsonRestClient client;
         
-        Taobao.Top.Api.Request.ItemSkuUpdateRequest itemSkuUpdateRequest;
+        global::Taobao.Top.Api.Request.ItemSkuUpdateRequest itemSkuUpdateRequest;
         private string title;
        
         public TaobaoGateway Gateway
@@ -20,13 +20,13 @@ namespace Narnia.EShop2
             set { gateway = value; }
         }
 
-        public Taobao.Top.Api.TopJsonRestClient Client
+        public global::Taobao.Top.Api.TopJsonRestClient Client
         {
             get { return client; }
             set { client = value; }
         }
 
-        public Taobao.Top.Api.Request.ItemSkuUpdateRequest ItemSkuUpdateRequest
+        public global::Taobao.Top.Api.Request.ItemSkuUpdateRequest ItemSkuUpdateRequest
         {
             get { return itemSkuUpdateRequest; }
             set { itemSkuUpdateRequest = value; }
@@ -47,8 +47,8 @@ namespace Narnia.EShop2
     public class ObjPtype_OuterId
     {
         TaobaoGateway gateway;
-          Taobao.Top.Api.Request.ItemUpdateRequest itemUpdateRequest;
-        Taobao.Top.Api.TopJsonRestClient client;
+          global::Taobao.Top.Api.Request.ItemUpdateRequest itemUpdateRequest;
+        global::Taobao.Top.Api.TopJsonRestClient client;
    
         private string title;
         public TaobaoGateway Gateway
@@ -56,12 +56,12 @@ namespace Narnia.EShop2
             get { return gateway; }
             set { gateway = value; }
         }
-        public Taobao.Top.Api.Request.ItemUpdateRequest ItemUpdateRequest
+        public global::Taobao.Top.Api.Request.ItemUpdateRequest ItemUpdateRequest
         {
             get { return itemUpdateRequest; }
             set { itemUpdateRequest = value; }
         }
-        public Taobao.Top.Api.TopJsonRestClient Client
+        public global::Taobao.Top.Api.TopJsonRestClient Client
         {
             get { return client; }
             set { client = value; }

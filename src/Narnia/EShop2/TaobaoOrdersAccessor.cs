@@ -88,7 +88,7 @@ namespace Narnia.EShop2
                     // Workers record their failures in errors instead of throwing. The first
                     // recorded error is raised only when nothing came back at all, so a partial
                     // result still gets returned.
-                    if (errors.Count > 0) throw errors[0];
+                    if (errors.Count > 0) throw (Exception)errors[0];
                 }
                 return list;
             }
@@ -160,7 +160,7 @@ namespace Narnia.EShop2
                 List<EShopOrder> list = BuildTradeList(tradeList, refundTrades);
                 // This method is stricter than the digest download: any worker error fails the
                 // whole call, even if some trades were built.
-                if (errors.Count > 0) throw errors[0];
+                if (errors.Count > 0) throw (Exception)errors[0];
                 return list;
             }
             catch (Exception e)
@@ -198,7 +198,7 @@ namespace Narnia.EShop2
                 List<EShopOrder> list = BuildTradeList(tradeList, refundTrades);
 
 
-                if (errors.Count > 0) throw errors[0];
+                if (errors.Count > 0) throw (Exception)errors[0];
                 return list;
             }
             catch (Exception e)
@@ -1080,7 +1080,7 @@ namespace Narnia.EShop2
                         getAccount.Nick = sourceTrade.BuyerNick;
                         // One extra API call per trade. If it fails, the whole trade goes to
                         // errors.
-                        User user = topClient.UserGet(getAccount, SessionKey);
+                        global::Taobao.Top.Api.Domain.User user = topClient.UserGet(getAccount, SessionKey);
 
                         BuyerInfos buyer = new BuyerInfos();
                         buyer.Nick = sourceTrade.BuyerNick;

@@ -25,7 +25,7 @@ namespace Narnia.EShop2
         /// 获取指定卖家的地址库信息
         /// </summary>
         /// <returns></returns>
-        public List<Address> GetSellerAddress(Taobao.Top.Api.Domain.AddressType type)
+        public List<Address> GetSellerAddress(global::Taobao.Top.Api.Domain.AddressType type)
         {
             // The type argument is not passed on; the request is sent as built here.
             AddressRequst request = new AddressRequst();
@@ -52,7 +52,7 @@ namespace Narnia.EShop2
             {
                 // Success is judged only by the call not throwing; the returned user is not
                 // inspected.
-                User resp = topClient.UserGet(request);
+                global::Taobao.Top.Api.Domain.User resp = topClient.UserGet(request);
                 return true;
             }
             catch (Exception ex)

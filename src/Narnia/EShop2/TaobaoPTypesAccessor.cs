@@ -1142,7 +1142,7 @@ namespace Narnia.EShop2
                 List<EShopPtypePropImage> PropImages = new List<EShopPtypePropImage>();
                 if (itm.PropImgs != null)
                 {
-                    foreach (Taobao.Top.Api.Domain.PropImg prop in itm.PropImgs)
+                    foreach (global::Taobao.Top.Api.Domain.PropImg prop in itm.PropImgs)
                     {
                         EShopPtypePropImage ePropImage = new EShopPtypePropImage();
                         ePropImage.NumIid = prop.Id.ToString();

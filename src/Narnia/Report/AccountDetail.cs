@@ -1,6 +1,5 @@
 using System;
 using System.Web;
-using System.Web.UI;
 using System.Web.UI.HtmlControls;
 using Carpa.Web.Script;
 using Carpa.Web;

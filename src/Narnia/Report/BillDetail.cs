@@ -2,7 +2,6 @@ using System;
 using System.Data;
 using System.Linq;
 using System.Web;
-using System.Web.UI;
 using System.Web.Caching;
 using Carpa.Web.Script;
 using Carpa.Web.Ajax;

@@ -1,10 +1,8 @@
 using System;
-using System.Web.Services;
 using Carpa.Web.Script;
 using Carpa.Web.Data;
 using Carpa.Web.Ajax;
 using System.Data;
-using System.Web.UI;
 using System.Web.Services.Protocols;
 using Narnia.Models;
 

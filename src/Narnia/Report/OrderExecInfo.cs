@@ -1,6 +1,5 @@
 using System;
 using Carpa.Web.Script;
-using System.Web.UI;
 using Narnia.Report;
 
 namespace Narnia.Report

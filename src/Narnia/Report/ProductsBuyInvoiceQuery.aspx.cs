@@ -34,7 +34,7 @@ namespace Narnia.Report
             Context["bfullname"] = pageParams["bfullname"];
             Context["ptypeid"] = ptypeid;
             Context["materialadd"] = materialadd;
-            Context["datasource"] = new ProductsBuyInvoiceQueryPagerSource(AppUtils.ConnectionString,btypeid,beginDate,endDate,invoiceflag,ptypeid,commonPropertyNum,forTrainMonnyCheckBoxDefaultValue,materialadd);
+            Context["datasource"] = new ProductsBuyInvoiceQueryPagerSource(AppUtils.ConnectionString,btypeid,beginDate,endDate,invoiceflag,commonPropertyNum,forTrainMonnyCheckBoxDefaultValue);
         }
         #endregion
     }

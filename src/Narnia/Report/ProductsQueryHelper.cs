@@ -497,7 +497,7 @@ namespace Narnia.Report
                                                                         from " + strdlyType + " where vchtype in (" + strvchType + ") " + strWhere + @"  group by period 
                                                                         ) a ";
             //权限判断
-            if (UserLimitPower.GetLoginUserPower(LimitName.LookCostPrice, Top4Net.LimitAction.ViewOrExecute) || queryParams.queryType == 1)
+            if (UserLimitPower.GetLoginUserPower(LimitName.LookCostPrice, LimitAction.ViewOrExecute) || queryParams.queryType == 1)
                 sql += sqlUnion;
             return dbHelper.ExecuteSQL(sql);
         }

@@ -3,6 +3,7 @@ using Carpa.Web.Script;
 using System.Data;
 using System.Web.UI;
 using Narnia.Report;
+using Page = Carpa.Web.Script.Page;
 
 namespace Narnia.Report
 {

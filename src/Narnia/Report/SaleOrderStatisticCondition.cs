@@ -5,6 +5,7 @@ using System.Web.Caching;
 using Carpa.Web.Script;
 using Carpa.Web.Ajax;
 using Narnia.Assistant;
+using Page = Carpa.Web.Script.Page;
 
 namespace Narnia.Report
 {

@@ -6,8 +6,6 @@ using Carpa.Web.Ajax;
 using Carpa.Entity;
 using Narnia.Common;
 using Narnia.BaseInfo;
-using PrintHelper = Carpa.Print.PrintHelper;
-using ImageHelper = Carpa.Imaging.ImageHelper;
 using System.Data.SqlClient;
 
 

@@ -24,7 +24,7 @@ namespace Narnia.Report
             base.Initialize();
             String ptypeid = this.pageParams.ptypeid;
             DataTable dt;
-            using (DbHelper helper = Narnia.BaseInfo.AppUtils.CreateDbHelper())
+            using (DbHelper helper = Narnia.AppUtils.CreateDbHelper())
             {
                 XTypeSaleTopQueryHelper topHelper = new XTypeSaleTopQueryHelper(this.pageParams, helper);
                 // Choosing any product property groups the ranking by property values instead of

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using Carpa.Web.Ajax;
+using Carpa.Web.Script;
 
 namespace Narnia.Selector
 {

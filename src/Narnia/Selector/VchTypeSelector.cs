@@ -27,10 +27,10 @@ namespace Narnia.Selector
             }
             else
             {
-                if (Base[LastSelectedParId_Key] != null)
+                if (base[LastSelectedParId_Key] != null)
                 {
-                    strPId = VchTypeSelectorPageHelper.getParid(Base[LastSelectedParId_Key].ToString());
-                    typeid = (string)Base[LastSelectedParTypeId_Key];
+                    strPId = VchTypeSelectorPageHelper.getParid(base[LastSelectedParId_Key].ToString());
+                    typeid = (string)base[LastSelectedParTypeId_Key];
                 }
                 strFilterstr = string.Empty;
             }

@@ -101,9 +101,9 @@ namespace Narnia.TaoBaoApis
             TopJsonRestClient client = new TopJsonRestClient(TaoBaoGetWay, AppKey, AppSecret);
             AreasGetRequest areareq = new AreasGetRequest();
             areareq.Fields = "id,name,parent_id,type";
-            PageList<Area> areas = client.AreasGet(areareq, VisitorSessionKey);
+            PageList<global::Taobao.Top.Api.Domain.Area> areas = client.AreasGet(areareq, VisitorSessionKey);
             IHashObjectList arearesult = new HashObjectList();
-            foreach (Area obj in areas.Content)
+            foreach (global::Taobao.Top.Api.Domain.Area obj in areas.Content)
             {
                 IHashObject areaitem = new HashObject();
                 areaitem["id"] = obj.Id;
@@ -488,7 +488,7 @@ namespace Narnia.TaoBaoApis
         public void ItemsDelisting(long num_iid, string taobaoSessionKey, DbHelper dbHelper)
         {
             TopJsonRestClient client = new TopJsonRestClient(TaoBaoGetWay, AppKey, AppSecret);
-            Taobao.Top.Api.Request.ItemUpdateDelistingRequest req = new Taobao.Top.Api.Request.ItemUpdateDelistingRequest();
+            global::Taobao.Top.Api.Request.ItemUpdateDelistingRequest req = new global::Taobao.Top.Api.Request.ItemUpdateDelistingRequest();
             req.NumIid = num_iid;
             client.ItemUpdateDelisting(req, taobaoSessionKey);
         }
@@ -839,7 +839,7 @@ namespace Narnia.TaoBaoApis
         /// <returns></returns>
         public bool VerifyTopResponse(string callbackUrl)
         {
-            return Taobao.Top.Api.Util.TopUtils.VerifyTopResponse(callbackUrl, AppSecret);
+            return global::Taobao.Top.Api.Util.TopUtils.VerifyTopResponse(callbackUrl, AppSecret);
         }
 
         private bool ThreadDownItem(object task)

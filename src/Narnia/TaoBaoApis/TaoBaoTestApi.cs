@@ -48,10 +48,10 @@ namespace Narnia.TaoBaoApis{
            string filepath = AppDomain.CurrentDomain.BaseDirectory + "bin\\areas.txt";
            string text = System.IO.File.ReadAllText(filepath, Encoding.GetEncoding("gb2312"));
            // The area file is read as gb2312 and then parsed as an areas_get JSON response.
-           PageList<Area> areaList = PageList<Area>.ParseJsonResponse("areas_get", "area", text);
+           PageList<global::Taobao.Top.Api.Domain.Area> areaList = PageList<global::Taobao.Top.Api.Domain.Area>.ParseJsonResponse("areas_get", "area", text);
 
            IHashObjectList result = new HashObjectList();
-            foreach(Area ar in areaList.Content){
+            foreach(global::Taobao.Top.Api.Domain.Area ar in areaList.Content){
                 IHashObject h = new HashObject();
                 h["id"] = ar.Id;
                 h["name"] = ar.Name;

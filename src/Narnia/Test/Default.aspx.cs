@@ -9,7 +9,7 @@ using Carpa.Web.Script;
 
 namespace Narnia.Test
 {
-    public class Info : Page
+    public class Info : Carpa.Web.Script.Page
     {
         public override void Initialize()
         {

@@ -1,7 +1,7 @@
 using System;
 using Carpa.Web.Script;
 
-namespace Ralrarix.Assistant
+namespace Narnia.Assistant
 {
     /// <summary>
     /// Pager source for business documents; it fills in a display name for each row and hides

@@ -3,7 +3,7 @@ using Carpa.Web.Ajax;
 using Carpa.Web.Script;
 
 
-namespace Ralrarix.Assistant
+namespace Narnia.Assistant
 {
     [NeedLogin]
     public class BusinessReprot : Page

@@ -3,9 +3,9 @@ using System.Collections.Generic;
 using Carpa.Web;
 using Carpa.Web.Script;
 using Carpa.Web.Ajax;
-using Ralrarix.Common;
+using Narnia.Common;
 
-namespace Ralrarix.Assistant
+namespace Narnia.Assistant
 {
 	public static class PublicFunction
 	{

@@ -1,9 +1,9 @@
 using RalrarixWeb.UI;
 using RalrarixWeb.UI.Controls;
-using Ralrarix.Report;
+using Narnia.Report;
 using Carpa.Web.Script;
 
-namespace Ralrarix.Assistant
+namespace Narnia.Assistant
 {
     /// <summary>
     /// Small dialog asking for a name; its caption comes from the request.

@@ -1,6 +1,6 @@
 using Carpa.Web.Script;
 
-namespace Ralrarix.Assistant
+namespace Narnia.Assistant
 {
     [NeedLogin]
     public class PositiveNumberEdit : Page

@@ -4,7 +4,7 @@ using Carpa.Web.Ajax;
 using System.Data.Common;
 using Carpa.Zip;
 
-namespace Ralrarix.Assistant
+namespace Narnia.Assistant
 {
 	[NeedLogin]
 	public class PriceFormulaCreate : DbPage

@@ -1,7 +1,7 @@
 using Carpa.Web.Script;
 using Carpa.Web.Ajax;
 
-namespace Ralrarix.Assistant
+namespace Narnia.Assistant
 {
     [NeedLogin]
     public class PriceModify : Page

@@ -1,9 +1,9 @@
 using RalrarixWeb.UI;
 using RalrarixWeb.UI.Controls;
-using Ralrarix.Report;
+using Narnia.Report;
 using Carpa.Web.Script;
 
-namespace Ralrarix.Assistant
+namespace Narnia.Assistant
 {
     /// <summary>
     /// Price track editor; view permission is required before the prices are read.

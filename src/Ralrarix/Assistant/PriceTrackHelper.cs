@@ -1,10 +1,10 @@
 using System;
 using System.Data;
 using Carpa.Web.Script;
-using Ralrarix.Common;
-using Ralrarix.Bill;
+using Narnia.Common;
+using Narnia.Bill;
 
-namespace Ralrarix.Assistant
+namespace Narnia.Assistant
 {
     public class PriceTrackHelper
     {

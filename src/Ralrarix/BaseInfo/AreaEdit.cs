@@ -3,7 +3,7 @@ using System.Data;
 using Carpa.Web.Script;
 using Carpa.Web.Ajax;
 
-namespace Ralrarix.BaseInfo
+namespace Narnia.BaseInfo
 {
 	[NeedLogin()]
     public class AreaEdit : Page

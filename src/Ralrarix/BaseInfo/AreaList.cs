@@ -4,7 +4,7 @@ using System.Data.Common;
 using Carpa.Web.Script;
 using Carpa.Web.Ajax;
 
-namespace Ralrarix.BaseInfo
+namespace Narnia.BaseInfo
 {
     /// <summary>
     /// Area list page; the caller must have view rights on area data, and the insert, modify and

@@ -3,7 +3,7 @@ using System.Data;
 using System.Data.Common;
 using Carpa.Web.Script;
 
-namespace Ralrarix.BaseInfo
+namespace Narnia.BaseInfo
 {
     public class AreaListHelper
     {

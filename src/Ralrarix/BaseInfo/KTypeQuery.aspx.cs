@@ -1,11 +1,11 @@
 using System;
 using Carpa.Web.Script;
-using Ralrarix;
+using Narnia;
 using System.Data;
 using RalrarixWeb.UI.Controls.ReportGrid;
-using Ralrarix.UI.Controls;
+using Narnia.UI.Controls;
 
-namespace Ralrarix.BaseInfo
+namespace Narnia.BaseInfo
 {
     /// <summary>
     /// Warehouse lookup page; view permission is required, and the check runs before anything else.

@@ -1,6 +1,6 @@
 using System.Data;
 using Carpa.Web.Script;
-namespace Ralrarix.BaseInfo
+namespace Narnia.BaseInfo
 {
     /// <summary>
     /// Runs the warehouse search against the Stock table for one profile.

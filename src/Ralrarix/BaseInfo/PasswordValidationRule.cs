@@ -1,6 +1,6 @@
 using Carpa.Web.Validation;
 
-namespace Ralrarix.BaseInfo
+namespace Narnia.BaseInfo
 {
     /// <summary>
     /// 密码验证规则

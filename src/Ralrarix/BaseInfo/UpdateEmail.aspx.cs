@@ -3,7 +3,7 @@ using System.Web;
 using Carpa.Web.Script;
 using Carpa.Web.Ajax;
 
-namespace Ralrarix.BaseInfo
+namespace Narnia.BaseInfo
 {
     public class UpdateEmail : Carpa.Web.Script.Page
     {

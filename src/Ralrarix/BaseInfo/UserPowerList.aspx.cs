@@ -4,12 +4,12 @@ using System.Web;
 using System.Web.UI;
 using System.Web.UI.WebControls;
 using System.Web.UI.HtmlControls;
-using Ralrarix.Business;
-using Ralrarix.Util;
+using Narnia.Business;
+using Narnia.Util;
 using Carpa.Web.Ajax;
 using Carpa.Web.Script;
 
-namespace Ralrarix.BaseInfo
+namespace Narnia.BaseInfo
 {
     /// <summary>
     /// 用户的权限列表

@@ -2,7 +2,7 @@ using System.Collections.Generic;
 
 using Carpa.Web.Script;
 
-namespace Ralrarix.Bill
+namespace Narnia.Bill
 {
     public abstract class AbstactGoodsBillHelper
     {

@@ -9,7 +9,7 @@ using RalvaRix.WMI;
 using Top4Net.ExpressPrint;
 
 
-namespace Ralrarix.Bill
+namespace Narnia.Bill
 {
     [NeedLogin]
     public class CommissionBill : GoodsBill

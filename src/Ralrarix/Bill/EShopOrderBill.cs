@@ -1,10 +1,10 @@
 using System;
 using Carpa.Web.Script;
 using Carpa.Web.Ajax;
-using Ralrarix.Common;
+using Narnia.Common;
 using System.Data;
 
-namespace Ralrarix.Bill
+namespace Narnia.Bill
 {
     [NeedLogin]
     public class EShopOrderBill : GoodsBill

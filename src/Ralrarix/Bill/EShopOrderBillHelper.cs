@@ -3,8 +3,8 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
 using Carpa.Web.Script;
-using Ralrarix.Common;
-namespace Ralrarix.Bill
+using Narnia.Common;
+namespace Narnia.Bill
 {
     public class EShopOrderBillHelper : OrderBillHelper
     {

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using Top4Net.ExpressPrint;
 using Carpa.Web.Script;
 
-namespace Ralrarix.Bill
+namespace Narnia.Bill
 {
 
     /// <summary>

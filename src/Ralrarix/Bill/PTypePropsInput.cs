@@ -10,7 +10,7 @@ using Carpa.Web.Script;
 using RalvaRix.WMI;
 using System.Collections.Generic;
 
-namespace Ralrarix.Bill
+namespace Narnia.Bill
 {
     [NeedLogin]
     public class PTypePropsInput : DbPage

@@ -3,7 +3,7 @@ using System.Data;
 using Carpa.Web.Script;
 using Carpa.Web.Ajax;
 
-namespace Ralrarix.Bill {
+namespace Narnia.Bill {
     /// <summary>
     /// 选择销售订单的附窗口
     /// </summary>

@@ -1,7 +1,7 @@
 using Carpa.Web.Script;
-using Ralrarix.Common;
+using Narnia.Common;
 using Carpa.Web.Ajax;
-namespace Ralrarix.Bill
+namespace Narnia.Bill
 {
     [NeedLogin]
     public class StockLossBill : GoodsBill

@@ -1,7 +1,7 @@
 using System.Web;
 using Carpa.Web.Script;
 
-namespace Ralrarix.Bill
+namespace Narnia.Bill
 {
     [NeedLogin]
     public class StockOutBill : GoodsBill

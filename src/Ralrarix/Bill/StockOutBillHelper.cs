@@ -4,7 +4,7 @@ using System.Collections.Generic;
 using Carpa.Web.Script;
 
 // --------- 出库单 ----------
-namespace Ralrarix.Bill {
+namespace Narnia.Bill {
     public class StockOutBillHelper : GoodsBillHelper {
 
         private ulong profileId;

@@ -1,7 +1,7 @@
 using System;
 using Carpa.Web.Script;
 
-namespace Ralrarix.Common
+namespace Narnia.Common
 {
     /// <summary>
     /// 基本信息使用检查器

@@ -9,11 +9,11 @@ using System.Web.UI;
 using Carpa.Web.Ajax;
 using Carpa.Web.Script;
 using Carpa.Web.Script.Mvc;
-using Ralrarix.Common;
+using Narnia.Common;
 using System.Data;
 
 
-namespace Ralrarix.EShop
+namespace Narnia.EShop
 {
     /// <summary>
     /// AreaSelector 的摘要说明

@@ -10,17 +10,17 @@ using Carpa.Web.Script;
 using Carpa.Web.Ajax;
 using Carpa.Web.Script.Mvc;
 
-using Ralrarix.Common;
+using Narnia.Common;
 using System.Data;
-using Ralrarix.Common.PhoneDataLogic;
-using Ralrarix.EShop.ApiDownloder;
-using Ralrarix.Common.Region;
+using Narnia.Common.PhoneDataLogic;
+using Narnia.EShop.ApiDownloder;
+using Narnia.Common.Region;
 using Carpa.DatabaseModel;
 using Taobao.Top.Api.Request;
 using Taobao.Top.Api.Response;
 using Top4Net;
-using Ralrarix.TaoBaoApis;
-namespace Ralrarix.EShop
+using Narnia.TaoBaoApis;
+namespace Narnia.EShop
 {
 	/// <summary>
 	/// DownLoadCat 的摘要说明

@@ -4,14 +4,13 @@ using System.Collections.Generic;
 using System.Linq;
 using Carpa.Web.Script;
 using Carpa.Extension;
-using Ralrarix.Bill;
-using Ralrarix;
+using Narnia.Bill;
+using Narnia;
 using Carpa.Web.Extensions;
-using Ralrarix.Store;
-using Ralrarix.Config;
+using Narnia.Store;
 using System.Data;
 
-namespace Ralrarix.EShop
+namespace Narnia.EShop
 {
     /// <summary>
     /// Shared helper for turning downloaded marketplace orders into sales orders and payment

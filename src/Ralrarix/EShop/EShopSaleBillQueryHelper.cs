@@ -2,7 +2,7 @@ using System;
 using System.Data;
 using Carpa.Web.Script;
 
-namespace Ralrarix.EShop
+namespace Narnia.EShop
 {
     public class EShopSaleBillQueryHelper
     {

@@ -1,13 +1,13 @@
-namespace Ralrarix.EShop
+namespace Narnia.EShop
 {
     using System;
     using System.Collections.Generic;
     using System.Data;
     using Carpa.Web.Script;
-    using Ralrarix.Bill;
-    using Ralrarix.Common;
+    using Narnia.Bill;
+    using Narnia.Common;
     using Top;
-    using Top.Api.Response;
+    using global::Top.Api.Response;
 
     public static class EShopUtils
     {

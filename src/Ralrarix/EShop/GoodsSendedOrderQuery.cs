@@ -1,9 +1,9 @@
 using Carpa.Web.Script;
 using Carpa.Web.Ajax;
-using Ralrarix.Assistant;
-using Ralrarix.Business_Query;
+using Narnia.Assistant;
+using Narnia.Business_Query;
 
-namespace Ralrarix.EShop
+namespace Narnia.EShop
 {
     [NeedLogin]
     public class GoodsSendedOrderQuery : DbPage

@@ -8,7 +8,7 @@ using Carpa.Web.Script;
 using Carpa.Data;
 using System.Data;
 
-namespace Ralrarix.EShop
+namespace Narnia.EShop
 {
     [NeedLogin]
     public class PTypeConfig : DbPage

@@ -1,11 +1,11 @@
-namespace Ralrarix.EShop
+namespace Narnia.EShop
 {
     using System;
     using System.Collections;
     using System.Collections.Generic;
     using System.Data;
     using Carpa.Web.Script;
-    using Ralrarix.Common;
+    using Narnia.Common;
 
     /// <summary>
     /// Runs all queries through the one DbHelper passed in. Parameters are added right before each

@@ -1,7 +1,7 @@
-namespace Ralrarix.EShop
+namespace Narnia.EShop
 {
     using Carpa.Web.Script;
-    using Ralrarix.Common;
+    using Narnia.Common;
 
     [NeedLogin]
     public partial class SelectEtype : Page

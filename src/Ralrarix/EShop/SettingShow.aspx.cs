@@ -6,12 +6,12 @@ using Carpa.Web.Script;
 using Carpa.Web.Ajax;
 using Carpa.Web.Script.Mvc;
 
-using Ralrarix.Common;
-using Ralrarix.Common.PhoneDataLogic;
-using Ralrarix.EShop.ApiDownloder;
-using Ralrarix.Common.Region;
+using Narnia.Common;
+using Narnia.Common.PhoneDataLogic;
+using Narnia.EShop.ApiDownloder;
+using Narnia.Common.Region;
 using Carpa.DatabaseModel;
-namespace Ralrarix.EShop
+namespace Narnia.EShop
 {
 	/// <summary>
 	/// SettingShow 的摘要说明

@@ -3,12 +3,12 @@ using System.Collections.Generic;
 using System.Data;
 using Carpa.Web.Script;
 using Carpa.Web.Ajax;
-using Ralrarix.Assistant;
+using Narnia.Assistant;
 using Carpa.Web.Common;
 using System.Text;
-using Ralrarix.Home;
+using Narnia.Home;
 
-namespace Ralrarix.EShop
+namespace Narnia.EShop
 {
     public class TaoBaoRequest : DbPage
     {

@@ -4,9 +4,9 @@ using System.Collections;
 using Carpa.Web.Script;
 using Taobao.Top.Api.Request;
 using Taobao.Top.Api.Domain;
-using Ralrarix.Common;
+using Narnia.Common;
 
-namespace Ralrarix.EShop
+namespace Narnia.EShop
 {
     /// <summary>
     /// 淘宝类目、属性数据接口

@@ -4,15 +4,15 @@ using System.Collections.Generic;
 using System.Linq;
 using Carpa.Logging;
 using Carpa.Data.Entity;
-using Ralrarix.Common;
-using Ralrarix.EShop.ApiDownloder;
+using Narnia.Common;
+using Narnia.EShop.ApiDownloder;
 using Taobao.Top.Api.Domain;
 using Taobao.Top.Api.Request;
 using Taobao.Top.Api.Response;
 using Taobao.Top.Api;
 using Taobao.Top.Api.Security;
 
-namespace Ralrarix.EShop
+namespace Narnia.EShop
 {
 	/// <summary>
 	/// Downloads sold trades for the shop in SessionKey: a parallel paged list, then a full-detail
@@ -82,7 +82,7 @@ namespace Ralrarix.EShop
 		{
 			if (string.IsNullOrEmpty(tradeid )) return false;
 
-			Taobao.Top.Api.Request.TradeGetRequest req = new TradeGetRequest();
+			global::Taobao.Top.Api.Request.TradeGetRequest req = new TradeGetRequest();
 			req.Fields = "tid";
 			// A non-numeric trade id throws here instead of returning false.
 			req.Tid = long.Parse(tradeid);
@@ -101,7 +101,7 @@ namespace Ralrarix.EShop
 		{
 
 			TradesSoldGetRequest req = new TradesSoldGetRequest();
-			Taobao.Top.Api.Domain.Trade trade = new Taobao.Top.Api.Domain.Trade();
+			global::Taobao.Top.Api.Domain.Trade trade = new global::Taobao.Top.Api.Domain.Trade();
 
 			req.Fields = "tid";
 			req.PageSize = 1;
@@ -234,7 +234,7 @@ namespace Ralrarix.EShop
             
 			foreach (var t in tempTaoBaoData.Values)
 			{
-				list.Add((Taobao.Top.Api.Domain.Trade)t);
+				list.Add((global::Taobao.Top.Api.Domain.Trade)t);
 			}
 
 			return list;
@@ -297,7 +297,7 @@ namespace Ralrarix.EShop
 				// becomes 0 and nothing is deducted.
 				for (int i = t.Orders.Count - 1; i >= 0; i--)
 				{
-					Taobao.Top.Api.Domain.Order order = t.Orders[i];
+					global::Taobao.Top.Api.Domain.Order order = t.Orders[i];
 					//计算退款
 					if (order.RefundStatus.ToLower() == "success")
 					{
@@ -349,7 +349,7 @@ namespace Ralrarix.EShop
 
                 int nindex = 0;
 				em.Details = new List<EShopOrderDetail>(); ;
-				foreach (Taobao.Top.Api.Domain.Order order in t.Orders)
+				foreach (global::Taobao.Top.Api.Domain.Order order in t.Orders)
 				{
                     decimal payv = Convert.ToDecimal(order.Payment);
                     if (t.Orders.Count == 1)
@@ -488,7 +488,7 @@ namespace Ralrarix.EShop
 			return 0;
 		}
 
-		private EShopPType GetPTypeInfo(Taobao.Top.Api.Domain.Order order)
+		private EShopPType GetPTypeInfo(global::Taobao.Top.Api.Domain.Order order)
 		{
 			EShopPType ptype = new EShopPType();
 			ptype.IID = order.Num_iid;
@@ -510,7 +510,7 @@ namespace Ralrarix.EShop
 					skuReq.SkuId = long.Parse(order.SkuId);
 					skuReq.NumIid = long.Parse(order.Num_iid);
 					skuReq.Fields = "sku_id,properties";
-					Taobao.Top.Api.Domain.Sku sku = topClient.ItemSkuGet(skuReq, SessionKey);
+					global::Taobao.Top.Api.Domain.Sku sku = topClient.ItemSkuGet(skuReq, SessionKey);
 					order.SkuPropertiesName = order.SkuPropertiesName.TrimEnd(';');
 					string[] pv = order.SkuPropertiesName.Split(';');
 					if (sku.Properties == null)

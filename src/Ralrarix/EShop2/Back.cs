@@ -5,7 +5,7 @@ using Carpa.Web.Script;
 using Carpa.Web.Data;
 using System.Runtime.CompilerServices;
 
-namespace Ralrarix.EShop2
+namespace Narnia.EShop2
 {
     /// <summary>
     /// Fields default to 0 and null. The zero ids mean no person is set.

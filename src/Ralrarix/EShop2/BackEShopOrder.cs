@@ -5,7 +5,7 @@ using Carpa.Data;
 using Carpa.Web.Ajax;
 using Carpa.Web.Data;
 
-namespace Ralrarix.EShop2
+namespace Narnia.EShop2
 {
 	[NeedLogin]
 	public class BackEShopOrder : DbPage
@@ -18,7 +18,7 @@ namespace Ralrarix.EShop2
 
         public void InitiPage()
         {
-            PTypePropInfos prop = AppUtils.PTypePropInfos;
+            Common.PTypePropInfos prop = AppUtils.PTypePropInfos;
             Context["prop1Enabled"] = prop.GetPropEnabled(1);
             Context["prop2Enabled"] = prop.GetPropEnabled(2);
             Context["prop3Enabled"] = prop.GetPropEnabled(3);

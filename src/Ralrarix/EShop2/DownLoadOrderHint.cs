@@ -2,7 +2,7 @@ using System.Web;
 using System.Web.Security;
 using Carpa.Web.Script;
 
-namespace Ralrarix.EShop2
+namespace Narnia.EShop2
 {
     /// <summary>
     /// 网上商城版本提示

@@ -2,8 +2,8 @@ using System;
 using System.Collections.Generic;
 using Carpa.Web.Ajax;
 using Carpa.Web.Script;
-using Ralrarix.Common;
-namespace Ralrarix.EShop2
+using Narnia.Common;
+namespace Narnia.EShop2
 {
     public class DownLoadOrdersMessageInfo : DbPage
     {

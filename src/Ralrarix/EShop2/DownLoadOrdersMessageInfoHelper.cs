@@ -2,9 +2,9 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Carpa.Web.Script;
-using Ralrarix.Common;
+using Narnia.Common;
 
-namespace Ralrarix.EShop2
+namespace Narnia.EShop2
 {
     /// <summary>
     /// Finishes saving downloaded orders after goods have been matched by hand, and can write the

@@ -3,10 +3,10 @@ using System.Collections.Generic;
 using Carpa.Web.Script;
 using Carpa.Web.Ajax;
 using Carpa.Logging;
-using Ralrarix.Common;
+using Narnia.Common;
 using System.Text;
 
-namespace Ralrarix.EShop2
+namespace Narnia.EShop2
 {
     /// <summary>
     /// 下载淘宝订单

@@ -1,9 +1,9 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Ralrarix.Contract;
+using Narnia.Contract;
 using Carpa.Web.Script;
-namespace Ralrarix.EShop2
+namespace Narnia.EShop2
 {
     /// <summary>
     /// Lists shipped orders and return receipts for the current profile and pauses or resumes their

@@ -2,7 +2,7 @@ using carpa = Carpa.Web.Script;
 using System;
 using System.Collections.Generic;
 using System.Collections;
-using Ralrarix.Common;
+using Narnia.Common;
 using Taobao.Top.Api;
 using Carpa.Web.Script;
 using Taobao.Top.Api.Request;
@@ -10,7 +10,7 @@ using Taobao.Top.Api.Domain;
 using Taobao.Top.Api.Response;
 using Carpa.Web.Data;
 
-namespace Ralrarix.EShop2
+namespace Narnia.EShop2
 {
     /// <summary>
     /// 更新淘宝商家编码

@@ -4,9 +4,9 @@ using Carpa.Web.Validation;
 using Carpa.Web.Validation.Validators;
 using Carpa.Web.Script;
 using Carpa.Web.Script.UI;
-using Ralrarix.Home;
+using Narnia.Home;
 
-namespace Ralrarix.ExternalPortal
+namespace Narnia.ExternalPortal
 {
     public class TryValidationRule : ValidationRule
     {

@@ -2,7 +2,7 @@ using Carpa.Web.Script;
 using RalrarixUtils;
 using System.Collections.Generic;
 
-namespace Ralrarix.Home
+namespace Narnia.Home
 {
     public class AlarmToDraftPageParams
     {

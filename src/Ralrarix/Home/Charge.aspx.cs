@@ -4,9 +4,9 @@ using Carpa.Web.Script;
 using Carpa.Web.Script.UI;
 using Carpa.Web.Ajax;
 using Carpa.Web.Validation;
-using Ralrarix.Cc;
+using Narnia.Cc;
 
-namespace Ralrarix.Home
+namespace Narnia.Home
 {
     /// <summary>
     /// 对充值面板的校验规则

@@ -1,7 +1,7 @@
 using System;
 using Carpa.Web.Script;
 
-namespace Ralrarix.IniPeriod
+namespace Narnia.IniPeriod
 {
     [NeedLogin]
     public class IniLendEdit : Page

@@ -5,7 +5,7 @@ using Carpa.Web.Script;
 using Carpa.Web.Ajax;
 using System.Data;
 
-namespace Ralrarix.IniPeriod
+namespace Narnia.IniPeriod
 {
     [NeedLogin]
     public class IniStockPtypeQuery : DbPage

@@ -2,12 +2,12 @@ using Carpa;
 using Carpa.Common;
 using Carpa.Web;
 using Carpa.Web.Script;
-using Ralrarix.Common;
+using Narnia.Common;
 using Carpa.Web.Ajax;
-using Ralrarix.RalrarixHome;
+using Narnia.RalrarixHome;
 
 
-namespace Ralrarix.Other
+namespace Narnia.Other
 {
 	[NeedLogin]
 	public class BBSBinding : Page

@@ -2,11 +2,11 @@ using System;
 using Carpa;
 using Carpa.Common;
 using Carpa.Web.Script;
-using Ralrarix.Common;
-using Ralrarix.RalrarixHome;
+using Narnia.Common;
+using Narnia.NarniaHome;
 
 
-namespace Ralrarix.Other
+namespace Narnia.Other
 {
 	public class BBSBindingHelper
 	{
@@ -44,7 +44,7 @@ namespace Ralrarix.Other
 		{
 			try
 			{
-				var service = new RalrarixHomeService();
+				var service = new NarniaHomeService();
 				service.Url = AppUtils.RalrarixHomeWebSite + "RalrarixHomeService.asmx";
 
 				var sign = StringUtils.MD5(bbsAccount + bbsPassword + ralrarixHomeSignKey);

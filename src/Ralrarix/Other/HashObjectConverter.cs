@@ -4,7 +4,7 @@ using System.Collections.Generic;
 using Carpa.Web.Script;
 using System.Collections;
 
-namespace Ralrarix.Other
+namespace Narnia.Other
 {
 
     /// <summary>

@@ -9,7 +9,7 @@ using System.Data.SqlClient;
 using Carpa.Web.Ajax;
 using System.Data;
 
-namespace Ralrarix.Other   //命名空间必须与类所在的目录名字一致
+namespace Narnia.Other   //命名空间必须与类所在的目录名字一致
 {
     public class NewPassword : Page
     {

@@ -1,20 +1,20 @@
 using System;
 using System.Linq;
 using Carpa.Web.Script;
-using Ralrarix.Assistant;
-using Ralrarix.BaseInfo;
-using Ralrarix.Common;
-using Ralrarix.JavaScript;
-using Ralrarix.Bank;
-using Ralrarix.Report;
-namespace Ralrarix.Report
+using Narnia.Assistant;
+using Narnia.BaseInfo;
+using Narnia.Common;
+using Narnia.JavaScript;
+using Narnia.Bank;
+using Narnia.Report;
+namespace Narnia.Report
 {
     /// <summary>
     /// Paged source for stock-taking: every leaf product with its warehouse stock and one detail
     /// row per attribute combination, held in memory and paged locally.
     /// </summary>
     [Serializable]
-    public class AutoCheckStockQtyPagerDataSource : PagerDataSource<Ralrarix.Assistant.PTypeBaseInfoQueryParams>
+    public class AutoCheckStockQtyPagerDataSource : PagerDataSource<Narnia.Assistant.PTypeBaseInfoQueryParams>
     {
           #region 字段
         private StockParams _stockParams;
@@ -49,7 +49,7 @@ namespace Ralrarix.Report
             // Clearing the cache here makes the next read run the database query again with the
             // new filter; without it the old result would keep being served.
             this.queryCache = null;
-            this.queryParams = ConvertToType<Ralrarix.Assistant.PTypeBaseInfoQueryParams>(queryParams);
+            this.queryParams = ConvertToType<Narnia.Assistant.PTypeBaseInfoQueryParams>(queryParams);
         }
        /// <summary>
        /// The database is read only once per filter; later calls sort the cached list in place and
@@ -64,7 +64,7 @@ namespace Ralrarix.Report
             //排序
             if (this.Orders != null)
             {
-                Ralrarix.Common.HashObjectListSorter sorter = new Ralrarix.Common.HashObjectListSorter((HashObjectList)queryCache);
+                Narnia.Common.HashObjectListSorter sorter = new Narnia.Common.HashObjectListSorter((HashObjectList)queryCache);
                 // The sort changes the cached list itself, so the chosen order stays in place for
                 // later pages.
                 sorter.Sort(this.Order.DataField, this.Order.Ascending);
@@ -117,7 +117,7 @@ namespace Ralrarix.Report
                 dbHelper.AddParameter("@ktypeid", _stockParams.ktypeid);
                 // The extra filter text is put straight into the product SQL, so it must come from
                 // GetQueryCondition and not from raw input.
-                var queryCondition = Ralrarix.Assistant.PTypeBaseInfoQueryParams.GetQueryCondition(dbHelper, queryParams);
+                var queryCondition = Narnia.Assistant.PTypeBaseInfoQueryParams.GetQueryCondition(dbHelper, queryParams);
                 var sqlGetProducts =
                     "select * from ( select a.id ptypeid,false modified, a.usercode, a.fullname, a.standard,a.type,a.area, a.unit1, " +
                     "ifnull(b.qty, 0) qty ,ifnull(b.qty, 0) checkqty ,'' as state  " +
@@ -389,10 +389,4 @@ namespace Ralrarix.Report
        }
     }
 
-    /*获取半自动盘点的请求参数*/
-    public class AutoCheckStockPageParams
-    {
-        public StockParams stock=null;
-        public PTypeBaseInfoQueryParams queryCondition = null;
-    }
 }

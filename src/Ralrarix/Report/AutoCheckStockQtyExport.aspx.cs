@@ -1,6 +1,6 @@
 using Carpa.Web.Script;
 
-namespace Ralrarix.Report
+namespace Narnia.Report
 {
     [NeedLogin]
     public class AutoCheckStockQtyExport : DbPage

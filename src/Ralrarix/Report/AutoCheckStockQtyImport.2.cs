@@ -4,9 +4,9 @@ using Carpa.Web;
 using Carpa.Web.Ajax;
 using Carpa.Web.Script;
 using Carpa.Web.Validation;
-using Ralrarix.Common;
+using Narnia.Common;
 
-namespace Ralrarix.Report
+namespace Narnia.Report
 {
 	[NeedLogin]
 	public class AutoCheckStockQtyImport: DbPage

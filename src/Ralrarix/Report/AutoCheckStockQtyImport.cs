@@ -9,10 +9,10 @@ using Carpa.Web.Ajax;
 using Carpa.Web.Script;
 using Carpa.Web.Validation;
 using Carpa.Web.Validation.Validators;
-using Ralrarix.Common;
+using Narnia.Common;
 
 
-namespace Ralrarix.Report
+namespace Narnia.Report
 {
 	/// <summary>
 	/// 库存盘点的文件信息

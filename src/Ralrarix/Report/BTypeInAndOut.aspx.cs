@@ -1,6 +1,6 @@
 using System;
 
-namespace Ralrarix.Report
+namespace Narnia.Report
 {
     [Carpa.Web.Script.NeedLogin]
     public class BTypeInAndOut : Carpa.Web.Script.Page

@@ -5,7 +5,7 @@ using Carpa.Web.Script;
 using Carpa.Web.Ajax;
 using RalrarixUtils;
 
-namespace Ralrarix.Report
+namespace Narnia.Report
 {
 
     #region BtypeCheckQueryParams

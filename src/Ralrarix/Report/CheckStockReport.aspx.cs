@@ -5,10 +5,10 @@ using Carpa.Web.Script;
 using Carpa.Web.Ajax;
 using RalrarixUtils;
 
-using Ralrarix.BaseInfo;
-using Ralrarix.Common;
+using Narnia.BaseInfo;
+using Narnia.Common;
 
-namespace Ralrarix.Report
+namespace Narnia.Report
 {
     #region CheckStockQueryParams
 

@@ -2,7 +2,7 @@ using System;
 using System.Data;
 using Carpa.Web.Script;
 
-namespace Ralrarix.Report
+namespace Narnia.Report
 {
     [Serializable()]
     public class CommissionBalanceDataSource : DbPagerDataSource<param>

@@ -6,7 +6,7 @@ using Carpa.Web.Script;
 using Carpa.Web.Ajax;
 using System.Data;
 
-namespace Ralrarix.Report
+namespace Narnia.Report
 {
     /// <summary>
     /// Consigned or commissioned stock page; type "1" means consigned, and any other value means

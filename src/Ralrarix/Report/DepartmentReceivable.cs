@@ -2,9 +2,9 @@ using System;
 using System.Data;
 using Carpa.Web;
 using Carpa.Web.Script;
-using Ralrarix.Assistant;
+using Narnia.Assistant;
 
-namespace Ralrarix.Report
+namespace Narnia.Report
 {
 	[NeedLogin]
 	public class DepartmentReceivable : Page

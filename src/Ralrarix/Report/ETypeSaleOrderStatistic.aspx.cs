@@ -1,12 +1,12 @@
 using System;
 using Carpa.Web.Script;
-using Ralrarix;
+using Narnia;
 using System.Data;
 using RalrarixWeb.UI.Controls.ReportGrid;
 using RalrarixWeb.UI.Controls;
-using Ralrarix.UI.Controls;
+using Narnia.UI.Controls;
 
-namespace Ralrarix.Report
+namespace Narnia.Report
 {
     /// <summary>
     /// Per-employee order statistics, covering either purchase orders or sales orders.

@@ -1,8 +1,8 @@
 using Carpa.Web.Script;
-using Ralrarix;
+using Narnia;
 using RalrarixWeb.UI.Controls.ReportGrid;
-using Ralrarix.UI.Controls;
-namespace Ralrarix.Report
+using Narnia.UI.Controls;
+namespace Narnia.Report
 {
     /// <summary>
     /// Employee account list type page; it only runs base initialization behind the login check.

@@ -1,7 +1,7 @@
 using System;
 using Carpa.Web.Script;
 
-namespace Ralrarix.Report
+namespace Narnia.Report
 {
     [NeedLogin]
     public class EmployeeBackMoneyDetail : Page

@@ -1,7 +1,7 @@
 using System.Data;
 using Carpa.Web.Script;
 
-namespace Ralrarix.Report
+namespace Narnia.Report
 {
     /// <summary>
     /// Lists one employee's receipt vouchers from one customer within a date range, for the current

@@ -2,7 +2,7 @@ using System;
 using System.Data;
 using Carpa.Web.Script;
 
-namespace Ralrarix.Report
+namespace Narnia.Report
 {
     /// <summary>
     /// Serializable with the pager source, so the query parameters can be stored along with it.

@@ -1,13 +1,13 @@
 using System;
 using System.Data;
 using Carpa.Web.Script;
-using Ralrarix;
+using Narnia;
 using RalrarixWeb.UI.Controls.ReportGrid;
-using Ralrarix.UI.Controls;
+using Narnia.UI.Controls;
 using RalrarixWeb.UI.Controls;
 using Carpa.Web.Ajax;
 
-namespace Ralrarix.Report
+namespace Narnia.Report
 {
     /// <summary>
     /// Online shop sales detail for one shop over a date range.

@@ -3,7 +3,7 @@ using System.Data;
 using System.Linq;
 using Carpa.Web.Script;
 
-namespace Ralrarix.Report
+namespace Narnia.Report
 {
     /// <summary>
     /// Holds the recent purchase price of one goods item and builds the per-warehouse stock totals
@@ -42,7 +42,7 @@ namespace Ralrarix.Report
                 dbHelper.AddParameter("@pid", pid);
                 
                 //商品库存权限
-                Ralrarix.BaseInfo.BaseInfoLimitPower baseInfoLimitPower = new Ralrarix.BaseInfo.BaseInfoLimitPower();
+                Narnia.BaseInfo.BaseInfoLimitPower baseInfoLimitPower = new Narnia.BaseInfo.BaseInfoLimitPower();
                 String ids = baseInfoLimitPower.GetAllowIds(BaseInfo.BaseInfoType.Stock);
 
                 // Warehouses come first and goods are left-joined, so an allowed warehouse with no

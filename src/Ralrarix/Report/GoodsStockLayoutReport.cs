@@ -1,8 +1,8 @@
 using System;
 using Carpa.Web.Script;
 using System.Data;
-using Ralrarix.Assistant;
-namespace Ralrarix.Report
+using Narnia.Assistant;
+namespace Narnia.Report
 {
     public class GoodsStockLayoutReport : DbPage<PTypeBaseInfoQueryParams>
     {

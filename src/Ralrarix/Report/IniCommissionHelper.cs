@@ -2,7 +2,7 @@ using System;
 using System.Data;
 using Carpa.Web.Script;
 
-namespace Ralrarix.Report
+namespace Narnia.Report
 {
     /// <summary>
     /// Builds the consigned or commissioned stock tree for one product level, with child totals

@@ -1,10 +1,10 @@
 using Carpa.Web.Script;
 using RalrarixWeb.UI.Controls.ReportGrid;
-using Ralrarix.UI.Controls;
+using Narnia.UI.Controls;
 using RalrarixWeb.UI.Controls;
 using Carpa.Web.Ajax;
 
-namespace Ralrarix.Report
+namespace Narnia.Report
 {
     /// <summary>
     /// Page that edits the invoiced amount recorded on a bill line.

@@ -1,7 +1,7 @@
 using System;
 using Carpa.Web.Script;
 
-namespace Ralrarix.Report
+namespace Narnia.Report
 {
     /// <summary>
     /// Writes the invoiced total to a buy or sale line and sets the matching invoice tag on the

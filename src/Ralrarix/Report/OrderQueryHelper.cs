@@ -4,9 +4,9 @@ using Carpa.Web.Ajax;
 using Carpa.Web.Script;
 using System.Data;
 using System.Web;
-using Ralrarix.Bill;
+using Narnia.Bill;
 
-namespace Ralrarix.Report
+namespace Narnia.Report
 {
     /// <summary>
     /// 查询订单页面。

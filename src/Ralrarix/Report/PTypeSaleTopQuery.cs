@@ -3,11 +3,11 @@ using System.Linq;
 
 using Carpa.Web.Script;
 using System.Data;
-using Ralrarix.Report;
-using Ralrarix.Common;
-using Ralrarix.BaseInfo;
+using Narnia.Report;
+using Narnia.Common;
+using Narnia.BaseInfo;
 
-namespace Ralrarix.Report
+namespace Narnia.Report
 { 
 	 [Serializable]
 	public class XTypeSaleTopQueryParam

@@ -3,7 +3,7 @@ using System.Data;
 using Carpa.Web.Ajax;
 using Carpa.Web.Script;
 
-namespace Ralrarix.Report
+namespace Narnia.Report
 {
     /// <summary>
     /// 库存预警列表

@@ -1,5 +1,5 @@
 using Carpa.Web.Script;
-namespace Ralrarix.Report
+namespace Narnia.Report
 {
     [NeedLogin]
     public class PriceMode : Page

@@ -4,11 +4,11 @@ using Carpa.Web;
 using Carpa.Web.Script;
 using Carpa.Web.Ajax;
 using Carpa.Web.Validation;
-using Ralrarix.Common;
-using Ralrarix.Assistant;
-using Ralrarix.BaseInfo;
+using Narnia.Common;
+using Narnia.Assistant;
+using Narnia.BaseInfo;
 
-namespace Ralrarix.Report
+namespace Narnia.Report
 {
 	[NeedLogin]
 	public class ProductsBackCondition : Page

@@ -1,9 +1,9 @@
 using System;
 using System.Web;
-using Ralrarix.Assistant;
+using Narnia.Assistant;
 using Carpa.Web.Script;
 
-namespace Ralrarix.Report
+namespace Narnia.Report
 {
     [NeedLogin]
     public class ProductsInAndOutCondition : Carpa.Web.Script.Page

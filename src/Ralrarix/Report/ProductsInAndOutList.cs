@@ -3,7 +3,7 @@ using Carpa.Web;
 using Carpa.Web.Script;
 
 
-namespace Ralrarix.Report
+namespace Narnia.Report
 {
 	[NeedLogin]
 	public class ProductsInAndOutList : Page
@@ -47,10 +47,10 @@ namespace Ralrarix.Report
                     						pageParams["dlytype"], 
                     						Convert.ToDateTime(pageParams["StartDate"]), 
                     						Convert.ToDateTime(pageParams["EndDate"]), 
-											false, 
-                                            false, 
-                                            false, 
-                                            true,  0);
+											0, 
+                                            0, 
+                                            0, 
+                                            1,  0);
 		}
 	}
 	

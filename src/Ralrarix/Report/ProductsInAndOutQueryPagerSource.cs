@@ -2,7 +2,7 @@ using System;
 using Carpa.Web.Script;
 using System.Data;
 
-namespace Ralrarix.Report {
+namespace Narnia.Report {
     [Serializable]
     public class ProductsInAndOutQueryParams {
         public object bTypeId;

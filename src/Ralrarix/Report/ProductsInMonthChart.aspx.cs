@@ -5,7 +5,7 @@ using Carpa.Web.Script;
 using Carpa.Web.Ajax;
 using Carpa.Chart;
 
-namespace Ralrarix.Report
+namespace Narnia.Report
 {
     /// <summary>
     /// Condition page for the monthly chart; it only runs base initialization behind the login

@@ -4,7 +4,7 @@ using System.Web;
 using Carpa.Web.Script;
 using System.Data;
 
-namespace Ralrarix.Report
+namespace Narnia.Report
 {
     public class ProductsInMonthHelper
     {

@@ -1,8 +1,8 @@
 using System;
 using Carpa.Web.Ajax;
 using Carpa.Web.Script;
-using Ralrarix.BaseInfo;
-namespace Ralrarix.Report
+using Narnia.BaseInfo;
+namespace Narnia.Report
 {
     [NeedLoginAttribute]
     public class ProductsInSaleStockDayCondition : Page
@@ -27,7 +27,7 @@ namespace Ralrarix.Report
         public bool JudgeStockIsForbid()
         {
             // True means the user is barred from stock base data.
-            return new BaseInfoLimitPower().HaveLimitForbidden(Ralrarix.BaseInfo.BaseInfoType.Stock);
+            return new BaseInfoLimitPower().HaveLimitForbidden(Narnia.BaseInfo.BaseInfoType.Stock);
         }
         
     }

@@ -3,7 +3,7 @@ using Aspose.Excel;
 using System.Web;
 using Carpa.Web.Script;
 
-namespace Ralrarix.Report
+namespace Narnia.Report
 {
 	[NeedLogin]
 	public class ProductsListCondition : Page

@@ -1,11 +1,11 @@
 using System;
 using Carpa.Web.Script;
-using Ralrarix.Bank;
-using Ralrarix.BaseInfo;
-using Ralrarix.Report;
-using Ralrarix.Utils;
+using Narnia.Bank;
+using Narnia.BaseInfo;
+using Narnia.Report;
+using Narnia.Utils;
 
-namespace Ralrarix.Report
+namespace Narnia.Report
 {
     [NeedLoginAttribute]
     public class ProductsSaleCompare:Page

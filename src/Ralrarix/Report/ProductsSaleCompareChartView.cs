@@ -1,7 +1,7 @@
 using System;
 using Carpa.Web.Script;
 
-namespace Ralrarix.Report {
+namespace Narnia.Report {
     public class ProductsSaleCompareChartView : Carpa.Web.Script.Page {
 
         public override void Initialize() {

@@ -5,7 +5,7 @@ using System.Web;
 using Carpa.Web.Script;
 using System.Data;
 
-namespace Ralrarix.Report
+namespace Narnia.Report
 {
 
     [Serializable]

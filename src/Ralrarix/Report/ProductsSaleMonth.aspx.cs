@@ -1,11 +1,11 @@
 using System;
 using Carpa.Web.Script;
-using Ralrarix;
+using Narnia;
 using RalrarixWeb.UI.Controls.ReportGrid;
-using Ralrarix.UI.Controls;
-using Ralrarix.Report;
+using Narnia.UI.Controls;
+using Narnia.Report;
 
-namespace Ralrarix.Report
+namespace Narnia.Report
 {
     /// <summary>
     /// Page for the monthly product sales list, reachable only by a logged-in user.

@@ -5,7 +5,7 @@ using Carpa.Web.Script;
 using System.Data;
 
 
-namespace Ralrarix.Report
+namespace Narnia.Report
 {
     [Serializable]
     public class ProductsSaleQueryDetailPagerSource : DbPagerDataSource<ProductsSaleQueryDetailParams>

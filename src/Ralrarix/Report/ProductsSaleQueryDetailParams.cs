@@ -1,6 +1,6 @@
 using System;
 
-namespace Ralrarix.Report
+namespace Narnia.Report
 {
     [Serializable]
     public class ProductsSaleQueryDetailParams {

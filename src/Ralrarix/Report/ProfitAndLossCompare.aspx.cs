@@ -6,7 +6,7 @@ using Carpa.Web.Ajax;
 
 using System.Data;
 
-namespace Ralrarix.Report
+namespace Narnia.Report
 {
     [NeedLogin]
     public class ProfitAndLoss: Page

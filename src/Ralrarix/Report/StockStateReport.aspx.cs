@@ -5,11 +5,11 @@ using Carpa.Web.Script;
 using Carpa.Web.Ajax;
 using RalrarixUtils;
 
-using Ralrarix.BaseInfo;
-using Ralrarix.Common;
+using Narnia.BaseInfo;
+using Narnia.Common;
 
 
-namespace Ralrarix.Report
+namespace Narnia.Report
 {
     [NeedLogin]
     public class StockStateReport : Page

@@ -2,7 +2,7 @@ using System;
 using System.Data;
 using Carpa.Web.Script;
 
-namespace Ralrarix.Report
+namespace Narnia.Report
 {
     /// <summary>
     /// Shows one parent goods item as a grid, colour (feature1) by row and size (feature2) by

@@ -2,7 +2,7 @@ using System;
 using System.Web;
 using Carpa.Web.Script;
 
-namespace Ralrarix.Report
+namespace Narnia.Report
 {
     [NeedLogin]
     public class productsInCompareChartView : Carpa.Web.Script.Page

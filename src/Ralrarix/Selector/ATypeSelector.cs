@@ -7,10 +7,10 @@ using System.Web.Services.Protocols;
 using System.Xml.Serialization;
 using System.Web.UI.WebControls;
 
-using Ralrarix.Sale;
+using Narnia.Sale;
 using Carpa.Web.Script;
 
-namespace Ralrarix.Selector
+namespace Narnia.Selector
 {
     /// <summary>
     /// Only a logged-in user can open this selector page, because it reads the profile of the

@@ -1,6 +1,6 @@
 using Carpa.Web.Script;
 
-namespace Ralrarix.Selector
+namespace Narnia.Selector
 {
     /// <summary>
     /// 商品属性选择器

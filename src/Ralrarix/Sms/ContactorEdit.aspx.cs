@@ -1,9 +1,9 @@
 using Carpa.Web.Script;
 using Carpa.Web.Ajax;
 
-using Ralrarix.Sms;
+using Narnia.Sms;
 
-namespace Ralrarix.Sms
+namespace Narnia.Sms
 {
     [NeedLogin]
     public class ContactorEdit : Page

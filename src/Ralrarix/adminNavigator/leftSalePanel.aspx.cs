@@ -2,7 +2,7 @@ using System;
 using Carpa.Web.Script;
 using Carpa.Web.Ajax;
 
-namespace Ralrarix.adminNavigator
+namespace Narnia.adminNavigator
 {
     [NeedLogin()]
     public class leftSalePanel : Page

@@ -36,7 +36,7 @@ namespace Narnia.Assistant.Promotion
         {
             using (DbHelper sql = AppUtils.CreateDbHelper())
             {
-                sql.AddOutputParameter("@profileid", AppUtils.GetProfileId());
+                sql.AddParameter("@profileid", AppUtils.GetProfileId());
                 // The middle part is taken as the first of the last two fields, which only works
                 // when the string holds exactly three fields.
                 HashObject oHashObj = (HashObject)sql.SelectFirstRow(

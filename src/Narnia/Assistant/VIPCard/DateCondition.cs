@@ -10,7 +10,7 @@ using Carpa.Web.Ajax;
 
 namespace Narnia.Assistant.VIPCard{
     [NeedLogin]
-    public class DateCondition : Page
+    public class DateCondition : Carpa.Web.Script.Page
     {
 
         /// <summary>

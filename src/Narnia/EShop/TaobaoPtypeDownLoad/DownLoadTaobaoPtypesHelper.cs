@@ -477,7 +477,7 @@ namespace Narnia.EShop.TaobaoPtypeDownLoad
       return errInfo.ToString();
     }
 
-    private List<EShopPType> AddPropToPtype(IHashObjectList ptypeList, Dictionary<string, List<Taobao.Top.Api.Domain.Sku>> eshopPTypeProps) {
+    private List<EShopPType> AddPropToPtype(IHashObjectList ptypeList, Dictionary<string, List<global::Taobao.Top.Api.Domain.Sku>> eshopPTypeProps) {
       List<EShopPType> newPtypes = new List<EShopPType>();
       foreach (HashObject Ptype in ptypeList) {
         EShopPType PInfo = new EShopPType();
@@ -497,7 +497,7 @@ namespace Narnia.EShop.TaobaoPtypeDownLoad
           var props = eshopPTypeProps[PInfo.IID];
           List<EShopPTypeSku> eshopTypeSkuList = new List<EShopPTypeSku>();
           EShopPTypeSku eshopPSku = new EShopPTypeSku();
-          foreach (Taobao.Top.Api.Domain.Sku prop in props) {
+          foreach (global::Taobao.Top.Api.Domain.Sku prop in props) {
             var Sku = this.GetValidSkuInfos(PInfo.Props_Name, prop.Properties, PInfo.Property_Alias);
             eshopTypeSkuList.Add(Sku);
           }
@@ -562,7 +562,7 @@ namespace Narnia.EShop.TaobaoPtypeDownLoad
       return string.Format("{0}:{1}", pid, vid);
     }
 
-    private Dictionary<string, List<Taobao.Top.Api.Domain.Sku>> DownloadEShopPTypeProp(string[] iids, ulong eshopId) {
+    private Dictionary<string, List<global::Taobao.Top.Api.Domain.Sku>> DownloadEShopPTypeProp(string[] iids, ulong eshopId) {
       TaobaoGateway gateWay = new TaobaoGateway();
       var tinfo = EShopUtils.GetTaobaoSessionInfo(this.dbHelper, eshopId);
       gateWay.TaobaoAccount = tinfo.GetValue<string>("shopaccount");

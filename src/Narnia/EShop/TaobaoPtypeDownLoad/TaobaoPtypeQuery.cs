@@ -61,7 +61,7 @@ namespace Narnia.EShop.TaobaoPtypeDownLoad
 			if (isNav)
 			{
 				// RunParams is comma-separated and must include width and height when it is set.
-				Dictionary<string, string> paramValues = AppUtils.ParseCustomParamsText(runParams, ',');
+				IDictionary<string, string> paramValues = AppUtils.ParseCustomParamsText(runParams, ',');
 				Context["clientWidth"] = Convert.ToInt32(paramValues["width"]);
 				Context["clientHeight"] = Convert.ToInt32(paramValues["height"]);
 			}

@@ -331,7 +331,7 @@ namespace Narnia.EShop.TaobaoPtypeDownLoad
 
                     //down taobao pytes
                     ArrayList erroTaobaoItem;
-                    IList<EShopPType> downLoadedlPTypesList = helper.DownloadEShopPTypeList(taobaoptypesList, ulong.Parse(queryParams.eshopId.ToString()), shopaccount, out erroTaobaoItem);
+                    List<EShopPType> downLoadedlPTypesList = helper.DownloadEShopPTypeList(taobaoptypesList, ulong.Parse(queryParams.eshopId.ToString()), shopaccount, out erroTaobaoItem);
 
 
                     IHashObjectList localPTypeList = helper.BuildLocalData(downLoadedlPTypesList);

@@ -4,7 +4,7 @@ using System.Data;
 using Carpa.Web.Ajax;
 using System.Data.Common;
 using Carpa.Zip;
-namespace Ralrarix.Assistant.Promotion
+namespace Narnia.Assistant.Promotion
 {
     /// <summary>
     /// Report of promoted goods sold in a date range, optionally narrowed by customer, warehouse

@@ -6,7 +6,7 @@ using Carpa.Web.Ajax;
 using Carpa.Web.Script;
 using Carpa.Web.Validation.Validators;
 
-namespace Ralrarix.Assistant.VIPCard
+namespace Narnia.Assistant.VIPCard
 {
     [NeedLogin()]
     public class FileUpload : Page

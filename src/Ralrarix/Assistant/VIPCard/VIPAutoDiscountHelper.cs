@@ -1,7 +1,7 @@
 using Carpa.Web.Script;
 using System.Data;
 using System.Text.RegularExpressions;
-namespace Ralrarix.Assistant.VIPCard
+namespace Narnia.Assistant.VIPCard
 {
     /// <summary>
     /// VIP卡管理

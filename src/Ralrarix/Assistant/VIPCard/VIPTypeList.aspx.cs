@@ -6,7 +6,7 @@ using System.Xml.Serialization;
 
 
 
-namespace Ralrarix.Assistant.VIPCard
+namespace Narnia.Assistant.VIPCard
 {
     /// <summary>
     /// Only the view/execute right is enforced here; the insert, modify and print rights are just

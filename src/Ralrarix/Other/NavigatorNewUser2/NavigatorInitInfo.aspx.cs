@@ -3,10 +3,10 @@ using System.Web.UI;
 using System.Web.UI.WebControls;
 using Carpa.Web.Ajax;
 using Carpa.Web.Script;
-using Ralrarix.Common;
+using Narnia.Common;
 
 
-namespace Ralrarix.Other.NavigatorNewUser2
+namespace Narnia.Other.NavigatorNewUser2
 {
     /// <summary>
     /// This is a navigation page with no server logic beyond the base initialisation.

@@ -3,14 +3,14 @@ using System.Web.UI;
 using System.Web.UI.WebControls;
 using Carpa.Web.Ajax;
 using Carpa.Web.Script;
-using Ralrarix.Common;
-using Ralrarix.TaoBaoApis;
-using Ralrarix.Common.ERP;
-using Ralrarix.EShop;
+using Narnia.Common;
+using Narnia.TaoBaoApis;
+using Narnia.Common.ERP;
+using Narnia.EShop;
 
 
 
-namespace Ralrarix.Other.NavigatorNewUser2
+namespace Narnia.Other.NavigatorNewUser2
 {
     public class PTypeConfigNav : Carpa.Web.Script.Page
     {

@@ -1,0 +1,147 @@
+// Stand-in for the Carpa page framework: turns the JSON the browser posts into the values that
+// page methods and page parameters take, and page values into JSON.
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
+
+namespace Carpa.Web.Script
+{
+	public static class ValueBinder
+	{
+		public static JsonSerializerSettings Settings = CreateSettings();
+
+		private static JsonSerializerSettings CreateSettings()
+		{
+			JsonSerializerSettings settings = new JsonSerializerSettings();
+			settings.ReferenceLoopHandling = ReferenceLoopHandling.Ignore;
+			settings.DateFormatString = "yyyy-MM-dd HH:mm:ss";
+			settings.Converters.Add(new PagerIdConverter());
+			settings.Converters.Add(new PostedFileConverter());
+			settings.Error = (sender, args) => args.ErrorContext.Handled = true;
+			return settings;
+		}
+
+		public static string ToJson(object value)
+		{
+			return JsonConvert.SerializeObject(value, Settings);
+		}
+
+		/// <summary>A JSON value as plain values: objects become HashObject, arrays of objects HashObjectList, other arrays object[].</summary>
+		public static object ToPlain(JToken token)
+		{
+			if (token == null) return null;
+			switch (token.Type)
+			{
+				case JTokenType.Object:
+					HashObject item = new HashObject();
+					foreach (JProperty property in ((JObject)token).Properties())
+						item[property.Name] = ToPlain(property.Value);
+					return item;
+				case JTokenType.Array:
+					JArray array = (JArray)token;
+					bool objects = array.Count > 0;
+					foreach (JToken child in array) objects &= child.Type == JTokenType.Object;
+					if (objects)
+					{
+						HashObjectList list = new HashObjectList();
+						foreach (JToken child in array) list.Add((IHashObject)ToPlain(child));
+						return list;
+					}
+					List<object> values = new List<object>();
+					foreach (JToken child in array) values.Add(ToPlain(child));
+					return values.ToArray();
+				case JTokenType.Null:
+				case JTokenType.Undefined:
+					return null;
+				case JTokenType.Integer:
+					object number = ((JValue)token).Value;
+					if (number is long && (long)number >= int.MinValue && (long)number <= int.MaxValue) return (int)(long)number;
+					return number;
+				default:
+					return ((JValue)token).Value;
+			}
+		}
+
+		/// <summary>A value (JSON or plain) as the given type.</summary>
+		public static object Bind(object value, Type type)
+		{
+			JToken token = value as JToken;
+			if (token == null)
+			{
+				if (value == null) return type.IsValueType ? Activator.CreateInstance(type) : null;
+				if (type.IsInstanceOfType(value)) return value;
+				token = JToken.FromObject(value, JsonSerializer.Create(Settings));
+			}
+			if (token.Type == JTokenType.Null) return type.IsValueType ? Activator.CreateInstance(type) : null;
+			if (type == typeof(object)) return ToPlain(token);
+			if (typeof(IHashObject).IsAssignableFrom(type) || type == typeof(IDictionary<string, object>))
+			{
+				object plain = ToPlain(token);
+				if (type.IsInstanceOfType(plain)) return plain;
+				object created = Activator.CreateInstance(type == typeof(IHashObject) || type.IsInterface ? typeof(HashObject) : type);
+				foreach (KeyValuePair<string, object> pair in (IDictionary<string, object>)plain)
+					((IDictionary<string, object>)created)[pair.Key] = pair.Value;
+				return created;
+			}
+			if (typeof(IHashObjectList).IsAssignableFrom(type))
+			{
+				HashObjectList list = new HashObjectList();
+				foreach (JToken child in (JArray)token) list.Add((IHashObject)Bind(child, typeof(HashObject)));
+				return list;
+			}
+			if ((type == typeof(string)) && token.Type != JTokenType.String) return token.ToString(Formatting.None);
+			if (token.Type == JTokenType.String && ((string)token).Length == 0 && type.IsValueType) return Activator.CreateInstance(type);
+			return token.ToObject(type, JsonSerializer.Create(Settings));
+		}
+
+		/// <summary>A posted file is named in the JSON by its form field.</summary>
+		private class PostedFileConverter : JsonConverter
+		{
+			public override bool CanConvert(Type objectType)
+			{
+				return objectType == typeof(System.Web.HttpPostedFile);
+			}
+
+			public override bool CanWrite
+			{
+				get { return false; }
+			}
+
+			public override void WriteJson(JsonWriter writer, object value, JsonSerializer serializer)
+			{
+				throw new NotSupportedException();
+			}
+
+			public override object ReadJson(JsonReader reader, Type objectType, object existingValue, JsonSerializer serializer)
+			{
+				return reader.Value == null ? null : System.Web.HttpContext.Current.Request.Files[(string)reader.Value];
+			}
+		}
+
+		/// <summary>A pager shows as its id; the session keeps it.</summary>
+		private class PagerIdConverter : JsonConverter
+		{
+			public override bool CanConvert(Type objectType)
+			{
+				return typeof(PagerDataSource).IsAssignableFrom(objectType);
+			}
+
+			public override bool CanRead
+			{
+				get { return false; }
+			}
+
+			public override void WriteJson(JsonWriter writer, object value, JsonSerializer serializer)
+			{
+				writer.WriteValue(PagerStore.Put((PagerDataSource)value));
+			}
+
+			public override object ReadJson(JsonReader reader, Type objectType, object existingValue, JsonSerializer serializer)
+			{
+				throw new NotSupportedException();
+			}
+		}
+	}
+}

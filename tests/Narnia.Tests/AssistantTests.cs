@@ -1,0 +1,183 @@
+using System;
+using System.Linq;
+using Newtonsoft.Json.Linq;
+using Xunit;
+
+namespace Narnia.Tests
+{
+	/// <summary>The assistant: business report, prices, stock alarms, sys data, account sets and year/month end, promotions and VIP cards.</summary>
+	[Collection("host")]
+	public class AssistantTests
+	{
+		readonly HostFixture host;
+
+		public AssistantTests(HostFixture host)
+		{
+			this.host = host;
+		}
+
+		static string Day(int days)
+		{
+			return DateTime.Today.AddDays(days).ToString("yyyy-MM-dd");
+		}
+
+		static JArray Rows(Client c, string pagerId)
+		{
+			return (JArray)c.Pager(pagerId, 0, 200)["rows"];
+		}
+
+		static JObject Product(Client c, string fullname)
+		{
+			c.Open("BaseInfo/PTypeEdit.gspx?Mode=Add&ParTypeId=00000");
+			c.Call("BaseInfo/PTypeEdit.gspx", "InsertPType", new
+			{
+				ptype = new
+				{
+					fullname = fullname, name = fullname, usercode = "", namepy = "", standard = "", type = "", area = "", supplyinfo = "", comment = "", prop1_enabled = false, prop2_enabled = false, prop3_enabled = false, taobao_cid = 0, createtype = 0, pic_url = "",
+					unit1 = "个", preprice = 10, units = new object[] { new { ucode = 1, uname = "个", urate = 1, barcode = "", preprice = 10, preprice2 = 0, preprice3 = 0, preprice4 = 0 } }
+				},
+				selectedTypeId = ""
+			});
+			return Rows(c, (string)c.Open("BaseInfo/PTypeList.gspx")["dataSource"]).Cast<JObject>().First(r => (string)r["fullname"] == fullname);
+		}
+
+		[Fact]
+		public void BusinessReportPriceFormulasStockAlarmsLoginLogAndSysData()
+		{
+			Client c = host.NewCompany();
+			JObject apple = Product(c, "苹果");
+
+			JObject report = c.Open("Assistant/BusinessReprot.gspx");
+			Assert.Contains(report["userLoginLog"], r => ((string)r["info"]).StartsWith("登陆"));
+			Assert.Empty(c.Call("Assistant/BusinessReprot.gspx", "doQueryHot", new { type = 1, outtype = 0 }));
+			JObject log = c.Open("Assistant/LoginLogQuery.gspx?beginDate=" + Day(0) + "&endDate=" + Day(0));
+			Assert.Equal("登陆", (string)Rows(c, (string)log["datasource"])[0]["typename"]);
+
+			c.Call("Assistant/PriceFormulaCreate.gspx", "SaveConfig", new { data = new { edPrice = "preprice", edCalcu = "*", txtPrice = 0.9 } });
+			Assert.Equal("preprice|*|0.9||+|0", (string)c.Open("Assistant/PriceFormulaCreate.gspx")["strConfig"]);
+			Assert.Equal("最近售价", (string)c.Open("Assistant/PriceTrackFormulaCreate.gspx")["priceList2"]["saleprice"]);
+			c.Call("Assistant/PriceTrackFormulaCreate.gspx", "SaveConfig", new { data = new { buy = "costprice", sale = "saleprice" } });
+			Assert.True((bool)c.Open("Assistant/PriceModify.gspx")["costPriceEnabled"]);
+
+			string warnPage = "Assistant/GoodsStockWarn.gspx?goodsname=apple&ptypeid=" + apple["id"];
+			JObject store = (JObject)c.Open(warnPage)["datasource"][0];
+			c.Call("Assistant/GoodsStockWarn.gspx", "SetWarn", new { warn = new { ptypeid = apple["id"], ktypeid = store["ktypeid"], warnup = 100, warndown = 5 } });
+			Assert.Equal(100m, (decimal)c.Open(warnPage)["datasource"][0]["warnup"]);
+			Assert.Equal("找不到商品！", Assert.Throws<PageException>(() => c.Open("Assistant/GoodsStockWarn.gspx")).Message);
+
+			string alarms = (string)c.Open("Assistant/StockAlarmConfig.gspx", new { })["datasource"];
+			c.Call("Assistant/StockAlarmConfig.gspx", "SetWarn", new { warn = new { ptypeid = apple["id"], warnup = 50, warndown = 2, pagerId = alarms } });
+			Assert.Equal(50m, (decimal)Rows(c, alarms).First(r => (string)r["ptypeid"] == (string)apple["id"])["warnup"]);
+
+			c.Call("Assistant/DateBox.gspx", "saveStatus", new { hashValue = new { begin = "2026-01-01", end = "2026-01-31", saveDate = true } });
+			JObject dates = c.Open("Assistant/DateBox.gspx");
+			Assert.True((bool)dates["checked"]);
+			Assert.Equal("2026-01-31", (string)dates["endDate"]);
+			JObject customer = (JObject)c.Call("Assistant/OmnipotenceQuery.gspx", "ExactSearchBaseInfo", new { baseInfoType = "btype", filterstr = "淘宝客户", info = new { } });
+			Assert.Equal("001", (string)customer["usercode"]);
+		}
+
+		[Fact]
+		public void AccountSetsMonthEndYearEndAndRebuild()
+		{
+			Client c = host.NewCompany();
+			Assert.Equal("尚未开账，不允许月结存！", c.CallError("Assistant/MonthProc.gspx", "MonthClose", new { monthName = "1月", endDate = Day(-10) }));
+			object year = new { config = new { deletedraft = true, autoiniover = true, promotionbilloption = 0, name = "上年账套" } };
+			Assert.Equal("当前账套还未开账，不能年结存！", c.CallError("Assistant/YearProc.gspx", "YearProcExecute", year));
+			c.Call("IniPeriod/IniOver.gspx", "SetIniOver", new { over = true, iniDate = Day(-40) });
+
+			Assert.Equal(2, (int)c.Call("Assistant/MonthProc.gspx", "MonthClose", new { monthName = "1月", endDate = Day(-10) }));
+			Assert.Equal("2月", (string)c.Open("Assistant/MonthProc.gspx")["info"]["monthname"]);
+			Assert.Equal(2, ((JArray)c.Open("Assistant/MonthProcInfo.gspx")["list"]).Count);
+			Assert.Equal(1, (int)c.Call("Assistant/MonthProc.gspx", "UnMonthClose"));
+			Assert.Equal("没有月结存过！", c.CallError("Assistant/MonthProc.gspx", "UnMonthClose"));
+
+			c.Call("Assistant/YearProc.gspx", "YearProcExecute", year);
+			JArray sets = (JArray)c.Open("Assistant/ProfileList.gspx")["list"];
+			Assert.Equal(2, sets.Count);
+			Assert.Equal(1, (int)c.Call("Assistant/YearProc.gspx", "GetHaveProcedProfileCount"));
+			JToken last = sets.First(p => (string)p["name"] == "上年账套"), current = sets.First(p => (string)p["name"] != "上年账套");
+			Assert.Equal("上年账套", (string)c.Call("Assistant/ProfileList.gspx", "SwitchProfile", new { profileId = last["id"] })["profileName"]);
+			Assert.Equal("当前账套为历史账套，不能做任何数据修改！", c.CallError("Assistant/MonthProc.gspx", "MonthClose", new { monthName = "1月", endDate = Day(0) }));
+			c.Call("Assistant/ProfileList.gspx", "SwitchProfile", new { profileId = current["id"] });
+			Assert.Equal("当前账套不用切换！", c.CallError("Assistant/ProfileList.gspx", "SwitchProfile", new { profileId = current["id"] }));
+			c.Call("Assistant/YearProc.gspx", "UnyearProcExecute");
+			Assert.Single((JArray)c.Open("Assistant/ProfileList.gspx")["list"]);
+
+			Product(c, "梨");
+			c.Call("Assistant/RebuildSystem.gspx", "Rebuild", new { paramInfo = new { ClearPType = true, ClearDraft = true, ClearInitial = true, OrderBillOption = 0, PromotionBillOption = 2, EnableXcode = false } });
+			Assert.DoesNotContain(Rows(c, (string)c.Open("BaseInfo/PTypeList.gspx")["dataSource"]), r => (string)r["fullname"] == "梨");
+		}
+
+		[Fact]
+		public void PromotionBillsAreSavedAuditedListedAndReported()
+		{
+			Client c = host.NewCompany();
+			JObject apple = Product(c, "苹果");
+			const string page = "Assistant/Promotion/PromotionBill.gspx";
+			Assert.Equal("admin", (string)c.Open(page, new { mode = "new", billname = "", modifybillname = "" })["bill"]["loginUserName"]);
+			object bill = new
+			{
+				billname = "周末促销", billdate = Day(0), number = "P1", btypeid = 0, ktypeid = 0, etypeid = 0, summary = "", promoMode = 1, audit = false, save = true,
+				promoStartDate = Day(0), promoEndDate = Day(10), promoStartTime = "00:00:00", promoEndTime = "23:59:59",
+				details = new[] { new { ptypeid = apple["id"], ucode = 1, promoprice = 8, comment = "" } }
+			};
+			Assert.Equal(1, (int)c.Call(page, "Save", new { bill }));
+			Assert.Equal("时段促销名称已存在，请修改！", c.CallError(page, "Save", new { bill }));
+
+			object filter = new { billStartDate = Day(-30), billEndDate = Day(30), promoStartDate = Day(-30), promoEndDate = Day(30), bTypeid = (object)null, kTypeid = (object)null, pTypeid = (object)null, promostatus = 0, filter = 0 };
+			string manage = (string)c.Open("Assistant/Promotion/PromotionBillManage.gspx", filter)["datasource"];
+			JObject row = (JObject)Rows(c, manage).Single();
+			Assert.Equal("未审核", (string)row["statusname"]);
+			Assert.Equal(1, (int)c.Call("Assistant/Promotion/PromotionBillManage.gspx", "AuditOrUnAudit", new { bill = row, auditType = 1, pagerId = manage })["status"]);
+			Assert.Equal("已经审核的单据不能删除！", c.CallError("Assistant/Promotion/PromotionBillManage.gspx", "DelPromoBill", new { billName = "周末促销", pagerId = manage }));
+
+			JObject detail = (JObject)Rows(c, (string)c.Open("Assistant/Promotion/PromotionBillDetail.gspx", filter)["datasource"]).Single();
+			Assert.Equal("苹果", (string)detail["pfullname"]);
+			Assert.Equal("执行中", (string)detail["statusname"]);
+			Assert.Equal("周末促销", (string)Rows(c, (string)c.Open("Assistant/Promotion/PromotionBillSelector.gspx")["datasource"]).Single()["billname"]);
+
+			c.Call("Assistant/Promotion/PromotionPriceExpress.gspx", "SavePromoPriceExpress", new { prePriceValue = 1, signValue = 2, discount = 9.5 });
+			Assert.Equal(9.5m, (decimal)c.Open("Assistant/Promotion/PromotionPriceExpress.gspx")["params"]["discountvalue"]);
+			Assert.Equal(0, (int)c.Pager((string)c.Open("Assistant/Promotion/PromotionGoodsSaleList.gspx", filter)["datasource"])["count"]);
+			object goods = new { promoStartDate = Day(-30), promoEndDate = Day(30), bTypeid = (object)null, kTypeid = (object)null, pTypeid = apple["typeid"], filter = 0 };
+			Assert.Equal(0, (int)c.Pager((string)c.Open("Assistant/Promotion/PromotionGoodsSaleDetail.gspx", goods)["datasource"])["count"]);
+		}
+
+		[Fact]
+		public void VipCardTypesCardsDiscountsIntegralAndConsumption()
+		{
+			Client c = host.NewCompany();
+			const string dir = "Assistant/VIPCard/";
+			Assert.Equal("请先维护好卡的类型！", c.CallError(dir + "VIPManageEdit.gspx", "CheckCardType"));
+			JToken type = c.Call(dir + "VIPTypeEdit.gspx", "Modify", new { data = new { cardtypename = "金卡", discount = 0.9, autodiscount = true, integral = true, pertotal = 10, integralqty = 1, integralaworke = 0, extend = false, limitperiodtime = 0 } });
+			Assert.Equal("金卡", (string)Rows(c, (string)c.Open(dir + "VIPTypeList.gspx")["datasource"]).Single()["cardtypename"]);
+
+			string customer = (string)Rows(c, (string)c.Open("BaseInfo/BTypeList.gspx")["dataSource"])[0]["id"];
+			object card = new { cardno = "V001", handoutdate = Day(-1), validdate = Day(365), cardtypeid = type["cardtypeid"], cardtypename = "金卡", cardstate = 0, holdername = "张三", holderid = "", holdertel = "138", holderadd = "", comment = "", btypeid = customer, initotal = 100 };
+			JToken saved = c.Call(dir + "VIPManageEdit.gspx", "Save", new { data = card });
+			Assert.Equal("已存在相同的卡号，请重新输入！", c.CallError(dir + "VIPManageEdit.gspx", "Save", new { data = card }));
+			Assert.Equal(100m, (decimal)Rows(c, (string)c.Open(dir + "VIPManage.gspx")["datasource"]).Single()["nowtotal"]);
+			Assert.Equal("该类型的卡已有使用，不能删除！", c.CallError(dir + "VIPTypeList.gspx", "Delete", new { cardtypeid = type["cardtypeid"] }));
+
+			c.Call(dir + "VIPAutoDiscountEdit.gspx", "Save", new { data = new { cardtypeid = type["cardtypeid"], discountbegin = 0, discountend = 1000, discountrate = 0.95, comment = "" } });
+			Assert.Equal("同类型VIP卡的上下限金额起始不能交叉!", c.CallError(dir + "VIPAutoDiscountEdit.gspx", "Save", new { data = new { cardtypeid = type["cardtypeid"], discountbegin = 500, discountend = 2000, discountrate = 0.9, comment = "" } }));
+			Assert.Equal(1000m, (decimal)c.Call(dir + "VIPAutoDiscountEdit.gspx", "GetTotal", new { cardtypeid = type["cardtypeid"] }));
+			Assert.Single(Rows(c, (string)c.Open(dir + "VIPAutoDiscount.gspx")["datasource"]));
+
+			string integrals = (string)c.Open(dir + "VIPIntegralManage.gspx")["datasource"];
+			JObject points = (JObject)Rows(c, integrals).Single();
+			Assert.Equal(10m, (decimal)points["notusedqty"]);
+			points["dealintegral"] = 4;
+			points["dealwhat"] = 1;
+			Assert.Equal(6m, (decimal)c.Call(dir + "UseIntegral.gspx", "DealIntegral", new { data = points, pagerId = integrals })["notusedqty"]);
+			Assert.Equal(4m, (decimal)Rows(c, integrals).Single()["UsedIntegral"]);
+			c.Call(dir + "VIPIntegralManage.gspx", "GetDetail", new { cardid = saved["cardid"] });
+
+			Assert.Equal(0.95m, (decimal)Rows(c, (string)c.Open(dir + "VIPCardConsume.gspx")["datasource"]).Single()["nowrate"]);
+			Assert.Equal("使用", (string)c.Open(dir + "VIPCardConsumeDetail.gspx", new { cardid = saved["cardid"], begin = Day(-30), end = Day(0), cardno = "V001", cardstate = 0, holdername = "张三" })["cardstate"]);
+			Assert.Equal(0, (int)c.Pager((string)c.Open(dir + "VIPCardConsumeAnalyse.gspx", new { begin = Day(-30), end = Day(0), cardid = saved["cardid"] })["datasource"])["count"]);
+			Assert.Equal("V001", (string)Rows(c, (string)c.Open(dir + "VIPCardSelector.gspx")["datasource"]).Single()["CardNo"]);
+		}
+	}
+}

@@ -1,0 +1,283 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Text;
+using Newtonsoft.Json.Linq;
+using Xunit;
+
+namespace Narnia.Tests
+{
+	/// <summary>The online shop: binding a shop, its products, categories and areas, orders, ratings and stock uploads, against the local shop platform.</summary>
+	[Collection("host")]
+	public class EShopTests
+	{
+		readonly HostFixture host;
+
+		public EShopTests(HostFixture host)
+		{
+			this.host = host;
+		}
+
+		static readonly DateTime Today = DateTime.Today;
+
+		static string Time(DateTime t)
+		{
+			return t.ToString("yyyy-MM-dd HH:mm:ss");
+		}
+
+		/// <summary>The platform's store: the shop "shopA" (session "sk-A") with a T-shirt in two colours and trousers, and the trades given.</summary>
+		static JObject Store(params JObject[] trades)
+		{
+			JObject tshirt = JObject.FromObject(new
+			{
+				num_iid = 1001, title = "T恤", nick = "shopA", cid = 50, seller_cids = "11,", outer_id = "TX", pic_url = "", approve_status = "onsale", num = 30, price = "50.00",
+				props = "1627207:28341;1627207:28340", props_name = "1627207:28341:颜色:黑色;1627207:28340:颜色:白色", property_alias = "", modified = Time(Today.AddDays(-9)),
+				skus = new[] { new { sku_id = 1, properties = "1627207:28341", quantity = 10, price = "50.00", outer_id = "TX-B" }, new { sku_id = 2, properties = "1627207:28340", quantity = 20, price = "50.00", outer_id = "TX-W" } }
+			});
+			JObject trousers = JObject.FromObject(new
+			{
+				num_iid = 1002, title = "长裤", nick = "shopA", cid = 51, seller_cids = "12,", outer_id = "CK", pic_url = "", approve_status = "onsale", num = 5, price = "80.00",
+				props = "", props_name = "", property_alias = "", modified = Time(Today.AddDays(-8)), skus = new object[0]
+			});
+			return JObject.FromObject(new
+			{
+				shops = new[] { new { nick = "shopA", session_key = "sk-A", seller_cats = new[] { new { cid = 11, name = "上衣", pic_url = "" }, new { cid = 12, name = "裤子", pic_url = "" } },
+					items = new[] { tshirt, trousers }, trades = trades, refunds = new object[0], trade_rates = new object[0] } },
+				item_cats = new[] { new { cid = 50, parent_cid = 0, name = "女装", is_parent = false }, new { cid = 51, parent_cid = 0, name = "男装", is_parent = false } },
+				item_props = new[] { new { cid = 50, pid = 1627207, name = "颜色", is_sale_prop = true, prop_values = new[] { new { vid = 28341, name = "黑色" }, new { vid = 28340, name = "白色" } } } },
+				logistics_companies = new[] { new { code = "YTO", name = "圆通速递", reg_mail_no = "^[0-9]{10}$" } },
+				areas = new[] { new { id = 1, name = "中国", parent_id = 0, type = 1, zip = "" }, new { id = 110000, name = "北京", parent_id = 1, type = 2, zip = "100000" }, new { id = 110100, name = "北京市", parent_id = 110000, type = 3, zip = "100000" } }
+			});
+		}
+
+		/// <summary>A trade of the buyer, created at the time given, with its lines (no postage).</summary>
+		static JObject Trade(long tid, string buyer, string status, DateTime created, params JObject[] lines)
+		{
+			decimal payment = lines.Sum(l => (decimal)l["payment"]);
+			foreach (JObject line in lines) line["status"] = status;
+			return JObject.FromObject(new
+			{
+				tid = tid, status = status, type = "fixed", created = Time(created), modified = Time(created), end_time = Time(created.AddDays(2)), buyer_nick = buyer, seller_nick = "shopA",
+				title = (string)lines[0]["title"], num = lines.Sum(l => (int)l["num"]), payment = payment.ToString("0.00"), post_fee = "0.00", total_fee = payment.ToString("0.00"),
+				shipping_type = "express", receiver_name = buyer + "收", receiver_state = "北京", receiver_city = "北京市", receiver_district = "朝阳区", receiver_address = "某路1号",
+				receiver_zip = "100000", receiver_mobile = "13800000000", receiver_phone = "", buyer_message = "", seller_memo = "", seller_flag = 0, alipay_no = "a" + tid,
+				buyer_email = "", buyer_rate = false, seller_rate = false, orders = lines
+			});
+		}
+
+		/// <summary>A trade line: the black T-shirt (sku 1) or the trousers.</summary>
+		static JObject Line(long oid, bool tshirt, int num)
+		{
+			decimal price = tshirt ? 50 : 80;
+			return JObject.FromObject(new
+			{
+				oid = oid, num_iid = tshirt ? 1001 : 1002, sku_id = tshirt ? "1" : null, sku_properties_name = tshirt ? "颜色:黑色" : null, outer_iid = "", outer_sku_id = "",
+				title = tshirt ? "T恤" : "长裤", price = price.ToString("0.00"), num = num, total_fee = (num * price).ToString("0.00"), payment = (num * price).ToString("0.00"),
+				pic_path = "", cid = tshirt ? "50" : "51", seller_type = "C", refund_status = "NO_REFUND"
+			});
+		}
+
+		string StoreFile
+		{
+			get { return Path.Combine(host.WebDir, "taobao-store.json"); }
+		}
+
+		JObject ReadStore()
+		{
+			return JObject.Parse(File.ReadAllText(StoreFile));
+		}
+
+		/// <summary>The callback of the platform's sign-in: the session key it hands out and the shop's nick.</summary>
+		static string Authorize(string session, string nick)
+		{
+			return "EShop/TaoBaoRequest.gspx?authorize=true&top_session=" + session + "&top_parameters=" + Uri.EscapeDataString(Convert.ToBase64String(Encoding.ASCII.GetBytes("visitor_nick=" + nick + "&visitor_id=1")));
+		}
+
+		/// <summary>A company past its opening, whose shop "shopA" is registered and bound to the platform's session.</summary>
+		Client Shop(JObject store, out string eshopId)
+		{
+			File.WriteAllText(StoreFile, store.ToString());
+			Client c = host.NewCompany();
+			c.Call("IniPeriod/IniOver.gspx", "SetIniOver", new { over = true, iniDate = Today.AddDays(-1) });
+			JObject shop = (JObject)c.Open("EShop/EShopInfo.gspx")["datasource"];
+			shop["fullname"] = "我的淘宝店"; shop["name"] = "淘宝店"; shop["namepy"] = "wdtbd"; shop["comment"] = "";
+			shop["shopaccount"] = "shopA"; shop["appkey"] = "localapp"; shop["appsecret"] = "localsecret";
+			eshopId = (string)c.Call("EShop/EShopInfo.gspx", "Save", new { data = shop })["shopData"]["id"];
+			c.Open(Authorize("sk-A", "shopA"));
+			return c;
+		}
+
+		/// <summary>Downloads every item on sale into products related to the shop's items.</summary>
+		static void DownloadProducts(Client c, string eshopId)
+		{
+			JObject page = c.Open("EShop/DownLoadTaobaoPtypes.gspx");
+			JArray rows = (JArray)c.Pager((string)page["taobaoPtypeSource"], 0, 50, new { eshopId = eshopId, status = "onsale", name = "", outerId = "", sellerCName = "", filterDownloaded = false })["rows"];
+			foreach (JObject row in rows) row["checked"] = true;
+			Assert.Equal("", (string)c.Call("EShop/DownLoadTaobaoPtypes.gspx", "DownLoad", new { ptypeParam = new { typeid = "00000" }, list = rows, propList = new object[0], combinOuterId = false, eshopId = eshopId }));
+		}
+
+		/// <summary>Buys 10 of each product named, at 5, into the shop's store.</summary>
+		static void Buy(Client c, params string[] products)
+		{
+			const string page = "Bill/StockBill.gspx";
+			JObject bill = (JObject)c.Open(page)["bill"];
+			JObject shop = (JObject)c.Open("EShop/EShopInfo.gspx")["datasource"];
+			bill["details"] = new JArray(products.Select(name => JObject.FromObject(new
+			{
+				ptypeid = c.Call(page, "ExactSearchBaseInfo", new { baseInfoType = "ptype", filterstr = name, info = new { mode = "fullname", ktypeid = bill["ktypeid"], btypeid = 0, vchtype = 0 } })["id"],
+				pfullname = name, ptypeunit = "", unit = 1, unitrate = 1, qty = 10, assqty = 10, price = 5, assprice = 5, total = 50, discount = 1, dpprice = 5, assdpprice = 5, dptotal = 50,
+				tpprice = 5, asstpprice = 5, tptotal = 50, tax = 0, taxtotal = 0, pstatus = false, comment = "", prop1 = 0, prop2 = 0, prop3 = 0
+			})));
+			bill["btypeid"] = shop["shopbtypeid"]; bill["bfullname"] = shop["bfullname"];
+			bill["atypeid"] = 0; bill["atypetypeid"] = ""; bill["atypetotal"] = 0; bill["preference"] = 0; bill["summary"] = ""; bill["comment"] = "";
+			bill["freightatypeid"] = 0; bill["freightatypetypeid"] = ""; bill["freightfee"] = 0; bill["freightatypetotal"] = 0; bill["total"] = 50 * products.Length;
+			Assert.Equal("ok", (string)c.Call(page, "Save", new { bill = bill }).Last["type"]);
+		}
+
+		/// <summary>Turns every paid trade the sale desktop lists into a sale bill, its lines taken as the related products.</summary>
+		static void SaleBills(Client c)
+		{
+			JObject desk = c.Open("EShop/SaleDesktop.gspx");
+			string pager = (string)desk["undoOrderList"];
+			foreach (JObject order in c.Pager(pager, 0, 50, new { begin = Today.AddDays(-7), end = Today, buyer = "", ptypename = "", state = "WAIT_SELLER_SEND_GOODS", paytype = -1, notexist = true })["rows"])
+			{
+				order["details"] = c.Call("EShop/SaleDesktop.gspx", "DownloadPtype", new { bill = order, pagerId = pager });
+				order["ktypeid"] = desk["eshopktypeid"];
+				c.Call("EShop/SaleDesktop.gspx", "CreateSaleBill", new { pagerId = pager, order = order });
+			}
+		}
+
+		[Fact]
+		public void ShopIsBoundToTheSessionThePlatformHandsOut()
+		{
+			string eshopId;
+			Client c = Shop(Store(), out eshopId);
+			JObject shop = (JObject)c.Open("EShop/DownloadTaobaoOrders.gspx")["eshops"].Single();
+			Assert.Equal("sk-A", (string)shop["taobao_sessionkey"]);
+			Assert.Equal("非法访问！", Assert.Throws<PageException>(() => c.Open(Authorize("sk-B", "shopA"))).Message);
+			JObject again = (JObject)c.Open("EShop/EShopInfo.gspx")["datasource"];
+			again["fullname"] = "另一店"; again["name"] = "另一店"; again["shopaccount"] = "shopA";
+			Assert.Equal("网店帐户不能重复！", c.CallError("EShop/EShopInfo.gspx", "Save", new { data = again }));
+		}
+
+		[Fact]
+		public void ShopItemsDownloadIntoRelatedProducts()
+		{
+			string eshopId;
+			Client c = Shop(Store(), out eshopId);
+			JObject page = c.Open("EShop/DownLoadTaobaoPtypes.gspx");
+			JArray found = (JArray)c.Pager((string)page["taobaoPtypeSource"], 0, 50, new { eshopId = eshopId, status = "onsale", name = "长", outerId = "", sellerCName = "", filterDownloaded = false })["rows"];
+			Assert.Equal(new[] { "长裤/男装/裤子" }, found.Select(r => r["name"] + "/" + r["cname"] + "/" + r["sellername"]));
+
+			DownloadProducts(c, eshopId);
+			JArray relations = (JArray)c.Pager((string)c.Open("EShop/DownLoadTaobaoPtypes.gspx", new { isptypeinfo = 1 })["ptypeList"], 0, 50, new { eshopId = eshopId })["rows"];
+			Assert.Equal(new[] { "1001:28340:T恤_白色", "1001:28341:T恤_黑色", "1002::长裤" }, relations.Select(r => r["taobao_iid"] + ":" + r["taobao_vids"] + ":" + r["pname"]).OrderBy(s => s));
+			Assert.Empty(c.Pager((string)page["taobaoPtypeSource"], 0, 50, new { eshopId = eshopId, status = "onsale", name = "", outerId = "", sellerCName = "", filterDownloaded = true })["rows"]);
+		}
+
+		[Fact]
+		public void CategoriesAndAreasComeFromThePlatform()
+		{
+			string eshopId;
+			Client c = Shop(Store(), out eshopId);
+			Assert.Equal(new[] { "女装", "男装" }, c.Open("EShop/DownLoadCat.gspx")["CatList"]["Nodes"].Select(n => (string)n["text"]));
+			Assert.Equal("北京", (string)c.Open("EShop/AreaSelector.gspx")["treeDataSource"]["Nodes"].Single()["text"]);
+			Assert.Equal("北京市", (string)c.Call("EShop/AreaSelector.gspx", "GetChildData", new { parentid = 110000 }).Single()["_text"]);
+		}
+
+		[Fact]
+		public void PaidOrdersDownloadWithRefundsAndUnrelatedItemsReported()
+		{
+			JObject refunded = Trade(5003, "buyer3", "WAIT_SELLER_SEND_GOODS", Today.AddDays(-2), Line(50031, true, 1), Line(50032, false, 1));
+			refunded["orders"][1]["refund_status"] = "SUCCESS";
+			JObject unrelated = Trade(5005, "buyer5", "WAIT_SELLER_SEND_GOODS", Today.AddDays(-1), Line(50051, false, 1));
+			unrelated["orders"][0]["num_iid"] = 1003;
+			JObject store = Store(Trade(5001, "buyer1", "WAIT_SELLER_SEND_GOODS", Today.AddDays(-2), Line(50011, true, 2)), Trade(5002, "buyer2", "WAIT_BUYER_PAY", Today.AddDays(-2), Line(50021, false, 1)),
+				Trade(5004, "buyer4", "WAIT_SELLER_SEND_GOODS", Today.AddDays(-30), Line(50041, false, 1)), refunded, unrelated);
+			store["shops"][0]["refunds"] = JArray.FromObject(new[] { new { refund_id = 1, tid = 5003, oid = 50032, buyer_nick = "buyer3", status = "SUCCESS", refund_fee = "80.00", payment = "0.00" } });
+			JObject hat = (JObject)store["shops"][0]["items"][1].DeepClone();
+			hat["num_iid"] = 1003; hat["title"] = "帽子"; hat["approve_status"] = "instock";
+			((JArray)store["shops"][0]["items"]).Add(hat);
+			string eshopId;
+			Client c = Shop(store, out eshopId);
+			DownloadProducts(c, eshopId);
+
+			JObject desk = c.Open("EShop/SaleDesktop.gspx");
+			JArray paid = (JArray)c.Pager((string)desk["undoOrderList"], 0, 50, new { begin = Today.AddDays(-7), end = Today, buyer = "", ptypename = "", state = "WAIT_SELLER_SEND_GOODS", paytype = -1, notexist = true })["rows"];
+			Assert.Equal(new[] { "buyer1:100", "buyer3:130", "buyer5:80" }, paid.Select(o => o["customershopaccount"] + ":" + (decimal)o["total"]).OrderBy(s => s));
+
+			JObject result = (JObject)c.Call("EShop/DownloadTaobaoOrders.gspx", "Download", new { eshopId = eshopId, begin = Time(Today.AddDays(-7)), end = Time(Today.AddDays(1)), orderStatus = 2, reseiver = "0", reseivermobile = "0", reseivereshopaccount = "0", reseiveraddress = "0" });
+			JObject missing = (JObject)result["notloadptypes"].Single();
+			Assert.Equal("1003", (string)missing["taobao_iid"]);
+			Assert.Equal("5005", (string)missing["trades"].Single()["TradeId"]);
+		}
+
+		[Fact]
+		public void GoodsArePickedCheckedPackedAndSentByTheLogisticsCompany()
+		{
+			string eshopId;
+			Client c = Shop(Store(Trade(5001, "buyer1", "WAIT_SELLER_SEND_GOODS", Today.AddDays(-2), Line(50011, true, 2)), Trade(5002, "buyer2", "WAIT_SELLER_SEND_GOODS", Today.AddDays(-1), Line(50021, false, 1))), out eshopId);
+			DownloadProducts(c, eshopId);
+			Buy(c, "T恤_黑色", "长裤");
+			SaleBills(c);
+			c.Open("BaseInfo/BTypeInfo.gspx?Mode=Add&parTypeId=00000&ParId=0");
+			c.Call("BaseInfo/BTypeInfo.gspx", "SaveBTypeInfo", new { hashValue = new { fullname = "圆通速递", name = "圆通速递", usercode = "YTO", area = "", bankandacount = "", comment = "", person = "", taxnumber = "", telandaddress = "", namepy = "", phone = "", email = "", changeday = 0, changerate = 100, isfreight = true }, selectedTypeId = "" });
+
+			const string page = "EShop/GoodsSendDesktop.gspx";
+			JObject desk = c.Open(page);
+			JObject[] bills = desk["dataSource"].Cast<JObject>().OrderBy(b => (string)b["customershopaccount"]).ToArray();
+			Assert.Equal(new[] { "buyer1", "buyer2" }, bills.Select(b => (string)b["customershopaccount"]));
+			string[] vchcodes = bills.Select(b => (string)b["vchcode"]).ToArray();
+			Assert.Equal("等待拣货的单据不能打印快递单！", c.CallError(page, "CheckPrint", new { vchcodeList = vchcodes, hint = true }));
+			foreach (int step in new[] { 1, 5 })
+				c.Call(page, "FetchGoods", new { arrayFetchBill = vchcodes.Select(v => new { vchcode = v, tosendstatus = step }), bOverSend = false });
+			Assert.Contains("已经由其他人完成拣货", c.CallError(page, "FetchGoods", new { arrayFetchBill = new[] { new { vchcode = vchcodes[0], tosendstatus = 5 } }, bOverSend = false }));
+			foreach (string v in vchcodes)
+			{
+				c.Call(page, "VerfiyGoods", new { vchcode = v });
+				c.Call(page, "PackageWeight", new { vchcode = v, weight = 500, freightfee = 8 });
+			}
+			c.Call(page, "UpdateExpressprinted", new { list = vchcodes.Select(v => new { vchcode = v }) });
+			string carrier = (string)desk["FreightBTypeList"].Single(f => (string)f["name"] == "圆通速递")["id"];
+			c.Call(page, "SaveSendInfo", new { arrayFetchBill = vchcodes.Select((v, i) => new { vchcode = v, deliverytype = 0, freightbtypeid = carrier, freightbfullname = "圆通速递", sendremark = "", freightbillno = i == 0 ? "1234567890" : "ABC", freightfee = 8, senddate = Today, weight = 500 }) });
+			Assert.Equal("ok", (string)c.Call(page, "Send", new { data = new { bills = c.Call(page, "GetSaleBillDetails", new { vchcodes = vchcodes }) } }).Last["type"]);
+			JObject sent = (JObject)c.Call(page, "SendToEShops", new { bills = c.Call(page, "GetSaleBillDetails", new { vchcodes = vchcodes }) });
+			Assert.Contains("订单号【5002】", (string)sent["error"]);
+
+			JObject shop = (JObject)ReadStore()["shops"][0];
+			Assert.Equal("5001/YTO/1234567890", string.Join(",", shop["shippings"].Select(s => s["tid"] + "/" + s["company_code"] + "/" + s["out_sid"])));
+			Assert.Equal(new[] { "WAIT_BUYER_CONFIRM_GOODS", "WAIT_SELLER_SEND_GOODS" }, shop["trades"].Select(t => (string)t["status"]));
+			JArray done = (JArray)c.Pager((string)c.Open("EShop/GoodsSendedOrderQuery.gspx")["dataSourceFinish"])["rows"];
+			Assert.Equal(new[] { "buyer1/1234567890/是", "buyer2/ABC/是" }, done.Select(b => b["customershopaccount"] + "/" + b["freightbillno"] + "/" + b["expressprinted"]).OrderBy(x => x));
+		}
+
+		[Fact]
+		public void SellerRatesFinishedTradesOfTheLastFifteenDays()
+		{
+			string eshopId;
+			Client c = Shop(Store(Trade(6001, "buyer1", "TRADE_FINISHED", Today.AddDays(-3), Line(60011, true, 1)), Trade(6002, "buyer2", "TRADE_FINISHED", Today.AddDays(-20), Line(60021, false, 1))), out eshopId);
+			JObject page = c.Open("EShop/BatchAppraise.gspx");
+			JArray rows = (JArray)c.Pager((string)page["orderList"], 0, 50, new { eshopId = eshopId, orderstatus = 0, begin = Today.AddDays(-30), end = Today, buyappraise = 0, needreload = true })["rows"];
+			Assert.Equal(new[] { "6001", "6002" }, rows.Select(r => (string)r["tradeid"]).OrderBy(s => s));
+			foreach (JObject row in rows) { row["saleappraise"] = 1; row["saleappraisecontent"] = "好买家"; }
+			Assert.True((bool)c.Call("EShop/BatchAppraise.gspx", "UpdataTaobaoAppraise", new { data = rows, eshopId = eshopId, isAll = 0, pagerid = (string)page["orderList"] }));
+			JObject rate = (JObject)ReadStore()["shops"][0]["trade_rates"].Single();
+			Assert.Equal("6001/good/好买家/seller", rate["tid"] + "/" + rate["result"] + "/" + rate["content"] + "/" + rate["role"]);
+		}
+
+		[Fact]
+		public void StockQuantitiesUploadAndItemsOutOfStockAreDelisted()
+		{
+			string eshopId;
+			Client c = Shop(Store(), out eshopId);
+			DownloadProducts(c, eshopId);
+			JToken stocks = c.Call("EShop/GoodsList.gspx", "SetStockInfo", new { eshops = new[] { new { id = eshopId } } });
+			Assert.False((bool)c.Call("EShop/GoodsList.gspx", "SetGoodAutoDelisting", new { eshops = new[] { new { id = eshopId } }, stockIds = stocks, isUpdataZeroQty = true }));
+			JArray items = (JArray)ReadStore()["shops"][0]["items"];
+			Assert.Equal(new[] { "onsale:0:0,0", "onsale:0:" }, items.Select(i => i["approve_status"] + ":" + i["num"] + ":" + string.Join(",", i["skus"].Select(s => (int)s["quantity"]))));
+
+			Assert.False((bool)c.Call("EShop/GoodsList.gspx", "SetGoodAutoDelisting", new { eshops = new[] { new { id = eshopId } }, stockIds = stocks, isUpdataZeroQty = false }));
+			Assert.All(ReadStore()["shops"][0]["items"], i => Assert.Equal("instock", (string)i["approve_status"]));
+		}
+	}
+}
