@@ -168,7 +168,7 @@ namespace SmsGateway
 			{
 				string path = ConfigurationManager.AppSettings["SmsGatewayStoreFile"];
 				if (string.IsNullOrEmpty(path)) throw new Exception("the SMS gateway has no store file (appSetting SmsGatewayStoreFile)");
-				return path;
+				return Path.Combine(AppDomain.CurrentDomain.BaseDirectory, path);
 			}
 		}
 

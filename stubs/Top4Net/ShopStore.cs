@@ -25,7 +25,7 @@ namespace Top4Net
 			{
 				string path = ConfigurationManager.AppSettings["TaobaoStoreFile"];
 				if (string.IsNullOrEmpty(path)) throw new Exception("the local shop platform has no store file (appSetting TaobaoStoreFile)");
-				return path;
+				return Path.Combine(AppDomain.CurrentDomain.BaseDirectory, path);
 			}
 		}
 

@@ -135,14 +135,62 @@ namespace Narnia.Tests
 			return (JObject)c.Call(page, "ShowMessage");
 		}
 
+		/// <summary>A bound shop whose items are downloaded into products and whose trades given are downloaded into shop orders.</summary>
+		Client ShopOrders(out string eshopId, params JObject[] trades)
+		{
+			Client c = Shop(Store(trades), out eshopId);
+			DownloadProducts(c, eshopId);
+			DownloadOrders(c, eshopId);
+			return c;
+		}
+
+		const string Transact = "EShop2/OrderTransact.gspx";
+
+		/// <summary>The shop orders waiting for audit.</summary>
+		static JArray Pending(Client c)
+		{
+			return (JArray)c.Pager((string)c.Open(Transact)["auditOrderList"], 0, 50, new { begin = Time(Today.AddDays(-3)), end = Time(Today), needQuery = true, ifaudit = "1", iscod = "-1", hasmemo = -1 })["rows"];
+		}
+
+		/// <summary>Audits the orders; the orders refused for want of stock unless the stock is assigned anyway.</summary>
+		static JArray Audit(Client c, JArray orders, bool forceAssign)
+		{
+			return (JArray)c.Call(Transact, "AuditBill", new { orders = new { data = orders }, changedBill = (object)null, etypeid = "0", forceAssign = forceAssign })["outOfStockOrders"];
+		}
+
+		const string Desktop = "EShop2/NewGoodsSendDesktop.gspx";
+
+		/// <summary>The goods-send desktop's orders at the step named.</summary>
+		static JArray SendBills(Client c, string step)
+		{
+			return (JArray)c.Call(Desktop, "GetSendBill", new { param = new { sendStatus = step, beginDate = Time(Today.AddDays(-7)), endDate = Time(Today), expressprinted = 2, sendbillprinted = 2, maxCount = 100 } });
+		}
+
+		/// <summary>Buys 10 of each product named, at 5, into the shop's store.</summary>
+		static void Buy(Client c, params string[] products)
+		{
+			const string page = "Bill/StockBill.gspx";
+			JObject bill = (JObject)c.Open(page)["bill"];
+			JObject shop = (JObject)c.Open("EShop/EShopInfo.gspx")["datasource"];
+			bill["details"] = new JArray(products.Select(name => JObject.FromObject(new
+			{
+				ptypeid = c.Call(page, "ExactSearchBaseInfo", new { baseInfoType = "ptype", filterstr = name, info = new { mode = "fullname", ktypeid = bill["ktypeid"], btypeid = 0, vchtype = 0 } })["id"],
+				pfullname = name, ptypeunit = "", unit = 1, unitrate = 1, qty = 10, assqty = 10, price = 5, assprice = 5, total = 50, discount = 1, dpprice = 5, assdpprice = 5, dptotal = 50,
+				tpprice = 5, asstpprice = 5, tptotal = 50, tax = 0, taxtotal = 0, pstatus = false, comment = "", prop1 = 0, prop2 = 0, prop3 = 0
+			})));
+			bill["btypeid"] = shop["shopbtypeid"]; bill["bfullname"] = shop["bfullname"];
+			bill["atypeid"] = 0; bill["atypetypeid"] = ""; bill["atypetotal"] = 0; bill["preference"] = 0; bill["summary"] = ""; bill["comment"] = "";
+			bill["freightatypeid"] = 0; bill["freightatypetypeid"] = ""; bill["freightfee"] = 0; bill["freightatypetotal"] = 0; bill["total"] = 50 * products.Length;
+			Assert.Equal("ok", (string)c.Call(page, "Save", new { bill = bill }).Last["type"]);
+		}
+
 		[Fact]
 		public void PaidTradesDownloadIntoShopOrders()
 		{
 			string eshopId;
-			Client c = Shop(Store(Trade(3001, "buyer1", Line(30011, true, 2)), Trade(3002, "buyer2", Line(30021, false, 1))), out eshopId);
-			DownloadProducts(c, eshopId);
-			JObject end = DownloadOrders(c, eshopId);
-			Assert.Contains("共下载订单2条", (string)end["message"]);
+			Client c = ShopOrders(out eshopId, Trade(3001, "buyer1", Line(30011, true, 2)), Trade(3002, "buyer2", Line(30021, false, 1)));
+			Assert.Equal(new[] { "3001:buyer1:40", "3002:buyer2:30" }, Pending(c).Select(o => o["tradeId"] + ":" + o["customerShopAccount"] + ":" + ((decimal)o["Total"]).ToString("0")).OrderBy(o => o));
+			Assert.Contains("无订单需要下载，下载结束！", (string)DownloadOrders(c, eshopId)["message"]);
 		}
 
 		[Fact]
@@ -166,24 +214,90 @@ namespace Narnia.Tests
 		public void ShopOrdersAreMergedHeldAndSplitAgain()
 		{
 			string eshopId;
-			Client c = Shop(Store(Trade(3201, "buyer1", Line(32011, true, 1)), Trade(3202, "buyer1", Line(32021, false, 1))), out eshopId);
-			DownloadProducts(c, eshopId);
-			DownloadOrders(c, eshopId);
-			const string page = "EShop2/OrderTransact.gspx";
-			string pager = (string)c.Open(page)["auditOrderList"];
-			Func<JArray> pending = () => (JArray)c.Pager(pager, 0, 50, new { begin = Time(Today.AddDays(-3)), end = Time(Today), needQuery = true, ifaudit = "1", iscod = "-1", hasmemo = -1 })["rows"];
-			JArray orders = pending();
-			Console.WriteLine(orders.ToString());
+			Client c = ShopOrders(out eshopId, Trade(3201, "buyer1", Line(32011, true, 1)), Trade(3202, "buyer1", Line(32021, false, 1)));
+			const string page = Transact;
+			JArray orders = Pending(c);
 			Assert.Equal(2, orders.Count);
 			foreach (JObject o in orders) o["details"] = new JArray();
 			Assert.Equal("", (string)c.Call(page, "MergeOrder", new { orders = new { data = orders }, MainVchCode = (string)orders[0]["vchcode"], changedBill = (object)null }));
-			JObject merged = (JObject)pending().Single();
-			Console.WriteLine(merged.ToString());
+			JObject merged = (JObject)Pending(c).Single();
+			Assert.Equal(50m, (decimal)merged["Total"]);
+			Assert.Equal(new[] { "3201", "3202" }, ((string)merged["tradeId"]).Split(',').OrderBy(t => t));
 			Assert.Equal("", (string)c.Call(page, "LockBill", new { vchcode = (string)merged["vchcode"], isLocked = "1", lockedremark = "缺货" }));
-			Assert.Equal("是", (string)pending().Single()["locked"]);
+			Assert.Equal("是", (string)Pending(c).Single()["locked"]);
 			merged["details"] = new JArray();
 			Assert.Equal("", (string)c.Call(page, "UndoMerge", new { orders = new { data = new[] { merged } }, changedBill = (object)null }));
-			Assert.Equal(2, pending().Count);
+			Assert.Equal(2, Pending(c).Count);
+		}
+
+		[Fact]
+		public void AuditedOrdersAreSentFromTheGoodsSendDesktopAndOnThePlatform()
+		{
+			string eshopId;
+			Client c = ShopOrders(out eshopId, Trade(3301, "buyer1", Line(33011, true, 1)), Trade(3302, "buyer2", Line(33021, false, 1)));
+			JArray orders = Pending(c);
+			Assert.Contains("商品【盘子】缺货", (string)Audit(c, orders, false).Single(o => (string)o["tradeId"] == "3302")["errorMsg"]);
+			Assert.Empty(Audit(c, orders, true));
+			c.Open("BaseInfo/BTypeInfo.gspx?Mode=Add&parTypeId=00000&ParId=0");
+			c.Call("BaseInfo/BTypeInfo.gspx", "SaveBTypeInfo", new { hashValue = new { fullname = "圆通速递", name = "圆通速递", usercode = "YTO", area = "", bankandacount = "", comment = "", person = "", taxnumber = "", telandaddress = "", namepy = "", phone = "", email = "", changeday = 0, changerate = 100, isfreight = true }, selectedTypeId = "" });
+
+			JToken carrier = c.Open(Desktop)["FreightBTypeList"].Single(f => (string)f["name"] == "圆通速递")["id"];
+			JArray bills = SendBills(c, "待发货");
+			foreach (JObject bill in bills) { bill["freightbtypeid"] = carrier; bill["freightbillno"] = (string)bill["tradeid"] == "3301" ? "1234567890" : "ABC"; }
+			Assert.Equal("保存成功！", (string)c.Call(Desktop, "SaveData", new { data = bills }));
+			bills = SendBills(c, "待发货");
+			Assert.Equal("ok", (string)c.Call("EShop2/SendGoods.gspx", "SendBills", new { data = new { bills = bills } }).Single()["type"]);
+			Assert.False((bool)c.Call(Desktop, "ModifyTaobaoOrderSendStatus", new { data = new { bills = bills } }));
+
+			JObject shop = (JObject)ReadStore()["shops"][0];
+			Assert.Equal("3301/YTO/1234567890", string.Join(",", shop["shippings"].Select(s => s["tid"] + "/" + s["company_code"] + "/" + s["out_sid"])));
+			Assert.Equal(new[] { "3301", "3302" }, SendBills(c, "已发货").Select(b => (string)b["tradeid"]).OrderBy(t => t));
+		}
+
+		[Fact]
+		public void SentOrdersPostIntoSaleBillsOnce()
+		{
+			string eshopId;
+			Client c = ShopOrders(out eshopId, Trade(3401, "buyer1", Line(34011, true, 1)), Trade(3402, "buyer2", Line(34021, false, 1)));
+			Audit(c, Pending(c), true);
+			c.Open(Desktop);
+			JArray bills = SendBills(c, "待发货");
+			c.Call("EShop2/SendGoods.gspx", "SendBills", new { data = new { bills = bills } });
+			Buy(c, "杯子_红色", "盘子");
+
+			const string page = "EShop2/EShopOrderPost.gspx";
+			string products = string.Join(",", bills.SelectMany(b => b["details"]).Select(d => (string)d["ptypeid"]).Distinct());
+			string pager = (string)c.Open(page, new { ptypeids = products })["orderList"];
+			JArray toPost = (JArray)c.Call(page, "GetBills", new { pagerid = pager });
+			c.Call(page, "Stop", new { pagerid = pager, vchcode = (string)toPost[0]["vchcode"], backOrder = 0 });
+			toPost = (JArray)c.Call(page, "GetBills", new { pagerid = pager });
+			c.Call(page, "Check");
+			Assert.Equal("ok", (string)c.Call(page, "ESopOrderPost", new { data = new { bills = toPost } }).Single()["type"]);
+			Assert.Equal("当前结存数据已被他人修改，请重新执行查询后进行结存！", c.CallError(page, "ESopOrderPost", new { data = new { bills = toPost } }));
+
+			JObject posted = (JObject)c.Pager((string)c.Open("EShop2/ShowEShopOrderPost.gspx")["pagersource"])["rows"].Single();
+			Assert.Equal((string)toPost.Single()["tradeid"], (string)posted["details"].Single()["tradeId"]);
+		}
+
+		[Fact]
+		public void SentOrdersAreTakenBackOnceAndWaitToBePosted()
+		{
+			string eshopId;
+			Client c = ShopOrders(out eshopId, Trade(3501, "buyer1", Line(35011, true, 2)), Trade(3502, "buyer2", Line(35021, false, 1)));
+			Audit(c, Pending(c), true);
+			c.Open(Desktop);
+			JObject sent = (JObject)SendBills(c, "待发货").Single(b => (string)b["tradeid"] == "3501");
+			c.Call("EShop2/SendGoods.gspx", "SendBills", new { data = new { bills = new[] { sent } } });
+
+			const string page = "EShop2/BackEShopOrder.gspx";
+			JObject back = (JObject)c.Open(page + "?vchcode=" + sent["vchcode"])["data"];
+			foreach (JObject line in back["details"]) line["backqty"] = 1;
+			Assert.Equal("ok", (string)c.Call(page, "Save", new { data = back }).Single()["type"]);
+			Assert.Equal("当前单据存在退补操作记录，不能进行退补处理操作！", c.CallError(page, "Save", new { data = back }));
+
+			string pager = (string)c.Open("EShop2/EShopOrderPost.gspx", new { ptypeids = (string)sent["details"][0]["ptypeid"] })["orderList"];
+			JArray toPost = (JArray)c.Call("EShop2/EShopOrderPost.gspx", "GetBills", new { pagerid = pager });
+			Assert.Equal(new[] { "3501:0", "3501:1" }, toPost.Select(o => o["tradeid"] + ":" + o["backorder"]).OrderBy(o => o));
 		}
 
 		[Fact]
@@ -196,6 +310,29 @@ namespace Narnia.Tests
 			JArray products = (JArray)c.Pager((string)c.Open("BaseInfo/PTypeList.gspx")["dataSource"])["rows"];
 			Assert.Equal(new[] { "杯子:", "盘子:PZ" }, products.Select(p => p["fullname"] + ":" + p["usercode"]).OrderBy(s => s));
 			Assert.Contains("本次下载0条,商品下载结束!", DownloadProducts(c, eshopId));
+		}
+
+		[Fact]
+		public void ShopItemsAndLocalProductsAreRelatedByOneSellerCode()
+		{
+			string eshopId;
+			Client c = Shop(Store(), out eshopId);
+			DownloadProducts(c, eshopId);
+			const string page = "EShop2/PtypeRelation.gspx";
+			JObject screen = c.Open(page);
+			JObject item = (JObject)c.Pager((string)screen["eshopproductlist"], 0, 50, new { eshopId = eshopId, eshopName = "", status = "onsale", name = "", outerId = "", sellerCid = "", outerIdIsEmpty = false })["rows"].Single(r => (string)r["title"] == "盘子");
+			item["outerid"] = "PZ2";
+			Assert.Equal(0, (int)c.Call(page, "SaveRelation", new { eshopId = eshopId, productList = new[] { item } }));
+			Assert.Equal("PZ2", (string)ReadStore()["shops"][0]["items"][1]["outer_id"]);
+
+			JArray local = (JArray)c.Pager((string)screen["productlist"], 0, 50, new { filterMode = "quickquery", filterStr = "" })["rows"];
+			Assert.Equal("", (string)c.Call(page, "SavePTypeXcode", new { skuId = local.Single(r => (string)r["pfullname"] == "盘子")["skuid"], xcode = "PZ2" }));
+			Assert.Equal("输入的对照码【PZ2】已经存在，修改失败！", (string)c.Call(page, "SavePTypeXcode", new { skuId = local.Single(r => (string)r["pfullname"] == "杯子_红色")["skuid"], xcode = "PZ2" }));
+
+			JObject store = ReadStore();
+			((JArray)store["shops"][0]["trades"]).Add(Trade(3601, "buyer1", Line(36011, false, 1, "PZ2")));
+			File.WriteAllText(StoreFile, store.ToString());
+			Assert.Contains("共下载订单1条", (string)DownloadOrders(c, eshopId)["message"]);
 		}
 
 		[Fact]

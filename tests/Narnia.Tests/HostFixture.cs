@@ -34,7 +34,6 @@ namespace Narnia.Tests
 			CopyDirectory(Path.Combine(RepoRoot, "web"), WebDir);
 			string config = File.ReadAllText(Path.Combine(WebDir, "Web.config"));
 			config = Regex.Replace(config, @"Database=narniamaster\b", "Database=" + MasterDb);
-			config = config.Replace("{TESTDATA}", WebDir);
 			File.WriteAllText(Path.Combine(WebDir, "Web.config"), config);
 
 			int port = FreePort();

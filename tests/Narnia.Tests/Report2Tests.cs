@@ -63,22 +63,134 @@ namespace Narnia.Tests
 			return (JObject)((JArray)page["rows"]).Single(r => (string)r[field] == value);
 		}
 
-		/// <summary>The condition screen's dates and the report's page parameters for today.</summary>
-		static object Params(int querytype, int reporttype)
+		/// <summary>The page parameters a report screen gets for today's sale (querytype 1) or buy (0) bills.</summary>
+		static object Today(int querytype, int reporttype)
 		{
-			return new { mode = "", dlytype = new[] { 0, 1 }, StartDate = DateTime.Today.ToString("yyyy-MM-dd"), EndDate = DateTime.Today.ToString("yyyy-MM-dd"), filter = 0, leveal = 1, querytype = querytype, reporttype = reporttype };
+			string today = DateTime.Today.ToString("yyyy-MM-dd");
+			return new { mode = "", dlytype = new[] { 0, 1 }, StartDate = today, EndDate = today, filter = 0, leveal = 1, querytype = querytype, reporttype = reporttype };
+		}
+
+		static JObject Grid(Client c, string page, object pageParams, string pagerId = "datasource")
+		{
+			return c.Pager((string)c.Open(page, pageParams)[pagerId]);
 		}
 
 		[Fact]
 		public void ProductsSaleReportTotalsTheSoldGoods()
 		{
 			Client c = Trade();
-			JObject condition = c.Open("Report/ProductsSaleQueryCondition.gspx");
-			Assert.Equal(DateTime.Now.ToShortDateString(), (string)condition["params"]["EndDate"]);
-			JObject report = c.Open("Report/ProductsSale.gspx", Params(1, 0));
-			JObject rows = c.Pager((string)report["datasource"]);
-			Assert.Equal(24m, (decimal)Row(rows, "usercode", "P01")["total"]);
+			JObject condition = (JObject)c.Open("Report/ProductsSaleQueryCondition.gspx")["params"];
+			JObject rows = Grid(c, "Report/ProductsSale.gspx", new { dlytype = new[] { 0, 1 }, StartDate = condition["StartDate"], EndDate = condition["EndDate"], filter = 0, leveal = 1, querytype = 1, reporttype = 0 });
+			Assert.Equal(24m, (decimal)Row(rows, "pusercode", "P01")["total"]);
+			Assert.Equal(3m, (decimal)Row(rows, "pusercode", "P01")["qty"]);
 			Assert.Equal(30m, (decimal)rows["summary"]["total"]);
+		}
+
+		[Fact]
+		public void PurchaseReportTotalsTheBoughtGoods()
+		{
+			Client c = Trade();
+			JObject rows = Grid(c, "Report/ProductsIn.gspx", Today(0, 0));
+			Assert.Equal(50m, (decimal)Row(rows, "pusercode", "P01")["intotal"]);
+			Assert.Equal(62m, (decimal)rows["summary"]["total"]);
+		}
+
+		[Fact]
+		public void InAndOutReportsShowWhatWentOutAndCameIn()
+		{
+			Client c = Trade();
+			JObject condition = (JObject)c.Open("Report/ProductsInAndOutCondition.gspx")["params"];
+			JObject rows = Grid(c, "Report/ProductsInAndOut.gspx", new { dlytype = new[] { 0, 1 }, StartDate = condition["StartDate"], EndDate = condition["EndDate"], filter = 0, leveal = 1, querytype = 1, reporttype = 0 });
+			Assert.Equal(3m, (decimal)Row(rows, "pusercode", "P01")["outqty"]);
+			Assert.Equal(10m, (decimal)Row(Grid(c, "Report/ProductsInAndOutList.gspx", Today(1, 0)), "pusercode", "P01")["inqty"]);
+		}
+
+		[Fact]
+		public void StockReportsShowWhatIsLeftAndItsCost()
+		{
+			Client c = Trade();
+			JToken ktypeid = c.Open("Bill/StockBill.gspx")["bill"]["ktypeid"];
+			JToken ptypeid = Line(c, "Bill/StockBill.gspx", ktypeid, "P01", 1, 1)["ptypeid"];
+			JObject details = c.Open("Report/StockGoodsDetailsQuery.gspx", new { ptypeid = ptypeid, ktypeid = ktypeid, usercode = "P01", pfullname = "品P01" });
+			Assert.Equal(7m, (decimal)details["datasource"][0]["qty"]);
+
+			JObject state = Grid(c, "Report/StockStateReport.gspx", null);
+			Assert.Equal(35m, (decimal)Row(state, "usercode", "P01")["total"]);
+			Assert.Equal(44m, (decimal)state["summary"]["total"]);
+		}
+
+		[Fact]
+		public void StockAlarmReportShowsHowFarTheStockIsOverItsLimit()
+		{
+			Client c = Trade();
+			JToken ktypeid = c.Open("Bill/StockBill.gspx")["bill"]["ktypeid"];
+			JToken ptypeid = Line(c, "Bill/StockBill.gspx", ktypeid, "P01", 1, 1)["ptypeid"];
+			c.Call("Assistant/GoodsStockWarn.gspx", "SetWarn", new { warn = new { ptypeid = ptypeid, ktypeid = ktypeid, warnup = 5, warndown = 1 } });
+			JObject rows = Grid(c, "Report/StockAlarmReport.gspx", new { querytype = "warnup", ktypeid = (string)ktypeid, stockname = "" });
+			Assert.Equal(2m, (decimal)Row(rows, "usercode", "P01")["adjustqty"]);
+		}
+
+		[Fact]
+		public void PriceReportListsEachSalePriceOfTheGoods()
+		{
+			Client c = Trade();
+			string today = DateTime.Today.ToString("yyyy-MM-dd");
+			JObject rows = Grid(c, "Report/ProductsAnalysePrice.gspx", new { querytype = 1, pricesort = 0, pTypeid = "00001", StartDate = today, EndDate = today });
+			Assert.Equal(8m, (decimal)((JArray)rows["rows"]).Single()["aprice"]);
+		}
+
+		[Fact]
+		public void ProfitAndLossTakesTheCostOfSalesFromTheIncome()
+		{
+			Client c = Trade();
+			JObject rows = Grid(c, "Report/ProfitAndLoss.gspx?mode=profit", null);
+			Assert.Equal(30m, (decimal)Row(rows, "usercode", "301")["total"]);
+			Assert.Equal(18m, (decimal)Row(rows, "usercode", "401")["total"]);
+			Assert.Equal(12m, (decimal)Row(rows, "usercode", "502")["total"]);
+		}
+
+		[Fact]
+		public void SaleCompareReportPutsTheSalesInTheirMonth()
+		{
+			Client c = Trade();
+			Assert.Equal("品P01", (string)c.Open("Report/ProductsSaleCompareCondition.gspx", new { fullname = "品P01", isnullflag = 0 })["productName"]);
+			JObject rows = Grid(c, "Report/ProductsSaleCompare.gspx", Today(1, 3));
+			Assert.Equal(30m, (decimal)Row(rows, "project", "销售金额")["month1"]);
+			Assert.Equal(4m, (decimal)Row(rows, "project", "销售数量")["month1"]);
+		}
+
+		[Fact]
+		public void MonthReportsAndChartsSumTheSalesByMonth()
+		{
+			Client c = Trade();
+			JObject condition = (JObject)c.Open("Report/ProductsMonthCondition.gspx?mode=psale")["params"];
+			condition["dlytype"] = new JArray(0, 1);
+			JObject month = Grid(c, "Report/ProductsSaleMonth.gspx", condition);
+			Assert.Equal(24m, (decimal)Row(month, "pfullname", "品P01")["total1"]);
+			Assert.Equal(30m, (decimal)month["summary"]["sumtotal"]);
+
+			Assert.Equal(12m, (decimal)Grid(c, "Report/SaleYearReport.gspx", new { monthZero = false })["summary"]["GainTotal"]);
+			JObject chart = c.Open("Report/SaleChartView.gspx", new { mode = "Y", monthZero = false });
+			Assert.Equal(30m, (decimal)chart["chartDataSource"]["ChartItems"][0]["Coordinates"][0]["Value"]);
+		}
+
+		[Fact]
+		public void GridIsPagedAndItsSummaryCoversEveryRow()
+		{
+			Client c = Trade();
+			string pager = (string)c.Open("Report/ProductsSale.gspx", Today(1, 0))["datasource"];
+			JObject second = c.Pager(pager, 1, 1, null, "pusercode");
+			Assert.Equal(2, (int)second["count"]);
+			Assert.Equal("P02", (string)((JArray)second["rows"]).Single()["pusercode"]);
+			Assert.Equal(30m, (decimal)second["summary"]["total"]);
+		}
+
+		[Fact]
+		public void SaleReportRefusesAMonthNotYetOpen()
+		{
+			Client c = host.NewCompany();
+			c.Call("Report/SaleReportCondition.gspx", "CheckMonth", new { month = 1 });
+			Assert.Equal("请输入合法的月份！", c.CallError("Report/SaleReportCondition.gspx", "CheckMonth", new { month = 5 }));
 		}
 	}
 }

@@ -30,6 +30,9 @@ namespace Narnia.EShop
     /// </summary>
     public enum FlowStatus
     {
+        待配货 = 1,
+        待验货 = 5,
+        待发货 = 10,
         已发货 = 100
     }
 

@@ -116,7 +116,7 @@ namespace Narnia.Report
 			foreach (var xrow in xtypeList)
 			{
 				//创建表格的列
-				ulong xtypeid = (ulong)xrow[typeidFieldName];
+				ulong xtypeid = Convert.ToUInt64(xrow[typeidFieldName]);
 				var col = table.Columns.Add(xtypeid + "__total", typeof(decimal));
 				col.DefaultValue = 0m;
 				col.Caption = (string)xrow["fullname"];

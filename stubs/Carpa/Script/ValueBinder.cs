@@ -85,6 +85,13 @@ namespace Carpa.Web.Script
 					((IDictionary<string, object>)created)[pair.Key] = pair.Value;
 				return created;
 			}
+			if (type.IsArray && token is JArray)
+			{
+				JArray items = (JArray)token;
+				Array array = Array.CreateInstance(type.GetElementType(), items.Count);
+				for (int i = 0; i < items.Count; i++) array.SetValue(Bind(items[i], type.GetElementType()), i);
+				return array;
+			}
 			if (typeof(IHashObjectList).IsAssignableFrom(type))
 			{
 				HashObjectList list = new HashObjectList();

@@ -1,0 +1,198 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Reflection;
+using System.Text;
+using Newtonsoft.Json.Linq;
+using NPOI.HSSF.UserModel;
+using NPOI.SS.UserModel;
+using Xunit;
+
+namespace Narnia.Tests
+{
+	/// <summary>Reports A to O: account, customer, employee, commission, current-account, order and stock-check screens over bills the program posted.</summary>
+	[Collection("host")]
+	public class Report1Tests
+	{
+		readonly HostFixture host;
+		static readonly string D0 = DateTime.Today.AddDays(-30).ToString("yyyy-MM-dd"), D1 = DateTime.Today.ToString("yyyy-MM-dd");
+
+		public Report1Tests(HostFixture host)
+		{
+			this.host = host;
+		}
+
+		/// <summary>A company past its opening, with the products P01 and P02.</summary>
+		Client OpenCompany()
+		{
+			Client c = host.NewCompany();
+			c.Call("IniPeriod/IniOver.gspx", "SetIniOver", new { over = true, iniDate = DateTime.Today.AddDays(-1) });
+			c.Open("BaseInfo/PTypeEdit.gspx?Mode=Add&ParTypeId=00000");
+			foreach (string code in new[] { "P01", "P02" })
+				c.Call("BaseInfo/PTypeEdit.gspx", "InsertPType", new { ptype = new
+				{
+					fullname = "品" + code, name = "品" + code, usercode = code, namepy = "", standard = "", type = "", area = "", supplyinfo = "", comment = "", prop1_enabled = false, prop2_enabled = false, prop3_enabled = false, taobao_cid = 0, createtype = 0, pic_url = "",
+					unit1 = "个", preprice = 10, units = new object[] { new { ucode = 1, uname = "个", urate = 1, barcode = "", preprice = 10, preprice2 = 0, preprice3 = 0, preprice4 = 0 } }
+				}, selectedTypeId = "" });
+			return c;
+		}
+
+		static JObject BType(Client c, string page)
+		{
+			return (JObject)c.Call(page, "ExactSearchBaseInfo", new { baseInfoType = "btype", filterstr = "淘宝客户", info = new { } });
+		}
+
+		/// <summary>Posts a bill of the screen (the customer 淘宝客户) with lines of (product code, qty, price).</summary>
+		static void Post(Client c, string page, params object[][] lines)
+		{
+			JObject bill = (JObject)c.Open(page)["bill"];
+			JObject btype = BType(c, page);
+			bill["btypeid"] = btype["id"];
+			bill["bfullname"] = btype["fullname"];
+			foreach (string name in new[] { "atypeid", "atypetotal", "preference", "freightatypeid", "freightfee", "freightatypetotal" }) bill[name] = 0;
+			foreach (string name in new[] { "atypetypeid", "freightatypetypeid", "summary", "comment" }) bill[name] = "";
+			JArray details = new JArray();
+			foreach (object[] l in lines)
+			{
+				JObject goods = (JObject)c.Call(page, "ExactSearchBaseInfo", new { baseInfoType = "ptype", filterstr = l[0], info = new { mode = "usercode", ktypeid = bill["ktypeid"], btypeid = 0, vchtype = 0 } });
+				decimal qty = Convert.ToDecimal(l[1]), price = Convert.ToDecimal(l[2]);
+				details.Add(JObject.FromObject(new
+				{
+					ptypeid = goods["id"], pfullname = goods["fullname"], ptypeunit = "个", unit = 1, unitrate = 1, qty = qty, assqty = qty,
+					price = price, assprice = price, total = qty * price, discount = 1, dpprice = price, assdpprice = price, dptotal = qty * price,
+					tpprice = price, asstpprice = price, tptotal = qty * price, tax = 0, taxtotal = 0, pstatus = false, comment = "", prop1 = 0, prop2 = 0, prop3 = 0
+				}));
+			}
+			bill["details"] = details;
+			bill["total"] = details.Sum(d => (decimal)d["total"]);
+			Assert.Equal("ok", (string)((JArray)c.Call(page, "Save", new { bill = bill })).Last["type"]);
+		}
+
+		/// <summary>Buys 10 P01 at 5 and 4 P02 at 3 (62 payable), then sells 3 P01 at 8 and 1 P02 at 6 (30 receivable).</summary>
+		Client Trade()
+		{
+			Client c = OpenCompany();
+			Post(c, "Bill/StockBill.gspx", new object[] { "P01", 10, 5 }, new object[] { "P02", 4, 3 });
+			Post(c, "Bill/SaleBill.gspx", new object[] { "P01", 3, 8 }, new object[] { "P02", 1, 6 });
+			return c;
+		}
+
+		static JArray Rows(Client c, JToken pagerId)
+		{
+			return (JArray)c.Pager((string)pagerId)["rows"];
+		}
+
+		[Fact]
+		public void ReceivableGridSumsEveryCustomerAndAccountDetailRunsTheBalance()
+		{
+			Client c = Trade();
+			JObject screen = c.Open("Report/AccountReceivableQuery.gspx", new { bfullname = "", parid = "0" });
+			JObject grid = c.Pager((string)screen["datasource"]);
+			Assert.Equal(30m, (decimal)grid["summary"]["arTotal"]);
+			Assert.Equal(62m, (decimal)grid["summary"]["apTotal"]);
+
+			JToken btypeid = BType(c, "Bill/SaleBill.gspx")["id"];
+			JObject detail = c.Open("Report/AccountDetail.gspx?id=" + screen["recAtypeid"] + "&btypeid=" + btypeid + "&begindate=" + D0 + "&enddate=" + D1 + "&op=ar&direct=1");
+			JArray rows = Rows(c, detail["datasource"]);
+			Assert.Equal(30m, rows.Select(r => (decimal)r["total"]).Last());
+		}
+
+		[Fact]
+		public void CustomerSaleAndSupplierBuyListsTotalTheBills()
+		{
+			Client c = Trade();
+			object query = new { StartDate = D0, EndDate = D1, mode = "0", dlytype = new[] { 0, 1 }, leveal = "0", filter = "0", reporttype = "0", querytype = "1" };
+			JObject sale = c.Open("Report/BTypeSaleList.gspx", query);
+			Assert.Equal(30m, (decimal)c.Pager((string)sale["datasource"])["summary"]["total"]);
+			JObject buy = c.Open("Report/BTypeInList.gspx", new { StartDate = D0, EndDate = D1, mode = "0", dlytype = new[] { 0, 1 }, leveal = "0", filter = "0", reporttype = "0", querytype = "0" });
+			Assert.Equal(62m, (decimal)c.Pager((string)buy["datasource"])["summary"]["total"]);
+		}
+
+		[Fact]
+		public void EmployeeSaleStatisticsCountsTheSellersBills()
+		{
+			Client c = Trade();
+			JObject screen = c.Open("Report/EmployeeSaleStatistics.gspx?beginDate=" + D0 + "&endDate=" + D1);
+			JObject admin = (JObject)Rows(c, screen["datasource"]).Single(r => (string)r["fullname"] == "admin");
+			Assert.Equal(30m, (decimal)admin["total"]);
+		}
+
+		[Fact]
+		public void CurrentAccountPagesTheLedgerAndSumsItOverAllPages()
+		{
+			Client c = Trade();
+			Post(c, "Bill/SaleBill.gspx", new object[] { "P01", 2, 8 });
+			JObject condition = c.Open("Report/CurrentAccountCondition.gspx?BtypeId=0&BtypeName=x");
+			Assert.Equal(DateTime.Today, DateTime.Parse((string)condition["params"]["end"]));
+
+			JToken btypeid = BType(c, "Bill/SaleBill.gspx")["id"];
+			JObject screen = c.Open("Report/CurrentAccount.gspx?id=" + btypeid + "&begindate=" + D0 + "&enddate=" + D1 + "&selectedclass=false");
+			JObject page = c.Pager((string)screen["datasource"], 1, 1);
+			Assert.Single((JArray)page["rows"]);
+			Assert.Equal(3, (int)page["count"]);
+			Assert.Equal(46m, (decimal)page["summary"]["addcol"]);
+			Assert.Equal(62m, (decimal)page["summary"]["deccol"]);
+		}
+
+		[Fact]
+		public void FeeLayoutOfAnUnknownKindIsRefused()
+		{
+			Client c = host.NewCompany();
+			PageException refused = Assert.Throws<PageException>(() => c.Open("Report/AccountLayoutQuery.gspx?Mode=area&BeginDate=" + D0 + "&EndDate=" + D1));
+			Assert.Equal("未知的查询类型！", refused.Message);
+		}
+
+		/// <summary>The session cookies of a client, for the download and the upload.</summary>
+		static CookieContainer Cookies(Client c)
+		{
+			return (CookieContainer)typeof(Client).GetField("cookies", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(c);
+		}
+
+		[Fact]
+		public void StockCheckIsExportedEditedAndImportedIntoAGainBill()
+		{
+			Client c = OpenCompany();
+			JObject store = (JObject)c.Open("Bill/StockBill.gspx")["bill"];
+			object stock = new { ktypeid = (string)store["ktypeid"], stockname = "默认仓库" };
+			JObject screen = c.Open("Report/AutoCheckStockQty.gspx", new { stock = stock, queryCondition = new { } });
+			string pagerId = (string)screen["datasource"];
+
+			HttpWebRequest get = (HttpWebRequest)WebRequest.Create(host.BaseUrl + "Report/AutoCheckStockQtyExport.gspx?pagerId=" + pagerId + "&ktypeid=" + store["ktypeid"] + "&kfullname=x");
+			get.CookieContainer = Cookies(c);
+			MemoryStream file = new MemoryStream();
+			using (WebResponse response = get.GetResponse()) response.GetResponseStream().CopyTo(file);
+			file.Position = 0;
+			HSSFWorkbook book = new HSSFWorkbook(file);
+			ISheet sheet = book.GetSheetAt(0);
+			IRow header = sheet.GetRow(0);
+			int code = header.Cells.First(h => h.StringCellValue == "商品编号(禁改)").ColumnIndex, real = header.Cells.First(h => h.StringCellValue == "商品实际数量").ColumnIndex;
+			IRow p01 = Enumerable.Range(1, sheet.LastRowNum).Select(sheet.GetRow).Single(r => r.GetCell(code).StringCellValue == "P01");
+			Assert.Equal("0", p01.GetCell(real).ToString());
+			p01.GetCell(real).SetCellValue("9");
+
+			file = new MemoryStream();
+			book.Write(file);
+			string boundary = "----b" + Guid.NewGuid().ToString("N");
+			byte[] head = Encoding.UTF8.GetBytes("--" + boundary + "\r\nContent-Disposition: form-data; name=\"body\"\r\n\r\n" + new JObject(new JProperty("fileInfo", new JObject(new JProperty("loadfile", "loadfile"), new JProperty("pagerId", pagerId))))
+				+ "\r\n--" + boundary + "\r\nContent-Disposition: form-data; name=\"loadfile\"; filename=\"check.xls\"\r\nContent-Type: application/vnd.ms-excel\r\n\r\n");
+			byte[] tail = Encoding.UTF8.GetBytes("\r\n--" + boundary + "--\r\n");
+			HttpWebRequest post = (HttpWebRequest)WebRequest.Create(host.BaseUrl + "Report/AutoCheckStockQtyImport.gspx?method=SaveFile");
+			post.Method = "POST";
+			post.CookieContainer = Cookies(c);
+			post.ContentType = "multipart/form-data; boundary=" + boundary;
+			using (Stream body = post.GetRequestStream())
+			{
+				body.Write(head, 0, head.Length);
+				body.Write(file.ToArray(), 0, (int)file.Length);
+				body.Write(tail, 0, tail.Length);
+			}
+			using (WebResponse response = post.GetResponse()) { }
+
+			JObject row = (JObject)Rows(c, pagerId).Single(r => (string)r["usercode"] == "P01");
+			Assert.Equal(0m, (decimal)row["qty"]);
+			Assert.Equal(9m, (decimal)row["checkqty"]);
+			c.Call("Report/AutoCheckStockQty.gspx", "BuildCheckQtyToDraft", new { pagerId = pagerId, pageParams = new { stock = stock } });
+		}
+	}
+}
