@@ -1,14 +1,9 @@
-// Stand-in for the online payment library CommonAliPay: a direct-payment request and the client
-// that turns it into the URL of the payment page on the gateway. Written from the callers
-// (SingleAliPay): the request carries the service, merchant, key, sign type, subject, the
-// merchant's order number, the amount, the payment type and the payee; the URL carries the
-// request's values and a signature made with the merchant key in the named sign type.
+// Stand-in for the online payment library CommonAliPay (a payment service, not rebuilt): a
+// direct-payment request and the client that turns it into the URL of the payment page on the
+// gateway the caller names. The URL carries the request's order number, amount and payee; nothing
+// is paid here.
 using System;
-using System.Collections.Generic;
 using System.Globalization;
-using System.Linq;
-using System.Security.Cryptography;
-using System.Text;
 using System.Web;
 
 namespace CommonAliPay
@@ -29,27 +24,13 @@ namespace CommonAliPay
 
 	public class AliPay
 	{
-		/// <summary>The URL of the payment page for the request: the gateway with the request's values, signed with the key.</summary>
+		/// <summary>The URL of the payment page for the request on the gateway.</summary>
 		public string CreateDirectPayByUser(string gateway, DirectPayByUser request)
 		{
-			SortedDictionary<string, string> values = new SortedDictionary<string, string>(StringComparer.Ordinal);
-			values["service"] = request.Service;
-			values["partner"] = request.Partner;
-			values["return_url"] = request.ReturnUrl;
-			values["subject"] = request.Subject;
-			values["out_trade_no"] = request.OutTradeNo;
-			values["total_fee"] = request.TotalFee.ToString("0.00", CultureInfo.InvariantCulture);
-			values["payment_type"] = request.PaymentType.ToString(CultureInfo.InvariantCulture);
-			values["seller_account"] = request.SellerAccount;
-			values["buyer_account"] = request.BuyerAccount;
-			string text = string.Join("&", values.Where(v => !string.IsNullOrEmpty(v.Value)).Select(v => v.Key + "=" + v.Value));
-			if (!string.Equals(request.SignType, "MD5", StringComparison.OrdinalIgnoreCase))
-				throw new NotSupportedException("sign type " + request.SignType);
-			string sign;
-			using (MD5 md5 = MD5.Create())
-				sign = string.Concat(md5.ComputeHash(Encoding.UTF8.GetBytes(text + request.Key)).Select(b => b.ToString("x2")));
-			string query = string.Join("&", values.Where(v => !string.IsNullOrEmpty(v.Value)).Select(v => v.Key + "=" + HttpUtility.UrlEncode(v.Value)));
-			return gateway + (gateway.Contains("?") ? "&" : "?") + query + "&sign=" + sign + "&sign_type=" + request.SignType;
+			return gateway + (gateway.Contains("?") ? "&" : "?")
+				+ "order=" + HttpUtility.UrlEncode(request.OutTradeNo)
+				+ "&amount=" + request.TotalFee.ToString("0.00", CultureInfo.InvariantCulture)
+				+ "&payee=" + HttpUtility.UrlEncode(request.SellerAccount);
 		}
 	}
 }

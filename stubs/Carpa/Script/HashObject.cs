@@ -53,11 +53,19 @@ namespace Carpa.Web.Script
 			return new HashObject(this);
 		}
 
-		/// <summary>Converts a stored value (a database value, a JSON value or text) to T; null and DBNull give the default.</summary>
+		/// <summary>Converts a stored value (a database value, a JSON value or text) to T; null and DBNull give the default (DBNull as text is empty).</summary>
 		public static T ConvertValue<T>(object value, T defaultValue)
 		{
+			if (value is DBNull && typeof(T) == typeof(string)) return (T)(object)string.Empty;
 			if (value == null || value is DBNull) return defaultValue;
 			if (value is T) return (T)value;
+			if (typeof(T).IsArray && value is ICollection)
+			{
+				ICollection items = (ICollection)value;
+				Array array = Array.CreateInstance(typeof(T).GetElementType(), items.Count);
+				items.CopyTo(array, 0);
+				return (T)(object)array;
+			}
 			Type type = Nullable.GetUnderlyingType(typeof(T)) ?? typeof(T);
 			if (value is string && ((string)value).Length == 0 && type != typeof(string)) return defaultValue;
 			if (type == typeof(bool) && value is string)
