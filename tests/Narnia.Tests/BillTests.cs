@@ -19,6 +19,11 @@ namespace Narnia.Tests
 		/// <summary>A company that has finished its opening, with the products P01 and P02.</summary>
 		Client OpenCompany()
 		{
+			return OpenCompany(host);
+		}
+
+		internal static Client OpenCompany(HostFixture host)
+		{
 			Client c = host.NewCompany();
 			c.Call("IniPeriod/IniOver.gspx", "SetIniOver", new { over = true, iniDate = DateTime.Today.AddDays(-1) });
 			c.Open("BaseInfo/PTypeEdit.gspx?Mode=Add&ParTypeId=00000");
@@ -32,7 +37,7 @@ namespace Narnia.Tests
 		}
 
 		/// <summary>A product as the bill screens look it up: its id, stock quantity and cost in the store.</summary>
-		static JObject Goods(Client c, string page, string code, JToken ktypeid)
+		internal static JObject Goods(Client c, string page, string code, JToken ktypeid)
 		{
 			return (JObject)c.Call(page, "ExactSearchBaseInfo", new { baseInfoType = "ptype", filterstr = code, info = new { mode = "usercode", ktypeid = ktypeid, btypeid = 0, vchtype = 0 } });
 		}
@@ -42,12 +47,12 @@ namespace Narnia.Tests
 			return (decimal?)Goods(c, page, code, ktypeid)["qty"] ?? 0;
 		}
 
-		static JObject BType(Client c, string page)
+		internal static JObject BType(Client c, string page)
 		{
 			return (JObject)c.Call(page, "ExactSearchBaseInfo", new { baseInfoType = "btype", filterstr = "淘宝客户", info = new { } });
 		}
 
-		static JObject Line(JObject goods, decimal qty, decimal price)
+		internal static JObject Line(JObject goods, decimal qty, decimal price)
 		{
 			return JObject.FromObject(new
 			{
@@ -58,7 +63,7 @@ namespace Narnia.Tests
 		}
 
 		/// <summary>The new bill the screen shows, filled with the customer and the lines.</summary>
-		static JObject NewBill(Client c, string page, params JObject[] lines)
+		internal static JObject NewBill(Client c, string page, params JObject[] lines)
 		{
 			JObject bill = (JObject)c.Open(page)["bill"];
 			JObject btype = BType(c, page);
@@ -79,14 +84,14 @@ namespace Narnia.Tests
 			return bill;
 		}
 
-		static string Post(Client c, string page, JObject bill)
+		internal static string Post(Client c, string page, JObject bill)
 		{
 			JArray result = (JArray)c.Call(page, "Save", new { bill = bill });
 			return (string)result.Last["type"];
 		}
 
 		/// <summary>A buy bill of 10 P01 at 5 and 4 P02 at 3, on credit.</summary>
-		static void Buy(Client c)
+		internal static void Buy(Client c)
 		{
 			JToken ktypeid = c.Open("Bill/StockBill.gspx")["bill"]["ktypeid"];
 			JObject bill = NewBill(c, "Bill/StockBill.gspx", Line(Goods(c, "Bill/StockBill.gspx", "P01", ktypeid), 10, 5), Line(Goods(c, "Bill/StockBill.gspx", "P02", ktypeid), 4, 3));

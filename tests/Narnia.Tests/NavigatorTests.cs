@@ -39,6 +39,44 @@ namespace Narnia.Tests
 		}
 
 		[Fact]
+		public void AdminPanelsSumTheCompanysBills()
+		{
+			Client c = BillTests.OpenCompany(host);
+			BillTests.Buy(c);
+			JToken ktypeid = c.Open("Bill/SaleBill.gspx")["bill"]["ktypeid"];
+			JObject sale = BillTests.NewBill(c, "Bill/SaleBill.gspx", BillTests.Line(BillTests.Goods(c, "Bill/SaleBill.gspx", "P01", ktypeid), 3, 8));
+			Assert.Equal("ok", BillTests.Post(c, "Bill/SaleBill.gspx", sale));
+
+			JObject buy = c.Open("adminNavigator/leftInStockPanel.gspx");
+			Assert.Equal("62", (string)buy["buytotal"]);
+			Assert.Equal("14", (string)buy["qty"]);
+			JObject sold = c.Open("adminNavigator/leftSalePanel.gspx");
+			Assert.Equal("24", (string)sold["saletotal"]);
+			JObject stock = c.Open("adminNavigator/leftStockPanel.gspx");
+			Assert.Equal("47", (string)stock["stocktotal"]);
+			JObject money = c.Open("adminNavigator/leftMoneyPanel.gspx");
+			Assert.Equal("0", (string)money["cashtotal"]);
+		}
+
+		[Fact]
+		public void ShopDataUpgradeRebuildsProductsBeforeTheBooksAreOpened()
+		{
+			Client c = host.NewCompany();
+			c.Open("BaseInfo/PTypeEdit.gspx?Mode=Add&ParTypeId=00000");
+			foreach (string code in new[] { "U1", "U2" })
+				c.Call("BaseInfo/PTypeEdit.gspx", "InsertPType", new { ptype = new
+				{
+					fullname = "货" + code, name = "货" + code, usercode = code, namepy = "", standard = "", type = "", area = "", supplyinfo = "", comment = "", prop1_enabled = false, prop2_enabled = false, prop3_enabled = false, taobao_cid = 0, createtype = 0, pic_url = "",
+					unit1 = "个", preprice = 10, units = new object[] { new { ucode = 1, uname = "个", urate = 1, barcode = "", preprice = 10, preprice2 = 0, preprice3 = 0, preprice4 = 0 } }
+				}, selectedTypeId = "" });
+			c.Open("Assistant/Eshop5Upgrade.gspx");
+			c.Call("Assistant/Eshop5Upgrade.gspx", "Upgrade", new { delStopPtype = false });
+			Assert.Equal(2, (int)c.Pager((string)c.Open("BaseInfo/PTypeList.gspx")["dataSource"])["count"]);
+			c.Call("IniPeriod/IniOver.gspx", "SetIniOver", new { over = true, iniDate = DateTime.Today.AddDays(-1) });
+			Assert.Equal("系统升级之前请先进行年节存操作!", c.CallError("Assistant/Eshop5Upgrade.gspx", "Upgrade", new { delStopPtype = false }));
+		}
+
+		[Fact]
 		public void MonitorAndAdminServiceAnswerWithoutLogin()
 		{
 			host.NewCompany();

@@ -32,7 +32,7 @@ namespace Narnia.Bill
                     "dptotal","pstatus","period", "redword", "tpprice","tptotal","tax","taxtotal",
                     "deptid","vipcardid", "promovchcode", "invoicetotal", "invoicetag", "assqty", 
                     "assdpprice", "asstpprice", "assprice", "unit", "unitrate","eshopid",
-                    "ordercode", "orderdlycode", "customerfreightfee"};
+                    "ordercode", "orderdlycode", "customerfreightfee", "eshoporderno", "sellerflag"};
             
             dlybuy_fieldNames = new string[] { "vchcode", "btypeid", "etypeid", "ktypeid", 
                 "ptypeid", "qty", "costprice", "costtotal", "price","total", "date", 
