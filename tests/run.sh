@@ -5,4 +5,11 @@ set -euo pipefail
 cd "$(dirname "$0")/.."
 dotnet build Narnia.sln -nologo -v q -clp:ErrorsOnly
 export MONO_IOMAP=all
-mono ~/.nuget/packages/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe tests/Narnia.Tests/bin/Narnia.Tests.dll -parallel none "$@"
+log=$(mktemp)
+status=0
+mono ~/.nuget/packages/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe tests/Narnia.Tests/bin/Narnia.Tests.dll -parallel none "$@" | tee "$log" || status=$?
+# the closing line in the plain form: N passed, N failed
+sed -n 's/.*Total: \([0-9]*\), Errors: \([0-9]*\), Failed: \([0-9]*\), Skipped: \([0-9]*\).*/\1 \2 \3 \4/p' "$log" | tail -1 |
+	awk '{ printf "%d passed, %d failed, %d skipped\n", $1 - $2 - $3 - $4, $2 + $3, $4 }'
+rm -f "$log"
+exit $status

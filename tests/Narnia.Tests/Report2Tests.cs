@@ -70,9 +70,9 @@ namespace Narnia.Tests
 			return new { mode = "", dlytype = new[] { 0, 1 }, StartDate = today, EndDate = today, filter = 0, leveal = 1, querytype = querytype, reporttype = reporttype };
 		}
 
-		static JObject Grid(Client c, string page, object pageParams, string pagerId = "datasource")
+		static JObject Grid(Client c, string page, object pageParams)
 		{
-			return c.Pager((string)c.Open(page, pageParams)[pagerId]);
+			return c.Pager((string)c.Open(page, pageParams)["datasource"]);
 		}
 
 		[Fact]
