@@ -107,6 +107,16 @@ namespace Narnia.Tests
 			return c;
 		}
 
+		[Fact]
+		public void TestDesktopListsTheBoundShopAndItsItemsOnSale()
+		{
+			string eshopId;
+			Client c = Shop(Store(), out eshopId);
+			Assert.Equal("我的淘宝店", (string)c.Open("Test/TestDesktop.gspx")["eshops"].Single()["fullname"]);
+			JArray digests = (JArray)c.Call("Test/TestDesktop.gspx", "DownloadPTypeDigests", new { eshopId = eshopId });
+			Assert.Equal(2, digests.Count);
+		}
+
 		/// <summary>Downloads every item on sale into products related to the shop's items.</summary>
 		static void DownloadProducts(Client c, string eshopId)
 		{
