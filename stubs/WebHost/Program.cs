@@ -3,6 +3,7 @@
 // It makes an ASP.NET application domain over SITEDIR, runs an HttpListener inside that domain
 // and hands each request to HttpRuntime.ProcessRequest through a worker request.
 using System;
+using System.Globalization;
 using System.Collections.Generic;
 using System.IO;
 using System.Net;
@@ -32,6 +33,9 @@ namespace WebHost
 
 		public void Run(string prefix)
 		{
+			// The site's regional settings, as on the Chinese servers the program was written for
+			// (its SQL compares dates as text); background tasks start on this culture too.
+			CultureInfo.DefaultThreadCurrentCulture = CultureInfo.DefaultThreadCurrentUICulture = new CultureInfo("zh-CN");
 			HttpListener listener = new HttpListener();
 			listener.Prefixes.Add(prefix);
 			listener.Start();

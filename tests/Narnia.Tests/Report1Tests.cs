@@ -43,8 +43,8 @@ namespace Narnia.Tests
 			return (JObject)c.Call(page, "ExactSearchBaseInfo", new { baseInfoType = "btype", filterstr = "淘宝客户", info = new { } });
 		}
 
-		/// <summary>Posts a bill of the screen (the customer 淘宝客户) with lines of (product code, qty, price).</summary>
-		static void Post(Client c, string page, params object[][] lines)
+		/// <summary>Posts a bill of the screen (the customer 淘宝客户) with lines of (product code, qty, price[, more line fields]).</summary>
+		static JArray Post(Client c, string page, params object[][] lines)
 		{
 			JObject bill = (JObject)c.Open(page)["bill"];
 			JObject btype = BType(c, page);
@@ -57,16 +57,20 @@ namespace Narnia.Tests
 			{
 				JObject goods = (JObject)c.Call(page, "ExactSearchBaseInfo", new { baseInfoType = "ptype", filterstr = l[0], info = new { mode = "usercode", ktypeid = bill["ktypeid"], btypeid = 0, vchtype = 0 } });
 				decimal qty = Convert.ToDecimal(l[1]), price = Convert.ToDecimal(l[2]);
-				details.Add(JObject.FromObject(new
+				JObject line = JObject.FromObject(new
 				{
 					ptypeid = goods["id"], pfullname = goods["fullname"], ptypeunit = "个", unit = 1, unitrate = 1, qty = qty, assqty = qty,
 					price = price, assprice = price, total = qty * price, discount = 1, dpprice = price, assdpprice = price, dptotal = qty * price,
 					tpprice = price, asstpprice = price, tptotal = qty * price, tax = 0, taxtotal = 0, pstatus = false, comment = "", prop1 = 0, prop2 = 0, prop3 = 0
-				}));
+				});
+				if (l.Length > 3) line.Merge(JObject.FromObject(l[3]));
+				details.Add(line);
 			}
 			bill["details"] = details;
 			bill["total"] = details.Sum(d => (decimal)d["total"]);
-			Assert.Equal("ok", (string)((JArray)c.Call(page, "Save", new { bill = bill })).Last["type"]);
+			JArray result = (JArray)c.Call(page, "Save", new { bill = bill });
+			Assert.Equal("ok", (string)result.Last["type"]);
+			return result;
 		}
 
 		/// <summary>Buys 10 P01 at 5 and 4 P02 at 3 (62 payable), then sells 3 P01 at 8 and 1 P02 at 6 (30 receivable).</summary>
@@ -84,38 +88,51 @@ namespace Narnia.Tests
 		}
 
 		[Fact]
-		public void ReceivableGridSumsEveryCustomerAndAccountDetailRunsTheBalance()
+		public void ReceivableGridNetsTheCustomerAndAccountDetailRunsTheBalance()
 		{
 			Client c = Trade();
 			JObject screen = c.Open("Report/AccountReceivableQuery.gspx", new { bfullname = "", parid = "0" });
 			JObject grid = c.Pager((string)screen["datasource"]);
-			Assert.Equal(30m, (decimal)grid["summary"]["arTotal"]);
-			Assert.Equal(62m, (decimal)grid["summary"]["apTotal"]);
+			Assert.Equal(0m, (decimal)grid["summary"]["arTotal"]);
+			Assert.Equal(32m, (decimal)grid["summary"]["apTotal"]);
 
 			JToken btypeid = BType(c, "Bill/SaleBill.gspx")["id"];
-			JObject detail = c.Open("Report/AccountDetail.gspx?id=" + screen["recAtypeid"] + "&btypeid=" + btypeid + "&begindate=" + D0 + "&enddate=" + D1 + "&op=ar&direct=1");
-			JArray rows = Rows(c, detail["datasource"]);
-			Assert.Equal(30m, rows.Select(r => (decimal)r["total"]).Last());
+			JObject detail = c.Open("Report/AtypeAccountDetail.gspx?id=" + screen["recAtypeid"] + "&btypeid=" + btypeid + "&begindate=" + D0 + "&enddate=" + D1);
+			Assert.Equal(new[] { -62m, -32m }, Rows(c, detail["datasource"]).Select(r => (decimal)r["total"]));
 		}
 
 		[Fact]
-		public void CustomerSaleAndSupplierBuyListsTotalTheBills()
+		public void CustomerSaleAndSupplierBuyQueriesTotalTheBills()
 		{
 			Client c = Trade();
-			object query = new { StartDate = D0, EndDate = D1, mode = "0", dlytype = new[] { 0, 1 }, leveal = "0", filter = "0", reporttype = "0", querytype = "1" };
-			JObject sale = c.Open("Report/BTypeSaleList.gspx", query);
-			Assert.Equal(30m, (decimal)c.Pager((string)sale["datasource"])["summary"]["total"]);
-			JObject buy = c.Open("Report/BTypeInList.gspx", new { StartDate = D0, EndDate = D1, mode = "0", dlytype = new[] { 0, 1 }, leveal = "0", filter = "0", reporttype = "0", querytype = "0" });
-			Assert.Equal(62m, (decimal)c.Pager((string)buy["datasource"])["summary"]["total"]);
+			JObject sale = c.Open("Report/BTypeSaleQuery.gspx", new { StartDate = D0, EndDate = D1, mode = "0", dlytype = new[] { 0, 1 }, leveal = "1", filter = "0", reporttype = "0", querytype = "1" });
+			JObject row = (JObject)Rows(c, sale["datasource"]).Single();
+			Assert.Equal(4m, (decimal)row["outqty"]);
+			Assert.Equal(7.5m, (decimal)row["price"]);
+			JObject buy = c.Open("Report/BTypeInQuery.gspx", new { StartDate = D0, EndDate = D1, mode = "0", dlytype = new[] { 0, 1 }, leveal = "1", filter = "0", reporttype = "0", querytype = "0" });
+			Assert.Equal(62m, (decimal)c.Pager((string)buy["datasource"])["summary"]["intotal"]);
 		}
 
 		[Fact]
-		public void EmployeeSaleStatisticsCountsTheSellersBills()
+		public void EmployeeAndDepartmentReportsWorkOutTheSaleProfit()
 		{
 			Client c = Trade();
-			JObject screen = c.Open("Report/EmployeeSaleStatistics.gspx?beginDate=" + D0 + "&endDate=" + D1);
-			JObject admin = (JObject)Rows(c, screen["datasource"]).Single(r => (string)r["fullname"] == "admin");
-			Assert.Equal(30m, (decimal)admin["total"]);
+			JObject employees = c.Open("Report/EmployeeSaleStatistics.gspx?beginDate=" + D0 + "&endDate=" + D1);
+			JObject other = (JObject)Rows(c, employees["datasource"]).Single(r => (string)r["fullname"] == "其它");
+			Assert.Equal(30m, (decimal)other["income"]);
+			Assert.Equal(12m, (decimal)other["profit"]);
+			JObject business = c.Open("Report/DepartmentSale.gspx?begindate=" + D0 + "&enddate=" + D1);
+			Assert.Equal(12m, (decimal)c.Pager((string)business["datasource"])["summary"]["earntotal"]);
+		}
+
+		[Fact]
+		public void SaleDetailListsEachBillLine()
+		{
+			Client c = Trade();
+			JObject screen = c.Open("Report/KTypeSaleDetails.gspx", new { StartDate = D0, EndDate = D1 });
+			JArray rows = Rows(c, screen["datasource"]);
+			Assert.Equal(new[] { 24m, 6m }, rows.Select(r => (decimal)r["total"]));
+			Assert.All(rows, r => Assert.Equal("销售", (string)r["vchtypename"]));
 		}
 
 		[Fact]
@@ -128,11 +145,37 @@ namespace Narnia.Tests
 
 			JToken btypeid = BType(c, "Bill/SaleBill.gspx")["id"];
 			JObject screen = c.Open("Report/CurrentAccount.gspx?id=" + btypeid + "&begindate=" + D0 + "&enddate=" + D1 + "&selectedclass=false");
-			JObject page = c.Pager((string)screen["datasource"], 1, 1);
-			Assert.Single((JArray)page["rows"]);
-			Assert.Equal(3, (int)page["count"]);
+			JObject page = c.Pager((string)screen["datasource"], 4, 2);
+			Assert.Equal(5, (int)page["count"]);
+			Assert.Equal(-16m, (decimal)((JArray)page["rows"]).Single()["total"]);
 			Assert.Equal(46m, (decimal)page["summary"]["addcol"]);
 			Assert.Equal(62m, (decimal)page["summary"]["deccol"]);
+		}
+
+		[Fact]
+		public void CommissionAndConsignmentBalancesCountTheGoodsSentOut()
+		{
+			Client c = Trade();
+			Post(c, "Bill/ConsignBill.gspx", new object[] { "P01", 2, 9 });
+			Post(c, "Bill/CommissionBill.gspx", new object[] { "P02", 1, 4 });
+			JObject customers = c.Open("Report/CommissionBtype.gspx?type=1");
+			Assert.Equal(18m, (decimal)c.Pager((string)customers["list"])["summary"]["total"]);
+			JObject balance = c.Open("Report/CommissionBalance.gspx?btypeid=" + BType(c, "Bill/SaleBill.gspx")["id"] + "&btypename=x&beginDate=" + D0 + "&endDate=" + D1);
+			Assert.Equal(4m, (decimal)Rows(c, balance["list"]).Single(r => (string)r["usercode"] == "P02")["nowtotal"]);
+			JObject consign = c.Open("Report/ConsignBalance.gspx?btypeid=" + BType(c, "Bill/SaleBill.gspx")["id"] + "&btypename=x&beginDate=" + D0 + "&endDate=" + D1);
+			Assert.Equal(18m, (decimal)Rows(c, consign["list"]).Single(r => (string)r["usercode"] == "P01")["nowtotal"]);
+		}
+
+		[Fact]
+		public void OrderExecutionListsTheSaleMadeFromTheOrder()
+		{
+			Client c = Trade();
+			Assert.Equal("销售订单统计条件", (string)c.Open("Report/OrderStatisticCondition.gspx?vchtype=saleorder")["title"]);
+			JToken order = Post(c, "Bill/SaleOrderBill.gspx", new object[] { "P01", 5, 9 }).Last["vchcode"];
+			JToken orderLine = c.Open("Bill/SaleOrderBill.gspx?Vchcode=" + order)["bill"]["details"][0]["dlyorder"];
+			Post(c, "Bill/SaleBill.gspx", new object[] { "P01", 2, 9, new { ordercode = order, orderdlycode = orderLine } });
+			JObject screen = c.Open("Report/OrderExecInfo.gspx", new { vchcode = order });
+			Assert.Equal(18m, (decimal)Rows(c, screen["datasource"]).Single()["total"]);
 		}
 
 		[Fact]
@@ -152,7 +195,7 @@ namespace Narnia.Tests
 		[Fact]
 		public void StockCheckIsExportedEditedAndImportedIntoAGainBill()
 		{
-			Client c = OpenCompany();
+			Client c = Trade();
 			JObject store = (JObject)c.Open("Bill/StockBill.gspx")["bill"];
 			object stock = new { ktypeid = (string)store["ktypeid"], stockname = "默认仓库" };
 			JObject screen = c.Open("Report/AutoCheckStockQty.gspx", new { stock = stock, queryCondition = new { } });
@@ -168,7 +211,7 @@ namespace Narnia.Tests
 			IRow header = sheet.GetRow(0);
 			int code = header.Cells.First(h => h.StringCellValue == "商品编号(禁改)").ColumnIndex, real = header.Cells.First(h => h.StringCellValue == "商品实际数量").ColumnIndex;
 			IRow p01 = Enumerable.Range(1, sheet.LastRowNum).Select(sheet.GetRow).Single(r => r.GetCell(code).StringCellValue == "P01");
-			Assert.Equal("0", p01.GetCell(real).ToString());
+			Assert.Equal(7m, decimal.Parse(p01.GetCell(real).ToString()));
 			p01.GetCell(real).SetCellValue("9");
 
 			file = new MemoryStream();
@@ -190,7 +233,7 @@ namespace Narnia.Tests
 			using (WebResponse response = post.GetResponse()) { }
 
 			JObject row = (JObject)Rows(c, pagerId).Single(r => (string)r["usercode"] == "P01");
-			Assert.Equal(0m, (decimal)row["qty"]);
+			Assert.Equal(7m, (decimal)row["qty"]);
 			Assert.Equal(9m, (decimal)row["checkqty"]);
 			c.Call("Report/AutoCheckStockQty.gspx", "BuildCheckQtyToDraft", new { pagerId = pagerId, pageParams = new { stock = stock } });
 		}

@@ -184,8 +184,9 @@ namespace Carpa.Web.Script
 			int first = Convert.ToInt32(context.Request.QueryString["first"] ?? "0");
 			int count = Convert.ToInt32(context.Request.QueryString["count"] ?? "20");
 			JObject answer = new JObject();
+			JToken rows = JToken.Parse(ValueBinder.ToJson(source.GetItemList(first, count)));
 			answer["count"] = source.GetItemCount();
-			answer["rows"] = JToken.Parse(ValueBinder.ToJson(source.GetItemList(first, count)));
+			answer["rows"] = rows;
 			answer["summary"] = JToken.Parse(ValueBinder.ToJson(source.GetSummary()));
 			return answer;
 		}

@@ -85,6 +85,12 @@ namespace Carpa.Web.Script
 					((IDictionary<string, object>)created)[pair.Key] = pair.Value;
 				return created;
 			}
+			if (type == typeof(ArrayList) && token is JArray)
+			{
+				ArrayList list = new ArrayList();
+				foreach (JToken child in (JArray)token) list.Add(ToPlain(child));
+				return list;
+			}
 			if (type.IsArray && token is JArray)
 			{
 				JArray items = (JArray)token;
