@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using System.Linq;
 using Newtonsoft.Json.Linq;
 using Xunit;
@@ -42,10 +43,11 @@ namespace Narnia.Tests
 		}
 
 		[Fact]
-		public void BusinessReportPriceFormulasStockAlarmsLoginLogAndSysData()
+		public void BusinessReportDraftsPricesStockAlarmsUserConfigLoginLogAndSysData()
 		{
-			Client c = host.NewCompany();
-			JObject apple = Product(c, "苹果");
+			Client c = BillTests.OpenCompany(host);
+			JObject apple = Rows(c, (string)c.Open("BaseInfo/PTypeList.gspx")["dataSource"]).Cast<JObject>().First(r => (string)r["usercode"] == "P01");
+			JObject customer = (JObject)c.Call("Assistant/OmnipotenceQuery.gspx", "ExactSearchBaseInfo", new { baseInfoType = "btype", filterstr = "淘宝客户", info = new { } });
 
 			JObject report = c.Open("Assistant/BusinessReprot.gspx");
 			Assert.Contains(report["userLoginLog"], r => ((string)r["info"]).StartsWith("登陆"));
@@ -53,28 +55,54 @@ namespace Narnia.Tests
 			JObject log = c.Open("Assistant/LoginLogQuery.gspx?beginDate=" + Day(0) + "&endDate=" + Day(0));
 			Assert.Equal("登陆", (string)Rows(c, (string)log["datasource"])[0]["typename"]);
 
+			JObject draft = BillTests.NewBill(c, "Bill/StockBill.gspx", BillTests.Line(BillTests.Goods(c, "Bill/StockBill.gspx", "P01", c.Open("Bill/StockBill.gspx")["bill"]["ktypeid"]), 2, 5));
+			draft["vchcode"] = DateTime.Now.Ticks;
+			c.Call("Bill/StockBill.gspx", "SaveDraft", new { bill = draft });
+			string drafts = (string)c.Open("Assistant/BusinessDraft.gspx")["dataSource"];
+			Assert.Equal((string)draft["vchcode"], (string)Rows(c, drafts).Single()["vchcode"]);
+			c.Call("Assistant/BusinessDraft.gspx", "DeleteDraft", new { vchcode = draft["vchcode"], pagerId = drafts });
+			Assert.Empty(Rows(c, drafts));
+			Assert.Equal("删除草稿失败，草稿已经过账或已被删除！", c.CallError("Assistant/BusinessDraft.gspx", "DeleteDraft", new { vchcode = draft["vchcode"], pagerId = drafts }));
+
+			string prices = (string)c.Open("Assistant/PriceTrack.gspx")["dataSource"];
+			JObject price = (JObject)c.Call("Assistant/PriceTrack.gspx", "AddPrice", new { bData = customer, pData = new[] { apple }, pagerId = prices }).Single();
+			price["saleprice"] = 12;
+			c.Call("Assistant/PriceTrack.gspx", "ChangePrice", new { item = price, pagerId = prices });
+			Assert.Equal(12m, (decimal)Rows(c, (string)c.Open("Assistant/PriceTrack.gspx")["dataSource"]).Single()["saleprice"]);
+			object formula = new { edCostprice = "", edSaleprice = "@preprice1", edCalcuSaleprice = "*", txtSaleprice = "0.8", edBuydiscount = "", edSalediscount = "" };
+			Assert.Equal("", (string)c.Call("Assistant/PriceTrack.gspx", "SaveFormulaPrice", new { data = formula, pagerId = prices }));
+			Assert.Equal(8m, (decimal)Rows(c, (string)c.Open("Assistant/PriceTrack.gspx")["dataSource"]).Single()["saleprice"]);
+			price["selectmode"] = "u";
+			c.Call("Assistant/PriceTrack.gspx", "DeletePrice", new { item = price, pagerId = prices });
+			Assert.Empty(Rows(c, (string)c.Open("Assistant/PriceTrack.gspx")["dataSource"]));
 			c.Call("Assistant/PriceFormulaCreate.gspx", "SaveConfig", new { data = new { edPrice = "preprice", edCalcu = "*", txtPrice = 0.9 } });
 			Assert.Equal("preprice|*|0.9||+|0", (string)c.Open("Assistant/PriceFormulaCreate.gspx")["strConfig"]);
 			Assert.Equal("最近售价", (string)c.Open("Assistant/PriceTrackFormulaCreate.gspx")["priceList2"]["saleprice"]);
-			c.Call("Assistant/PriceTrackFormulaCreate.gspx", "SaveConfig", new { data = new { buy = "costprice", sale = "saleprice" } });
 			Assert.True((bool)c.Open("Assistant/PriceModify.gspx")["costPriceEnabled"]);
 
-			string warnPage = "Assistant/GoodsStockWarn.gspx?goodsname=apple&ptypeid=" + apple["id"];
+			string warnPage = "Assistant/GoodsStockWarn.gspx?goodsname=P01&ptypeid=" + apple["id"];
 			JObject store = (JObject)c.Open(warnPage)["datasource"][0];
 			c.Call("Assistant/GoodsStockWarn.gspx", "SetWarn", new { warn = new { ptypeid = apple["id"], ktypeid = store["ktypeid"], warnup = 100, warndown = 5 } });
 			Assert.Equal(100m, (decimal)c.Open(warnPage)["datasource"][0]["warnup"]);
 			Assert.Equal("找不到商品！", Assert.Throws<PageException>(() => c.Open("Assistant/GoodsStockWarn.gspx")).Message);
-
 			string alarms = (string)c.Open("Assistant/StockAlarmConfig.gspx", new { })["datasource"];
 			c.Call("Assistant/StockAlarmConfig.gspx", "SetWarn", new { warn = new { ptypeid = apple["id"], warnup = 50, warndown = 2, pagerId = alarms } });
 			Assert.Equal(50m, (decimal)Rows(c, alarms).First(r => (string)r["ptypeid"] == (string)apple["id"])["warnup"]);
+
+			string shop = Path.Combine(host.WebDir, "taobao-store.json");
+			if (!File.Exists(shop))
+				File.WriteAllText(shop, JObject.FromObject(new { areas = new[] { new { id = 1, name = "中国", parent_id = 0, type = 1, zip = "" }, new { id = 110000, name = "北京", parent_id = 1, type = 2, zip = "100000" }, new { id = 110100, name = "北京市", parent_id = 110000, type = 3, zip = "100000" } } }).ToString());
+			JObject configs = (JObject)c.Open("Assistant/UserConfig.gspx")["userconfigs"];
+			configs["allowNegative"] = true;
+			configs["ssl"] = "False";
+			configs["updateGridCfg"] = true;
+			c.Call("Assistant/UserConfig.gspx", "SaveUserConfig", new { configurations = configs });
+			Assert.True((bool)c.Open("Assistant/UserConfig.gspx")["userconfigs"]["allowNegative"]);
 
 			c.Call("Assistant/DateBox.gspx", "saveStatus", new { hashValue = new { begin = "2026-01-01", end = "2026-01-31", saveDate = true } });
 			JObject dates = c.Open("Assistant/DateBox.gspx");
 			Assert.True((bool)dates["checked"]);
 			Assert.Equal("2026-01-31", (string)dates["endDate"]);
-			JObject customer = (JObject)c.Call("Assistant/OmnipotenceQuery.gspx", "ExactSearchBaseInfo", new { baseInfoType = "btype", filterstr = "淘宝客户", info = new { } });
-			Assert.Equal("001", (string)customer["usercode"]);
 		}
 
 		[Fact]
@@ -112,8 +140,9 @@ namespace Narnia.Tests
 		[Fact]
 		public void PromotionBillsAreSavedAuditedListedAndReported()
 		{
-			Client c = host.NewCompany();
-			JObject apple = Product(c, "苹果");
+			Client c = BillTests.OpenCompany(host);
+			BillTests.Buy(c);
+			JObject apple = Rows(c, (string)c.Open("BaseInfo/PTypeList.gspx")["dataSource"]).Cast<JObject>().First(r => (string)r["usercode"] == "P01");
 			const string page = "Assistant/Promotion/PromotionBill.gspx";
 			Assert.Equal("admin", (string)c.Open(page, new { mode = "new", billname = "", modifybillname = "" })["bill"]["loginUserName"]);
 			object bill = new
@@ -129,25 +158,33 @@ namespace Narnia.Tests
 			string manage = (string)c.Open("Assistant/Promotion/PromotionBillManage.gspx", filter)["datasource"];
 			JObject row = (JObject)Rows(c, manage).Single();
 			Assert.Equal("未审核", (string)row["statusname"]);
-			Assert.Equal(1, (int)c.Call("Assistant/Promotion/PromotionBillManage.gspx", "AuditOrUnAudit", new { bill = row, auditType = 1, pagerId = manage })["status"]);
+			Assert.Equal(1, (int)c.Call(page, "AuditOrUnAudit", new { bill = row, auditType = 1 })["status"]);
 			Assert.Equal("已经审核的单据不能删除！", c.CallError("Assistant/Promotion/PromotionBillManage.gspx", "DelPromoBill", new { billName = "周末促销", pagerId = manage }));
 
 			JObject detail = (JObject)Rows(c, (string)c.Open("Assistant/Promotion/PromotionBillDetail.gspx", filter)["datasource"]).Single();
-			Assert.Equal("苹果", (string)detail["pfullname"]);
+			Assert.Equal("品P01", (string)detail["pfullname"]);
 			Assert.Equal("执行中", (string)detail["statusname"]);
 			Assert.Equal("周末促销", (string)Rows(c, (string)c.Open("Assistant/Promotion/PromotionBillSelector.gspx")["datasource"]).Single()["billname"]);
 
 			c.Call("Assistant/Promotion/PromotionPriceExpress.gspx", "SavePromoPriceExpress", new { prePriceValue = 1, signValue = 2, discount = 9.5 });
 			Assert.Equal(9.5m, (decimal)c.Open("Assistant/Promotion/PromotionPriceExpress.gspx")["params"]["discountvalue"]);
-			Assert.Equal(0, (int)c.Pager((string)c.Open("Assistant/Promotion/PromotionGoodsSaleList.gspx", filter)["datasource"])["count"]);
-			object goods = new { promoStartDate = Day(-30), promoEndDate = Day(30), bTypeid = (object)null, kTypeid = (object)null, pTypeid = apple["typeid"], filter = 0 };
-			Assert.Equal(0, (int)c.Pager((string)c.Open("Assistant/Promotion/PromotionGoodsSaleDetail.gspx", goods)["datasource"])["count"]);
+			JToken ktypeid = c.Open("Bill/SaleBill.gspx")["bill"]["ktypeid"];
+			JToken promo = c.Call("Bill/SaleBill.gspx", "GetPromoSaleInfo", new { ptypeid = apple["id"], ucode = 1, btypeid = 0, ktypeid = ktypeid });
+			Assert.Equal(8m, (decimal)promo["promoprice"]);
+			JObject line = BillTests.Line(BillTests.Goods(c, "Bill/SaleBill.gspx", "P01", ktypeid), 2, 8);
+			line["promovchcode"] = promo["vchcode"];
+			Assert.Equal("ok", BillTests.Post(c, "Bill/SaleBill.gspx", BillTests.NewBill(c, "Bill/SaleBill.gspx", line)));
+			JObject sold = (JObject)Rows(c, (string)c.Open("Assistant/Promotion/PromotionGoodsSaleList.gspx", filter)["datasource"]).Single();
+			Assert.Equal(16m, (decimal)sold["promototal"]);
+			object oneGoods = new { promoStartDate = Day(-30), promoEndDate = Day(30), bTypeid = (object)null, kTypeid = (object)null, pTypeid = apple["typeid"], filter = 0 };
+			Assert.Equal(1, (int)c.Pager((string)c.Open("Assistant/Promotion/PromotionGoodsSaleDetail.gspx", oneGoods)["datasource"])["count"]);
 		}
 
 		[Fact]
 		public void VipCardTypesCardsDiscountsIntegralAndConsumption()
 		{
-			Client c = host.NewCompany();
+			Client c = BillTests.OpenCompany(host);
+			BillTests.Buy(c);
 			const string dir = "Assistant/VIPCard/";
 			Assert.Equal("请先维护好卡的类型！", c.CallError(dir + "VIPManageEdit.gspx", "CheckCardType"));
 			JToken type = c.Call(dir + "VIPTypeEdit.gspx", "Modify", new { data = new { cardtypename = "金卡", discount = 0.9, autodiscount = true, integral = true, pertotal = 10, integralqty = 1, integralaworke = 0, extend = false, limitperiodtime = 0 } });
@@ -174,9 +211,15 @@ namespace Narnia.Tests
 			Assert.Equal(4m, (decimal)Rows(c, integrals).Single()["UsedIntegral"]);
 			c.Call(dir + "VIPIntegralManage.gspx", "GetDetail", new { cardid = saved["cardid"] });
 
-			Assert.Equal(0.95m, (decimal)Rows(c, (string)c.Open(dir + "VIPCardConsume.gspx")["datasource"]).Single()["nowrate"]);
+			JToken info = c.Call("Bill/SaleBill.gspx", "GetVIPCardInfo", new { cardid = saved["cardid"] });
+			Assert.Equal(0.95m, (decimal)info["discount"]);
+			JObject sale = BillTests.NewBill(c, "Bill/SaleBill.gspx", BillTests.Line(BillTests.Goods(c, "Bill/SaleBill.gspx", "P01", c.Open("Bill/SaleBill.gspx")["bill"]["ktypeid"]), 2, 10));
+			sale["vipcardid"] = saved["cardid"];
+			sale["vipdiscount"] = info["discount"];
+			Assert.Equal("ok", BillTests.Post(c, "Bill/SaleBill.gspx", sale));
+			Assert.Equal(120m, (decimal)Rows(c, (string)c.Open(dir + "VIPCardConsume.gspx")["datasource"]).Single()["NowTotal"]);
 			Assert.Equal("使用", (string)c.Open(dir + "VIPCardConsumeDetail.gspx", new { cardid = saved["cardid"], begin = Day(-30), end = Day(0), cardno = "V001", cardstate = 0, holdername = "张三" })["cardstate"]);
-			Assert.Equal(0, (int)c.Pager((string)c.Open(dir + "VIPCardConsumeAnalyse.gspx", new { begin = Day(-30), end = Day(0), cardid = saved["cardid"] })["datasource"])["count"]);
+			Assert.Equal(1, (int)c.Pager((string)c.Open(dir + "VIPCardConsumeAnalyse.gspx", new { begin = Day(-30), end = Day(0), cardid = saved["cardid"] })["datasource"])["count"]);
 			Assert.Equal("V001", (string)Rows(c, (string)c.Open(dir + "VIPCardSelector.gspx")["datasource"]).Single()["CardNo"]);
 		}
 	}

@@ -10,7 +10,7 @@ namespace Carpa.Web.Script
 		void ExpandColumn(ColumnExpandInfo info);
 	}
 
-	/// <summary>Called with each page of rows (as a DataTable) after it is read; the SQL pager calls AfterLoad of ISqlPagerDataAfterSelect.</summary>
+	/// <summary>Called by the SQL pager with each page of rows (as a DataTable) after it is read.</summary>
 	public interface ISqlPagerDataAfterLoad
 	{
 		void AfterLoad(DbHelper dbHelper, SqlPagerParams pagerParams, DataTable table);
