@@ -879,7 +879,7 @@ namespace Narnia
                 string paramName = "@typeid" + index;
                 // Each template gets its own numbered parameter and a left-anchored LIKE, so the
                 // templates are OR-ed prefix matches.
-                templates += string.Format("or typeid like {0}", paramName);
+                templates += string.Format("or typeid like {0} ", paramName);
                 dbHelper.AddParameter(paramName, GetLeftLikeStr(template));
                 index++;
             }

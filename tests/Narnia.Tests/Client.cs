@@ -107,6 +107,19 @@ namespace Narnia.Tests
 			return JObject.Parse(Send("POST", page + "?method=" + method, body.ToArray(), "multipart/form-data; boundary=" + boundary, out status));
 		}
 
+		/// <summary>The bytes a GET answers (a file the program makes).</summary>
+		public byte[] Download(string url)
+		{
+			HttpWebRequest request = (HttpWebRequest)WebRequest.Create(baseUrl + url.TrimStart('/'));
+			request.CookieContainer = cookies;
+			using (WebResponse response = request.GetResponse())
+			using (MemoryStream file = new MemoryStream())
+			{
+				response.GetResponseStream().CopyTo(file);
+				return file.ToArray();
+			}
+		}
+
 		/// <summary>The plain answer of a GET (a page that writes its own content).</summary>
 		public string Text(string url)
 		{

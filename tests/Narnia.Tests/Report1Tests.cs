@@ -2,7 +2,6 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Net;
-using System.Reflection;
 using System.Text;
 using Newtonsoft.Json.Linq;
 using NPOI.HSSF.UserModel;
@@ -186,12 +185,6 @@ namespace Narnia.Tests
 			Assert.Equal("未知的查询类型！", refused.Message);
 		}
 
-		/// <summary>The session cookies of a client, for the download and the upload.</summary>
-		static CookieContainer Cookies(Client c)
-		{
-			return (CookieContainer)typeof(Client).GetField("cookies", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(c);
-		}
-
 		[Fact]
 		public void StockCheckIsExportedEditedAndImportedIntoAGainBill()
 		{
@@ -201,11 +194,7 @@ namespace Narnia.Tests
 			JObject screen = c.Open("Report/AutoCheckStockQty.gspx", new { stock = stock, queryCondition = new { } });
 			string pagerId = (string)screen["datasource"];
 
-			HttpWebRequest get = (HttpWebRequest)WebRequest.Create(host.BaseUrl + "Report/AutoCheckStockQtyExport.gspx?pagerId=" + pagerId + "&ktypeid=" + store["ktypeid"] + "&kfullname=x");
-			get.CookieContainer = Cookies(c);
-			MemoryStream file = new MemoryStream();
-			using (WebResponse response = get.GetResponse()) response.GetResponseStream().CopyTo(file);
-			file.Position = 0;
+			MemoryStream file = new MemoryStream(c.Download("Report/AutoCheckStockQtyExport.gspx?pagerId=" + pagerId + "&ktypeid=" + store["ktypeid"] + "&kfullname=x"));
 			HSSFWorkbook book = new HSSFWorkbook(file);
 			ISheet sheet = book.GetSheetAt(0);
 			IRow header = sheet.GetRow(0);
@@ -216,21 +205,7 @@ namespace Narnia.Tests
 
 			file = new MemoryStream();
 			book.Write(file);
-			string boundary = "----b" + Guid.NewGuid().ToString("N");
-			byte[] head = Encoding.UTF8.GetBytes("--" + boundary + "\r\nContent-Disposition: form-data; name=\"body\"\r\n\r\n" + new JObject(new JProperty("fileInfo", new JObject(new JProperty("loadfile", "loadfile"), new JProperty("pagerId", pagerId))))
-				+ "\r\n--" + boundary + "\r\nContent-Disposition: form-data; name=\"loadfile\"; filename=\"check.xls\"\r\nContent-Type: application/vnd.ms-excel\r\n\r\n");
-			byte[] tail = Encoding.UTF8.GetBytes("\r\n--" + boundary + "--\r\n");
-			HttpWebRequest post = (HttpWebRequest)WebRequest.Create(host.BaseUrl + "Report/AutoCheckStockQtyImport.gspx?method=SaveFile");
-			post.Method = "POST";
-			post.CookieContainer = Cookies(c);
-			post.ContentType = "multipart/form-data; boundary=" + boundary;
-			using (Stream body = post.GetRequestStream())
-			{
-				body.Write(head, 0, head.Length);
-				body.Write(file.ToArray(), 0, (int)file.Length);
-				body.Write(tail, 0, tail.Length);
-			}
-			using (WebResponse response = post.GetResponse()) { }
+			Assert.Null(c.Upload("Report/AutoCheckStockQtyImport.gspx", "SaveFile", "check.xls", file.ToArray(), new { fileInfo = new { loadfile = "loadfile", pagerId = pagerId } })["error"]);
 
 			JObject row = (JObject)Rows(c, pagerId).Single(r => (string)r["usercode"] == "P01");
 			Assert.Equal(7m, (decimal)row["qty"]);

@@ -192,6 +192,11 @@ namespace Carpa.Web.Script
 			DataTable data = GetDataTable();
 			foreach (SummaryItem item in items)
 			{
+				if (item is SummaryValueItem)
+				{
+					summary[item.FieldName] = ((SummaryValueItem)item).Value;
+					continue;
+				}
 				decimal total = 0;
 				if (data.Columns.Contains(item.FieldName))
 					foreach (DataRow row in data.Rows)
@@ -297,8 +302,10 @@ namespace Carpa.Web.Script
 			{
 				SqlPagerParams pagerParams = new SqlPagerParams();
 				DoPrepare(dbHelper, pagerParams);
-				string sums = string.Join(",", items.Select(i => "sum(" + i.FieldName + ") as " + i.FieldName));
-				return dbHelper.SelectFirstRow("select " + sums + " from (" + pagerParams.SelectClause + ") pager_sum");
+				string sums = string.Join(",", items.Select(i => i is SummaryValueItem ? "null as " + i.FieldName : "sum(" + i.FieldName + ") as " + i.FieldName));
+				HashObject summary = dbHelper.SelectFirstRow("select " + sums + " from (" + pagerParams.SelectClause + ") pager_sum");
+				foreach (SummaryValueItem item in items.OfType<SummaryValueItem>()) summary[item.FieldName] = item.Value;
+				return summary;
 			}
 		}
 	}
