@@ -20,7 +20,7 @@ namespace Narnia.BaseInfo
             else
                 Context["title"] = "请输入充值卡卡号和密码：";
         }
-        [WebMethod]
+        [WebMethod(NeedLogin = true)]
         public void DoCharge(string cardno,string cardpass)
         {
             using (DbHelper dbHelper = AppUtils.CreateDbHelper())

@@ -23,13 +23,13 @@ namespace Narnia.BaseInfo2
             Context["dataSource"] = new PTypeQueryPagerSource(AppUtils.ConnectionString, AppUtils.GetProfileId());
             base.Initialize();
         }
-        [WebMethod]
+        [WebMethod("JSON")]
         public void DeleteType(string pagerId, ulong id, string typeId)
         {
             PTypeList pTypeList = new PTypeList();
             pTypeList.DeleteType(pagerId, id, typeId);
         }
-        [WebMethod]
+        [WebMethod("JSON")]
         public HashObject ModifyStatus(string pagerId, HashObject data)
         {
             PTypeList pTypeList = new PTypeList();

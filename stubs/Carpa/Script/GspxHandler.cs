@@ -89,7 +89,12 @@ namespace Carpa.Web.Script
 
 		private static void CheckAttributes(HttpContext context, Type type)
 		{
-			if (type.IsDefined(typeof(NeedLoginAttribute), true) && context.Session["LoginUserId"] == null)
+			if (type.IsDefined(typeof(NeedLoginAttribute), true)) CheckLogin(context);
+		}
+
+		private static void CheckLogin(HttpContext context)
+		{
+			if (context.Session["LoginUserId"] == null)
 				throw new PageRefusedException(403, "您还没有登录，或登录已经超时，请重新登录！");
 		}
 
@@ -154,6 +159,7 @@ namespace Carpa.Web.Script
 		{
 			MethodInfo method = WebMethods(type).FirstOrDefault(m => m.Name == name);
 			if (method == null) throw new PageRefusedException(404, "找不到方法：" + name);
+			if (method.GetCustomAttribute<WebMethodAttribute>(true).NeedLogin) CheckLogin(context);
 			JObject body = ReadBody(context);
 			ParameterInfo[] parameters = method.GetParameters();
 			object[] args = new object[parameters.Length];

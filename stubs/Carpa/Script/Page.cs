@@ -9,10 +9,20 @@ using Carpa.Web.Validation;
 
 namespace Carpa.Web.Ajax
 {
-	/// <summary>Marks a page method that the browser may call.</summary>
+	/// <summary>Marks a page method that the browser may call; NeedLogin refuses it to a session without a logged-in user.</summary>
 	[AttributeUsage(AttributeTargets.Method)]
 	public class WebMethodAttribute : Attribute
 	{
+		public WebMethodAttribute()
+		{
+		}
+
+		/// <summary>The format of the answer; the page protocol always answers JSON.</summary>
+		public WebMethodAttribute(string format)
+		{
+		}
+
+		public bool NeedLogin { get; set; }
 	}
 }
 
