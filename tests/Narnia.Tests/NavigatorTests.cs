@@ -27,6 +27,9 @@ namespace Narnia.Tests
 				Assert.All(((JObject)context["power_ReportView"]).Properties(), p => Assert.True((bool)p.Value));
 				Assert.True((bool)context["isAdmin"]);
 			}
+			Assert.Equal("0", (string)c.Open("Navigatorvip.gspx")["blankHeight"]);
+			Assert.True((bool)c.Call("Navigatorvip.gspx", "CheckPower", new { type = "power_StockState" }));
+			Assert.False((bool)c.Call("Navigatorvip.gspx", "CheckPower", new { type = "power_Unknown" }));
 		}
 
 		[Fact]
