@@ -262,6 +262,58 @@ namespace Narnia.Tests
 		}
 
 		[Fact]
+		public void SaleDesktopMakesOneSaleBillOfEachPaidTrade()
+		{
+			string eshopId;
+			Client c = Shop(Store(Trade(7001, "buyer1", "WAIT_SELLER_SEND_GOODS", Today.AddDays(-1), Line(70011, true, 2), Line(70012, false, 1)), Trade(7002, "buyer2", "WAIT_BUYER_PAY", Today.AddDays(-1), Line(70021, false, 1))), out eshopId);
+			DownloadProducts(c, eshopId);
+			Buy(c, "T恤_黑色", "长裤");
+			SaleBills(c);
+			const string page = "EShop/SaleDesktop.gspx";
+			JObject desk = c.Open(page);
+			string history = (string)desk["saleHistory"];
+			JArray lines = (JArray)c.Pager(history, 0, 50, new { customershopaccount = "buyer1", bGet = true })["rows"];
+			Assert.Equal(new[] { "T恤_黑色:2:100", "长裤:1:80" }, lines.Select(l => l["pfullname"] + ":" + (decimal)l["qty"] + ":" + (decimal)l["total"]).OrderBy(s => s));
+			string pager = (string)desk["undoOrderList"];
+			JObject order = (JObject)c.Pager(pager, 0, 50, new { begin = Today.AddDays(-7), end = Today, buyer = "", ptypename = "", state = "WAIT_SELLER_SEND_GOODS", paytype = -1, notexist = false })["rows"].Single();
+			order["details"] = c.Call(page, "DownloadPtype", new { bill = order, pagerId = pager });
+			order["ktypeid"] = desk["eshopktypeid"];
+			Assert.Equal("订单已生成过销售单", c.CallError(page, "CreateSaleBill", new { pagerId = pager, order = order }));
+		}
+
+		[Fact]
+		public void GatheringDesktopMakesOneReceiptOfPostedTrades()
+		{
+			string eshopId;
+			Client c = Shop(Store(Trade(8001, "buyer1", "WAIT_SELLER_SEND_GOODS", Today.AddDays(-1), Line(80011, true, 2)), Trade(8002, "buyer2", "WAIT_SELLER_SEND_GOODS", Today.AddDays(-1), Line(80021, false, 1))), out eshopId);
+			DownloadProducts(c, eshopId);
+			Buy(c, "T恤_黑色", "长裤");
+			c.Call("EShop/DownloadTaobaoOrders.gspx", "Download", new { eshopId = eshopId, begin = Time(Today.AddDays(-7)), end = Time(Today.AddDays(1)), orderStatus = 2, reseiver = "0", reseivermobile = "0", reseivereshopaccount = "0", reseiveraddress = "0" });
+			JArray orders = (JArray)c.Pager((string)c.Open("EShop2/OrderTransact.gspx")["auditOrderList"], 0, 50, new { begin = Time(Today.AddDays(-3)), end = Time(Today), needQuery = true, ifaudit = "1", iscod = "-1", hasmemo = -1 })["rows"];
+			c.Call("EShop2/OrderTransact.gspx", "AuditBill", new { orders = new { data = orders }, changedBill = (object)null, etypeid = "0", forceAssign = true });
+			c.Open("EShop2/NewGoodsSendDesktop.gspx");
+			JArray bills = (JArray)c.Call("EShop2/NewGoodsSendDesktop.gspx", "GetSendBill", new { param = new { sendStatus = "待发货", beginDate = Time(Today.AddDays(-7)), endDate = Time(Today), expressprinted = 2, sendbillprinted = 2, maxCount = 100 } });
+			c.Call("EShop2/SendGoods.gspx", "SendBills", new { data = new { bills = bills } });
+			string post = (string)c.Open("EShop2/EShopOrderPost.gspx", new { ptypeids = string.Join(",", bills.SelectMany(b => b["details"]).Select(d => (string)d["ptypeid"]).Distinct()) })["orderList"];
+			JArray toPost = (JArray)c.Call("EShop2/EShopOrderPost.gspx", "GetBills", new { pagerid = post });
+			c.Call("EShop2/EShopOrderPost.gspx", "Check");
+			c.Call("EShop2/EShopOrderPost.gspx", "ESopOrderPost", new { data = new { bills = toPost } });
+			JObject store = ReadStore();
+			store["shops"][0]["trades"][0]["status"] = "TRADE_FINISHED";
+			File.WriteAllText(StoreFile, store.ToString());
+
+			const string page = "EShop/GatheringDesktop.gspx";
+			string pager = (string)c.Open(page)["orderList"];
+			JArray rows = (JArray)c.Pager(pager, 0, 50, new { begin = Today.AddDays(-7), end = Today, notexist = false, ptypename = "", buyer = "", state = "TRADE_FINISHED", gatheringstate = 0, tradestate = 3, etypeid = 0, eshopid = eshopId })["rows"];
+			Assert.Equal(new[] { "8001/交易完成/可结算", "8002/交易未完成/可结算" }, rows.Select(r => r["tradeid"] + "/" + r["state"] + "/" + r["iscangathgertext"]).OrderBy(s => s));
+			Assert.False((bool)c.Call(page, "Check", new { pagerid = pager }));
+			c.Call(page, "UpdateItemChecked", new { pagerid = pager, selected = true, id = "" });
+			string vchcode = (string)c.Call(page, "CreateGatheringBill", new { pagerid = pager, etypeid = 0, deptid = 0, eshopid = eshopId, efullname = "" }).Single()["vchcode"];
+			Assert.Equal(180m, (decimal)c.Open("Bill/GatheringBill.gspx?Vchcode=" + vchcode)["bill"]["total"]);
+			Assert.Equal("结算的订单中存在已经结算的订单，请重新查询后再进行收款结算操作！", c.CallError(page, "CreateGatheringBill", new { pagerid = pager, etypeid = 0, deptid = 0, eshopid = eshopId, efullname = "" }));
+		}
+
+		[Fact]
 		public void SellerRatesFinishedTradesOfTheLastFifteenDays()
 		{
 			string eshopId;

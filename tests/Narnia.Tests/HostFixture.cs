@@ -33,11 +33,13 @@ namespace Narnia.Tests
 			WebDir = Path.Combine(Path.GetTempPath(), "narniaweb" + suffix);
 			CopyDirectory(Path.Combine(RepoRoot, "web"), WebDir);
 			string config = File.ReadAllText(Path.Combine(WebDir, "Web.config"));
-			config = Regex.Replace(config, @"Database=narniamaster\b", "Database=" + MasterDb);
-			File.WriteAllText(Path.Combine(WebDir, "Web.config"), config);
-
 			int port = FreePort();
 			BaseUrl = "http://127.0.0.1:" + port + "/";
+			config = Regex.Replace(config, @"Database=narniamaster\b", "Database=" + MasterDb);
+			config = config.Replace("http://127.0.0.1:8080/", BaseUrl);
+			File.WriteAllText(Path.Combine(WebDir, "Web.config"), config);
+
+
 			ProcessStartInfo start = new ProcessStartInfo("mono", Path.Combine(WebDir, "bin", "WebHost.exe") + " " + WebDir + " " + BaseUrl);
 			start.UseShellExecute = false;
 			start.RedirectStandardOutput = true;

@@ -100,4 +100,12 @@ namespace Aspose.Excel
 			}
 		}
 	}
+
+	public partial class Validation
+	{
+		public ValidationAlertType AlertStyle { get; set; }
+		public string ErrorTitle { get; set; }
+		public bool IgnoreBlank { get; set; }
+		public bool ShowError { get; set; }
+	}
 }

@@ -137,7 +137,7 @@ namespace Aspose.Excel
 		public bool IsSortingAllowed { get; set; }
 	}
 
-	public class CellArea
+	public struct CellArea
 	{
 		public int StartRow;
 		public int EndRow;
@@ -146,7 +146,7 @@ namespace Aspose.Excel
 	}
 
 	/// <summary>A check on the values typed into some cell areas.</summary>
-	public class Validation
+	public partial class Validation
 	{
 		public ValidationType Type { get; set; }
 		public OperatorType Operator { get; set; }

@@ -5,7 +5,7 @@ using System.Text;
 
 namespace Carpa.Common
 {
-	public static class StringUtils
+	public static partial class StringUtils
 	{
 		/// <summary>The MD5 digest of the UTF-8 text, as 32 lower-case hex digits.</summary>
 		public static string MD5(string text)
