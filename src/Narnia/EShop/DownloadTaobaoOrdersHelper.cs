@@ -1173,6 +1173,7 @@ namespace Narnia.EShop
 			decimal urate = (decimal)relation.GetValue<int>("urate");    //单位率
 			decimal qty = AppUtils.Round(assqty * urate);		//基本数量
 			decimal price = AppUtils.Round(assprice / urate);
+			result["unitrate"] = urate;
 			result["qty"] = qty;
 			result["dpprice"] = price;
 			result["tpprice"] = price;

@@ -17,6 +17,8 @@ namespace Carpa.Web.Script
 	public class ChartItem
 	{
 		public string Name;
+		/// <summary>The series title: the same value as Name.</summary>
+		public string Title { get { return Name; } set { Name = value; } }
 		public List<ChartCoordinate> Coordinates = new List<ChartCoordinate>();
 
 		public void AddCoordinate(string label, double value)
