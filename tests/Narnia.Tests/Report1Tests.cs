@@ -45,12 +45,19 @@ namespace Narnia.Tests
 		/// <summary>Posts a bill of the screen (the customer 淘宝客户) with lines of (product code, qty, price[, more line fields]).</summary>
 		static JArray Post(Client c, string page, params object[][] lines)
 		{
+			return PostWith(c, page, new { }, lines);
+		}
+
+		/// <summary>Posts as Post does, with the bill fields given (e.g. preference) set over the defaults.</summary>
+		static JArray PostWith(Client c, string page, object billFields, params object[][] lines)
+		{
 			JObject bill = (JObject)c.Open(page)["bill"];
 			JObject btype = BType(c, page);
 			bill["btypeid"] = btype["id"];
 			bill["bfullname"] = btype["fullname"];
 			foreach (string name in new[] { "atypeid", "atypetotal", "preference", "freightatypeid", "freightfee", "freightatypetotal" }) bill[name] = 0;
 			foreach (string name in new[] { "atypetypeid", "freightatypetypeid", "summary", "comment" }) bill[name] = "";
+			bill.Merge(JObject.FromObject(billFields));
 			JArray details = new JArray();
 			foreach (object[] l in lines)
 			{
@@ -183,6 +190,20 @@ namespace Narnia.Tests
 			Client c = host.NewCompany();
 			PageException refused = Assert.Throws<PageException>(() => c.Open("Report/AccountLayoutQuery.gspx?Mode=area&BeginDate=" + D0 + "&EndDate=" + D1));
 			Assert.Equal("未知的查询类型！", refused.Message);
+		}
+
+		[Fact]
+		public void MonthCompareSumsTheFeeAccountsOfThePeriodAndRefusesAnUnknownMode()
+		{
+			Client c = Trade();
+			PostWith(c, "Bill/SaleBill.gspx", new { preference = 2 }, new object[] { "P01", 1, 8 });
+			// Month NN is accounting period NN; the company is in its first period (this month).
+			JObject screen = c.Open("Report/ComparePerMonth.gspx?mode=Fee");
+			Assert.Equal("费用支出", (string)screen["caption"]);
+			Assert.Equal(2m, (decimal)screen["datasource"].Single(r => (string)r["fullname"] == "销售优惠")["month01total"]);
+			JObject chart = c.Open("Report/ComparePerMonthChart.gspx?mode=Fee");
+			Assert.Equal(2.0, (double)chart["chartDataSource"]["ChartItems"].Single(i => (string)i["Title"] == "销售优惠")["Coordinates"][0]["Value"]);
+			Assert.Equal("未知的查询类型！", Assert.Throws<PageException>(() => c.Open("Report/ComparePerMonth.gspx?mode=Cash")).Message);
 		}
 
 		[Fact]
