@@ -23,9 +23,9 @@ namespace Narnia.Tests
 			this.host = host;
 		}
 
-		static JObject Row(Client c, string page, string pager, string fullname, object queryParams = null)
+		static JObject Row(Client c, string page, string pager, string fullname, object queryParams = null, object pageParams = null)
 		{
-			JArray rows = (JArray)c.Pager((string)c.Open(page)[pager], 0, 200, queryParams)["rows"];
+			JArray rows = (JArray)c.Pager((string)c.Open(page, pageParams)[pager], 0, 200, queryParams)["rows"];
 			return rows.Cast<JObject>().FirstOrDefault(r => (string)r["fullname"] == fullname);
 		}
 
@@ -131,7 +131,7 @@ namespace Narnia.Tests
 
 			JArray errors = (JArray)ImportStock(c, store, "stock.xls", new[] { apple, "苹果", "10", "2.5" }, new[] { pear, "梨", "-1", "3" })["result"];
 			Assert.Equal("【梨】的数量为负数，不会被导入", (string)errors.Single()["error"]);
-			JObject row = Row(c, "IniPeriod/IniStockPtypeQuery.gspx", "dataSource", "苹果", new { filtermode = "fullname", filterstr = "", ktypeid = store });
+			JObject row = Row(c, "IniPeriod/IniStockPtypeQuery.gspx", "dataSource", "苹果", new { filtermode = "fullname", filterstr = "", ktypeid = store }, new { qtyvisible = true });
 			Assert.Equal(10m, (decimal)row["qty"]);
 			Assert.Equal(25m, (decimal)row["total"]);
 		}
@@ -145,7 +145,7 @@ namespace Narnia.Tests
 			ImportStock(c, north, "north.xls", new[] { apple, "苹果", "4", "5" }, new[] { pear, "梨", "2", "1" });
 			ImportStock(c, south, "south.xls", new[] { apple, "苹果", "6", "5" });
 
-			JObject page = c.Open("IniPeriod/IniStockPtypeQuery.gspx");
+			JObject page = c.Open("IniPeriod/IniStockPtypeQuery.gspx", new { qtyvisible = true });
 			JArray all = (JArray)c.Pager((string)page["dataSource"], 0, 50, new { filtermode = "fullname", filterstr = "", ktypeid = 0 })["rows"];
 			Assert.Equal(10m, (decimal)all.Single(r => (string)r["fullname"] == "苹果")["qty"]);
 			JArray inSouth = (JArray)c.Pager((string)page["dataSource"], 0, 50, new { filtermode = "fullname", filterstr = "", ktypeid = south })["rows"];

@@ -1323,9 +1323,9 @@ namespace Narnia.Assistant
             dbHelper.AddParameter("@profileid", profileId);
             // Blocks the close while any online-shop order has been sent but is not yet posted
             // (postid<=1), or while a refund is not yet posted.
-            IHashObject orderData =  dbHelper.SelectFirstRow(@"(select 1 from dlyndx_eshoporder_send where profileid=@profileid and discarded=0 and (sendstatus>0 and  postid<=1) limit 1)
+            IHashObject orderData =  dbHelper.SelectFirstRow(@"select 1 from dlyndx_eshoporder_send where profileid=@profileid and discarded=0 and (sendstatus>0 and  postid<=1) limit 1
                     union all
-                    (select 1 from dlyndx_eshoporder_refund where profileid=@profileid and postid<=1 limit 1)");
+                    select 1 from dlyndx_eshoporder_refund where profileid=@profileid and postid<=1 limit 1");
             if (orderData != null)
             {
                 throw new Exception("网店订单审核后，必须发货、结存后才能年结存，请处理完成后再操作！");

@@ -14,6 +14,7 @@ namespace Carpa.Logging
 		public static void Debug(object message, Exception e) { Write("DEBUG", message + " " + e); }
 		public static void DebugFormat(string format, params object[] args) { Write("DEBUG", string.Format(format, args)); }
 		public static void Info(object message) { Write("INFO", message); }
+		public static void Info(object message, Exception e) { Write("INFO", message + " " + e); }
 		public static void InfoFormat(string format, params object[] args) { Write("INFO", string.Format(format, args)); }
 		public static void Warn(object message) { Write("WARN", message); }
 		public static void Error(object message) { Write("ERROR", message); }

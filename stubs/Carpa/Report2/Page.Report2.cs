@@ -7,7 +7,7 @@ namespace Carpa.Web.Script
 {
 	public partial class Page
 	{
-		protected PageParamValues pageParams = new PageParamValues();
+		protected PageParamValues pageParams;
 	}
 
 	[System.Serializable]

@@ -141,7 +141,7 @@ namespace Carpa.Web.Script
 				if (!Equals(Convert.ToString(row[keyField]), Convert.ToString(data[keyField]))) continue;
 				foreach (KeyValuePair<string, object> pair in data)
 					if (table.Columns.Contains(pair.Key))
-						row[pair.Key] = pair.Value == null ? DBNull.Value : Convert.ChangeType(pair.Value, table.Columns[pair.Key].DataType);
+						row[pair.Key] = pair.Value == null || pair.Value is DBNull ? DBNull.Value : Convert.ChangeType(pair.Value, table.Columns[pair.Key].DataType);
 			}
 		}
 
@@ -159,7 +159,7 @@ namespace Carpa.Web.Script
 			DataRow row = table.NewRow();
 			foreach (KeyValuePair<string, object> pair in data)
 				if (table.Columns.Contains(pair.Key))
-					row[pair.Key] = pair.Value == null ? DBNull.Value : Convert.ChangeType(pair.Value, table.Columns[pair.Key].DataType);
+					row[pair.Key] = pair.Value == null || pair.Value is DBNull ? DBNull.Value : Convert.ChangeType(pair.Value, table.Columns[pair.Key].DataType);
 			table.Rows.Add(row);
 		}
 	}

@@ -76,7 +76,7 @@ namespace Carpa.Web.Script
 			}
 			if (token.Type == JTokenType.Null) return type.IsValueType ? Activator.CreateInstance(type) : null;
 			if (type == typeof(object)) return ToPlain(token);
-			if (typeof(IHashObject).IsAssignableFrom(type) || type == typeof(IDictionary<string, object>))
+			if (typeof(IHashObject).IsAssignableFrom(type) || typeof(IDictionary<string, object>).IsAssignableFrom(type))
 			{
 				object plain = ToPlain(token);
 				if (type.IsInstanceOfType(plain)) return plain;

@@ -20,5 +20,10 @@ namespace Carpa.Web.Script
 {
 	public class BinaryContent : Page
 	{
+		/// <summary>Ends the answer the page has written.</summary>
+		public void End()
+		{
+			Response.End();
+		}
 	}
 }
