@@ -89,9 +89,6 @@ namespace Narnia.Tests
 			c.Call("Assistant/StockAlarmConfig.gspx", "SetWarn", new { warn = new { ptypeid = apple["id"], warnup = 50, warndown = 2, pagerId = alarms } });
 			Assert.Equal(50m, (decimal)Rows(c, alarms).First(r => (string)r["ptypeid"] == (string)apple["id"])["warnup"]);
 
-			string shop = Path.Combine(host.WebDir, "taobao-store.json");
-			if (!File.Exists(shop))
-				File.WriteAllText(shop, JObject.FromObject(new { areas = new[] { new { id = 1, name = "中国", parent_id = 0, type = 1, zip = "" }, new { id = 110000, name = "北京", parent_id = 1, type = 2, zip = "100000" }, new { id = 110100, name = "北京市", parent_id = 110000, type = 3, zip = "100000" } } }).ToString());
 			JObject configs = (JObject)c.Open("Assistant/UserConfig.gspx")["userconfigs"];
 			configs["allowNegative"] = true;
 			configs["ssl"] = "False";

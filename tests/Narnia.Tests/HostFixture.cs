@@ -38,6 +38,8 @@ namespace Narnia.Tests
 			config = Regex.Replace(config, @"Database=narniamaster\b", "Database=" + MasterDb);
 			config = config.Replace("http://127.0.0.1:8080/", BaseUrl);
 			File.WriteAllText(Path.Combine(WebDir, "Web.config"), config);
+			// the shop platform's area list, which the user-config screens read; shop tests write stores of their own
+			File.WriteAllText(Path.Combine(WebDir, "taobao-store.json"), "{\"areas\": [{\"id\": 1, \"name\": \"中国\", \"parent_id\": 0, \"type\": 1, \"zip\": \"\"}]}");
 
 
 			ProcessStartInfo start = new ProcessStartInfo("mono", Path.Combine(WebDir, "bin", "WebHost.exe") + " " + WebDir + " " + BaseUrl);
