@@ -79,11 +79,12 @@ namespace Carpa.Web.Script
 			string path = appRelativePath.TrimStart('~').Trim('/');
 			if (!path.EndsWith(".gspx", StringComparison.OrdinalIgnoreCase)) return null;
 			string name = RootNamespace + "." + path.Substring(0, path.Length - 5).Replace('/', '.');
-			foreach (Assembly assembly in AppDomain.CurrentDomain.GetAssemblies())
-			{
-				Type type = assembly.GetType(name, false, true);
-				if (type != null && typeof(Page).IsAssignableFrom(type) && !type.IsAbstract) return type;
-			}
+			foreach (bool ignoreCase in new[] { false, true })
+				foreach (Assembly assembly in AppDomain.CurrentDomain.GetAssemblies())
+				{
+					Type type = assembly.GetType(name, false, ignoreCase);
+					if (type != null && typeof(Page).IsAssignableFrom(type) && !type.IsAbstract) return type;
+				}
 			return null;
 		}
 
