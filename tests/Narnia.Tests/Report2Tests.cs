@@ -84,6 +84,8 @@ namespace Narnia.Tests
 			Assert.Equal(24m, (decimal)Row(rows, "pusercode", "P01")["total"]);
 			Assert.Equal(3m, (decimal)Row(rows, "pusercode", "P01")["qty"]);
 			Assert.Equal(30m, (decimal)rows["summary"]["total"]);
+			JObject details = c.Open("Report/ProductsSaleDetails.gspx", new { pTypeid = Row(rows, "pusercode", "P01")["ptypeid"], bTypeid = 0, eTypeid = 0, kTypeid = 0, dlytype = new[] { 0, 1 }, StartDate = condition["StartDate"], EndDate = condition["EndDate"], filter = 0, pfullname = "品P01" });
+			Assert.Equal("品P01", (string)details["params"]["fullname"]);
 		}
 
 		[Fact]

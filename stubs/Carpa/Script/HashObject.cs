@@ -38,6 +38,12 @@ namespace Carpa.Web.Script
 			set { base[key] = value; }
 		}
 
+		/// <summary>Sets the value: keys that differ only by case, which the program adds side by side, share one entry.</summary>
+		public new void Add(string key, object value)
+		{
+			this[key] = value;
+		}
+
 		public T GetValue<T>(string key)
 		{
 			return ConvertValue<T>(this[key], default(T));
