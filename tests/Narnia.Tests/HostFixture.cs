@@ -110,9 +110,9 @@ namespace Narnia.Tests
 
 		private static string FindRepoRoot()
 		{
-			string dir = AppDomain.CurrentDomain.BaseDirectory;
+			string dir = Path.GetDirectoryName(typeof(HostFixture).Assembly.Location);
 			while (dir != null && !File.Exists(Path.Combine(dir, "Narnia.sln"))) dir = Path.GetDirectoryName(dir.TrimEnd('/'));
-			if (dir == null) throw new Exception("Narnia.sln not found above " + AppDomain.CurrentDomain.BaseDirectory);
+			if (dir == null) throw new Exception("Narnia.sln not found above the test assembly");
 			return dir;
 		}
 	}
