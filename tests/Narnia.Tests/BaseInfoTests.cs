@@ -290,7 +290,7 @@ namespace Narnia.Tests
 			Assert.Equal(new[] { "赵六" }, Rows(c, c.Open("Selector/ETypeSelector.gspx?FilterStr=" + Uri.EscapeDataString("赵"))).Select(r => (string)r["fullname"]).ToArray());
 		}
 
-		static byte[] Workbook(string sheetName, string[] headers, params string[][] rows)
+		internal static byte[] Workbook(string sheetName, string[] headers, params string[][] rows)
 		{
 			HSSFWorkbook book = new HSSFWorkbook();
 			ISheet sheet = book.CreateSheet(sheetName);

@@ -69,51 +69,10 @@ namespace Narnia.Tests
 			return (string)Row(c, "BaseInfo/KTypeList.gspx", "dataSource", fullname)["id"];
 		}
 
-		static byte[] Workbook(string sheetName, string[] headers, params string[][] rows)
-		{
-			HSSFWorkbook book = new HSSFWorkbook();
-			ISheet sheet = book.CreateSheet(sheetName);
-			string[][] all = new[] { headers }.Concat(rows).ToArray();
-			for (int r = 0; r < all.Length; r++)
-			{
-				IRow row = sheet.CreateRow(r);
-				for (int i = 0; i < all[r].Length; i++) row.CreateCell(i).SetCellValue(all[r][i]);
-			}
-			using (MemoryStream stream = new MemoryStream())
-			{
-				book.Write(stream);
-				return stream.ToArray();
-			}
-		}
-
-		/// <summary>Posts a file as the form part "loadfile" with the call's JSON arguments in the part "body".</summary>
-		JObject Upload(Client c, string url, string fileName, byte[] file, object args)
-		{
-			string boundary = "----b" + Guid.NewGuid().ToString("N");
-			MemoryStream body = new MemoryStream();
-			Action<string> write = s => { byte[] b = Encoding.UTF8.GetBytes(s); body.Write(b, 0, b.Length); };
-			write("--" + boundary + "\r\nContent-Disposition: form-data; name=\"body\"\r\n\r\n" + JObject.FromObject(args) + "\r\n");
-			write("--" + boundary + "\r\nContent-Disposition: form-data; name=\"loadfile\"; filename=\"" + fileName + "\"\r\nContent-Type: application/vnd.ms-excel\r\n\r\n");
-			body.Write(file, 0, file.Length);
-			write("\r\n--" + boundary + "--\r\n");
-			HttpWebRequest request = (HttpWebRequest)WebRequest.Create(host.BaseUrl + url);
-			request.Method = "POST";
-			request.CookieContainer = (CookieContainer)typeof(Client).GetField("cookies", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(c);
-			request.ContentType = "multipart/form-data; boundary=" + boundary;
-			byte[] bytes = body.ToArray();
-			using (Stream stream = request.GetRequestStream()) stream.Write(bytes, 0, bytes.Length);
-			HttpWebResponse response;
-			try { response = (HttpWebResponse)request.GetResponse(); }
-			catch (WebException e) when (e.Response != null) { response = (HttpWebResponse)e.Response; }
-			using (response)
-			using (StreamReader reader = new StreamReader(response.GetResponseStream(), Encoding.UTF8))
-				return JObject.Parse(reader.ReadToEnd());
-		}
-
 		JObject ImportStock(Client c, string store, string fileName, params string[][] rows)
 		{
-			byte[] book = Workbook("库存期初", new[] { "商品ID(禁改)", "商品名称(禁改)", "商品数量", "成本均价" }, rows);
-			return Upload(c, "IniPeriod/ImportKtypeIni.gspx?method=SaveFile", fileName, book, new { fileInfo = new { loadfile = "loadfile", ktypeid = store } });
+			byte[] book = BaseInfoTests.Workbook("库存期初", new[] { "商品ID(禁改)", "商品名称(禁改)", "商品数量", "成本均价" }, rows);
+			return c.Upload("IniPeriod/ImportKtypeIni.gspx", "SaveFile", fileName, book, new { fileInfo = new { loadfile = "loadfile", ktypeid = store } });
 		}
 
 		static void OpenBooks(Client c)
@@ -205,10 +164,10 @@ namespace Narnia.Tests
 		{
 			Client c = host.NewCompany();
 			string[] levels = { "一级类别", "二级类别", "三级类别", "四级类别" };
-			byte[] customers = Workbook("往来单位", levels.Concat(new[] { "往来单位编号", "往来单位全名", "联系人", "简名", "电话", "手机", "地址", "电子邮件", "开户行及账号", "备注", "税号", "期初应收款" }).ToArray(),
+			byte[] customers = BaseInfoTests.Workbook("往来单位", levels.Concat(new[] { "往来单位编号", "往来单位全名", "联系人", "简名", "电话", "手机", "地址", "电子邮件", "开户行及账号", "备注", "税号", "期初应收款" }).ToArray(),
 				new[] { "", "", "", "", "C1", "欠款户", "", "", "", "", "", "", "", "", "", "300" },
 				new[] { "", "", "", "", "C2", "友商", "", "", "", "", "", "", "", "", "", "0" });
-			Upload(c, "BaseInfo/ImportBaseInfo.gspx?method=SaveFile", "customers.xls", customers, new { fileInfo = new { loadfile = "loadfile", pchecked = false, bchecked = true } });
+			c.Upload("BaseInfo/ImportBaseInfo.gspx", "SaveFile", "customers.xls", customers, new { fileInfo = new { loadfile = "loadfile", pchecked = false, bchecked = true } });
 			string apple = NewProduct(c, "苹果");
 			string friend = (string)Row(c, "BaseInfo/BTypeList.gspx", "dataSource", "友商")["id"];
 			ImportStock(c, NewStore(c, "主仓"), "stock.xls", new[] { apple, "苹果", "10", "2" });

@@ -22,21 +22,6 @@ namespace Narnia.Tests
 			this.host = host;
 		}
 
-		/// <summary>A company past its opening, with the products P01 and P02.</summary>
-		Client OpenCompany()
-		{
-			Client c = host.NewCompany();
-			c.Call("IniPeriod/IniOver.gspx", "SetIniOver", new { over = true, iniDate = DateTime.Today.AddDays(-1) });
-			c.Open("BaseInfo/PTypeEdit.gspx?Mode=Add&ParTypeId=00000");
-			foreach (string code in new[] { "P01", "P02" })
-				c.Call("BaseInfo/PTypeEdit.gspx", "InsertPType", new { ptype = new
-				{
-					fullname = "品" + code, name = "品" + code, usercode = code, namepy = "", standard = "", type = "", area = "", supplyinfo = "", comment = "", prop1_enabled = false, prop2_enabled = false, prop3_enabled = false, taobao_cid = 0, createtype = 0, pic_url = "",
-					unit1 = "个", preprice = 10, units = new object[] { new { ucode = 1, uname = "个", urate = 1, barcode = "", preprice = 10, preprice2 = 0, preprice3 = 0, preprice4 = 0 } }
-				}, selectedTypeId = "" });
-			return c;
-		}
-
 		static JObject BType(Client c, string page)
 		{
 			return (JObject)c.Call(page, "ExactSearchBaseInfo", new { baseInfoType = "btype", filterstr = "淘宝客户", info = new { } });
@@ -82,7 +67,7 @@ namespace Narnia.Tests
 		/// <summary>Buys 10 P01 at 5 and 4 P02 at 3 (62 payable), then sells 3 P01 at 8 and 1 P02 at 6 (30 receivable).</summary>
 		Client Trade()
 		{
-			Client c = OpenCompany();
+			Client c = BillTests.OpenCompany(host);
 			Post(c, "Bill/StockBill.gspx", new object[] { "P01", 10, 5 }, new object[] { "P02", 4, 3 });
 			Post(c, "Bill/SaleBill.gspx", new object[] { "P01", 3, 8 }, new object[] { "P02", 1, 6 });
 			return c;

@@ -19,15 +19,7 @@ namespace Narnia.Tests
 		/// <summary>A company past its opening that bought 10 P01 at 5 and 4 P02 at 3, and sold 3 P01 at 8 and 1 P02 at 6.</summary>
 		Client Trade()
 		{
-			Client c = host.NewCompany();
-			c.Call("IniPeriod/IniOver.gspx", "SetIniOver", new { over = true, iniDate = DateTime.Today.AddDays(-1) });
-			c.Open("BaseInfo/PTypeEdit.gspx?Mode=Add&ParTypeId=00000");
-			foreach (string code in new[] { "P01", "P02" })
-				c.Call("BaseInfo/PTypeEdit.gspx", "InsertPType", new { ptype = new
-				{
-					fullname = "品" + code, name = "品" + code, usercode = code, namepy = "", standard = "", type = "", area = "", supplyinfo = "", comment = "", prop1_enabled = false, prop2_enabled = false, prop3_enabled = false, taobao_cid = 0, createtype = 0, pic_url = "",
-					unit1 = "个", preprice = 10, units = new object[] { new { ucode = 1, uname = "个", urate = 1, barcode = "", preprice = 10, preprice2 = 0, preprice3 = 0, preprice4 = 0 } }
-				}, selectedTypeId = "" });
+			Client c = BillTests.OpenCompany(host);
 			Post(c, "Bill/StockBill.gspx", 10, 5, 4, 3);
 			Post(c, "Bill/SaleBill.gspx", 3, 8, 1, 6);
 			return c;
