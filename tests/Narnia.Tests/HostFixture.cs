@@ -38,8 +38,7 @@ namespace Narnia.Tests
 			config = Regex.Replace(config, @"Database=narniamaster\b", "Database=" + MasterDb);
 			config = config.Replace("http://127.0.0.1:8080/", BaseUrl);
 			File.WriteAllText(Path.Combine(WebDir, "Web.config"), config);
-			// the shop platform's area list (the site keeps the first it reads), which the user-config screens read; shop tests write stores of their own with the same areas
-			File.WriteAllText(Path.Combine(WebDir, "taobao-store.json"), "{\"areas\": [{\"id\": 1, \"name\": \"中国\", \"parent_id\": 0, \"type\": 1, \"zip\": \"\"}, {\"id\": 110000, \"name\": \"北京\", \"parent_id\": 1, \"type\": 2, \"zip\": \"100000\"}, {\"id\": 110100, \"name\": \"北京市\", \"parent_id\": 110000, \"type\": 3, \"zip\": \"100000\"}]}");
+			// the copy brings the shipped shop store (the platform's area list, no shops); shop tests write stores of their own with the same areas
 
 
 			ProcessStartInfo start = new ProcessStartInfo("mono", Path.Combine(WebDir, "bin", "WebHost.exe") + " " + WebDir + " " + BaseUrl);
