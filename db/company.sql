@@ -1414,6 +1414,7 @@ create table if not exists `wrapper` (
 alter table `vipcardtypes` modify column `integralaworke` decimal(18,4) default 0;
 alter table `monthproc` modify column `monthname` varchar(255) default '';
 alter table `loginuser` add column if not exists `prevetypeid` bigint unsigned default 0;
+alter table `t_vipglyph` modify column `glyph` mediumblob null;
 
 -- online shop (eshop): a bill line keeps the seller's flag of its shop order
 alter table `dlysale` add column if not exists `sellerflag` int default 0;

@@ -135,6 +135,15 @@ namespace Narnia.Tests
 		}
 
 		[Fact]
+		public void TheCurrentAccountSetKeepsItsName()
+		{
+			Client c = host.NewCompany();
+			JToken current = ((JArray)c.Open("Assistant/ProfileList.gspx")["list"]).Single();
+			Assert.Equal("不能修改本年账套的名称！", c.CallError("Assistant/ProfileList.gspx", "ChangeProfileName", new { profileId = (string)current["id"], newName = "改名" }));
+			Assert.Equal("本年账套", (string)((JArray)c.Open("Assistant/ProfileList.gspx")["list"]).Single()["name"]);
+		}
+
+		[Fact]
 		public void PromotionBillsAreSavedAuditedListedAndReported()
 		{
 			Client c = BillTests.OpenCompany(host);
@@ -175,6 +184,10 @@ namespace Narnia.Tests
 			Assert.Equal(16m, (decimal)sold["promototal"]);
 			object oneGoods = new { promoStartDate = Day(-30), promoEndDate = Day(30), bTypeid = (object)null, kTypeid = (object)null, pTypeid = apple["typeid"], filter = 0 };
 			Assert.Equal(1, (int)c.Pager((string)c.Open("Assistant/Promotion/PromotionGoodsSaleDetail.gspx", oneGoods)["datasource"])["count"]);
+			JObject condition = (JObject)c.Open("Assistant/Promotion/PromotionBillQueryCondition.gspx?mode=goods")["params"];
+			JToken goods = Rows(c, (string)c.Open("Assistant/Promotion/PromotionGoodsSale.gspx", condition)["datasource"]).Single(r => (string)r["pfullname"] == "品P01");
+			Assert.Equal(16m, (decimal)goods["promototal"]);
+			Assert.Equal(2m, (decimal)goods["promoqty"]);
 		}
 
 		[Fact]
@@ -218,6 +231,21 @@ namespace Narnia.Tests
 			Assert.Equal("使用", (string)c.Open(dir + "VIPCardConsumeDetail.gspx", new { cardid = saved["cardid"], begin = Day(-30), end = Day(0), cardno = "V001", cardstate = 0, holdername = "张三" })["cardstate"]);
 			Assert.Equal(1, (int)c.Pager((string)c.Open(dir + "VIPCardConsumeAnalyse.gspx", new { begin = Day(-30), end = Day(0), cardid = saved["cardid"] })["datasource"])["count"]);
 			Assert.Equal("V001", (string)Rows(c, (string)c.Open(dir + "VIPCardSelector.gspx")["datasource"]).Single()["CardNo"]);
+		}
+
+		[Fact]
+		public void VipCardPhotoIsUploadedKeptAndShown()
+		{
+			Client c = host.NewCompany();
+			const string dir = "Assistant/VIPCard/";
+			JToken type = c.Call(dir + "VIPTypeEdit.gspx", "Modify", new { data = new { cardtypename = "银卡", discount = 1, autodiscount = false, integral = false, pertotal = 0, integralqty = 0, integralaworke = 0, extend = false, limitperiodtime = 0 } });
+			string customer = (string)Rows(c, (string)c.Open("BaseInfo/BTypeList.gspx")["dataSource"])[0]["id"];
+			byte[] photo = { 0xFF, 0xD8, 0xFF, 0xE0, 0x00, 0x10, 0x4A, 0x46, 0x49, 0x46, 0x00, 0x80, 0xC3, 0x28, 0xFE, 0xFF, 0xD9 };
+			JObject upload = c.Upload(dir + "FileUpload.gspx", "SaveData", "photo.jpg", photo, new { fileInfo = new { cardid = 0, singlefile = "loadfile" } });
+			object card = new { cardno = "V002", handoutdate = Day(-1), validdate = Day(365), cardtypeid = type["cardtypeid"], cardtypename = "银卡", cardstate = 0, holdername = "李四", holderid = "", holdertel = "139", holderadd = "", comment = "", btypeid = customer, initotal = 0, imagename = (string)upload["result"] };
+			string cardid = (string)c.Call(dir + "VIPManageEdit.gspx", "Save", new { data = card })["cardid"];
+			Assert.True((bool)c.Open(dir + "VIPManageEdit.gspx?cardid=" + cardid)["imgvisible"]);
+			Assert.Equal(photo, c.Download(dir + "Image.gspx?cardid=" + cardid));
 		}
 	}
 }

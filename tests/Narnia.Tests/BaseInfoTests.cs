@@ -323,10 +323,14 @@ namespace Narnia.Tests
 			Assert.Contains("橙子", names);
 
 			byte[] customers = Workbook("往来单位", levels.Concat(new[] { "往来单位编号", "往来单位全名", "联系人", "简名", "电话", "手机", "地址", "电子邮件", "开户行及账号", "备注", "税号", "期初应收款" }).ToArray(),
-				new[] { "", "", "", "", "C1", "丙商行", "李四", "丙", "", "", "", "", "", "", "", "0" });
+				new[] { "", "", "", "", "C1", "丙商行", "李四", "丙", "", "", "", "", "", "", "", "0" },
+				new[] { "批发", "", "", "", "C2", "丁商行", "", "丁", "", "", "", "", "", "", "", "0" });
 			Assert.Contains("文件必须是Excel格式", (string)c.Upload("BaseInfo/ImportBaseInfo.gspx", "SaveFile", "customers.txt", customers, new { fileInfo = new { loadfile = "loadfile", pchecked = false, bchecked = true } })["error"]);
 			Assert.Empty((JArray)c.Upload("BaseInfo/ImportBaseInfo.gspx", "SaveFile", "customers.xls", customers, new { fileInfo = new { loadfile = "loadfile", pchecked = false, bchecked = true } })["result"]);
-			Assert.Equal("李四", (string)Row(Rows(c, c.Open("BaseInfo/BTypeList.gspx")), "丙商行")["person"]);
+			JArray top = Rows(c, c.Open("BaseInfo/BTypeList.gspx"));
+			Assert.Equal("李四", (string)Row(top, "丙商行")["person"]);
+			// the imported codes follow the system class kept under the root
+			Assert.Equal(new[] { "00001", "00002", "00003" }, new[] { "淘宝客户", "丙商行", "批发" }.Select(n => (string)Row(top, n)["typeid"]).ToArray());
 		}
 	}
 }

@@ -109,9 +109,25 @@ namespace Narnia.Tests
 			Assert.Equal(10m, (decimal)all.Single(r => (string)r["fullname"] == "苹果")["qty"]);
 			JArray inSouth = (JArray)c.Pager((string)page["dataSource"], 0, 50, new { filtermode = "fullname", filterstr = "", ktypeid = south })["rows"];
 			Assert.Equal(0m, (decimal)inSouth.Single(r => (string)r["fullname"] == "梨")["qty"]);
-			c.Call("IniPeriod/IniStockPtypeQuery.gspx", "ModifyInitCache", new { pagerId = (string)page["dataSource"], data = new { id = apple, qty = 1 } });
-			Assert.Equal(1m, (decimal)c.Pager((string)page["dataSource"])["rows"].Single(r => (string)r["fullname"] == "苹果")["qty"]);
 			Assert.Equal("无效的过滤模式！", Assert.Throws<PageException>(() => c.Pager((string)page["dataSource"], 0, 50, new { filtermode = "preprice", filterstr = "" })).Message);
+		}
+
+		[Fact]
+		public void OpeningStockIsTypedIntoTheGridAndSaved()
+		{
+			Client c = host.NewCompany();
+			string apple = NewProduct(c, "苹果"), store = NewStore(c, "主仓");
+			object query = new { filtermode = "fullname", filterstr = "", ktypeid = store };
+			string grid = (string)c.Open("IniPeriod/IniStockPtypeQuery.gspx", new { qtyvisible = true })["dataSource"];
+			c.Pager(grid, 0, 50, query);
+			object edit = new { pagerId = grid, data = new { id = apple, fullname = "苹果", ktypeid = store, kfullname = "主仓", qty = 4, price = 2.5, total = 10 } };
+			c.Call("IniPeriod/IniStockPtypeQuery.gspx", "ModifyInitCache", edit);
+			Assert.Equal(4m, (decimal)c.Pager(grid)["rows"].Single(r => (string)r["fullname"] == "苹果")["qty"]);
+			JObject saved = Row(c, "IniPeriod/IniStockPtypeQuery.gspx", "dataSource", "苹果", query, new { qtyvisible = true });
+			Assert.Equal(4m, (decimal)saved["qty"]);
+			Assert.Equal(10m, (decimal)saved["total"]);
+			OpenBooks(c);
+			Assert.Equal("已经开账，不能再修改期初！", c.CallError("IniPeriod/IniStockPtypeQuery.gspx", "ModifyInitCache", edit));
 		}
 
 		[Fact]

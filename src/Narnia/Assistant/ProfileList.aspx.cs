@@ -79,7 +79,7 @@ namespace Narnia.Assistant
                     throw new Exception("只能修改自已公司的账套名称！");
                 }
 
-                if ((profileInfo["name"] as string) == "默认账套")
+                if ((profileInfo["name"] as string) == "默认帐套")
                 {
                     throw new Exception("不能修改本年账套的名称！");
                 }

@@ -253,7 +253,6 @@ namespace Narnia.BaseInfo
             xType = type;
             //获取根目录
             XTypeType root = ReadRootPType();
-            sysTypeCount = 0;
             // The workbook is read and checked before ClearTable runs. A missing sheet, broken
             // file, mismatched header or too many rows therefore throws before anything is
             // deleted.
@@ -261,6 +260,7 @@ namespace Narnia.BaseInfo
             // All existing non-root records of this kind and their related tables are removed. The
             // import replaces the list instead of merging into it.
             ClearTable();
+            sysTypeCount = ReadSysTypeCount();
             userCodeAutoIndex = 1;
 
             // The first sheet row holds the headers, so data starts at Excel row 2. iRow stays

@@ -31,8 +31,9 @@ namespace Narnia.IniPeriod
         [WebMethod]
         public void ModifyInitCache(string pagerId, HashObject data)
         {
-            // Updates only the cached row whose id matches, so the grid reflects the edit without
-            // querying again.
+            // Saves the edit, then updates only the cached row whose id matches, so the grid
+            // reflects the edit without querying again.
+            new IniStockEditHlper(DbHelper).ModifyInit(data);
             base.ModifyRowInPagerDataSourceCache(pagerId, "id", data);
         }
     }

@@ -5,7 +5,7 @@ using System.Data;
 namespace Narnia.Assistant.Promotion
 {
     [NeedLogin]
-    public class PromotionGoodsSale : PromotionBillDetail
+    public class PromotionGoodsSale : Page
     {
  
         public override void Initialize()
