@@ -60,6 +60,7 @@ namespace Narnia.Assistant.Promotion
                 hashValue.Add("bTypeid", null);
                 hashValue.Add("pTypeid", null);
                 hashValue.Add("filter", 0);
+                hashValue.Add("promostatus", 0);
                 hashValue.Add("leveal", 1);
                 hashValue.Add("pageMode", pageMode);
                 hashValue.Add("saveDate", Context["checked"]);

@@ -5,7 +5,7 @@ using System.Data;
 namespace Narnia.Assistant.Promotion
 {
     [NeedLogin]
-    public class PromotionGoodsSale : Page
+    public class PromotionGoodsSale : PromotionBillDetail
     {
  
         public override void Initialize()
