@@ -183,6 +183,13 @@ namespace Narnia
 				Session["corpname"] = user.corpname;
 				Session["phone"] = profile["phone"];
 				Session["contactor"] = profile["contactor"];
+				DataRow company = new UserLogin().FindCompanyInfo(user.corpname); //the edition and trial dates, as UserLogin keeps them
+				Session["VersionNo"] = company["versionno"];
+				Session["ValidateDate"] = company["validatedate"];
+				Session["InvalidateDate"] = company["invalidatedate"];
+				Session["MaxEshopCount"] = company["eshopcount"];
+				Session["MaxUserCount"] = company["usercount"];
+				Session["VName"] = company["vname"];
 
 				LogUtils.WriteLoginLog(dbHelper);
 

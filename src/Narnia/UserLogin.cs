@@ -108,7 +108,7 @@ namespace Narnia
             cookie.Expires = DateTime.Now.AddDays(5);
             HttpContext.Current.Response.Cookies.Add(cookie);
         }
-        private DataRow FindCompanyInfo(string taobaoAccount)
+        internal DataRow FindCompanyInfo(string taobaoAccount)
         {           
             using (DbHelper dbHelper = AppUtils.CreateMasterDbHelper())
             {

@@ -57,6 +57,37 @@ namespace Narnia.Tests
 				c.CallError("Login.gspx", "UserLogin", new { user = new { corpname = registered.CompanyName, name = registered.AdminName, password = registered.Password, verificationCode = c.VerificationCode() } }));
 		}
 
+		static JToken LoginThroughLoginPage(Client c, Client registered)
+		{
+			return c.Call("Login.gspx", "UserLogin", new { user = new { corpname = registered.CompanyName, name = registered.AdminName, password = registered.Password, verificationCode = c.VerificationCode() } });
+		}
+
+		[Fact]
+		public void LoginThroughLoginPageSavesSaleBill()
+		{
+			Client registered = BillTests.OpenCompany(host);
+			BillTests.Buy(registered);
+			Client c = host.NewClient();
+			LoginThroughLoginPage(c, registered);
+			const string page = "Bill/SaleBill.gspx";
+			JToken ktypeid = c.Open(page)["bill"]["ktypeid"];
+			JObject p01 = BillTests.Goods(c, page, "P01", ktypeid), p02 = BillTests.Goods(c, page, "P02", ktypeid);
+			Assert.Equal("ok", BillTests.Post(c, page, BillTests.NewBill(c, page, BillTests.Line(p01, 3, 8), BillTests.Line(p02, 1, 6))));
+			Assert.Equal(7m, (decimal)BillTests.Goods(c, page, "P01", ktypeid)["qty"]);
+		}
+
+		[Fact]
+		public void ExpiredCompanyLoginAnswersExpiredAndStaysOut()
+		{
+			Client registered = host.NewCompany("expired");
+			HostFixture.Run("mysql", "-uroot -e \"update " + host.MasterDb + ".company set invalidatedate = now() - interval 1 day where name = '" + registered.CompanyName + "';"
+				+ " update " + host.CompanyDb + ".loginuser u join " + host.MasterDb + ".profile p on p.id = u.profileid join " + host.MasterDb + ".company m on m.id = p.companyid"
+				+ " set u.expiredate = now() - interval 1 day where m.name = '" + registered.CompanyName + "'\"");
+			Client c = host.NewClient();
+			Assert.Equal("expired", (string)LoginThroughLoginPage(c, registered));
+			Assert.Equal(403, Assert.Throws<PageException>(() => c.Open("NavigatorG5.gspx")).Status);
+		}
+
 		[Fact]
 		public void PagesThatNeedLoginAreRefusedWithoutSession()
 		{

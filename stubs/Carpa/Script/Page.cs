@@ -101,11 +101,11 @@ namespace Carpa.Web.Script
 			get { return HttpContext.Current.Server; }
 		}
 
-		/// <summary>A session value.</summary>
+		/// <summary>A value of the page's own store, kept in the session per page class (not the session's own keys).</summary>
 		public object this[string key]
 		{
-			get { return Session[key]; }
-			set { Session[key] = value; }
+			get { return Session[GetType().FullName + "." + key]; }
+			set { Session[GetType().FullName + "." + key] = value; }
 		}
 
 		public virtual void Initialize()
