@@ -241,13 +241,13 @@ namespace Narnia.Tests
 			Assert.Equal(0m, Qty(c, "Bill/StockBackBill.gspx", "P02", ktypeid));
 		}
 
-		static JObject Account(Client c, string page, string name, string mode)
+		internal static JObject Account(Client c, string page, string name, string mode)
 		{
 			return (JObject)c.Call(page, "ExactSearchBaseInfo", new { baseInfoType = "atype", filterstr = name, info = new { mode = mode } });
 		}
 
 		/// <summary>A money bill of the page with the lines (account, amount), paid through cash; returns its vchcode.</summary>
-		static string MoneyBill(Client c, string page, decimal paid, params object[] lines)
+		internal static string MoneyBill(Client c, string page, decimal paid, params object[] lines)
 		{
 			JObject bill = (JObject)c.Open(page)["bill"];
 			JObject btype = BType(c, page), cash = Account(c, page, "现金", "Money");

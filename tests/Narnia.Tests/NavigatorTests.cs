@@ -61,6 +61,36 @@ namespace Narnia.Tests
 			Assert.Equal("0", (string)money["cashtotal"]);
 		}
 
+		/// <summary>Buys 62 from the customer, sells it 24 on credit and pays it 50 (30 cash, 20 bank).</summary>
+		Client BuySellAndPay()
+		{
+			Client c = BillTests.OpenCompany(host);
+			BillTests.Buy(c);
+			JToken ktypeid = c.Open("Bill/SaleBill.gspx")["bill"]["ktypeid"];
+			Assert.Equal("ok", BillTests.Post(c, "Bill/SaleBill.gspx", BillTests.NewBill(c, "Bill/SaleBill.gspx", BillTests.Line(BillTests.Goods(c, "Bill/SaleBill.gspx", "P01", ktypeid), 3, 8))));
+			const string page = "Bill/PaymentBill.gspx";
+			BillTests.MoneyBill(c, page, 0, BillTests.Account(c, page, "现金", "Money"), 30m, BillTests.Account(c, page, "支付宝", "Money"), 20m);
+			return c;
+		}
+
+		[Fact]
+		public void InStockPanelTakesThePaymentsFromTheMonthsPayable()
+		{
+			Client c = BuySellAndPay();
+			JObject row = (JObject)((JArray)c.Call("adminNavigator/leftInStockPanel.gspx", "doChangePayBtype", new { key = "0" })).Single();
+			Assert.Equal(12m, (decimal)row["aptotal"]);
+			Assert.Equal(100m, (decimal)row["proportion"]);
+		}
+
+		[Fact]
+		public void SalePanelReceivableLeavesOutThePayments()
+		{
+			Client c = BuySellAndPay();
+			JObject row = (JObject)((JArray)c.Call("adminNavigator/leftSalePanel.gspx", "doQueryPayBtype", new { key = "0" })).Single();
+			Assert.Equal(24m, (decimal)row["artotal"]);
+			Assert.Equal(100m, (decimal)row["proportion"]);
+		}
+
 		[Fact]
 		public void ShopDataUpgradeRebuildsProductsBeforeTheBooksAreOpened()
 		{

@@ -192,6 +192,35 @@ namespace Narnia.Tests
 		}
 
 		[Fact]
+		public void FeeAndIncomeReportsCountTheExpenseAndOtherIncomeBills()
+		{
+			Client c = Trade();
+			BillTests.MoneyBill(c, "Bill/ExpenseBill.gspx", 8, BillTests.Account(c, "Bill/ExpenseBill.gspx", "运费", "Fee"), 8m);
+			BillTests.MoneyBill(c, "Bill/OtherIncome.gspx", 20, BillTests.Account(c, "Bill/OtherIncome.gspx", "运费收入", "OtherIncome"), 20m);
+			JObject layout = c.Open("Report/AccountLayoutQuery.gspx?Mode=etype&BeginDate=" + D0 + "&EndDate=" + D1);
+			Assert.Equal(8m, (decimal)Rows(c, layout["list"]).Single(r => ((string)r["fullname"]).Trim() == "运费")["total"]);
+			Assert.Equal(8m, (decimal)c.Open("Report/ComparePerMonth.gspx?mode=Fee")["datasource"].Single(r => (string)r["fullname"] == "运费")["month01total"]);
+			Assert.Equal(20m, (decimal)c.Open("Report/ComparePerMonth.gspx?mode=OtherIncome")["datasource"].Single(r => (string)r["fullname"] == "运费收入")["month01total"]);
+			JObject other = (JObject)Rows(c, c.Open("Report/EmployeeSaleStatistics.gspx?beginDate=" + D0 + "&endDate=" + D1)["datasource"]).Single(r => (string)r["fullname"] == "其它");
+			Assert.Equal(8m, (decimal)other["fee"]);
+			Assert.Equal(20m, (decimal)other["otherincome"]);
+			// the sale's profit of 12, plus the income of 20, less the fee of 8
+			Assert.Equal(24m, (decimal)c.Pager((string)c.Open("Report/DepartmentSale.gspx?begindate=" + D0 + "&enddate=" + D1)["datasource"])["summary"]["earntotal"]);
+		}
+
+		[Fact]
+		public void BackMoneyReportsCountTheGathering()
+		{
+			Client c = Trade();
+			JObject cash = BillTests.Account(c, "Bill/GatheringBill.gspx", "现金", "Money");
+			BillTests.MoneyBill(c, "Bill/GatheringBill.gspx", 0, cash, 20m);
+			JObject biller = c.Open("Report/BillerBackMoney.gspx?beginDate=" + D0 + "&endDate=" + D1);
+			Assert.Equal(20m, (decimal)c.Pager((string)biller["datasource"])["summary"]["total"]);
+			JObject employees = c.Pager((string)c.Open("Report/EmployeeRecvedCash.gspx")["datasource"], 0, 50, new { begindate = D0, enddate = D1 });
+			Assert.Equal(20m, (decimal)employees["summary"]["total" + cash["id"]]);
+		}
+
+		[Fact]
 		public void StockCheckIsExportedEditedAndImportedIntoAGainBill()
 		{
 			Client c = Trade();

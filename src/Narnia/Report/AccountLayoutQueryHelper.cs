@@ -235,7 +235,7 @@ namespace Narnia.Report
 		private IHashObjectList QueryDlyaData(AccountLayoutQueryParam queryParam)
 		{
 
-			string sqlsum = "select atypeid,{0},sum(a.total) total,b.typeid atypetypeid from dlya a left join atype b on a.atypeid=b.id \r\n\t                where a.profileid=@profileid and a.usedtype = 0 and b.typeid like '0000400003%' and b.profileid=@profileid and \r\n                    `date` between @begindate and @enddate group by atypeid,{0}";
+			string sqlsum = "select atypeid,{0},sum(a.total) total,b.typeid atypetypeid from dlya a left join atype b on a.atypeid=b.id \r\n\t                where a.profileid=@profileid and b.typeid like '0000400003%' and b.profileid=@profileid and \r\n                    `date` between @begindate and @enddate group by atypeid,{0}";
 			// typeidFieldName is spliced into the SQL text, so it may only hold the fixed names
 			// chosen in InitParams.
 			sqlsum = string.Format(sqlsum, typeidFieldName);

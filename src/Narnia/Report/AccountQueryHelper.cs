@@ -62,7 +62,7 @@ namespace Narnia.Report
 				months += string.Format(",ifnull(sum(case a.period when {0} then a.total else 0 end),0) month{0:00}total", i);
 			}
 			string sql = string.Format(@"select b.typeid,b.fullname{0}
-                            from atype b left join dlya a on a.atypeid=b.id and a.profileid=@profileid and a.usedtype = 0
+                            from atype b left join dlya a on a.atypeid=b.id and a.profileid=@profileid
                             where b.profileid=@profileid and b.deleted=0 and b.sonnum=0 and b.typeid like @modetypeid and b.typeid like @typeid
                             group by b.id,b.typeid,b.fullname order by b.typeid", months);
 

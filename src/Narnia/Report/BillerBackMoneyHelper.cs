@@ -103,8 +103,8 @@ namespace Narnia.Report
                                                             left join employee on loginuser.etypeid=employee.id 
                                                             where loginuser.profileid=@profileid and employee.profileid=@profileid)t
                                                             on dlyndx.InputNo=t.id
-                                                            where dlya.profileid=@profileid and dlya.usedtype = 0  and dlyndx.profileid=@profileid and dlya.date between @begindate and @enddate 
-                                                            and  ((dlya.vchtype=4 and dlya.usedtype = 1) or dlya.vchtype=11 or dlya.vchtype=45 or dlya.vchtype=142 )
+                                                            where dlya.profileid=@profileid and dlyndx.profileid=@profileid and dlya.date between @begindate and @enddate 
+                                                            and  ((dlya.vchtype=4 and dlya.usedtype = 1) or (dlya.usedtype = 0 and (dlya.vchtype=11 or dlya.vchtype=45 or dlya.vchtype=142)))
                                                             and atype.profileid=@profileid and (atype.typeId like '0000100004%' or atype.typeId like '0000100003%')
                                                             group by dlyndx.InputNo,atype.typeId ";
             dbHelper.AddParameter("@profileid", AppUtils.GetProfileId());

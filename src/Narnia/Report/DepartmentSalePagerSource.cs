@@ -150,7 +150,7 @@ namespace Narnia.Report
             sql = @"select ifnull(dlya.deptid,0) deptid,sum(if(atype.typeId like '0000300003%',dlya.total,0)) income,sum(if(atype.typeId like '0000400003%',dlya.total,0)) fee
                        from dlya left join atype 
                         on dlya.atypeid=atype.id
-                        where dlya.profileid=@profileid and dlya.usedtype=0 and atype.profileid=@profileid and dlya.date  between @begin and @end
+                        where dlya.profileid=@profileid and atype.profileid=@profileid and dlya.date  between @begin and @end
                         group by dlya.deptid";
 
             dbHelper.AddParameter("@profileid", AppUtils.GetProfileId());

@@ -52,8 +52,8 @@ namespace Narnia.Report
             string sql = "select a.atypeid,b.inputno,sum(a.total) total from dlya a "+
                 "left join dlyndx b on a.vchcode=b.vchcode " +
                 "left join atype c on a.atypeid=c.id "+
-                "where a.profileid=@profileid and a.usedtype = 0 and a.`date` between @begindate and @enddate and   " +
-                "((a.vchtype=4 and a.usedtype = 1) or a.vchtype=11 or a.vchtype=45 or a.vchtype=142 ) and " +
+                "where a.profileid=@profileid and a.`date` between @begindate and @enddate and   " +
+                "((a.vchtype=4 and a.usedtype = 1) or (a.usedtype = 0 and (a.vchtype=11 or a.vchtype=45 or a.vchtype=142))) and " +
                 " (c.typeId like '0000100003%' or c.typeId like '0000100004%') "+
                 " group by b.inputno,a.atypeid";
                 sql = "select a.inputno,a.atypeid,c.usercode,c.fullname,a.total from (" + sql + " ) a " +

@@ -201,7 +201,7 @@ namespace Narnia.Report
                     sum(if(a.atypeid in ({1}),a.total,0)) fee,
                     sum(if(a.atypeid in ({2}),a.total,0)) discount,
                     sum(if(a.atypeid in ({3}),a.total,0)) bFreight
-                    FROM dlya a WHERE a.profileid=@profileid AND a.usedtype = 0 and a.date BETWEEN @begin AND @end AND a.atypeid IN ({4}) group by a.etypeid";
+                    FROM dlya a WHERE a.profileid=@profileid and a.date BETWEEN @begin AND @end AND a.atypeid IN ({4}) group by a.etypeid";
             // Only the last list has its trailing comma trimmed before joining, so {4} reads
             // "a,b,c,d" with a single comma between groups. If list1 or list2 is empty, their
             // lists get no 0 placeholder, so {0} or {1} is empty.

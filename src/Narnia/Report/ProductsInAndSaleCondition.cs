@@ -85,8 +85,8 @@ namespace Narnia.Report
                         value.Add("EndDate", DateTime.Now.ToString("yyyy-MM-dd"));
                     }
 
-                    // All five document types are selected by default.
-                    int[] arr = new int[] { 0, 1, 2, 3, 4 };
+                    // All four document types are selected by default.
+                    int[] arr = new int[] { 0, 1, 2, 3 };
                     value.Add("dlytype", arr);
                     value.Add("pTypeid", null);
                     value.Add("eTypeid", null);

@@ -51,9 +51,8 @@ namespace Narnia.Report
                     Context["dlytypelist"] = "0=销售单,1=销售退货单,2=销售换货单,3=委托结算单";
                 }
             }
-            // All voucher type codes 0-4 are selected by default, including 4, which does not
-            // appear in either listed option set.
-            int[] arDlyType = new int[] { 0, 1, 2, 3, 4 };
+            // All four listed voucher type codes 0-3 are selected by default.
+            int[] arDlyType = new int[] { 0, 1, 2, 3 };
             para.Add("dlytype", arDlyType);
 
             para.Add("pTypeid", null);

@@ -245,7 +245,7 @@ namespace Narnia.adminNavigator
                                         group by btypeid
                                         ) a left join 
                                         (
-                                        select sum(dlya.total) arytotal,dlya.btypeid from dlya left join atype 
+                                        select sum(if(dlya.vchtype in (11,45,4,26),dlya.total,0)) arytotal,dlya.btypeid from dlya left join atype 
                                         on dlya.atypeid=atype.id 
                                         where dlya.profileid=@profileid and atype.profileid=@profileid 
                                         and dlya.period=(select subvalue from sysdata where profileid=@profileid and subname='period')
@@ -266,7 +266,7 @@ namespace Narnia.adminNavigator
                                         group by btypeid
                                         ) a left join 
                                         (
-                                        select sum(dlya.total) arytotal,dlya.btypeid from dlya left join atype 
+                                        select sum(if(dlya.vchtype in (11,45,4,26),dlya.total,0)) arytotal,dlya.btypeid from dlya left join atype 
                                         on dlya.atypeid=atype.id 
                                         where dlya.profileid=@profileid and atype.profileid=@profileid 
                                         and dlya.period=(select subvalue from sysdata where profileid=@profileid and subname='period')
