@@ -90,6 +90,12 @@ namespace WebHost
 		public override string GetLocalAddress() { return request.LocalEndPoint.Address.ToString(); }
 		public override int GetLocalPort() { return request.LocalEndPoint.Port; }
 
+		/// <summary>A gateway, as IIS reports: the listener frames a flushed body itself, so System.Web must not chunk it too.</summary>
+		public override string GetServerVariable(string name)
+		{
+			return name == "GATEWAY_INTERFACE" ? "CGI/1.1" : base.GetServerVariable(name);
+		}
+
 		public override string GetKnownRequestHeader(int index)
 		{
 			return request.Headers[GetKnownRequestHeaderName(index)];

@@ -116,6 +116,23 @@ namespace Narnia.Tests
 			Assert.Null(Row(Rows(c, list), "甲有限公司"));
 		}
 
+		[Fact]
+		public void CustomersMoveUnderAClass()
+		{
+			Client c = host.NewCompany();
+			c.Open("BaseInfo/BTypeInfo.gspx?Mode=Add&parTypeId=00000&ParId=0");
+			foreach (string name in new[] { "批发类", "甲商行", "乙商行" })
+				c.Call("BaseInfo/BTypeInfo.gspx", "SaveBTypeInfo", new { hashValue = BType(name, name), selectedTypeId = "" });
+			JArray rows = Rows(c, c.Open("BaseInfo/BTypeList.gspx"));
+			JObject wholesale = Row(rows, "批发类");
+			object items = new[] { Row(rows, "甲商行"), Row(rows, "乙商行") }.Select(r => new { id = r["id"], fullname = r["fullname"] });
+			JToken moved = c.Call("BaseInfo/BTypeMoveTo.gspx", "MoveTotarget", new { ids = new { items = items }, parId = wholesale["id"], parTypeId = wholesale["typeid"] });
+			Assert.Equal(new[] { "批发类" }, moved["classNames"].Select(n => (string)n).ToArray());
+			Assert.Empty(moved["err_list"]);
+			JArray all = (JArray)c.Pager((string)c.Open("BaseInfo/BTypeQuery.gspx")["dataSource"], 0, 50, new { filtermode = "quickquery", filterstr = "商行" })["rows"];
+			Assert.Equal(new[] { (string)wholesale["id"], (string)wholesale["id"] }, all.Select(r => (string)r["parid"]).ToArray());
+		}
+
 		static string AddStore(Client c, string fullname, string usercode, string parId, string parTypeId)
 		{
 			c.Open("BaseInfo/KTypeEdit.gspx?Mode=Add&ParId=" + parId + "&ParTypeId=" + parTypeId);

@@ -96,6 +96,16 @@ namespace Narnia.Tests
 		}
 
 		[Fact]
+		public void OpeningStockTemplateIsDownloadedAsAWorkbook()
+		{
+			Client c = host.NewCompany();
+			string apple = NewProduct(c, "苹果");
+			ISheet sheet = new HSSFWorkbook(new MemoryStream(c.Download("IniPeriod/ImportKtypeIni.gspx?download=1"))).GetSheetAt(0);
+			Assert.Equal("库存期初", sheet.SheetName);
+			Assert.Equal(new[] { "苹果", apple }, new[] { sheet.GetRow(1).GetCell(1).ToString(), sheet.GetRow(1).GetCell(2).ToString() });
+		}
+
+		[Fact]
 		public void OpeningStockIsShownByStore()
 		{
 			Client c = host.NewCompany();

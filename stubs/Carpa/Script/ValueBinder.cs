@@ -19,6 +19,8 @@ namespace Carpa.Web.Script
 			settings.DateFormatString = "yyyy-MM-dd HH:mm:ss";
 			settings.Converters.Add(new PagerIdConverter());
 			settings.Converters.Add(new PostedFileConverter());
+			settings.Converters.Add(new DataRowConverter());
+			settings.Converters.Add(new Int64Converter());
 			settings.Error = (sender, args) => args.ErrorContext.Handled = true;
 			return settings;
 		}
@@ -28,7 +30,7 @@ namespace Carpa.Web.Script
 			return JsonConvert.SerializeObject(value, Settings);
 		}
 
-		/// <summary>A JSON value as plain values: objects become HashObject, arrays of objects HashObjectList, other arrays object[].</summary>
+		/// <summary>A JSON value as plain values: objects become HashObject, arrays object[] (the program casts arrays of records to object[] and their items to HashObject).</summary>
 		public static object ToPlain(JToken token)
 		{
 			if (token == null) return null;
@@ -41,14 +43,6 @@ namespace Carpa.Web.Script
 					return item;
 				case JTokenType.Array:
 					JArray array = (JArray)token;
-					bool objects = array.Count > 0;
-					foreach (JToken child in array) objects &= child.Type == JTokenType.Object;
-					if (objects)
-					{
-						HashObjectList list = new HashObjectList();
-						foreach (JToken child in array) list.Add((IHashObject)ToPlain(child));
-						return list;
-					}
 					List<object> values = new List<object>();
 					foreach (JToken child in array) values.Add(ToPlain(child));
 					return values.ToArray();
@@ -130,6 +124,62 @@ namespace Carpa.Web.Script
 			public override object ReadJson(JsonReader reader, Type objectType, object existingValue, JsonSerializer serializer)
 			{
 				return reader.Value == null ? null : System.Web.HttpContext.Current.Request.Files[(string)reader.Value];
+			}
+		}
+
+		/// <summary>A 64-bit integer (an id) shows as text: a browser reads JSON numbers as doubles, which lose its last digits, and the code reads ids back as text.</summary>
+		private class Int64Converter : JsonConverter
+		{
+			public override bool CanConvert(Type objectType)
+			{
+				Type type = Nullable.GetUnderlyingType(objectType) ?? objectType;
+				return type == typeof(long) || type == typeof(ulong);
+			}
+
+			public override bool CanRead
+			{
+				get { return false; }
+			}
+
+			public override void WriteJson(JsonWriter writer, object value, JsonSerializer serializer)
+			{
+				writer.WriteValue(Convert.ToString(value, System.Globalization.CultureInfo.InvariantCulture));
+			}
+
+			public override object ReadJson(JsonReader reader, Type objectType, object existingValue, JsonSerializer serializer)
+			{
+				throw new NotSupportedException();
+			}
+		}
+
+		/// <summary>A DataRow shows as its columns, by name.</summary>
+		private class DataRowConverter : JsonConverter
+		{
+			public override bool CanConvert(Type objectType)
+			{
+				return typeof(System.Data.DataRow).IsAssignableFrom(objectType);
+			}
+
+			public override bool CanRead
+			{
+				get { return false; }
+			}
+
+			public override void WriteJson(JsonWriter writer, object value, JsonSerializer serializer)
+			{
+				System.Data.DataRow row = (System.Data.DataRow)value;
+				writer.WriteStartObject();
+				foreach (System.Data.DataColumn column in row.Table.Columns)
+				{
+					writer.WritePropertyName(column.ColumnName);
+					serializer.Serialize(writer, row[column]);
+				}
+				writer.WriteEndObject();
+			}
+
+			public override object ReadJson(JsonReader reader, Type objectType, object existingValue, JsonSerializer serializer)
+			{
+				throw new NotSupportedException();
 			}
 		}
 
