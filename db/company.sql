@@ -1420,5 +1420,12 @@ alter table `t_vipglyph` modify column `glyph` mediumblob null;
 alter table `dlysale` add column if not exists `sellerflag` int default 0;
 alter table `bakdly` add column if not exists `sellerflag` int default 0;
 
+-- online shop (eshop): a back order's refund lines keep the prices and totals its return bill is made from
+alter table `bakdly_eshoporder_refund` add column if not exists `tptotal` decimal(18,4) default 0,
+  add column if not exists `dptotal` decimal(18,4) default 0, add column if not exists `tpprice` decimal(18,4) default 0,
+  add column if not exists `dpprice` decimal(18,4) default 0, add column if not exists `taxtotal` decimal(18,4) default 0,
+  add column if not exists `discount` decimal(18,4) default 0, add column if not exists `assqty` decimal(18,4) default 0,
+  add column if not exists `unitrate` decimal(18,4) default 0;
+
 -- base information: the employee use check reads the employee of a refund line
 alter table `bakdly_eshoporder_refund` add column if not exists `etypeid` bigint unsigned default 0;

@@ -280,7 +280,7 @@ namespace Narnia.Tests
 		}
 
 		[Fact]
-		public void SentOrdersAreTakenBackOnceAndWaitToBePosted()
+		public void SentOrdersAreTakenBackOnceAndPostedWithTheirReturn()
 		{
 			string eshopId;
 			Client c = ShopOrders(out eshopId, Trade(3501, "buyer1", Line(35011, true, 2)), Trade(3502, "buyer2", Line(35021, false, 1)));
@@ -298,13 +298,20 @@ namespace Narnia.Tests
 			string pager = (string)c.Open("EShop2/EShopOrderPost.gspx", new { ptypeids = (string)sent["details"][0]["ptypeid"] })["orderList"];
 			JArray toPost = (JArray)c.Call("EShop2/EShopOrderPost.gspx", "GetBills", new { pagerid = pager });
 			Assert.Equal(new[] { "3501:0", "3501:1" }, toPost.Select(o => o["tradeid"] + ":" + o["backorder"]).OrderBy(o => o));
+			Buy(c, "杯子_红色");
+			c.Call("EShop2/EShopOrderPost.gspx", "Check");
+			Assert.Equal("ok", (string)c.Call("EShop2/EShopOrderPost.gspx", "ESopOrderPost", new { data = new { bills = toPost } }).Single()["type"]);
+			JToken posted = c.Pager((string)c.Open("EShop2/ShowEShopOrderPost.gspx")["pagersource"])["rows"].Single()["details"];
+			Assert.Equal(new[] { -20m, 40m }, posted.Select(d => (decimal)d["total"]).OrderBy(t => t));
 		}
 
 		[Fact]
 		public void ShopProductsDownloadOnceIntoProductsCodedBySellerCode()
 		{
 			string eshopId;
-			Client c = Shop(Store(), out eshopId);
+			JObject store = Store();
+			store["shops"][0]["items"][0]["property_alias"] = "";
+			Client c = Shop(store, out eshopId);
 			string message = DownloadProducts(c, eshopId);
 			Assert.Contains("本次下载3条,商品下载结束!", message);
 			JArray products = (JArray)c.Pager((string)c.Open("BaseInfo/PTypeList.gspx")["dataSource"])["rows"];

@@ -281,6 +281,43 @@ namespace Narnia.Tests
 			Assert.Equal("订单已生成过销售单", c.CallError(page, "CreateSaleBill", new { pagerId = pager, order = order }));
 		}
 
+		const string Done = "EShop/SaleDesktopDoneQuery.gspx";
+
+		/// <summary>The done query's bills of the sale desktop (its pager id, its rows).</summary>
+		static JArray DoneBills(Client c, out string pager)
+		{
+			pager = (string)c.Open(Done)["doneOrderList"];
+			return (JArray)c.Pager(pager)["rows"];
+		}
+
+		[Fact]
+		public void TradeWithPostageBecomesASaleBillOfItsGoodsWithThePostageApart()
+		{
+			JObject trade = Trade(7101, "buyer1", "WAIT_SELLER_SEND_GOODS", Today.AddDays(-1), Line(71011, true, 2));
+			trade["post_fee"] = "10.00"; trade["payment"] = "110.00";
+			string eshopId, pager;
+			Client c = Shop(Store(trade), out eshopId);
+			DownloadProducts(c, eshopId);
+			Buy(c, "T恤_黑色");
+			SaleBills(c);
+			JObject bill = (JObject)c.Call(Done, "LoadSaleBill", new { vchcode = (string)DoneBills(c, out pager).Single()["vchcode"] });
+			Assert.Equal("100/10/100", (decimal)bill["total"] + "/" + (decimal)bill["customerfreightfee"] + "/" + bill["details"].Sum(d => (decimal)d["total"]));
+		}
+
+		[Fact]
+		public void SaleDesktopRedwordsASaleBill()
+		{
+			string eshopId, pager;
+			Client c = Shop(Store(Trade(7201, "buyer1", "WAIT_SELLER_SEND_GOODS", Today.AddDays(-1), Line(72011, true, 2))), out eshopId);
+			DownloadProducts(c, eshopId);
+			Buy(c, "T恤_黑色");
+			SaleBills(c);
+			c.Call(Done, "RedwordBill", new { vchcode = (string)DoneBills(c, out pager).Single()["vchcode"], pagerId = pager });
+			Assert.Empty(DoneBills(c, out pager));
+			JArray all = (JArray)c.Pager(pager, 0, 50, new { sendStatus = "all", redwordType = 1 })["rows"];
+			Assert.Equal(new[] { "False:True", "True:True" }, all.Select(b => ((string)b["summary"]).EndsWith("(红字反冲)") + ":" + (bool)b["redold"]).OrderBy(s => s));
+		}
+
 		[Fact]
 		public void GatheringDesktopMakesOneReceiptOfPostedTrades()
 		{

@@ -216,6 +216,8 @@ namespace Narnia.Bill
             if (dlytype == 1)
             {
                 var eShopOrder = LoadDlyndxEShopOrder(vchcode);
+                // A bill the sale desktop made straight from a trade has no shop order to discard.
+                if (eShopOrder == null) return redwordid;
                 // A nonzero gatheringvchcode means the shop order has been settled, and the
                 // reversal is refused at that point.
                 if (eShopOrder.GetValue<ulong>("gatheringvchcode") != 0)

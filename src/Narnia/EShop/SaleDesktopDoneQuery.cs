@@ -55,6 +55,7 @@ namespace Narnia.EShop
             try
             {
                 SaleBillHelper helper = new SaleBillHelper(DbHelper);
+                helper.Redword(vchcode);
 
                 InvalidatePagerDataSourceCache(pagerId);
 

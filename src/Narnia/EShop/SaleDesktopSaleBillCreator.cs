@@ -66,7 +66,6 @@ namespace Narnia.EShop
             order["btypeid"] = bTypeInfo["shopbtypeid"];
             order["bfullname"] = bTypeInfo["shopbfullname"];
             order["eshopid"] = shopInfo["id"];            
-            order["total"] = order.GetValue<decimal>("total") + order.GetValue<decimal>("customerfreightfee");
             order["postno"] = AppUtils.GetLoginUserId();                                            // 操作人
             order["todate"] = DateTime.Today;                                                       // 交货日期
             order["dlytype"] = 1;

@@ -239,7 +239,7 @@ namespace Narnia.EShop2
                     // The clone holds this item's own aliases, so an alias renames a value only
                     // for this item's variants and the shared map stays unchanged.
                     IHashObject pCN = cn.Clone();
-                    if (item.propAlias != null)
+                    if (!string.IsNullOrEmpty(item.propAlias))
                     {
                         // propAlias entries take the form "pid:vid:alias", separated by ';'. An
                         // alias replaces a name only where the category already has a name for
