@@ -2,7 +2,8 @@
 // had, so every request is answered from a JSON file named by the appSetting TaobaoStoreFile (written
 // by a test or by the person trying the program), and what the program sends back is written into it.
 // The file holds "shops" (each with nick, session_key, items, trades, refunds, trade_rates,
-// seller_cats) and the platform-wide "item_cats", "item_props" and "areas".
+// seller_cats), the platform-wide "item_cats", "item_props" and "areas", and the "apps" registered on
+// it (app_key, app_secret, callback_url: where its sign-in page sends the browser back).
 using System;
 using System.Collections.Generic;
 using System.Configuration;

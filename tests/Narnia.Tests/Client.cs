@@ -13,6 +13,7 @@ namespace Narnia.Tests
 	{
 		private readonly string baseUrl;
 		private readonly CookieContainer cookies = new CookieContainer();
+		private string location;
 		public string CompanyName;
 		public string AdminName;
 		public string Password;
@@ -47,6 +48,7 @@ namespace Narnia.Tests
 			using (StreamReader reader = new StreamReader(response.GetResponseStream(), Encoding.UTF8))
 			{
 				status = (int)response.StatusCode;
+				location = response.Headers[HttpResponseHeader.Location];
 				return reader.ReadToEnd();
 			}
 		}
@@ -60,6 +62,14 @@ namespace Narnia.Tests
 			if (status != 200) throw new PageException(status, (string)JObject.Parse(text)["error"]);
 			int start = text.IndexOf("<pre id=\"context\">") + "<pre id=\"context\">".Length;
 			return JObject.Parse(HttpUtility.HtmlDecode(text.Substring(start, text.IndexOf("</pre>", start) - start)));
+		}
+
+		/// <summary>Where a GET of the site's address sends the browser on to (its Location); null when it answers a page.</summary>
+		public string Redirect(string url)
+		{
+			int status;
+			Send("GET", url.StartsWith(baseUrl) ? url.Substring(baseUrl.Length) : url, null, out status);
+			return status / 100 == 3 ? location : null;
 		}
 
 		/// <summary>Calls a [WebMethod] with named arguments; returns its result or throws PageException with the program's message.</summary>

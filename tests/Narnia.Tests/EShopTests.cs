@@ -93,8 +93,8 @@ namespace Narnia.Tests
 			return "EShop/TaoBaoRequest.gspx?authorize=true&top_session=" + session + "&top_parameters=" + Uri.EscapeDataString(Convert.ToBase64String(Encoding.ASCII.GetBytes("visitor_nick=" + nick + "&visitor_id=1")));
 		}
 
-		/// <summary>A company past its opening, whose shop "shopA" is registered and bound to the platform's session.</summary>
-		Client Shop(JObject store, out string eshopId)
+		/// <summary>A company past its opening, whose shop "shopA" is registered and (unless told not to) bound to the platform's session.</summary>
+		Client Shop(JObject store, out string eshopId, bool bind = true)
 		{
 			File.WriteAllText(StoreFile, store.ToString());
 			Client c = host.NewCompany();
@@ -103,7 +103,7 @@ namespace Narnia.Tests
 			shop["fullname"] = "我的淘宝店"; shop["name"] = "淘宝店"; shop["namepy"] = "wdtbd"; shop["comment"] = "";
 			shop["shopaccount"] = "shopA"; shop["appkey"] = "localapp"; shop["appsecret"] = "localsecret";
 			eshopId = (string)c.Call("EShop/EShopInfo.gspx", "Save", new { data = shop })["shopData"]["id"];
-			c.Open(Authorize("sk-A", "shopA"));
+			if (bind) c.Open(Authorize("sk-A", "shopA"));
 			return c;
 		}
 
@@ -168,6 +168,21 @@ namespace Narnia.Tests
 			JObject again = (JObject)c.Open("EShop/EShopInfo.gspx")["datasource"];
 			again["fullname"] = "另一店"; again["name"] = "另一店"; again["shopaccount"] = "shopA";
 			Assert.Equal("网店帐户不能重复！", c.CallError("EShop/EShopInfo.gspx", "Save", new { data = again }));
+		}
+
+		[Fact]
+		public void ShopIsBoundThroughThePlatformsSignInPage()
+		{
+			JObject store = Store();
+			store["apps"] = JArray.FromObject(new[] { new { app_key = "localapp", app_secret = "localsecret", callback_url = host.BaseUrl + "EShop/TaoBaoRequest.gspx" } });
+			string eshopId;
+			Client c = Shop(store, out eshopId, false);
+			string signIn = c.Redirect("EShop/TaoBaoRequest.gspx");
+			Assert.Equal(host.BaseUrl + "container?appkey=localapp&authorize=true", signIn);
+			string callback = c.Redirect(signIn);
+			Assert.StartsWith(host.BaseUrl + "EShop/TaoBaoRequest.gspx?authorize=true&top_appkey=localapp&top_parameters=", callback);
+			Assert.Equal("淘宝授权成功，您可以进行相关的操作了！", (string)c.Open(callback.Substring(host.BaseUrl.Length))["info"]);
+			Assert.Equal("sk-A", (string)c.Open("EShop/DownloadTaobaoOrders.gspx")["eshops"].Single()["taobao_sessionkey"]);
 		}
 
 		[Fact]

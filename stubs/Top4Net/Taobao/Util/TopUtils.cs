@@ -1,5 +1,5 @@
-// Stand-in for the Taobao SDK: TopUtils. The platform's sign-in is not rebuilt: a callback is taken as
-// genuine when its top_session names a session key the local shop store hands out and its
+// Stand-in for the Taobao SDK: TopUtils. A callback of the platform's sign-in page (Top4Net.SignInHandler)
+// is taken as genuine when its top_session names a session key the local shop store hands out and its
 // top_parameters (base64 of GBK text "visitor_nick=...&...") name that session's shop.
 using System;
 using System.Linq;
