@@ -40,7 +40,6 @@ namespace Narnia.Tests
 			File.WriteAllText(Path.Combine(WebDir, "Web.config"), config);
 			// the copy brings the shipped shop store (the platform's area list, no shops); shop tests write stores of their own with the same areas
 
-
 			ProcessStartInfo start = new ProcessStartInfo("mono", Path.Combine(WebDir, "bin", "WebHost.exe") + " " + WebDir + " " + BaseUrl);
 			start.UseShellExecute = false;
 			start.RedirectStandardOutput = true;
@@ -55,7 +54,7 @@ namespace Narnia.Tests
 			new Thread(() => { while (host.StandardOutput.ReadLine() != null) { } }) { IsBackground = true }.Start();
 		}
 
-		/// <summary>A new company registered through Home/Try, its admin logged in.</summary>
+		/// <summary>A new company registered through Home/Try, its admin logged in again through Login, as later logins are.</summary>
 		public Client NewCompany(string prefix = "公司")
 		{
 			int n = Interlocked.Increment(ref companyCounter);
@@ -64,7 +63,9 @@ namespace Narnia.Tests
 			client.AdminName = "admin";
 			client.Password = "pw" + n;
 			client.Register(client.CompanyName, client.AdminName, client.Password);
-			return client;
+			Client later = new Client(BaseUrl) { CompanyName = client.CompanyName, AdminName = client.AdminName, Password = client.Password };
+			later.Call("Login.gspx", "UserLogin", new { user = new { corpname = later.CompanyName, name = later.AdminName, password = later.Password, verificationCode = later.VerificationCode() } });
+			return later;
 		}
 
 		public Client NewClient()
