@@ -1429,3 +1429,6 @@ alter table `bakdly_eshoporder_refund` add column if not exists `tptotal` decima
 
 -- base information: the employee use check reads the employee of a refund line
 alter table `bakdly_eshoporder_refund` add column if not exists `etypeid` bigint unsigned default 0;
+
+-- online shop (eshop): a carrier's keep-price switch is a flag (FreightFeeConfig reads it as a signed byte)
+alter table `freightfee_config` modify column `keepprice` tinyint default 0;

@@ -185,6 +185,18 @@ namespace Narnia.Tests
 		}
 
 		[Fact]
+		public void StockQuantitiesUploadFromTheScreenTimesTheFactor()
+		{
+			string eshopId;
+			Client c = Shop(Store(), out eshopId);
+			const string page = "EShop2/UpdateItemsQty.gspx";
+			JArray rows = (JArray)c.Pager((string)c.Open(page)["dataSource"], 0, 50, new { eshopId = eshopId, sellerCid = "", filterName = "", ktypeId = 0 })["rows"];
+			foreach (JObject row in rows) { row["localqty"] = 3; foreach (JObject sku in row["skus"] ?? new JArray()) sku["localqty"] = 1; }
+			Assert.False((bool)c.Call(page, "UpdateItemsListQty", new { eshopId = eshopId, factor = "2", data = rows }));
+			Assert.Equal(new[] { "2001:4:2,2", "2002:6:" }, ReadStore()["shops"][0]["items"].Select(i => i["num_iid"] + ":" + i["num"] + ":" + string.Join(",", i["skus"].Select(k => (int)k["quantity"]))));
+		}
+
+		[Fact]
 		public void PaidTradesDownloadIntoShopOrders()
 		{
 			string eshopId;

@@ -211,6 +211,19 @@ namespace Narnia.Tests
 		}
 
 		[Fact]
+		public void FreightFeesAreSavedWithTheirAreas()
+		{
+			Client c = host.NewCompany();
+			string page = "EShop/FreightFeeConfig.gspx", carrier = page + "?btypeid=7&fullname=" + Uri.EscapeDataString("顺丰");
+			Assert.False((bool)c.Open(carrier)["dataSource"]["showDetails"]);
+			c.Call(page, "Save", new { data = new { btypeid = "7", baseweight = 500, addweight = 1000, keepprice = 1, feetype = 0, baseweightfeeDefault = 10, addweightfeeDefault = 5,
+				details = new[] { new { areas = "北京", baseweightfee = 8, addweightfee = 4 } } } });
+			JObject saved = c.Open(carrier);
+			Assert.True((bool)saved["keepprice_enable"]);
+			Assert.Equal(new[] { "北京:8" }, saved["dataSource"]["details"].Select(d => (string)d["areas"] + ":" + (decimal)d["baseweightfee"]));
+		}
+
+		[Fact]
 		public void PaidOrdersDownloadWithRefundsAndUnrelatedItemsReported()
 		{
 			JObject refunded = Trade(5003, "buyer3", "WAIT_SELLER_SEND_GOODS", Today.AddDays(-2), Line(50031, true, 1), Line(50032, false, 1));

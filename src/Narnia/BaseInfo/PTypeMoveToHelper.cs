@@ -278,7 +278,7 @@ namespace Narnia.BaseInfo
                 dbHelper.AddParameter("@typeid" + index, typeIds[index]);
             }
             dbHelper.AddParameter("@profileid", AppUtils.GetProfileId());
-            Carpa.Web.Script.IHashObjectList rows = dbHelper.Select(string.Format("select id,fullname,parid from ptype where typeid in ({0}) and profileid=@profileid", strTypeIds));
+            IHashObjectList rows = dbHelper.Select(string.Format("select id,fullname,parid from ptype where typeid in ({0}) and profileid=@profileid", strTypeIds));
             foreach (Carpa.Web.Script.IHashObject row in rows)
             {
                 ids.Add(((IDictionary<string, object>)row)["id"]);

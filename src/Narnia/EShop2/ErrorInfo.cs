@@ -70,7 +70,7 @@ namespace Narnia.EShop2
 
             public override object GetItemList(int first, int count)
             {
-                Carpa.Web.Script.IHashObjectList list = new Carpa.Web.Script.HashObjectList();
+                IHashObjectList list = new Carpa.Web.Script.HashObjectList();
                 // The end is clamped to the data count, so a last page that is not full returns
                 // only the rows left.
                 for (int i = first, e = Math.Min(first + count, data.Count); i < e; ++i )

@@ -130,7 +130,7 @@ namespace Narnia.Selector
 
             dbHelper.AddParameter("@profileid", AppUtils.GetProfileId());
             dbHelper.AddParameter("@filterstr", filterstr);
-            Carpa.Web.Script.IHashObjectList result = dbHelper.Select(selectSql);
+            IHashObjectList result = dbHelper.Select(selectSql);
             if (result.Count == 1)
                 return result[0];
             else

@@ -13,10 +13,6 @@ namespace Carpa.Web.Script
 		T GetValue<T>(string key, T defaultValue);
 	}
 
-	public interface IHashObjectList : IList<IHashObject>
-	{
-	}
-
 	[Serializable]
 	public partial class HashObject : Dictionary<string, object>, IHashObject
 	{

@@ -30,7 +30,7 @@ namespace Carpa.Web.Script
 			return JsonConvert.SerializeObject(value, Settings);
 		}
 
-		/// <summary>A JSON value as plain values: objects become HashObject, arrays object[] (the program casts arrays of records to object[] and their items to HashObject).</summary>
+		/// <summary>A JSON value as plain values: objects become HashObject, arrays object[]; an array of records is a HashObject[], which the program casts to object[], IList and IHashObjectList alike.</summary>
 		public static object ToPlain(JToken token)
 		{
 			if (token == null) return null;
@@ -45,6 +45,7 @@ namespace Carpa.Web.Script
 					JArray array = (JArray)token;
 					List<object> values = new List<object>();
 					foreach (JToken child in array) values.Add(ToPlain(child));
+					if (values.TrueForAll(value => value == null || value is HashObject)) return values.ConvertAll(value => (HashObject)value).ToArray();
 					return values.ToArray();
 				case JTokenType.Null:
 				case JTokenType.Undefined:

@@ -35,10 +35,11 @@ namespace Taobao.Top.Api
 			});
 		}
 
-		/// <summary>The seller's own categories, by the seller's nick.</summary>
+		/// <summary>The seller's own categories, by the seller's nick; a nick that keeps no shop has none.</summary>
 		public PageList<SellerCat> SellercatsListGet(SellercatsListGetRequest request, string session = null)
 		{
-			return ShopStore.Read(store => All<SellerCat>(ShopStore.List(ShopStore.ShopByNick(store, request.Nick), "seller_cats").OfType<JObject>(), null));
+			return ShopStore.Read(store => All<SellerCat>(ShopStore.List(store, "shops").OfType<JObject>().Where(shop => (string)shop["nick"] == request.Nick)
+				.SelectMany(shop => ShopStore.List(shop, "seller_cats").OfType<JObject>()), null));
 		}
 
 		public PageList<Area> AreasGet(AreasGetRequest request, string session = null)
