@@ -218,6 +218,43 @@ namespace Narnia.Tests
 			Assert.Equal(20m, (decimal)c.Pager((string)biller["datasource"])["summary"]["total"]);
 			JObject employees = c.Pager((string)c.Open("Report/EmployeeRecvedCash.gspx")["datasource"], 0, 50, new { begindate = D0, enddate = D1 });
 			Assert.Equal(20m, (decimal)employees["summary"]["total" + cash["id"]]);
+			Assert.Equal(20m, (decimal)c.Pager((string)c.Open("Report/EmployeeBackMoney.gspx?beginDate=" + D0 + "&endDate=" + D1)["datasource"])["summary"]["cashtotal"]);
+			Assert.Equal(20m, (decimal)c.Pager((string)c.Open("Report/EmployeeBackMoneyDetail.gspx?bid=" + BType(c, "Bill/SaleBill.gspx")["id"] + "&eid=0&begindate=" + D0 + "&enddate=" + D1)["datasource"])["summary"]["total"]);
+			Assert.Equal(20m, (decimal)c.Pager((string)c.Open("Report/BTypeBackCashReport.gspx?begindate=" + D0 + "&enddate=" + D1)["datasource"])["summary"]["cashtotal"]);
+			Assert.Equal(20m, (decimal)Rows(c, c.Open("Report/EmployeeSaleStatistics.gspx?beginDate=" + D0 + "&endDate=" + D1)["datasource"]).Single(r => (string)r["fullname"] == "其它")["backtotal"]);
+			Assert.Equal(20m, (decimal)c.Open("Report/EmployeeCashMonth.gspx")["employeelist"].Single(e => (string)e["fullname"] == "admin")["1month"]);
+		}
+
+		[Fact]
+		public void UnpaidSaleLeavesOutTheGatheringSettledAgainstIt()
+		{
+			Client c = BillTests.OpenCompany(host);
+			Post(c, "Bill/StockBill.gspx", new object[] { "P01", 10, 5 });
+			JToken sale = Post(c, "Bill/SaleBill.gspx", new object[] { "P01", 3, 10 }).Last["vchcode"], btypeid = BType(c, "Bill/GatheringBill.gspx")["id"];
+			string gathering = BillTests.MoneyBill(c, "Bill/GatheringBill.gspx", 0, BillTests.Account(c, "Bill/GatheringBill.gspx", "现金", "Money"), 20m);
+			c.Call("Bill/GatheringBill.gspx", "SaveBalance", new { bill = new { vchcode = gathering, btypeid = btypeid, gatheringdlys = new[] { new { billvchcode = sale, total = 20, remain = 0 } } } });
+			// the sale's 30 on credit, less the 20 gathered against it
+			Assert.Equal(10m, (decimal)c.Pager((string)c.Open("Report/DepartmentSale.gspx?begindate=" + D0 + "&enddate=" + D1)["datasource"])["summary"]["salenopaytotal"]);
+			Assert.Equal(10m, (decimal)Rows(c, c.Open("Report/EmployeeSaleStatistics.gspx?beginDate=" + D0 + "&endDate=" + D1)["datasource"]).Single(r => (string)r["fullname"] == "其它")["salenopaytotal"]);
+			Assert.Equal(10m, (decimal)c.Pager((string)c.Open("Report/BTypeSale.gspx?begindate=" + D0 + "&enddate=" + D1)["datasource"])["summary"]["salenopaytotal"]);
+		}
+
+		[Fact]
+		public void BusinessReportCountsTheMoneyBills()
+		{
+			Client c = Trade();
+			const string report = "Assistant/BusinessReprot.gspx";
+			BillTests.MoneyBill(c, "Bill/GatheringBill.gspx", 0, BillTests.Account(c, "Bill/GatheringBill.gspx", "现金", "Money"), 20m);
+			BillTests.MoneyBill(c, "Bill/PaymentBill.gspx", 0, BillTests.Account(c, "Bill/PaymentBill.gspx", "现金", "Money"), 30m, BillTests.Account(c, "Bill/PaymentBill.gspx", "支付宝", "Money"), 20m);
+			BillTests.MoneyBill(c, "Bill/ExpenseBill.gspx", 8, BillTests.Account(c, "Bill/ExpenseBill.gspx", "运费", "Fee"), 8m);
+			BillTests.MoneyBill(c, "Bill/OtherIncome.gspx", 5, BillTests.Account(c, "Bill/OtherIncome.gspx", "运费收入", "OtherIncome"), 5m);
+			Assert.Equal("50", (string)c.Call(report, "DoGetInstockAndSaveInfo", new { type = 1 })["paymoney"]);
+			Assert.Equal("20", (string)c.Call(report, "DoGetInstockAndSaveInfo", new { type = 2 })["backmoney"]);
+			JObject screen = c.Open(report);
+			Assert.Equal(new[] { "8", "5" }, new[] { (string)screen["moneytotal"], (string)screen["othermoney"] });
+			Assert.Equal(20m, (decimal)c.Call(report, "doQueryHot", new { type = 9, outtype = 0 }).Single()["total"]);
+			Assert.Equal(20m, (decimal)c.Call(report, "doQueryHot", new { type = 10, outtype = 0 }).Single()["total"]);
+			Assert.Equal(20.0, (double)c.Call(report, "doQuerySaleAndBackMoney", new { type = 2 })["ChartItems"][0]["Coordinates"][0]["Value"]);
 		}
 
 		[Fact]

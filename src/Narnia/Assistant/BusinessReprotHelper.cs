@@ -32,7 +32,7 @@ namespace Narnia.Assistant
             string sql = @"select 0 buytotal,0 buytotaladd,
                                       -(ifnull(sum(if(dlya.vchtype in (34,6,66,28,143) and (atype.typeId like '0000100003%' or atype.typeId like '0000100004%'),dlya.total,0)),0)) paymoney   ,    0 paymoneyadd,                                   
                                        ifnull(sum(if(dlya.vchtype in (34,6,66,28,143) and atype.typeId like '0000200001%' ,dlya.total,0)),0) paytotal  ,0 paytotaladd  ,dlya.period
-                                       from (select * from dlya where profileid=@profileid and usedtype = 0 and period =(select subvalue from sysdata where profileid=@profileid and subname='period')) dlya 
+                                       from (select * from dlya where profileid=@profileid and (usedtype = 0 or vchtype = 66) and period =(select subvalue from sysdata where profileid=@profileid and subname='period')) dlya 
                                         left join (select * from atype where profileid=@profileid ) atype
                                         on dlya.atypeid=atype.id ";
             // Parameters are added again before every query. The pattern of re-adding before each
@@ -80,7 +80,7 @@ namespace Narnia.Assistant
                                ifnull(sum(if(dlya.vchtype in (11,45,26,142) and atype.typeId like '0000100005%' ,dlya.total,0)),0) backtotal, dlya.period   from (select * from dlya where profileid=@profileid and 
                                  period =(select subvalue from sysdata where profileid=@profileid and subname='period')) dlya 
                             left join (select * from atype where profileid=@profileid) atype
-                            on dlya.atypeid=atype.id and dlya.usedtype = 0 ";
+                            on dlya.atypeid=atype.id and (dlya.usedtype = 0 or dlya.vchtype = 4) ";
             this.dbHelper.AddParameter("@profileid", AppUtils.GetProfileId());
             // The @begin and @end parameters do not appear in this SQL.
             this.dbHelper.AddParameter("@begin", DateTime.Today.AddDays(-DateTime.Today.Day));
@@ -127,7 +127,7 @@ namespace Narnia.Assistant
                                        from dlya 
                                         join atype
                                         on dlya.atypeid=atype.id 
-                                         where dlya.profileid=@profileid and atype.profileid=@profileid and dlya.usedtype = 0 and dlya.period =@period";
+                                         where dlya.profileid=@profileid and atype.profileid=@profileid and (dlya.usedtype = 0 or dlya.vchtype = 66) and dlya.period =@period";
                     db.AddParameter("@profileid", AppUtils.GetProfileId());
                     // The previous period is the current subvalue minus 1, so subvalue must parse
                     // as an integer.
@@ -194,7 +194,7 @@ namespace Narnia.Assistant
                                        from dlya 
                                         join atype
                                         on dlya.atypeid=atype.id 
-                                         where dlya.profileid=@profileid and dlya.usedtype = 0 and atype.profileid=@profileid and dlya.period =@period";
+                                         where dlya.profileid=@profileid and (dlya.usedtype = 0 or dlya.vchtype = 4) and atype.profileid=@profileid and dlya.period =@period";
                     db.AddParameter("@profileid", AppUtils.GetProfileId());
                     db.AddParameter("@period", int.Parse(sysdata["subvalue"].ToString()) - 1);
                     IHashObject result = db.SelectFirstRow(sql);
@@ -412,7 +412,7 @@ namespace Narnia.Assistant
             string sql = @" SELECT IFNULL(SUM(IF(a.atypeid IN({0}),a.total,0)),0) feetotal,
                             IFNULL(SUM(IF(a.atypeid IN ({1}),a.total,0)),0) othertotal
                             FROM dlya a 
-                            WHERE a.profileid=@profileid AND a.atypeid IN ({2}) and a.usedtype = 0 
+                            WHERE a.profileid=@profileid AND a.atypeid IN ({2}) 
                             AND a.date BETWEEN @begin AND  @end";
             // The id lists are spliced into the SQL text rather than bound as parameters. An empty
             // list would leave an empty IN ( ) clause.
@@ -573,7 +573,7 @@ namespace Narnia.Assistant
                                  SUM((CASE WHEN atype.typeId LIKE  '0000100004%' AND VchType IN (11, 45, 4, 89, 26, 142) THEN dlya.Total ELSE 0 END))) AS BackTotal  ,dlya.period
                                 FROM dlya LEFT JOIN atype 
                                 ON dlya.atypeid=atype.id
-                                WHERE dlya.usedtype = 0 and dlya.profileid=@profileid AND atype.profileid=@profileid AND ( atype.typeId = '0000100003' OR atype.typeId LIKE  '0000100004%' )
+                                WHERE (dlya.usedtype = 0 or VchType = 4) and dlya.profileid=@profileid AND atype.profileid=@profileid AND ( atype.typeId = '0000100003' OR atype.typeId LIKE  '0000100004%' )
                                 GROUP BY dlya.period";
 
             dbHelper.AddParameter("@profileid", AppUtils.GetProfileId());
@@ -1821,7 +1821,7 @@ namespace Narnia.Assistant
                                 select sum(if(a.typeid like '0000100003%' and vchtype in(11,45,4,89,26,142),d.total,0)) cashtotal 
                                 ,sum(if(a.typeid like '0000100004%'  and vchtype in(11,45,4,89,26,142),d.total,0)) accounttotal
                                ,d.etypeid 
-                                from (select period,etypeid,total,date,atypeid ,vchtype,profileid from dlya where profileid=@profileid and vchtype in(11,45,4,89,26,142) and usedtype = 0 )  d left join atype a on d.atypeid=a.id  
+                                from (select period,etypeid,total,date,atypeid ,vchtype,profileid from dlya where profileid=@profileid and vchtype in(11,45,4,89,26,142) and (usedtype = 0 or vchtype = 4) )  d left join atype a on d.atypeid=a.id  
                                 and (a.typeid like '0000100003%' or a.typeid like '0000100004%')  where d.profileid=@profileid  
                                 group by etypeid
                                 )e ";
@@ -1835,7 +1835,7 @@ namespace Narnia.Assistant
                                 select sum(if(a.typeid like '0000100003%' and vchtype in(11,45,4,89,26,142),d.total,0)) cashtotal 
                                 ,sum(if(a.typeid like '0000100004%'  and vchtype in(11,45,4,89,26,142),d.total,0)) accounttotal
                                ,d.etypeid 
-                                from (select period, etypeid,total,date,atypeid ,vchtype,profileid from dlya where profileid=@profileid and usedtype = 0 and vchtype in(11,45,4,89,26,142) )  d left join atype a on d.atypeid=a.id  
+                                from (select period, etypeid,total,date,atypeid ,vchtype,profileid from dlya where profileid=@profileid and (usedtype = 0 or vchtype = 4) and vchtype in(11,45,4,89,26,142) )  d left join atype a on d.atypeid=a.id  
                                 and (a.typeid like '0000100003%' or a.typeid like '0000100004%')  where d.profileid=@profileid  
                                 group by etypeid
                                 )e left join employee on e.etypeid=employee.id  order by total desc,employee.usercode  limit 5";
@@ -1880,7 +1880,7 @@ namespace Narnia.Assistant
                                 ,sum(if(a.typeid like '0000100004%'  and vchtype in(11,45,4,89,26,142),d.total,0)) accounttotal
                                ,d.etypeid 
                                 from (select period, etypeid,total,date,atypeid ,vchtype,profileid from dlya 
-                                            where profileid=@profileid and usedtype = 0 and period=(select subvalue from sysdata where profileid=@profileid and subname='period') 
+                                            where profileid=@profileid and (usedtype = 0 or vchtype = 4) and period=(select subvalue from sysdata where profileid=@profileid and subname='period') 
                                        and vchtype in(11,45,4,89,26,142)   )  d left join atype a on d.atypeid=a.id   and (a.typeid like '0000100003%' or a.typeid like '0000100004%') 
                                 where d.profileid=@profileid  
                                 group by etypeid
@@ -1894,7 +1894,7 @@ namespace Narnia.Assistant
                                 ,sum(if(a.typeid like '0000100004%'  and vchtype in(11,45,4,89,26,142),d.total,0)) accounttotal
                                ,d.etypeid 
                                 from (select period,etypeid,total,date,atypeid ,vchtype,profileid from dlya
-                               where profileid=@profileid and usedtype = 0 and period=(select subvalue from sysdata where profileid=@profileid and subname='period') 
+                               where profileid=@profileid and (usedtype = 0 or vchtype = 4) and period=(select subvalue from sysdata where profileid=@profileid and subname='period') 
                                  and vchtype in(11,45,4,89,26,142)   )  d left join atype a on d.atypeid=a.id   and (a.typeid like '0000100003%' or a.typeid like '0000100004%') 
                                 where d.profileid=@profileid  
                                 group by etypeid
@@ -1940,7 +1940,7 @@ namespace Narnia.Assistant
                                 ,sum(if(a.typeid like '0000100004%'  and vchtype in(11,45,4,89,26,142),d.total,0)) accounttotal
                                ,d.etypeid 
                                 from (select period,etypeid,total,date,atypeid ,vchtype,profileid from dlya 
-                                      where profileid=@profileid and usedtype = 0 and vchtype in(11,45,4,89,26,142) and date between @begin and @end  )  d left join atype a on d.atypeid=a.id  
+                                      where profileid=@profileid and (usedtype = 0 or vchtype = 4) and vchtype in(11,45,4,89,26,142) and date between @begin and @end  )  d left join atype a on d.atypeid=a.id  
                                 and (a.typeid like '0000100003%' or a.typeid like '0000100004%')  where d.profileid=@profileid   
                                 group by etypeid
                                 )e ";
@@ -1955,7 +1955,7 @@ namespace Narnia.Assistant
                                 ,sum(if(a.typeid like '0000100004%'  and vchtype in(11,45,4,89,26,142),d.total,0)) accounttotal
                                ,d.etypeid 
                                 from (select period, etypeid,total,date,atypeid ,vchtype,profileid from dlya 
-                                     where profileid=@profileid and usedtype = 0 and vchtype in(11,45,4,89,26,142) and date between @begin and @end)  d 
+                                     where profileid=@profileid and (usedtype = 0 or vchtype = 4) and vchtype in(11,45,4,89,26,142) and date between @begin and @end)  d 
                                     left join atype a on d.atypeid=a.id  
                                 and (a.typeid like '0000100003%' or a.typeid like '0000100004%')  where d.profileid=@profileid  
                                 group by etypeid
@@ -2001,7 +2001,7 @@ namespace Narnia.Assistant
                                 select sum(if(a.typeid like '0000100003%' and vchtype in(11,45,4,89,26,142),d.total,0)) cashtotal 
                                 ,sum(if(a.typeid like '0000100004%'  and vchtype in(11,45,4,89,26,142),d.total,0)) accounttotal
                                ,d.btypeid 
-                                from (select period,btypeid,total,date,atypeid ,vchtype,profileid from dlya where profileid=@profileid and usedtype = 0 and vchtype in(11,45,4,89,26,142)  )  d
+                                from (select period,btypeid,total,date,atypeid ,vchtype,profileid from dlya where profileid=@profileid and (usedtype = 0 or vchtype = 4) and vchtype in(11,45,4,89,26,142)  )  d
                                left join atype a on d.atypeid=a.id    and (a.typeid like '0000100003%' or a.typeid like '0000100004%')
                                 where d.profileid=@profileid  
                                 group by btypeid
@@ -2014,7 +2014,7 @@ namespace Narnia.Assistant
                                 ,sum(if(a.typeid like '0000100004%'  and vchtype in(11,45,4,89,26,142),d.total,0)) accounttotal
                                ,d.btypeid 
                                 from (select period,btypeid,total,date,atypeid ,vchtype,profileid from dlya
-                               where profileid=@profileid and usedtype = 0 and vchtype in(11,45,4,89,26,142)  )  d left join atype a on d.atypeid=a.id  
+                               where profileid=@profileid and (usedtype = 0 or vchtype = 4) and vchtype in(11,45,4,89,26,142)  )  d left join atype a on d.atypeid=a.id  
                                 and (a.typeid like '0000100003%' or a.typeid like '0000100004%') where d.profileid=@profileid  
                                 group by btypeid
                                 )e left join btype on e.btypeid=btype.id  order by total desc limit 5";
@@ -2057,7 +2057,7 @@ namespace Narnia.Assistant
                                 ,sum(if(a.typeid like '0000100004%'  and vchtype in(11,45,4,89,26,142),d.total,0)) accounttotal
                                ,d.btypeid 
                                 from (select period,btypeid,total,date,atypeid ,vchtype,profileid from dlya
-                                 where profileid=@profileid and usedtype = 0 and  period=(select subvalue from sysdata where profileid=@profileid and subname='period') 
+                                 where profileid=@profileid and (usedtype = 0 or vchtype = 4) and  period=(select subvalue from sysdata where profileid=@profileid and subname='period') 
                                and vchtype in(11,45,4,89,26,142)   )  d left join atype a on d.atypeid=a.id   and (a.typeid like '0000100003%' or a.typeid like '0000100004%')
                                 where d.profileid=@profileid  
                                 group by btypeid
@@ -2071,7 +2071,7 @@ namespace Narnia.Assistant
                                 ,sum(if(a.typeid like '0000100004%'  and vchtype in(11,45,4,89,26,142),d.total,0)) accounttotal
                                ,d.btypeid 
                                 from (select period,btypeid,total,date,atypeid ,vchtype,profileid from dlya 
-                               where profileid=@profileid and usedtype = 0 and period=(select subvalue from sysdata where profileid=@profileid and subname='period') 
+                               where profileid=@profileid and (usedtype = 0 or vchtype = 4) and period=(select subvalue from sysdata where profileid=@profileid and subname='period') 
                               and vchtype in(11,45,4,89,26,142)   )  d left join atype a on d.atypeid=a.id   and (a.typeid like '0000100003%' or a.typeid like '0000100004%')
                                 where d.profileid=@profileid  
                                 group by btypeid
@@ -2118,7 +2118,7 @@ namespace Narnia.Assistant
                                 ,sum(if(a.typeid like '0000100004%'  and vchtype in(11,45,4,89,26,142),d.total,0)) accounttotal
                                ,d.btypeid 
                                 from (select period,btypeid,total,date,atypeid ,vchtype,profileid from dlya 
-                                     where profileid=@profileid and usedtype = 0 and vchtype in(11,45,4,89,26,142) and date between @begin and @end  )  d
+                                     where profileid=@profileid and (usedtype = 0 or vchtype = 4) and vchtype in(11,45,4,89,26,142) and date between @begin and @end  )  d
                                left join atype a on d.atypeid=a.id    and (a.typeid like '0000100003%' or a.typeid like '0000100004%')
                                 where d.profileid=@profileid  
                                 group by btypeid
@@ -2134,7 +2134,7 @@ namespace Narnia.Assistant
                                 ,sum(if(a.typeid like '0000100004%'  and vchtype in(11,45,4,89,26,142),d.total,0)) accounttotal
                                ,d.btypeid 
                                 from (select period,btypeid,total,date,atypeid ,vchtype,profileid from dlya
-                               where usedtype = 0 and profileid=@profileid and vchtype in(11,45,4,89,26,142) and date between @begin and @end )  d left join atype a on d.atypeid=a.id  
+                               where (usedtype = 0 or vchtype = 4) and profileid=@profileid and vchtype in(11,45,4,89,26,142) and date between @begin and @end )  d left join atype a on d.atypeid=a.id  
                                 and (a.typeid like '0000100003%' or a.typeid like '0000100004%') where d.profileid=@profileid  
                                 group by btypeid
                                 )e left join btype on e.btypeid=btype.id  order by total desc limit 5";

@@ -113,7 +113,7 @@ namespace Narnia.Report
 				                                 FROM DlyA left join atype on dlya.atypeid=atype.id
                                                                  left join (select id,typeid from btype where profileid=@profileid and deleted=0 and typeid<>'00000' ) b
                                                                    on dlya.btypeid=b.id
-			 	                                WHERE dlya.Date BETWEEN @begindate AND @enddate AND dlya.usedtype = 0
+			 	                                WHERE dlya.Date BETWEEN @begindate AND @enddate AND (dlya.usedtype = 0 or VchType = 4)
                                                                       and  VchType IN (93,11, 45, 4, 89, 26, 142,34, 6, 28, 73, 143, 66,125,115,116,128,129,130,131)
                                                                       and dlya.profileid=@profileid and atype.profileid=@profileid
                                                                       and (atype.typeId = '0000100003' or atype.typeId LIKE  '0000100004%' 

@@ -242,7 +242,7 @@ namespace Narnia.Report
                                          where  profileid=@profileid and type=2 and paymentType <> 2 and vchcode!=gatheringVchcode  )
                         ) n
                         left join dlya on n.vchcode=dlya.vchcode
-                        where dlya.atypeid in ({0}) and dlya.usedtype = 0 and dlya.usedtype = 0 
+                        where dlya.atypeid in ({0}) and dlya.usedtype = 1 and dlya.usedtype = 1 
                         group by n.deptid";
             sql = string.Format(sql, AppUtils.GetATypeIds(dbHelper, "0000100003", "0000100004"));
             dbHelper.AddParameter("@profileid", AppUtils.GetProfileId());
@@ -295,7 +295,7 @@ namespace Narnia.Report
                                          where  profileid=@profileid and type=1 and paymentType <> 2 and vchcode!=gatheringVchcode )
                         ) n
                         left join dlya on n.vchcode=dlya.vchcode
-                        where dlya.atypeid  in ({0}) and dlya.usedtype = 0 
+                        where dlya.atypeid  in ({0}) and dlya.usedtype = 1 
                         group by n.deptid";
 
             sql = string.Format(sql, AppUtils.GetATypeIds(dbHelper, "0000100003", "0000100004"));

@@ -48,7 +48,7 @@ namespace Narnia.Report
 	                                       FROM DlyA 
 	                                       left join  atype on dlya.atypeid=atype.id 
 	                                       left join (select * from employee where profileid=@profileid)e on dlya.etypeid=e.id
-		                                  WHERE dlya.Date BETWEEN @begin AND @end AND dlya.usedtype = 0 and VchType IN (11, 45, 4, 89, 26, 142,34, 6, 28, 73, 143, 66,125,115,116,128,129,130,131) 
+		                                  WHERE dlya.Date BETWEEN @begin AND @end AND (dlya.usedtype = 0 or VchType = 4) and VchType IN (11, 45, 4, 89, 26, 142,34, 6, 28, 73, 143, 66,125,115,116,128,129,130,131) 
 		                                  and dlya.profileid=@profileid and atype.profileid=@profileid and (atype.typeId = '0000100003' or atype.typeId LIKE '0000100004%' 
 		                                or atype.typeId = '0000100005' or atype.typeId = '0000200001' or atype.typeId = '000040000300003' ) 
 	                                ) tmp  GROUP BY left(typeid,5*{0})

@@ -163,7 +163,7 @@ namespace Narnia.Report
                                               ON d.vchcode = dx.vchcode
                                                 AND d.profileid = dx.profileid
                                           WHERE d.profileid = @profileid
-                                              AND d.usedtype=0
+                                              AND (d.usedtype=0 or d.vchtype=4)
                                               AND (d.atypeid = @cashid or d.atypeid in ({0}))
                                               AND d.vchtype IN(11, 45, 4, 89, 26, 142)
                                               AND d.date > '1900-01-01'

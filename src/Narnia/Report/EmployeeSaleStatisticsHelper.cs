@@ -231,7 +231,7 @@ namespace Narnia.Report
 
             //返利
             sql = "select d.etypeid,sum(d.total) total  from dlya d,atype a where d.atypeid = a.id and vchtype in (11, 45, 4, 89, 26, 142)  and (a.typeid like '0000100004%' or a.typeid like '0000100003%') " +//返利，清算政策
-                 " and d.usedtype = 0  and d.date between @begin and @end and d.profileid = @profileid and a.profileid=@profileid group by etypeid";
+                 " and (d.usedtype = 0 or vchtype = 4)  and d.date between @begin and @end and d.profileid = @profileid and a.profileid=@profileid group by etypeid";
             dbHelper.AddParameter("@begin", queryParams.beginDate.ToShortDateString());
             dbHelper.AddParameter("@end", queryParams.endDate.ToShortDateString());
             dbHelper.AddParameter("@profileid", AppUtils.GetProfileId());
@@ -311,7 +311,7 @@ namespace Narnia.Report
                          where  profileid=@profileid and type=2 and vchcode!=gatheringVchcode  )
                 ) n 
                 LEFT JOIN dlya ON n.vchcode=dlya.vchcode
-                 WHERE dlya.atypeid IN ({0}) and dlya.usedtype = 0 GROUP BY dlya.etypeid";
+                 WHERE dlya.atypeid IN ({0}) and dlya.usedtype = 1 GROUP BY dlya.etypeid";
             sql = string.Format(test, AppUtils.GetATypeIds(dbHelper, "0000100003", "0000100004"));
             dbHelper.AddParameter("@profileid", AppUtils.GetProfileId());
             dbHelper.AddParameter("@begin", queryParams.beginDate.ToShortDateString());
@@ -361,7 +361,7 @@ namespace Narnia.Report
                      where  profileid=@profileid and type=1 and vchcode!=gatheringVchcode )                
                 ) n 
                 LEFT JOIN dlya ON n.vchcode=dlya.vchcode
-                 WHERE dlya.atypeid IN ({0}) and dlya.usedtype = 0 GROUP BY n.etypeid
+                 WHERE dlya.atypeid IN ({0}) and dlya.usedtype = 1 GROUP BY n.etypeid
                 ";
             sql = string.Format(test, AppUtils.GetATypeIds(dbHelper, "0000100003", "0000100004"));
             dbHelper.AddParameter("@profileid", AppUtils.GetProfileId());

@@ -274,7 +274,7 @@ namespace Narnia.Report
                         where profileid=@profileid and  (dlyndx.date between @begin and @end) 
                         ) n
                         left join dlya on n.vchcode=dlya.vchcode
-                        where dlya.atypeid in ({0}) and dlya.usedtype = 0 
+                        where dlya.atypeid in ({0}) and dlya.usedtype = 1 
                         group by n.btypeid", AppUtils.GetATypeIds(dbHelper, new string[] { "0000100003", "0000100004" }));
             // The parameters are added again for the second query.
             dbHelper.AddParameter("@profileid", AppUtils.GetProfileId());
@@ -337,7 +337,7 @@ namespace Narnia.Report
                         where dlyndx.profileid=@profileid and  (dlyndx.date between @begin and @end) 
                         ) n
                         left join dlya on n.vchcode=dlya.vchcode
-                        where dlya.atypeid in ({0}) and dlya.usedtype = 0 
+                        where dlya.atypeid in ({0}) and dlya.usedtype = 1 
                         group by n.btypeid", AppUtils.GetATypeIds(dbHelper, new string[] { "0000100003", "0000100004" }));
             dbHelper.AddParameter("@profileid", AppUtils.GetProfileId());
             dbHelper.AddParameter("@begin", begindate);

@@ -19,16 +19,16 @@ namespace Narnia.Report
         public DataTable Query(EmployeeBackMoneyDetailParams queryParams)
         {
             // The accounts are limited to typeid '0000100003' and the '0000100004' subtree, and
-            // only the voucher types 11, 45, 4 and 142 count; usedtype = 0 filters the DlyA rows
-            // further. DlyNdx takes the same date and type filters so its join on vchcode stays
-            // narrow.
+            // only the voucher types 11, 45, 4 and 142 count: the sale bills' own rows (usedtype 0)
+            // and the gathering's account lines (usedtype 1). DlyNdx takes the same date and type
+            // filters so its join on vchcode stays narrow.
             string sql = "Select da.vchcode, da.vchtype, da.atypeid, " +
                          "cast(da.date as char) date,da.total,dn.number,dn.summary, b.fullname bfullname, a.fullname as Afullname, " +
                          "v.fullname as vchtypename,dn.redold " + 
                          "From " +
                          "    (Select d.vchcode,d.vchtype,d.date,d.atypeid,d.btypeid,d.total From DlyA d,atype z " +
 
-                         " Where d.atypeid = z.id and d.date between @begin and @end and d.usedtype = 0 and (z.typeid = '0000100003' or z.typeid like '0000100004%') "+
+                         " Where d.atypeid = z.id and d.date between @begin and @end and (d.usedtype = 0 or d.vchtype = 4) and (z.typeid = '0000100003' or z.typeid like '0000100004%') "+
 
                          " and vchtype in (11,45,4,142) and etypeid = @etypeid and btypeId = @btypeid " +
                          " and z.profileid=@profileid and d.profileid=@profileid) da, " +
