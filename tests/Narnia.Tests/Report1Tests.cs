@@ -230,9 +230,12 @@ namespace Narnia.Tests
 		{
 			Client c = BillTests.OpenCompany(host);
 			Post(c, "Bill/StockBill.gspx", new object[] { "P01", 10, 5 });
-			JToken sale = Post(c, "Bill/SaleBill.gspx", new object[] { "P01", 3, 10 }).Last["vchcode"], btypeid = BType(c, "Bill/GatheringBill.gspx")["id"];
+			Post(c, "Bill/SaleBill.gspx", new object[] { "P01", 3, 10 });
+			JToken btypeid = BType(c, "Bill/GatheringBill.gspx")["id"];
 			string gathering = BillTests.MoneyBill(c, "Bill/GatheringBill.gspx", 0, BillTests.Account(c, "Bill/GatheringBill.gspx", "现金", "Money"), 20m);
-			c.Call("Bill/GatheringBill.gspx", "SaveBalance", new { bill = new { vchcode = gathering, btypeid = btypeid, gatheringdlys = new[] { new { billvchcode = sale, total = 20, remain = 0 } } } });
+			JObject sale = (JObject)c.Call("Bill/GatheringBill.gspx", "LoadUngatheringBills", new { btypeid = btypeid }).Single();
+			sale["total"] = 20;
+			c.Call("Bill/GatheringBill.gspx", "SaveBalance", new { bill = new { vchcode = gathering, btypeid = btypeid, gatheringdlys = new[] { sale } } });
 			// the sale's 30 on credit, less the 20 gathered against it
 			Assert.Equal(10m, (decimal)c.Pager((string)c.Open("Report/DepartmentSale.gspx?begindate=" + D0 + "&enddate=" + D1)["datasource"])["summary"]["salenopaytotal"]);
 			Assert.Equal(10m, (decimal)Rows(c, c.Open("Report/EmployeeSaleStatistics.gspx?beginDate=" + D0 + "&endDate=" + D1)["datasource"]).Single(r => (string)r["fullname"] == "其它")["salenopaytotal"]);

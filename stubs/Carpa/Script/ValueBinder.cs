@@ -128,13 +128,14 @@ namespace Carpa.Web.Script
 			}
 		}
 
-		/// <summary>A 64-bit integer (an id) shows as text: a browser reads JSON numbers as doubles, which lose its last digits, and the code reads ids back as text.</summary>
+		/// <summary>A 64-bit integer (an id) shows as text: a browser reads JSON numbers as doubles, which lose its last digits, and the code reads ids back as text.
+		/// So does an id that SQL hands over as a decimal (a union with a literal 0); other decimals stay numbers.</summary>
 		private class Int64Converter : JsonConverter
 		{
 			public override bool CanConvert(Type objectType)
 			{
 				Type type = Nullable.GetUnderlyingType(objectType) ?? objectType;
-				return type == typeof(long) || type == typeof(ulong);
+				return type == typeof(long) || type == typeof(ulong) || type == typeof(decimal);
 			}
 
 			public override bool CanRead
@@ -144,7 +145,8 @@ namespace Carpa.Web.Script
 
 			public override void WriteJson(JsonWriter writer, object value, JsonSerializer serializer)
 			{
-				writer.WriteValue(Convert.ToString(value, System.Globalization.CultureInfo.InvariantCulture));
+				if (value is decimal && (Math.Abs((decimal)value) < 9007199254740992m || decimal.Truncate((decimal)value) != (decimal)value)) writer.WriteValue((decimal)value);
+				else writer.WriteValue(Convert.ToString(value is decimal ? decimal.Truncate((decimal)value) : value, System.Globalization.CultureInfo.InvariantCulture));
 			}
 
 			public override object ReadJson(JsonReader reader, Type objectType, object existingValue, JsonSerializer serializer)
