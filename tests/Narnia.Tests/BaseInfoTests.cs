@@ -328,6 +328,8 @@ namespace Narnia.Tests
 		public void ProductsAndCustomersAreImportedFromExcel()
 		{
 			Client c = host.NewCompany();
+			byte[] template = c.Download("BaseInfo/ImportBaseInfo.gspx?download=1");
+			Assert.Empty((JArray)c.Upload("BaseInfo/ImportBaseInfo.gspx", "SaveFile", "template.xls", template, new { fileInfo = new { loadfile = "loadfile", pchecked = true, bchecked = true } })["result"]);
 			string[] levels = { "一级类别", "二级类别", "三级类别", "四级类别" };
 			byte[] products = Workbook("商品", levels.Concat(new[] { "商品编号", "商品全名", "单位", "简名", "规格", "型号", "产地", "预设售价", "备注" }).ToArray(),
 				new[] { "水果", "", "", "", "G1", "香蕉", "斤", "蕉", "", "", "", "3.5", "" },

@@ -33,9 +33,10 @@ namespace Aspose.Excel
 			get { return new Worksheets(this); }
 		}
 
-		/// <summary>Reads a workbook (.xls or .xlsx) from the stream.</summary>
+		/// <summary>Reads a workbook (.xls or .xlsx) from the stream, from its start (an upload is opened once for each of its sheets).</summary>
 		public void Open(Stream stream)
 		{
+			if (stream.CanSeek) stream.Position = 0;
 			workbook = WorkbookFactory.Create(stream);
 		}
 	}
