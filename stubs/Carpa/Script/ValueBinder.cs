@@ -145,8 +145,17 @@ namespace Carpa.Web.Script
 
 			public override void WriteJson(JsonWriter writer, object value, JsonSerializer serializer)
 			{
-				if (value is decimal && (Math.Abs((decimal)value) < 9007199254740992m || decimal.Truncate((decimal)value) != (decimal)value)) writer.WriteValue((decimal)value);
-				else writer.WriteValue(Convert.ToString(value is decimal ? decimal.Truncate((decimal)value) : value, System.Globalization.CultureInfo.InvariantCulture));
+				if (value is decimal)
+				{
+					decimal number = (decimal)value, whole = decimal.Truncate(number);
+					if (Math.Abs(number) < 9007199254740992m || whole != number)
+					{
+						writer.WriteValue(number);
+						return;
+					}
+					value = whole;
+				}
+				writer.WriteValue(Convert.ToString(value, System.Globalization.CultureInfo.InvariantCulture));
 			}
 
 			public override object ReadJson(JsonReader reader, Type objectType, object existingValue, JsonSerializer serializer)
