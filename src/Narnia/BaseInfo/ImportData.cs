@@ -308,8 +308,8 @@ namespace Narnia.BaseInfo
                 InsertBtype(root.XTypes);
             }
 
-            // Only direct children of the root are counted. Root leaves are not included.
-            UpdateRootSonNum(root.Children.Count);
+            // The root's categories and leaves share one numbering, so both are counted.
+            UpdateRootSonNum(root.Children.Count + root.XTypes.Count);
         }
 
         /// <summary>
