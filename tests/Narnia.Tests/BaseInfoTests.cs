@@ -350,6 +350,10 @@ namespace Narnia.Tests
 			Assert.Equal("李四", (string)Row(top, "丙商行")["person"]);
 			// the imported codes follow the system class kept under the root
 			Assert.Equal(new[] { "00001", "00002", "00003" }, new[] { "淘宝客户", "丙商行", "批发" }.Select(n => (string)Row(top, n)["typeid"]).ToArray());
+			// a customer added at the root afterwards takes the next code
+			c.Open("BaseInfo/BTypeInfo.gspx?Mode=Add&parTypeId=00000&ParId=0");
+			c.Call("BaseInfo/BTypeInfo.gspx", "SaveBTypeInfo", new { hashValue = BType("戊商行", "C3"), selectedTypeId = "" });
+			Assert.Equal("00004", (string)Row(Rows(c, c.Open("BaseInfo/BTypeList.gspx")), "戊商行")["typeid"]);
 		}
 	}
 }
