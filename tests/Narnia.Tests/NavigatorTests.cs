@@ -77,6 +77,8 @@ namespace Narnia.Tests
 		public void InStockPanelTakesThePaymentsFromTheMonthsPayable()
 		{
 			Client c = BuySellAndPay();
+			// a gathering from the same customer pays nothing
+			BillTests.MoneyBill(c, "Bill/GatheringBill.gspx", 0, BillTests.Account(c, "Bill/GatheringBill.gspx", "现金", "Money"), 20m);
 			JObject row = (JObject)((JArray)c.Call("adminNavigator/leftInStockPanel.gspx", "doChangePayBtype", new { key = "0" })).Single();
 			Assert.Equal(12m, (decimal)row["aptotal"]);
 			Assert.Equal(100m, (decimal)row["proportion"]);

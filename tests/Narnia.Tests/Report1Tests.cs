@@ -204,6 +204,7 @@ namespace Narnia.Tests
 			JObject other = (JObject)Rows(c, c.Open("Report/EmployeeSaleStatistics.gspx?beginDate=" + D0 + "&endDate=" + D1)["datasource"]).Single(r => (string)r["fullname"] == "其它");
 			Assert.Equal(8m, (decimal)other["fee"]);
 			Assert.Equal(20m, (decimal)other["otherincome"]);
+			Assert.Equal(30m, (decimal)other["salenopaytotal"]);
 			// the sale's profit of 12, plus the income of 20, less the fee of 8
 			Assert.Equal(24m, (decimal)c.Pager((string)c.Open("Report/DepartmentSale.gspx?begindate=" + D0 + "&enddate=" + D1)["datasource"])["summary"]["earntotal"]);
 		}

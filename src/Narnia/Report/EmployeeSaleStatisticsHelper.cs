@@ -199,8 +199,8 @@ namespace Narnia.Report
             // together, which limits the scan to those accounts.
             sql = @"SELECT a.etypeid,sum(if(a.atypeid in ({0}),a.total,0)) income,
                     sum(if(a.atypeid in ({1}),a.total,0)) fee,
-                    sum(if(a.atypeid in ({2}),a.total,0)) discount,
-                    sum(if(a.atypeid in ({3}),a.total,0)) bFreight
+                    sum(if(a.atypeid in ({2}) and a.usedtype = 0,a.total,0)) discount,
+                    sum(if(a.atypeid in ({3}) and a.usedtype = 0,a.total,0)) bFreight
                     FROM dlya a WHERE a.profileid=@profileid and a.date BETWEEN @begin AND @end AND a.atypeid IN ({4}) group by a.etypeid";
             // Only the last list has its trailing comma trimmed before joining, so {4} reads
             // "a,b,c,d" with a single comma between groups. If list1 or list2 is empty, their

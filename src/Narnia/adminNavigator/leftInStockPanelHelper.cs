@@ -304,8 +304,8 @@ namespace Narnia.adminNavigator {
 
         public IHashObjectList QueryPayBtypeMonth() {
             // This is the total amount owed in the current period: each supplier's purchases
-            // (vchtype 28 counted as negative) minus its payments on the listed account types,
-            // whose rows are stored negative.
+            // (vchtype 28 counted as negative) minus its payments on the listed account types
+            // by the buy and payment bills, whose rows are stored negative.
             // Example: purchases of 500 and payments of 200 leave 300. The order and limit apply
             // to the single summed row, so they do not cut the total.
             string sql = @" select ifnull(sum(k.aptotal),0) aptotal from ( select a.btypeid ,(total-ifnull(apytotal,0)) aptotal from (
@@ -314,7 +314,7 @@ namespace Narnia.adminNavigator {
                                         group by btypeid
                                         ) a left join 
                                         (
-                                        select -sum(dlya.total) apytotal,dlya.btypeid from dlya left join atype 
+                                        select -sum(if(dlya.vchtype in (34,6,66,28),dlya.total,0)) apytotal,dlya.btypeid from dlya left join atype 
                                         on dlya.atypeid=atype.id 
                                         where dlya.profileid=@profileid and atype.profileid=@profileid 
                                         and dlya.period=(select subvalue from sysdata where profileid=@profileid and subname='period')
@@ -331,7 +331,7 @@ namespace Narnia.adminNavigator {
                                         group by btypeid
                                         ) a left join 
                                         (
-                                        select -sum(dlya.total) apytotal,dlya.btypeid from dlya left join atype 
+                                        select -sum(if(dlya.vchtype in (34,6,66,28),dlya.total,0)) apytotal,dlya.btypeid from dlya left join atype 
                                         on dlya.atypeid=atype.id 
                                         where dlya.profileid=@profileid and atype.profileid=@profileid 
                                         and dlya.period=(select subvalue from sysdata where profileid=@profileid and subname='period')
