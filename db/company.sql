@@ -1425,7 +1425,9 @@ alter table `bakdly_eshoporder_refund` add column if not exists `tptotal` decima
   add column if not exists `dptotal` decimal(18,4) default 0, add column if not exists `tpprice` decimal(18,4) default 0,
   add column if not exists `dpprice` decimal(18,4) default 0, add column if not exists `taxtotal` decimal(18,4) default 0,
   add column if not exists `discount` decimal(18,4) default 0, add column if not exists `assqty` decimal(18,4) default 0,
-  add column if not exists `unitrate` decimal(18,4) default 0;
+  add column if not exists `unitrate` decimal(18,4) default 0, add column if not exists `tax` decimal(18,4) default 0,
+  add column if not exists `assdpprice` decimal(18,4) default 0, add column if not exists `asstpprice` decimal(18,4) default 0,
+  add column if not exists `assprice` decimal(18,4) default 0;
 
 -- base information: the employee use check reads the employee of a refund line
 alter table `bakdly_eshoporder_refund` add column if not exists `etypeid` bigint unsigned default 0;

@@ -315,6 +315,10 @@ namespace Narnia.Tests
 			Assert.Equal("ok", (string)c.Call("EShop2/EShopOrderPost.gspx", "ESopOrderPost", new { data = new { bills = toPost } }).Single()["type"]);
 			JToken posted = c.Pager((string)c.Open("EShop2/ShowEShopOrderPost.gspx")["pagersource"])["rows"].Single()["details"];
 			Assert.Equal(new[] { -20m, 40m }, posted.Select(d => (decimal)d["total"]).OrderBy(t => t));
+			string day = Today.ToString("yyyy-MM-dd"), shopBType = (string)c.Open("EShop/EShopInfo.gspx")["datasource"]["shopbtypeid"];
+			JToken bills = c.Pager((string)c.Open("Report/CurrentAccount.gspx?id=" + shopBType + "&begindate=" + day + "&enddate=" + day + "&selectedclass=false")["datasource"])["rows"];
+			JToken backLine = c.Open("Bill/SaleBackBill.gspx?Vchcode=" + bills.First(b => (int)b["vchtype"] == 45)["vchcode"])["bill"]["details"].Single();
+			Assert.Equal("1:20:20:0", (decimal)backLine["qty"] + ":" + (decimal)backLine["assprice"] + ":" + (decimal)backLine["total"] + ":" + (decimal)backLine["tax"]);
 		}
 
 		[Fact]
