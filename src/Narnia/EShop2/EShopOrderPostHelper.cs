@@ -420,6 +420,7 @@ namespace Narnia.EShop2 {
                     item["assprice"] = AppUtils.Round(item.GetValue<decimal>("total") / item.GetValue<decimal>("assqty"));
                     item["price"] = AppUtils.Round(item.GetValue<decimal>("total") / item.GetValue<decimal>("qty"));
                     item["tptotal"] = item.GetValue<decimal>("tptotal") + data.GetValue<decimal>("tptotal");
+                    item["dptotal"] = item.GetValue<decimal>("dptotal") + data.GetValue<decimal>("dptotal");
 
                     item["assdpprice"] = item["assprice"];
                     item["asstpprice"] = item["assprice"];
