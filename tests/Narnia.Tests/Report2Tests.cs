@@ -172,12 +172,9 @@ namespace Narnia.Tests
 		public void ProductReportsOpenWithTheirConditionsDefaults()
 		{
 			Client c = Trade();
-			// the condition leaves the level to the user
 			JObject sale = (JObject)c.Open("Report/ProductsInAndSaleCondition.gspx?mode=psale")["params"];
-			sale["leveal"] = 1;
 			Assert.Equal(30m, (decimal)Grid(c, "Report/ProductsSale.gspx", sale)["summary"]["total"]);
 			JObject buy = (JObject)c.Open("Report/ProductsInAndSaleCondition.gspx?mode=pbuy")["params"];
-			buy["leveal"] = 1;
 			Assert.Equal(62m, (decimal)Grid(c, "Report/ProductsIn.gspx", buy)["summary"]["total"]);
 			JObject month = (JObject)c.Open("Report/ProductsMonthCondition.gspx?mode=psale")["params"];
 			Assert.Equal(30m, (decimal)Grid(c, "Report/ProductsSaleMonth.gspx", month)["summary"]["sumtotal"]);

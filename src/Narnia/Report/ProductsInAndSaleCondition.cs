@@ -92,6 +92,7 @@ namespace Narnia.Report
                     value.Add("eTypeid", null);
                     value.Add("kTypeid", null);
                     value.Add("bTypeid", null);
+                    value.Add("leveal", 1);
                     value.Add("saveDate", base.Context["checked"]);
                     base.Context["params"] = value;
                 
