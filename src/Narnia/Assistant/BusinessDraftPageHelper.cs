@@ -39,8 +39,8 @@ namespace Narnia.Assistant
 
             if (!UserLimitPower.GetLoginUserPower(LimitName.LookOthersBillDraft, LimitAction.ViewOrExecute))
             {
-                sql += " and (n.etypeid=@etypeid or n.inputno=@etypeid) ";
-                dbHelper.AddParameter("@etypeid", AppUtils.GetLoginUserId());
+                sql += " and (n.etypeid=@loginuserid or n.inputno=@loginuserid) ";
+                dbHelper.AddParameter("@loginuserid", AppUtils.GetLoginUserId());
             }
 
 
