@@ -489,9 +489,9 @@ namespace Narnia.Assistant
             dbHelper.AddParameter("@profileid", AppUtils.GetProfileId());
             DataTable data = dbHelper.ExecuteSQL(sql);
 
-            // Coordinates are added only when fewer than 12 rows come back. Missing months are
+            // Coordinates are added only when at most 12 rows come back. Missing months are
             // padded with 0, and labels run from 0月 to 11月 by row position, not by period value.
-            if (data.Rows.Count < 12)
+            if (data.Rows.Count <= 12)
             {
                 for (int i = 0; i < 12; i++)
                 {
@@ -658,7 +658,7 @@ namespace Narnia.Assistant
             ChartItem item = ds.AddItem();
             // This follows the same padding rule as GetChartDataSourceBySale but plots gainTotal,
             // which is XSTotal minus CBTotal per period.
-            if (data.Rows.Count < 12)
+            if (data.Rows.Count <= 12)
             {
                 for (int i = 0; i < 12; i++)
                 {
@@ -1625,9 +1625,9 @@ namespace Narnia.Assistant
         /// </summary>
         public HotDataSource QueryPtypeSaleBuyMonth()
         {
-            // Both branches are limited to the current period. k.* brings vchcode along, from an
+            // Both branches are limited to the current period. k.vchcode comes along, from an
             // arbitrary row of each group.
-            string sql = @"select k.*,fullname,0.0 rate from (
+            string sql = @"select sum(k.total) total,k.ptypeid,k.vchcode,fullname,0.0 rate from (
                                     select abs(sum(costtotal)) total ,ptypeid,vchcode
                                       from dlysale 
                                       where dlysale.profileid=@profileid 
