@@ -767,10 +767,10 @@ namespace Narnia.Assistant.Promotion
             if (promomode == 2 && GetEveryWeekSomeDay(bill).Count == 0)
                 throw new Exception("该促销单在设定的促销规则下，无具体可促销的时间存在，请修改促销日期或促销时间！");
 
-            if (promomode == 3 && GetEveryMonthSomeDay(bill).Count == 0)
+            if (promomode == 3 && (bool)bill["monthMode"] && GetEveryMonthSomeDay(bill).Count == 0)
                 throw new Exception("该促销单在设定的促销规则下，无具体可促销的时间存在，请修改促销日期或促销时间！");
 
-            if (promomode == 4 && GetEveryMonthSomeWeek(bill).Count == 0)
+            if ((promomode == 4 || (promomode == 3 && !(bool)bill["monthMode"])) && GetEveryMonthSomeWeek(bill).Count == 0)
                 throw new Exception("该促销单在设定的促销规则下，无具体可促销的时间存在，请修改促销日期或促销时间！");
         }
 
@@ -1020,9 +1020,9 @@ namespace Narnia.Assistant.Promotion
                     tempdate = firstdate.AddDays((7 * temSome) + someweek - day);
                 }
 
-                // A high N can run past the month end into the next month. Such a date is still
-                // kept if it falls within the range.
-                if (tempdate <= EndDate && tempdate >= BeginDate)
+                // A high N can run past the month end into the next month. Such a date is not
+                // kept, even if it falls within the range.
+                if (tempdate <= EndDate && tempdate >= BeginDate && tempdate.Month == firstdate.Month)
                     ret.Add(tempdate);
 
                 // Always moves forward from the first of the month, so each pass starts from day
