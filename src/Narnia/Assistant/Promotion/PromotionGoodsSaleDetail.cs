@@ -23,7 +23,7 @@ namespace Narnia.Assistant.Promotion
             paramsHash.Add("bfullname", Convert.ToString(pageParams["bfullname"]));
             paramsHash.Add("kfullname", Convert.ToString(pageParams["kfullname"]));
             Context["params"] = paramsHash;
-            Context["datasource"] = new PromotionGoodsSaleDetailPagerSource(AppUtils.ConnectionString, pageParams["bTypeid"], pageParams["kTypeid"], pageParams["pTypeid"].ToString(),
+            Context["datasource"] = new PromotionGoodsSaleDetailPagerSource(AppUtils.ConnectionString, pageParams["bTypeid"], pageParams["kTypeid"], pageParams["pTypeid"],
                                                                              Convert.ToDateTime(pageParams["promoStartDate"]), Convert.ToDateTime(pageParams["promoEndDate"]),Convert.ToUInt16(pageParams["filter"]));
         }
     }
