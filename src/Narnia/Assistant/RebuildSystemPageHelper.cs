@@ -26,7 +26,7 @@ namespace Narnia.Assistant
             "dlyndx", "bakdly", "goodswar", "areatype","department",
             "vipcardtypes","vipcardautodiscounts","t_vipglyph","vipcards","promodly",
             "promondx","promoplan","inicommission", "price", "groupmain",
-            "groupdetail",  "unitprice",  "vchlastunit",  "dlyndxorder",  "bakdlyorder",
+            "groupdetail",  "unitprice",  "vchlastunit",  "dlyndxorder",  "bakdlyorder", "bakdly_detail",
             "bakgathering","ptype_prop","ptype_prop_taobaoprop","ptype_propvalue","ptype_taobaovalue","ptype_ptypepropvalues",
             "ptype_relation","inigoodsstocks_detail","bakdlyorder_detail","inicommission_detail","eshop",
             "ptype_suite","ptype_suitedetail", "ptype_taobaoclass","freightfee_config","freightfee_configdetail",
@@ -170,7 +170,7 @@ namespace Narnia.Assistant
                        delete from ptype_suite where profileid=@profileid;
                        delete from ptype_suitedetail where profileid=@profileid;
                        delete from ptype_taobaoclass where profileid=@profileid;
-                      delete from ptype_propvalue where profileid=@profileid;
+                      delete from ptype_propvalue where profileid=@profileid and ptypeid<>0;
                       delete from ptype_taobaovalue where profileid=@profileid;
                       delete from ptype_prop_taobaoprop where profileid=@profileid;
                       delete from ptype_sku where profileid=@profileid;";
