@@ -43,7 +43,7 @@ namespace Narnia.Assistant.VIPCard
                     string path = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, @"data\" + strFileName.ToString() + ".jpeg"));
                     if (path.StartsWith(dataDir, StringComparison.OrdinalIgnoreCase))
                     {
-                        using (FileStream fs = new FileStream(path, FileMode.Open))
+                        using (FileStream fs = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.Read))
                         {
                             int len = (int)fs.Length;
                             buffer = new byte[len];
