@@ -56,8 +56,8 @@ namespace Narnia.Assistant.VIPCard {
 
         internal DataTable DoQuery(UseIntegralDetailParams queryparam) {
             string sql = @"SELECT  a.DealIntegral, a.DealDate, e.FullName, a.DealWhat 
-                               FROM T_DealIntegral a LEFT JOIN Employee e ON a.InputNO = e.id
-                               WHERE a.CardID = @CardID and a.profileid=@profileid and e.profileid=@profileid";
+                               FROM T_DealIntegral a LEFT JOIN Employee e ON a.InputNO = e.id and e.profileid=@profileid
+                               WHERE a.CardID = @CardID and a.profileid=@profileid";
             dbHelper.AddParameter("@profileid", AppUtils.GetProfileId());
             dbHelper.AddParameter("@cardid", queryparam.cardid);
             return dbHelper.ExecuteSQL(sql + queryparam.orderStr);
