@@ -23,9 +23,12 @@ namespace Narnia.Assistant.VIPCard
         {
             using (DbHelper dbHelper = AppUtils.CreateDbHelper())
             {
+                UserLimitPower.CheckLoginUserPower(LimitName.VIPCardAutoDiscount, LimitAction.ModifyOrDelete);
                 AppUtils.CheckProfileCanModify(dbHelper);
 
-                dbHelper.Delete("vipcardautodiscounts", "autoid", id);
+                dbHelper.AddParameter("@autoid", id);
+                dbHelper.AddParameter("@profileid", AppUtils.GetProfileId());
+                dbHelper.ExecuteNonQuerySQL("delete from vipcardautodiscounts where autoid=@autoid and profileid=@profileid");
             }
         }
         [WebMethod]
