@@ -246,7 +246,7 @@ namespace Narnia.Assistant.VIPCard
 
         private void ClearPeriodTotal(IHashObject data)
         {
-            string sql = "update vipcards set periodtotal=0 where profileid=@profileid and cardid=@cardid";
+            string sql = "update vipcards set periodtotal=0,usedcount=0 where profileid=@profileid and cardid=@cardid";
             dbHelper.AddParameter("@profileid", AppUtils.GetProfileId());
             dbHelper.AddParameter("@cardid", data["cardid"]);
             dbHelper.ExecuteNonQuerySQL(sql);
@@ -280,7 +280,7 @@ namespace Narnia.Assistant.VIPCard
             {
                 int month1 = Convert.ToDateTime(data["lastdate"]).Month;
                 int month2 = Convert.ToDateTime(data["date"]).Month;
-                if (month1 == month2)
+                if (month1 == month2 && Convert.ToDateTime(data["lastdate"]).Year == Convert.ToDateTime(data["date"]).Year)
                 {
                     PeriodCheck(data);
                 }
@@ -294,7 +294,7 @@ namespace Narnia.Assistant.VIPCard
             {
                 int month1 = Convert.ToDateTime(data["lastdate"]).Month;     
                 int month2 = Convert.ToDateTime(data["date"]).Month;        
-                if ((month1  - 1)/ 3 == (month2 -1)/ 3)
+                if ((month1  - 1)/ 3 == (month2 -1)/ 3 && Convert.ToDateTime(data["lastdate"]).Year == Convert.ToDateTime(data["date"]).Year)
                 {
                     PeriodCheck(data);
                 }
