@@ -90,6 +90,10 @@ namespace Narnia.Assistant.VIPCard
                         throw new Exception("您没有修改的权限！");
 
                     data["profileid"] = AppUtils.GetProfileId();
+                    dbHelper.AddParameter("@cardtypeid", data["cardtypeid"]);
+                    dbHelper.AddParameter("@profileid", data["profileid"]);
+                    if (dbHelper.SelectFirstRow("select cardtypeid from vipcardtypes where cardtypeid=@cardtypeid and profileid=@profileid") == null)
+                        throw new Exception("该会员卡类型不存在！");
                     dbHelper.Update("vipcardtypes", "cardtypeid", data);
                 }
                 
