@@ -887,9 +887,9 @@ namespace Narnia.Assistant
                 o["ktypeid"] = stockChange[o.GetValue<ulong>("ktypeid")];
                 o["inputno"] = etypeChange[o.GetValue<ulong>("inputno")];
                 o["profileid"] = newProfileId;
-                // This insert goes through dbHelper, the current set's connection, and not through
-                // newProfileDbHelper as the other exports do.
-                dbHelper.Insert("dlyndxorder", o);
+                // This insert goes through newProfileDbHelper, the new set's connection, as the
+                // other exports do.
+                newProfileDbHelper.Insert("dlyndxorder", o);
             }
 
             foreach (HashObject o in dly)
@@ -903,7 +903,7 @@ namespace Narnia.Assistant
                 o["ktypeid"] = stockChange[o.GetValue<ulong>("ktypeid")];
                 o["ptypeid"] = ptypeChange[o.GetValue<ulong>("ptypeid")];
                 o["profileid"] = newProfileId;
-                dbHelper.Insert("bakdlyorder", o);
+                newProfileDbHelper.Insert("bakdlyorder", o);
             }
 
             foreach (HashObject o in dlyDetail)
@@ -917,7 +917,7 @@ namespace Narnia.Assistant
                 UpdateDataRef(o, "prop1", ptype_propvalueChange);
                 UpdateDataRef(o, "prop2", ptype_propvalueChange);
                 UpdateDataRef(o, "prop3", ptype_propvalueChange);
-                dbHelper.Insert("bakdlyorder_detail", o);
+                newProfileDbHelper.Insert("bakdlyorder_detail", o);
             }
         }
         
