@@ -20,32 +20,36 @@ namespace Narnia.BaseInfo
             base.Initialize();
             // A missing ParId converts to 0.
             initParId = Convert.ToUInt64(Request.Params["ParId"]);
-            initParTypeId = Request.Params["ParTypeId"];
-            // Each known parent id is checked against its own rights. Any other value skips every
-            // rights check and leaves the permission flags unset.
-            if (initParTypeId == "0000100004")
+            initParTypeId = Request.Params["ParTypeId"] ?? "";
+            // Each known parent id, or a type id under it, is checked against its own rights. Any
+            // other value is refused.
+            if (initParTypeId.StartsWith("0000100004"))
             {
                 UserLimitPower.CheckLoginUserPower(LimitName.BankAccountBaseInfo, LimitAction.ViewOrExecute);
                 Context["canModifyOrDelete"] = UserLimitPower.GetLoginUserPower(LimitName.BankAccountBaseInfo, LimitAction.ModifyOrDelete);
                 Context["canPrint"] = UserLimitPower.GetLoginUserPower(LimitName.BankAccountBaseInfo, LimitAction.Print);
             }
-            if (initParTypeId == "0000400003")
+            else if (initParTypeId.StartsWith("0000400003"))
             {
                 UserLimitPower.CheckLoginUserPower(LimitName.FeeBaseInfo, LimitAction.ViewOrExecute);
                 Context["canModifyOrDelete"] = UserLimitPower.GetLoginUserPower(LimitName.FeeBaseInfo, LimitAction.ModifyOrDelete);
                 Context["canPrint"] = UserLimitPower.GetLoginUserPower(LimitName.FeeBaseInfo, LimitAction.Print);
             }
-            if (initParTypeId == "0000300003")
+            else if (initParTypeId.StartsWith("0000300003"))
             {
                 UserLimitPower.CheckLoginUserPower(LimitName.OtherIncomeBaseInfo, LimitAction.ViewOrExecute);
                 Context["canModifyOrDelete"] = UserLimitPower.GetLoginUserPower(LimitName.OtherIncomeBaseInfo, LimitAction.ModifyOrDelete);
                 Context["canPrint"] = UserLimitPower.GetLoginUserPower(LimitName.OtherIncomeBaseInfo, LimitAction.Print);
             }
-            if (initParTypeId == "0000100002")
+            else if (initParTypeId.StartsWith("0000100002"))
             {
                 UserLimitPower.CheckLoginUserPower(LimitName.FixedAssetsBaseInfo, LimitAction.ViewOrExecute);
                 Context["canModifyOrDelete"] = UserLimitPower.GetLoginUserPower(LimitName.FixedAssetsBaseInfo, LimitAction.ModifyOrDelete);
                 Context["canPrint"] = UserLimitPower.GetLoginUserPower(LimitName.FixedAssetsBaseInfo, LimitAction.Print);
+            }
+            else
+            {
+                throw new UnauthorizedAccessException("Unknown account group.");
             }
             Context["queryCaption"] = Request.QueryString["queryCaption"];
             Context["initParId"] = initParId;
