@@ -67,6 +67,7 @@ namespace Narnia.BaseInfo
 
                 BTypeInfoHelper helper = new BTypeInfoHelper();
                 IHashObject orderreminder = helper.GetBTypeInfo(Id);
+                Context["btypeinfo"] = orderreminder;
                 if (Convert.ToBoolean(orderreminder["issys"]) && Convert.ToBoolean(orderreminder["isfreight"]))
                 {
                     Context["freightcanmodify"] = false;
