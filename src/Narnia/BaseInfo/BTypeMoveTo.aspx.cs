@@ -19,6 +19,7 @@ namespace Narnia.BaseInfo
         [WebMethod]
         public IHashObject MoveTotarget(HashObject ids, ulong parId, string parTypeId)
         {
+            UserLimitPower.CheckLoginUserPower(LimitName.BTypeBaseInfo, LimitAction.ModifyOrDelete);
             using (DbHelper dbHelper = AppUtils.CreateDbHelper())
             {
                 object[] items = (object[])ids["items"];
