@@ -37,7 +37,7 @@ namespace Narnia.BaseInfo
             }
 
             // Passed back to the client so later queries carry the same mode.
-            Context["infotype"] = this.Request.QueryString["infotype"];
+            Context["infotype"] = this.Request["infotype"];
             Context["dataSource"] = new BTypeListSource(AppUtils.ConnectionString, AppUtils.GetProfileId());
 
         }
