@@ -69,11 +69,11 @@ namespace Narnia.BaseInfo
 
             string sql = @"select v.*,v.name as oldname from ptype_propvalue v 
                            join ptype_taobaovalue p on v.taobao_pid=p.taobao_pid and v.taobao_vid=p.taobao_vid
-                           where v.propid=@propid and v.profileid=@profileid and p.profileid=@profileid and p.taobao_cid=@cid and v.ptypeid=0";
+                           where v.propid=@propid and v.profileid=@profileid and p.profileid=@profileid{0} and v.ptypeid=0";
 
             if (cid > 0)
             {
-                sql = string.Format(sql, " and taobao_cid=@cid ");
+                sql = string.Format(sql, " and p.taobao_cid=@cid ");
             }
             else
             {
