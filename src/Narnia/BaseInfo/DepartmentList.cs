@@ -38,6 +38,7 @@ namespace Narnia.BaseInfo
         [WebMethod]
         public void DeleteType(string pagerId, ulong id, string typeId)
         {
+            UserLimitPower.CheckLoginUserPower(LimitName.DeparmentBaseInfo, LimitAction.ModifyOrDelete);
             using (DbHelper dbHelper = AppUtils.CreateDbHelper())
             {
                 dbHelper.BeginTransaction();
