@@ -191,7 +191,8 @@ namespace Narnia.BaseInfo
             dbHelper.AddParameter("@id", id);
             // Locks the row until the transaction ends. A missing or deleted warehouse gives an
             // error instead of a null dereference below.
-            IHashObject ret = dbHelper.SelectFirstRow("select sonnum from Stock where id=@id and deleted=0 for update ");
+            dbHelper.AddParameter("@profileid", profileId);
+            IHashObject ret = dbHelper.SelectFirstRow("select sonnum from Stock where id=@id and profileid=@profileid and deleted=0 for update ");
             AppUtils.CheckError(ret == null, "该仓库已经被删除，操作失败，请刷新数据后再操作！");
             // A warehouse that has children is a class node, so it cannot be stopped or deleted.
             if (ret.GetValue<int>("sonnum") > 0)
@@ -226,7 +227,7 @@ namespace Narnia.BaseInfo
             dbHelper.AddParameter("@id", id);
             dbHelper.AddParameter("@profileid", AppUtils.GetProfileId());
             dbHelper.ExecuteNonQuerySQL(@"
-                    update Stock set deleted=1 where id=@id;
+                    update Stock set deleted=1 where id=@id and profileid=@profileid;
                     delete from goodswar where ktypeid=@id;
                     DELETE FROM `baseinfo_forbid` WHERE  xtype = 0 AND xtypeid = @id AND profileid = @profileid");
             // The parent's sonnum drops by one, so a parent left with no children counts as a leaf
