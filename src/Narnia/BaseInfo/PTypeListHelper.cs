@@ -273,15 +273,15 @@ namespace Narnia.BaseInfo
         }
 
         /// <summary>
-        /// Applies the state to every row whose typeid matches the LIKE pattern from GetLikeStr,
-        /// covering a whole branch in one statement.
+        /// Applies the state to every row whose typeid starts with the given typeid (the LIKE
+        /// pattern from GetLeftLikeStr), covering a whole branch in one statement.
         /// </summary>
         public HashObject ModifyBatchStatus(HashObject data)
         {
             AppUtils.CheckProfileCanModify(dbHelper);
-            ulong typeid = data.GetValue<ulong>("typeid");
+            string typeid = data.GetValue<string>("typeid");
             bool isstop = data.GetValue<bool>("isstop");
-            dbHelper.AddParameter("@typeid", AppUtils.GetLikeStr(typeid.ToString()));
+            dbHelper.AddParameter("@typeid", AppUtils.GetLeftLikeStr(typeid));
             dbHelper.AddParameter("@isstop", isstop);
             dbHelper.AddParameter("@profileid", profileId);
             dbHelper.ExecuteNonQuerySQL("update ptype set isstop = @isstop  where typeid like @typeid and profileid = @profileid");
@@ -481,7 +481,7 @@ namespace Narnia.BaseInfo
             // The limit of 2 is enough: one distinct value is allowed, and a second one fails.
             string sql = @"select distinct dd.prop{1} as value from {0}_detail dd
                            left join {0} d on dd.dlyorder=d.dlyorder 
-                           where dd.profileid=@profileid and d.ptypeid=@ptypeid limit 2";
+                           where dd.profileid=@profileid and d.ptypeid=@ptypeid and dd.prop{1}<>0 limit 2";
             sql = string.Format(sql, tableName, propid);
             dbHelper.AddParameter("@profileid", AppUtils.GetProfileId());
             dbHelper.AddParameter("@ptypeid", ptypeid);
@@ -497,7 +497,7 @@ namespace Narnia.BaseInfo
         private void CheckDetailPropValue(Dictionary<ulong, bool> usedValues, ulong ptypeid, ulong propid, string errorMsg, string tableName)
         {
             string sql = @"select distinct prop{1} as value from {0} 
-                           where profileid=@profileid and ptypeid=@ptypeid";
+                           where profileid=@profileid and ptypeid=@ptypeid and prop{1}<>0";
             sql = string.Format(sql, tableName, propid);
             dbHelper.AddParameter("@profileid", AppUtils.GetProfileId());
             dbHelper.AddParameter("@ptypeid", ptypeid);
@@ -537,8 +537,8 @@ namespace Narnia.BaseInfo
             dbHelper.AddParameter("@id", id);
             dbHelper.AddParameter("@profileid", profileId);
             DataTable dataTable = dbHelper.ExecuteSQL(sql);
-            // Any matching row rejects the operation; the query returns 0 or 1 rows as written.
-            if (dataTable.Rows.Count == 1) throw new Exception(errorText);
+            // Any matching row rejects the operation.
+            if (dataTable.Rows.Count > 0) throw new Exception(errorText);
         }
 
         private void PTypeCheckRef(ulong id, string tableName, string errorText)
