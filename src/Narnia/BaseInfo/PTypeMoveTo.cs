@@ -21,6 +21,8 @@ namespace Narnia.BaseInfo
         [WebMethod]
         public IHashObject MoveTotarget(ulong id, ulong parId,string parTypeId)
         {
+            UserLimitPower.CheckLoginUserPower(LimitName.PTypeBaseInfo, LimitAction.ModifyOrDelete);
+
             using (DbHelper dbHelper = AppUtils.CreateDbHelper())
             {
                 dbHelper.BeginTransaction();
@@ -45,6 +47,8 @@ namespace Narnia.BaseInfo
         [WebMethod]
         public IHashObject MoveToTop(ulong id)
         {
+            UserLimitPower.CheckLoginUserPower(LimitName.PTypeBaseInfo, LimitAction.ModifyOrDelete);
+
             using (DbHelper dbHelper = AppUtils.CreateDbHelper())
             {
                 dbHelper.BeginTransaction();
