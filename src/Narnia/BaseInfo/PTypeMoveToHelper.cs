@@ -32,7 +32,8 @@ namespace Narnia.BaseInfo
             AppUtils.CheckProfileCanModify(dbHelper);
             ulong profileid = AppUtils.GetProfileId(); //登陆帐套
             DataTable dt = dbHelper.ExecuteSQL(string.Format("select deleted,isstop, parid,leveal,typeid from ptype where id={0} and profileid={1} for update", id, profileid));
-            DataTable dtPar = dbHelper.ExecuteSQL(string.Format("select deleted,isstop, parid,leveal,soncount,sonnum from ptype where id={0} and profileid={1} for update", parId, profileid));
+            DataTable dtPar = dbHelper.ExecuteSQL(string.Format("select deleted,isstop, parid,leveal,soncount,sonnum,typeid from ptype where id={0} and profileid={1} for update", parId, profileid));
+            parTypeId = dtPar.Rows[0]["typeid"].ToString();
             // The classification check runs only when the target has no children yet, that is when
             // a leaf is about to become a category.
             if ((int)dtPar.Rows[0]["sonnum"] == 0)
@@ -162,7 +163,7 @@ namespace Narnia.BaseInfo
             dbHelper.ExecuteNonQuerySQL("update ptype set sonnum=sonnum-1 where id=@parid and profileid=@profileid");
 
             dbHelper.AddParameter("@profileid", profileid);
-            DataTable rootDt = dbHelper.ExecuteSQL("select id,soncount from ptype where typeid='00000' and profileid=@profileid");
+            DataTable rootDt = dbHelper.ExecuteSQL("select id,soncount from ptype where typeid='00000' and profileid=@profileid for update");
 
             ulong rootTypeid;
             int soncount = (int)rootDt.Rows[0]["soncount"];
