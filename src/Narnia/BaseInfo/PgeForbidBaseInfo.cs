@@ -94,7 +94,8 @@ namespace Narnia.BaseInfo
             bool result = false; 
             try
             {
-                DbHelper dbHelper = AppUtils.CreateDbHelper();
+                using (DbHelper dbHelper = AppUtils.CreateDbHelper())
+                {
                 dbHelper.AddParameter("@etypeId", userId);
                 dbHelper.AddParameter("@xtype", (int)_type);
                 dbHelper.AddParameter("@xtypeId",xtypeid);
@@ -106,6 +107,7 @@ namespace Narnia.BaseInfo
                 if (result)
                 {
                     curID = dt.Rows[0]["id"].ToString();
+                }
                 }
             }
             catch
