@@ -39,7 +39,7 @@ namespace Narnia.BaseInfo
 
 
             dbHelper.AddParameter("@profileid", AppUtils.GetProfileId());
-            IHashObjectList maillist = dbHelper.Select("select * from sysdata where profileid=@profileid  and subname in('emailaccount','emailpassword','emailsmtp')");
+            IHashObjectList maillist = dbHelper.Select("select * from sysdata where profileid=@profileid  and subname in('emailaccount','emailpassword','emailsmtp') order by subname");
             if (maillist.Count == 3)
             {
                 hashObject.Add("emailaccount", maillist[0]["subvalue"]);
