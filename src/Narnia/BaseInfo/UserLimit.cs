@@ -328,6 +328,7 @@ namespace Narnia.BaseInfo
             foreach (HashObject row in (List<IHashObject>)list)
             {
                 DataRow[] rows = table.Select(string.Format("name='{0}'", ((object)row["name"]).ToString()));
+                if (rows.Length == 0) continue;
 
                 //会员卡模式移除'会员管理'权限
                 buildIndex = int.Parse(rows[0]["buildindex"].ToString());
