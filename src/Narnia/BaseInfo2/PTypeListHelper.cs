@@ -242,9 +242,9 @@ namespace Narnia.BaseInfo2
         {
             AppUtils.CheckProfileCanModify(dbHelper);
 
-            ulong typeId = data.GetValue<ulong>("typeid");
+            string typeId = data.GetValue<string>("typeid");
             bool isStop = data.GetValue<bool>("isstop");
-            dbHelper.AddParameter("@typeid", AppUtils.GetLikeStr(typeId.ToString()));
+            dbHelper.AddParameter("@typeid", AppUtils.GetLeftLikeStr(typeId));
             dbHelper.AddParameter("@isstop", isStop);
             dbHelper.AddParameter("@profileid", profileId);
             string updateNextLevelSql = @"update ptype set isstop = @isstop  where typeid like @typeid and profileid = @profileid";
@@ -281,7 +281,7 @@ namespace Narnia.BaseInfo2
             IHashObjectList list = new HashObjectList();
             string taobaoPropField;
             string propField;
-            for (ulong i = 1; i < 3; i++)
+            for (ulong i = 1; i <= 3; i++)
             {
                 taobaoPropField = string.Format("tprop{0}_enabled", i);
                 propField = string.Format("prop{0}_enabled", i);
@@ -351,7 +351,7 @@ namespace Narnia.BaseInfo2
             DataRow row = table.Rows[0];
             IHashObjectList list = new HashObjectList();
             string propField;
-            for (ulong i = 1; i < 3; i++)
+            for (ulong i = 1; i <= 3; i++)
             {
                 propField = string.Format("prop{0}_enabled", i);
                 if (Convert.ToBoolean(row[propField]))
@@ -477,7 +477,7 @@ namespace Narnia.BaseInfo2
             dbHelper.AddParameter("@id", id);
             dbHelper.AddParameter("@profileid", profileId);
             DataTable table = dbHelper.ExecuteSQL(sql);
-            if (table.Rows.Count == 1)
+            if (table.Rows.Count >= 1)
                 throw new Exception(errorText);
         }
 
