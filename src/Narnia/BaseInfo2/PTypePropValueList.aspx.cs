@@ -110,8 +110,8 @@ namespace Narnia.BaseInfo2
         }
         public DataTable QueryPTypePropValueList(int propid)
         {
-            // The query has no ORDER BY, so any RowIndex order comes from the pager.
-            string sql = "select id,name,barcode,remark from ptype_propvalue where profileid=@profileid and propid=@propid";
+            // Rows are ordered by RowIndex, so the order saved by SaveOrders is applied.
+            string sql = "select id,name,barcode,remark from ptype_propvalue where profileid=@profileid and propid=@propid order by RowIndex";
             dbHelper.AddParameter("@propid", propid);
             dbHelper.AddParameter("@profileid", AppUtils.GetProfileId());
             return dbHelper.ExecuteSQL(sql);
