@@ -30,7 +30,7 @@ namespace Narnia.Bill
             "profileid", "period", "deptid", "fromordercode" };
         protected bool redword = false;
         readonly string[] bakdlya_fieldNames = { "vchcode", "btypeid", "etypeid", "ktypeid",
-            "atypeid", "total", "date", "vchtype", "dlyorder", "comment", "profileid", "usedtype" };
+            "atypeid", "total", "date", "vchtype", "dlyorder", "comment", "profileid", "usedtype", "eshoporderno" };
 
         public AccountBillHelper(DbHelper dbHelper)
         {
