@@ -119,7 +119,7 @@ namespace Narnia.Bill
                 StringBuilder vchcodeStr = GetTopVchcodes(vchcodes);
                 string queryStr = GetTopQuery(vchcodeStr);
 
-                dbHelper.AddParameter("profileid", AppUtils.GetProfileId());
+                dbHelper.AddParameter("@profileid", AppUtils.GetProfileId());
                 IHashObjectList result = dbHelper.Select(queryStr);
 
                 ChartDataSource tempSource = new ChartDataSource();
@@ -150,7 +150,7 @@ namespace Narnia.Bill
             return string.Format(@"SELECT p.usercode as usercode, p.fullname as FullName,SUM(dly.Qty) AS qtycount 
                                 FROM Bakdly_EShopOrder_Refund dly
                                 LEFT JOIN ptype p ON p.id=dly.PtypeId
-                                WHERE dly.price!=0 and dly.vchcode in ({0})
+                                WHERE dly.price!=0 and dly.profileid=@profileid and dly.vchcode in ({0})
                                 GROUP BY p.fullname,p.usercode ORDER BY qtycount DESC LIMIT 10"
                 , vchcodeStr.ToString());
         }
