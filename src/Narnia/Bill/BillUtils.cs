@@ -1713,6 +1713,7 @@ namespace Narnia.Bill
                 catch
                 {
                     dbHelper.RollbackTransaction();
+                    throw;
                 }
             }
             return number;
@@ -1778,6 +1779,7 @@ namespace Narnia.Bill
             catch
             {
                 dbHelper.RollbackTransaction();
+                throw;
             }
             return number;
 
@@ -2120,7 +2122,7 @@ namespace Narnia.Bill
 
         public static bool CheckLocalBill(DbHelper dbHelper, ulong vchcode)
         {
-            DbHelper dbHelper2 = dbHelper;
+            DbHelper dbHelper2 = null;
             try
             {
 
