@@ -57,7 +57,7 @@ namespace Narnia.Bill {
             } else {
                 qty += (decimal)curStock["qty"];
                 BuildPropParameters(type, ptypeid, btypeid, prop1, prop2, prop3, qty);
-                dbHelper.ExecuteNonQuerySQL(@"update commission_detail set qty=@qty where ptypeid=@ptypeid and btypeid=@btypeid and type=@type and
+                dbHelper.ExecuteNonQuerySQL(@"update commission_detail set qty=@qty where ptypeid=@ptypeid and btypeid=@btypeid and profileid=@profileid and type=@type and
                            prop1=@prop1 and prop2=@prop2 and prop3=@prop3");
             }
         }
@@ -146,10 +146,10 @@ namespace Narnia.Bill {
 
             BuildPropParameters(type, ptypeid, btypeid, prop1, prop2, prop3, qty);
             if (qty == 0)
-                dbHelper.ExecuteNonQuerySQL(@"delete from commission_detail where ptypeid=@ptypeid and btypeid=@btypeid and type=@type and
+                dbHelper.ExecuteNonQuerySQL(@"delete from commission_detail where ptypeid=@ptypeid and btypeid=@btypeid and profileid=@profileid and type=@type and
                                       prop1=@prop1 and prop2=@prop2 and prop3=@prop3");
             else
-                dbHelper.ExecuteNonQuerySQL(@"update commission_detail set qty=@qty where ptypeid=@ptypeid and btypeid=@btypeid and type=@type and
+                dbHelper.ExecuteNonQuerySQL(@"update commission_detail set qty=@qty where ptypeid=@ptypeid and btypeid=@btypeid and profileid=@profileid and type=@type and
                            prop1=@prop1 and prop2=@prop2 and prop3=@prop3");
         }
 
