@@ -191,19 +191,22 @@ namespace Narnia.Bill
         {
             Dictionary<ulong, HashObject> dict = new Dictionary<ulong, HashObject>();
 
-            // The first bill seen for a warehouse is reused as the merged bill and its details are
-            // copied into a new ArrayList, so later bills can append; that first bill's "details"
-            // entry is replaced in the caller's object.
+            // The first bill seen for a warehouse supplies the warehouse fields of a new merged
+            // bill whose details are copied into a new ArrayList, so later bills can append
+            // without changing the caller's objects.
             foreach (HashObject bill in billList)
             {
                 ulong ktypeid = bill.GetValue<ulong>("ktypeid");
 
                 if (!dict.ContainsKey(ktypeid))
                 {
-                    dict.Add(ktypeid, bill);
+                    HashObject merged = new HashObject();
+                    merged["ktypeid"] = bill["ktypeid"];
+                    merged["kfullname"] = bill["kfullname"];
                     ArrayList al_details = new ArrayList();
                     al_details.AddRange((IList)bill["details"]);
-                    bill["details"] = al_details;
+                    merged["details"] = al_details;
+                    dict.Add(ktypeid, merged);
                 }
                 else
                 {
@@ -452,6 +455,23 @@ namespace Narnia.Bill
         /// </summary>
         private void DoPrepareGoodsStocks_IgnoreProp(ulong ktypeid, IList<PropDetailDigest> details)
         {
+            Dictionary<ulong, PropDetailDigest> goods = new Dictionary<ulong, PropDetailDigest>();
+            for (int i = 0; i < details.Count; )
+            {
+                PropDetailDigest first;
+                if (goods.TryGetValue(details[i].ptypeid, out first))
+                {
+                    first.qty += details[i].qty;
+                    first.prop1name = first.prop2name = first.prop3name = null;
+                    details.RemoveAt(i);
+                }
+                else
+                {
+                    goods.Add(details[i].ptypeid, details[i]);
+                    i++;
+                }
+            }
+
             foreach (PropDetailDigest detail in details)
             {
                 IHashObject goods_stock = BillUtils.LoadGoodsStocks(dbHelper, detail.ptypeid, ktypeid);
@@ -472,14 +492,21 @@ namespace Narnia.Bill
                 return resultInfos;
 
 
-            // A goods id enters only when its line has at least one property detail; lines with an
-            // empty property list are skipped, and a line without the "propdetails" key fails the
-            // cast.
+            // A goods id enters when its line has at least one property detail or no property
+            // list at all; lines with an empty property list are skipped.
             foreach (IDictionary<string, object> detail in details)
             {
                 ulong ptypeid = DbHelper.ParseCuid(detail["ptypeid"]);
 
-                foreach (IHashObject pdetail in (IHashObjectList)detail["propdetails"])
+                IHashObjectList pdetails = detail.ContainsKey("propdetails") ? (IHashObjectList)detail["propdetails"] : null;
+                if (pdetails == null)
+                {
+                    if (!resultInfos.ContainsKey(ptypeid))
+                        resultInfos.Add(ptypeid, (string)detail["pfullname"]);
+                    continue;
+                }
+
+                foreach (IHashObject pdetail in pdetails)
                 {
                     if (!resultInfos.ContainsKey(ptypeid))
                         resultInfos.Add(ptypeid, (string)detail["pfullname"]);
