@@ -49,10 +49,9 @@ namespace Narnia.Bill
             //验证单据主键
             if (!bill.ContainsKey("vchcode"))
                 throw new Exception("bill的vchcode不能为空！");
-            // Post handles only single-direction bills. The two-leg types go through PostOutIn,
-            // but StockInOut is not rejected here and falls through to write ledger lines with no
-            // stock change.
-            if (type == GoodsStocksBillType.StockOutIn)
+            // Post handles only single-direction bills. The two-leg types go through PostOutIn
+            // and are rejected here.
+            if (type == GoodsStocksBillType.StockOutIn || type == GoodsStocksBillType.StockInOut)
                 throw new Exception("单据类型必须是出库类或入库类!！");
 
             Decimal totalForInOrder = 0;
