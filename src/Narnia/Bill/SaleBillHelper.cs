@@ -461,9 +461,9 @@ namespace Narnia.Bill
             string atypetypeid = AppUtils.FetchValue<string>(bill, "atypetypeid");
             var freightatypetotal = AppUtils.FetchValue<decimal>(bill, "freightatypetotal");
             var mallfee = AppUtils.FetchValue<decimal>(bill, "mallfee");
-            // Receivable equals the goods total plus freight charged, less the mall fee; for
-            // example, 100 + 10 - 3 gives 107.
-            var remaintotal = total + freightatypetotal - mallfee;
+            // Receivable equals the goods total plus freight charged, less the mall fee and the
+            // amount received; for example, 100 + 10 - 3 - 0 gives 107.
+            var remaintotal = total + freightatypetotal - mallfee - recvtotal;
 
             AccountPoster poster = new AccountPoster(dbHelper);
             //应收销售款
