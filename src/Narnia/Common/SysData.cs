@@ -50,7 +50,7 @@ namespace Narnia.Common
 		{
 			get
 			{
-				return GetSysData<bool>("iniover", "0");
+				return GetSysData<string>("iniover", "0") == "1";
 			}
 		}
 
