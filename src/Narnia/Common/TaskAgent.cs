@@ -69,10 +69,20 @@ namespace Narnia.Common
         {           
             System.Runtime.Remoting.Messaging.AsyncResult result = (System.Runtime.Remoting.Messaging.AsyncResult)ar;
             ExecuteHandler caller = (ExecuteHandler)result.AsyncDelegate;
-            // EndInvoke rethrows any exception raised by the handler, and in that case Finished is
-            // never set to true.
-            caller.EndInvoke(ar);
-            isFinish = true;
+            // EndInvoke rethrows any exception raised by the handler; it is recorded as a progress
+            // message and Finished is still set to true.
+            try
+            {
+                caller.EndInvoke(ar);
+            }
+            catch (Exception ex)
+            {
+                AppendProgressMsg(ex.Message);
+            }
+            finally
+            {
+                isFinish = true;
+            }
         }
 
         public void Stop()
