@@ -76,7 +76,11 @@ namespace Narnia
         {
             // Single quotes are doubled because the name goes into a DataTable filter expression.
             // A null name is treated as empty.
-            DataRow[] rows = this.cacheTable.Select(string.Format("companyName='{0}'", (companyName ?? string.Empty).Replace("'", "''")));
+            DataRow[] rows;
+            lock (add_lock)
+            {
+                rows = this.cacheTable.Select(string.Format("companyName='{0}'", (companyName ?? string.Empty).Replace("'", "''")));
+            }
             // More than one cached row for a name is treated as an error, not resolved by choosing
             // one.
             if (rows.Length > 1) // throw a exception 
