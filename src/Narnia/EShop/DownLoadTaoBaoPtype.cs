@@ -220,7 +220,7 @@ namespace Narnia.EShop
                 catch
                 {
                     dbHelper.RollbackTransaction();
-
+                    throw;
                 }
             }
             
