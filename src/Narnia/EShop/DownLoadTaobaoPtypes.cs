@@ -190,6 +190,8 @@ namespace Narnia.EShop
         [WebMethod]
         public void SaveSetting(HashObjectList list)
         {
+            if (!UserLimitPower.GetLoginUserPower(LimitName.PTypeRelation, LimitAction.InsertOrCopy))
+                UserLimitPower.CheckLoginUserPower(LimitName.PTypeRelation, LimitAction.ModifyOrDelete);
             try
             {
                 PtypeRelationHelper helper = new PtypeRelationHelper(DbHelper);
@@ -351,6 +353,7 @@ namespace Narnia.EShop
         [WebMethod]
         public void DelRelation(HashObject data)
         {
+            UserLimitPower.CheckLoginUserPower(LimitName.PTypeRelation, LimitAction.ModifyOrDelete);
             PtypeRelationHelper helper = new PtypeRelationHelper(DbHelper);
             helper.DelRelation(data);
         }
