@@ -732,9 +732,10 @@ namespace Narnia.EShop
 			string tradeids = string.Empty;
 			if (sendOrder.GetValue<string>("tradeid").Contains(",")) {
 
-				// For a merged parent, any of its source trades saved as a merge source means the
-				// parent is already there.
-				sql = "select * from dlyndx_eshoporder_send where profileid=@profileid and tradeid in ({0}) and discarded=0 and isMergeSrc=1 for update";
+				// For a merged parent, any of its source trades saved as a merge source of another
+				// parent means the parent is already there.
+				sql = "select * from dlyndx_eshoporder_send where profileid=@profileid and tradeid in ({0}) and discarded=0 and isMergeSrc=1 and mergedVchcode<>@vchcode for update";
+				dbHelper.AddParameter("@vchcode", sendOrder["vchcode"]);
 				string[] tradeidStr = ((IDictionary<string, object>)sendOrder)["tradeid"].ToString().Split(new char[]{','});
 				tradeids = GetTradeIds(dbHelper, tradeidStr);
 			}
@@ -939,8 +940,8 @@ namespace Narnia.EShop
 				else {
 					// The order total is split by each component's share of the bundle list value.
 					// Example: shares 60 and 40 of 100 on a total of 90 give 54 and 36.
-					decimal dptotal = AppUtils.Round(suit_total / suiteTotal * total, 2);          //平摊订单金额
-					decimal localmallfee = AppUtils.Round(suit_total / suiteTotal * mallfee, 2);   //平摊网店手续费
+					decimal dptotal = suiteTotal == 0 ? 0 : AppUtils.Round(suit_total / suiteTotal * total, 2);          //平摊订单金额
+					decimal localmallfee = suiteTotal == 0 ? 0 : AppUtils.Round(suit_total / suiteTotal * mallfee, 2);   //平摊网店手续费
 					decimal dpprice = AppUtils.Round(dptotal / assqty);                 //辅助单价  = 平摊订单金额/辅助数量
 					localOrderDetail["total"] = dptotal;
 					localOrderDetail["mallfee"] = localmallfee;
@@ -991,6 +992,13 @@ namespace Narnia.EShop
 				gift["total"] = _total;
 				gift["assdpprice"] = dpprice;
 				gift["assprice"] = dpprice;
+				gift["asstpprice"] = dpprice;
+				decimal _tpprice = AppUtils.Round(dpprice / gift.GetValue<decimal>("unitrate"));
+				gift["dpprice"] = _tpprice;
+				gift["tpprice"] = _tpprice;
+				gift["price"] = _tpprice;
+				gift["dptotal"] = _total;
+				gift["tptotal"] = _total;
 			}
 
 			// gift is set whenever freeTotal was nonzero or any paid line exists; the fee leftover
@@ -1041,7 +1049,7 @@ namespace Narnia.EShop
 
 				string taobao_iid = AppUtils.FetchValue<string>(relation, "taobao_iid");
 				EShopPType ptype = GetPtypeDigest(taobao_iid, eshopId);
-				var cid = ptype.CID;
+				var cid = ptype != null ? ptype.CID : taobaoCid;
 
 				if (cid != taobaoCid) {
 					IHashObject matchedIID = needReloadPtypes.Find("taobao_iid", ptype.IID);
@@ -1170,7 +1178,7 @@ namespace Narnia.EShop
 			result["unit"] = relation.GetValue<int>("ucode");
 			// The base quantity is the sold quantity times the unit rate, and the price is divided
 			// by the same rate.
-			decimal urate = (decimal)relation.GetValue<int>("urate");    //单位率
+			decimal urate = relation.GetValue<decimal>("urate");    //单位率
 			decimal qty = AppUtils.Round(assqty * urate);		//基本数量
 			decimal price = AppUtils.Round(assprice / urate);
 			result["unitrate"] = urate;
