@@ -49,10 +49,9 @@ namespace Narnia.EShop
             EShopPTypeSku left = (EShopPTypeSku)obj;
             // A different item count ends the comparison before any sorting is done.
             if (Items.Count != left.Items.Count) return false;
-            // List.Sort uses the items' default comparer; EShopPTypeSkuItem does not implement
-            // IComparable, so sorting two or more items throws.
-            left.Items.Sort();
-            Items.Sort();
+            // Items are ordered by PID and then VID, the same fields that item equality uses.
+            left.Items.Sort(CompareItems);
+            Items.Sort(CompareItems);
             for (int i = 0; i < Items.Count; i++)
             {
                 EShopPTypeSkuItem rightItem = left.Items[i];
@@ -60,6 +59,11 @@ namespace Narnia.EShop
                 if (!leftItem.Equals(rightItem)) return false;
             }
             return true;
+        }
+        private static int CompareItems(EShopPTypeSkuItem a, EShopPTypeSkuItem b)
+        {
+            int c = string.CompareOrdinal(a.PID, b.PID);
+            return c != 0 ? c : string.CompareOrdinal(a.VID, b.VID);
         }
     }
     public class EShopPTypeSkuItem
