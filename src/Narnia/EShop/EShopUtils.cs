@@ -147,9 +147,9 @@ namespace Narnia.EShop {
                 decimal subTotal = lastPType.GetValue<decimal>("total") + totalNeedSplit;
                 var assprice = AppUtils.Round(subTotal / lastPType.GetValue<decimal>("assqty"));
                 lastPType["total"] = subTotal;
-                // The adjusted price is written to "assprice", while the split loop writes
-                // "assdpprice".
-                lastPType["assprice"] = assprice;
+                // The adjusted price is written to "assdpprice", the same key the split loop
+                // writes.
+                lastPType["assdpprice"] = assprice;
             }
             return resultList;
         }
