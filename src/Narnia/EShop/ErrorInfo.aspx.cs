@@ -28,7 +28,7 @@ namespace Narnia.EShop
                 Context["title"] = "订单发货信息列表";
             }
             HashObjectList hl = new HashObjectList();
-            foreach (var item in alistinfo)
+            foreach (var item in alistinfo ?? new ArrayList())
             {
                 HashObject errorHash = new HashObject();
                 errorHash["errorInfo"] = item.ToString().Trim();
