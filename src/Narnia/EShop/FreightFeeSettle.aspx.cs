@@ -67,7 +67,7 @@ namespace Narnia.EShop
             decimal freightFeeTotal = 0.0M;
             foreach (DataRow row in rowList)
             {
-                freightFeeTotal += Convert.ToDecimal(row["freightfee"]);
+                freightFeeTotal += row["freightfee"] == DBNull.Value ? 0.0M : Convert.ToDecimal(row["freightfee"]);
             }
             IHashObject result = new HashObject();
             result["billcount"] = count;
