@@ -224,7 +224,7 @@ namespace Narnia.EShop
                             and a.createtime BETWEEN @begin and  @end and a.eshopid=@eshopid {0} {1} {2} 
                         ) as a 
                         left join dlyndx as b on a.billvchcode=b.vchcode and a.profileid=b.profileid and b.vchtype=11
-                        left join dlyndx as dly on a.gatheringvchcode=dly.vchcode and a.profileid=b.profileid";
+                        left join dlyndx as dly on a.gatheringvchcode=dly.vchcode and a.profileid=dly.profileid";
 
             }
             else if (queryParams.gatheringstate == 2)
@@ -244,7 +244,7 @@ namespace Narnia.EShop
                             and a.createtime BETWEEN @begin and  @end and a.eshopid=@eshopid {0} {1} {2} 
                         ) as a 
                         left join dlyndx as b on a.billvchcode=b.vchcode and a.profileid=b.profileid and b.vchtype=11
-                        left join dlyndx as dly on a.gatheringvchcode=dly.vchcode and a.profileid=b.profileid";
+                        left join dlyndx as dly on a.gatheringvchcode=dly.vchcode and a.profileid=dly.profileid";
             }
             // The three placeholders take the optional product, buyer and employee filters in that
             // order; each is an empty string when its filter is unset, and its parameter is added
