@@ -191,6 +191,7 @@ namespace Narnia.EShop {
                         else
                         {
 
+                            dbHelper.RollbackTransaction();
                             strMessage.Append("存在往来单位收款单金额为零的订单，不能进行结算此订单");
                         }
 
