@@ -91,12 +91,14 @@ namespace Narnia.EShop
                 havePids = pids != "";        
             }
             //判断当前商品型号组合是否有库存(注意有些有型号，有些没有型号)
-            if (haveStocks && PropHaveStock(ptypeid, prop1, prop2, prop3))
+            if (haveStocks && ((prop1 == 0 && prop2 == 0 && prop3 == 0) || PropHaveStock(ptypeid, prop1, prop2, prop3)))
             {
                 return;  
             }
             /************ 以下情况需要自动下架 *************/
             //一对一可下架，一对无型号可下架情况
+            if (hashItem != null)
+                UpdateSkuQty(hashItem.GetValue<long>("taobao_iid"), GetTaobaoSkuProperty(prop1, prop2, prop3, hashItem.GetValue<string>("taobao_pids"), hashItem.GetValue<string>("taobao_vids")).Trim(';'));
             //如果为多品单一映射,此商品映射为多款发货的主商品，将套餐中的所有从商品一起下架
             IHashObjectList list = GetTaobaoInfoOneToMulti(ptypeid);
             ulong suiteid;
@@ -117,6 +119,7 @@ namespace Narnia.EShop
                 //在管理型号没有则不需要管理值
                 taobaoSku = mainSkuPidVids + ";" + nManagedSkuPidVids;
                 taobaoSku = taobaoSku.Trim(';');
+                UpdateSkuQty(taobao_iid, taobaoSku);
             }         
         }
         /// <summary>
@@ -129,7 +132,7 @@ namespace Narnia.EShop
             {
                 // Calls the marketplace API with quantity 0 for the given SKU; any failure is
                 // caught and only logged.
-                eshopApi.ItemsUpdateSkuQty(taobao_iid, "", 0, taobaoSku);
+                eshopApi.ItemsUpdateSkuQty(taobao_iid, eshopApi.VisitorSessionKey, 0, taobaoSku);
             }
             catch
             {
