@@ -586,6 +586,7 @@ namespace Narnia.EShop
                     {
                         bResult = eshopApi.DeliverySend(eshoporderno, string.Empty);
                     }
+                    if (!bResult && (deliveryType == (int)PackageSendType.EShopSend || deliveryType == (int)PackageSendType.ExpressSend)) throw new Exception("修改发货状态失败！");
                 }
                 catch (Exception ex)
                 {
