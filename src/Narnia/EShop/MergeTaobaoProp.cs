@@ -12,14 +12,14 @@ namespace Narnia.EShop
         /// </summary>
         private static Dictionary<string, string[]> rootPropName = new Dictionary<string, string[]>();
         /// <summary>
-        /// The dictionary is cleared and refilled on every read, so callers always see just the
+        /// A new dictionary is built on every read, so callers always see just the
         /// colour and size groups.
         /// </summary>
         private static Dictionary<string, string[]> RootPropName
         {
             get
             {
-                rootPropName.Clear();
+                Dictionary<string, string[]> rootPropName = new Dictionary<string, string[]>();
                 // A property goes under a heading when its name contains any of the listed words;
                 // heights, ages and dimensions all count as size.
                 string[] colorPropName = { "颜色" };
@@ -111,9 +111,8 @@ namespace Narnia.EShop
             HashObjectList newRet = new HashObjectList();
             foreach (HashObject prop in ret)
             {
-                // Each entry here must have a "taobao_pnamelist" list; an incoming property
-                // without one throws on Count.
-                if ((prop["taobao_pnamelist"] as HashObjectList).Count > 0)
+                // An incoming property without a "taobao_pnamelist" list is kept as it is.
+                if (prop["taobao_pnamelist"] is HashObjectList && (prop["taobao_pnamelist"] as HashObjectList).Count > 0)
                 {
                     prop["taobao_pnames"] = prop["taobao_pnames"].ToString().Trim('、');
                     // A filled heading is retitled with its first merged property name.
