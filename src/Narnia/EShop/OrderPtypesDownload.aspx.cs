@@ -49,6 +49,9 @@ namespace Narnia.EShop{
         [Carpa.Web.Ajax.WebMethodAttribute]
         public List<EShopOrder> DownloadAndSaveSetting(IHashObject ptypeParam, HashObjectList list, 
                                                                     bool combineOuterId, ulong eshopId){
+            // Downloading needs the download right; only linking items to existing products (no
+            // ptypeParam) needs the relation right. These are the two rights the page shows.
+            UserLimitPower.CheckLoginUserPower(ptypeParam != null ? LimitName.PTypeDownload : LimitName.PTypeRelation, LimitAction.ViewOrExecute);
             using (var dbHelper = AppUtils.CreateDbHelper()){
                 dbHelper.BeginTransaction();
                 try{
