@@ -81,10 +81,10 @@ namespace Narnia.EShop
                     {
                         string[] skuArr = row.GetValue<string>("skustr").
                             TrimStart('_').Split('_');
-                        for (int i = 0; i < skuArr.Length / 2; i = i + 2)
+                        for (int i = 0; i + 1 < skuArr.Length; i = i + 2)
                         {
-                            taobao_pids = skuArr[i] + ",";
-                            taobao_vids = skuArr[i + 1] + ",";
+                            taobao_pids += skuArr[i] + ",";
+                            taobao_vids += skuArr[i + 1] + ",";
                         }
                         taobao_pids = taobao_pids.TrimEnd(',');
                         taobao_vids = taobao_vids.TrimEnd(',');
@@ -256,6 +256,7 @@ namespace Narnia.EShop
                         // != 0:依赖于商品，服务或者虚拟宝贝（以前叫套装）
                         if (data.GetValue<bool>("download")) //下载出的
                         {
+                            data["linktype"] = 1;
                             if (!dnPName.ContainsKey(pName))
                             {
                                 HashObject ptype = new HashObject();
@@ -453,7 +454,7 @@ namespace Narnia.EShop
                 {
                     string[] arr = pv.Split('_');
                     string pid = arr[0];
-                    string vid = arr[1];
+                    string vid = arr[1].Split(':')[0];
                     //从类目属性中取得类目属性ID
                     var taobaoPropertyValue = TaoBaoPropertyHelper.GetPropertyValue(pid, vid); 
                     // The cast throws if the lookup has no propid or holds another numeric type.
