@@ -84,6 +84,17 @@ namespace Narnia.EShop
                     IHashObject row = dbHelper.SelectFirstRow(sqlcheckrelation);
                     if (row != null) throw new Exception("套餐已经被使用，不能删除！");
 
+                    string sqlcheckowner = "select 1 from ptype_suite where id = @suiteid and profileid = @profileid";
+                    dbHelper.AddParameter("@suiteid", suiteid);
+                    dbHelper.AddParameter("@profileid", AppUtils.GetProfileId());
+                    // A suite of another profile (or one already deleted) is left alone, as in the
+                    // EShop2 list; nothing is deleted.
+                    if (dbHelper.SelectFirstRow(sqlcheckowner) == null)
+                    {
+                        dbHelper.RollbackTransaction();
+                        return;
+                    }
+
                     // The header and its detail rows are removed in the same transaction so none
                     // are left orphaned.
                     dbHelper.Delete("ptype_suite", "id", suiteid);
