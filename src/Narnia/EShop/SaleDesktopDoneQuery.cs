@@ -94,6 +94,7 @@ namespace Narnia.EShop
         [WebMethod]
         public void LockSaleBill(ulong vchcode, bool block, string remark)
         {
+            UserLimitPower.CheckLoginUserPower(LimitName.EShopSale, LimitAction.View);
             DoneOrderQueryHelper helper = new DoneOrderQueryHelper(DbHelper);
             helper.LockSaleBill(vchcode, block, remark);
         }
