@@ -125,7 +125,7 @@ namespace Narnia.EShop
         HashObject GetPartMergeShippingInfo(IHashObjectList data, string shippingType, string eshopOrderNo)
         {
             HashObject returnValue = new HashObject();
-            if (shippingType == "" || eshopOrderNo == "") return returnValue;
+            if (eshopOrderNo == "") return returnValue;
             foreach (HashObject obj in data)
             {
                 if (obj["eshoporderno"].ToString() == eshopOrderNo)
