@@ -494,6 +494,7 @@ namespace Narnia.EShop
             }
 
             //'开始出动大部队下载
+            this.tempTaoBaoData.Clear();
             if (tasks.Count != 0)
             {
                 Narnia.Common.TaskDispatcher dispatcher = new Narnia.Common.TaskDispatcher(new Narnia.Common.TaskHandler(ThreadDownloadPTypeDigest_All), tasks.ToArray());
@@ -502,7 +503,7 @@ namespace Narnia.EShop
             }
             //'整理下载结果
             List<Item> digests = new List<Item>();
-            // The result is every value in tempTaoBaoData, which this method does not clear before
+            // The result is every value in tempTaoBaoData, which this method clears before
             // dispatching.
             foreach (Object temp in tempTaoBaoData.Values)
             {
@@ -942,6 +943,7 @@ namespace Narnia.EShop
             }
 
             //'开始出动大部队下载
+            this.tempTaoBaoData.Clear();
             if (tasks.Count != 0)
             {
                 Narnia.Common.TaskDispatcher dispatcher = new Narnia.Common.TaskDispatcher(new Narnia.Common.TaskHandler(ThreadDownloadPTypeDigest_OnSale), tasks.ToArray());
@@ -949,7 +951,7 @@ namespace Narnia.EShop
             }
             //'整理下载结果
             List<Item> digests = new List<Item>();
-            // The result is every value in tempTaoBaoData, which this method does not clear before
+            // The result is every value in tempTaoBaoData, which this method clears before
             // dispatching.
             foreach (Object temp in tempTaoBaoData.Values)
             {
