@@ -537,7 +537,7 @@ namespace Narnia.EShop.TaobaoPtypeDownLoad
           string[] g = item.Split(':');
           string pid = g[0], vid = g[1], pname = g[2], vname = g[3];
           string key = string.Format("{0}:{1}", pid, vid);
-          if (!propStr.Contains(key))
+          if (!propStr.Contains(";" + key + ";"))
             continue;
           EShopPTypeSkuItem item1 = new EShopPTypeSkuItem();
           item1.PID = pid;
