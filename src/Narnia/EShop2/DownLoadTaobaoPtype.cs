@@ -147,7 +147,7 @@ namespace Narnia.EShop2
                     throw new Exception("选择的父类商品最多为第三级商品,请重新选择！");
 
                 PTypeList list = new PTypeList();
-                list.CheckCanBeClassed(parId);
+                list.CheckCanBeClassed(Convert.ToUInt64(dt.Rows[0]["id"]));
 
             }
         }
