@@ -81,7 +81,7 @@ namespace Narnia.EShop2
             }
             elapsed = System.Environment.TickCount - elapsed;
             if (elapsed == 0)
-                throw new Exception("ddd");
+                Log.Info("新方式商品下载耗时：" + elapsed);
             StringBuilder sb = new StringBuilder();
             IHashObject dicForLoadTaobaoClass = new HashObject();
             foreach (var t in allItems)
@@ -217,8 +217,11 @@ namespace Narnia.EShop2
             {
                 // Keys take the form "cid:pid:vid", the same form BuildEShopProductList builds
                 // from item.Cid plus a sku property pair. The first name stored for a key is kept.
-                if (!cn.ContainsKey(pvItem.Cid.ToString() + ":" + pvItem.Pid.ToString() + ":" + pvItem.Vid.ToString()))
-                    cn[pvItem.Cid.ToString() + ":" + pvItem.Pid.ToString() + ":" + pvItem.Vid.ToString()] = pvItem.Name.ToString();
+                lock (cn)
+                {
+                    if (!cn.ContainsKey(pvItem.Cid.ToString() + ":" + pvItem.Pid.ToString() + ":" + pvItem.Vid.ToString()))
+                        cn[pvItem.Cid.ToString() + ":" + pvItem.Pid.ToString() + ":" + pvItem.Vid.ToString()] = pvItem.Name.ToString();
+                }
             }
             return true;
         }
