@@ -156,16 +156,14 @@ namespace Narnia.EShop2
             {
                 foreach (var waitBuyer in waitIdList)
                 {
-                    // Each unpaid order holds back at most one paid order from the same buyer
-                    // account, because of the break. Removing while iterating is safe only because
-                    // the loop exits straight after the removal.
-                    foreach (var waitseller1 in eshopOrders)
+                    // Each unpaid order holds back every paid order from the same buyer account.
+                    // Removing while iterating is safe because the loop runs over a copy of the list.
+                    foreach (var waitseller1 in eshopOrders.ToArray())
                     {
                         if (waitseller1.CustomerShopAccount == waitBuyer.CustomerShopAccount)
                         {
                             fileredOrders.Add(waitseller1);
                             eshopOrders.Remove(waitseller1);
-                            break;
                         }
                     }
                 }
@@ -1302,9 +1300,9 @@ namespace Narnia.EShop2
             IHashObject destOrder = null;
             foreach (IHashObject temp in TempList)
             {
-                // Only orders with iscod 0 can be merge targets, and a missing iscod counts as 1,
-                // so it is excluded.
-                if (temp.GetValue<int>("iscod", 1) != 0)
+                // Only orders with iscod 0 can be merged, as target or as mergee, and a missing
+                // iscod counts as 1, so it is excluded.
+                if (temp.GetValue<int>("iscod", 1) != 0 || order.GetValue<int>("iscod", 1) != 0)
                 {
                     continue;
                 }
