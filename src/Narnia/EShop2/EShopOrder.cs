@@ -47,6 +47,10 @@ namespace Narnia.EShop2
         {
             return new EShopOrder()
             {
+                IsCod = this.IsCod,
+                HasMemo = this.HasMemo,
+                BuyerMessage = this.BuyerMessage,
+                SellerMemo = this.SellerMemo,
                 CustomerEmail = this.CustomerEmail,
                 buyerInfos = this.buyerInfos,
                 CustomerFreightFee = this.CustomerFreightFee,
