@@ -94,11 +94,12 @@ namespace Narnia.EShop2
                 dbHelper.AddParameter("@ptypeid", ptypeid);
                 dbHelper.AddParameter("@ktypeid", ktypeid);
                 dbHelper.AddParameter("@qty", qty);
+                dbHelper.AddParameter("@profileid", profileid);
                 // The row with quantity 0 is deleted so fully released items leave no row behind.
                 dbHelper.ExecuteNonQuerySQL(
-                      @"update eshoporder_assignedstocks set qty=@qty where ptypeid=@ptypeid and ktypeid=@ktypeid and
+                      @"update eshoporder_assignedstocks set qty=@qty where profileid=@profileid and ptypeid=@ptypeid and ktypeid=@ktypeid and
                            prop1=@prop1 and prop2=@prop2 and prop3=@prop3;
-                      delete from eshoporder_assignedstocks where ptypeid=@ptypeid and ktypeid=@ktypeid and
+                      delete from eshoporder_assignedstocks where profileid=@profileid and ptypeid=@ptypeid and ktypeid=@ktypeid and
                            prop1=@prop1 and prop2=@prop2 and prop3=@prop3 and qty=0");
             }
         }
