@@ -403,7 +403,8 @@ namespace Narnia.EShop2 {
         /// </summary>
         private void MergeDetail(IList srcDetails, IHashObjectList destDetails) {
             foreach (IHashObject data in srcDetails) {
-                string findkey = string.Format("{0}_{1}_{2}", data["ptypeid"], data["unit"], data["pstatus"]);
+                string findkey = string.Format("{0}_{1}_{2}_{3}_{4}_{5}", data["ptypeid"], data["unit"], data["pstatus"],
+                    data["prop1"], data["prop2"], data["prop3"]);
                 IHashObject item = destDetails.Find("findkey", findkey);
                 if (item == null) {
                     item = data.Clone();
@@ -615,7 +616,7 @@ namespace Narnia.EShop2 {
             decimal qty;
             foreach (IHashObject data in details) {
                 ptypeId = data.GetValue<ulong>("ptypeid");
-                warehouseId = data.GetValue<ulong>("ktypeid");
+                warehouseId = bill.GetValue<ulong>("ktypeid");
                 prop1 = data.GetValue<ulong>("prop1");
                 prop2 = data.GetValue<ulong>("prop2");
                 prop3 = data.GetValue<ulong>("prop3");
