@@ -7,6 +7,7 @@ using Narnia.BaseInfo;
 using Narnia.EShopSaleOut;
 using Narnia.StockInfoBase;
 using System.Data;
+using System.Linq;
 namespace Narnia.EShop2
 {
     public class EShopSaleBillQueryHelper
@@ -81,7 +82,7 @@ namespace Narnia.EShop2
             // The bill is returned only when its warehouse id occurs in the list of warehouse ids
             // the current user may access. Otherwise an empty list is returned, the same as when
             // no bill is found.
-            if (!ktypeids.Contains(hashMaster.GetValue<string>("ktypeid")))
+            if (!ktypeids.Split(',').Any(x => x.Trim() == hashMaster.GetValue<string>("ktypeid")))
                 return new HashObjectList();
             // Each detail row reports its quantity from assQty. The unit name comes from the
             // product's first unit when unit is 1, and from the unitprice table otherwise.
@@ -140,7 +141,7 @@ namespace Narnia.EShop2
                         LEFT JOIN ptype_propvalue pp2 ON pp2.profileid=bes.profileid AND pp2.id = d.prop2
                         LEFT JOIN ptype_propvalue pp3 ON pp3.profileid=bes.profileid AND pp3.id = d.prop3 
                         LEFT JOIN ptype_sku sku ON sku.profileid=bes.profileid AND sku.ptypeid=bes.PtypeId AND sku.unit=bes.unit
-                        LEFT JOIN unitprice u ON u.profileid=bes.profileid AND u.ptypeid=bes.PtypeId
+                        LEFT JOIN unitprice u ON u.profileid=bes.profileid AND u.ptypeid=bes.PtypeId AND u.ucode=bes.unit
                         WHERE bes.profileid=@profileid AND bes.Vchcode=@vchcode";
             return detailSql;
         }
