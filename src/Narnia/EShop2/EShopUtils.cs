@@ -147,7 +147,7 @@ namespace Narnia.EShop2
             string sessionKey = eshopInfo.GetValue<string>("taobao_sessionkey");
             string appKey = eshopInfo.GetValue<string>("appkey");
             string appSecret = eshopInfo.GetValue<string>("appsecret");
-            if (string.IsNullOrEmpty(sessionKey) || string.IsNullOrEmpty(appKey) || string.IsNullOrEmpty(appSecret))
+            if (string.IsNullOrEmpty(sessionKey) || (ProductController.IsT5Own && (string.IsNullOrEmpty(appKey) || string.IsNullOrEmpty(appSecret))))
             {
                 throw new Exception(string.Format("网店【{0}】还没有授权或授权过期，无法访问淘宝网，请进行授权后再进行操作！", eshopInfo["fullname"]));
             }
