@@ -65,14 +65,8 @@ namespace Narnia.EShop2
             IHashObjectList ptypeCidAndPidVidList = GetPidAndVid(onsaleItems);
             HashObject cidpidvidVid_Key_Value = BuildCidAndPidAndVid_KeyAndValue(ptypeCidAndPidVidList, gateway);
 
+            // Elapsed time of the download and property lookup, in milliseconds.
             tickA = System.Environment.TickCount - tickA;
-
-            // An elapsed tick count of exactly 0 throws here, so a download that takes no
-            // measurable time fails.
-            if(tickA== 0)
-            { 
-                throw new Exception("ddd");
-            }
             
             return BuildEShopProductList(onsaleItems, cidpidvidVid_Key_Value, queryParams);
         }
@@ -89,7 +83,7 @@ namespace Narnia.EShop2
                 try
                 {
                     //拉取属性信息
-                    if (info.Skus.Count != 0)
+                    if (info.Skus != null && info.Skus.Count != 0)
                     {
                         // Each product gets its own copy of the name map, so its property aliases
                         // do not leak into other products.
