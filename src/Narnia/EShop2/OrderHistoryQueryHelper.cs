@@ -43,7 +43,7 @@ namespace Narnia.EShop2
             dbHelper.AddParameter("@account", queryParams.customershopaccount);
             // The dates are passed as short date strings with no time of day.
             dbHelper.AddParameter("@beginDate", dStart.ToShortDateString());
-            dbHelper.AddParameter("@endDate", dEnd.ToShortDateString());
+            dbHelper.AddParameter("@endDate", dEnd.AddDays(1).ToShortDateString());
 
             DataTable dt = dbHelper.ExecuteSQL(sql);
             // The sort is applied to the in-memory view, not in SQL, so it only orders the rows
