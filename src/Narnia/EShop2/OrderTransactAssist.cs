@@ -128,6 +128,7 @@ namespace Narnia.EShop2
                 }
             }
             dlyorders = dlyorders.Trim(',');
+            if (dlyorders == "") dlyorders = "NULL";
             strSql =    @"
                     DELETE FROM dlyndx_eshoporder_send WHERE vchcode IN {1} and profileid=@profileid;
 
@@ -203,7 +204,7 @@ namespace Narnia.EShop2
                     object date = temp0["date"] == null ? ((IDictionary)dataList[i])["date"] : temp0["date"];
                     object vchtype = temp0["vchtype"] == null ? (object)8 : temp0["vchtype"];
                     object memo = temp0["memo"] == null ? "" : temp0["memo"];
-                    object profileid = temp0["profileid"] == null ? ((IDictionary)dataList[i])["profileid"] : temp0["profileid"];
+                    object profileid = AppUtils.GetProfileId();
                     object eshopId = temp0["eshopid"] == null ? ((IDictionary)dataList[i])["eshopid"] : temp0["eshopid"];
                     object eshopPFullName = temp0["eshoppfullname"] == null ? ((IDictionary)dataList[i])["eshoppfullname"] : temp0["eshoppfullname"];
 
@@ -312,10 +313,11 @@ namespace Narnia.EShop2
                 // 可以锁定，执行锁定
                 Db.AddParameter("@lockedRemark", lockedRemark);
                 Db.AddParameter("@locked", locked);
+                Db.AddParameter("@profileid", AppUtils.GetProfileId());
                 Db.AddParameter("@vchcode", vchcode);
                     Db.ExecuteNonQuerySQL(
                    "update dlyndx_eshoporder_send set lockedRemark=@lockedRemark,locked=@locked"
-                   + " where vchcode=@vchcode");
+                   + " where vchcode=@vchcode and profileid=@profileid");
                 
             }
             catch (Exception ex)
@@ -547,6 +549,7 @@ namespace Narnia.EShop2
                     else
                         sb.Append("," + hash.GetValue<ulong>("dlyorder"));
                 }
+                if (sb.Length > 0)
                 Db.ExecuteNonQuerySQL(
                     String.Format("DELETE FROM bakdly_eshoporder_send_detail WHERE dlyorder IN ({0}) and profileid={1}", sb.ToString(), AppUtils.GetProfileId()));
 
