@@ -168,7 +168,7 @@ namespace Narnia.EShop2
             {
                 strSql2.Append(" and a.hasmemo=" + queryParams.hasmemo);
             }
-            if (queryParams.iscod != "-1")
+            if (queryParams.iscod != "-1" && !string.IsNullOrEmpty(queryParams.iscod))
             {
                 strSql2.Append(" and a.iscod=" + ToSqlNumber(queryParams.iscod));
             }
