@@ -182,6 +182,11 @@ namespace Narnia.EShop2
         /// </summary>
         public bool ModifySendGoodsStatus(object task)
         {
+            return SendGoodsStatus(task, true);
+        }
+
+        private bool SendGoodsStatus(object task, bool canRetry)
+        {
             SendGoodParamer paramer = (SendGoodParamer)task;
             TaobaoGateway gateway = paramer.gateway;
             try
@@ -200,10 +205,10 @@ namespace Narnia.EShop2
             }
             catch (Exception e)
             {
-                // Retry errors call this method again with no limit on depth, and the failed
-                // attempt is still added to errors below.
-                if (EShopUtils.IsTaobaoApiRetryError(e))
-                    ModifySendGoodsStatus(task);
+                // Retry errors are retried once, and the failed attempt is still added to errors
+                // below.
+                if (canRetry && EShopUtils.IsTaobaoApiRetryError(e))
+                    SendGoodsStatus(task, false);
                 // The platform answering that the order was already shipped counts as success for
                 // the local flag, yet it is still reported as an error.
                 if(e.Message.Contains("不能重复发货"))
