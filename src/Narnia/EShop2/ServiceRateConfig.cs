@@ -68,9 +68,13 @@ namespace Narnia.EShop2
         [WebMethod]
         public void DelTaoBaoClass(ulong cid)
         {
+            IHashObject userPower = UserLimitPower.GetLoginUserPower(LimitType.Other, LimitAction.ModifyOrDelete);
+            if (!(bool)userPower["ServiceRateConfig"])
+                throw new Exception("您没有修改商城扣点配置的权限");
             string cmdText = string.Empty;
             using (var dbHelper = AppUtils.CreateDbHelper())
             {
+                AppUtils.CheckProfileCanModify(dbHelper);
                 dbHelper.AddParameter("@taobao_cid", cid);
                 dbHelper.AddParameter("@profileid", AppUtils.GetProfileId());
                 int num = dbHelper.ExecuteIntSQL("select count(1) from ptype_taobaoclass where profileid=@profileid and taobao_cid=@taobao_cid");
@@ -87,6 +91,9 @@ namespace Narnia.EShop2
         [WebMethod]
         public void AddTaoBaoClass(HashObjectList TaoBaoClassList)
         {
+            IHashObject userPower = UserLimitPower.GetLoginUserPower(LimitType.Other, LimitAction.ModifyOrDelete);
+            if (!(bool)userPower["ServiceRateConfig"])
+                throw new Exception("您没有修改商城扣点配置的权限");
             string cmdText = @"INSERT INTO ptype_taobaoclass(taobao_cid,taobao_cname,prop1_enabled,prop2_enabled,prop3_enabled,profileid,Technicalservicerate) 
                             VALUES(@taobao_cid,@taobao_cname,0,0,0,@profileid,0.00)";
             using (var dbHelper = AppUtils.CreateDbHelper())
@@ -94,6 +101,7 @@ namespace Narnia.EShop2
                 dbHelper.BeginTransaction();
                 try
                 {
+                    AppUtils.CheckProfileCanModify(dbHelper);
                     foreach (HashObject data in TaoBaoClassList)
                     {
                         dbHelper.AddParameter("@taobao_cid", data.GetValue<ulong>("taobao_cid"));
