@@ -53,7 +53,7 @@ namespace Narnia.EShop2
             // ignored.
             request.StartTime = DateTime.Parse(startTime.ToShortDateString() + "  00:00:00");
             request.EndTime = DateTime.Parse(endTime.ToShortDateString() + "  00:00:00");
-            if (!string.IsNullOrEmpty(result)) request.Result = Enum.GetName(typeof(RateResult), result).ToString();
+            if (!string.IsNullOrEmpty(result)) request.Result = Enum.Parse(typeof(RateResult), result).ToString();
 
             PageList<TradeRate> pagelist = topClient.TraderatesGet(request,SessionKey);
 
@@ -82,7 +82,7 @@ namespace Narnia.EShop2
                 if (role.Equals("buyer")) request.RateType = "get"; else request.RateType = "give";
                 request.StartTime = DateTime.Parse(startTime.ToShortDateString() + "  00:00:00");
                 request.EndTime = DateTime.Parse(endTime.ToShortDateString() + "  00:00:00");
-                if (!string.IsNullOrEmpty(result)) request.Result = Enum.GetName(typeof(RateResult), result).ToString();
+                if (!string.IsNullOrEmpty(result)) request.Result = Enum.Parse(typeof(RateResult), result).ToString();
 
                 request.PageNo = i;
                 // Must stay equal to the 100 used when counting pages, or pages are skipped or
