@@ -103,6 +103,7 @@ namespace Narnia.EShop2
 
         private List<EShopOrder> QueryOrdersForGatheringDesktop(string begindate, string enddate, string status, int count)
         {            
+            tempTaoBaoData.Clear();
             ArrayList tasks = new ArrayList();
             for (int i = 1; i <= count; i++)
             {
@@ -672,6 +673,7 @@ namespace Narnia.EShop2
         /// <returns></returns>
         private List<Trade> DownloadOrders(string begindate, string enddate, string status, int count)
         {
+            tempTaoBaoData.Clear();
             ArrayList tasks = new ArrayList();
             for (int i = 1; i <= count; i++)
             {
