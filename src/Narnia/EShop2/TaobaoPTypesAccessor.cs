@@ -3,6 +3,7 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
 using System.Text;
+using System.Threading;
 using System.Web;
 using Carpa.Logging;
 using Carpa.Web;
@@ -562,10 +563,10 @@ namespace Narnia.EShop2
                     PageList<Item> response = param.topClient.ItemsAllGet(request);
                     foreach (Item item in response.Content)
                     {
-                        // Unlike the on-sale and inventory paths, there is no duplicate check
-                        // here, so a NumIid repeated across pages throws. The exception is logged
-                        // and stored in errors, and the rest of that page is lost.
-                        tempTaoBaoData.Add(item.NumIid, item);
+                        // As in the on-sale and inventory paths, a NumIid repeated across pages
+                        // is skipped rather than added twice.
+                        if (!tempTaoBaoData.ContainsKey(item.NumIid))
+                            tempTaoBaoData.Add(item.NumIid, item);
                     }
 
                     return true;
@@ -674,7 +675,7 @@ namespace Narnia.EShop2
                         tempTaoBaoData.Add(item.NumIid, item);
                         // resultCount is a field that grows with every item added across calls. It
                         // is compared with tempTaoBaoData's size, so both must grow in step.
-                        resultCount++;
+                        Interlocked.Increment(ref resultCount);
                     }
                 }
 
@@ -936,7 +937,7 @@ namespace Narnia.EShop2
                     if (!tempTaoBaoData.ContainsKey(item.NumIid))
                     {
                         tempTaoBaoData.Add(item.NumIid, item);
-                        resultCount++;
+                        Interlocked.Increment(ref resultCount);
                     }
                 }
 
