@@ -85,18 +85,28 @@ namespace Narnia.EShop2
             int factorNumber = int.Parse(factor);
             foreach (HashObject ho in data)
             {
-                ho["localqty"] = AppUtils.Round(decimal.Parse(ho["localqty"].ToString()) * factorNumber, 0);
+                HashObject row = new HashObject();
+                row["iid"] = ho["iid"];
+                row["title"] = ho["title"];
+                row["qty"] = ho["qty"];
+                row["outerid"] = ho["outerid"];
+                row["localqty"] = AppUtils.Round(decimal.Parse(ho["localqty"].ToString()) * factorNumber, 0);
                 if (ho.ContainsKey("skus"))
                 {
+                    HashObjectList skus = new HashObjectList();
                     foreach (HashObject sku in (IHashObjectList)ho["skus"])
                     {
-                        sku["localqty"] = AppUtils.Round(decimal.Parse(sku["localqty"].ToString()) * (decimal)factorNumber, 0);
+                        HashObject s = new HashObject();
+                        s["skuid"] = sku["skuid"];
+                        s["outerskuid"] = sku["outerskuid"];
+                        s["localqty"] = AppUtils.Round(decimal.Parse(sku["localqty"].ToString()) * (decimal)factorNumber, 0);
+                        skus.Add(s);
                     }
                     // The SKU list is turned into an array here, matching the shape of the rows
                     // that UpdateItemsListQty(eshopId, factor, data) receives from the client.
-                    ho["skus"] = ((HashObjectList)ho["skus"]).ToArray();
+                    row["skus"] = skus.ToArray();
                 }
-                newData.Add(ho);
+                newData.Add(row);
             }
             return UpdateItemsListQty(eshopId, newData);
         }
@@ -304,9 +314,14 @@ namespace Narnia.EShop2
                 sql = string.Format(sql, "");
             dbHelper.AddParameter("profileid", AppUtils.GetProfileId());
             dbHelper.AddParameter("@outerid", outerId);
-            // Only a single integer is read back, so any fractional quantity comes back as a whole
-            // number.
-            int num = dbHelper.ExecuteIntSQL(sql);
+            // All matching rows are summed, keeping any fractional quantity.
+            IHashObjectList rows = dbHelper.Select(sql);
+            decimal num = 0;
+            foreach (HashObject row in rows)
+            {
+                if (row["qty"] != null && !(row["qty"] is DBNull))
+                    num += Convert.ToDecimal(row["qty"]);
+            }
             return num;
         }
     }
