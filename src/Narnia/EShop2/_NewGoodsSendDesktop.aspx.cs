@@ -22,7 +22,7 @@ namespace Narnia.EShop2
         public static Dictionary<int, int> SendFlowMap
         {
             get {
-                sendFlowMap.Clear();
+                Dictionary<int, int> sendFlowMap = new Dictionary<int, int>();
                 sendFlowMap.Add(-1, 0);
                 sendFlowMap.Add(0, 1);
                 sendFlowMap.Add(1, 5);
@@ -71,7 +71,7 @@ namespace Narnia.EShop2
             Context["sendFlow3Visible"] = IsSendFlowVisible(2, productorList);
             Context["sendFlow4Visible"] = IsSendFlowVisible(3, productorList);
 
-            int defaultTabIndex = Convert.ToInt32(productorList[0]["produrce"]);
+            int defaultTabIndex = productorList.Count > 0 ? Convert.ToInt32(productorList[0]["produrce"]) : 0;
 
             bool isSimp = AppUtils.SimplifyProcess;
             if (productorList.Count > 0)
@@ -114,7 +114,7 @@ namespace Narnia.EShop2
                 expressprinted=2,
                 beginDate = DateTime.Now.AddDays(-7), 
                 endDate = DateTime.Now,
-                produrce=Int32.Parse(productorList[0]["produrce"].ToString())
+                produrce=defaultTabIndex
             };
 
             AppUtils.PreparePTypePropInfosContext(Context);
@@ -362,9 +362,9 @@ namespace Narnia.EShop2
                         dbHelper.AddParameter("@sendStatus", SendFlowMap[obj.GetValue<int>("sendStatus")]);
                         IHashObject dt = dbHelper.SelectFirstRow(@"select * from dlyndx_eshoporder_send where vchcode=@vchcode 
                             and profileid=@profileid and sendStatus=@sendStatus");
-                        if (dt == null) { break;/*已经被操作*/ }
+                        if (dt == null) { continue;/*已经被操作*/ }
 
-                        if (dt.GetValue<bool>("locked")) { break;/*单据已被锁定，不能操作*/ }
+                        if (dt.GetValue<bool>("locked")) { continue;/*单据已被锁定，不能操作*/ }
 
                         if (SendFlowMap.ContainsKey(curramount))
                         {
@@ -377,6 +377,7 @@ namespace Narnia.EShop2
                 catch
                 {
                     dbHelper.RollbackTransaction();
+                    throw;
                 }
             }
         }
@@ -450,6 +451,7 @@ namespace Narnia.EShop2
                 catch
                 {
                     dbHelper.RollbackTransaction();
+                    throw;
                 }
             }
         }
@@ -484,7 +486,7 @@ namespace Narnia.EShop2
                 }
                 catch
                 {
-                    return null;
+                    throw;
                 }
             }
         }
@@ -563,6 +565,7 @@ namespace Narnia.EShop2
                 catch
                 {
                     dbHelper.RollbackTransaction();
+                    throw;
                 }
                 return null;
             }
@@ -861,10 +864,11 @@ namespace Narnia.EShop2
         {
             try
             {
-                string cmdText = "select id from btype where FullName = @fullname";
+                string cmdText = "select id from btype where FullName = @fullname and profileid=@profileid";
                 using (DbHelper helper = AppUtils.CreateDbHelper())
                 {
                     helper.AddParameter("@fullname", freightName);
+                    helper.AddParameter("@profileid", AppUtils.GetProfileId());
                     object vchcode = helper.ExecuteScalerSQL(cmdText);
                     if (vchcode == null || vchcode == DBNull.Value)
                         return false;
@@ -892,8 +896,8 @@ namespace Narnia.EShop2
                 {
                     decimal dptotalAll = Math.Round(Convert.ToDecimal(subBill["total"]) - Convert.ToDecimal(subBill["mallfee"]), 2);
                     decimal mallfee = Convert.ToDecimal(subBill["mallfee"]);
-                    decimal calprice = Math.Round((dptotalAll - mallfee) / Convert.ToDecimal(subBill["qty"]), 4);
-                    decimal calassprice = Math.Round((dptotalAll - mallfee) / Convert.ToDecimal(subBill["assqty"]), 4);
+                    decimal calprice = Math.Round(dptotalAll / Convert.ToDecimal(subBill["qty"]), 4);
+                    decimal calassprice = Math.Round(dptotalAll / Convert.ToDecimal(subBill["assqty"]), 4);
                     subBill["price"] = calprice;
                     subBill["dpprice"] = calprice;
                     subBill["tpprice"] = calprice;
