@@ -113,9 +113,9 @@ namespace Narnia
             IHashObjectList comissionValues = new HashObjectList();
             foreach (IHashObject ptype in ptypesForInsert)
             {
-                // Only set on products that InsertPtype handled without sons. InsertByParPtype
-                // sets it on the parent only when it creates that parent. If the key is missing,
-                // ToString() throws.
+                // Set by InsertPtype and InsertByParPtype on products that were inserted or
+                // reused. A product whose insert failed has no key and is skipped.
+                if (!ptype.ContainsKey("oldPtypeid")) continue;
                 ulong oldPtypeid = ulong.Parse(ptype["oldPtypeid"].ToString());
                 IHashObject findComission = commissionsForInsert.Find("ptypeid", oldPtypeid);
                 if (findComission == null)
@@ -128,9 +128,9 @@ namespace Narnia
                 {                    
                     foreach (IHashObject descartptype in descartptypes)
                     {
-                        // Walks backwards so the matched row can be removed inside the loop. Each
-                        // row is then given to at most one son, and the break stops at the first
-                        // match.
+                        // Walks backwards so matched rows can be removed inside the loop. Each
+                        // row is then given to at most one son, and a son takes every row that
+                        // shares its findkey.
                         for (int i = comissions.Count - 1; i > -1; i--)
                         {
                             IHashObject comission = comissions[i];
@@ -140,7 +140,6 @@ namespace Narnia
                                 comission.Remove("findkey");
                                 comissionValues.Add(comission);
                                 comissions.RemoveAt(i);
-                                break;
                             }
                         }
                     }
@@ -193,6 +192,7 @@ namespace Narnia
             IHashObjectList stockValues = new HashObjectList();
             foreach (IHashObject ptype in ptypesForInsert)
             {
+                if (!ptype.ContainsKey("oldPtypeid")) continue;
                 ulong oldPtypeid = ulong.Parse(ptype["oldPtypeid"].ToString());
                 IHashObject findstock = goodsstockForInsert.Find("ptypeid", oldPtypeid);
                 if (findstock == null)
@@ -693,6 +693,7 @@ namespace Narnia
                     {
                         // A failed insert here is only logged. The product then gets no opening
                         // stock or consignment rows.
+                        ptype.Remove("oldPtypeid");
                         Log.Info(ex.Message);
                     
                     }
@@ -710,6 +711,7 @@ namespace Narnia
             PTypeListHelper pTypeListHelper = new PTypeListHelper(dbHelper, AppUtils.GetProfileId());
             PTypeEditHelper pTypeEditHelper = new PTypeEditHelper(dbHelper);
             ulong newParPtypeid=0;
+            bool parCreated = false;
             try
             {
                 IHashObject ptypeExist =CheckIfExist(ptype);
@@ -717,6 +719,7 @@ namespace Narnia
                 {
                     pTypeListHelper.CheckCanBeClassed(ulong.Parse(ptypeExist["id"].ToString()));
                     typeid = ptypeExist["typeid"].ToString();
+                    ptype["oldPtypeid"] = ulong.Parse(ptype["id"].ToString());
                     newParPtypeid = (ulong)ptypeExist["id"];
                 }
                 else
@@ -725,6 +728,7 @@ namespace Narnia
                     ptype["oldPtypeid"] = oldPtypeId;
                     typeid = pTypeEditHelper.InsertPType((HashObject)ptype, "", 0, ptype["partypeid"].ToString());
                     newParPtypeid = (ulong)ptype["id"];
+                    parCreated = true;
                     
                 }
             }
@@ -732,6 +736,7 @@ namespace Narnia
             {
                 // A parent that fails stops its sons from being inserted, and the product is
                 // reported in errList.
+                ptype.Remove("oldPtypeid");
                 CollectErrors(ex, ptype, errList);                
                 return;
             }            
@@ -751,9 +756,9 @@ namespace Narnia
                     CollectErrors(exception, ptype, errList);
                 }
             }
-            // tag still equals the son count only when every son failed. The empty parent class
-            // and its SKU rows are then deleted by typeid.
-            if (tag == sons.Count)
+            // tag still equals the son count only when every son failed. If the parent was
+            // created here, the empty class and its SKU rows are then deleted by typeid.
+            if (tag == sons.Count && parCreated)
             {
                 dbHelper.AddParameter("@profileid", AppUtils.GetProfileId());
                 dbHelper.AddParameter("@typeid", typeid);
