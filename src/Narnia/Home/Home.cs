@@ -137,7 +137,7 @@ namespace Narnia.Home
         /// <returns></returns>
         private DbHelper CreateProfileDbHelper(IHashObject profileInfo)
         {
-            string connectionString = string.Format("Server={0};User Id={1};Password={2};Database={3};OldSyntax=true;Character Set=utf8;",
+            string connectionString = string.Format("Server={0};User Id={1};Password={2};Database={3};OldSyntax=true;Character Set=utf8;Port={4}",
                       profileInfo["hostaddress"], profileInfo["username"], profileInfo["password"], profileInfo["databasename"], profileInfo["port"]);            // 连接字符串.
             return new DbHelper(connectionString);
         }
@@ -258,7 +258,7 @@ namespace Narnia.Home
             if (companyid == null) throw new Exception(string.Format("找不到【{0}】公司！", companyname));
 
             dbHelper_master.AddParameter("@companyid", companyid);
-            IHashObject profileInfo = dbHelper_master.SelectFirstRow(@"select profile.id as profileid,databasename,hostaddress,username,password 
+            IHashObject profileInfo = dbHelper_master.SelectFirstRow(@"select profile.id as profileid,databasename,hostaddress,username,password,server.port 
                   from profile 
                   left join server on serverid=server.id 
                   where companyid=@companyid and endDate is null
