@@ -60,7 +60,7 @@ namespace Narnia.IniPeriod
             #endregion
 
             #region 计算初使化时的往来单位的金额
-            sql = "select sum(aptotal00) aptotal00,sum(artotal00) artotal00  from btype\r\n                                  where profileid=@profileid and deleted = 0 and sonnum=0";
+            sql = "select ifnull(sum(aptotal00),0) aptotal00,ifnull(sum(artotal00),0) artotal00  from btype\r\n                                  where profileid=@profileid and deleted = 0 and sonnum=0";
             dbHelper.AddParameter("@profileid", AppUtils.GetProfileId());
             DataRow dr = dbHelper.ExecuteFirstRowSQL(sql);
 
