@@ -44,7 +44,7 @@ namespace Narnia.IniPeriod
                 // get qty 0 through the left join.
                 sql = @"select a.prop1name,a.prop1,a.prop2name,a.prop2,a.prop3name,a.prop3,ifnull(b.qty,0) as qty from (" + sql + @") a
                     left join inicommission_detail b
-                    on a.prop1 = b.prop1 and a.prop2 = b.prop2 and a.prop3 = b.prop3 and b.ptypeid =@ptypeid and b.btypeid = @btypeid and b.type = @type";
+                    on a.prop1 = b.prop1 and a.prop2 = b.prop2 and a.prop3 = b.prop3 and b.ptypeid =@ptypeid and b.btypeid = @btypeid and b.type = @type and b.profileid = @profileid";
             }
             
             dbHelper.AddParameter("@profileid", AppUtils.GetProfileId());
