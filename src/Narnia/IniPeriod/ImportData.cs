@@ -144,8 +144,8 @@ namespace Narnia.IniPeriod {
                     if (hasKpriceAvgGoods.ContainsKey(goodsId)) {
                         Pinfo pcost = hasKpriceAvgGoods.GetValue<Pinfo>(goodsId);
                         pcost.qty += kprice;
-                        pcost.price = kpriceAvg;
-                        pcost.total = pcost.qty * pcost.price;
+                        pcost.total += ktotal;
+                        pcost.price = pcost.total / pcost.qty;
                     }
                     else {
                         Pinfo pcost = new Pinfo();
