@@ -148,7 +148,12 @@ namespace Narnia.IniPeriod
             {
                 // Single-level layout: one row per leaf, non-deleted product, blank qty and price
                 // where the store has no opening stock.
-                sqlbuilder.Append(@"SELECT p.usercode,p.fullname,CAST(CONCAT(p.id, '') AS CHAR) AS ptypeid,b.price,b.qty
+                sqlbuilder.Append(@"SELECT p.usercode,p.fullname,CAST(CONCAT(p.id, '') AS CHAR) AS ptypeid,");
+                if (CheckUserPower())
+                    sqlbuilder.Append(@"b.price,");
+                else
+                    sqlbuilder.Append(@"null as price,");
+                sqlbuilder.Append(@"b.qty
                 FROM ptype p  
 	             LEFT JOIN 
 	               (
