@@ -38,6 +38,7 @@ namespace Narnia.IniPeriod
         [WebMethod]
         public void SetIniOver(bool over, DateTime iniDate)
         {
+            UserLimitPower.CheckLoginUserPower(LimitName.IniOver, LimitAction.ViewOrExecute);
             using (DbHelper dbHelper = AppUtils.CreateDbHelper())
             {
                 dbHelper.BeginTransaction();
@@ -162,7 +163,8 @@ namespace Narnia.IniPeriod
                               update btype set artotal=0,aptotal=0 where profileid=@profileid;
                               delete from goodsstocks where profileid=@profileid; 
                               delete from goodsstocks_detail where profileid=@profileid; 
-                              delete from commission where profileid=@profileid; ");
+                              delete from commission where profileid=@profileid; 
+                              delete from commission_detail where profileid=@profileid; ");
             //设置启初初始账期;
             string dateStr = DateTime.Today.ToShortDateString();
             AppUtils.SetSysData(dbHelper, "period", "1");
