@@ -44,7 +44,7 @@ namespace Narnia.Report
                 bool isnode = false;
                 // An opening balance is computed only when both the account and the customer are
                 // leaf nodes. Id 0 counts as a leaf.
-                isnode = reportHelper.IsNode(id, "atype",out typeid) && reportHelper.IsNode(UInt64.Parse(btypeid),"btype",out btypeid1);
+                isnode = reportHelper.IsNode(id, "atype",out typeid) & reportHelper.IsNode(UInt64.Parse(btypeid),"btype",out btypeid1);
                 //判断期初查询还是从单据开始
                 UInt64 arid = 0, apid=0;
                 if (UInt64.Parse(btypeid) != 0)
