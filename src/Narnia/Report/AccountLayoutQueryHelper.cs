@@ -181,9 +181,12 @@ namespace Narnia.Report
 				//算出要变更数值的列
 				List<DataColumn> destCols = new List<DataColumn>();
 
-				// Each data row's x-type id must be one of the created columns, or the indexer
-				// throws. Id 0 maps to the synthetic 'other' column.
-				destCols.Add(xtypeIndexes[xtypeid]);
+				// A data row whose x-type id has no column of its own goes to id 0, the synthetic
+				// 'other' column.
+				DataColumn xcol;
+				if (!xtypeIndexes.TryGetValue(xtypeid, out xcol))
+					xcol = xtypeIndexes[0];
+				destCols.Add(xcol);
 				destCols.Add(colTotal);
 
 				//改变这些行列的值
