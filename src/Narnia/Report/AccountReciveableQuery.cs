@@ -84,9 +84,9 @@ namespace Narnia.Report
 
         public string setparid
         {
-            // Convert.ToUInt64 gives 0 for null, which selects the top-level query; non-numeric
+            // Null or empty text gives 0, which selects the top-level query; non-numeric
             // text throws.
-            set { queryParams.parid = Convert.ToUInt64(value); }
+            set { queryParams.parid = string.IsNullOrEmpty(value) ? 0 : Convert.ToUInt64(value); }
         }
         protected override DataTable DoQuery( DbHelper dbHelper )
         {
