@@ -58,7 +58,7 @@ namespace Narnia.Report
                 bool isNode = false;
 
                 //判断是否是末级节点
-                isNode = queryHelper.IsNode(id, "atype", out typeid) && queryHelper.IsNode(bid, "btype", out blockTypeid);
+                isNode = queryHelper.IsNode(id, "atype", out typeid) & queryHelper.IsNode(bid, "btype", out blockTypeid);
 
                 ulong arid = 0;
 
