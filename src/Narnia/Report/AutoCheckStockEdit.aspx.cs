@@ -45,7 +45,7 @@ namespace Narnia.Report
                     // qty is always 0 so counted stock is entered from scratch.
                     sql = @"select a.prop1name,a.prop1,a.prop2name,a.prop2,a.prop3name,a.prop3,0 as qty,b.ptypeid from (" + sql + @") a
                         left join goodsstocks_detail b
-                        on a.prop1 = b.prop1 and a.prop2 = b.prop2 and a.prop3 = b.prop3 and b.ptypeid =@ptypeid and b.ktypeid=@ktypeid";
+                        on a.prop1 = b.prop1 and a.prop2 = b.prop2 and a.prop3 = b.prop3 and b.ptypeid =@ptypeid and b.ktypeid=@ktypeid and b.profileid = @profileid";
                 }
                 // The same three parameters serve both queries, even where one is not referenced.
                 db.AddParameter("@profileid", AppUtils.GetProfileId());
