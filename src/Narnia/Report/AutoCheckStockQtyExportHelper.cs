@@ -82,6 +82,10 @@ namespace Narnia.Report
                     {
                         prop1title = data[0].GetValue<string>("title", "");
                     }
+                    else
+                    {
+                        prop2title = data[0].GetValue<string>("title", "");
+                    }
                 }
 
                 // When two rows come back, the second decides prop2title unless its id is 1.
