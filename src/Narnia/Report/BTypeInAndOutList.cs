@@ -12,6 +12,9 @@ namespace Narnia.Report
         {
             base.Initialize();
 
+            if (!UserLimitPower.GetLoginUserPower(LimitName.BTypeInAndOutReport, LimitAction.View))
+                throw new Exception("没有查看此报表的权限");
+
             // The print and cost-price flags are stored for the view, which decides what to show.
             Context["canPrint"] = UserLimitPower.GetLoginUserPower(LimitName.BTypeInAndOutReport, LimitAction.Print);
 
