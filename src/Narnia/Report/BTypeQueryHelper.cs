@@ -1,5 +1,6 @@
 using System;
 using System.Data;
+using System.Text.RegularExpressions;
 using Carpa.Web.Script;
 namespace Narnia.Report
 {
@@ -127,7 +128,7 @@ namespace Narnia.Report
                                                     )a
                                                     right join btype b on a.typeid = b.typeId where b.leveal = @leveal  and b.isfreight=0 and  b.deleted=0 and b.typeid<>'00000'
                                                     and b.profileid = @profileid{4}", strvchtype, dlyTable, strfrom, vchCode, strsql);
-            DataTable dt = dbHelper.ExecuteSQL(sql + queryParams.orderstr);
+            DataTable dt = dbHelper.ExecuteSQL(sql + CheckOrderStr(queryParams.orderstr));
             if (queryParams.queryType == 0)
             {
                 return AppUtils.FormatCostPrice(dt, "taxtotal", "tpprice", "tptotal", "price", "total", "outtotal", "intotal", "backtotal");
@@ -250,13 +251,22 @@ namespace Narnia.Report
                                                      and a.vchtype in ({0}) and a.date between @startdate and @enddate {3}
                                                      where  b.profileid=@profileid  and b.deleted=0 and b.sonnum = 0 and b.typeid<>'00000'
                                                      group by b.id,a.btypeid ", strvchtype, strfrom, strsql, vchCode);
-            DataTable dt = dbHelper.ExecuteSQL(strsql1 + queryParams.orderstr);
+            DataTable dt = dbHelper.ExecuteSQL(strsql1 + CheckOrderStr(queryParams.orderstr));
             if (queryParams.queryType == 0)
             {
                 return AppUtils.FormatCostPrice(dt, "taxtotal", "tpprice", "tptotal", "price", "total", "outtotal", "intotal", "backtotal");
             }
             else
                 return dt;
+        }
+
+        private static string CheckOrderStr(string orderstr)
+        {
+            if (string.IsNullOrEmpty(orderstr))
+                return orderstr;
+            if (Regex.IsMatch(orderstr, @"^\s*(order\s+by\s+[\w\.`]+(\s+(asc|desc))?(\s*,\s*[\w\.`]+(\s+(asc|desc))?)*)?\s*$", RegexOptions.IgnoreCase))
+                return orderstr;
+            return string.Empty;
         }
 
         private string GetVchType(int queryType, object[] dlyType, ref string dlyTable)
