@@ -11,6 +11,8 @@ namespace Narnia.Report
     {
         public override void Initialize()
         {
+            if (!Convert.ToBoolean(UserLimitPower.GetLoginUserPower(LimitName.BTypeSaleAndOutReport, LimitAction.View)))
+                throw new Exception("您没有查看此报表的权限");
             Context["canPrint"] = UserLimitPower.GetLoginUserPower(LimitName.BTypeSaleAndOutReport, LimitAction.Print);
             base.Initialize();
             if (pageParams["bTypeid"] == null)
