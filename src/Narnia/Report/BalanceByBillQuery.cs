@@ -351,12 +351,12 @@ namespace Narnia.Report
                                         LEFT JOIN ( 
                                              SELECT vchcode, SUM(IFNULL(total, 0)) AS total,GatheringVchCode,btypeid,TYPE  FROM gatheringdly 
                                              WHERE profileid=@profileid AND vchcode=0
-                                             GROUP BY btypeid
+                                             GROUP BY btypeid, TYPE
                                              
                                         ) d ON  n.btypeid = d.btypeid AND n.vchtype = d.type
                                         LEFT JOIN dlya da ON da.atypeid={0} AND  n.btypeid = da.btypeid 
                                              AND da.vchtype<>115 -- 排除应收减少、一般费用单、应付增加
-                                             AND da.vchtype<>36 AND da.vchtype<>128 AND da.vchtype IN (1,2)
+                                             AND da.vchtype<>36 AND da.vchtype<>128 AND da.vchtype IN (1,2) AND da.vchtype = n.vchtype
                                         GROUP BY d.GatheringVchCode,n.number,n.summary,n.total * (CASE WHEN n.vchtype IN (45,115,6,129) THEN -1 ELSE 1 END) 
                                         ORDER BY n.date,n.number) X  ", AppUtils.GetATypeId(dbHelper, "000040000300003"));
             dbHelper.AddParameter("@profileid", AppUtils.GetProfileId());
