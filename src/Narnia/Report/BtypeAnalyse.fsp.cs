@@ -46,6 +46,7 @@ namespace Narnia.Report {
         [WebMethod()]
         public void SetWarnUP(ulong id, decimal R_WarnUP, decimal P_WarnUP, BtypeAnalyseParameter queryParams)
         {
+            UserLimitPower.CheckLoginUserPower(LimitName.BtypeAnalyse, LimitAction.View);
             using (DbHelper dbHelper = AppUtils.CreateDbHelper())
             {
                 BtypeAnalysePageHelper pageHelper = new BtypeAnalysePageHelper(dbHelper);
@@ -269,7 +270,7 @@ namespace Narnia.Report {
                 if (queryParams.relation == 0)
                     realtion = " not ";
                 realtion += " exists ";
-                temp += " and " + realtion +"(select * from dlyndx where btypeid = a.id";
+                temp += " and " + realtion +"(select * from dlyndx where btypeid = " + (isUpdate ? "b.id" : "a.id");
                 temp += " and date between @begin and @end";
                 temp += " and profileid = @profileid";
                 if (strId != "0")
