@@ -144,9 +144,9 @@ namespace Narnia.Report
                 {
                     TimeSpan rangeSpan = enddate - startdate.AddDays(iAddLength);
                     length_ = rangeSpan.TotalDays;
-                    // Stops when the remaining span has a zero seconds component, which ends the
-                    // loop before the short bucket is added.
-                    if (rangeSpan.Seconds == 0)//区间必须是整天，即为 seconds 等于 0表示无时间，只有日期
+                    // Stops only when no span is left (below AddDays' millisecond rounding), so
+                    // the short bucket is still added.
+                    if (rangeSpan.TotalMilliseconds < 1)//区间必须是整天，即为 seconds 等于 0表示无时间，只有日期
                     {
                         break;
                     }
