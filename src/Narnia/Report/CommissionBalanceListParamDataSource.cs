@@ -178,8 +178,8 @@ namespace Narnia.Report
                 DataRow[] newrow = dt.Select("id=" + dr["ptypeid"].ToString());
                 if (newrow.Length == 1)
                 {
-                    newrow[0]["preqty"] = dr["qty"];
-                    newrow[0]["pretotal"] = dr["taxtotal"];
+                    newrow[0]["preqty"] = Convert.ToDecimal(newrow[0]["preqty"]) + Convert.ToDecimal(dr["qty"]);
+                    newrow[0]["pretotal"] = Convert.ToDecimal(newrow[0]["pretotal"]) + Convert.ToDecimal(dr["taxtotal"]);
                 }
             }
 
