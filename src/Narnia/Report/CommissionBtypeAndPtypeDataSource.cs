@@ -213,9 +213,9 @@ namespace Narnia.Report
             // The SQL negates the sum and the code subtracts it, so the net effect adds the stored
             // sum. For example, a stored -10 moves nowqty by -10.
             if (queryParams.type == "5")
-                sql = string.Format(@"select -sum(qty) qty,ptypeid,-sum(total) total,btype.typeid,btype.id btypeid from dlyother left join btype on btype.id=dlyother.btypeid  where dlyother.profileid=@profileid and btype.profileid=@profileid and date between @begin and @end and vchtype=31  and ktypeid='3' {0} group by ptypeid", where3);
+                sql = string.Format(@"select -sum(qty) qty,ptypeid,-sum(total) total,btype.typeid,btype.id btypeid from dlyother left join btype on btype.id=dlyother.btypeid  where dlyother.profileid=@profileid and btype.profileid=@profileid and date between @begin and @end and vchtype=31  and ktypeid='3' {0} group by dlyother.btypeid,ptypeid", where3);
             else
-                sql = string.Format(@"select -sum(qty) qty,ptypeid,-sum(total) total,btype.typeid,btype.id btypeid from dlyother left join btype on btype.id=dlyother.btypeid  where dlyother.profileid=@profileid and btype.profileid=@profileid and date between @begin and @end and vchtype=30  and ktypeid='2' {0} group by ptypeid", where3);
+                sql = string.Format(@"select -sum(qty) qty,ptypeid,-sum(total) total,btype.typeid,btype.id btypeid from dlyother left join btype on btype.id=dlyother.btypeid  where dlyother.profileid=@profileid and btype.profileid=@profileid and date between @begin and @end and vchtype=30  and ktypeid='2' {0} group by dlyother.btypeid,ptypeid", where3);
 
 
 
@@ -238,9 +238,9 @@ namespace Narnia.Report
 
             // This adjusts value only. Quantity is left unchanged.
             if (queryParams.type == "5")
-                sql = string.Format(@"select ptypeid,sum(total) total,btype.typeid,btype.id btypeid from dlyother left join btype on btype.id=dlyother.btypeid  where dlyother.profileid=@profileid and btype.profileid=@profileid and date between @begin and @end and vchtype=51  and ktypeid='3' {0} group by ptypeid", where3);
+                sql = string.Format(@"select ptypeid,sum(total) total,btype.typeid,btype.id btypeid from dlyother left join btype on btype.id=dlyother.btypeid  where dlyother.profileid=@profileid and btype.profileid=@profileid and date between @begin and @end and vchtype=51  and ktypeid='3' {0} group by dlyother.btypeid,ptypeid", where3);
             else
-                sql = string.Format(@"select ptypeid,sum(total) total,btype.typeid,btype.id btypeid from dlyother left join btype on btype.id=dlyother.btypeid  where dlyother.profileid=@profileid and btype.profileid=@profileid and date between @begin and @end and vchtype=50  and ktypeid='2' {0} group by ptypeid", where3);
+                sql = string.Format(@"select ptypeid,sum(total) total,btype.typeid,btype.id btypeid from dlyother left join btype on btype.id=dlyother.btypeid  where dlyother.profileid=@profileid and btype.profileid=@profileid and date between @begin and @end and vchtype=50  and ktypeid='2' {0} group by dlyother.btypeid,ptypeid", where3);
 
 
 
@@ -263,9 +263,9 @@ namespace Narnia.Report
             // Same double sign as the outflow step. For type "5" this reads purchase rows,
             // otherwise sale rows.
             if (queryParams.type == "5")
-                sql = string.Format(@"select -sum(qty) qty,ptypeid,(sum(total)/sum(qty)) avgprice,-sum(total) total,btype.typeid,btype.id btypeid from dlybuy left join btype on btype.id=dlybuy.btypeid  where dlybuy.profileid=@profileid and btype.profileid=@profileid and date between @begin and @end and vchtype=28  and ktypeid='3' {0} group by ptypeid", where3);
+                sql = string.Format(@"select -sum(qty) qty,ptypeid,(sum(total)/sum(qty)) avgprice,-sum(total) total,btype.typeid,btype.id btypeid from dlybuy left join btype on btype.id=dlybuy.btypeid  where dlybuy.profileid=@profileid and btype.profileid=@profileid and date between @begin and @end and vchtype=28  and ktypeid='3' {0} group by dlybuy.btypeid,ptypeid", where3);
             else
-                sql = string.Format(@"select -sum(qty) qty,ptypeid,(sum(total)/sum(qty)) avgprice,-sum(total) total,btype.typeid,btype.id btypeid from dlysale left join btype on btype.id=dlysale.btypeid  where dlysale.profileid=@profileid and btype.profileid=@profileid and date between @begin and @end and vchtype=26  and ktypeid='2' {0} group by ptypeid", where3);
+                sql = string.Format(@"select -sum(qty) qty,ptypeid,(sum(total)/sum(qty)) avgprice,-sum(total) total,btype.typeid,btype.id btypeid from dlysale left join btype on btype.id=dlysale.btypeid  where dlysale.profileid=@profileid and btype.profileid=@profileid and date between @begin and @end and vchtype=26  and ktypeid='2' {0} group by dlysale.btypeid,ptypeid", where3);
 
 
 
