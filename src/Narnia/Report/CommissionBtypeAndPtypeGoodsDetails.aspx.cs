@@ -148,9 +148,8 @@ namespace Narnia.Report
                 DataRow[] rows = tempdt.Select("prop1 = " + row["prop1"].ToString() + " and prop2 = " + row["prop2"].ToString() + " and prop3 = " + row["prop3"].ToString());
                 foreach (DataRow row1 in rows)
                 {
-                    // This assigns rather than adds, so if several opening rows share one property
-                    // combination, the last one wins.
-                    row["endqty"] = Convert.ToDecimal(row1["qty"]);
+                    // Opening rows that share one property combination are added together.
+                    row["endqty"] = Convert.ToDecimal(row["endqty"]) + Convert.ToDecimal(row1["qty"]);
                 }
             }
         }
@@ -235,9 +234,8 @@ namespace Narnia.Report
             bool ispropused = (bool)ptypeConfig["prop1_enabled"] || (bool)ptypeConfig["prop2_enabled"] || (bool)ptypeConfig["prop3_enabled"];
             if (!ispropused)
             {
-                // This yields one row per matching commission record, so several partners can
-                // produce duplicate 0/0/0 rows.
-                tempsql = @"select '' as prop1name, 0 as prop1,'' as prop2name, 0 as prop2,'' as prop3name, 0 as prop3 
+                // distinct keeps a single 0/0/0 row even when several commission records match.
+                tempsql = @"select distinct '' as prop1name, 0 as prop1,'' as prop2name, 0 as prop2,'' as prop3name, 0 as prop3 
                     from commission s where s.ptypeid =@ptypeid and s.type = @type and s.profileid = @profileid {0}";
             }
             else
