@@ -111,7 +111,7 @@ namespace Narnia.Report
             // The unit price is the tax-inclusive total over the quantity, truncated to 4
             // decimals. A zero quantity gives NULL from the division, which IFNULL turns into 0.
             // For example, 10.00 / 3 gives 3.3333.
-            string query = string.Format(@"select IFNULL(TRUNCATE(taxtotal/qty,4),0) price, ptype.id,commission.btypeid,ptype.typeid,ptype.UserCode,ptype.FullName,ptype.Standard,ptype.Type,ptype.Area,ptype.Unit1,
+            string query = string.Format(@"select IFNULL(TRUNCATE(sum(commission.taxtotal)/sum(commission.qty),4),0) price, ptype.id,commission.btypeid,ptype.typeid,ptype.UserCode,ptype.FullName,ptype.Standard,ptype.Type,ptype.Area,ptype.Unit1,
                                                         sum(commission.QTY) qty,sum(commission.taxtotal) total,sum(commission.COSTTOTAL) costtotal from commission left join 
                                                         ptype on commission.PTYPEID=ptype.id
                                                         where commission.profileid=@profileid and commission.TYPE=@initype and ptype.profileid=@profileid
