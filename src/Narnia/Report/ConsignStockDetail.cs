@@ -252,7 +252,7 @@ namespace Narnia.Report
                                                          where dlyndx.profileid=@profileid and dlyother.profileid=@profileid and ptype.profileid=@profileid and btype.profileid=@profileid
                                                          and dlyndx.vchtype in(26,50) and dlyndx.date between @begin and @end and dlyother.ktypeid='2' {0}  
                                                        
-                                                          union
+                                                          union all
                          
                                                              select dlyndx.Number,dlyndx.redold,ptype.FullName pfullname,ptype.UserCode,ptype.Standard,ptype.Type,ptype.Unit1 ,
                                                         -dlyother.Qty,-dlyother.total,btype.fullname bfullname,dlyndx.vchcode,dlyndx.vchtype vchtypeid,
@@ -265,7 +265,7 @@ namespace Narnia.Report
                                                          where dlyndx.profileid=@profileid and dlyother.profileid=@profileid and ptype.profileid=@profileid and btype.profileid=@profileid
                                                          and dlyndx.vchtype in(25,30) and dlyndx.date between @begin and @end and dlyother.ktypeid!='2' {0}  
 
-                                                            union
+                                                            union all
 
                                                         select dlyndx.Number,dlyndx.redold,ptype.FullName pfullname,ptype.UserCode,ptype.Standard,ptype.Type,ptype.Unit1 ,
                                                        dlysale.Qty,(dlysale.total) total,btype.fullname bfullname,dlyndx.vchcode,dlyndx.vchtype vchtypeid,
