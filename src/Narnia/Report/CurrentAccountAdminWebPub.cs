@@ -29,8 +29,10 @@ namespace Narnia.Report
         {
             using (DbHelper dbHelper=AppUtils.CreateDbHelper())
             {
-                // Deletes by id only, with no profile condition in this call.
-                dbHelper.Delete("currentaccountpub", "id", DbHelper.ParseCuid(data["id"]));
+                // Deletes by id, limited to the current profile's statements.
+                dbHelper.AddParameter("@id", DbHelper.ParseCuid(data["id"]));
+                dbHelper.AddParameter("@profileid", AppUtils.GetProfileId());
+                dbHelper.ExecuteNonQuerySQL("delete from currentaccountpub where id=@id and profileid=@profileid");
             }
         }
     }
