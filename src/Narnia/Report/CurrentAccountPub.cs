@@ -38,7 +38,8 @@ namespace Narnia.Report
                     Context["endDate"] = list[0]["end"];
                     Context["btypeName"] = list[0]["btypename"];
                     Context["preTotal"] = list[0]["pretotal"];
-                    Context["company"] = helper.QueryCompany(this.Request["profileid"].ToString())["SubValue"];
+                    IHashObject company = helper.QueryCompany(this.Request["profileid"].ToString());
+                    Context["company"] = company == null ? "" : company["SubValue"];
                     Context["datasource"] = list;
                     helper.UpdateReadDate(id);
                 }
