@@ -27,8 +27,8 @@ namespace Narnia.Report{
             typeid2id();//初始化id
         }
         /// <summary>
-        /// Six draws, each reduced modulo 9, so each character is 0 to 8; the result is the
-        /// absolute value of the string's hash code, not the six digits themselves.
+        /// Six draws, each reduced modulo 9, so each character is 0 to 8; the result is a separate
+        /// random non-negative 31-bit value, not the six digits themselves.
         /// </summary>
         public string getPassword()
         {
@@ -40,8 +40,9 @@ namespace Narnia.Report{
                 r.GetBytes(buffer);
                 pwd = pwd + (BitConverter.ToUInt32(buffer, 0) % 9).ToString();//生成随机数
             }
-            // A negative hash is negated so the text has no minus sign; a hash of zero gives "0".
-            string StrPass = pwd.GetHashCode() <= 0 ? Convert.ToString(-pwd.GetHashCode()) : Convert.ToString(pwd.GetHashCode());//生成哈希码得到密码
+            // The top bit is cleared so the value stays within the non-negative int range.
+            r.GetBytes(buffer);
+            string StrPass = Convert.ToString(BitConverter.ToUInt32(buffer, 0) & 0x7FFFFFFF);//生成随机数得到密码
             return StrPass;
         }
         /// <summary>
