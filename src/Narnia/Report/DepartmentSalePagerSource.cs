@@ -236,7 +236,7 @@ namespace Narnia.Report
             // Settled amounts come from gathering records. Vouchers of type 28 add and all others
             // subtract. {0} is filled with the account id list as text, not as a parameter.
             sql = @"select sum(if(n.vchtype=28,dlya.total,-(dlya.total))) total,n.deptid from (
-                        select dlyndx.* from dlyndx where profileid=@profileid and  
+                        select dlyndx.* from dlyndx where profileid=@profileid and  (date between @begin and @end) and  
                              vchcode in (
                                       select gatheringVchcode from gatheringdly 
                                          where  profileid=@profileid and type=2 and paymentType <> 2 and vchcode!=gatheringVchcode  )
@@ -286,7 +286,7 @@ namespace Narnia.Report
             table.Clear();
             table = dbHelper.ExecuteSQL(sql);
 
-            // Unlike the payable version, the settlement vouchers here are limited to the date
+            // As in the payable version, the settlement vouchers here are limited to the date
             // range.
             sql = @"select sum(dlya.total) total,n.deptid from (
                         select dlyndx.* from dlyndx where profileid=@profileid and  (date between @begin and @end) and  
