@@ -101,8 +101,7 @@ namespace Narnia.Report
             // orders add counts and amounts. Supplement orders add when either their send date or
             // their create time is in range. Refunds subtract amounts. Full refunds, where the
             // refund total equals the send total, subtract one from the count. The selects are
-            // joined by position, not by name, and the last branch lists mallfee fourth, so the
-            // sums take values from the column in that position.
+            // joined by position, not by name, so every branch lists its columns in the same order.
             string sql = @"select e.fullname,e.id as eshopid,ifnull(sale.salecount,0) as salecount,ifnull(sale.total,0.00) as total,
                             0.00 as kedanjia,0.00 as total_rate,0.00 as saleearntotal,0.00 as income_rate,0.00 as costtotal,
                         ifnull(sale.mallfee,0.00) mallfee, ifnull(sale.freightFee,0.00) freightFee,ifnull(sale.customerFreightFee,0.00) customerFreightFee
@@ -157,9 +156,9 @@ namespace Narnia.Report
 			                UNION ALL
                             /*完全退货订单数*/ 
                             select eshopid,(-COUNT(1)) AS salecount,0.00 as total
+                                ,cast(round(SUM(IFNULL(-mallfee,0)),2) as decimal(18, 4)) AS mallfee
                                 ,0.00 AS customerFreightFee
-                                ,0.00 AS freightFee
-                                ,cast(round(SUM(IFNULL(-mallfee,0)),2) as decimal(18, 4)) AS mallfee from 
+                                ,0.00 AS freightFee from 
                             (
                                 select send.eshopid,send.vchcode,send.senddate,dly.mallfee 
                                     from dlyndx_eshoporder_send as send
