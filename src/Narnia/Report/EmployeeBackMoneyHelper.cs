@@ -89,7 +89,7 @@ namespace Narnia.Report
             dbHelper.AddParameter("@end",queryParams.endDate.ToShortDateString());
             dbHelper.AddParameter("@profileid", AppUtils.GetProfileId());
             dbHelper.AddParameter("@parid", id);
-            if (queryParams.parid != "0")
+            if (queryParams.parid != "0" && !string.IsNullOrEmpty(queryParams.parid))
             {
                 strsql += " and  c.parid = " + id;
             }
