@@ -24,6 +24,7 @@ namespace Narnia.Report
             if (Convert.ToBoolean(Request.QueryString["ini"])) tableName = "inigoodsstocks"; else tableName = "goodsstocks";
             if (Request.QueryString["ini"] != null)
             {
+                UserLimitPower.CheckLoginUserPower(LimitName.IniStockStateReport, LimitAction.ViewOrExecute);
                 Context["canPrint"] = UserLimitPower.GetLoginUserPower(LimitName.IniStockStateReport, LimitAction.Print);
 
             }
