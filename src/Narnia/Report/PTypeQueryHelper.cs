@@ -32,6 +32,7 @@ namespace Narnia.Report
             {
                 dbHelper.AddParameter("@ktypeid", queryParams.ktypeid);
                 ktypeCondition = " and c.ktypeid=@ktypeid ";
+                ktypeids = "@ktypeid";
             }
             else
             {
