@@ -61,7 +61,7 @@ namespace Narnia.Report
                 (Case When buy.vchType = 28 then (-buy.Total - InvoiceTotal)  else 
                  (buy.Total - (Case When buy.total < 0 then -abs(InvoiceTotal) Else abs(InvoiceTotal) end)) end) UnInvoiceTotal,
                                               (CASE WHEN abs(buy.InvoiceTotal) < ABS(buy.Total) THEN 1 ELSE 2 END )as invoiceflag
-                                     from dlybuy buy inner join btype b on buy.btypeid=b.id
+                                     from dlybuy buy inner join btype b on buy.btypeid=b.id and buy.profileid = b.profileid
                                                             Left JOIN Employee e ON buy.ETypeID = e.ID and buy.profileid = e.profileid
                                                             INNER JOIN Ptype p ON buy.ptypeid=p.id and buy.profileid = p.profileid
                                                             INNER JOIN dlyndx ndx ON buy.Vchcode=ndx.VchCode and buy.profileid = ndx.profileid
