@@ -76,8 +76,8 @@ namespace Narnia.Report
 				            (
                               select ptypeid,sum(qty) as qty,sum(total) as total,sum(backqty) as backqty,sum(backtotal) as backtotal from 
 					        (
-				                select ptypeid,(case when qty>0 then sum(qty) else 0 end) as qty,(case when total>0 then sum(total) else 0 end)as total,(case when qty<0 then sum(-qty) else 0 end) as backqty,
-					        (case when total<0 then sum(-total) else 0 end)as backtotal from dlybuy where vchtype in (34,6) 
+				                select ptypeid,(case when sum(qty)>0 then sum(qty) else 0 end) as qty,(case when sum(total)>0 then sum(total) else 0 end)as total,(case when sum(qty)<0 then sum(-qty) else 0 end) as backqty,
+					        (case when sum(total)<0 then sum(-total) else 0 end)as backtotal from dlybuy where vchtype in (34,6) 
 		                               and date between @startdate and @enddate "
                                 + @" {1} " // clause
                                 + @" group by vchcode,ptypeid
