@@ -13,6 +13,7 @@ namespace Narnia.Report
         public override void Initialize()
         {
             base.Initialize();
+            UserLimitPower.CheckLoginUserPower(LimitName.ProductsInMonthReport, LimitAction.View);
             Context["ChartReport"] = UserLimitPower.GetLoginUserPower(LimitName.ChartReport, LimitAction.View);
             Context["canPrint"] = UserLimitPower.GetLoginUserPower(LimitName.ProductsInMonthReport, LimitAction.Print);
             Context["bTypeName"] = pageParams["bfullname"];
