@@ -127,13 +127,13 @@ namespace Narnia.Report
             // as the database compares them.
             dbHelper.AddParameter("@startdate", queryParams.startDate.ToShortDateString());
             dbHelper.AddParameter("@enddate", queryParams.endDate.ToShortDateString());
-            // Without a specific stock, the ktypeid filter is limited to the id list the user is
+            // The ktypeid filter is always limited to the id list the user is
             // allowed to see.
             string power = new BaseInfoLimitPower().GetAllowIds(BaseInfoType.Stock);
             string exeWherestring = string.Empty;
             if (!string.IsNullOrEmpty(queryParams.kId))
             {
-                exeWherestring = " and ktypeid = @ktypeid ";
+                exeWherestring = " and ktypeid = @ktypeid and ktypeid in ( " + power + " ) ";
                 dbHelper.AddParameter("@ktypeid", queryParams.kId);
             }
             else
