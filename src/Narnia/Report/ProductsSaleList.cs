@@ -12,6 +12,8 @@ namespace Narnia.Report
     {
         public override void Initialize()
         {
+            if (!UserLimitPower.GetLoginUserPower(LimitName.ProductsSaleReport, LimitAction.View))
+                throw new Exception("没有查看商品销售明细表的权限");
             Context["monthCompareReport"] = UserLimitPower.GetLoginUserPower(LimitName.MonthCompareReport, LimitAction.View);
             Context["canPrint"] = UserLimitPower.GetLoginUserPower(LimitName.ProductsSaleReport, LimitAction.Print);
             Context["detailReport"] = UserLimitPower.GetLoginUserPower(LimitName.DetailReport, LimitAction.View);
