@@ -69,7 +69,8 @@ namespace Narnia.Report
     {
         public override void Initialize()
         {
-            // No view check is made here; only the print right is read.
+            // The view check throws before any data is read; the print right is read after it.
+            UserLimitPower.CheckLoginUserPower(LimitName.ProductsSaleAndOutReport, LimitAction.View);
             this.Context["canPrint"] = UserLimitPower.GetLoginUserPower(LimitName.ProductsSaleAndOutReport, LimitAction.Print);
 
             base.Initialize();
