@@ -40,9 +40,9 @@ namespace Narnia.Report
 
         /// <summary>
         /// Type codes grow five characters per level. Each ancestor's rowindex is weighted by
-        /// 100000^(5-level), and the item's own rowindex is added last. For example, a third-level
+        /// 100000^(5-level), and the item's own rowindex is weighted the same way by its own level. For example, a third-level
         /// code with ancestors at rowindex 2 and 3 and its own rowindex 7 gives 2·100000^4 +
-        /// 3·100000^3 + 7. A top-level code uses only its own rowindex·100000^4. Rowindex values
+        /// 3·100000^3 + 7·100000^2. A top-level code uses only its own rowindex·100000^4. Rowindex values
         /// must stay below 100000 for the order to hold.
         /// </summary>
         private double getTotalIndexValue(string typeid, double rowindex)
@@ -64,7 +64,7 @@ namespace Narnia.Report
                 {
                     totalRowIndexValue += getRowIndex(typeid.Substring(0, i * 5)) * Math.Pow(100000, 5 - i);
                 }
-                totalRowIndexValue += rowindex;
+                totalRowIndexValue += rowindex * Math.Pow(100000, 5 - classlevel);
                 return totalRowIndexValue;
             }
         }
