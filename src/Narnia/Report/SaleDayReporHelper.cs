@@ -34,10 +34,10 @@ namespace Narnia.Report
                 if (System.Convert.ToInt16(dr["pk"]) == 2)
                     money.Append("," + dr["id"].ToString());
             }
-            // Drops the leading comma; an empty group has none, and Remove then throws
-            // ArgumentOutOfRangeException.
-            num = num.Remove(0, 1);
-            money = money.Remove(0, 1);
+            // Drops the leading comma; an empty group has none and becomes NULL, which matches no
+            // account.
+            num = num.Length > 0 ? num.Remove(0, 1) : num.Append("NULL");
+            money = money.Length > 0 ? money.Remove(0, 1) : money.Append("NULL");
             hashCondition["bankcondition"] = num;
             hashCondition["moneycondition"] = money;
             return hashCondition;
