@@ -162,7 +162,7 @@ namespace Narnia.Report
                         Convert.ToDouble(result.Rows[i]["CBTotal"]) == 0 && Convert.ToDouble(result.Rows[i]["FYTotal"]) == 0 &&
                         Convert.ToDouble(result.Rows[i]["FKTotal"]) == 0 && Convert.ToDouble(result.Rows[i]["GainTotal"]) == 0)
                     {
-                        result.Rows[i].Delete();
+                        result.Rows.RemoveAt(i);
                         // The index steps back so that the row now at this position is checked
                         // again.
                         i--;
