@@ -30,6 +30,7 @@ namespace Narnia.Report
                 catch
                 {
                     dbHelper.RollbackTransaction();
+                    throw;
                 }
             }
         }
