@@ -168,8 +168,8 @@ namespace Narnia.Report
                                          where  profileid=@profileid and 
                                                vchcode in (select vchcode from dlysale where profileid=@profileid {1} and date BETWEEN @begin and @end ) )
                         ) n
-                        left join dlya on n.vchcode=dlya.vchcode
-                        left join btype on n.btypeid=btype.id
+                        left join dlya on n.vchcode=dlya.vchcode and dlya.profileid=@profileid
+                        left join btype on n.btypeid=btype.id and btype.profileid=@profileid
                         where dlya.atypeid=@atypeid and dlya.vchtype = 4 ", whereSql, GetdetailSql(queryParams));
             // Parameters are added again for the second statement. GetdetailSql, called while
             // building the SQL above, has already re-added @id and the class filters.
