@@ -215,13 +215,13 @@ namespace Narnia.Report
             dbHelper.AddParameter("@atypeid", atypeid);
             DataTable table = dbHelper.ExecuteSQL(sql);
             // Second pass: discount entries of vchtype 4 linked by gatheringdly to sales in the
-            // range, summed per unit.
-            sql = @"SELECT a.total total,sale.btypeid
+            // range, summed per unit; a collection that settles several of them counts once.
+            sql = @"SELECT SUM(a.total) total,sale.btypeid
                          FROM 
                          dlya a
-                         LEFT JOIN  gatheringdly g ON a.vchcode = g.gatheringVchcode AND g.profileid=@profileid
-                         LEFT JOIN  (SELECT vchcode,btypeid FROM dlysale WHERE profileid=@profileid AND DATE BETWEEN @begin and @end  AND vchtype IN (11,45,142) ) sale 
-                         ON g.vchcode=sale.vchcode
+                         LEFT JOIN  (SELECT DISTINCT g.gatheringVchcode,s.btypeid FROM gatheringdly g
+                         INNER JOIN  (SELECT DISTINCT vchcode,btypeid FROM dlysale WHERE profileid=@profileid AND DATE BETWEEN @begin and @end  AND vchtype IN (11,45,142) ) s 
+                         ON g.vchcode=s.vchcode WHERE g.profileid=@profileid ) sale ON a.vchcode = sale.gatheringVchcode
                          WHERE a.vchtype=4 AND a.atypeid=@atypeid and a.profileid=@profileid
                                  GROUP BY sale.btypeid";
             dbHelper.AddParameter("@atypeid", atypeid);
@@ -291,12 +291,12 @@ namespace Narnia.Report
             dbHelper.AddParameter("@end", queryParams.end);
             dbHelper.AddParameter("@atypeid", atypeid);
             DataTable table = dbHelper.ExecuteSQL(sql);
-            sql = @"SELECT a.total total,sale.etypeid
+            sql = @"SELECT SUM(a.total) total,sale.etypeid
                          FROM 
                          dlya a
-                         LEFT JOIN  gatheringdly g ON a.vchcode = g.gatheringVchcode AND g.profileid=@profileid
-                         LEFT JOIN  (SELECT vchcode,etypeid FROM dlysale WHERE profileid=@profileid AND DATE BETWEEN @begin and @end  AND vchtype IN (11,45,142) ) sale 
-                         ON g.vchcode=sale.vchcode
+                         LEFT JOIN  (SELECT DISTINCT g.gatheringVchcode,s.etypeid FROM gatheringdly g
+                         INNER JOIN  (SELECT DISTINCT vchcode,etypeid FROM dlysale WHERE profileid=@profileid AND DATE BETWEEN @begin and @end  AND vchtype IN (11,45,142) ) s 
+                         ON g.vchcode=s.vchcode WHERE g.profileid=@profileid ) sale ON a.vchcode = sale.gatheringVchcode
                          WHERE a.vchtype=4 AND a.atypeid=@atypeid and a.profileid=@profileid
                                  GROUP BY sale.etypeid";
             dbHelper.AddParameter("@atypeid", atypeid);
@@ -370,12 +370,12 @@ namespace Narnia.Report
             dbHelper.AddParameter("@end", queryParams.end);
             dbHelper.AddParameter("@atypeid", atypeid);
             DataTable table = dbHelper.ExecuteSQL(sql);
-            sql = @"SELECT a.total total,sale.deptid
+            sql = @"SELECT SUM(a.total) total,sale.deptid
                          FROM 
                          dlya a
-                         LEFT JOIN  gatheringdly g ON a.vchcode = g.gatheringVchcode AND g.profileid=@profileid
-                         LEFT JOIN  (SELECT vchcode,deptid FROM dlysale WHERE profileid=@profileid AND DATE BETWEEN @begin and @end  AND vchtype IN (11,45,142) ) sale 
-                         ON g.vchcode=sale.vchcode
+                         LEFT JOIN  (SELECT DISTINCT g.gatheringVchcode,s.deptid FROM gatheringdly g
+                         INNER JOIN  (SELECT DISTINCT vchcode,deptid FROM dlysale WHERE profileid=@profileid AND DATE BETWEEN @begin and @end  AND vchtype IN (11,45,142) ) s 
+                         ON g.vchcode=s.vchcode WHERE g.profileid=@profileid ) sale ON a.vchcode = sale.gatheringVchcode
                          WHERE a.vchtype=4 AND a.atypeid=@atypeid and a.profileid=@profileid
                                  GROUP BY sale.deptid";
             dbHelper.AddParameter("@atypeid", atypeid);
