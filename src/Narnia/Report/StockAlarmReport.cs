@@ -335,7 +335,7 @@ namespace Narnia.Report
 
                             // With no warehouse id the base reference price is used; otherwise the
                             // cost price in that warehouse, which needs ktypeid to parse as ulong.
-                            if (_pageParams.ktypeid == null)
+                            if (string.IsNullOrEmpty(_pageParams.ktypeid))
                                 price = BillUtils.ReadPTypeRecpriceBase(dbHelper, Convert.ToUInt64(row["ptypeid"]));
                             else
                                 price = BillUtils.LoadCostPrice(dbHelper, Convert.ToUInt64(row["ptypeid"]), ulong.Parse(_pageParams.ktypeid)); ;
@@ -590,7 +590,7 @@ namespace Narnia.Report
                 + " from ( select b.id,b.typeid pid, ifnull(a.warndown, 0) warndown, ifnull(a.warnup, 0) warnup, ifnull(b.preprice,0) preprice,b.sonnum,b.usercode, b.fullname,"
                 + "b.standard, b.unit1,b.area,b.supplyinfo,b.comment,b.type from ("
                 + maxMinQty
-                + ") a  left join ptype b on a.ptypeid=b.id "
+                + ") a  left join ptype b on a.ptypeid=b.id  WHERE b.sonnum=0 AND b.deleted=0 AND b.profileid=@profileid "
                 + " ) a left join "
                 + " ( select a.id ptypeid, ifnull(b.qty,0) qty from ptype a left join "
                 + " ( select ptypeid,SUM(IFNULL(qty,0)) AS qty from goodsstocks where ktypeid=@ktypeid and profileid=@profileid  GROUP BY ptypeid) "
