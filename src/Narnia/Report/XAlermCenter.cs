@@ -79,9 +79,9 @@ namespace Narnia.Report
 				
 			   
 				XAlermCenterHelper alermCenterHelper = new XAlermCenterHelper();
-				// The return value is ignored; FirstAlermType is read instead because it falls
-				// back to the upper-limit type when neither check found anything.
-				alermCenterHelper.CheckExistsAlerm();
+				// The return value tells whether any alarm exists; FirstAlermType is read for the type
+				// because it falls back to the upper-limit type when neither check found anything.
+				bool noBatchHasAlerm = alermCenterHelper.CheckExistsAlerm() != null;
 			    
 				string noBatchFirsAlermType = alermCenterHelper.FirstAlermType;
 
@@ -93,7 +93,7 @@ namespace Narnia.Report
 
 				Context["alermtype"] = noBatchFirsAlermType;
 
-				Context["hasalarm"] = true; // 因为 NoBatch 都是直接计算得出，所以只要预警类型不空，就有警报
+				Context["hasalarm"] = noBatchHasAlerm; // 因为 NoBatch 都是直接计算得出，所以只要预警类型不空，就有警报
 
 				XAlermCenterQueryParam queryParams = new XAlermCenterQueryParam();
 				queryParams.alermtype = noBatchFirsAlermType;
