@@ -350,16 +350,15 @@ namespace Narnia.Report
                 for (int j = 0; j < dt.Rows.Count; j++)
                 {
                     row = dt.Rows[j];
-                    // This fill matches on the exact unit id, not on a class prefix. The value is
-                    // assigned rather than added, so each result row takes only its own unit's
-                    // receivable.
-                    if (resultTable.Rows[i]["id"].ToString() == row["btypeid"].ToString())
+                    // This fill matches on the class prefix, or on the exact unit id for rows with
+                    // no class. The values are added, so parent classes roll up their children.
+                    if (row["typeId"].ToString().IndexOf(resultTable.Rows[i]["typeId"].ToString()) == 0 || resultTable.Rows[i]["id"].ToString() == row["btypeid"].ToString())
                     {
                         DataRow[] rows = gathering.Select(string.Format("btypeid='{0}'", row["btypeid"].ToString()));
                         if (rows.Length == 1)
-                            total = Convert.ToDecimal(row["total"]) - Convert.ToDecimal(rows[0]["total"]);
+                            total += Convert.ToDecimal(row["total"]) - Convert.ToDecimal(rows[0]["total"]);
                         else
-                            total = decimal.Parse(row["total"].ToString());
+                            total += decimal.Parse(row["total"].ToString());
                     }
                 }
                 resultTable.Rows[i]["salenopaytotal"] = total;
