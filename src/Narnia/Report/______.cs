@@ -107,7 +107,8 @@ namespace Narnia.Report
             // so child classes match as well.
             if (queryParams.listtype == "1")
             {
-                fil1 = " and  ptype.partypeid like '" + queryParams.partypeid + "%' ";
+                fil1 = " and  ptype.partypeid like @partypeid ";
+                dbHelper.AddParameter("@partypeid", queryParams.partypeid + "%");
             }
             // The union of commission rows and period rows from ktypeid 2 fixes the row set; a
             // product in neither source gets no row, and its movements are dropped later.
@@ -116,15 +117,15 @@ namespace Narnia.Report
                                                             select ptype.id,ptype.UserCode,ptype.FullName,ptype.Standard,ptype.Type,ptype.Area,ptype.Unit1,ptype.typeid,ptype.sonnum
                                                                  from commission left join 
                                                                 ptype on commission.PTYPEID=ptype.id
-                                                                where commission.profileid=@profileid and commission.TYPE=1 and ptype.profileid=@profileid  {0} 
+                                                                where commission.profileid=@profileid and commission.TYPE=1 and ptype.profileid=@profileid  {0} {1} 
                                                                 group by commission.ptypeid
                                                             union 
                                                             select distinct ptype.id,ptype.UserCode,ptype.FullName,ptype.Standard,ptype.Type,ptype.Area,ptype.Unit1,ptype.typeid,ptype.sonnum
                                                                  from dlyother left join 
                                                                 ptype on dlyother.PTYPEID=ptype.id
-                                                                where dlyother.profileid=@profileid and ptype.profileid=@profileid and dlyother.ktypeid=2  {0} 
+                                                                where dlyother.profileid=@profileid and ptype.profileid=@profileid and dlyother.ktypeid=2  {0} {1} 
                                                                 group by dlyother.ptypeid
-                                                            ) k", fil);
+                                                            ) k", fil, fil1);
             dbHelper.AddParameter("@profileid", AppUtils.GetProfileId());
             tabl = dbHelper.ExecuteSQL(sql);
 
@@ -190,9 +191,8 @@ namespace Narnia.Report
                 }
             }
 
-            // This overwrites preqty and pretotal from the previous step instead of adding to
-            // them, so for a product in both sources only the opening consignment figures remain.
-            // The cost, however, is accumulated.
+            // The opening consignment figures are added to preqty, pretotal and the cost from
+            // the previous step.
             sql = string.Format(@"select inicommission.ptypeid,inicommission.btypeid,sum(inicommission.qty) qty,inicommission.type,sum(inicommission.taxtotal) taxtotal
                           ,sum(inicommission.costtotal) costtotal,ptype.typeid from inicommission left join ptype on inicommission.ptypeid=ptype.id 
                          where inicommission.profileid=@profileid and ptype.profileid=@profileid
@@ -208,8 +208,8 @@ namespace Narnia.Report
                 drs = newtable.Select("id=" + sr["ptypeid"].ToString());
                 if (drs.Length == 1)
                 {
-                    drs[0]["preqty"] = sr["qty"];
-                    drs[0]["pretotal"] = sr["taxtotal"];
+                    drs[0]["preqty"] = Convert.ToDecimal(drs[0]["preqty"]) + Convert.ToDecimal(sr["qty"]);
+                    drs[0]["pretotal"] = Convert.ToDecimal(drs[0]["pretotal"]) + Convert.ToDecimal(sr["taxtotal"]);
                     drs[0]["nowcosttotal"] = Convert.ToDecimal(drs[0]["nowcosttotal"]) + Convert.ToDecimal(sr["costtotal"]);
                 }
             }
@@ -316,11 +316,11 @@ namespace Narnia.Report
                                            - Convert.ToDecimal(newtable.Rows[i]["balanceqty"]) + Convert.ToDecimal(newtable.Rows[i]["preqty"]);
                 newtable.Rows[i]["nowtotal"] = Convert.ToDecimal(newtable.Rows[i]["total"]) - Convert.ToDecimal(newtable.Rows[i]["backtotal"])
                     - Convert.ToDecimal(newtable.Rows[i]["balancetotal"]) + Convert.ToDecimal(newtable.Rows[i]["pretotal"]);
-                // The zero test compares text, so a decimal printed as "0.0000" does not count as
+                // The zero test compares the value, so a decimal printed as "0.0000" counts as
                 // zero here.
-                if (queryParams.showtype == "1" && newtable.Rows[i]["nowqty"].ToString() == "0")
+                if (queryParams.showtype == "1" && Convert.ToDecimal(newtable.Rows[i]["nowqty"]) == 0)
                     newtable.Rows.RemoveAt(i);
-                else if (queryParams.showtype == "2" && newtable.Rows[i]["nowqty"].ToString() != "0")
+                else if (queryParams.showtype == "2" && Convert.ToDecimal(newtable.Rows[i]["nowqty"]) != 0)
                     newtable.Rows.RemoveAt(i);
             }
 
