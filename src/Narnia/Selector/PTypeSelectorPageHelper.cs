@@ -199,8 +199,7 @@ namespace Narnia.Selector
                                                            ifnull(c.salediscount, 1) as lastsalediscount,
                                                            unit.ucode, unit.urate, unit.barcode,
                                                            sum(k.qty) qty,round(ifnull(sum(k.total)/sum(k.qty),0)*unit.urate, 4) costprice,
-                                                            SUM(ifnull(k.qty,0)) qtyshow,a.unit1,
-                                                            1 as ucode,1 as urate
+                                                            SUM(ifnull(k.qty,0)) qtyshow,a.unit1
                                                     from ptype a  
                                                       LEFT JOIN ( 
                                                             SELECT  a.ptypeid,IFNULL(t.uname,a.uname) uname,IFNULL(t.ucode,1) ucode,IFNULL(t.urate,1) urate,ifnull(t.barcode,a.barcode) barcode,
@@ -391,8 +390,8 @@ namespace Narnia.Selector
         }
 
         /// <summary>
-        /// Returns the count SQL that matches QueryPTypeInfos' WHERE clause, for paging. Unlike the
-        /// listing, barcode mode here matches only the ptype column and not SKU barcodes.
+        /// Returns the count SQL that matches QueryPTypeInfos' WHERE clause, for paging. As in the
+        /// listing, barcode mode also matches SKU full barcodes.
         /// </summary>
         public string QueryPTypeInfosCount(PTypeSelectorParams queryParams, bool hideStoppedItem, ulong kTypeId, ulong bTypeId, long taobao_cid)
         {
@@ -419,7 +418,10 @@ namespace Narnia.Selector
                 {
                     dbHelper.AddParameter("@typeid_like", AppUtils.GetLeftLikeTypeIdStr(queryParams.partypeid));
                     dbHelper.AddParameter("@filterstr", AppUtils.GetLikeStr(queryParams.filterstr));
-                    cond = string.Format(@"where a.leveal<>0 and a.deleted=0 and a.profileid=@profileid and a.typeid like @typeid_like and a.{0} like @filterstr and a.sonnum=0 and a.typeid<>'00000' ", queryParams.filtermode);
+                    if (queryParams.filtermode == "barcode")
+                        cond = string.Format(@"where a.leveal<>0 and a.deleted=0 and a.profileid=@profileid and a.typeid like @typeid_like and (a.{0} like @filterstr  OR a.id in(SELECT DISTINCT ptypeid FROM ptype_sku WHERE fullbarcode LIKE @filterstr AND profileid=@profileid)) and a.sonnum=0 and a.typeid<>'00000' ", queryParams.filtermode);
+                    else
+                        cond = string.Format(@"where a.leveal<>0 and a.deleted=0 and a.profileid=@profileid and a.typeid like @typeid_like and a.{0} like @filterstr and a.sonnum=0 and a.typeid<>'00000' ", queryParams.filtermode);
                     cond += " {0} {1} ";
                 }
 
@@ -489,6 +491,13 @@ namespace Narnia.Selector
         private IHashObject QueryPtypeByBarCode(string filterstr, IHashObject info)
         {
             dbHelper.AddParameter("@barcode", filterstr);
+            ulong ktypeid = DbHelper.ParseCuid(info["ktypeid"]);
+            string stockCondition = "";
+            if (ktypeid != 0)
+            {
+                stockCondition = " AND ktypeid = @ktypeid ";
+                dbHelper.AddParameter("@ktypeid", ktypeid);
+            }
             dbHelper.AddParameter("@profileid", AppUtils.GetProfileId());
             dbHelper.AddParameter("@btypeid", DbHelper.ParseCuid(info["btypeid"]));
 
@@ -517,8 +526,8 @@ namespace Narnia.Selector
                                     LEFT JOIN unitprice u ON s.ptypeid = u.ptypeid AND u.ucode = s.unit  AND u.profileid = @profileid
                                     LEFT JOIN ptype a ON s.ptypeid = a.id 
                                     LEFT JOIN price pc ON pc.ptypeid = s.ptypeid AND pc.profileid = @profileid AND pc.ucode = s.unit  and pc.btypeid=@btypeid 
-                                    LEFT JOIN goodsstocks_detail gd ON gd.ptypeid = s.ptypeid AND s.prop1 = gd.prop1 AND s.prop2 = gd.prop2 AND gd.profileid = @profileid
-                                     LEFT JOIN goodsstocks g ON  g.ptypeid = s.ptypeid  AND g.profileid = @profileid
+                                    LEFT JOIN (SELECT ptypeid, prop1, prop2, SUM(qty) qty FROM goodsstocks_detail WHERE profileid = @profileid " + stockCondition + @" GROUP BY ptypeid, prop1, prop2) gd ON gd.ptypeid = s.ptypeid AND s.prop1 = gd.prop1 AND s.prop2 = gd.prop2
+                                     LEFT JOIN (SELECT ptypeid, SUM(qty) qty, SUM(total) total FROM goodsstocks WHERE profileid = @profileid " + stockCondition + @" GROUP BY ptypeid) g ON  g.ptypeid = s.ptypeid
                                     LEFT JOIN ptype_propvalue v1 ON s.prop1=v1.id
                                    LEFT JOIN ptype_propvalue v2 ON s.prop2=v2.id
                                    LEFT JOIN ptype_propvalue v3 ON s.prop3=v3.id
