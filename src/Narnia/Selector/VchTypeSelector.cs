@@ -144,7 +144,7 @@ namespace Narnia.Selector
             strSql = @"  select  typeid  id, name as fullname,numberhead as usercode,sonnum,typeid,vchtype from vchtype where vchtype in(" + types + ")";
             // filtermode becomes a column name inside the SQL text, so it must be "numberhead" or
             // "name".
-            strSql += string.Format(" and {0} like @filterstr", queryParams.filtermode);
+            strSql += string.Format(" and {0} like @filterstr", queryParams.filtermode == "name" ? "name" : "numberhead");
             dbHelper.AddParameter("@filterstr", "%" + queryParams.filterstr + "%");
             strSql += "  and parid=@parid and  profileId=@profileid ";
             if (queryParams.parid == "0") queryParams.parid = "00000";
