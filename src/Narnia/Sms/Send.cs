@@ -46,6 +46,7 @@ namespace Narnia.Sms
         [WebMethod]
         public void DeleteContactor(ulong id)
         {
+            UserLimitPower.CheckLoginUserPower(LimitName.SmsContactor, LimitAction.ModifyOrDelete);
             // The helper is scoped to this call so the connection is released once the delete
             // finishes.
             using (DbHelper dbHelper = AppUtils.CreateDbHelper())
@@ -108,7 +109,9 @@ namespace Narnia.Sms
         {
             // The profile must allow changes before any delete runs.
             AppUtils.CheckProfileCanModify(dbHelper);
-            dbHelper.Delete("contactor", "id", id);
+            dbHelper.AddParameter("@id", id);
+            dbHelper.AddParameter("@profileid", AppUtils.GetProfileId());
+            dbHelper.ExecuteNonQuerySQL("delete from contactor where id=@id and profileid=@profileid");
         }
     }
 }
