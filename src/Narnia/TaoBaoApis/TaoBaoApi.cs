@@ -163,9 +163,12 @@ namespace Narnia.TaoBaoApis
             Log.Debug("获取下载订单任务数");
             int count = GetDowloadOrdersTaskCount(begindate, enddate, buyer, state, type, topClient, sessionkey);
             Log.Debug("下载订单");
+            ErrorMsg = string.Empty;
             List<Trade> tradeList = DownloadOrders(begindate, enddate, buyer, state, type, topClient, sessionkey, count);
+            AppUtils.CheckError(!string.IsNullOrEmpty(ErrorMsg), ErrorMsg);
             Log.Debug("下载订单明细");
             List<Trade> tradelist2 = DowloadOrderDetails(topClient, sessionkey, tradeList);
+            AppUtils.CheckError(!string.IsNullOrEmpty(ErrorMsg), ErrorMsg);
             Log.Debug("建立列表");
             return BuildTradeList(tradelist2, topClient);
         }
@@ -735,9 +738,8 @@ namespace Narnia.TaoBaoApis
                     disp.Execute();
                 }
                 Log.Info(string.Format("淘宝账户【" + VisitorNick + "】转换下载的所有商品花费{0}", Environment.TickCount - begintime));
-                // ThreadDownItem never sets ErrorMsg, so this check only sees a message left from
-                // earlier. Any exception raised here is caught below, logged, and an empty or
-                // partial list is returned.
+                // A failure in any ThreadDownItem task sets ErrorMsg and is raised here. Any
+                // exception raised here is caught below, logged and rethrown.
                 AppUtils.CheckError(!string.IsNullOrEmpty(ErrorMsg), ErrorMsg);
                 foreach (HashObject item in tempTaoBaoData.Values)
                 {
@@ -749,6 +751,7 @@ namespace Narnia.TaoBaoApis
             catch (Exception ex)
             {
                 Log.Info(ex);
+                throw;
             }
             return prolist;
         }
@@ -828,8 +831,8 @@ namespace Narnia.TaoBaoApis
             req.NumIid = iid;
             req.Nick = VisitorNick;
             Item obj = client.ItemGet(req);
-            // A null Skus, as for an item with no SKUs, would throw here.
-            return obj.Skus.Count == 1;
+            // A null Skus, as for an item with no SKUs, gives false.
+            return obj.Skus != null && obj.Skus.Count == 1;
         }
 
         /// <summary>
@@ -979,6 +982,7 @@ namespace Narnia.TaoBaoApis
             catch (Exception ex)
             {
                 Log.Info(ex);
+                ErrorMsg = ex.Message;
                 return false;
             }
         }
@@ -1074,7 +1078,7 @@ namespace Narnia.TaoBaoApis
                                 else
                                 {
                                     pname = pname + "_" + strTypes[1];
-                                    skustr = skustr + strValues[0] + "_" + strValues[1];
+                                    skustr = skustr + (skustr == "" ? "" : "_") + strValues[0] + "_" + strValues[1];
                                 }
 
                             }
@@ -1174,18 +1178,16 @@ namespace Narnia.TaoBaoApis
                     if (!string.IsNullOrEmpty(skustr))
                     {
 
-                        // skustr is built as "_pid_vid" repeated, so the leading underscore is
+                        // skustr holds pid_vid pairs joined by '_'; a leading underscore is
                         // trimmed first so that index 0 holds the first pid.
                         var st = skustr.TrimStart(new char[] { '_' }).Split(new char[] { '_' });
 
-                        // The loop stops at half the array length and steps by two, so only about
-                        // the first quarter of the pid/vid pairs is visited. Each pass overwrites
-                        // pids and vids instead of appending, so at most one pair ends up in the
-                        // result.
-                        for (int i = 0; i < st.Length / 2; i += 2)
+                        // The loop steps by two over the whole array and appends each pid/vid
+                        // pair to the result.
+                        for (int i = 0; i + 1 < st.Length; i += 2)
                         {
-                            pids = st[i] + ",";
-                            vids = st[i + 1] + ",";
+                            pids += st[i] + ",";
+                            vids += st[i + 1] + ",";
                         }
                         pids = pids.TrimEnd(new char[] { ',' });
                         vids = vids.TrimEnd(new char[] { ',' });
@@ -1202,12 +1204,12 @@ namespace Narnia.TaoBaoApis
             if (item.GetValue<string>("skustr") != "")
             {
                 var st = item.GetValue<string>("skustr").TrimStart(new char[] { '_' }).Split(new char[] { '_' });
-                // Same pairing as the list overload: stride two with a bound of half the length,
-                // and each pass overwrites the previous pair.
-                for (int i = 0; i < st.Length / 2; i += 2)
+                // Same pairing as the list overload: stride two over the whole array, appending
+                // each pair.
+                for (int i = 0; i + 1 < st.Length; i += 2)
                 {
-                    pids = st[i] + ",";
-                    vids = st[i + 1] + ",";
+                    pids += st[i] + ",";
+                    vids += st[i + 1] + ",";
                 }
                 pids = pids.TrimEnd(new char[] { ',' });
                 vids = vids.TrimEnd(new char[] { ',' });
@@ -1350,8 +1352,8 @@ namespace Narnia.TaoBaoApis
                 }
             }
 
-            // Every detail call that failed is missing from this list. Nothing is thrown here,
-            // because ErrorMsg is not checked on the order path.
+            // Every detail call that failed is missing from this list. Nothing is thrown here;
+            // the caller checks ErrorMsg afterwards.
             foreach (object trade in tempTaoBaoData.Values)
             {
                 list.Add((Trade)trade);
@@ -1380,6 +1382,7 @@ namespace Narnia.TaoBaoApis
                     BuyerNick = buyer,
                     StartCreated = Convert.ToDateTime(begindate),
                     EndCreated = Convert.ToDateTime(enddate),
+                    Type = type == TradeType.Cod ? type.ToString() : "",
                     Status = state.ToLower() == "trade_closed" ? "" : state,
                     PageNo = i,
                     PageSize = 100
