@@ -452,7 +452,7 @@ namespace Narnia.TaoBaoApis{
                                 }
                                 else {
                                     hor["name"] = hor["name"] + "_" + sSkuProperties[3];
-                                    hor["skustr"] = hor["skustr"] +  sSkuProperties[0] + "_" + sSkuProperties[1];
+                                    hor["skustr"] = hor["skustr"] + "_" + sSkuProperties[0] + "_" + sSkuProperties[1];
                                 }
                             }
                         }
