@@ -26,7 +26,7 @@ namespace Narnia.TaoBaoApis
             HashObjectList result = new HashObjectList();
             foreach (Dictionary<string, object> tempitem in data)
             {
-                result.Add(((HashObject)tempitem).Clone());
+                result.Add((HashObject)tempitem);
             }
 
             string key = "";
