@@ -107,7 +107,7 @@ namespace Narnia.adminNavigator {
                 if (profile != null && profile["prevprofileid"].ToString() != "") {
                     sql = @"select 0  buytotal,
                                       -(ifnull(sum(if(dlya.vchtype in (34,6,66,28) and (atype.typeId like '0000100003%' or atype.typeId like '0000100004%'),dlya.total,0)),0)) paymoney   ,                                       
-                                       ifnull(sum(if(dlya.vchtype in (34,6,28) and atype.typeId like '0000200001%' ,dlya.total,0)),0) paytotal   
+                                       ifnull(sum(if(dlya.vchtype in (34,6,66,28) and atype.typeId like '0000200001%' ,dlya.total,0)),0) paytotal   
                                        from dlya 
                                         join atype
                                         on dlya.atypeid=atype.id 
@@ -161,7 +161,7 @@ namespace Narnia.adminNavigator {
                 if (period != null && period["subvalue"].ToString() != "1") {
                     sql = @"select 0  buytotal,
                                       -(ifnull(sum(if(dlya.vchtype in (34,6,66,28) and (atype.typeId like '0000100003%' or atype.typeId like '0000100004%'),dlya.total,0)),0)) paymoney   ,                                       
-                                       ifnull(sum(if(dlya.vchtype in (34,6,28) and atype.typeId like '0000200001%' ,dlya.total,0)),0) paytotal   
+                                       ifnull(sum(if(dlya.vchtype in (34,6,66,28) and atype.typeId like '0000200001%' ,dlya.total,0)),0) paytotal   
                                        from dlya 
                                         join atype
                                         on dlya.atypeid=atype.id 
