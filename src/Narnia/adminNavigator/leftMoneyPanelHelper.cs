@@ -57,10 +57,10 @@ namespace Narnia.adminNavigator
                             where dlya.profileid=@profileid and atype.profileid=@profileid 
                             and (atype.typeId like '0000200001%' or atype.typeId like '0000100005%') and  dlya.date between @begin and @end ";
             dbHelper.AddParameter("@profileid", AppUtils.GetProfileId());
-            // This window runs forwards: from now until now + days. With days = 7 it covers the
-            // coming week, not the past one.
-            dbHelper.AddParameter("@begin", DateTime.Now);
-            dbHelper.AddParameter("@end", DateTime.Now.AddDays(days));
+            // This window runs backwards: from now - days until now. With days = 7 it covers the
+            // past week.
+            dbHelper.AddParameter("@begin", DateTime.Now.AddDays(-days));
+            dbHelper.AddParameter("@end", DateTime.Now);
 
             return dbHelper.SelectSingleRow(sql);
         }
