@@ -89,9 +89,23 @@ namespace Narnia.adminNavigator
                     using (DbHelper dbHelperPrev = AppUtils.CreateDbHelper(AppUtils.FetchValue<ulong>(profileMod, "prevprofileid")))
                     {
                         dbHelperPrev.AddParameter("@profileid", AppUtils.FetchValue<ulong>(profileMod, "prevprofileid"));
-                        // An empty period falls back to period 1.
-                        dbHelperPrev.AddParameter("@period", nowMonthMoney["period"].ToString() == "" ? "1" : nowMonthMoney["period"].ToString());
+                        // An empty period is read from the current profile's sysdata.
+                        string period = nowMonthMoney["period"].ToString();
+                        if (period == "")
+                        {
+                            this.dbHelper.AddParameter("@profileid", AppUtils.GetProfileId());
+                            IHashObject periodMod = this.dbHelper.SelectFirstRow("select subvalue from sysdata where profileid=@profileid and subname='period'");
+                            period = periodMod != null ? periodMod["subvalue"].ToString() : "1";
+                        }
+                        dbHelperPrev.AddParameter("@period", period);
                         IHashObject pre = dbHelperPrev.SelectFirstRow(sql);
+                        sql = @"select ifnull(-sum(total),0) total from dlysale d 
+                                           where d.profileid=@profileid and 
+                           period =@period";
+                        dbHelperPrev.AddParameter("@profileid", AppUtils.FetchValue<ulong>(profileMod, "prevprofileid"));
+                        dbHelperPrev.AddParameter("@period", period);
+                        IHashObject preSale = dbHelperPrev.SelectSingleRow(sql);
+                        pre["saletotal"] = preSale["total"];
                         nowMonthMoney["saletotaladd"] = Convert.ToDecimal(nowMonthMoney["saletotal"]) - Convert.ToDecimal(pre["saletotal"]);
                         nowMonthMoney["backmoneyadd"] = Convert.ToDecimal(nowMonthMoney["backmoney"]) - Convert.ToDecimal(pre["backmoney"]);
                         nowMonthMoney["backtotaladd"] = Convert.ToDecimal(nowMonthMoney["backtotal"]) - Convert.ToDecimal(pre["backtotal"]);
