@@ -415,7 +415,10 @@ namespace Narnia.adminNavigator
                 rows2 = goodslist.Select(string.Format("ptypeid='{0}'", row["ptypeid"].ToString()));
                 if (rows2.Length == 1) {
                     if (rows1.Length == 1)
-                        row["rate"] = AppUtils.Round(Convert.ToDecimal(row["total"]) * 2 / (Convert.ToDecimal(rows1[0]["total"]) + Convert.ToDecimal(rows2[0]["total"])) * 100, 2);
+                    {
+                        if (Convert.ToDecimal(rows1[0]["total"]) + Convert.ToDecimal(rows2[0]["total"]) != 0)
+                            row["rate"] = AppUtils.Round(Convert.ToDecimal(row["total"]) * 2 / (Convert.ToDecimal(rows1[0]["total"]) + Convert.ToDecimal(rows2[0]["total"])) * 100, 2);
+                    }
                     else {
                         if(rows2[0]["total"].ToString()!="0.0000")
                         row["rate"] = AppUtils.Round(Convert.ToDecimal(row["total"]) * 2 / Convert.ToDecimal(rows2[0]["total"]) * 100, 2);
@@ -446,7 +449,7 @@ namespace Narnia.adminNavigator
         /// </summary>
         public DataRow[] QueryPtypeSaleBuyMonth() 
         {
-            string sql = @"select k.*,fullname,0.0 rate from (
+            string sql = @"select sum(k.total) total,k.ptypeid,k.vchcode,fullname,0.0 rate from (
                                     select abs(sum(costtotal)) total ,ptypeid,vchcode
                                       from dlysale 
                                       where dlysale.profileid=@profileid 
@@ -482,7 +485,8 @@ namespace Narnia.adminNavigator
                     and period=(select subvalue from sysdata where profileid=@profileid and subname='period') group by ptypeid
                    union
 
-                    select vchcode,ifnull(sum(costtotal),0) total,ptypeid from  dlyother where profileid=@profileid and  vchtype not in(25,26,27,28,30,31,50,51) group by ptypeid
+                    select vchcode,ifnull(sum(costtotal),0) total,ptypeid from  dlyother where profileid=@profileid and  vchtype not in(25,26,27,28,30,31,50,51)
+                    and period=(select subvalue from sysdata where profileid=@profileid and subname='period') group by ptypeid
                     )k group by ptypeid";
             dbHelper.AddParameter("@profileid",AppUtils.GetProfileId());
             DataTable inigoodslist = dbHelper.ExecuteSQL(sql);
