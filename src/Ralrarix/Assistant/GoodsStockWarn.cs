@@ -41,6 +41,7 @@ namespace Narnia.Assistant
 		[WebMethod]
 		public Object SetWarn(IDictionary<string, object> warn)
 		{
+			UserLimitPower.CheckLoginUserPower(LimitName.StockAlarmConfig, LimitAction.View);
 			return GoodsStockWarnPageHelper.SetWarn(warn);
 		}
 	}
