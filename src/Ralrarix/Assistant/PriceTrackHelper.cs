@@ -1,5 +1,7 @@
 using System;
 using System.Data;
+using System.Globalization;
+using System.Text.RegularExpressions;
 using Carpa.Web.Script;
 using Narnia.Common;
 using Narnia.Bill;
@@ -216,6 +218,11 @@ namespace Narnia.Assistant
             string strUpdate = CreateUpdateString(data);
             if (strUpdate == "")
                 return "cancel";
+            if (!IsSafeFormula(data, "edCostprice", "edCalcuCostprice", "txtCostprice")
+                || !IsSafeFormula(data, "edSaleprice", "edCalcuSaleprice", "txtSaleprice")
+                || !IsSafeFormula(data, "edBuydiscount", "edCalcuBuydiscount", "txtBuydiscount")
+                || !IsSafeFormula(data, "edSalediscount", "edCalcuSalediscount", "txtSalediscount"))
+                return "公式设置有误！请修改公式!";
             //校验折扣
             string cueck = CheckFormulaDiscount(data, dbHelper, dt);
             if (cueck != "")
@@ -227,6 +234,23 @@ namespace Narnia.Assistant
                 return cueck1;
             UpdatePrice(strUpdate, data, dt);
             return "";
+        }
+
+        private static bool IsSafeFormula(IHashObject data, string field, string calcuField, string txtField)
+        {
+            string ed = data.GetValue<string>(field);
+            if (string.IsNullOrEmpty(ed))
+                return true;
+            if (!Regex.IsMatch(ed, @"^@?[\w.]+\z"))
+                return false;
+            string txt = data.GetValue<string>(txtField);
+            if (string.IsNullOrEmpty(txt))
+                return true;
+            string calcu = data.GetValue<string>(calcuField);
+            decimal number;
+            return (calcu == "+" || calcu == "-" || calcu == "*" || calcu == "/")
+                && decimal.TryParse(txt, NumberStyles.AllowLeadingWhite | NumberStyles.AllowTrailingWhite | NumberStyles.AllowLeadingSign | NumberStyles.AllowDecimalPoint,
+                    CultureInfo.InvariantCulture, out number);
         }
 
         private string CheckPrice(string strSelect, IHashObject data, DataTable dt)
@@ -398,7 +422,7 @@ namespace Narnia.Assistant
                         discountvalue = double.Parse(dr["buydiscountvalue"].ToString());
                         checkResult = CheckDiscountValue(discountvalue, dbHelper, DbHelper.ParseCuid(dt.Rows[i]["ptypeid"]), DbHelper.ParseCuid(dt.Rows[i]["btypeid"]));
                     }
-                    else if (strUpdate.IndexOf("salediscountvalue") >= 0)
+                    if (checkResult == "" && strUpdate.IndexOf("salediscountvalue") >= 0)
                     {
                         discountvalue = double.Parse(dr["salediscountvalue"].ToString());
                         checkResult = CheckDiscountValue(discountvalue, dbHelper, DbHelper.ParseCuid(dt.Rows[i]["ptypeid"]), DbHelper.ParseCuid(dt.Rows[i]["btypeid"]));
