@@ -19,6 +19,7 @@ namespace Narnia.Assistant
         [WebMethod]
         public object SetWarn(HashObject warn)
         {
+            UserLimitPower.CheckLoginUserPower(LimitName.StockAlarmConfig, LimitAction.View);
             object obj = StockAlarmConfigPageHelper.SetWarn(warn);
             
             this.ModifyRowInPagerDataSourceCache(warn["pagerId"].ToString(), "ptypeid", obj as HashObject);
