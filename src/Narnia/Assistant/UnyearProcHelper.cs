@@ -98,7 +98,13 @@ namespace Narnia.Assistant
             // The relation mode defaults to 0 when unset, so a setting present in only one profile
             // still counts as a change when its value differs from 0.
             int curRelationMode = AppUtils.GetSysData<int>(dbHelper, "xcoderelationmode", "0", curProfileid);
-            int prevRelationMode = AppUtils.GetSysData<int>(prevProfileDbHelper ?? dbHelper, "xcoderelationmode", "0", prevProfileid);
+            int prevRelationMode;
+            if (prevProfileDbHelper != null)
+                prevRelationMode = AppUtils.GetSysData<int>(prevProfileDbHelper, "xcoderelationmode", "0", prevProfileid);
+            else
+                using (DbHelper master = AppUtils.CreateMasterDbHelper())
+                using (DbHelper prevDb = new ProfileHelper(master).CreateProfileDbHelper(prevProfileid))
+                    prevRelationMode = AppUtils.GetSysData<int>(prevDb, "xcoderelationmode", "0", prevProfileid);
             if (curRelationMode != prevRelationMode)
                 return true;
             return false;
