@@ -103,6 +103,19 @@ namespace Narnia.Tests
 		}
 
 		[Fact]
+		public void BusinessReportMonthRankingAddsSoldAndReturnedCost()
+		{
+			Client c = BillTests.OpenCompany(host);
+			BillTests.Buy(c);
+			JToken ktypeid = c.Open("Bill/SaleBill.gspx")["bill"]["ktypeid"];
+			Assert.Equal("ok", BillTests.Post(c, "Bill/SaleBill.gspx", BillTests.NewBill(c, "Bill/SaleBill.gspx", BillTests.Line(BillTests.Goods(c, "Bill/SaleBill.gspx", "P01", ktypeid), 3, 8))));
+			Assert.Equal("ok", BillTests.Post(c, "Bill/StockBackBill.gspx", BillTests.NewBill(c, "Bill/StockBackBill.gspx", BillTests.Line(BillTests.Goods(c, "Bill/StockBackBill.gspx", "P01", ktypeid), 1, 5))));
+			// this month's cost out of stock: 3 sold (15) and 1 returned to the supplier (5)
+			JToken p01 = c.Call("Assistant/BusinessReprot.gspx", "doQueryHot", new { type = 8, outtype = 1 }).Single(r => (string)r["fullname"] == "品P01");
+			Assert.Equal(20m, (decimal)p01["total"]);
+		}
+
+		[Fact]
 		public void AccountSetsMonthEndYearEndAndRebuild()
 		{
 			Client c = host.NewCompany();
@@ -184,10 +197,22 @@ namespace Narnia.Tests
 			Assert.Equal(16m, (decimal)sold["promototal"]);
 			object oneGoods = new { promoStartDate = Day(-30), promoEndDate = Day(30), bTypeid = (object)null, kTypeid = (object)null, pTypeid = apple["typeid"], filter = 0 };
 			Assert.Equal(1, (int)c.Pager((string)c.Open("Assistant/Promotion/PromotionGoodsSaleDetail.gspx", oneGoods)["datasource"])["count"]);
+			object allGoods = new { promoStartDate = Day(-30), promoEndDate = Day(30), bTypeid = (object)null, kTypeid = (object)null, pTypeid = (object)null, filter = 0 };
+			Assert.Equal(1, (int)c.Pager((string)c.Open("Assistant/Promotion/PromotionGoodsSaleDetail.gspx", allGoods)["datasource"])["count"]);
 			JObject condition = (JObject)c.Open("Assistant/Promotion/PromotionBillQueryCondition.gspx?mode=goods")["params"];
 			JToken goods = Rows(c, (string)c.Open("Assistant/Promotion/PromotionGoodsSale.gspx", condition)["datasource"]).Single(r => (string)r["pfullname"] == "品P01");
 			Assert.Equal(16m, (decimal)goods["promototal"]);
 			Assert.Equal(2m, (decimal)goods["promoqty"]);
+			// monthly on the 2nd given weekday (mode 3, monthMode false), over the 10th to the 20th of a later month
+			DateTime from = new DateTime(DateTime.Today.Year, DateTime.Today.Month, 10).AddMonths(2);
+			JObject p02 = Rows(c, (string)c.Open("BaseInfo/PTypeList.gspx")["dataSource"]).Cast<JObject>().First(r => (string)r["usercode"] == "P02");
+			object monthly = new
+			{
+				billname = "每月第二个", billdate = Day(0), number = "P2", btypeid = 0, ktypeid = 0, etypeid = 0, summary = "", promoMode = 3, monthMode = false, someday = 0, some = 2, someweek = (int)from.DayOfWeek, audit = false, save = true,
+				promoStartDate = from.ToString("yyyy-MM-dd"), promoEndDate = from.AddDays(10).ToString("yyyy-MM-dd"), promoStartTime = "00:00:00", promoEndTime = "23:59:59",
+				details = new[] { new { ptypeid = p02["id"], ucode = 1, promoprice = 2, comment = "" } }
+			};
+			Assert.Equal(1, (int)c.Call(page, "Save", new { bill = monthly }));
 		}
 
 		[Fact]
@@ -246,6 +271,8 @@ namespace Narnia.Tests
 			string cardid = (string)c.Call(dir + "VIPManageEdit.gspx", "Save", new { data = card })["cardid"];
 			Assert.True((bool)c.Open(dir + "VIPManageEdit.gspx?cardid=" + cardid)["imgvisible"]);
 			Assert.Equal(photo, c.Download(dir + "Image.gspx?cardid=" + cardid));
+			c.Call(dir + "VIPTypeEdit.gspx", "Modify", new { data = new { cardtypeid = type["cardtypeid"], cardtypename = "银卡二", discount = 1, autodiscount = false, integral = false, pertotal = 0, integralqty = 0, integralaworke = 0, extend = false, limitperiodtime = 0 } });
+			Assert.Equal("银卡二", (string)Rows(c, (string)c.Open(dir + "VIPTypeList.gspx")["datasource"]).Single()["cardtypename"]);
 		}
 	}
 }
