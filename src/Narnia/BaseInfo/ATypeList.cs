@@ -11,35 +11,39 @@ namespace Narnia.BaseInfo
         public override void Initialize()
         {
             baseInfoCaption = Request.Params["Name"];      //类型名称
-            initParTypeId = Request.Params["ParTypeId"];
+            initParTypeId = Request.Params["ParTypeId"] ?? "";
 
-            if (initParTypeId == "0000100004")
+            if (initParTypeId.StartsWith("0000100004"))
             {
                 UserLimitPower.CheckLoginUserPower(LimitName.BankAccountBaseInfo, LimitAction.ViewOrExecute);
                 Context["canInsertOrCopy"] = UserLimitPower.GetLoginUserPower(LimitName.BankAccountBaseInfo, LimitAction.InsertOrCopy);
                 Context["canModifyOrDelete"] = UserLimitPower.GetLoginUserPower(LimitName.BankAccountBaseInfo, LimitAction.ModifyOrDelete);
                 Context["canPrint"] = UserLimitPower.GetLoginUserPower(LimitName.BankAccountBaseInfo, LimitAction.Print);
             }
-            if (initParTypeId == "0000400003")
+            else if (initParTypeId.StartsWith("0000400003"))
             {
                 UserLimitPower.CheckLoginUserPower(LimitName.FeeBaseInfo, LimitAction.ViewOrExecute);
                 Context["canInsertOrCopy"] = UserLimitPower.GetLoginUserPower(LimitName.FeeBaseInfo, LimitAction.InsertOrCopy);
                 Context["canModifyOrDelete"] = UserLimitPower.GetLoginUserPower(LimitName.FeeBaseInfo, LimitAction.ModifyOrDelete);
                 Context["canPrint"] = UserLimitPower.GetLoginUserPower(LimitName.FeeBaseInfo, LimitAction.Print);
             }
-            if (initParTypeId == "0000300003")
+            else if (initParTypeId.StartsWith("0000300003"))
             {
                 UserLimitPower.CheckLoginUserPower(LimitName.OtherIncomeBaseInfo, LimitAction.ViewOrExecute);
                 Context["canInsertOrCopy"] = UserLimitPower.GetLoginUserPower(LimitName.OtherIncomeBaseInfo, LimitAction.InsertOrCopy);
                 Context["canModifyOrDelete"] = UserLimitPower.GetLoginUserPower(LimitName.OtherIncomeBaseInfo, LimitAction.ModifyOrDelete);
                 Context["canPrint"] = UserLimitPower.GetLoginUserPower(LimitName.OtherIncomeBaseInfo, LimitAction.Print);
             }
-            if (initParTypeId == "0000100002")
+            else if (initParTypeId.StartsWith("0000100002"))
             {
                 UserLimitPower.CheckLoginUserPower(LimitName.FixedAssetsBaseInfo, LimitAction.ViewOrExecute);
                 Context["canInsertOrCopy"] = UserLimitPower.GetLoginUserPower(LimitName.FixedAssetsBaseInfo, LimitAction.InsertOrCopy);
                 Context["canModifyOrDelete"] = UserLimitPower.GetLoginUserPower(LimitName.FixedAssetsBaseInfo, LimitAction.ModifyOrDelete);
                 Context["canPrint"] = UserLimitPower.GetLoginUserPower(LimitName.FixedAssetsBaseInfo, LimitAction.Print);
+            }
+            else
+            {
+                throw new UnauthorizedAccessException("Unknown account group.");
             }
 
             using (DbHelper hdc = AppUtils.CreateDbHelper())
