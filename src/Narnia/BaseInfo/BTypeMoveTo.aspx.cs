@@ -55,6 +55,7 @@ namespace Narnia.BaseInfo
         [WebMethod]
         public IHashObject MoveToTop(HashObject ids)
         {
+            UserLimitPower.CheckLoginUserPower(LimitName.BTypeBaseInfo, LimitAction.ModifyOrDelete);
             object[] items = (object[])ids["items"];
             IHashObject param = null;
             HashObjectList list = new HashObjectList();
