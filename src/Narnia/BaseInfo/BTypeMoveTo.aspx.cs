@@ -104,7 +104,8 @@ namespace Narnia.BaseInfo
 
             System.Data.DataTable table_source = dbHelper.ExecuteSQL(string.Format("select deleted,isstop, parid,leveal,typeid from btype where id={0} and profileid={1} for update", id, profileId));
 
-            System.Data.DataTable table_target = dbHelper.ExecuteSQL(string.Format("select deleted,isstop,leveal,soncount,sonnum from btype where id={0} and profileid={1} for update",parId, profileId));
+            System.Data.DataTable table_target = dbHelper.ExecuteSQL(string.Format("select deleted,isstop,leveal,soncount,sonnum,typeid from btype where id={0} and profileid={1} for update",parId, profileId));
+            parTypeId = table_target.Rows[0]["typeid"].ToString();
 
             //锁定被搬移单位的原上级单位
             dbHelper.ExecuteSQL(string.Format("select id from ptype where id={0} for update", table_source.Rows[0]["parid"]));
@@ -211,7 +212,7 @@ namespace Narnia.BaseInfo
 
 
             dbHelper.AddParameter("@profileid", profileId);
-            System.Data.DataTable table = dbHelper.ExecuteSQL("select id,soncount from btype where typeid='00000' and profileid=@profileid");
+            System.Data.DataTable table = dbHelper.ExecuteSQL("select id,soncount from btype where typeid='00000' and profileid=@profileid for update");
             ulong rootId;
             int i = (int)table.Rows[0]["soncount"];
             rootId = (ulong)table.Rows[0]["id"];
