@@ -20,6 +20,7 @@ namespace Narnia.BaseInfo2
         [WebMethod]
         public IHashObject MoveTotarget(HashObject ids, ulong parId, string parTypeId)
         {
+            UserLimitPower.CheckLoginUserPower(LimitName.PTypeBaseInfo, LimitAction.ModifyOrDelete);
             object[] goods = (object[])ids["items"];
             IHashObject retdata = null;
             HashObjectList errdata = new HashObjectList();
@@ -56,6 +57,7 @@ namespace Narnia.BaseInfo2
         [WebMethod]
         public IHashObject MoveToTop(HashObject ids)
         {
+            UserLimitPower.CheckLoginUserPower(LimitName.PTypeBaseInfo, LimitAction.ModifyOrDelete);
             object[] goods = (object[])ids["items"];
             IHashObject retdata = null;
             HashObjectList errdata = new HashObjectList();
