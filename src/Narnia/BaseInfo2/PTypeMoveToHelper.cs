@@ -18,8 +18,8 @@ namespace Narnia.BaseInfo2{
         }
 
         /// <summary>
-        /// parTypeId is the target's typeid; the new typeid is built from it, so it must match the
-        /// row for parId.
+        /// The new typeid is built from the target's typeid, so parTypeId is taken from the locked
+        /// row for parId rather than from the caller.
         /// </summary>
         public IHashObject MoveTotarget(ulong id, ulong parId, string parTypeId) {
             AppUtils.CheckProfileCanModify(dbHelper);
@@ -30,8 +30,9 @@ namespace Narnia.BaseInfo2{
             // same locked values within the caller's transaction.
             DataTable chdt = dbHelper.ExecuteSQL(string.Format("select deleted,isstop, parid,leveal,typeid from ptype where id={0} and profileid={1} for update",
                                                                                id,profileId));
-            DataTable parentdt = dbHelper.ExecuteSQL(string.Format("select deleted,isstop, parid,leveal,soncount,sonnum from ptype where id={0} and profileid={1} for update",
+            DataTable parentdt = dbHelper.ExecuteSQL(string.Format("select deleted,isstop, parid,leveal,soncount,sonnum,typeid from ptype where id={0} and profileid={1} for update",
                                                                                parId,profileId));
+            parTypeId = parentdt.Rows[0]["typeid"].ToString();
             // A target with no children yet must first pass the check on whether it can become a
             // category.
             if ((int)parentdt.Rows[0]["sonnum"] == 0) {
@@ -171,7 +172,7 @@ namespace Narnia.BaseInfo2{
             dbHelper.AddParameter("@profileid", profileId);
             // The root row is the one with typeid "00000"; its soncount supplies the new top-level
             // typeid suffix.
-            DataTable spdt = dbHelper.ExecuteSQL(@"select id,soncount from ptype where typeid='00000' and profileid=@profileid");
+            DataTable spdt = dbHelper.ExecuteSQL(@"select id,soncount from ptype where typeid='00000' and profileid=@profileid for update");
             ulong parid;
             int soncount = (int)spdt.Rows[0]["soncount"];
             parid = (ulong)spdt.Rows[0]["id"];
