@@ -417,7 +417,7 @@ namespace Narnia.BaseInfo2
         {
             string strSQL = @"select distinct dd.prop{1} as value from {0}_detail dd
                            left join {0} d on dd.dlyorder=d.dlyorder 
-                           where dd.profileid=@profileid and d.ptypeid=@ptypeid limit 2";
+                           where dd.profileid=@profileid and d.ptypeid=@ptypeid and dd.prop{1}<>0 limit 2";
             strSQL = string.Format(strSQL, tableName, propid);
             dbHelper.AddParameter("@profileid", AppUtils.GetProfileId());
             dbHelper.AddParameter("@ptypeid", ptypeid);
@@ -434,7 +434,7 @@ namespace Narnia.BaseInfo2
         private void CheckDetailPropValue(Dictionary<ulong, bool> usedValues, ulong ptypeid, ulong propid, string errorMsg, string tableName)
         {
             string strSQL = @"select distinct prop{1} as value from {0} 
-                           where profileid=@profileid and ptypeid=@ptypeid";
+                           where profileid=@profileid and ptypeid=@ptypeid and prop{1}<>0";
             strSQL = string.Format(strSQL, tableName, propid);
             dbHelper.AddParameter("@profileid", AppUtils.GetProfileId());
             dbHelper.AddParameter("@ptypeid", ptypeid);
