@@ -79,6 +79,29 @@ namespace Narnia.Tests
 			Assert.Null(Row(Rows(c, list), "雪梨"));
 		}
 
+		[Fact]
+		public void AProductClassIsStoppedWithItsOwnBranchOnly()
+		{
+			Client c = host.NewCompany();
+			c.Open("BaseInfo/PTypeEdit.gspx?Mode=Add&ParTypeId=00000");
+			c.Call("BaseInfo/PTypeEdit.gspx", "InsertPType", new { ptype = PType("水果", "F"), selectedTypeId = "" });
+			c.Call("BaseInfo/PTypeEdit.gspx", "InsertPType", new { ptype = PType("蔬菜", "V"), selectedTypeId = "" });
+			JObject list = c.Open("BaseInfo/PTypeList.gspx");
+			JObject fruit = Row(Rows(c, list), "水果"), vegetable = Row(Rows(c, list), "蔬菜");
+			foreach (var child in new[] { new { parent = fruit, name = "苹果" }, new { parent = vegetable, name = "白菜" } })
+			{
+				c.Open("BaseInfo/PTypeEdit.gspx?Mode=Add&ParId=" + child.parent["id"] + "&ParTypeId=" + child.parent["typeid"]);
+				c.Call("BaseInfo/PTypeEdit.gspx", "InsertPType", new { ptype = PType(child.name, child.name), selectedTypeId = "" });
+			}
+			// the codes start with zeros: 00001 and its 0000100001, 00002 and its 0000200001
+			c.Call("BaseInfo/PTypeList.gspx", "ModifyBatchStatus", new { pagerId = (string)list["dataSource"], data = new { id = (string)fruit["id"], typeid = (string)fruit["typeid"], isstop = true } });
+			Func<JObject, string, string> state = (parent, name) => (string)Row((JArray)c.Pager((string)list["dataSource"], 0, 50, new { parid = (string)parent["id"] })["rows"], name)["state"];
+			Assert.Equal("停用", state(fruit, "苹果"));
+			Assert.Equal("", state(vegetable, "白菜"));
+			JArray top = Rows(c, c.Open("BaseInfo/PTypeList.gspx"));
+			Assert.Equal(new[] { "停用", "" }, new[] { "水果", "蔬菜" }.Select(n => (string)Row(top, n)["state"]).ToArray());
+		}
+
 		static object BType(string fullname, string usercode)
 		{
 			return new
@@ -102,7 +125,7 @@ namespace Narnia.Tests
 			Assert.Equal("张三", (string)first["person"]);
 			Assert.NotNull(Row(Rows(c, list), "乙公司"));
 
-			c.Open("BaseInfo/BTypeInfo.gspx?Mode=Modify&Id=" + first["id"]);
+			Assert.Equal("甲公司", (string)c.Open("BaseInfo/BTypeInfo.gspx?Mode=Modify&Id=" + first["id"])["btypeinfo"]["fullname"]);
 			JObject changed = JObject.FromObject(BType("甲有限公司", "B01"));
 			changed["id"] = (string)first["id"];
 			c.Call("BaseInfo/BTypeInfo.gspx", "SaveBTypeInfo", new { hashValue = changed, selectedTypeId = "" });
