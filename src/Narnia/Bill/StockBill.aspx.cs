@@ -56,7 +56,8 @@ namespace Narnia.Bill
                 }
                 // The flag tells the page whether the loaded bill belongs to this shop, and new
                 // bills always count as local.
-                localBill = BillUtils.CheckLocalBill(AppUtils.CreateDbHelper(),vchcode);//是否是本店单据
+                using (DbHelper localDb = AppUtils.CreateDbHelper())
+                    localBill = BillUtils.CheckLocalBill(localDb, vchcode);//是否是本店单据
                 Context["bill"] = bill;
             }
             Context["LocalBill"] = localBill;
