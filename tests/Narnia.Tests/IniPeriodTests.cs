@@ -93,6 +93,12 @@ namespace Narnia.Tests
 			JObject row = Row(c, "IniPeriod/IniStockPtypeQuery.gspx", "dataSource", "苹果", new { filtermode = "fullname", filterstr = "", ktypeid = store }, new { qtyvisible = true });
 			Assert.Equal(10m, (decimal)row["qty"]);
 			Assert.Equal(25m, (decimal)row["total"]);
+
+			// one product on two rows at different costs: every row's cost counts
+			ImportStock(c, store, "stock2.xls", new[] { apple, "苹果", "4", "2" }, new[] { apple, "苹果", "6", "3" });
+			row = Row(c, "IniPeriod/IniStockPtypeQuery.gspx", "dataSource", "苹果", new { filtermode = "fullname", filterstr = "", ktypeid = store }, new { qtyvisible = true });
+			Assert.Equal(10m, (decimal)row["qty"]);
+			Assert.Equal(26m, (decimal)row["total"]);
 		}
 
 		[Fact]
@@ -159,6 +165,31 @@ namespace Narnia.Tests
 
 			OpenBooks(c);
 			Assert.Equal("已经开账，不能再修改期初！", c.CallError("IniPeriod/CommissionIniInput.gspx", "Save", new { data = new { ptypeid = apple, btypeid = agent, initype = 1, qty = 1, price = 0, taxtotal = 1, costtotal = 1, details = new object[0] } }));
+		}
+
+		[Fact]
+		public void OpeningCommissionByPropertyIsKeptOnceWhenTheBooksAreReopened()
+		{
+			Client c = host.NewCompany();
+			c.Call("BaseInfo2/PtypePropConfig.gspx", "SetPtypeProp", new { obj = new { classid = "1", prop1 = "颜色", enable1 = 1, prop2 = "尺码", enable2 = 0 } });
+			c.Call("BaseInfo2/PTypePropValueEdit.gspx", "Save", new { data = new { name = "红", barcode = "红", remark = "" }, propid = 1, mode = 1 });
+			string red = (string)c.Pager((string)c.Open("BaseInfo2/PTypePropValueList.gspx?propid=1&title=x")["dataSource"])["rows"].Single()["id"];
+			c.Open("BaseInfo/PTypeEdit.gspx?Mode=Add&ParTypeId=00000");
+			c.Call("BaseInfo/PTypeEdit.gspx", "InsertPType", new { ptype = new
+			{
+				fullname = "T恤", name = "T恤", usercode = "S1", namepy = "", standard = "", type = "", area = "", supplyinfo = "", comment = "", prop1_enabled = true, prop2_enabled = false, prop3_enabled = false, taobao_cid = 0, createtype = 0, pic_url = "",
+				prop1values = new[] { new { id = red } }, unit1 = "件", preprice = 10, units = new object[] { new { ucode = 1, uname = "件", urate = 1, barcode = "", preprice = 10, preprice2 = 0, preprice3 = 0, preprice4 = 0 } }
+			}, selectedTypeId = "" });
+			string shirt = (string)Row(c, "BaseInfo/PTypeList.gspx", "dataSource", "T恤")["id"];
+			string agent = NewCustomer(c, "代销商");
+			c.Open("IniPeriod/CommissionIniInput.gspx?type=1&ptypeid=" + shirt + "&btypeid=" + agent);
+			c.Call("IniPeriod/CommissionIniInput.gspx", "Save", new { data = new { ptypeid = shirt, btypeid = agent, initype = 1, qty = 3, price = 0, taxtotal = 30, costtotal = 30, details = new[] { new { prop1 = red, prop2 = "0", prop3 = "0", qty = 3 } } } });
+
+			OpenBooks(c);
+			c.Call("IniPeriod/IniOver.gspx", "SetIniOver", new { over = false, iniDate = DateTime.Today.ToString("yyyy-MM-dd") });
+			OpenBooks(c);
+			JArray rows = (JArray)c.Open("Report/CommissionStockGoodsDetailsQuery.gspx", new { ptypeid = shirt, btypeid = agent, type = 1, usercode = "S1", pfullname = "T恤" })["datasource"];
+			Assert.Equal(3m, (decimal)rows.Single()["qty"]);
 		}
 
 		[Fact]
