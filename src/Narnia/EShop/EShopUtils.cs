@@ -129,9 +129,10 @@ namespace Narnia.EShop {
                 else {
                     lastPType = eshopPType;
                     // Example: bundle lines worth 60 and 40, order total 99.99: 60/100*99.99 =
-                    // 59.99, 40/100*99.99 = 40.00, remainder 0.00. A zero suiteTotal or zero
-                    // assqty throws DivideByZeroException.
-                    decimal splitTotal = AppUtils.Round(pTotal / suiteTotal * originTotal, 2);
+                    // 59.99, 40/100*99.99 = 40.00, remainder 0.00. A zero suiteTotal gives every
+                    // line 0, so the whole total goes to the last non-gift line; a zero assqty throws
+                    // DivideByZeroException.
+                    decimal splitTotal = suiteTotal == 0 ? 0 : AppUtils.Round(pTotal / suiteTotal * originTotal, 2);
                     decimal assprice = AppUtils.Round(splitTotal / assqty);
                     eshopPType["total"] = splitTotal;
                     eshopPType["assdpprice"] = assprice;
