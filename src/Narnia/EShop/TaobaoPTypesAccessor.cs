@@ -834,7 +834,7 @@ namespace Narnia.EShop
                     string findPV = string.Format("{0}:{1}", pid, vid);
                     // Only the property values that belong to this SKU are kept. The item's other
                     // properties are skipped.
-                    if (!propStr.Contains(findPV))
+                    if (!propStr.Contains(";" + findPV + ";"))
                     {
                         continue;
                     }
