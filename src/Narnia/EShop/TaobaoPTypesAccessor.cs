@@ -588,6 +588,7 @@ namespace Narnia.EShop
             }
 
             //'开始出动大部队下载
+            this.tempTaoBaoData.Clear();
             if (tasks.Count != 0)
             {
                 Narnia.Common.TaskDispatcher dispatcher = new Narnia.Common.TaskDispatcher(new Narnia.Common.TaskHandler(ThreadDownloadPTypeDigest_OnSale), tasks.ToArray());
@@ -596,7 +597,7 @@ namespace Narnia.EShop
             }
             //'整理下载结果
             List<Item> digests = new List<Item>();
-            // The result is every value in tempTaoBaoData, which this method does not clear before
+            // The result is every value in tempTaoBaoData, which this method clears before
             // dispatching.
             foreach (Object temp in tempTaoBaoData.Values)
             {
