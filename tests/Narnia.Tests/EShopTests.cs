@@ -201,6 +201,29 @@ namespace Narnia.Tests
 		}
 
 		[Fact]
+		public void SkuValuesThatBeginAlikeDownloadApart()
+		{
+			JObject store = Store();
+			JObject tshirt = (JObject)store["shops"][0]["items"][0];
+			tshirt["props"] = "1627207:28341;1627207:2834"; tshirt["props_name"] = "1627207:28341:颜色:黑色;1627207:2834:颜色:白色";
+			tshirt["skus"][1]["properties"] = "1627207:2834";
+			store["item_props"][0]["prop_values"][1]["vid"] = 2834;
+			string eshopId;
+			Client c = Shop(store, out eshopId);
+			DownloadProducts(c, eshopId);
+			JArray relations = (JArray)c.Pager((string)c.Open("EShop/DownLoadTaobaoPtypes.gspx", new { isptypeinfo = 1 })["ptypeList"], 0, 50, new { eshopId = eshopId })["rows"];
+			Assert.Equal(new[] { "1001:2834:T恤_白色", "1001:28341:T恤_黑色", "1002::长裤" }, relations.Select(r => r["taobao_iid"] + ":" + r["taobao_vids"] + ":" + r["pname"]).OrderBy(s => s));
+		}
+
+		[Fact]
+		public void ErrorListsOpenEmptyWhenTheSessionHoldsNone()
+		{
+			Client c = host.NewCompany();
+			foreach (string page in new[] { "EShop/ErrorInfo.gspx", "EShop/ErrorInfo.gspx?deliverySendErrors=1" })
+				Assert.Empty(c.Pager((string)c.Open(page)["datasource"])["rows"]);
+		}
+
+		[Fact]
 		public void CategoriesAndAreasComeFromThePlatform()
 		{
 			string eshopId;
@@ -251,6 +274,17 @@ namespace Narnia.Tests
 		}
 
 		[Fact]
+		public void TradesOfOneBuyerDownloadAsOneMergedOrder()
+		{
+			string eshopId;
+			Client c = Shop(Store(Trade(8101, "buyer1", "WAIT_SELLER_SEND_GOODS", Today.AddDays(-1), Line(81011, true, 1)), Trade(8102, "buyer1", "WAIT_SELLER_SEND_GOODS", Today.AddDays(-1), Line(81021, false, 2))), out eshopId);
+			DownloadProducts(c, eshopId);
+			c.Call("EShop/DownloadTaobaoOrders.gspx", "Download", new { eshopId = eshopId, begin = Time(Today.AddDays(-7)), end = Time(Today.AddDays(1)), orderStatus = 2, reseiver = "0", reseivermobile = "0", reseivereshopaccount = "1", reseiveraddress = "0" });
+			JArray orders = (JArray)c.Pager((string)c.Open("EShop2/OrderTransact.gspx")["auditOrderList"], 0, 50, new { begin = Time(Today.AddDays(-3)), end = Time(Today), needQuery = true, ifaudit = "1", iscod = "-1", hasmemo = -1 })["rows"];
+			Assert.Equal("8101,8102/210", string.Join(";", orders.Select(o => string.Join(",", ((string)o["tradeId"]).Split(',').OrderBy(t => t)) + "/" + (decimal)o["Total"])));
+		}
+
+		[Fact]
 		public void GoodsArePickedCheckedPackedAndSentByTheLogisticsCompany()
 		{
 			string eshopId;
@@ -287,6 +321,26 @@ namespace Narnia.Tests
 			Assert.Equal(new[] { "WAIT_BUYER_CONFIRM_GOODS", "WAIT_SELLER_SEND_GOODS" }, shop["trades"].Select(t => (string)t["status"]));
 			JArray done = (JArray)c.Pager((string)c.Open("EShop/GoodsSendedOrderQuery.gspx")["dataSourceFinish"])["rows"];
 			Assert.Equal(new[] { "buyer1/1234567890/是", "buyer2/ABC/是" }, done.Select(b => b["customershopaccount"] + "/" + b["freightbillno"] + "/" + b["expressprinted"]).OrderBy(x => x));
+		}
+
+		[Fact]
+		public void SendingTheLastStockOfAnItemSkuTakesItOffSale()
+		{
+			JObject white = Line(90012, true, 1);
+			white["sku_id"] = "2"; white["sku_properties_name"] = "颜色:白色";
+			string eshopId;
+			Client c = Shop(Store(Trade(9001, "buyer1", "WAIT_SELLER_SEND_GOODS", Today.AddDays(-1), Line(90011, true, 10), white)), out eshopId);
+			DownloadProducts(c, eshopId);
+			Buy(c, "T恤_黑色", "T恤_白色");
+			SaleBills(c);
+			JObject configs = (JObject)c.Open("Assistant/UserConfig.gspx")["userconfigs"];
+			configs["deListing"] = true; configs["ssl"] = "False"; configs["updateGridCfg"] = true;
+			c.Call("Assistant/UserConfig.gspx", "SaveUserConfig", new { configurations = configs });
+			const string page = "EShop/GoodsSendDesktop.gspx";
+			string[] vchcodes = c.Open(page)["dataSource"].Select(b => (string)b["vchcode"]).ToArray();
+			c.Call(page, "SendToEShops", new { bills = c.Call(page, "GetSaleBillDetails", new { vchcodes = vchcodes }) });
+			JObject tshirt = (JObject)ReadStore()["shops"][0]["items"][0];
+			Assert.Equal(new[] { "1627207:28341/0", "1627207:28340/20" }, tshirt["skus"].Select(k => k["properties"] + "/" + (int)k["quantity"]));
 		}
 
 		[Fact]
