@@ -156,9 +156,10 @@ namespace Narnia.EShop
             string sessionKey = eshopResult.GetValue<string>("taobao_sessionkey");
             string appKey = eshopResult.GetValue<string>("appkey");
             string appSecret = eshopResult.GetValue<string>("appsecret");
-            // A shop lacking any one of session key, app key or app secret counts as unauthorized.
-            if (string.IsNullOrEmpty(sessionKey) || string.IsNullOrEmpty(appKey)
-                || string.IsNullOrEmpty(appSecret))
+            // A shop lacking its session key counts as unauthorized; in own-app mode, so does one
+            // lacking its app key or app secret.
+            if (string.IsNullOrEmpty(sessionKey) || (ProductController.IsT5Own && (string.IsNullOrEmpty(appKey)
+                || string.IsNullOrEmpty(appSecret))))
             {
                 throw new Exception(string.Format(
                     "网店【{0}】还没有授权或授权过期，无法访问淘宝网，请管理员进行授权后再进行操作！"
