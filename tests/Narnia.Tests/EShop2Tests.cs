@@ -197,12 +197,45 @@ namespace Narnia.Tests
 		}
 
 		[Fact]
+		public void StockQuantitiesOfAllItemsUploadTimesTheFactorEachTime()
+		{
+			string eshopId;
+			Client c = Shop(Store(), out eshopId);
+			DownloadProducts(c, eshopId);
+			Buy(c, "杯子_红色", "盘子");
+			const string page = "EShop2/UpdateItemsQty.gspx";
+			string pager = (string)c.Open(page)["dataSource"];
+			c.Pager(pager, 0, 50, new { eshopId = eshopId, sellerCid = "", filterName = "", ktypeId = 0 });
+			// a second upload (a retry) sends the same quantities: the screen's rows stay as they were read
+			for (int i = 0; i < 2; i++)
+			{
+				Assert.False((bool)c.Call(page, "UpdateAllItemsListQty", new { eshopId = eshopId, factor = "2", pagerid = pager }));
+				Assert.Equal(new[] { "2001:20:20,0", "2002:20:" }, ReadStore()["shops"][0]["items"].Select(it => it["num_iid"] + ":" + it["num"] + ":" + string.Join(",", it["skus"].Select(k => (int)k["quantity"]))));
+			}
+		}
+
+		[Fact]
 		public void PaidTradesDownloadIntoShopOrders()
 		{
 			string eshopId;
 			Client c = ShopOrders(out eshopId, Trade(3001, "buyer1", Line(30011, true, 2)), Trade(3002, "buyer2", Line(30021, false, 1)));
 			Assert.Equal(new[] { "3001:buyer1:40", "3002:buyer2:30" }, Pending(c).Select(o => o["tradeId"] + ":" + o["customerShopAccount"] + ":" + ((decimal)o["Total"]).ToString("0")).OrderBy(o => o));
 			Assert.Contains("无订单需要下载，下载结束！", (string)DownloadOrders(c, eshopId)["message"]);
+		}
+
+		[Fact]
+		public void PaidTradesOfABuyerWhoStillHasAnUnpaidTradeAreAllHeldBack()
+		{
+			JObject unpaid = Trade(3051, "buyer1", Line(30511, false, 1));
+			unpaid["status"] = "WAIT_BUYER_PAY";
+			string eshopId;
+			Client c = Shop(Store(unpaid, Trade(3052, "buyer1", Line(30521, true, 1)), Trade(3053, "buyer1", Line(30531, false, 2)), Trade(3054, "buyer2", Line(30541, false, 1))), out eshopId);
+			DownloadProducts(c, eshopId);
+			const string page = "EShop2/DownloadTaobaoOrders.gspx";
+			c.Open(page);
+			c.Call(page, "Download", new { eshopId = eshopId, begin = Time(Today.AddDays(-2)), end = Time(Today.AddDays(1)), orderStatus = 0, reseiver = "0", reseivermobile = "0", reseivereshopaccount = "0", reseiveraddress = "0", cekAutoAudit = false });
+			Finish(c, page);
+			Assert.Equal(new[] { "3054" }, Pending(c).Select(o => (string)o["tradeId"]).ToArray());
 		}
 
 		[Fact]
@@ -264,6 +297,15 @@ namespace Narnia.Tests
 			JObject shop = (JObject)ReadStore()["shops"][0];
 			Assert.Equal("3301/YTO/1234567890", string.Join(",", shop["shippings"].Select(s => s["tid"] + "/" + s["company_code"] + "/" + s["out_sid"])));
 			Assert.Equal(new[] { "3301", "3302" }, SendBills(c, "已发货").Select(b => (string)b["tradeid"]).OrderBy(t => t));
+		}
+
+		[Fact]
+		public void RecalculatedSendLinesArePricedNetOfTheMallFeeOnce()
+		{
+			Client c = host.NewCompany();
+			JToken bill = c.Call(Desktop, "ReCalculateData", new { bills = new[] { new { total = 40, mallfee = 2, details = new[] { new { total = 40, mallfee = 2, qty = 2, assqty = 2 } } } } }).Single();
+			JToken line = bill["details"].Single();
+			Assert.Equal(new[] { 38m, 38m, 19m, 19m }, new[] { (decimal)bill["total"], (decimal)line["dptotal"], (decimal)line["price"], (decimal)line["assprice"] });
 		}
 
 		[Fact]
