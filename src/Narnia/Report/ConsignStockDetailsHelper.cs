@@ -125,7 +125,7 @@ namespace Narnia.Report
             string sqlall = @" select ifnull(sum(k.total),0) total from ( select (ifnull(a.qty,0)+ifnull(b.qty,0)) qty,(ifnull(a.total,0)+ifnull(b.total,0)) total,a.ptypeid,ptype.typeid from 
                             (select ifnull(sum(qty),0) qty,ifnull(ptypeid,0) ptypeid,ifnull(sum(total),0) total from  dlyother where profileid=@profileid and date <@begin  and ktypeid='2' and ptypeid =@pid  {0} ) a
                             left join (select ifnull(sum(qty),0) qty,ifnull(ptypeid,0) ptypeid,ifnull(sum(total),0) total from dlybuy where profileid=@profileid and date <@begin  and ktypeid='2' and ptypeid =@pid {0} )b
-                            on a.ptypeid=b.ptypeid left join ptype on ptype.id=a.ptypeid and ptype.profileid=@profileid) k";
+                            on 1=1 left join ptype on ptype.id=a.ptypeid and ptype.profileid=@profileid) k";
             if (!string.IsNullOrEmpty(btypeid) && btypeid != "0")
             {
                 sqlall = string.Format(sqlall, " and btypeid=@btypeid");
@@ -177,7 +177,7 @@ namespace Narnia.Report
             string sqlall = @" select ifnull(sum(k.total),0) total from ( select (ifnull(a.qty,0)+ifnull(b.qty,0)) qty,(ifnull(a.total,0)+ifnull(b.total,0)) total,a.ptypeid,ptype.typeid from 
                             (select ifnull(sum(qty),0) qty,ifnull(ptypeid,0) ptypeid,ifnull(sum(costtotal),0) total from  dlyother where profileid=@profileid and date <@begin  and ktypeid='2' and ptypeid =@pid  {0} ) a
                             left join (select ifnull(sum(qty),0) qty,ifnull(ptypeid,0) ptypeid,ifnull(sum(costtotal),0) total from dlybuy where profileid=@profileid and date <@begin  and ktypeid='2' and ptypeid =@pid {0} )b
-                            on a.ptypeid=b.ptypeid left join ptype on ptype.id=a.ptypeid and ptype.profileid=@profileid) k";
+                            on 1=1 left join ptype on ptype.id=a.ptypeid and ptype.profileid=@profileid) k";
             if (!string.IsNullOrEmpty(btypeid) && btypeid != "0")
             {
                 sqlall = string.Format(sqlall, " and btypeid=@btypeid");
