@@ -64,12 +64,12 @@ namespace Narnia.Report
             IHashObject hashObj = null;
 
             // {0} is the product id list and {1} the optional partner filter. Other and purchase
-            // rows before @begin in ktypeid '3' are summed separately, then added; a left join
-            // means purchase rows only count where the other side has a row for the same product.
+            // rows before @begin in ktypeid '3' are summed separately, then added; each side is a
+            // single total row, so the two are joined on 1=1.
             sql = " select ifnull(sum(k.qty),0) qty from ( select (ifnull(a.qty,0)+ifnull(b.qty,0)) qty,(ifnull(a.total,0)+ifnull(b.total,0)) total,a.ptypeid,ptype.typeid from " +
                             "\r\n                            (select ifnull(sum(qty),0) qty,ifnull(ptypeid,0) ptypeid,ifnull(sum(total),0) total from  dlyother where profileid=@profileid and date <@begin  and ktypeid='3' and ptypeid in ({0})  {1} ) a" +
                             "\r\n                            left join (select ifnull(sum(qty),0) qty,ifnull(ptypeid,0) ptypeid,ifnull(sum(total),0) total from dlybuy where profileid=@profileid and date <@begin  and ktypeid='3'and ptypeid in ({0}) {1} )b" +
-                            "\r\n                            on a.ptypeid=b.ptypeid left join ptype on ptype.id=a.ptypeid and ptype.profileid=@profileid) k";
+                            "\r\n                            on 1=1 left join ptype on ptype.id=a.ptypeid and ptype.profileid=@profileid) k";
             // A btypeid of null, empty or "0" means all partners.
             if (!string.IsNullOrEmpty(btypeid) && btypeid != "0")
             {
@@ -129,7 +129,7 @@ namespace Narnia.Report
             string sql = " select ifnull(sum(k.total),0) total from ( select (ifnull(a.qty,0)+ifnull(b.qty,0)) qty,(ifnull(a.total,0)+ifnull(b.total,0)) total,a.ptypeid,ptype.typeid from " +
                             "\r\n                            (select ifnull(sum(qty),0) qty,ifnull(ptypeid,0) ptypeid,ifnull(sum(total),0) total from  dlyother where profileid=@profileid and date <@begin  and ktypeid='3'  {0} ) a" +
                             "\r\n                            left join (select ifnull(sum(qty),0) qty,ifnull(ptypeid,0) ptypeid,ifnull(sum(total),0) total from dlybuy where profileid=@profileid and date <@begin  and ktypeid='3' {0} )b" +
-                            "\r\n                            on a.ptypeid=b.ptypeid left join ptype on ptype.id=a.ptypeid and ptype.profileid=@profileid) k";
+                            "\r\n                            on 1=1 left join ptype on ptype.id=a.ptypeid and ptype.profileid=@profileid) k";
             if (!string.IsNullOrEmpty(btypeid) && btypeid != "0")
             {
                 sql = string.Format(sql, " and btypeid=@btypeid");
@@ -184,7 +184,7 @@ namespace Narnia.Report
             string sql = " select ifnull(sum(k.total),0) total from ( select (ifnull(a.qty,0)+ifnull(b.qty,0)) qty,(ifnull(a.total,0)+ifnull(b.total,0)) total,a.ptypeid,ptype.typeid from " +
                             "\r\n                            (select ifnull(sum(qty),0) qty,ifnull(ptypeid,0) ptypeid,ifnull(sum(total),0) total from  dlyother where profileid=@profileid and date <@begin  and ktypeid='3' and ptypeid =@pid  {0} ) a" +
                             "\r\n                            left join (select ifnull(sum(qty),0) qty,ifnull(ptypeid,0) ptypeid,ifnull(sum(total),0) total from dlybuy where profileid=@profileid and date <@begin  and ktypeid='3' and ptypeid =@pid {0} )b" +
-                            "\r\n                            on a.ptypeid=b.ptypeid left join ptype on ptype.id=a.ptypeid and ptype.profileid=@profileid) k";
+                            "\r\n                            on 1=1 left join ptype on ptype.id=a.ptypeid and ptype.profileid=@profileid) k";
             if (!string.IsNullOrEmpty(btypeid) && btypeid != "0")
             {
                 sql = string.Format(sql, " and btypeid=@btypeid");
