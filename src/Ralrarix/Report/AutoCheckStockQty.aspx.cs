@@ -298,7 +298,7 @@ namespace Narnia.Report
                     // combinations that have no stock row show a quantity of 0.
                     sql = @"select a.prop1name,a.prop1,b.ktypeid,a.prop2name,a.prop2,a.prop3name,a.prop3,ifnull(b.qty,0) as realqty,ifnull(b.qty,0) as qty,a.ptypeid from (" + sql + @") a
                         left join goodsstocks_detail b
-                        on a.prop1 = b.prop1 and a.prop2 = b.prop2 and a.prop3 = b.prop3 and b.ptypeid =@ptypeid and b.ktypeid=@ktypeid";
+                        on a.prop1 = b.prop1 and a.prop2 = b.prop2 and a.prop3 = b.prop3 and b.ptypeid =@ptypeid and b.ktypeid=@ktypeid and b.profileid = @profileid";
                 }
 
                 dbHelper.AddParameter("@profileid", AppUtils.GetProfileId());
