@@ -86,6 +86,8 @@ namespace Narnia.Tests
 			JObject grid = c.Pager((string)screen["datasource"]);
 			Assert.Equal(0m, (decimal)grid["summary"]["arTotal"]);
 			Assert.Equal(32m, (decimal)grid["summary"]["apTotal"]);
+			// opened without a parent, as the menu opens it
+			Assert.Equal(32m, (decimal)c.Pager((string)c.Open("Report/AccountReceivableQuery.gspx", new { bfullname = "" })["datasource"])["summary"]["apTotal"]);
 
 			JToken btypeid = BType(c, "Bill/SaleBill.gspx")["id"];
 			JObject detail = c.Open("Report/AtypeAccountDetail.gspx?id=" + screen["recAtypeid"] + "&btypeid=" + btypeid + "&begindate=" + D0 + "&enddate=" + D1);
@@ -259,6 +261,40 @@ namespace Narnia.Tests
 			Assert.Equal(20m, (decimal)c.Call(report, "doQueryHot", new { type = 9, outtype = 0 }).Single()["total"]);
 			Assert.Equal(20m, (decimal)c.Call(report, "doQueryHot", new { type = 10, outtype = 0 }).Single()["total"]);
 			Assert.Equal(20.0, (double)c.Call(report, "doQuerySaleAndBackMoney", new { type = 2 })["ChartItems"][0]["Coordinates"][0]["Value"]);
+		}
+
+		[Fact]
+		public void ConsignmentDetailListsTwoEqualLinesOfOneBill()
+		{
+			Client c = Trade();
+			Post(c, "Bill/ConsignBill.gspx", new object[] { "P01", 1, 9 }, new object[] { "P01", 1, 9 });
+			JObject p01 = BillTests.Goods(c, "Bill/ConsignBill.gspx", "P01", 0);
+			JObject screen = c.Open("Report/ConsignStockDetail.gspx?showtype=1&ptypeid=" + p01["id"] + "&ptypename=x&typeid=" + p01["typeid"] + "&beginDate=" + D0 + "&endDate=" + D1);
+			JObject grid = c.Pager((string)screen["list"]);
+			Assert.Equal(2, (int)grid["count"]);
+			Assert.Equal(18m, (decimal)grid["summary"]["total"]);
+		}
+
+		[Fact]
+		public void WarningLimitsAreSetOnEveryCustomerWithBillsInThePeriod()
+		{
+			Client c = Trade();
+			string btypeid = (string)BType(c, "Bill/SaleBill.gspx")["id"];
+			JObject screen = c.Open("Report/BtypeAnalyse.gspx");
+			c.Call("Report/BtypeAnalyse.gspx", "SetWarnUP", new { id = 0, R_WarnUP = 100, P_WarnUP = 50, queryParams = new { begin = D0, end = D1, relation = 1 } });
+			JObject row = (JObject)Rows(c, screen["datasource"]).Single(r => (string)r["id"] == btypeid);
+			Assert.Equal(100m, (decimal)row["r_warnup"]);
+			Assert.Equal(50m, (decimal)row["p_warnup"]);
+		}
+
+		[Fact]
+		public void InAndSaleListsAndOpeningStockOpenForTheAdmin()
+		{
+			Client c = Trade();
+			object list = new { StartDate = D0, EndDate = D1, dlytype = new[] { 0, 1 }, querytype = "1" };
+			Assert.Single(Rows(c, c.Open("Report/BTypeInAndOutList.gspx", list)["datasource"]));
+			Assert.Single(Rows(c, c.Open("Report/BTypeSaleAndOutList.gspx", list)["datasource"]));
+			c.Open("Report/GoodsEachStockState.gspx?ini=true&pid=0&sonnum=0&goodsname=x");
 		}
 
 		[Fact]
