@@ -45,7 +45,7 @@ namespace Narnia.Report
                                      (Case When (sale.total < 0)  then abs(InvoiceTotal) Else -abs(InvoiceTotal) end) InvoiceTotal,
                                      (-sale.Total - (Case When sale.total > 0 then -abs(InvoiceTotal) Else abs(InvoiceTotal) end)) UnInvoiceTotal,
                                               (CASE WHEN abs(sale.InvoiceTotal) < ABS(sale.Total) THEN 1 ELSE 2 END )as invoiceflag
-                                     from dlysale sale inner join btype b on sale.btypeid=b.id
+                                     from dlysale sale inner join btype b on sale.btypeid=b.id and sale.profileid = b.profileid
                                                             Left JOIN Employee e ON sale.ETypeID = e.ID and sale.profileid = e.profileid
                                                             INNER JOIN Ptype p ON sale.ptypeid=p.id and sale.profileid = p.profileid
                                                             INNER JOIN dlyndx ndx ON sale.Vchcode=ndx.VchCode and sale.profileid = ndx.profileid
