@@ -124,7 +124,7 @@ namespace Narnia.Report
                     System.Convert.ToDouble(dt.Rows[i]["FYTotal"]) == 0 &&
                     System.Convert.ToDouble(dt.Rows[i]["FKTotal"]) == 0)
                 {
-                    dt.Rows[i].Delete();
+                    dt.Rows.RemoveAt(i);
                     i--;
                 }
             }
