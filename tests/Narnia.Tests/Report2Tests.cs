@@ -191,6 +191,79 @@ namespace Narnia.Tests
 			Assert.Equal(30m, (decimal)second["summary"]["total"]);
 		}
 
+		/// <summary>Saves a gathering from the customer with the discount, then settles the amounts against its open sales in the order listed.</summary>
+		static void Gathering(Client c, decimal preference, params decimal[] settled)
+		{
+			const string page = "Bill/GatheringBill.gspx";
+			JObject bill = (JObject)c.Open(page)["bill"];
+			JObject btype = BillTests.BType(c, page), cash = BillTests.Account(c, page, "现金", "Money");
+			string vchcode = DateTime.Now.Ticks.ToString();
+			bill["vchcode"] = vchcode;
+			bill["btypeid"] = btype["id"];
+			bill["bfullname"] = btype["fullname"];
+			bill["atypeid"] = cash["id"];
+			bill["atypetypeid"] = cash["typeid"];
+			bill["afullname"] = cash["fullname"];
+			bill["paytotal"] = 0;
+			bill["preference"] = preference;
+			bill["summary"] = "";
+			bill["gatheringdlys"] = new JArray();
+			bill["details"] = new JArray(JObject.FromObject(new { atypeid = cash["id"], atypetypeid = cash["typeid"], fullname = cash["fullname"], total = settled.Sum() - preference, comment = "" }));
+			bill["total"] = settled.Sum() - preference;
+			c.Call(page, "SaveBill", new { bill = bill });
+			JArray sales = (JArray)c.Call(page, "LoadUngatheringBills", new { btypeid = btype["id"] });
+			for (int i = 0; i < settled.Length; i++) sales[i]["total"] = settled[i];
+			c.Call(page, "SaveBalance", new { bill = new { vchcode = vchcode, btypeid = btype["id"], gatheringdlys = new JArray(sales.Take(settled.Length)) } });
+		}
+
+		[Fact]
+		public void SalePreferentialReportAddsEachGatheringDiscountOnce()
+		{
+			Client c = BillTests.OpenCompany(host);
+			Post(c, "Bill/StockBill.gspx", 10, 5, 4, 3);
+			Post(c, "Bill/SaleBill.gspx", 1, 8, 1, 6);
+			Post(c, "Bill/SaleBill.gspx", 1, 8, 1, 6);
+			// a discount of 1 on a gathering that settles both sales, and one of 2 on a gathering that settles one
+			Gathering(c, 1, 5, 6);
+			Gathering(c, 2, 3);
+			string today = DateTime.Today.ToString("yyyy-MM-dd");
+			JObject units = Grid(c, "Report/SalePreferentialQuery.gspx", new { page = 0, begin = today, end = today, etypeid = "", btypeid = "", efullname = "", bfullname = "" });
+			JObject unit = Row(units, "fullname", "淘宝客户");
+			Assert.Equal(28m, (decimal)unit["total"]);
+			Assert.Equal(3m, (decimal)unit["preferentialtotal"]);
+			Assert.Equal(25m, (decimal)unit["afterpreferentialtotal"]);
+		}
+
+		[Fact]
+		public void SaleInvoiceQueryListsEverySoldLine()
+		{
+			Client c = Trade();
+			string today = DateTime.Today.ToString("yyyy-MM-dd");
+			JObject rows = Grid(c, "Report/ProductsSaleInvoiceQuery.gspx", new { btypeid = 0, begin = today, end = today, invoiceflag = 0, bfullname = "" });
+			Assert.Equal(2, (int)rows["count"]);
+			Assert.Equal(30m, (decimal)rows["summary"]["total"]);
+		}
+
+		[Fact]
+		public void AlarmCenterShowsNoAlarmWhenNoGoodsPassTheirLimits()
+		{
+			Client c = Trade();
+			Assert.False((bool)c.Open("Report/XAlermCenter.gspx", new { querytype = "warnup", ktypeid = "", stockname = "" })["hasalarm"]);
+		}
+
+		[Fact]
+		public void ConsignBalanceListDropsOrKeepsTheGoodsAllBroughtBack()
+		{
+			Client c = Trade();
+			Post(c, "Bill/ConsignBill.gspx", 2, 9, 1, 6);
+			Post(c, "Bill/ConsignBackBill.gspx", 2, 9, 1, 6);
+			string today = DateTime.Today.ToString("yyyy-MM-dd");
+			JToken btypeid = BillTests.BType(c, "Bill/SaleBill.gspx")["id"];
+			string list = (string)c.Open("Report/ConsignBalanceList.gspx?btypeid=" + btypeid + "&btypename=x&beginDate=" + today + "&endDate=" + today + "&listtype=0&partypeid=")["list"];
+			Assert.Equal(0, (int)c.Pager(list, 0, 50, new { showtype = "1" })["count"]);
+			Assert.Equal(2, (int)c.Pager(list, 0, 50, new { showtype = "2" })["count"]);
+		}
+
 		[Fact]
 		public void SaleReportRefusesAMonthNotYetOpen()
 		{
