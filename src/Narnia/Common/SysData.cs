@@ -157,7 +157,7 @@ namespace Narnia.Common
 		{
 			get
 			{
-				return GetSysData<bool>("ssl", "0");
+				return GetSysData<string>("ssl", "0") == "1";
 			}
 		}
 
