@@ -188,9 +188,9 @@ namespace Narnia.TaoBaoApis
                 string[] pid, vid;
                 string temppids = "";
 
-                // Builds the key as taobao_iid_ followed by each pid_vid pair, with nothing
-                // between pairs. vids must have at least as many entries as pids, or the indexing
-                // throws.
+                // Builds the key as taobao_iid_ followed by the pid_vid pairs joined by '_', the
+                // form of the order lines' skustr. vids must have at least as many entries as pids,
+                // or the indexing throws.
                 foreach (HashObject rows in result)
                 {
                     pids = rows.GetValue<string>("taobao_pids");
@@ -202,7 +202,7 @@ namespace Narnia.TaoBaoApis
                         temppids = "";
                         for (int i = 0; i < pid.Length; i++)
                         {
-                            temppids = temppids + pid[i] + "_" + vid[i];
+                            temppids = temppids + (temppids == "" ? "" : "_") + pid[i] + "_" + vid[i];
                         }
                         key = rows.GetValue<string>("taobao_iid") + "_" + temppids;
                         temp.Add(key, rows.Clone());
