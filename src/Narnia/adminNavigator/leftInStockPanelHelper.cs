@@ -14,7 +14,7 @@ namespace Narnia.adminNavigator {
         }
 
         /// <summary>
-        /// The date window runs from now to now plus days, and the result is formatted with at most
+        /// The date window runs from now minus days to now, and the result is formatted with at most
         /// four decimals and no trailing zeros. For example, 12.5000 becomes "12.5".
         /// </summary>
         public string QueryPayTotal(int days) {
@@ -26,8 +26,8 @@ namespace Narnia.adminNavigator {
             // Each statement registers its own parameters right before it runs, on the shared
             // dbHelper.
             this.dbHelper.AddParameter("@profileid", AppUtils.GetProfileId());
-            this.dbHelper.AddParameter("@begin", System.DateTime.Now);
-            this.dbHelper.AddParameter("@end", System.DateTime.Now.AddDays(days));
+            this.dbHelper.AddParameter("@begin", System.DateTime.Now.AddDays(-days));
+            this.dbHelper.AddParameter("@end", System.DateTime.Now);
             string payTotal = Convert.ToDecimal(this.dbHelper.ExecuteScalerSQL(sql)).ToString("0.####");
             return payTotal;
         }
