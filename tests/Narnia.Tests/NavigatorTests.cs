@@ -53,6 +53,8 @@ namespace Narnia.Tests
 			JObject buy = c.Open("adminNavigator/leftInStockPanel.gspx");
 			Assert.Equal("62", (string)buy["buytotal"]);
 			Assert.Equal("14", (string)buy["qty"]);
+			// the payable of the last 7 days: the 62 bought today
+			Assert.Equal("62", (string)buy["paytotal"]);
 			JObject sold = c.Open("adminNavigator/leftSalePanel.gspx");
 			Assert.Equal("24", (string)sold["saletotal"]);
 			JObject stock = c.Open("adminNavigator/leftStockPanel.gspx");
