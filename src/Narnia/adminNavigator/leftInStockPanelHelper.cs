@@ -117,9 +117,14 @@ namespace Narnia.adminNavigator {
                     // helper or the master one.
                     using (DbHelper dbHelper1 = AppUtils.CreateDbHelper(Convert.ToUInt64(profile["prevprofileid"]))) {
                         dbHelper1.AddParameter("@profileid", profile["prevprofileid"]);
-                        // When the current period is empty, period "1" is used so the previous
-                        // year is still compared against a concrete period.
-                        dbHelper1.AddParameter("@period", nowMonthMoney["period"].ToString() == "" ? "1" : nowMonthMoney["period"].ToString());
+                        // An empty period is read from the current profile's sysdata.
+                        string period = nowMonthMoney["period"].ToString();
+                        if (period == "") {
+                            this.dbHelper.AddParameter("@profileid", AppUtils.GetProfileId());
+                            IHashObject periodMod = this.dbHelper.SelectFirstRow("select subvalue from sysdata where profileid=@profileid and subname='period'");
+                            period = periodMod != null ? periodMod["subvalue"].ToString() : "1";
+                        }
+                        dbHelper1.AddParameter("@period", period);
                         IHashObject preMonthMoney = dbHelper1.SelectFirstRow(sql);
                         sql = @"select ifnull(sum(total),0) total  from ( select etypeid,sum(total) total
                         from dlybuy where  profileid = @profileid  and ktypeid>1000 
@@ -133,7 +138,7 @@ namespace Narnia.adminNavigator {
 
                         ) k  ";
                         dbHelper1.AddParameter("@profileid", profile["prevprofileid"]);
-                        dbHelper1.AddParameter("@period", nowMonthMoney["period"].ToString() == "" ? "1" : nowMonthMoney["period"].ToString());
+                        dbHelper1.AddParameter("@period", period);
                         IHashObject preBuyTotal = dbHelper1.SelectSingleRow(sql);
                         preMonthMoney["buytotal"] = preBuyTotal["total"];
                         // These "add" values are plain differences, not ratios. For example, 150
