@@ -63,6 +63,21 @@ namespace Narnia.Tests
 			Assert.Equal("0", (string)money["cashtotal"]);
 		}
 
+		[Fact]
+		public void StockPanelTurnoverSumsTheMonthsSalesAndReturnsOfAProduct()
+		{
+			Client c = BillTests.OpenCompany(host);
+			BillTests.Buy(c);
+			JToken ktypeid = c.Open("Bill/SaleBill.gspx")["bill"]["ktypeid"];
+			Assert.Equal("ok", BillTests.Post(c, "Bill/SaleBill.gspx", BillTests.NewBill(c, "Bill/SaleBill.gspx", BillTests.Line(BillTests.Goods(c, "Bill/SaleBill.gspx", "P01", ktypeid), 3, 8))));
+			const string back = "Bill/StockBackBill.gspx";
+			Assert.Equal("ok", BillTests.Post(c, back, BillTests.NewBill(c, back, BillTests.Line(BillTests.Goods(c, back, "P01", ktypeid), 1, 5))));
+			// P01's cost out this month: 15 sold and 5 sent back
+			JToken month = c.Open("adminNavigator/leftStockPanel.gspx")["listptypesalebuy"].Single();
+			Assert.Equal("品P01", (string)month["fullname"]);
+			Assert.Equal(20m, (decimal)month["total"]);
+		}
+
 		/// <summary>Buys 62 from the customer, sells it 24 on credit and pays it 50 (30 cash, 20 bank).</summary>
 		Client BuySellAndPay()
 		{
