@@ -1434,3 +1434,8 @@ alter table `bakdly_eshoporder_refund` add column if not exists `etypeid` bigint
 
 -- online shop (eshop): a carrier's keep-price switch is a flag (FreightFeeConfig reads it as a signed byte)
 alter table `freightfee_config` modify column `keepprice` tinyint default 0;
+
+-- shop upgrade (EShop5UpgradeHelper): an opening consignment row keeps its production date and batch number,
+-- and so does the consignment it becomes when the books are opened (IniOver copies inicommission into commission)
+alter table `inicommission` add column if not exists `prodate` date null, add column if not exists `blockno` varchar(50) default '';
+alter table `commission` add column if not exists `prodate` date null, add column if not exists `blockno` varchar(50) default '';
