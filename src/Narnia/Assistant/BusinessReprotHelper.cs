@@ -122,8 +122,8 @@ namespace Narnia.Assistant
                 {
                     //收付款---不包括预收预付
                     sql = @"select 0  buytotal,
-                                      -(ifnull(sum(if(dlya.vchtype in (34,6,66,28) and (atype.typeId like '0000100003%' or atype.typeId like '0000100004%'),dlya.total,0)),0)) paymoney                    ,                    
-                                       ifnull(sum(if(dlya.vchtype in (34,6,28) and atype.typeId like '0000200001%' ,dlya.total,0)),0) paytotal   
+                                      -(ifnull(sum(if(dlya.vchtype in (34,6,66,28,143) and (atype.typeId like '0000100003%' or atype.typeId like '0000100004%'),dlya.total,0)),0)) paymoney                    ,                    
+                                       ifnull(sum(if(dlya.vchtype in (34,6,66,28,143) and atype.typeId like '0000200001%' ,dlya.total,0)),0) paytotal   
                                        from dlya 
                                         join atype
                                         on dlya.atypeid=atype.id 
@@ -1584,7 +1584,10 @@ namespace Narnia.Assistant
                 if (nows.Length == 1)
                 {
                     if (inits.Length == 1)
-                        r["rate"] = AppUtils.Round(Convert.ToDecimal(r["total"]) * 2 / (Convert.ToDecimal(inits[0]["total"]) + Convert.ToDecimal(nows[0]["total"])) * 100,2);
+                    {
+                        if (Convert.ToDecimal(inits[0]["total"]) + Convert.ToDecimal(nows[0]["total"]) != 0)
+                            r["rate"] = AppUtils.Round(Convert.ToDecimal(r["total"]) * 2 / (Convert.ToDecimal(inits[0]["total"]) + Convert.ToDecimal(nows[0]["total"])) * 100,2);
+                    }
                     else
                     {
                         // This is a text comparison against the provider's four-decimal form of
@@ -1645,7 +1648,7 @@ namespace Narnia.Assistant
 
             // The current period's purchases (with ktypeid 3 rows negated), the current period's
             // sales, and the dlyother rows outside the listed vchtypes are summed per product. The
-            // period filter is applied only to the purchase and sale parts.
+            // period filter is applied to all three parts.
             sql = @"select ifnull(sum(k.total),0) total,k.ptypeid  from (
                     select vchcode,ifnull(sum(k.total),0) total,k.ptypeid from (
                     select  vchcode,sum(d.costtotal) total ,ptypeid from dlybuy d 
@@ -1662,7 +1665,8 @@ namespace Narnia.Assistant
                     and period=(select subvalue from sysdata where profileid=@profileid and subname='period') group by ptypeid
                    union
 
-                    select vchcode,ifnull(sum(costtotal),0) total,ptypeid from  dlyother where profileid=@profileid and  vchtype not in(25,26,27,28,30,31,50,51) group by ptypeid
+                    select vchcode,ifnull(sum(costtotal),0) total,ptypeid from  dlyother where profileid=@profileid and  vchtype not in(25,26,27,28,30,31,50,51)
+                    and period=(select subvalue from sysdata where profileid=@profileid and subname='period') group by ptypeid
                     )k group by ptypeid";
 
             dbHelper.AddParameter("@profileid", AppUtils.GetProfileId());
@@ -1777,7 +1781,10 @@ namespace Narnia.Assistant
                     // cost*2/(initial+current)*100. Only the cost side is limited to the previous
                     // week.
                     if (inits.Length == 1)
-                        r["rate"] = AppUtils.Round(Convert.ToDecimal(r["total"]) * 2 / (Convert.ToDecimal(inits[0]["total"]) + Convert.ToDecimal(nows[0]["total"])) * 100, 2);
+                    {
+                        if (Convert.ToDecimal(inits[0]["total"]) + Convert.ToDecimal(nows[0]["total"]) != 0)
+                            r["rate"] = AppUtils.Round(Convert.ToDecimal(r["total"]) * 2 / (Convert.ToDecimal(inits[0]["total"]) + Convert.ToDecimal(nows[0]["total"])) * 100, 2);
+                    }
                     else
                     {
                         if (nows[0]["total"].ToString() != "0.0000")
