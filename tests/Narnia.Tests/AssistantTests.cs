@@ -116,6 +116,22 @@ namespace Narnia.Tests
 		}
 
 		[Fact]
+		public void BusinessReportRankingTakesAProductOfNoStockValue()
+		{
+			Client c = host.NewCompany();
+			JObject gift = Product(c, "赠品");
+			JToken ktypeid = c.Open("Bill/StockBill.gspx")["bill"]["ktypeid"];
+			string grid = (string)c.Open("IniPeriod/IniStockPtypeQuery.gspx", new { qtyvisible = true })["dataSource"];
+			c.Pager(grid, 0, 50, new { filtermode = "fullname", filterstr = "", ktypeid = ktypeid });
+			c.Call("IniPeriod/IniStockPtypeQuery.gspx", "ModifyInitCache", new { pagerId = grid, data = new { id = gift["id"], fullname = "赠品", ktypeid = ktypeid, kfullname = "", qty = 4, price = 0, total = 0 } });
+			c.Call("IniPeriod/IniOver.gspx", "SetIniOver", new { over = true, iniDate = Day(-1) });
+			// opening and current stock both worth 0
+			Assert.Equal("ok", BillTests.Post(c, "Bill/StockBill.gspx", BillTests.NewBill(c, "Bill/StockBill.gspx", BillTests.Line(gift, 5, 0))));
+			Assert.Equal("ok", BillTests.Post(c, "Bill/SaleBill.gspx", BillTests.NewBill(c, "Bill/SaleBill.gspx", BillTests.Line(gift, 1, 8))));
+			Assert.Equal(0m, (decimal)c.Call("Assistant/BusinessReprot.gspx", "doQueryHot", new { type = 8, outtype = 0 }).Single(r => (string)r["fullname"] == "赠品")["total"]);
+		}
+
+		[Fact]
 		public void AccountSetsMonthEndYearEndAndRebuild()
 		{
 			Client c = host.NewCompany();
