@@ -563,8 +563,8 @@ namespace Narnia.EShop
 			foreach (IHashObject TempItem in TempList)
 			{
 				// Cash-on-delivery orders (iscod other than 0, or a missing value, which counts as
-				// 1) are never chosen as a merge target.
-				if (TempItem.GetValue<int>("iscod", 1) != 0) continue;
+				// 1) are never merged, as target or as mergee.
+				if (TempItem.GetValue<int>("iscod", 1) != 0 || order.GetValue<int>("iscod", 1) != 0) continue;
 
 				bool find = true;
 				foreach (string config in mergeConfigs)
