@@ -548,9 +548,11 @@ namespace Narnia.EShop
                 PageList<Item> pageItems = taskParam.topClient.ItemsAllGet(itemsListReq, this.SessionKey);
                 foreach (Item item in pageItems.Content)
                 {
-                    // Page items go into the shared tempTaoBaoData keyed by num_iid. A failed page
+                    // Page items go into the shared tempTaoBaoData keyed by num_iid; a num_iid
+                    // repeated across pages is skipped rather than added twice. A failed page
                     // is logged and recorded, and the handler returns false.
-                    tempTaoBaoData.Add(item.NumIid, item);
+                    if (!tempTaoBaoData.ContainsKey(item.NumIid))
+                        tempTaoBaoData.Add(item.NumIid, item);
                 }
                 return true;
             }
