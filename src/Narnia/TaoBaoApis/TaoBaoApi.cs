@@ -605,7 +605,8 @@ namespace Narnia.TaoBaoApis
                 {
                     foreach (Item item in items.Content)
                     {
-                        tempTaoBaoData.Add(item.NumIid, item);
+                        if (!tempTaoBaoData.ContainsKey(item.NumIid))
+                            tempTaoBaoData.Add(item.NumIid, item);
                     }
                 }
                 return true;
