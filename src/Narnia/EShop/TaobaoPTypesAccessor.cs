@@ -642,7 +642,8 @@ namespace Narnia.EShop
                 PageList<Item> pageItems = taskParam.topClient.ItemsOnsaleGet(itemsListReq, this.SessionKey);
                 foreach (Item item in pageItems.Content)
                 {
-                    tempTaoBaoData.Add(item.NumIid, item);
+                    if (!tempTaoBaoData.ContainsKey(item.NumIid))
+                        tempTaoBaoData.Add(item.NumIid, item);
                 }
                 return true;
             }
@@ -733,7 +734,8 @@ namespace Narnia.EShop
                 PageList<Item> pageItems = taskParam.topClient.ItemsInventoryGet(itemsListReq, this.SessionKey);
                 foreach (Item item in pageItems.Content)
                 {
-                    tempTaoBaoData.Add(item.NumIid, item);
+                    if (!tempTaoBaoData.ContainsKey(item.NumIid))
+                        tempTaoBaoData.Add(item.NumIid, item);
                 }
                 return true;
             }
