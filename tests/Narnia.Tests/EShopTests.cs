@@ -285,6 +285,19 @@ namespace Narnia.Tests
 		}
 
 		[Fact]
+		public void CashOnDeliveryTradeIsNotMergedIntoAnotherTradeOfTheBuyer()
+		{
+			JObject cod = Trade(8202, "buyer1", "WAIT_SELLER_SEND_GOODS", Today.AddDays(-2), Line(82021, false, 2));
+			cod["type"] = "cod";
+			string eshopId;
+			Client c = Shop(Store(Trade(8201, "buyer1", "WAIT_SELLER_SEND_GOODS", Today.AddDays(-1), Line(82011, true, 1)), cod), out eshopId);
+			DownloadProducts(c, eshopId);
+			c.Call("EShop/DownloadTaobaoOrders.gspx", "Download", new { eshopId = eshopId, begin = Time(Today.AddDays(-7)), end = Time(Today.AddDays(1)), orderStatus = 2, reseiver = "0", reseivermobile = "0", reseivereshopaccount = "1", reseiveraddress = "0" });
+			JArray orders = (JArray)c.Pager((string)c.Open("EShop2/OrderTransact.gspx")["auditOrderList"], 0, 50, new { begin = Time(Today.AddDays(-3)), end = Time(Today), needQuery = true, ifaudit = "1", iscod = "-1", hasmemo = -1 })["rows"];
+			Assert.Equal("8201/50;8202/160", string.Join(";", orders.Select(o => (string)o["tradeId"] + "/" + (decimal)o["Total"]).OrderBy(s => s)));
+		}
+
+		[Fact]
 		public void GoodsArePickedCheckedPackedAndSentByTheLogisticsCompany()
 		{
 			string eshopId;
