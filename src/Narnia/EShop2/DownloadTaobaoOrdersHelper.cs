@@ -871,8 +871,8 @@ namespace Narnia.EShop2
                 else
                 {
                     // sumTotal comes from the suite's own qty*price lines; if every line has zero
-                    // price this divides by zero.
-                    decimal average = AppUtils.Round(oriTotal / sumTotal * total, 2);
+                    // price each line gets 0, so the whole total goes to the last paid line.
+                    decimal average = sumTotal == 0 ? 0 : AppUtils.Round(oriTotal / sumTotal * total, 2);
 
                     //技术服务费处理 start
                     decimal ImparityMallFee = Math.Round(average * allserviceRate, 2);
@@ -909,12 +909,19 @@ namespace Narnia.EShop2
                 //判断是否存在非赠品（如都是赠品，此时卖家赠送 total mallfee normalprice对应数量卖 设置为 0
                 AppUtils.CheckError(ptype == null, "商品套餐不能全部是赠品！");
                 decimal totalValue = ptype.GetValue<decimal>("total") + balance;
-                // The price of the item that takes the balance is recomputed from its adjusted
-                // total. dpprice and tpprice keep the values from before the balance.
+                // The prices and totals of the item that takes the balance are recomputed from its
+                // adjusted total.
                 decimal balanceDPrice = AppUtils.Round(totalValue / ptype.GetValue<decimal>("assqty"));
                 ptype["total"] = totalValue;
                 ptype["assdpprice"] = balanceDPrice;
                 ptype["assprice"] = balanceDPrice;
+                ptype["asstpprice"] = balanceDPrice;
+                decimal balanceDp = AppUtils.Round(balanceDPrice / ptype.GetValue<decimal>("unitrate"));
+                ptype["dpprice"] = balanceDp;
+                ptype["tpprice"] = balanceDp;
+                ptype["price"] = balanceDp;
+                ptype["dptotal"] = totalValue;
+                ptype["tptotal"] = totalValue;
             }
 
             // hasmemo is set once any line has a memo or message, and it is never reset back to 0.
