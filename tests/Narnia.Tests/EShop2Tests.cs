@@ -256,6 +256,24 @@ namespace Narnia.Tests
 		}
 
 		[Fact]
+		public void ABundleOfZeroListPricesDownloadsWithItsWholeTotalOnTheLastPaidLine()
+		{
+			string eshopId;
+			Client c = Shop(Store(Trade(3151, "buyer1", Line(31511, false, 1, "TC"))), out eshopId);
+			DownloadProducts(c, eshopId);
+			JArray products = (JArray)c.Pager((string)c.Open("BaseInfo/PTypeList.gspx")["dataSource"])["rows"];
+			c.Call("EShop/PtypeSuiteEdit.gspx", "AddSuite", new { suite = new { name = "杯盘套餐", usercode = "TC", remark = "",
+				details = products.Select(p => new { ptypeid = p["id"], unit = 1, qty = 1, price = 0, ismain = (string)p["fullname"] == "盘子", taobao_cid = 60 }) }, exceptSuiteId = 0 });
+			const string page = "EShop2/PtypeRelation.gspx";
+			JToken suite = c.Pager((string)c.Open(page)["ptypesuitelist"], 0, 50, new { filterMode = "name", filterStr = "杯盘" })["rows"].Single()["id"];
+			Assert.Equal("", (string)c.Call(page, "SavePTypeSuiteXcode", new { suiteId = suite, xcode = "TC" }));
+			DownloadOrders(c, eshopId);
+			JObject order = (JObject)Pending(c).Single();
+			Assert.Equal(30m, (decimal)order["Total"]);
+			Assert.Equal(new[] { "0:0:0:0", "30:30:30:30" }, order["details"].Select(d => string.Join(":", new[] { "total", "dptotal", "tptotal", "price" }.Select(f => ((decimal)d[f]).ToString("0")))).OrderBy(d => d));
+		}
+
+		[Fact]
 		public void ShopOrdersAreMergedHeldAndSplitAgain()
 		{
 			string eshopId;
