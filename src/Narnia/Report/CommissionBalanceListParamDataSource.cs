@@ -83,6 +83,12 @@ namespace Narnia.Report
               strBTypeId = " and  btypeid=@btypeid ";
               dbHelper.AddParameter("@btypeid",queryParams.btypeid);
             }
+            string strParTypeId = string.Empty;
+            if (queryParams.listtype == "1")
+            {
+              strParTypeId = " and  ptype.partypeid like @partypeid ";
+              dbHelper.AddParameter("@partypeid", queryParams.partypeid + "%");
+            }
 
             //商品
             string sql = string.Format(@"select distinct * from 
@@ -90,15 +96,15 @@ namespace Narnia.Report
                                         select ptype.id,ptype.UserCode,ptype.FullName,ptype.Standard,ptype.Type,ptype.Area,ptype.Unit1,ptype.typeid,ptype.sonnum
                                              from commission left join 
                                             ptype on commission.PTYPEID=ptype.id
-                                            where commission.profileid=@profileid and commission.TYPE=5 and ptype.profileid=@profileid  {0} 
+                                            where commission.profileid=@profileid and commission.TYPE=5 and ptype.profileid=@profileid  {0} {1} 
                                             group by commission.ptypeid
                                         union 
                                         select distinct ptype.id,ptype.UserCode,ptype.FullName,ptype.Standard,ptype.Type,ptype.Area,ptype.Unit1,ptype.typeid,ptype.sonnum
                                              from dlyother left join 
                                             ptype on dlyother.PTYPEID=ptype.id
-                                            where dlyother.profileid=@profileid and ptype.profileid=@profileid and dlyother.ktypeid=3  {0} 
+                                            where dlyother.profileid=@profileid and ptype.profileid=@profileid and dlyother.ktypeid=3  {0} {1} 
                                             group by dlyother.ptypeid
-                                        ) k", strBTypeId);
+                                        ) k", strBTypeId, strParTypeId);
 
             dbHelper.AddParameter("@profileid", AppUtils.GetProfileId());
             pdt = dbHelper.ExecuteSQL(sql);
@@ -273,13 +279,13 @@ namespace Narnia.Report
               dt.Rows[i]["nowqty"]=Convert.ToDecimal(dt.Rows[i]["inqty"]) -Convert.ToDecimal(dt.Rows[i]["backqty"]) -Convert.ToDecimal(dt.Rows[i]["balanceqty"]) +Convert.ToDecimal(dt.Rows[i]["preqty"]);
               dt.Rows[i]["nowtotal"] = Convert.ToDecimal(dt.Rows[i]["total"]) - Convert.ToDecimal(dt.Rows[i]["backtotal"]) - Convert.ToDecimal(dt.Rows[i]["balancetotal"]) + Convert.ToDecimal(dt.Rows[i]["pretotal"]);
               // showtype "1" drops rows whose closing quantity is exactly zero and "2" keeps only
-              // those rows. The check compares the text form, so a zero written as "0.0000" does
-              // not count as zero here.
-              if (queryParams.showtype == "1" && (dt.Rows[i]["nowqty"].ToString()=="0" ))
+              // those rows. The check compares the value, so a zero written as "0.0000" counts
+              // as zero here.
+              if (queryParams.showtype == "1" && (Convert.ToDecimal(dt.Rows[i]["nowqty"])==0 ))
               {
                   dt.Rows.RemoveAt(i);
               }
-              else if (queryParams.showtype == "2" && dt.Rows[i]["nowqty"].ToString() != "0")
+              else if (queryParams.showtype == "2" && Convert.ToDecimal(dt.Rows[i]["nowqty"]) != 0)
               {
                   dt.Rows.RemoveAt(i);
               }
