@@ -318,7 +318,7 @@ namespace Narnia.Report
                 {
                     datasource.Rows.RemoveAt(i);
                 }
-                else if (queryParams.showtype == "2" && nowqty != 0 || (queryParams.showtype == "2" && datasource.Rows[i]["preqty"].ToString() == "0" && datasource.Rows[i]["inqty"].ToString() == "0"))
+                else if (queryParams.showtype == "2" && nowqty != 0 || (queryParams.showtype == "2" && Convert.ToDecimal(datasource.Rows[i]["preqty"]) == 0 && Convert.ToDecimal(datasource.Rows[i]["inqty"]) == 0))
                 {
                     datasource.Rows.RemoveAt(i);
                 }
