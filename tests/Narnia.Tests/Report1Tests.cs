@@ -160,6 +160,26 @@ namespace Narnia.Tests
 		}
 
 		[Fact]
+		public void CommissionBalanceListKeepsToTheChosenClass()
+		{
+			Client c = Trade();
+			string classTypeId = "00000";
+			foreach (string code in new[] { "C1", "P03" })
+			{
+				c.Open("BaseInfo/PTypeEdit.gspx?Mode=Add&ParTypeId=" + classTypeId);
+				string typeid = (string)c.Call("BaseInfo/PTypeEdit.gspx", "InsertPType", new { ptype = new
+				{
+					fullname = "品" + code, name = "品" + code, usercode = code, namepy = "", standard = "", type = "", area = "", supplyinfo = "", comment = "", prop1_enabled = false, prop2_enabled = false, prop3_enabled = false, taobao_cid = 0, createtype = 0, pic_url = "",
+					unit1 = "个", preprice = 10, units = new object[] { new { ucode = 1, uname = "个", urate = 1, barcode = "", preprice = 10, preprice2 = 0, preprice3 = 0, preprice4 = 0 } }
+				}, selectedTypeId = "" });
+				if (code == "C1") classTypeId = typeid;
+			}
+			Post(c, "Bill/CommissionBill.gspx", new object[] { "P01", 2, 4 }, new object[] { "P03", 1, 4 });
+			JObject list = c.Open("Report/CommissionBalanceList.gspx?btypeid=" + BType(c, "Bill/SaleBill.gspx")["id"] + "&btypename=x&beginDate=" + D0 + "&endDate=" + D1 + "&listtype=1&partypeid=" + classTypeId);
+			Assert.Equal("P03", (string)Rows(c, list["list"]).Single()["usercode"]);
+		}
+
+		[Fact]
 		public void OrderExecutionListsTheSaleMadeFromTheOrder()
 		{
 			Client c = Trade();

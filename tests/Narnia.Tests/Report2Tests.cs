@@ -265,6 +265,31 @@ namespace Narnia.Tests
 		}
 
 		[Fact]
+		public void CommissionBalanceListDropsOrKeepsTheGoodsAllSentBack()
+		{
+			Client c = Trade();
+			Post(c, "Bill/CommissionBill.gspx", 2, 9, 1, 6);
+			Post(c, "Bill/CommissionBackBill.gspx", 2, 9, 1, 6);
+			string today = DateTime.Today.ToString("yyyy-MM-dd");
+			JToken btypeid = BillTests.BType(c, "Bill/SaleBill.gspx")["id"];
+			string list = (string)c.Open("Report/CommissionBalanceList.gspx?btypeid=" + btypeid + "&btypename=x&beginDate=" + today + "&endDate=" + today + "&listtype=0&partypeid=")["list"];
+			Assert.Equal(0, (int)c.Pager(list, 0, 50, new { showtype = "1" })["count"]);
+			Assert.Equal(2, (int)c.Pager(list, 0, 50, new { showtype = "2" })["count"]);
+		}
+
+		[Fact]
+		public void ConsignBalanceLeavesOutOfTheZeroListTheGoodsBroughtBackBeforeTheRange()
+		{
+			Client c = Trade();
+			Post(c, "Bill/ConsignBill.gspx", 2, 9, 1, 6);
+			Post(c, "Bill/ConsignBackBill.gspx", 2, 9, 1, 6);
+			string tomorrow = DateTime.Today.AddDays(1).ToString("yyyy-MM-dd");
+			JToken btypeid = BillTests.BType(c, "Bill/SaleBill.gspx")["id"];
+			string list = (string)c.Open("Report/ConsignBalance.gspx?btypeid=" + btypeid + "&btypename=x&beginDate=" + tomorrow + "&endDate=" + tomorrow)["list"];
+			Assert.Equal(0, (int)c.Pager(list, 0, 50, new { showtype = "2" })["count"]);
+		}
+
+		[Fact]
 		public void SaleReportRefusesAMonthNotYetOpen()
 		{
 			Client c = host.NewCompany();
