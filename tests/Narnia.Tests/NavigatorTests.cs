@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using Newtonsoft.Json.Linq;
 using Xunit;
@@ -126,6 +127,40 @@ namespace Narnia.Tests
 			Assert.Equal(2, (int)c.Pager((string)c.Open("BaseInfo/PTypeList.gspx")["dataSource"])["count"]);
 			c.Call("IniPeriod/IniOver.gspx", "SetIniOver", new { over = true, iniDate = DateTime.Today.AddDays(-1) });
 			Assert.Equal("系统升级之前请先进行年节存操作!", c.CallError("Assistant/Eshop5Upgrade.gspx", "Upgrade", new { delStopPtype = false }));
+		}
+
+		[Fact]
+		public void ShopDataUpgradeKeepsEveryPartnersOpeningConsignmentOfAProperty()
+		{
+			Client c = host.NewCompany();
+			c.Call("BaseInfo2/PtypePropConfig.gspx", "SetPtypeProp", new { obj = new { classid = "1", prop1 = "颜色", enable1 = 1, prop2 = "尺码", enable2 = 0 } });
+			c.Call("BaseInfo2/PTypePropValueEdit.gspx", "Save", new { data = new { name = "红", barcode = "红", remark = "" }, propid = 1, mode = 1 });
+			string red = (string)c.Pager((string)c.Open("BaseInfo2/PTypePropValueList.gspx?propid=1&title=x")["dataSource"])["rows"].Single()["id"];
+			c.Open("BaseInfo/PTypeEdit.gspx?Mode=Add&ParTypeId=00000");
+			c.Call("BaseInfo/PTypeEdit.gspx", "InsertPType", new { ptype = new
+			{
+				fullname = "T恤", name = "T恤", usercode = "S1", namepy = "", standard = "", type = "", area = "", supplyinfo = "", comment = "", prop1_enabled = true, prop2_enabled = false, prop3_enabled = false, taobao_cid = 0, createtype = 0, pic_url = "",
+				prop1values = new[] { new { id = red } }, unit1 = "件", preprice = 10, units = new object[] { new { ucode = 1, uname = "件", urate = 1, barcode = "", preprice = 10, preprice2 = 0, preprice3 = 0, preprice4 = 0 } }
+			}, selectedTypeId = "" });
+			string shirt = (string)c.Pager((string)c.Open("BaseInfo/PTypeList.gspx")["dataSource"])["rows"].Single(r => (string)r["fullname"] == "T恤")["id"];
+			var agents = new[] { new { name = "代销甲", qty = 3 }, new { name = "代销乙", qty = 2 } };
+			var ids = new Dictionary<string, string>();
+			foreach (var agent in agents)
+			{
+				c.Open("BaseInfo/BTypeInfo.gspx?Mode=Add&parTypeId=00000&ParId=0");
+				c.Call("BaseInfo/BTypeInfo.gspx", "SaveBTypeInfo", new { hashValue = new { fullname = agent.name, name = agent.name, usercode = agent.name, area = "", bankandacount = "", comment = "", person = "", taxnumber = "", telandaddress = "", namepy = "", phone = "", email = "", changeday = 0, changerate = 100, isfreight = false }, selectedTypeId = "" });
+				string id = ids[agent.name] = (string)c.Pager((string)c.Open("BaseInfo/BTypeList.gspx")["dataSource"])["rows"].Single(r => (string)r["fullname"] == agent.name)["id"];
+				c.Open("IniPeriod/CommissionIniInput.gspx?type=1&ptypeid=" + shirt + "&btypeid=" + id);
+				c.Call("IniPeriod/CommissionIniInput.gspx", "Save", new { data = new { ptypeid = shirt, btypeid = id, initype = 1, qty = agent.qty, price = 0, taxtotal = agent.qty * 10, costtotal = agent.qty * 10, details = new[] { new { prop1 = red, prop2 = "0", prop3 = "0", qty = agent.qty } } } });
+			}
+			c.Open("Assistant/Eshop5Upgrade.gspx");
+			c.Call("Assistant/Eshop5Upgrade.gspx", "Upgrade", new { delStopPtype = false });
+			// the red T恤 is now a product of its own under the class T恤, and each partner keeps what it holds
+			foreach (var agent in agents)
+			{
+				JToken row = c.Pager((string)c.Open("IniPeriod/IniCommission.gspx?type=1")["list"], 0, 50, new { btypeid = ids[agent.name] })["rows"].Single(r => (string)r["fullname"] == "T恤");
+				Assert.Equal(agent.qty, (decimal)row["qty"]);
+			}
 		}
 
 		[Fact]
