@@ -285,7 +285,7 @@ namespace Narnia.Report
                 // no closing stock that had opening or received quantity.
                 if (queryParams.showtype == "1" && nowqty == 0)
                     dtResult.Rows.RemoveAt(i);
-                else if ((queryParams.showtype == "2" && nowqty != 0) || ((queryParams.showtype == "2" && dtResult.Rows[i]["preqty"].ToString() == "0" && dtResult.Rows[i]["inqty"].ToString() == "0")))
+                else if ((queryParams.showtype == "2" && nowqty != 0) || ((queryParams.showtype == "2" && Convert.ToDecimal(dtResult.Rows[i]["preqty"]) == 0 && Convert.ToDecimal(dtResult.Rows[i]["inqty"]) == 0)))
                     dtResult.Rows.RemoveAt(i);
             }
 
