@@ -289,6 +289,9 @@ namespace Narnia.Tests
 			JObject cash = Account(c, "Bill/GatheringBill.gspx", "现金", "Money");
 			MoneyBill(c, "Bill/GatheringBill.gspx", 0, cash, 5m);
 			Assert.Equal(0m, (decimal)BType(c, "Bill/GatheringBill.gspx")["artotal"]);
+			// the prepaid-expense bills get their numbers as the other money bills do
+			Assert.StartsWith("DTFY-", (string)c.Open("Bill/NonRepartition_Bring_Bill.gspx")["bill"]["number"]);
+			Assert.StartsWith("DTTX-", (string)c.Open("Bill/NonRepartition_Amortize_Bill.gspx")["bill"]["number"]);
 		}
 
 		[Fact]
