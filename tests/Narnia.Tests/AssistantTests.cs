@@ -105,11 +105,7 @@ namespace Narnia.Tests
 		[Fact]
 		public void BusinessReportMonthRankingAddsSoldAndReturnedCost()
 		{
-			Client c = BillTests.OpenCompany(host);
-			BillTests.Buy(c);
-			JToken ktypeid = c.Open("Bill/SaleBill.gspx")["bill"]["ktypeid"];
-			Assert.Equal("ok", BillTests.Post(c, "Bill/SaleBill.gspx", BillTests.NewBill(c, "Bill/SaleBill.gspx", BillTests.Line(BillTests.Goods(c, "Bill/SaleBill.gspx", "P01", ktypeid), 3, 8))));
-			Assert.Equal("ok", BillTests.Post(c, "Bill/StockBackBill.gspx", BillTests.NewBill(c, "Bill/StockBackBill.gspx", BillTests.Line(BillTests.Goods(c, "Bill/StockBackBill.gspx", "P01", ktypeid), 1, 5))));
+			Client c = NavigatorTests.SoldAndSentBack(host);
 			// this month's cost out of stock: 3 sold (15) and 1 returned to the supplier (5)
 			JToken p01 = c.Call("Assistant/BusinessReprot.gspx", "doQueryHot", new { type = 8, outtype = 1 }).Single(r => (string)r["fullname"] == "品P01");
 			Assert.Equal(20m, (decimal)p01["total"]);

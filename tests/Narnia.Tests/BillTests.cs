@@ -249,6 +249,12 @@ namespace Narnia.Tests
 		/// <summary>A money bill of the page with the lines (account, amount), paid through cash; returns its vchcode.</summary>
 		internal static string MoneyBill(Client c, string page, decimal paid, params object[] lines)
 		{
+			return MoneyBill(c, page, paid, 0, lines);
+		}
+
+		/// <summary>The same, with a discount (preference) on the bill.</summary>
+		internal static string MoneyBill(Client c, string page, decimal paid, decimal preference, object[] lines)
+		{
 			JObject bill = (JObject)c.Open(page)["bill"];
 			JObject btype = BType(c, page), cash = Account(c, page, "现金", "Money");
 			string vchcode = DateTime.Now.Ticks.ToString();
@@ -259,6 +265,7 @@ namespace Narnia.Tests
 			bill["atypetypeid"] = cash["typeid"];
 			bill["afullname"] = cash["fullname"];
 			bill["paytotal"] = paid;
+			bill["preference"] = preference;
 			bill["summary"] = "";
 			bill["gatheringdlys"] = new JArray();
 			JArray details = new JArray();

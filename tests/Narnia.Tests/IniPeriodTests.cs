@@ -46,7 +46,22 @@ namespace Narnia.Tests
 			return (string)Row(c, "BaseInfo/PTypeList.gspx", "dataSource", fullname)["id"];
 		}
 
-		static string NewCustomer(Client c, string fullname)
+		/// <summary>Turns on the colour property with the value 红 and adds the product T恤 (code S1) in that colour; returns its id.</summary>
+		internal static string RedShirt(Client c, out string red)
+		{
+			c.Call("BaseInfo2/PtypePropConfig.gspx", "SetPtypeProp", new { obj = new { classid = "1", prop1 = "颜色", enable1 = 1, prop2 = "尺码", enable2 = 0 } });
+			c.Call("BaseInfo2/PTypePropValueEdit.gspx", "Save", new { data = new { name = "红", barcode = "红", remark = "" }, propid = 1, mode = 1 });
+			red = (string)c.Pager((string)c.Open("BaseInfo2/PTypePropValueList.gspx?propid=1&title=x")["dataSource"])["rows"].Single()["id"];
+			c.Open("BaseInfo/PTypeEdit.gspx?Mode=Add&ParTypeId=00000");
+			c.Call("BaseInfo/PTypeEdit.gspx", "InsertPType", new { ptype = new
+			{
+				fullname = "T恤", name = "T恤", usercode = "S1", namepy = "", standard = "", type = "", area = "", supplyinfo = "", comment = "", prop1_enabled = true, prop2_enabled = false, prop3_enabled = false, taobao_cid = 0, createtype = 0, pic_url = "",
+				prop1values = new[] { new { id = red } }, unit1 = "件", preprice = 10, units = new object[] { new { ucode = 1, uname = "件", urate = 1, barcode = "", preprice = 10, preprice2 = 0, preprice3 = 0, preprice4 = 0 } }
+			}, selectedTypeId = "" });
+			return (string)Row(c, "BaseInfo/PTypeList.gspx", "dataSource", "T恤")["id"];
+		}
+
+		internal static string NewCustomer(Client c, string fullname)
 		{
 			c.Open("BaseInfo/BTypeInfo.gspx?Mode=Add&parTypeId=00000&ParId=0");
 			c.Call("BaseInfo/BTypeInfo.gspx", "SaveBTypeInfo", new
@@ -171,16 +186,7 @@ namespace Narnia.Tests
 		public void OpeningCommissionByPropertyIsKeptOnceWhenTheBooksAreReopened()
 		{
 			Client c = host.NewCompany();
-			c.Call("BaseInfo2/PtypePropConfig.gspx", "SetPtypeProp", new { obj = new { classid = "1", prop1 = "颜色", enable1 = 1, prop2 = "尺码", enable2 = 0 } });
-			c.Call("BaseInfo2/PTypePropValueEdit.gspx", "Save", new { data = new { name = "红", barcode = "红", remark = "" }, propid = 1, mode = 1 });
-			string red = (string)c.Pager((string)c.Open("BaseInfo2/PTypePropValueList.gspx?propid=1&title=x")["dataSource"])["rows"].Single()["id"];
-			c.Open("BaseInfo/PTypeEdit.gspx?Mode=Add&ParTypeId=00000");
-			c.Call("BaseInfo/PTypeEdit.gspx", "InsertPType", new { ptype = new
-			{
-				fullname = "T恤", name = "T恤", usercode = "S1", namepy = "", standard = "", type = "", area = "", supplyinfo = "", comment = "", prop1_enabled = true, prop2_enabled = false, prop3_enabled = false, taobao_cid = 0, createtype = 0, pic_url = "",
-				prop1values = new[] { new { id = red } }, unit1 = "件", preprice = 10, units = new object[] { new { ucode = 1, uname = "件", urate = 1, barcode = "", preprice = 10, preprice2 = 0, preprice3 = 0, preprice4 = 0 } }
-			}, selectedTypeId = "" });
-			string shirt = (string)Row(c, "BaseInfo/PTypeList.gspx", "dataSource", "T恤")["id"];
+			string red, shirt = RedShirt(c, out red);
 			string agent = NewCustomer(c, "代销商");
 			c.Open("IniPeriod/CommissionIniInput.gspx?type=1&ptypeid=" + shirt + "&btypeid=" + agent);
 			c.Call("IniPeriod/CommissionIniInput.gspx", "Save", new { data = new { ptypeid = shirt, btypeid = agent, initype = 1, qty = 3, price = 0, taxtotal = 30, costtotal = 30, details = new[] { new { prop1 = red, prop2 = "0", prop3 = "0", qty = 3 } } } });

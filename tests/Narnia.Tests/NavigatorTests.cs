@@ -67,16 +67,23 @@ namespace Narnia.Tests
 		[Fact]
 		public void StockPanelTurnoverSumsTheMonthsSalesAndReturnsOfAProduct()
 		{
+			Client c = SoldAndSentBack(host);
+			// P01's cost out this month: 15 sold and 5 sent back
+			JToken month = c.Open("adminNavigator/leftStockPanel.gspx")["listptypesalebuy"].Single();
+			Assert.Equal("品P01", (string)month["fullname"]);
+			Assert.Equal(20m, (decimal)month["total"]);
+		}
+
+		/// <summary>A company that bought, then sold 3 of P01 (cost 15) and sent 1 back to the supplier (cost 5) this month.</summary>
+		internal static Client SoldAndSentBack(HostFixture host)
+		{
 			Client c = BillTests.OpenCompany(host);
 			BillTests.Buy(c);
 			JToken ktypeid = c.Open("Bill/SaleBill.gspx")["bill"]["ktypeid"];
 			Assert.Equal("ok", BillTests.Post(c, "Bill/SaleBill.gspx", BillTests.NewBill(c, "Bill/SaleBill.gspx", BillTests.Line(BillTests.Goods(c, "Bill/SaleBill.gspx", "P01", ktypeid), 3, 8))));
 			const string back = "Bill/StockBackBill.gspx";
 			Assert.Equal("ok", BillTests.Post(c, back, BillTests.NewBill(c, back, BillTests.Line(BillTests.Goods(c, back, "P01", ktypeid), 1, 5))));
-			// P01's cost out this month: 15 sold and 5 sent back
-			JToken month = c.Open("adminNavigator/leftStockPanel.gspx")["listptypesalebuy"].Single();
-			Assert.Equal("品P01", (string)month["fullname"]);
-			Assert.Equal(20m, (decimal)month["total"]);
+			return c;
 		}
 
 		/// <summary>Buys 62 from the customer, sells it 24 on credit and pays it 50 (30 cash, 20 bank).</summary>
@@ -133,23 +140,12 @@ namespace Narnia.Tests
 		public void ShopDataUpgradeKeepsEveryPartnersOpeningConsignmentOfAProperty()
 		{
 			Client c = host.NewCompany();
-			c.Call("BaseInfo2/PtypePropConfig.gspx", "SetPtypeProp", new { obj = new { classid = "1", prop1 = "颜色", enable1 = 1, prop2 = "尺码", enable2 = 0 } });
-			c.Call("BaseInfo2/PTypePropValueEdit.gspx", "Save", new { data = new { name = "红", barcode = "红", remark = "" }, propid = 1, mode = 1 });
-			string red = (string)c.Pager((string)c.Open("BaseInfo2/PTypePropValueList.gspx?propid=1&title=x")["dataSource"])["rows"].Single()["id"];
-			c.Open("BaseInfo/PTypeEdit.gspx?Mode=Add&ParTypeId=00000");
-			c.Call("BaseInfo/PTypeEdit.gspx", "InsertPType", new { ptype = new
-			{
-				fullname = "T恤", name = "T恤", usercode = "S1", namepy = "", standard = "", type = "", area = "", supplyinfo = "", comment = "", prop1_enabled = true, prop2_enabled = false, prop3_enabled = false, taobao_cid = 0, createtype = 0, pic_url = "",
-				prop1values = new[] { new { id = red } }, unit1 = "件", preprice = 10, units = new object[] { new { ucode = 1, uname = "件", urate = 1, barcode = "", preprice = 10, preprice2 = 0, preprice3 = 0, preprice4 = 0 } }
-			}, selectedTypeId = "" });
-			string shirt = (string)c.Pager((string)c.Open("BaseInfo/PTypeList.gspx")["dataSource"])["rows"].Single(r => (string)r["fullname"] == "T恤")["id"];
+			string red, shirt = IniPeriodTests.RedShirt(c, out red);
 			var agents = new[] { new { name = "代销甲", qty = 3 }, new { name = "代销乙", qty = 2 } };
 			var ids = new Dictionary<string, string>();
 			foreach (var agent in agents)
 			{
-				c.Open("BaseInfo/BTypeInfo.gspx?Mode=Add&parTypeId=00000&ParId=0");
-				c.Call("BaseInfo/BTypeInfo.gspx", "SaveBTypeInfo", new { hashValue = new { fullname = agent.name, name = agent.name, usercode = agent.name, area = "", bankandacount = "", comment = "", person = "", taxnumber = "", telandaddress = "", namepy = "", phone = "", email = "", changeday = 0, changerate = 100, isfreight = false }, selectedTypeId = "" });
-				string id = ids[agent.name] = (string)c.Pager((string)c.Open("BaseInfo/BTypeList.gspx")["dataSource"])["rows"].Single(r => (string)r["fullname"] == agent.name)["id"];
+				string id = ids[agent.name] = IniPeriodTests.NewCustomer(c, agent.name);
 				c.Open("IniPeriod/CommissionIniInput.gspx?type=1&ptypeid=" + shirt + "&btypeid=" + id);
 				c.Call("IniPeriod/CommissionIniInput.gspx", "Save", new { data = new { ptypeid = shirt, btypeid = id, initype = 1, qty = agent.qty, price = 0, taxtotal = agent.qty * 10, costtotal = agent.qty * 10, details = new[] { new { prop1 = red, prop2 = "0", prop3 = "0", qty = agent.qty } } } });
 			}

@@ -195,22 +195,8 @@ namespace Narnia.Tests
 		static void Gathering(Client c, decimal preference, params decimal[] settled)
 		{
 			const string page = "Bill/GatheringBill.gspx";
-			JObject bill = (JObject)c.Open(page)["bill"];
-			JObject btype = BillTests.BType(c, page), cash = BillTests.Account(c, page, "现金", "Money");
-			string vchcode = DateTime.Now.Ticks.ToString();
-			bill["vchcode"] = vchcode;
-			bill["btypeid"] = btype["id"];
-			bill["bfullname"] = btype["fullname"];
-			bill["atypeid"] = cash["id"];
-			bill["atypetypeid"] = cash["typeid"];
-			bill["afullname"] = cash["fullname"];
-			bill["paytotal"] = 0;
-			bill["preference"] = preference;
-			bill["summary"] = "";
-			bill["gatheringdlys"] = new JArray();
-			bill["details"] = new JArray(JObject.FromObject(new { atypeid = cash["id"], atypetypeid = cash["typeid"], fullname = cash["fullname"], total = settled.Sum() - preference, comment = "" }));
-			bill["total"] = settled.Sum() - preference;
-			c.Call(page, "SaveBill", new { bill = bill });
+			JObject btype = BillTests.BType(c, page);
+			string vchcode = BillTests.MoneyBill(c, page, 0, preference, new object[] { BillTests.Account(c, page, "现金", "Money"), settled.Sum() - preference });
 			JArray sales = (JArray)c.Call(page, "LoadUngatheringBills", new { btypeid = btype["id"] });
 			for (int i = 0; i < settled.Length; i++) sales[i]["total"] = settled[i];
 			c.Call(page, "SaveBalance", new { bill = new { vchcode = vchcode, btypeid = btype["id"], gatheringdlys = new JArray(sales.Take(settled.Length)) } });
