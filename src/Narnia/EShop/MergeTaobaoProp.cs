@@ -9,9 +9,6 @@ namespace Narnia.EShop
     {
         /// <summary>
         /// 属性若包含key的名称则归类到value指向的根属性里
-        /// </summary>
-        private static Dictionary<string, string[]> rootPropName = new Dictionary<string, string[]>();
-        /// <summary>
         /// A new dictionary is built on every read, so callers always see just the
         /// colour and size groups.
         /// </summary>

@@ -17,8 +17,6 @@ namespace Narnia.EShop2
 {
     public class NewGoodsSendDesktop : DbPage
     {
-        private static Dictionary<int, int> sendFlowMap = new Dictionary<int, int>();
-
         public static Dictionary<int, int> SendFlowMap
         {
             get {

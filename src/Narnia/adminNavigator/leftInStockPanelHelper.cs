@@ -119,11 +119,8 @@ namespace Narnia.adminNavigator {
                         dbHelper1.AddParameter("@profileid", profile["prevprofileid"]);
                         // An empty period is read from the current profile's sysdata.
                         string period = nowMonthMoney["period"].ToString();
-                        if (period == "") {
-                            this.dbHelper.AddParameter("@profileid", AppUtils.GetProfileId());
-                            IHashObject periodMod = this.dbHelper.SelectFirstRow("select subvalue from sysdata where profileid=@profileid and subname='period'");
-                            period = periodMod != null ? periodMod["subvalue"].ToString() : "1";
-                        }
+                        if (period == "")
+                            period = AppUtils.GetSysData(this.dbHelper, "period", "1", AppUtils.GetProfileId());
                         dbHelper1.AddParameter("@period", period);
                         IHashObject preMonthMoney = dbHelper1.SelectFirstRow(sql);
                         sql = @"select ifnull(sum(total),0) total  from ( select etypeid,sum(total) total

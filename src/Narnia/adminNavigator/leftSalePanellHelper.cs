@@ -92,11 +92,7 @@ namespace Narnia.adminNavigator
                         // An empty period is read from the current profile's sysdata.
                         string period = nowMonthMoney["period"].ToString();
                         if (period == "")
-                        {
-                            this.dbHelper.AddParameter("@profileid", AppUtils.GetProfileId());
-                            IHashObject periodMod = this.dbHelper.SelectFirstRow("select subvalue from sysdata where profileid=@profileid and subname='period'");
-                            period = periodMod != null ? periodMod["subvalue"].ToString() : "1";
-                        }
+                            period = AppUtils.GetSysData(this.dbHelper, "period", "1", AppUtils.GetProfileId());
                         dbHelperPrev.AddParameter("@period", period);
                         IHashObject pre = dbHelperPrev.SelectFirstRow(sql);
                         sql = @"select ifnull(-sum(total),0) total from dlysale d 
