@@ -9,8 +9,8 @@ using System.Xml.Serialization;
 namespace Narnia.Assistant.VIPCard
 {
     /// <summary>
-    /// Only the view/execute right is enforced here; the insert, modify and print rights are just
-    /// passed to the page, so Delete does not check them itself.
+    /// The view/execute right is enforced on load; the insert, modify and print rights are
+    /// passed to the page, and Delete checks the modify/delete right itself.
     /// </summary>
     [NeedLogin]
     public class VIPTypeList : Page
@@ -32,6 +32,7 @@ namespace Narnia.Assistant.VIPCard
         [WebMethod]
         public void Delete(ulong cardtypeid)
         {
+            UserLimitPower.CheckLoginUserPower(LimitName.VIPCardType, LimitAction.ModifyOrDelete);
             using (DbHelper dbHelper = AppUtils.CreateDbHelper())
             {
                 // Delete is refused before any row is touched when the profile may not be
@@ -90,6 +91,11 @@ namespace Narnia.Assistant.VIPCard
         /// </summary>
         public void Delete(ulong cardtypeid)
         {
+            string ownSql = "select 1 from vipcardtypes where profileid=@profileid and cardtypeid=@cardtypeid";
+            dbHelper.AddParameter("@profileid", AppUtils.GetProfileId());
+            dbHelper.AddParameter("@cardtypeid", cardtypeid);
+            if (dbHelper.SelectFirstRow(ownSql) == null)
+                throw new Exception("该类型不存在，不能删除！");
             // Any card of this type in the current profile blocks deletion, whatever its balance.
             IHashObject usedCheck = CheckVIPCardTypeUsed(cardtypeid);
             if (usedCheck != null)
