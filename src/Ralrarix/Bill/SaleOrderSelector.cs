@@ -82,7 +82,7 @@ namespace Narnia.Bill {
                             from ptype p inner join bakdlyorder b on p.id=b.ptypeid and b.profileid=@profileid 
                             where b.vchcode=@vchcode and p.profileid=@profileid";
             
-            } else  sql = @"SELECT d.vchcode,d.number,d.DATE,b.fullname AS bfullname,b.id as btypeid,d.todate,e.id as etypeid,e.fullname AS efullname,
+            } else  sql = @"SELECT DISTINCT d.vchcode,d.number,d.DATE,b.fullname AS bfullname,b.id as btypeid,d.todate,e.id as etypeid,e.fullname AS efullname,
                             k.id as ktypeid,k.fullname AS kfullname,d.comment,d.summary 
                             from dlyndxorder d 
                             left join bakdlyorder bak on d.vchcode = bak.vchcode and bak.profileid=@profileid
