@@ -219,8 +219,10 @@ namespace Narnia.EShop
                 bill["summary"] = "";
                 bill["comment"] = "";
                 bill["createtype"] = 1;
-                // Each order detail yields two receipt entries: one for the goods total and one
-                // with usedtype 2 for the order's freight.
+                // Each order detail yields a receipt entry for its goods total, and the order's
+                // freight yields one entry with usedtype 2.
+                bill["total"] = AppUtils.FetchValue<decimal>(bill, "customerfreightfee") + AppUtils.FetchValue<decimal>(bill, "total");
+                bool postageAdded = false;
                 foreach (HashObject subdetail in (IList)bill["details"])
                 {
                     HashObject atypedetail = (HashObject)subdetail.Clone();
@@ -229,11 +231,6 @@ namespace Narnia.EShop
                     atypedetail["atypeid"] = eshop["shopatypeid"];
                     atypedetail["comment"] = string.Format("{0}购买:{1},金额:{2}", bill["buyer"], subdetail["name"], AppUtils.FetchValue<string>(subdetail, "total"));
                     atypedetail["total"] = AppUtils.FetchValue<decimal>(subdetail, "total");
-                    // The bill-level total is recomputed on every detail pass as freight plus the
-                    // bill's current total, so the value does not change between passes; the
-                    // freight entry below is added once per detail, so an order with 3 details and
-                    // freight 10 gets three freight entries of 10 each.
-                    bill["total"] = AppUtils.FetchValue<decimal>(bill, "customerfreightfee") + AppUtils.FetchValue<decimal>(bill, "total");
                     atypedetail["eshoporderno"] = subdetail["oid"];
                     details.Add(atypedetail);
                     HashObject postageEntry = (HashObject)subdetail.Clone();
@@ -244,7 +241,11 @@ namespace Narnia.EShop
                     postageEntry["comment"] = string.Format("运费{0}", AppUtils.FetchValue<decimal>(bill, "customerfreightfee").ToString());
                     postageEntry["total"] = AppUtils.FetchValue<decimal>(bill, "customerfreightfee");
                     postageEntry["eshoporderno"] = subdetail["oid"];
-                    details.Add(postageEntry);
+                    if (!postageAdded)
+                    {
+                        details.Add(postageEntry);
+                        postageAdded = true;
+                    }
                 }
                 // Bills are merged by customer id, so orders from different buyer names that fall
                 // back to the same default customer end up in one receipt; only the first order's
