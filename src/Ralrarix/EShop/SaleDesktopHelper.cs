@@ -291,6 +291,7 @@ namespace Narnia.EShop
                 sql = "insert into ptype_ptypepropvalues(id,ptypeid,propid,value,profileid) values (@id,@ptypeid,@propid,@value,@profileid)";
 
                 var details = (IList)order["details"];
+                var added = new HashSet<string>();
                 foreach (Dictionary<string, object> item in details)
                 {
                     for (ulong j = 1; j < 4; j++)
@@ -305,6 +306,9 @@ namespace Narnia.EShop
                         // The enabled flag may come as "1" or as a boolean string, and both are
                         // accepted.
                         if (!((item[key + "_enabled"].ToString() == "1") || (tempVal && istrue)))
+                            continue;
+
+                        if (!added.Add(item["ptypeid"] + "|" + j + "|" + item[key]))
                             continue;
 
                         dbHelper.AddParameter("@id", DbHelper.NewCuid());
