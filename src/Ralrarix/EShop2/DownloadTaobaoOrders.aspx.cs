@@ -257,7 +257,7 @@ namespace Narnia.EShop2
             dbHelper.AddParameter("@profileid", profileid);
             object ktypeObj = dbHelper.ExecuteScalerSQL(selectEshopDefaultKtypeId);
 
-            if(ktypeObj==null)
+            if(ktypeObj==null || ktypeObj == DBNull.Value)
             {
                 throw new Exception("当前网店没有设置默认仓库，请设置后再下载");
             }
