@@ -247,8 +247,8 @@ namespace Narnia.EShop2
         /// </summary>
         private void GetOrderDetail(IHashObjectList orders)
         {
-            // The unitprice join does not match on unit code. A product with several unit rows can
-            // therefore repeat its detail lines.
+            // The unitprice join also matches on unit code, so a product with several unit rows
+            // gives one unit name per detail line.
             string detailSql = @"select a.*,b.prop1,b.prop2,b.prop3,ifnull(v1.name,'') as prop1name,ifnull(v2.name,'') as prop2name,ifnull(v3.name,'') as prop3name
                                 ,p.fullname as pfullname,
                                 (CASE WHEN a.unit=1 THEN  p.unit1 ELSE u.uname END) AS ptypeunit,send.tradeid 
@@ -259,7 +259,7 @@ namespace Narnia.EShop2
                                 left join ptype_propvalue v2 on b.profileid=v2.profileid and  b.prop2=v2.id 
                                 left join ptype_propvalue v3 on b.profileid=v3.profileid and  b.prop3=v3.id 
                                 left join ptype p on a.profileid=p.profileid and a.ptypeid = p.id
-                                LEFT JOIN unitprice u ON u.profileid=a.profileid AND u.ptypeid=a.PtypeId                                
+                                LEFT JOIN unitprice u ON u.profileid=a.profileid AND u.ptypeid=a.PtypeId AND a.unit=u.ucode
                                 where a.profileid=@profileid and  a.vchcode=@vchcode";
             foreach (IHashObject order in orders)
             {
@@ -301,7 +301,7 @@ namespace Narnia.EShop2
                                  left join employee em on a.profileid=em.profileid and a.etypeid=em.id
                                  left join department d on em.profileid=d.profileid and em.deptid=d.id
                                  left join dlyndx_eshoporder_send send on a.profileid=send.profileid and a.srcsendvchcode=send.vchcode
-                                 WHERE a.profileid=@profileid {2} AND a.date BETWEEN @BEGIN AND @END
+                                 WHERE a.profileid=@profileid {2} AND a.date >= @BEGIN AND a.date < @END
                                   AND send.customerShopAccount LIKE @buyer  {0} {1}";
 
             dbHelper.AddParameter("@begin", param.begin);
