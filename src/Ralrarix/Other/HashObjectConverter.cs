@@ -158,7 +158,7 @@ namespace Narnia.Other
                 if (accessor.Type.IsInterface) throw new Exception("对象属性不支持接口类型！");
                 // Convert.ChangeType throws on a null value for a value type, and on a value that
                 // cannot be converted.
-                if (accessor.Type.IsValueType || accessor.Type == typeof(string)) accessor.SetValue(result, Convert.ChangeType(value, accessor.Type));
+                if (accessor.Type.IsValueType || accessor.Type == typeof(string)) accessor.SetValue(result, value == null && Nullable.GetUnderlyingType(accessor.Type) != null ? null : Convert.ChangeType(value, Nullable.GetUnderlyingType(accessor.Type) ?? accessor.Type));
                 else if (accessor.Type.GetInterface("IList") != null && accessor.Type.IsGenericType)
                 {
                     IList list = (IList)Activator.CreateInstance(accessor.Type);
