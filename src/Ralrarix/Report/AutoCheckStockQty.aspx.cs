@@ -212,9 +212,9 @@ namespace Narnia.Report
                         detailItem["prop1name"] = item["prop1name"] ?? string.Empty;
                         detailItem["prop2name"] = item["prop2name"] ?? string.Empty;
                         detailItem["prop3name"] = item["prop3name"] ?? string.Empty;
-                        detailItem["prop1"] = item["prop1"].ToString();
-                        detailItem["prop2"] = item["prop2"].ToString();
-                        detailItem["prop3"] = item["prop3"].ToString();
+                        detailItem["prop1"] = (item["prop1"] ?? "0").ToString();
+                        detailItem["prop2"] = (item["prop2"] ?? "0").ToString();
+                        detailItem["prop3"] = (item["prop3"] ?? "0").ToString();
 
                         detailItem["realqty"] = item["realqty"];
                         detailItem["qty"] = item["qty"];
