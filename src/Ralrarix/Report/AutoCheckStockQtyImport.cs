@@ -215,7 +215,7 @@ namespace Narnia.Report
 						//计算合计
                         nowqty += ToDecimal(drpro["checkqty"].ToString());
                         oldqty += ToDecimal(drpro["qty"].ToString());
-						if (Convert.ToBoolean(dr["modified"]))
+						if (ToDecimal(drpro["qty"].ToString()) != ToDecimal(drpro["checkqty"].ToString()))
 						{
 							detailModified = true;
 						}
