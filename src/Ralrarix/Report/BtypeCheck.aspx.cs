@@ -28,6 +28,7 @@ namespace Narnia.Report
     {
         public override void Initialize()
         {
+            UserLimitPower.CheckLoginUserPower(LimitName.BTypeReceivableQuery, LimitAction.View);
             string typeid = Request["typeid"];
             // A missing typeid becomes "" so AccountReceivableQuery drops the category filter.
             if (typeid == null) typeid = "";
