@@ -74,6 +74,8 @@ namespace Narnia.Report
             // all allowed warehouses is added up per item.
             if (!string.IsNullOrEmpty(queryParams.ktypeid))
             {
+                BaseInfoLimitPower limitPower = new BaseInfoLimitPower();
+                string allDepotStr = limitPower.GetAllowIds(BaseInfoType.Stock);
                 string typeidstr = string.Empty;
                 if (!string.IsNullOrEmpty(queryParams.ptypeid))
                 {
@@ -85,9 +87,9 @@ namespace Narnia.Report
                                         ifnull(a.qty,0) as qty, round(ifnull(a.total,0),2) as total,round(ifnull( b.preprice,0),4) as preprice,
                                         round(ifnull( b.preprice * a.qty,0),2) as  saletotal, round((1-a.price/b.preprice)*100,2) as revenuerate
                                         from ptype b left join (select * from goodsstocks where profileid=@profileid 
-                                        and ktypeid=@ktypeid) a on b.id = a.ptypeid 
+                                        and ktypeid=@ktypeid and ktypeid in ({1})) a on b.id = a.ptypeid 
                                         where b.profileid=@profileid and b.leveal>0 and b.sonnum=0 
-                                        and not (b.id is null) and b.deleted=0 {0} ",typeidstr);
+                                        and not (b.id is null) and b.deleted=0 {0} ",typeidstr, allDepotStr);
 
                 dbHelper.AddParameter("@ktypeid", queryParams.ktypeid);
             }
@@ -124,7 +126,7 @@ namespace Narnia.Report
                                       round( (1-(case when sum(qty) = 0 then 0 else round(sum(total)/sum(qty), 4) end)/preprice)*100,2) as revenuerate, 
                                       round( preprice * sum(qty),2) as saletotal  
                                     from ({0}) x 
-                                    group by usercode, fullname, preprice ", sql);
+                                    group by usercode, fullname, preprice, ptypeid ", sql);
             }
             // Masking runs here and again in AfterLoad; both act on the same three columns.
             return AppUtils.FormatCostPrice(dbHelper.ExecuteSQL(s), "price", "total", "revenuerate");
