@@ -215,7 +215,7 @@ namespace Narnia.Report
                     DataRow row = items;
                     item["total"] = Convert.ToDecimal(item["total"]) + Convert.ToDecimal(row["total"]);
                 }
-                if (item["inqty"].ToString() != "0" && item["inqty"].ToString() != "0.0000")
+                if (Convert.ToDecimal(item["inqty"]) != 0)
                     item["avgprice"] = Convert.ToDecimal(item["total"]) / Convert.ToDecimal(item["inqty"]);
                 else
                     item["avgprice"] = 0;
@@ -263,9 +263,9 @@ namespace Narnia.Report
                     item["balanceqty"] = Convert.ToDecimal(item["balanceqty"]) + Convert.ToDecimal(row["qty"]);
                 }
                 // The average settled amount is taken only when the settled quantity is non-zero.
-                // Both "0" and "0.0000" are checked, because a decimal column can print either
-                // form.
-                if (item["balanceqty"].ToString() != "0" && item["balanceqty"].ToString() != "0.0000")
+                // The quantity is compared as a decimal, because a decimal column can print zero
+                // with any scale.
+                if (Convert.ToDecimal(item["balanceqty"]) != 0)
                     item["avgbalancetotal"] = Convert.ToDecimal(item["balancetotal"]) / Convert.ToDecimal(item["balanceqty"]);
                 else
                     item["avgbalancetotal"] = 0;
