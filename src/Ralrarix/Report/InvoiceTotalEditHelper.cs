@@ -45,6 +45,9 @@ namespace Narnia.Report
             // set item for dlyndx.
             OrderSql += ";update dlyndx set " + InvoiceTagSql.Substring(1) + 
                     " where profileid=@profileid and vchcode=@vchcode";
+            if (Convert.ToDecimal(data["invoicetotal"]) == 0)
+                OrderSql += " and not exists (select 1 from " + (data["from"].ToString().Equals("buy") ? "dlybuy" : "dlysale") +
+                    " where profileid=@profileid and vchcode=@vchcode and invoicetag=1)";
 
             dbHelper.AddParameter("@profileid", AppUtils.GetProfileId());
             dbHelper.AddParameter("@invoicetotal", data["invoicetotal"]);
