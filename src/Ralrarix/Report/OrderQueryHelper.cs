@@ -51,6 +51,14 @@ namespace Narnia.Report
         {
             using (DbHelper dbHelper = AppUtils.CreateDbHelper())
             {
+                dbHelper.AddParameter("@profileid", AppUtils.GetProfileId());
+                dbHelper.AddParameter("@vchcode", vchcode);
+                string orderType = Convert.ToString(dbHelper.ExecuteScalerSQL("select vchtype from DlyndxOrder where vchcode = @vchcode and profileid = @profileid"));
+                if (orderType == "7")
+                    UserLimitPower.CheckLoginUserPower(LimitName.BuyGoodsBillModify, LimitAction.ModifyOrDelete);
+                else if (!string.IsNullOrEmpty(orderType))
+                    UserLimitPower.CheckLoginUserPower(LimitName.SaleBillModify, LimitAction.ModifyOrDelete);
+
                 dbHelper.BeginTransaction();
                 try
                 {
