@@ -576,8 +576,8 @@ namespace Narnia.Report
 			}
 			if (!string.IsNullOrEmpty(eshopid))
 			{
-				condition = condition + " and (d.eshopid like @eshopid) ";
-				dbHelper.AddParameter("@eshopid", eshopid + "%");
+				condition = condition + " and (d.eshopid = @eshopid) ";
+				dbHelper.AddParameter("@eshopid", eshopid);
 			}
 
 
