@@ -38,6 +38,12 @@ namespace Narnia.Report
                 {
                     // Failures come back as the exception message and success as an empty string,
                     // which the client tells apart.
+                    dbHelper.AddParameter("@profileid", AppUtils.GetProfileId());
+                    dbHelper.AddParameter("@id", id);
+                    if (dbHelper.Select("SELECT id FROM stockalarm WHERE profileid =@profileid AND id=@id").Count == 0)
+                    {
+                        return "预警规则不存在！";
+                    }
                     dbHelper.Delete("stockalarm", "id", id);
                 }
                 catch (Exception e)
@@ -60,6 +66,13 @@ namespace Narnia.Report
 
             using (DbHelper dbHelper = new DbHelper(AppUtils.ConnectionString))
             {
+                dbHelper.AddParameter("@profileid", AppUtils.GetProfileId());
+                dbHelper.AddParameter("@id", id);
+                if (dbHelper.Select("SELECT id FROM stockalarm WHERE profileid =@profileid AND id=@id").Count == 0)
+                {
+                    return "预警规则不存在！";
+                }
+
                 // Only one rule per profile may be enabled at once, so enabling one fails while
                 // another rule, not this id, is already enabled.
                 if (flag == 1)
