@@ -57,7 +57,7 @@ namespace Narnia.Report
             string vchType = string.Empty;
             if (queryParams.salePaper) vchType += "11,";
             if (queryParams.saleAndOutPaper) vchType += "45,";            
-            vchType = vchType.Remove(vchType.Length - 1);
+            vchType = vchType.Length > 0 ? vchType.Remove(vchType.Length - 1) : "null";
             dbHelper.AddParameter("@profileid", AppUtils.GetProfileId());
             dbHelper.AddParameter("@startdate", queryParams.startDate.ToShortDateString());
             dbHelper.AddParameter("@enddate", queryParams.endDate.ToShortDateString());
