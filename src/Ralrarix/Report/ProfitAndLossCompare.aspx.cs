@@ -14,8 +14,8 @@ namespace Narnia.Report
         public override void Initialize()
         {
             string reporttilte = "";
-            // Only "profit" and "asset" set a title and check a right; any other mode gets an
-            // empty title and no report-specific permission check.
+            // Only "profit" and "asset" set a title; any other mode gets an empty title and is
+            // checked against the balance sheet right, since it returns balance sheet figures.
             string mode=Request["mode"];
             if (mode == "profit")
             {
@@ -28,6 +28,10 @@ namespace Narnia.Report
                 reporttilte = "资产负债表(树形表)";
                 UserLimitPower.CheckLoginUserPower(LimitName.AssertsDebtReport, LimitAction.View);
                 Context["canPrint"] = UserLimitPower.GetLoginUserPower(LimitName.AssertsDebtReport, LimitAction.Print);
+            }
+            else
+            {
+                UserLimitPower.CheckLoginUserPower(LimitName.AssertsDebtReport, LimitAction.View);
             }
                 
             Context["detailReport"] = UserLimitPower.GetLoginUserPower(LimitName.DetailReport, LimitAction.View);
@@ -138,6 +142,7 @@ namespace Narnia.Report
             else
             {
                 prevTotalFieldName = "total";
+                currTotalFieldName = "total";
                 xFieldProName = AppUtils.GetPrevMonthATypeTTLField(dbHelper);
                 firstday = ",total00";
             }
