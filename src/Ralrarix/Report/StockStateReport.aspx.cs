@@ -70,7 +70,9 @@ namespace Narnia.Report
 
             // Runs the same stock query as the grid, synchronously, so the check sees exactly the
             // rows the user would open.
-            DataTable dt = (new StockStatePagerSource(pare)).QueryData;
+            BaseInfoLimitPower limitPower = new BaseInfoLimitPower();
+            string allowIds = limitPower.HaveLimitForbidden(BaseInfoType.Stock) ? limitPower.GetAllowIds(BaseInfoType.Stock) : string.Empty;
+            DataTable dt = (new StockStatePagerSource(pare, allowIds)).QueryData;
 
             foreach (DataRow dr in dt.Rows)
             {
@@ -128,6 +130,15 @@ namespace Narnia.Report
         /// </summary>
         public StockStatePagerSource(StockStateQueryParam sparams)
             : this("", "")
+        {
+            this.queryParams = sparams;
+        }
+
+        /// <summary>
+        /// No default warehouse; allowIds limits the rows to the allowed warehouses when not empty.
+        /// </summary>
+        public StockStatePagerSource(StockStateQueryParam sparams, string allowIds)
+            : this("", allowIds)
         {
             this.queryParams = sparams;
         }
