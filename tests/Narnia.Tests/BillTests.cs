@@ -343,6 +343,7 @@ namespace Narnia.Tests
 
 			JObject selector = c.Open("Bill/OrderSelector.gspx", new { vchtype = "saleorder" });
 			Assert.Equal(order["number"], ((JArray)c.Pager((string)selector["datasource"])["rows"]).Single()["number"]);
+			Assert.Equal(order["number"], ((JArray)c.Pager((string)c.Open("Bill/SaleOrderSelector.gspx", new { })["datasource"])["rows"]).Single()["number"]);
 			JArray lines = (JArray)c.Pager((string)c.Open("Bill/OrderSelector.gspx", new { ordercode = ordercode })["datasource"])["rows"];
 			Assert.Equal(2, lines.Count);
 
