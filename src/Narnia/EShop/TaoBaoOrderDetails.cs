@@ -173,7 +173,7 @@ namespace Narnia.EShop
                       LEFT JOIN ptype_propvalue v2 ON d1.prop2=v2.id
                       LEFT JOIN ptype_propvalue v3 ON d1.prop3=v3.id
                       LEFT JOIN ptype p ON d.ptypeid=p.id 
-                      LEFT JOIN unitprice u ON u.profileid=d.profileid AND u.ptypeid=d.PtypeId
+                      LEFT JOIN unitprice u ON u.profileid=d.profileid AND u.ptypeid=d.PtypeId AND d.unit=u.ucode
 			        WHERE n.vchcode=@vchcode  AND n.profileid=@profileid AND d.profileid=@profileid and n.createtype<>2 and n.discarded=0";
             // Orders with createtype 2 and discarded orders are left out.
             dbHelper.AddParameter("@profileid", AppUtils.GetProfileId());
@@ -220,7 +220,7 @@ namespace Narnia.EShop
                       FROM dlyndx_eshoporder_send n
                       LEFT JOIN bakdly_eshoporder_send d ON n.Vchcode = d.Vchcode                    
                       LEFT JOIN ptype p ON d.ptypeid=p.id 
-			LEFT JOIN unitprice u ON u.profileid=d.profileid AND u.ptypeid=d.PtypeId
+			LEFT JOIN unitprice u ON u.profileid=d.profileid AND u.ptypeid=d.PtypeId AND d.unit=u.ucode
 			        WHERE n.vchcode=@vchcode  AND n.profileid=@profileid AND d.profileid=@profileid  and n.discarded=0";
             dbHelper.AddParameter("@profileid", AppUtils.GetProfileId());
             dbHelper.AddParameter("@vchcode", param["vchcode"]);
