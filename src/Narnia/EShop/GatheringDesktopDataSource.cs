@@ -202,7 +202,7 @@ namespace Narnia.EShop
                             where a.profileid=@profileid and a.discarded=0 and a.createType <> 2 and a.sendStatus =100  and isMergeSrc=0
                             and (a.gatheringvchcode = 0 or a.gatheringvchcode is null) 
                             and a.postid >1 
-                            and a.createtime BETWEEN @begin and  @end and a.eshopid=@eshopid {0} {1} {2} 
+                            and a.createtime >= @begin and a.createtime < @end and a.eshopid=@eshopid {0} {1} {2} 
                         ) as a 
                         left join dlyndx b on a.billvchcode=b.vchcode and a.profileid=b.profileid
                       and b.vchtype=11";
@@ -221,7 +221,7 @@ namespace Narnia.EShop
 			                on a.Vchcode = refund.srcSendVchcode and a.profileid = refund.profileid and refund.profileid=@profileid 
                             where a.profileid=@profileid and a.discarded=0 and a.createType <> 2 and a.sendStatus =100  and isMergeSrc=0
                             and ifnull(a.gatheringvchcode,0) > 0 and a.postid >1 
-                            and a.createtime BETWEEN @begin and  @end and a.eshopid=@eshopid {0} {1} {2} 
+                            and a.createtime >= @begin and a.createtime < @end and a.eshopid=@eshopid {0} {1} {2} 
                         ) as a 
                         left join dlyndx as b on a.billvchcode=b.vchcode and a.profileid=b.profileid and b.vchtype=11
                         left join dlyndx as dly on a.gatheringvchcode=dly.vchcode and a.profileid=dly.profileid";
@@ -241,7 +241,7 @@ namespace Narnia.EShop
 			                on a.Vchcode = refund.srcSendVchcode and a.profileid = refund.profileid and refund.profileid=@profileid 
                             where a.profileid=@profileid and a.discarded=0 and a.createType <> 2 and a.sendStatus =100  and isMergeSrc=0
                             and a.postid >1 
-                            and a.createtime BETWEEN @begin and  @end and a.eshopid=@eshopid {0} {1} {2} 
+                            and a.createtime >= @begin and a.createtime < @end and a.eshopid=@eshopid {0} {1} {2} 
                         ) as a 
                         left join dlyndx as b on a.billvchcode=b.vchcode and a.profileid=b.profileid and b.vchtype=11
                         left join dlyndx as dly on a.gatheringvchcode=dly.vchcode and a.profileid=dly.profileid";
