@@ -331,6 +331,11 @@ namespace Narnia.Tests
 		{
 			string eshopId;
 			Client c = ShopOrders(out eshopId, Trade(3401, "buyer1", Line(34011, true, 1)), Trade(3402, "buyer2", Line(34021, false, 1)));
+			// the plate gets two more units: its lines stay one each
+			JToken plateId = c.Pager((string)c.Open("BaseInfo/PTypeList.gspx")["dataSource"])["rows"].Single(p => (string)p["fullname"] == "盘子")["id"];
+			JObject plate = (JObject)c.Open("BaseInfo/PTypeEdit.gspx?Mode=Modify&id=" + plateId)["ptypeinfo"];
+			plate["units"][1]["uname"] = "盒"; plate["units"][1]["urate"] = 2; plate["units"][2]["uname"] = "箱"; plate["units"][2]["urate"] = 10;
+			c.Call("BaseInfo/PTypeEdit.gspx", "UpdatePType", new { ptype = plate });
 			Audit(c, Pending(c), true);
 			c.Open(Desktop);
 			JArray bills = SendBills(c, "待发货");
@@ -341,6 +346,7 @@ namespace Narnia.Tests
 			string products = string.Join(",", bills.SelectMany(b => b["details"]).Select(d => (string)d["ptypeid"]).Distinct());
 			string pager = (string)c.Open(page, new { ptypeids = products })["orderList"];
 			JArray toPost = (JArray)c.Call(page, "GetBills", new { pagerid = pager });
+			Assert.All(toPost, o => Assert.Single(o["details"]));
 			c.Call(page, "Stop", new { pagerid = pager, vchcode = (string)toPost[0]["vchcode"], backOrder = 0 });
 			toPost = (JArray)c.Call(page, "GetBills", new { pagerid = pager });
 			c.Call(page, "Check");
@@ -366,6 +372,9 @@ namespace Narnia.Tests
 			foreach (JObject line in back["details"]) line["backqty"] = 1;
 			Assert.Equal("ok", (string)c.Call(page, "Save", new { data = back }).Single()["type"]);
 			Assert.Equal("当前单据存在退补操作记录，不能进行退补处理操作！", c.CallError(page, "Save", new { data = back }));
+			// up to yesterday: the shipment of yesterday, not today's return
+			JToken listed = c.Pager((string)c.Open("EShop2/EShopOrderPost.gspx")["orderList"], 0, 50, new { eshopid = 0, ptypename = "", buyer = "", begin = Time(Today.AddDays(-7)), end = Time(Today.AddDays(-1)), sendbegin = Time(Today.AddDays(-7)), sendend = Time(Today.AddDays(-1)), poststate = 0 })["rows"];
+			Assert.Equal(new[] { "3501:0" }, listed.Select(o => o["tradeid"] + ":" + o["backorder"]));
 
 			string pager = (string)c.Open("EShop2/EShopOrderPost.gspx", new { ptypeids = (string)sent["details"][0]["ptypeid"] })["orderList"];
 			JArray toPost = (JArray)c.Call("EShop2/EShopOrderPost.gspx", "GetBills", new { pagerid = pager });
