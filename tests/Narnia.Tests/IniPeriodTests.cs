@@ -47,16 +47,18 @@ namespace Narnia.Tests
 		}
 
 		/// <summary>Turns on the colour property with the value 红 and adds the product T恤 (code S1) in that colour; returns its id.</summary>
-		internal static string RedShirt(Client c, out string red)
+		internal static string RedShirt(Client c, out string red, params string[] otherColors)
 		{
 			c.Call("BaseInfo2/PtypePropConfig.gspx", "SetPtypeProp", new { obj = new { classid = "1", prop1 = "颜色", enable1 = 1, prop2 = "尺码", enable2 = 0 } });
-			c.Call("BaseInfo2/PTypePropValueEdit.gspx", "Save", new { data = new { name = "红", barcode = "红", remark = "" }, propid = 1, mode = 1 });
-			red = (string)c.Pager((string)c.Open("BaseInfo2/PTypePropValueList.gspx?propid=1&title=x")["dataSource"])["rows"].Single()["id"];
+			foreach (string color in new[] { "红" }.Concat(otherColors))
+				c.Call("BaseInfo2/PTypePropValueEdit.gspx", "Save", new { data = new { name = color, barcode = color, remark = "" }, propid = 1, mode = 1 });
+			JArray colors = (JArray)c.Pager((string)c.Open("BaseInfo2/PTypePropValueList.gspx?propid=1&title=x")["dataSource"])["rows"];
+			red = (string)colors.Single(v => (string)v["name"] == "红")["id"];
 			c.Open("BaseInfo/PTypeEdit.gspx?Mode=Add&ParTypeId=00000");
 			c.Call("BaseInfo/PTypeEdit.gspx", "InsertPType", new { ptype = new
 			{
 				fullname = "T恤", name = "T恤", usercode = "S1", namepy = "", standard = "", type = "", area = "", supplyinfo = "", comment = "", prop1_enabled = true, prop2_enabled = false, prop3_enabled = false, taobao_cid = 0, createtype = 0, pic_url = "",
-				prop1values = new[] { new { id = red } }, unit1 = "件", preprice = 10, units = new object[] { new { ucode = 1, uname = "件", urate = 1, barcode = "", preprice = 10, preprice2 = 0, preprice3 = 0, preprice4 = 0 } }
+				prop1values = colors.Select(v => new { id = (string)v["id"] }).ToArray(), unit1 = "件", preprice = 10, units = new object[] { new { ucode = 1, uname = "件", urate = 1, barcode = "", preprice = 10, preprice2 = 0, preprice3 = 0, preprice4 = 0 } }
 			}, selectedTypeId = "" });
 			return (string)Row(c, "BaseInfo/PTypeList.gspx", "dataSource", "T恤")["id"];
 		}

@@ -321,6 +321,8 @@ namespace Narnia.Tests
 		public void StockCheckIsExportedEditedAndImportedIntoAGainBill()
 		{
 			Client c = Trade();
+			string red;
+			IniPeriodTests.RedShirt(c, out red, "蓝");
 			JObject store = (JObject)c.Open("Bill/StockBill.gspx")["bill"];
 			object stock = new { ktypeid = (string)store["ktypeid"], stockname = "默认仓库" };
 			JObject screen = c.Open("Report/AutoCheckStockQty.gspx", new { stock = stock, queryCondition = new { } });
@@ -334,6 +336,8 @@ namespace Narnia.Tests
 			IRow p01 = Enumerable.Range(1, sheet.LastRowNum).Select(sheet.GetRow).Single(r => r.GetCell(code).StringCellValue == "P01");
 			Assert.Equal(7m, decimal.Parse(p01.GetCell(real).ToString()));
 			p01.GetCell(real).SetCellValue("9");
+			// only the second colour of the T恤 is counted other than its stock
+			Enumerable.Range(1, sheet.LastRowNum).Select(sheet.GetRow).Where(r => r.GetCell(code).StringCellValue == "S1").ElementAt(1).GetCell(real).SetCellValue("2");
 
 			file = new MemoryStream();
 			book.Write(file);
@@ -342,6 +346,7 @@ namespace Narnia.Tests
 			JObject row = (JObject)Rows(c, pagerId).Single(r => (string)r["usercode"] == "P01");
 			Assert.Equal(7m, (decimal)row["qty"]);
 			Assert.Equal(9m, (decimal)row["checkqty"]);
+			Assert.Equal("update", (string)Rows(c, pagerId).Single(r => (string)r["usercode"] == "S1")["state"]);
 			c.Call("Report/AutoCheckStockQty.gspx", "BuildCheckQtyToDraft", new { pagerId = pagerId, pageParams = new { stock = stock } });
 		}
 	}
