@@ -185,6 +185,10 @@ namespace Narnia.Report
             {
                 dbHelper.AddParameter("@ktypeid", queryParams.ktypeid);
                 ktypeStr = " and c.ktypeid=@ktypeid ";
+                if (!string.IsNullOrEmpty(_allowIds))
+                {
+                    ktypeStr += " and c.ktypeid in ( " + _allowIds + " )";
+                }
             }
             else
             {
