@@ -200,6 +200,18 @@ namespace Narnia.Tests
 		}
 
 		[Fact]
+		public void BalanceSheetBeforeTheBooksAreOpenedShowsTheOpeningFigures()
+		{
+			Client c = host.NewCompany();
+			string[] headers = { "一级类别", "二级类别", "三级类别", "四级类别", "往来单位编号", "往来单位全名", "联系人", "简名", "电话", "手机", "地址", "电子邮件", "开户行及账号", "备注", "税号", "期初应收款" };
+			byte[] customers = BaseInfoTests.Workbook("往来单位", headers, new[] { "", "", "", "", "C1", "欠款户", "", "", "", "", "", "", "", "", "", "300" });
+			c.Upload("BaseInfo/ImportBaseInfo.gspx", "SaveFile", "customers.xls", customers, new { fileInfo = new { loadfile = "loadfile", pchecked = false, bchecked = true } });
+			c.Pager((string)c.Open("IniPeriod/IniAsset.gspx")["datasource"]);
+			JObject sheet = c.Pager((string)c.Open("Report/ProfitAndLoss.gspx?mode=asset")["datasource"], 0, 100);
+			Assert.Equal(300m, (decimal)sheet["rows"].Single(r => (string)r["usercode"] == "105")["total"]);
+		}
+
+		[Fact]
 		public void MonthCompareSumsTheFeeAccountsOfThePeriodAndRefusesAnUnknownMode()
 		{
 			Client c = Trade();
