@@ -223,9 +223,9 @@ namespace Narnia.Report
                     ptyperow["inqty"] = Convert.ToDecimal(ptyperow["inqty"]) + Convert.ToDecimal(row["qty"]);
                     ptyperow["nowcosttotal"] = Convert.ToDecimal(ptyperow["nowcosttotal"]) + Convert.ToDecimal(row["costtotal"]);
                 }
-                // Checks against both "0" and "0.0000" because the decimal column may format zero
-                // either way, and dividing by zero would throw.
-                if (ptyperow["inqty"].ToString() != "0.0000" && ptyperow["inqty"].ToString() != "0")
+                // Compares the value, because the decimal column may format zero with any scale,
+                // and dividing by zero would throw.
+                if (Convert.ToDecimal(ptyperow["inqty"]) != 0)
                     ptyperow["avgprice"] = Convert.ToDecimal(ptyperow["total"]) / Convert.ToDecimal(ptyperow["inqty"]);
                 else
                     ptyperow["avgprice"] = new decimal(0);
@@ -251,7 +251,7 @@ namespace Narnia.Report
                     ptyperow["nowcosttotal"] = Convert.ToDecimal(ptyperow["nowcosttotal"]) + Convert.ToDecimal(row["costtotal"]);
                     // vchtype 50 money is added into the received value, so the average price is
                     // worked out again over the same received quantity.
-                    if (ptyperow["inqty"].ToString() != "0.0000" && ptyperow["inqty"].ToString() != "0")
+                    if (Convert.ToDecimal(ptyperow["inqty"]) != 0)
                         ptyperow["avgprice"] = Convert.ToDecimal(ptyperow["total"]) / Convert.ToDecimal(ptyperow["inqty"]);
                 }
             }
@@ -300,7 +300,7 @@ namespace Narnia.Report
                 }
                 // Settled quantity is negated, so it is usually negative. The average settled
                 // price divides two values that carry the same sign.
-                if (ptyperow["balanceqty"].ToString() != "0" && ptyperow["balanceqty"].ToString() != "0.0000")
+                if (Convert.ToDecimal(ptyperow["balanceqty"]) != 0)
                     ptyperow["avgbalancetotal"] = Convert.ToDecimal(ptyperow["balancetotal"]) / Convert.ToDecimal(ptyperow["balanceqty"]);
                 else
                     ptyperow["avgbalancetotal"] = new decimal(0);
