@@ -226,8 +226,8 @@ namespace Narnia.Report
                   // average is recomputed from the raised total.
                   newrow[0]["total"] = Convert.ToDecimal(newrow[0]["total"]) + Convert.ToDecimal(dr["total"]);
                   // The average is skipped when the intake quantity is zero, which avoids a
-                  // division by zero. Zero is matched as "0" or "0.0000".
-                  if (newrow[0]["inqty"].ToString() != "0" && newrow[0]["inqty"].ToString() != "0.0000")
+                  // division by zero. Zero is matched by value, whatever its scale.
+                  if (Convert.ToDecimal(newrow[0]["inqty"]) != 0)
                       newrow[0]["avgprice"] = Convert.ToDecimal(newrow[0]["total"])/Convert.ToDecimal(newrow[0]["inqty"]);
               }
             }
