@@ -257,9 +257,9 @@ namespace Narnia.Report
                 {
                     drs[0]["total"] = Convert.ToDecimal(drs[0]["total"]) + Convert.ToDecimal(sr["total"]);
                     drs[0]["nowcosttotal"] = Convert.ToDecimal(drs[0]["nowcosttotal"]) + Convert.ToDecimal(sr["costtotal"]);
-                    // The string test covers both zero forms a decimal can print as; any other
-                    // zero form, such as "0.00", would still reach the division.
-                    if (drs[0]["inqty"].ToString() != "0" && drs[0]["inqty"].ToString() != "0.0000")
+                    // The value is tested, so a zero of any scale, such as "0.00", skips the
+                    // division.
+                    if (Convert.ToDecimal(drs[0]["inqty"]) != 0)
                         drs[0]["avgprice"] = Convert.ToDecimal(drs[0]["total"]) / Convert.ToDecimal(drs[0]["inqty"]);
                 }
             }
