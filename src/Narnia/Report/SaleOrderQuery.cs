@@ -17,6 +17,7 @@ namespace Narnia.Report
         [WebMethod]
         public void DelSaleOrder(ulong vchcode, int recCount)
         {
+            UserLimitPower.CheckLoginUserPower(LimitName.SaleBillModify, LimitAction.ModifyOrDelete);
             using (DbHelper dbHelper = AppUtils.CreateDbHelper())
             {
                 dbHelper.BeginTransaction();
