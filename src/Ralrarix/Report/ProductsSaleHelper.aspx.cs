@@ -78,9 +78,9 @@ namespace Narnia.Report
                 type += "45,";
             }
             
-            // Builds the voucher type list in the same way as the purchase report. At least one of
-            // salePaper or saleAndOutPaper must be true, or Remove throws on the empty string.
-            type = type.Remove(type.Length - 1);
+            // Builds the voucher type list in the same way as the purchase report. With neither
+            // salePaper nor saleAndOutPaper the list is "null", so no voucher matches.
+            type = type.Length > 0 ? type.Remove(type.Length - 1) : "null";
 
             // 选择显示所有商品或有交易额或无交易额
             string having = string.Empty;
