@@ -100,8 +100,8 @@ namespace Narnia.Report
             if (queryParams.saleAndOutPaper)
                 vchtype += "45,";
 
-            // Requires at least one paper flag, otherwise Remove(-1) throws.
-            vchtype = vchtype.Remove(vchtype.Length - 1);
+            // With no paper flag the list is "null", so no voucher matches.
+            vchtype = vchtype.Length > 0 ? vchtype.Remove(vchtype.Length - 1) : "null";
 
             string select  = string.Empty;
             string select2 = string.Empty;
