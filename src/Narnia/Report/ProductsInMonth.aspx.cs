@@ -113,9 +113,9 @@ namespace Narnia.Report
             if (queryParams.saleAndOutPaper)
                 vchtype += "45,";
 
-            // At least one of salePaper or saleAndOutPaper must be set; with neither, vchtype is
-            // empty and Remove(-1) throws.
-            vchtype = vchtype.Remove(vchtype.Length - 1);
+            // With neither salePaper nor saleAndOutPaper, vchtype is "null" and no voucher
+            // matches.
+            vchtype = vchtype.Length > 0 ? vchtype.Remove(vchtype.Length - 1) : "null";
 
             // Emits one pivot column per period 1 to 12. The sums are negated so that sales, which
             // are stored negative in dlysale, show as positive figures.
