@@ -78,9 +78,8 @@ namespace Narnia.Report
                 vchtypeWhere += "34,";
             if (queryParams.inAndOutPaper)
                 vchtypeWhere += "6,";
-            // At least one of inPaper or inAndOutPaper must be set; with neither, the string is
-            // empty and Remove throws.
-            vchtypeWhere = vchtypeWhere.Remove(vchtypeWhere.Length - 1);
+            // With neither inPaper nor inAndOutPaper the list is "null", so no voucher matches.
+            vchtypeWhere = vchtypeWhere.Length > 0 ? vchtypeWhere.Remove(vchtypeWhere.Length - 1) : "null";
             dbHelper.AddParameter("@profileid", AppUtils.GetProfileId());
             dbHelper.AddParameter("@startdate", queryParams.startDate.ToShortDateString());
             dbHelper.AddParameter("@enddate", queryParams.endDate.ToShortDateString());
