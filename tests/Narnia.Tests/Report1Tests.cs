@@ -126,6 +126,8 @@ namespace Narnia.Tests
 			JArray rows = Rows(c, screen["datasource"]);
 			Assert.Equal(new[] { 24m, 6m }, rows.Select(r => (decimal)r["total"]));
 			Assert.All(rows, r => Assert.Equal("销售", (string)r["vchtypename"]));
+			// neither sales nor sale returns ticked
+			Assert.Empty(c.Pager((string)screen["datasource"], 0, 50, new { salePaper = false, saleAndOutPaper = false })["rows"]);
 		}
 
 		[Fact]
