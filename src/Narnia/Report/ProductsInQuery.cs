@@ -80,9 +80,8 @@ namespace Narnia.Report
                 vchtypeStr += "34,";
             if (queryParams.inAndOutPaper)
                 vchtypeStr += "6,";
-            // With both kinds unticked the string is empty and Remove(-1) throws, so at least one
-            // kind must be chosen.
-            vchtypeStr = vchtypeStr.Remove(vchtypeStr.Length - 1);
+            // With both kinds unticked the list is "null", so no voucher matches.
+            vchtypeStr = vchtypeStr.Length > 0 ? vchtypeStr.Remove(vchtypeStr.Length - 1) : "null";
             string enable = string.Empty;
 
             // Level 1 keeps only products with no purchases in the range, level 2 only those with
