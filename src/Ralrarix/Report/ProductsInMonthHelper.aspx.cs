@@ -37,9 +37,9 @@ namespace Narnia.Report
             }
             
             // Each selected voucher type appends a number and a trailing comma; removing the last
-            // character turns "34,6," into "34,6" for the IN list. At least one of inPaper or
-            // inAndOutPaper must be set, otherwise Remove is called on an empty string and throws.
-            typeStr = typeStr.Remove(typeStr.Length - 1);
+            // character turns "34,6," into "34,6" for the IN list. With neither inPaper nor
+            // inAndOutPaper the list is "null", so no voucher matches.
+            typeStr = typeStr.Length > 0 ? typeStr.Remove(typeStr.Length - 1) : "null";
             // Builds one column pair per month, 1 to 12, by pivoting on a.period. For month 3 this
             // gives "sum(case a.period when 3 then a.qty else 0 end) as qty3".
             for (int i = 1; i <= 12; i++)
