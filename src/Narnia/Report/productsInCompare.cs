@@ -80,7 +80,7 @@ namespace Narnia.Report
                 chktypeflag += "34,";
             if (queryParams.inAndOutPaper)
                 chktypeflag += "6,";
-            chktypeflag = chktypeflag.Remove(chktypeflag.Length - 1);
+            chktypeflag = chktypeflag.Length > 0 ? chktypeflag.Remove(chktypeflag.Length - 1) : "null";
 
             string strmonthBuyqty = string.Empty;
             string strmonthBuytotal = string.Empty;
