@@ -11,7 +11,10 @@ log=$(mktemp)
 status=0
 timeout -k 10 2400 mono ~/.nuget/packages/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe tests/Narnia.Tests/bin/Narnia.Tests.dll -parallel none -noappdomain "$@" | tee "$log" || status=$?
 # the closing line in the plain form: N passed, N failed
-sed -n 's/.*Total: \([0-9]*\), Errors: \([0-9]*\), Failed: \([0-9]*\), Skipped: \([0-9]*\).*/\1 \2 \3 \4/p' "$log" | tail -1 |
-	awk '{ printf "%d passed, %d failed, %d skipped\n", $1 - $2 - $3 - $4, $2 + $3, $4 }'
+summary=$(sed -n 's/.*Total: \([0-9]*\), Errors: \([0-9]*\), Failed: \([0-9]*\), Skipped: \([0-9]*\).*/\1 \2 \3 \4/p' "$log" | tail -1)
+[ -n "$summary" ] && awk '{ printf "%d passed, %d failed, %d skipped\n", $1 - $2 - $3 - $4, $2 + $3, $4 }' <<< "$summary"
+# Mono may abort its timer thread at exit after the summary ("Thread was being aborted"), which fails the
+# runner's exit code; when every test ran and passed, the summary decides
+[ "$status" -ne 0 ] && [ -n "$summary" ] && awk '{ exit !($1 > 0 && $2 + $3 == 0) }' <<< "$summary" && status=0
 rm -f "$log"
 exit $status
