@@ -237,28 +237,17 @@ namespace Narnia.Tests
 			Assert.False((bool)c.Open("Report/XAlermCenter.gspx", new { querytype = "warnup", ktypeid = "", stockname = "" })["hasalarm"]);
 		}
 
-		[Fact]
-		public void ConsignBalanceListDropsOrKeepsTheGoodsAllBroughtBack()
+		[Theory]
+		[InlineData("ConsignBill", "ConsignBackBill", "ConsignBalanceList")]
+		[InlineData("CommissionBill", "CommissionBackBill", "CommissionBalanceList")]
+		public void BalanceListDropsOrKeepsTheGoodsAllReturned(string bill, string backBill, string screen)
 		{
 			Client c = Trade();
-			Post(c, "Bill/ConsignBill.gspx", 2, 9, 1, 6);
-			Post(c, "Bill/ConsignBackBill.gspx", 2, 9, 1, 6);
+			Post(c, "Bill/" + bill + ".gspx", 2, 9, 1, 6);
+			Post(c, "Bill/" + backBill + ".gspx", 2, 9, 1, 6);
 			string today = DateTime.Today.ToString("yyyy-MM-dd");
 			JToken btypeid = BillTests.BType(c, "Bill/SaleBill.gspx")["id"];
-			string list = (string)c.Open("Report/ConsignBalanceList.gspx?btypeid=" + btypeid + "&btypename=x&beginDate=" + today + "&endDate=" + today + "&listtype=0&partypeid=")["list"];
-			Assert.Equal(0, (int)c.Pager(list, 0, 50, new { showtype = "1" })["count"]);
-			Assert.Equal(2, (int)c.Pager(list, 0, 50, new { showtype = "2" })["count"]);
-		}
-
-		[Fact]
-		public void CommissionBalanceListDropsOrKeepsTheGoodsAllSentBack()
-		{
-			Client c = Trade();
-			Post(c, "Bill/CommissionBill.gspx", 2, 9, 1, 6);
-			Post(c, "Bill/CommissionBackBill.gspx", 2, 9, 1, 6);
-			string today = DateTime.Today.ToString("yyyy-MM-dd");
-			JToken btypeid = BillTests.BType(c, "Bill/SaleBill.gspx")["id"];
-			string list = (string)c.Open("Report/CommissionBalanceList.gspx?btypeid=" + btypeid + "&btypename=x&beginDate=" + today + "&endDate=" + today + "&listtype=0&partypeid=")["list"];
+			string list = (string)c.Open("Report/" + screen + ".gspx?btypeid=" + btypeid + "&btypename=x&beginDate=" + today + "&endDate=" + today + "&listtype=0&partypeid=")["list"];
 			Assert.Equal(0, (int)c.Pager(list, 0, 50, new { showtype = "1" })["count"]);
 			Assert.Equal(2, (int)c.Pager(list, 0, 50, new { showtype = "2" })["count"]);
 		}
