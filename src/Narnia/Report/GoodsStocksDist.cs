@@ -82,8 +82,8 @@ namespace Narnia.Report
         public override void AddSummaryItems(SummaryItemCollection items)
         {
             DataTable table = QueryData;
-            int rightColumRightColumnnsnum = table.Columns.Count - 9;
-            for (int i = 0; i < (rightColumRightColumnnsnum - 2) / 2; i++)
+            int rightColumnsNum = table.Columns.Count - 9;
+            for (int i = 0; i < (rightColumnsNum - 2) / 2; i++)
             {
                 items.Add(i + "_total");
                 items.Add(i + "_qty");

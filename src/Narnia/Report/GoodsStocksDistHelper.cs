@@ -89,8 +89,8 @@ namespace Narnia.Report
             // FormatCostPrice, which zeroes cost for invalid stock, as the region title says.
             if (queryParams.pricemode == 0 || queryParams.pricemode == 2)
             {
-                int rightColumRightColumnnsnum = formatTable.Columns.Count - 9;
-                for (int i = 0; i < (rightColumRightColumnnsnum - 2) / 2; i++)
+                int rightColumnsNum = formatTable.Columns.Count - 9;
+                for (int i = 0; i < (rightColumnsNum - 2) / 2; i++)
                 {
                     lst.Add(i + "_total");
                 }

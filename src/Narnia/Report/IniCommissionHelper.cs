@@ -31,7 +31,7 @@ namespace Narnia.Report
             // there.
             string sqlWhere1 = string.Format(@"where a.leveal<>0 and a.deleted=0 and a.parid = {0}  and a.profileid=@profileid  ", partypeid);
 
-            string para2 = "  order by a.rowindex";
+            string orderClause = "  order by a.rowindex";
             string sqlWhere = "";
             // A supplier filter is applied only when btypeid is set and is not "0".
             if (!string.IsNullOrEmpty(queryParam.btypeid) && queryParam.btypeid != "0")
@@ -57,7 +57,7 @@ namespace Narnia.Report
                                                     {0}
                                                     group by a.id,a.usercode,a.fullname,a.standard,a.type,a.area, a.preprice,
                                                                  a.unit1,a.recprice,a.sonnum
-                                                    {2} )tmp ", sqlWhere1, sqlWhere, para2);
+                                                    {2} )tmp ", sqlWhere1, sqlWhere, orderClause);
             dbHelper.AddParameter("@initype", queryParam.initype);
             dbHelper.AddParameter("@profileid", AppUtils.GetProfileId());
             DataTable dt = dbHelper.ExecuteSQL(sql);

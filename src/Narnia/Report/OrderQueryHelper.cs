@@ -347,8 +347,8 @@ namespace Narnia.Report
 
             //通过反向交易实现红冲
             bool allowNegativeStock = AppUtils.GetUserConfig(dbHelper, UserConfigTypes.AllowNegativeStock);
-            var type11 = BillTypeHelper.GetPageHelperClass(vchtype);
-            IBillHelper helper = Activator.CreateInstance(type11, dbHelper) as IBillHelper;
+            var helperType = BillTypeHelper.GetPageHelperClass(vchtype);
+            IBillHelper helper = Activator.CreateInstance(helperType, dbHelper) as IBillHelper;
             helper.Redword(vchCodeWork);
         }
 

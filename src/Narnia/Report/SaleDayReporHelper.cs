@@ -20,7 +20,7 @@ namespace Narnia.Report
         public IHashObject GetAtypeIds(ulong profileid)
         {
             IHashObject hashCondition = new HashObject();
-            StringBuilder num = new StringBuilder();
+            StringBuilder bank = new StringBuilder();
             StringBuilder money = new StringBuilder();
             string sql = @"select 1 as pk ,id from atype where profileid=@profileid and (typeid like '0000100003%' or typeid like '0000100004%') and sonnum=0
                               union all
@@ -30,15 +30,15 @@ namespace Narnia.Report
             foreach (DataRow dr in dt.Rows)
             {
                 if (System.Convert.ToInt16(dr["pk"]) == 1)
-                    num.Append("," + dr["id"].ToString());
+                    bank.Append("," + dr["id"].ToString());
                 if (System.Convert.ToInt16(dr["pk"]) == 2)
                     money.Append("," + dr["id"].ToString());
             }
             // Drops the leading comma; an empty group has none and becomes NULL, which matches no
             // account.
-            num = num.Length > 0 ? num.Remove(0, 1) : num.Append("NULL");
+            bank = bank.Length > 0 ? bank.Remove(0, 1) : bank.Append("NULL");
             money = money.Length > 0 ? money.Remove(0, 1) : money.Append("NULL");
-            hashCondition["bankcondition"] = num;
+            hashCondition["bankcondition"] = bank;
             hashCondition["moneycondition"] = money;
             return hashCondition;
         }

@@ -52,9 +52,9 @@ namespace Narnia.Report
                 dbHelper.AddParameter("@period", queryParams.month);
                 IHashObject tmonthproc = dbHelper.SelectFirstRow("select * from monthproc where profileid=@profileid and period=@period");
                 DateTime begindate = AppUtils.FetchValue<DateTime>(tmonthproc, "startdate");
-                DateTime Forddate = AppUtils.FetchValue<DateTime>(tmonthproc, "enddate");
+                DateTime enddate = AppUtils.FetchValue<DateTime>(tmonthproc, "enddate");
                 dbHelper.AddParameter("@begindate", begindate);
-                dbHelper.AddParameter("@enddate", Forddate);
+                dbHelper.AddParameter("@enddate", enddate);
 
                 wherestr1 = " and (date>=@begindate and date<=@enddate) ";
             }

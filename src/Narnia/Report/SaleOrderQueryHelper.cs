@@ -20,16 +20,16 @@ namespace Narnia.Report
         /// </summary>
         public DataTable Query(SaleOrderQueryParams queryParams) 
         {
-            string whereClividesause = string.Empty;
+            string whereClause = string.Empty;
             if (!string.IsNullOrEmpty(queryParams.xTypeid))
             {
-                whereClividesause += " and (O.InputNo = @xtypeid or O.ETypeID = @xtypeid) ";
+                whereClause += " and (O.InputNo = @xtypeid or O.ETypeID = @xtypeid) ";
                 dbHelper.AddParameter("@xtypeid", queryParams.xTypeid);
             }
 
             if (queryParams.beginDate != null && queryParams.endDate != null)
             {
-                whereClividesause += " and ToDate between @begindate and @enddate";
+                whereClause += " and ToDate between @begindate and @enddate";
                 dbHelper.AddParameter("@begindate", queryParams.beginDate);
                 // Registered without the @ prefix, unlike every other parameter; whether it binds
                 // to @enddate depends on the provider.
@@ -37,9 +37,9 @@ namespace Narnia.Report
             }
 
             if (queryParams.isComplete == 1)
-                whereClividesause += " having OrderOver1 = '否' ";
+                whereClause += " having OrderOver1 = '否' ";
             if (queryParams.isComplete == 2)
-                whereClividesause += " having OrderOver1 = '是' ";
+                whereClause += " having OrderOver1 = '是' ";
 
             dbHelper.AddParameter("@vchtype", queryParams.vchType);
             dbHelper.AddParameter("@profileid", AppUtils.GetProfileId());
@@ -52,7 +52,7 @@ namespace Narnia.Report
                                                     (select sum(dptotal) from BakDlyOrder where o.vchcode = BakDlyOrder.vchcode  and profileid = @profileid) dptotal                
                                                     FROM DlyndxOrder O left join employee E on O.etypeid = e.id  and O.profileid = E.profileid 
                                                     inner join btype B  on  O.btypeid = B.id  and  O.profileid = B.profileid      
-                                                    WHERE  vchtype = @vchtype and O.profileid = @profileid {0} " ,whereClividesause);  
+                                                    WHERE  vchtype = @vchtype and O.profileid = @profileid {0} " ,whereClause);  
 
             return dbHelper.ExecuteSQL(viewClause + queryParams.orderCaluse);
         }
