@@ -16,8 +16,8 @@ namespace Narnia.Report
 
             
 
-            short commonPropertyNum = -1;
-            short forTrainMonnyCheckBoxDefaultValue = 0;
+            short redold = -1;
+            short vchtype = 0;
             
             Context["btypeid"] = pageParams["btypeid"] == null ? 0 :pageParams["btypeid"];
             ulong btypeid = AppUtils.FetchValue<ulong>(pageParams,"btypeid");
@@ -34,7 +34,7 @@ namespace Narnia.Report
             Context["bfullname"] = pageParams["bfullname"];
             Context["ptypeid"] = ptypeid;
             Context["materialadd"] = materialadd;
-            Context["datasource"] = new ProductsBuyInvoiceQueryPagerSource(AppUtils.ConnectionString,btypeid,beginDate,endDate,invoiceflag,commonPropertyNum,forTrainMonnyCheckBoxDefaultValue);
+            Context["datasource"] = new ProductsBuyInvoiceQueryPagerSource(AppUtils.ConnectionString,btypeid,beginDate,endDate,invoiceflag,redold,vchtype);
         }
         #endregion
     }

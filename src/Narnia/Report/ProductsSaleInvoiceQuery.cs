@@ -15,8 +15,8 @@ namespace Narnia.Report
             
             Context["canPrint"] = UserLimitPower.GetLoginUserPower(LimitName.ProductsSaleInvoiceQuery, LimitAction.Print);
             base.Initialize();
-            short vchtype = -1;
-            short redold = 0;
+            short redold = -1;
+            short vchtype = 0;
             Context["btypeid"] = pageParams["btypeid"] == null ? (object)0 : pageParams["btypeid"];
             UInt64 btypeid = AppUtils.FetchValue<ulong>(pageParams, "btypeid");
 
@@ -27,7 +27,7 @@ namespace Narnia.Report
             Context["begin"] = begin.ToShortDateString();
             Context["end"] = end.ToShortDateString();
             Context["bfullname"] = pageParams["bfullname"];
-            Context["datasource"] = new ProductsSaleInvoiceQueryPagerSource(AppUtils.ConnectionString, btypeid, begin, end, invoiceflag, vchtype, redold);
+            Context["datasource"] = new ProductsSaleInvoiceQueryPagerSource(AppUtils.ConnectionString, btypeid, begin, end, invoiceflag, redold, vchtype);
             base.Initialize();
         }
     }

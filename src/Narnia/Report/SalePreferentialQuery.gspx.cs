@@ -167,13 +167,13 @@ namespace Narnia.Report
         }
         public DataTable GetBTypePreferentialTable(SalePreferentialQueryParam queryParams)
         {
-            string btypeid = string.Empty;
+            string condition = string.Empty;
             // GetLeftLikeStr builds a prefix pattern, so choosing a class of employees includes
             // every employee under it.
             if (!string.IsNullOrEmpty(queryParams.etypeid))
             {
                 dbHelper.AddParameter("@etypeid", AppUtils.GetLeftLikeStr(queryParams.etypeid));
-                btypeid += " and etypeid in (select id from employee where profileid=@profileid and typeid like @etypeid) ";
+                condition += " and etypeid in (select id from employee where profileid=@profileid and typeid like @etypeid) ";
             }
 
             // Sales totals are stored negative, so SUM(-total) gives a positive amount; the
@@ -189,7 +189,7 @@ namespace Narnia.Report
 	                                 SELECT SUM(total) AS total, vchcode, btypeid
                                                 FROM dlysale
                                                 WHERE DATE BETWEEN @begin and @end
-                                                    AND profileid =@profileid " + btypeid + @"
+                                                    AND profileid =@profileid " + condition + @"
                                                 GROUP BY vchcode
                                     ) sale
                                     
@@ -247,11 +247,11 @@ namespace Narnia.Report
         }
         public DataTable GetETypePreferentialTable(SalePreferentialQueryParam queryParams)
         {
-            string btypeid = string.Empty;
+            string condition = string.Empty;
             if (!string.IsNullOrEmpty(queryParams.btypeid))
             {
                 dbHelper.AddParameter("@btypeid", AppUtils.GetLeftLikeStr(queryParams.btypeid));
-                btypeid += " and btypeid in (select id from btype where profileid=@profileid and typeid like @btypeid) ";
+                condition += " and btypeid in (select id from btype where profileid=@profileid and typeid like @btypeid) ";
             }
 
             //将etype.fullnane强制转换为utf8
@@ -266,7 +266,7 @@ namespace Narnia.Report
 	                                 SELECT SUM(total) AS total, vchcode, etypeid
                                                 FROM dlysale
                                                 WHERE DATE BETWEEN @begin and @end
-                                                    AND profileid =@profileid " + btypeid + @"
+                                                    AND profileid =@profileid " + condition + @"
                                                 GROUP BY vchcode
                                     ) sale
                                     
