@@ -50,7 +50,6 @@ namespace Narnia.Report
             queryParam.kTypeid = ktypeid;
             queryParam.pTypeid = ptypeid == null ? "" : ptypeid;
             queryParam.orderstr = "";
-            DataTable getData = dt;
             IHashObject dlyndx = new HashObject();
             dlyndx["vchcode"] = Cuid.NewCuid();
             dlyndx["ktypeid"] = ktypeid; 
@@ -68,7 +67,7 @@ namespace Narnia.Report
             dlyndx["total"] = 0;
             dlyndx["discount"] = 1;
             Narnia.Bill.BillUtils.WriteDlyndx(dbHelper, dlyndx, 34);
-            foreach (DataRow row in getData.Rows)
+            foreach (DataRow row in dt.Rows)
             {
                 IHashObject bakdly = new HashObject();
                 bakdly["vchcode"] = dlyndx["vchcode"];

@@ -77,8 +77,7 @@ namespace Narnia.Report
 
             // The order clause is appended after the whole statement, so it sorts the outer
             // result.
-            DataTable dt = dbHelper.ExecuteSQL(sql + queryParams.orderstr);
-            return dt;
+            return dbHelper.ExecuteSQL(sql + queryParams.orderstr);
         }
         #endregion
     }

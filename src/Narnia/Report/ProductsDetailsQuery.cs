@@ -76,8 +76,7 @@ namespace Narnia.Report
                                                         left join ptype_propvalue v1 on a.prop1=v1.id
                                                         left join ptype_propvalue v2 on a.prop2=v2.id
                                                         left join ptype_propvalue v3 on a.prop3=v3.id",vchtype,dlytable,tablesql,sqlWhere);
-                DataTable dt = dbHelper.ExecuteSQL(sql);
-                return dt;
+                return dbHelper.ExecuteSQL(sql);
             }
         }
 

@@ -90,8 +90,7 @@ namespace Narnia.Report
             string sql = String.Format(SqlQueryTemplate, pTypeIdClause, clause);
             // The order clause is concatenated raw after the grouped query, so it must be a
             // complete, well-formed ORDER BY fragment or empty.
-            DataTable dt = dbHelper.ExecuteSQL(sql + queryParams.orderClause);
-            return dt;
+            return dbHelper.ExecuteSQL(sql + queryParams.orderClause);
         }
     }
 }

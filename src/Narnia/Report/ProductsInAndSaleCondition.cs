@@ -113,8 +113,7 @@ namespace Narnia.Report
         public bool JudgeStockIsForbid()
         {
            BaseInfoLimitPower baseInfoLimitPower = new BaseInfoLimitPower();
-           var forbidvalidate = baseInfoLimitPower.HaveLimitForbidden(BaseInfoType.Stock);
-            return forbidvalidate;
+            return baseInfoLimitPower.HaveLimitForbidden(BaseInfoType.Stock);
         }
     }
 }

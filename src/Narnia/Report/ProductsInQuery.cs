@@ -132,8 +132,7 @@ namespace Narnia.Report
 			                                        group by ptypeid
                                                 ) a
        	                                    on p.id=a.ptypeid {1} ", vchtypeStr,enable);
-            DataTable dt = dbHelper.ExecuteSQL(sql +queryParams.orderClause);
-            return dt;
+            return dbHelper.ExecuteSQL(sql +queryParams.orderClause);
         }
     }
 }

@@ -122,8 +122,7 @@ namespace Narnia.Report
                                                      where d.vchtype in ({0}) and a.date between @startdate and @enddate 
                                                      and a.profileid = @profileid  {1}", vchtypeWhere, typewhere);
             // The order clause is appended to the text unparameterised, after all filters.
-            DataTable outtable = dbHelper.ExecuteSQL(sql + queryParams.orderstr);
-            return outtable;
+            return dbHelper.ExecuteSQL(sql + queryParams.orderstr);
         }
     }
 }

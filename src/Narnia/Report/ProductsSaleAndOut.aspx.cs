@@ -148,9 +148,7 @@ namespace Narnia.Report
                                         
 
             // orderstr from GetOrderClause is appended verbatim after the WHERE clause.
-            DataTable dt = dbHelper.ExecuteSQL(sql+queryParams.orderstr);
-
-            return dt;
+            return dbHelper.ExecuteSQL(sql+queryParams.orderstr);
         }
     }
 }

@@ -138,8 +138,7 @@ namespace Narnia.Report
        	                                    on p.id=a.ptypeid {1} ", type, having );
             // orderstr is appended after the having clause, so it must be a full ORDER BY clause
             // or empty.
-            DataTable tb = dbHelper.ExecuteSQL(sql + queryParams.orderstr);
-            return tb;
+            return dbHelper.ExecuteSQL(sql + queryParams.orderstr);
         }
     }
 }

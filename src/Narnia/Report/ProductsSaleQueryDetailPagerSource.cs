@@ -97,8 +97,7 @@ namespace Narnia.Report
                                                      left join vchtype v on a.vchtype = v.vchtype and a.profileid = v.profileid                                          
                                                      where d.vchtype in ({0}) and a.date between @startdate and @enddate 
                                                      and a.profileid = @profileid  {1}", vchType, pTypeSql);
-            DataTable dt = dbHelper.ExecuteSQL(sql + queryParams.orderstr);
-            return dt;
+            return dbHelper.ExecuteSQL(sql + queryParams.orderstr);
         }
     }
 }

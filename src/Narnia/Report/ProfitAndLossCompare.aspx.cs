@@ -172,9 +172,7 @@ namespace Narnia.Report
             dbHelper.AddParameter("@leveal", queryParams.leveal);
 
             //查询资产负债等报表
-            DataTable dt = dbHelper.ExecuteSQL(sql);
-
-            return dt;
+            return dbHelper.ExecuteSQL(sql);
         }
         /// <summary>
         /// 追加当前月利润

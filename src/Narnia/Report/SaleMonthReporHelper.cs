@@ -150,8 +150,7 @@ namespace Narnia.Report
             // activity. Otherwise, days whose totals are all zero are dropped.
             if (queryParams.dayZero)
             {
-                DataTable dtable = ShowDayZero(result, queryParams.month, queryParams.sortClause);
-                return dtable;
+                return ShowDayZero(result, queryParams.month, queryParams.sortClause);
             }
             else
             {

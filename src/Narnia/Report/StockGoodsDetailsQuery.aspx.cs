@@ -90,8 +90,7 @@ namespace Narnia.Report
                 dbHelper.AddParameter("@profileid", AppUtils.GetProfileId());
                 dbHelper.AddParameter("@ptypeid", ptypeid);
 
-                var table = dbHelper.ExecuteSQL(sql);
-                return table;
+                return dbHelper.ExecuteSQL(sql);
             }
         }
 

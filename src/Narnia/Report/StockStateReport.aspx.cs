@@ -250,9 +250,8 @@ namespace Narnia.Report
             // Multi-unit quantity text has to be built before cost columns are masked, because it
             // reads the raw rows.
             AssQtyBuilder.Build(orgTable);
-            DataTable dt = orgTable;
             // Masks price, total and revenuerate for users without the cost-price right.
-            return AppUtils.FormatCostPrice(dt, "price", "total", "revenuerate");
+            return AppUtils.FormatCostPrice(orgTable, "price", "total", "revenuerate");
         }
     }
 

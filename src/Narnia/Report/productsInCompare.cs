@@ -119,9 +119,8 @@ namespace Narnia.Report
                                                                         from dlybuy where vchtype in ({0}) " + sqlcond +
                                                                            "  group by period \r\n" +
                                                                            "                                                                        ) a ";
-            string strsql_ = string.Format(strsql2, chktypeflag);
 
-            strsql += strsql_;
+            strsql += string.Format(strsql2, chktypeflag);
 
             return dbHelper.ExecuteSQL(strsql);
 

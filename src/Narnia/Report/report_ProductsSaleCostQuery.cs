@@ -126,10 +126,7 @@ namespace Narnia.Report
         {
             ProductsSaleCostQueryHelper helper = new ProductsSaleCostQueryHelper(dbHelper);
             this.queryParams.orderClause = this.GetOrderClause();
-            System.Data.DataTable query = helper.Query(queryParams);
-
-
-            return query;
+            return helper.Query(queryParams);
         }
     }
     /// <summary>

@@ -48,8 +48,7 @@ namespace Narnia.Report
             // The sort is read again on every query, so a column sort change on the grid applies
             // to the next page fetch.
             queryParams.orderClause = base.GetDataViewSort();
-            System.Data.DataTable query = helper.Query(queryParams);
-            return query;
+            return helper.Query(queryParams);
         }
     }
 }
