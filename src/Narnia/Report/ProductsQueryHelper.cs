@@ -756,7 +756,7 @@ namespace Narnia.Report
 
             //拼成交易类型字符串
             for (int i = 0; i < dlyType.Length; i++)
-                strVchType += vchType[(int)Convert.ToInt16(dlyType[i])] + ",";
+                strVchType += vchType[Convert.ToInt16(dlyType[i])] + ",";
 
             // Drops the trailing comma. For example, queryType 0 with dlyType {0,2} gives
             // "34,143". An empty dlyType leaves an empty string, and Remove(-1) throws.

@@ -38,7 +38,7 @@ namespace Narnia.Report
             hashObj.Add("fullname", pageParams["pfullname"]);
             // eshopId defaults to 0 when it is absent; a value that is present must parse as
             // ulong, or the page throws.
-            ulong eshopid = Convert.ToUInt64(pageParams.ContainsKey("eshopId") ? ulong.Parse(pageParams["eshopId"].ToString()) : 0);
+            ulong eshopid = pageParams.ContainsKey("eshopId") ? ulong.Parse(pageParams["eshopId"].ToString()) : 0;
             hashObj.Add("eshopId", eshopid);
             base.Context["params"] = hashObj;
 

@@ -17,7 +17,7 @@ namespace Narnia.Report
             base.Initialize();
             short redold = -1;
             short vchtype = 0;
-            Context["btypeid"] = pageParams["btypeid"] == null ? (object)0 : pageParams["btypeid"];
+            Context["btypeid"] = pageParams["btypeid"] == null ? 0 : pageParams["btypeid"];
             UInt64 btypeid = AppUtils.FetchValue<ulong>(pageParams, "btypeid");
 
             DateTime begin = AppUtils.FetchValue<DateTime>(pageParams, "begin");

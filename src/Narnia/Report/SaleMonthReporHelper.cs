@@ -209,7 +209,7 @@ namespace Narnia.Report
             }
             DateTime start = Convert.ToDateTime(startdate).Date;
             DateTime end = Convert.ToDateTime(enddate).Date;
-            while (Convert.ToDateTime(start) <= Convert.ToDateTime(end))
+            while (start <= end)
             {
                 DataRow dr = dataTable.NewRow();
                 dr["date1"] = start.Date;
