@@ -98,7 +98,7 @@ namespace Narnia.Report
 
             // Sorting is applied through the DataView, so callers must read tb.DefaultView to get
             // the ordered rows; the table rows themselves stay unsorted.
-            tb.DefaultView.Sort = @queryParams.sortClause;           
+            tb.DefaultView.Sort = queryParams.sortClause;           
 
             return tb;
         }
