@@ -54,7 +54,7 @@ namespace Narnia.Report
             dlyndx["vchcode"] = Cuid.NewCuid();
             dlyndx["ktypeid"] = ktypeid; 
             dlyndx["date"] = DateTime.Now.Date; 
-            dlyndx["vchtype"] = 34; 
+            dlyndx["vchtype"] = (int)Narnia.Bill.VchType.StockBill; 
             dlyndx["summary"] = ""; 
             dlyndx["comment"] = ""; 
             dlyndx["btypeid"] = 0; 
@@ -66,7 +66,7 @@ namespace Narnia.Report
             dlyndx["deptid"] = 0; 
             dlyndx["total"] = 0;
             dlyndx["discount"] = 1;
-            Narnia.Bill.BillUtils.WriteDlyndx(dbHelper, dlyndx, 34);
+            Narnia.Bill.BillUtils.WriteDlyndx(dbHelper, dlyndx, (int)Narnia.Bill.VchType.StockBill);
             foreach (DataRow row in dt.Rows)
             {
                 IHashObject bakdly = new HashObject();
@@ -83,7 +83,7 @@ namespace Narnia.Report
                 bakdly["total"] = 0;
                 bakdly["coment"] = null;
                 bakdly["date"] = DateTime.Now.Date;
-                bakdly["vchtype"] = 34;
+                bakdly["vchtype"] = (int)Narnia.Bill.VchType.StockBill;
                 bakdly["memo"] = null;
                 bakdly["profileid"] = AppUtils.GetProfileId();
                 bakdly["discount"] = 1;

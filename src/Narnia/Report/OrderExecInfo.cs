@@ -1,6 +1,7 @@
 using System;
 using Carpa.Web.Script;
 using Narnia.Report;
+using Narnia.Bill;
 
 namespace Narnia.Report
 {
@@ -29,7 +30,7 @@ namespace Narnia.Report
                 this.Context["canView"] = UserLimitPower.GetLoginUserPower(LimitName.StockBill, LimitAction.View);
                 // 7 selects the purchase query in OrderExecutePagerSource; any other value, such
                 // as 8 here, gets the sales query.
-                this.Context["datasource"] = new OrderExecutePagerSource(AppUtils.ConnectionString, Convert.ToUInt64(pageParams["vchcode"]), 7);
+                this.Context["datasource"] = new OrderExecutePagerSource(AppUtils.ConnectionString, Convert.ToUInt64(pageParams["vchcode"]), (int)VchType.StockOrder);
                 this.Context["title"] = "进货订单执行情况";
             }
             else
@@ -39,7 +40,7 @@ namespace Narnia.Report
                 UserLimitPower.CheckLoginUserPower(LimitName.SaleOrderQuery, LimitAction.View);
                 this.Context["canPrint"] = UserLimitPower.GetLoginUserPower(LimitName.SaleOrderQuery, LimitAction.Print);
                 this.Context["canView"] = UserLimitPower.GetLoginUserPower(LimitName.SaleBill, LimitAction.View);
-                this.Context["datasource"] = new OrderExecutePagerSource(AppUtils.ConnectionString, Convert.ToUInt64(pageParams["vchcode"]), 8);
+                this.Context["datasource"] = new OrderExecutePagerSource(AppUtils.ConnectionString, Convert.ToUInt64(pageParams["vchcode"]), (int)VchType.SaleOrder);
                 this.Context["title"] = "销售订单执行情况";
             }
         }

@@ -4,6 +4,7 @@ using Carpa.Web.Script;
 using System.Data;
 using System.Web.UI;
 using Narnia.Report;
+using Narnia.Bill;
 
 namespace Narnia.Report
 {
@@ -34,7 +35,7 @@ namespace Narnia.Report
             string sql;
             // Only 7 takes the purchase branch; every other vchType falls through to the sales
             // query.
-            if (vchType == 7)
+            if (vchType == (int)VchType.StockOrder)
             {
                 // The first half lists the bills created from the order; the second adds one row
                 // for the order itself, showing the value still outstanding when userover is

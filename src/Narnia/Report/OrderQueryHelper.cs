@@ -21,7 +21,7 @@ namespace Narnia.Report
             if (Request.QueryString["vchtype"] == "stockorder")//采购
             {
                 UserLimitPower.CheckLoginUserPower(LimitName.StockOrderQuery, LimitAction.View);
-                Context["datasource"] = new OrderQueryPagerSource(AppUtils.ConnectionString, 7, "", null, null, -1, 1);
+                Context["datasource"] = new OrderQueryPagerSource(AppUtils.ConnectionString, (int)VchType.StockOrder, "", null, null, -1, 1);
                 Context["title"] = "进货订单查询";
                 Context["canView"] = UserLimitPower.GetLoginUserPower(LimitName.StockOrderBill, LimitAction.View);
                 Context["canModify"] = UserLimitPower.GetLoginUserPower(LimitName.BuyGoodsBillModify, LimitAction.ModifyOrDelete);
@@ -31,7 +31,7 @@ namespace Narnia.Report
             else//销售
             {
                 UserLimitPower.CheckLoginUserPower(LimitName.SaleOrderQuery, LimitAction.View);
-                Context["datasource"] = new OrderQueryPagerSource(AppUtils.ConnectionString, 8, "", null, null, -1, 1);
+                Context["datasource"] = new OrderQueryPagerSource(AppUtils.ConnectionString, (int)VchType.SaleOrder, "", null, null, -1, 1);
                 Context["title"] = "销售订单查询";
                 Context["canView"] = UserLimitPower.GetLoginUserPower(LimitName.SaleOrderBill, LimitAction.View);
                 Context["canModify"] = UserLimitPower.GetLoginUserPower(LimitName.SaleBillModify, LimitAction.ModifyOrDelete);
@@ -125,7 +125,7 @@ namespace Narnia.Report
         {
             using (var dbHelper = AppUtils.CreateDbHelper())
             {
-                if (type == 7)//采购
+                if (type == (int)VchType.StockOrder)//采购
                 {
                     CopyStockOrderHelper copyBill = new CopyStockOrderHelper(dbHelper);
                     return copyBill.DoCopyStockOrder(vchcode);
@@ -184,9 +184,9 @@ namespace Narnia.Report
                 dbHelper.AddParameter("@profileid", AppUtils.GetProfileId());
                 dbHelper.AddParameter("@vchcode", vchcode);
                 dbHelper.AddParameter("@vchtype", vchtype);
-                if (vchtype == 7)
+                if (vchtype == (int)VchType.StockOrder)
                     r2 = dbHelper.ExecuteIntSQL("select 1 from dlybuy where ordercode = @vchcode and profileid = @profileid limit 1");
-                if (vchtype == 8)
+                if (vchtype == (int)VchType.SaleOrder)
                     r2 = dbHelper.ExecuteIntSQL("select 1 from dlysale where ordercode = @vchcode and profileid = @profileid limit 1");
                 if (r2 > 0)
                     throw new Exception("订单已经被执行，请选择【查看单据】！");
@@ -321,13 +321,13 @@ namespace Narnia.Report
         public void DelOrderAndRef(ulong vchcode, int type)
         {
             int vchtype = 0;
-            if (type == 7)
+            if (type == (int)VchType.StockOrder)
             {
                 StockOrderBillHelper StockOrderBillHelper = new StockOrderBillHelper(dbHelper);
                 StockOrderBillHelper.Delete(vchcode);
                 vchtype = 66; //进货订单
             }
-            else if (type == 8) //销售订单
+            else if (type == (int)VchType.SaleOrder) //销售订单
             {
                 SaleOrderBillHelper SaleOrderBillHelper = new SaleOrderBillHelper(dbHelper);
                 SaleOrderBillHelper.Delete(vchcode);

@@ -4,6 +4,7 @@ namespace Narnia.Report
     using Attachment;
     using Assistant;
     using BaseInfo;
+    using Bill;
     using Carpa.Web;
     using Carpa.Web.Ajax;
     using Carpa.Web.Extensions;
@@ -35,7 +36,7 @@ namespace Narnia.Report
 
                 base.Context["canPrint"]= UserLimitPower.GetLoginUserPower(LimitName.StockOrderReport, LimitAction.Print);    
                 base.Context["datasource"] = new PTypeSaleOrderStatisticPagerSource(AppUtils.ConnectionString,
-                Convert.ToDateTime(pageParams["startDate"]), Convert.ToDateTime(pageParams["endDate"]), -1,7);
+                Convert.ToDateTime(pageParams["startDate"]), Convert.ToDateTime(pageParams["endDate"]), -1,(int)VchType.StockOrder);
                 base.Context["title"] = "进货订单统计";
             }
             else//销售订单
@@ -44,7 +45,7 @@ namespace Narnia.Report
 
                 base.Context["canPrint"] = UserLimitPower.GetLoginUserPower(LimitName.SaleOrderReport, LimitAction.Print);               
                 base.Context["datasource"] = new PTypeSaleOrderStatisticPagerSource(AppUtils.ConnectionString,
-                Convert.ToDateTime(pageParams["startDate"]), Convert.ToDateTime(pageParams["endDate"]), -1,8);
+                Convert.ToDateTime(pageParams["startDate"]), Convert.ToDateTime(pageParams["endDate"]), -1,(int)VchType.SaleOrder);
                 base.Context["title"] = "销售订单统计";
             }
         }

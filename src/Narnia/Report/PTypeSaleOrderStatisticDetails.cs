@@ -5,6 +5,7 @@ using Carpa.Data.Schema;
 using Carpa.Web;
 using Carpa.Web.Ajax;
 using Narnia.UtilClass;
+using Narnia.Bill;
 
 namespace Narnia.Report
 {
@@ -33,7 +34,7 @@ namespace Narnia.Report
                         Convert.ToDateTime(pageParams["endDate"]),
                              Convert.ToInt16(pageParams["isCompleteFlag"]),
                         pageParams["typeid"],
-                        7);
+                        (int)VchType.StockOrder);
                 this.Context["title"] = "进货订单统计列表";
             }
             else
@@ -47,7 +48,7 @@ namespace Narnia.Report
                         Convert.ToDateTime(pageParams["endDate"]),
                              Convert.ToInt16(pageParams["isCompleteFlag"]),
                         pageParams["typeid"],
-                        8);
+                        (int)VchType.SaleOrder);
                 this.Context["title"] = "销售订单统计列表";
             }
         }

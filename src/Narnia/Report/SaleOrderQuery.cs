@@ -11,7 +11,7 @@ namespace Narnia.Report
             base.Initialize();
             // Starts on vchtype 8 with no text filter, no date range and completion state 0, which
             // adds no completion filter.
-            Context["datasource"] = new SaleOrderQueryPagerSource(AppUtils.ConnectionString, 8, "", null, null, 0);
+            Context["datasource"] = new SaleOrderQueryPagerSource(AppUtils.ConnectionString, (int)VchType.SaleOrder, "", null, null, 0);
         }
 
         [WebMethod]
