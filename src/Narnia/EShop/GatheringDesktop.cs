@@ -83,8 +83,8 @@ namespace Narnia.EShop
         {
             UserLimitPower.CheckLoginUserPower(LimitName.GatheringBill, LimitAction.Post, "你没有收款单过账的权限，要想对网上订单生成收款单请确保你有【销售类业务-收款单】过账的权限。");
             var goods = ((IHashObjectList)((GatheringDesktopDataSource)GetPagerDataSource(pagerid)).GetDataSourece());
-            var messionFacade = new GatheringDesktopHelper(DbHelper);
-            return messionFacade.Check(goods);  
+            var service = new GatheringDesktopHelper(DbHelper);
+            return service.Check(goods);  
         }
 
 

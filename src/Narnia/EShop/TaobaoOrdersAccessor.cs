@@ -165,10 +165,10 @@ namespace Narnia.EShop
 			List<EShopOrder> list = new List<EShopOrder>();
 			foreach (Trade t in tempTaoBaoData.Values)
 			{
-				EShopOrder its2 = new EShopOrder();
-				its2.TradeId = t.Tid.ToString();
-				its2.TradeStatus = t.Status;
-				list.Add(its2);
+				EShopOrder order = new EShopOrder();
+				order.TradeId = t.Tid.ToString();
+				order.TradeStatus = t.Status;
+				list.Add(order);
 			}
 			return list;
 		}

@@ -219,14 +219,14 @@ namespace Narnia.EShop2
                 TaobaoGateway gw = EShopUtils.CreateTaobaoGateway(dbHelper, queryParams.eshopId);
 
                 // Only items currently on sale are listed, filtered by name and seller category.
-                List<EShopPType> rews = gw.DownloadPTypeDigests("onsale", queryParams.filterName, queryParams.sellerCid);
+                List<EShopPType> digests = gw.DownloadPTypeDigests("onsale", queryParams.filterName, queryParams.sellerCid);
                 IHashObjectList rets = new HashObjectList();
-                foreach (EShopPType rew in rews)
+                foreach (EShopPType digest in digests)
                 {
                     HashObject newItem = new HashObject();
-                    newItem["iid"] = rew.Num_Iid;
-                    newItem["title"] = rew.Name;
-                    newItem["qty"] = rew.Num;
+                    newItem["iid"] = digest.Num_Iid;
+                    newItem["title"] = digest.Name;
+                    newItem["qty"] = digest.Num;
                     rets.Add(newItem);
                 }
                 return rets;

@@ -47,11 +47,11 @@ namespace Narnia.EShop2
             {
                 TaskParam param = new TaskParam();
 
-                ItemUpdateDelistingRequest iagr = new ItemUpdateDelistingRequest
+                ItemUpdateDelistingRequest request = new ItemUpdateDelistingRequest
                 {
                     NumIid = num_iid,
                 };
-                param.requestParam = iagr;
+                param.requestParam = request;
 
                 tasks.Add(param);
             }
@@ -134,7 +134,7 @@ namespace Narnia.EShop2
                 TaskParam param = new TaskParam();
 
 
-                ItemSkusGetRequest iagr = new ItemSkusGetRequest
+                ItemSkusGetRequest request = new ItemSkusGetRequest
                 {
                     Fields = "num_iid,sku_id,properties",
                     NumIids = num_iid,
@@ -142,7 +142,7 @@ namespace Narnia.EShop2
                 };
 
 
-                param.requestParam = iagr;
+                param.requestParam = request;
 
                 tasks.Add(param);
             }
@@ -230,13 +230,13 @@ namespace Narnia.EShop2
                     {
                         TaskParam param = new TaskParam();
 
-                        QuantityUpdateRequest iagr = new QuantityUpdateRequest();
+                        QuantityUpdateRequest request = new QuantityUpdateRequest();
                         // The ids and quantities must be numeric strings. A value that fails
                         // long.Parse throws here, before any task is dispatched.
-                        iagr.Numiid = long.Parse(hmo["iid"].ToString());
-                        iagr.SkuId = long.Parse(sku["skuid"].ToString());
-                        iagr.Quantity = long.Parse(sku["localqty"].ToString());
-                        param.requestParam = iagr;
+                        request.Numiid = long.Parse(hmo["iid"].ToString());
+                        request.SkuId = long.Parse(sku["skuid"].ToString());
+                        request.Quantity = long.Parse(sku["localqty"].ToString());
+                        param.requestParam = request;
                         tasks.Add(param);
                     }
                 }
@@ -244,10 +244,10 @@ namespace Narnia.EShop2
                 {
                     TaskParam param = new TaskParam();
 
-                    QuantityUpdateRequest iagr = new QuantityUpdateRequest();
-                    iagr.Numiid = long.Parse(hmo["iid"].ToString());
-                    iagr.Quantity = long.Parse(hmo["localqty"].ToString());
-                    param.requestParam = iagr;
+                    QuantityUpdateRequest request = new QuantityUpdateRequest();
+                    request.Numiid = long.Parse(hmo["iid"].ToString());
+                    request.Quantity = long.Parse(hmo["localqty"].ToString());
+                    param.requestParam = request;
 
                     tasks.Add(param);
                 }
@@ -272,17 +272,17 @@ namespace Narnia.EShop2
         private bool ThreadUpdateQuantity(object task)
         {
             TaskParam param = (TaskParam)task;
-            QuantityUpdateRequest iagr = param.requestParam as QuantityUpdateRequest;
+            QuantityUpdateRequest request = param.requestParam as QuantityUpdateRequest;
 
             try
             {
-                Item res = topClient.QuantityUpdate(iagr, SessionKey);
+                Item res = topClient.QuantityUpdate(request, SessionKey);
                 return true;
             }
             catch (Exception ex)
             {
                 HashObject error = new HashObject();
-                error["id"] = iagr.Numiid.ToString();
+                error["id"] = request.Numiid.ToString();
                 error["msg"] = ex.Message;
                 errors.Add(error);
                 return false;
@@ -384,11 +384,11 @@ namespace Narnia.EShop2
 
             IHashObjectList list = new HashObjectList();
 
-            ItemcatsGetRequest iagr = new ItemcatsGetRequest();
-            iagr.Fields = "cid,name";
-            iagr.Cids = cids;
+            ItemcatsGetRequest request = new ItemcatsGetRequest();
+            request.Fields = "cid,name";
+            request.Cids = cids;
 
-            PageList<ItemCat> res = topClient.ItemcatsGet(iagr, SessionKey);
+            PageList<ItemCat> res = topClient.ItemcatsGet(request, SessionKey);
             List<ItemCat> cats = new List<ItemCat>();
             cats = res.Content;
 
@@ -961,23 +961,23 @@ namespace Narnia.EShop2
         public List<EShopPType> DownLoadPtypeList(List<string> num_iids)
         {
             List<string> nums = new List<string>();
-            int soc = 0;
+            int groupSize = 0;
             // The ids are split into groups of 20. For example, 45 ids give i = 0, 1, 2 with sizes
             // 20, 20 and 5. When the count is an exact multiple such as 40, the last group has
             // size 0 and produces an empty string.
             for (int i = 0; i <= num_iids.Count / 20; i++)
             {
                 if ((i + 1) * 20 < num_iids.Count)
-                    soc = 20;
+                    groupSize = 20;
                 else
                 {
                     if (i == 0)
-                        soc = num_iids.Count;
+                        groupSize = num_iids.Count;
                     else
-                        soc = num_iids.Count - i * 20;
+                        groupSize = num_iids.Count - i * 20;
                 }
 
-                string str = string.Join(",", num_iids.ToArray(), i * 20, soc);
+                string str = string.Join(",", num_iids.ToArray(), i * 20, groupSize);
                 nums.Add(str);
             }
             ArrayList tasks = new ArrayList();
@@ -1057,22 +1057,22 @@ namespace Narnia.EShop2
 
             #region 数组分成[n*20+other]个 String类型数字
             List<string> nums = new List<string>();
-            int soc = 0;
+            int groupSize = 0;
             // This uses the same 20-per-request split as above. For example, 45 ids give "20 + 20
             // + 5". The final group takes whatever is left after i*20.
             for (int i = 0; i <= numIids.Count / 20; i++)
             {
                 if ((i + 1) * 20 < numIids.Count)
-                    soc = 20;
+                    groupSize = 20;
                 else
                 {
                     if (i == 0)
-                        soc = numIids.Count;
+                        groupSize = numIids.Count;
                     else
-                        soc = numIids.Count - i * 20;
+                        groupSize = numIids.Count - i * 20;
                 }
 
-                string str = string.Join(",", numIids.ToArray(), i * 20, soc);
+                string str = string.Join(",", numIids.ToArray(), i * 20, groupSize);
                 nums.Add(str);
             }
             #endregion
@@ -1164,12 +1164,12 @@ namespace Narnia.EShop2
         private bool ThreadDownloadPTypeList(object task)
         {
             TaskParam param = (TaskParam)task;
-            ItemsListGetRequest iagr = param.requestParam as ItemsListGetRequest;
+            ItemsListGetRequest request = param.requestParam as ItemsListGetRequest;
             int retryCount = 0;
-            return DoDownloadPTypeList(iagr, ref retryCount);
+            return DoDownloadPTypeList(request, ref retryCount);
         }
 
-        private bool DoDownloadPTypeList(ItemsListGetRequest iagr, ref int retryCount)
+        private bool DoDownloadPTypeList(ItemsListGetRequest request, ref int retryCount)
         {
             // After more than five retries the page is given up and reported as handled. Its
             // missing items are caught later by the count check, not by the dispatcher.
@@ -1179,11 +1179,11 @@ namespace Narnia.EShop2
             }
             try
             {
-                PageList<Item> respContent = topClient.ItemsListGet(iagr, SessionKey);
+                PageList<Item> respContent = topClient.ItemsListGet(request, SessionKey);
                 // The requested count comes from the comma list. For example, "1,2,3" with two
                 // items returned adds 1 to errorCount. The caller's completeness check subtracts
                 // these missing items instead of failing on them.
-                int itemNums = iagr.Num_Iids.Split(',').Length;
+                int itemNums = request.Num_Iids.Split(',').Length;
                 if (respContent.Content.Count != itemNums)
                 {
                     errorCount += itemNums - respContent.Content.Count;
@@ -1199,7 +1199,7 @@ namespace Narnia.EShop2
                 if (EShopUtils.IsTaobaoApiRetryError(ex))
                 {
                     retryCount++;
-                    return DoDownloadPTypeList(iagr, ref retryCount);
+                    return DoDownloadPTypeList(request, ref retryCount);
                 }
                 else
                 {
@@ -1253,16 +1253,16 @@ namespace Narnia.EShop2
             foreach (EShopPTypeSku sku in skus)
             {
                 TaskParam param = new TaskParam();
-                ItemSkuUpdateRequest iagr = new ItemSkuUpdateRequest();
+                ItemSkuUpdateRequest request = new ItemSkuUpdateRequest();
 
-                iagr.NumIid = sku.NumIId;
-                iagr.Properties = sku.Properties;
+                request.NumIid = sku.NumIId;
+                request.Properties = sku.Properties;
                 // The price is sent only when asked for. Otherwise only the outer code and
                 // properties change.
                 if (updatePrice)
-                    iagr.Price = sku.Price.ToString();
-                iagr.OuterId = sku.OuterSkuId;
-                param.requestParam = iagr;
+                    request.Price = sku.Price.ToString();
+                request.OuterId = sku.OuterSkuId;
+                param.requestParam = request;
                 param.tempData = sku.SkuId;//没办法传给Param里面。。。
                 param.tempData2 = sku;
                 tasks.Add(param);
@@ -1280,12 +1280,12 @@ namespace Narnia.EShop2
         private bool ThreadModifySkuInfo(object task)
         {
             TaskParam param = (TaskParam)task;
-            ItemSkuUpdateRequest iagr = param.requestParam as ItemSkuUpdateRequest;
+            ItemSkuUpdateRequest request = param.requestParam as ItemSkuUpdateRequest;
             int retryCount = 0;
-            return ModifySkuInfo(iagr, param, ref retryCount);
+            return ModifySkuInfo(request, param, ref retryCount);
         }
 
-        private bool ModifySkuInfo(ItemSkuUpdateRequest iagr, TaskParam taskParam, ref int retryCount)
+        private bool ModifySkuInfo(ItemSkuUpdateRequest request, TaskParam taskParam, ref int retryCount)
         {
             try
             {
@@ -1294,7 +1294,7 @@ namespace Narnia.EShop2
                 // recorded.
                 if (retryCount > maxRetryCount)
                     throw new Exception("更新商家编码失败，请重试！");
-                Sku sResp = topClient.ItemSkuUpdate(iagr, SessionKey);
+                Sku sResp = topClient.ItemSkuUpdate(request, SessionKey);
 
                 // tempData carries the SKU id. The request object has nowhere to hold it, and the
                 // read-back below needs it. A zero id means there is no SKU to read back, so the
@@ -1303,17 +1303,17 @@ namespace Narnia.EShop2
                 if (currentid == 0)
                     return true;
                 ItemSkuGetRequest iskg = new ItemSkuGetRequest();
-                iskg.NumIid = iagr.NumIid;
+                iskg.NumIid = request.NumIid;
                 iskg.SkuId = currentid;
                 iskg.Fields = "sku_id,outer_id";
                 Sku resp = topClient.ItemSkuGet(iskg, SessionKey);
 
                 // The update is read back and compared on outer_id. If the stored code differs
                 // from the requested one, the whole update is sent again, counting as one retry.
-                if (resp.OuterId != iagr.OuterId)
+                if (resp.OuterId != request.OuterId)
                 {
                     retryCount++;
-                    return ModifySkuInfo(iagr, taskParam, ref retryCount);
+                    return ModifySkuInfo(request, taskParam, ref retryCount);
                 }
 
                 return true;
@@ -1327,17 +1327,17 @@ namespace Narnia.EShop2
                 if (EShopUtils.IsTaobaoApiRetryError(ex))
                 {
                     retryCount++;
-                    return ModifySkuInfo(iagr, taskParam, ref retryCount);
+                    return ModifySkuInfo(request, taskParam, ref retryCount);
                 }
 
                 HashObject error = new HashObject();
                 EShopPTypeSku ept = (EShopPTypeSku)taskParam.tempData2;
                 error["pname"] = ept.Name;
                 error["sku"] = ept;
-                error["id"] = iagr.NumIid.ToString();
+                error["id"] = request.NumIid.ToString();
                 // The message starts with the requested outer code, so the user can see which code
                 // failed to apply.
-                error["msg"] = iagr.OuterId + ex.Message;
+                error["msg"] = request.OuterId + ex.Message;
                 errors.Add(error);
                 return true;
             }
@@ -1357,12 +1357,12 @@ namespace Narnia.EShop2
             {
                 TaskParam param = new TaskParam();
                 param.tempData = type;
-                ItemUpdateRequest iagr = new ItemUpdateRequest();
-                iagr.NumIid = long.Parse(type.Num_Iid);
+                ItemUpdateRequest request = new ItemUpdateRequest();
+                request.NumIid = long.Parse(type.Num_Iid);
                 if (updatePrice)
-                    iagr.Price = type.Price.ToString();
-                iagr.OuterId = type.OutId;
-                param.requestParam = iagr;
+                    request.Price = type.Price.ToString();
+                request.OuterId = type.OutId;
+                param.requestParam = request;
                 tasks.Add(param);
             }
             if (tasks.Count != 0)
@@ -1376,32 +1376,32 @@ namespace Narnia.EShop2
         private bool ThreadModifyPtypeInfo(object task)
         {
             TaskParam param = (TaskParam)task;
-            ItemUpdateRequest iagr = param.requestParam as ItemUpdateRequest;
+            ItemUpdateRequest request = param.requestParam as ItemUpdateRequest;
             // Starting the count at 2, equal to maxRetryCount, leaves room for one attempt only.
             // The first retryable error or outer_id mismatch raises the count to 3, and the next
             // call throws and records an error entry.
             int retryCount = 2;
-            return ModifyPtypeInfo(iagr, param, ref retryCount);
+            return ModifyPtypeInfo(request, param, ref retryCount);
         }
 
-        private bool ModifyPtypeInfo(ItemUpdateRequest iagr, TaskParam taskParam, ref int retryCount)
+        private bool ModifyPtypeInfo(ItemUpdateRequest request, TaskParam taskParam, ref int retryCount)
         {
 
             try
             {
                 if (retryCount > maxRetryCount)
                     throw new Exception("更新商家编码失败，请重试！");
-                Item iResp = topClient.ItemUpdate(iagr, SessionKey);
+                Item iResp = topClient.ItemUpdate(request, SessionKey);
                 ItemGetRequest igr = new ItemGetRequest();
-                igr.NumIid = iagr.NumIid;
+                igr.NumIid = request.NumIid;
                 igr.Fields = "outer_id";
                 Item resp = topClient.ItemGet(igr, SessionKey);
                 // This read-back on outer_id follows the same rule as the SKU version. A mismatch
                 // resends the item update and counts as a retry.
-                if (resp.OuterId != iagr.OuterId)
+                if (resp.OuterId != request.OuterId)
                 {
                     retryCount++;
-                    return ModifyPtypeInfo(iagr, taskParam, ref retryCount);
+                    return ModifyPtypeInfo(request, taskParam, ref retryCount);
                 }
                 return true;
             }
@@ -1410,7 +1410,7 @@ namespace Narnia.EShop2
                 if (EShopUtils.IsTaobaoApiRetryError(ex))
                 {
                     retryCount++;
-                    return ModifyPtypeInfo(iagr, taskParam, ref retryCount);
+                    return ModifyPtypeInfo(request, taskParam, ref retryCount);
                 }
                 // tempData holds the EShopPType passed in, so the error entry can name the product
                 // and carry the whole item back to the caller.
@@ -1418,8 +1418,8 @@ namespace Narnia.EShop2
                 EShopPType ept = (EShopPType)taskParam.tempData;
                 error["pname"] = ept.Name;
                 error["item"] = ept;
-                error["id"] = iagr.NumIid.ToString();
-                error["msg"] = iagr.OuterId + ex.Message;
+                error["id"] = request.NumIid.ToString();
+                error["msg"] = request.OuterId + ex.Message;
                 errors.Add(error);
                 return true;
             }

@@ -38,8 +38,8 @@ namespace Narnia.EShop2
         [WebMethod]
         public IHashObjectList GetSellerCids(UInt64 eshopId)
         {
-            TaobaoGateway gk3 = EShopUtils.CreateTaobaoGateway(this.DbHelper, eshopId);
-            return gk3.GetSellerClass();
+            TaobaoGateway gateway = EShopUtils.CreateTaobaoGateway(this.DbHelper, eshopId);
+            return gateway.GetSellerClass();
         }
         /// <summary>
         /// 更新库存列表
@@ -116,9 +116,9 @@ namespace Narnia.EShop2
         /// </summary>
         private bool UpdateItemsListQty(UInt64 eshopId, HashObjectList data)
         {
-            TaobaoGateway gk3 = EShopUtils.CreateTaobaoGateway(this.DbHelper, eshopId);
+            TaobaoGateway gateway = EShopUtils.CreateTaobaoGateway(this.DbHelper, eshopId);
             ArrayList itemids = new ArrayList();
-            ArrayList itemIdResult = gk3.UpdateItemsQty(data);
+            ArrayList itemIdResult = gateway.UpdateItemsQty(data);
             for (int i = 0; i < itemIdResult.Count; i++)
             {
                 HashObject ho = itemIdResult[i] as HashObject;
@@ -239,9 +239,9 @@ namespace Narnia.EShop2
             {
                 using (DbHelper dbHelper = AppUtils.CreateDbHelper())
                 {
-                    TaobaoGateway gk3 = EShopUtils.CreateTaobaoGateway(dbHelper, queryParams.eshopId);
+                    TaobaoGateway gateway = EShopUtils.CreateTaobaoGateway(dbHelper, queryParams.eshopId);
                     // Only listings that are on sale are downloaded.
-                    System.Collections.Generic.List<EShopPType> list = gk3.DownLoadPtypeList(queryParams.sellerCid, queryParams.filterName, "onsale");
+                    System.Collections.Generic.List<EShopPType> list = gateway.DownLoadPtypeList(queryParams.sellerCid, queryParams.filterName, "onsale");
                     IHashObjectList ret = new HashObjectList();
                     foreach (EShopPType item in list)
                     {

@@ -663,7 +663,7 @@ namespace Narnia.TaoBaoApis{
                 return ss[0];
             }
         }
-       public void ItemListing(long aa)
+       public void ItemListing(long num_iid)
         {
         }
        public DataTable GetTaoBaoStandardCat(long parent_id)
