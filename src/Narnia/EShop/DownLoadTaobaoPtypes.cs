@@ -132,22 +132,20 @@ namespace Narnia.EShop
             DataTable taobaoclass = ptcHelper.LoadTaobaoClass();  //行 TaobaoClass  
             if (cats != null)
             {
-                // Despite its name, the flag is true when the category was found in the stored
-                // table.
-                bool isNotFound = false;
+                bool isFound = false;
                 foreach (HashObject cat in cats)  //查询结果中包含的全部商品
                 {
-                    isNotFound = false;
+                    isFound = false;
                     foreach (DataRow item in taobaoclass.Rows)
                     {
                         // Matches by comparing the row id as text with the cid as text.
                         if (item["id"].ToString().Equals((cat["cid"]).ToString())) //通过淘宝类目与产品类目相关联
                         {
-                            isNotFound = true;
+                            isFound = true;
                             break;
                         }
                     }
-                    if (!isNotFound)
+                    if (!isFound)
                     {
                         //取消类目为空时默认增加
                         if (string.IsNullOrEmpty(cat["cname"].ToString()))

@@ -244,18 +244,18 @@ namespace Narnia.EShop
             r.AllowModify = !haveRelations;
 
             //判断是否都没有选中
-            bool isunchecked=false;
+            bool hasChecked=false;
             foreach (HashObject v in propList)
             {
                 if (v["checked"].ToString() == "1")
                 {
-                    isunchecked = true;
+                    hasChecked = true;
                     break;
                 }
             }
             // The merged view is used only when no stored property is present, that is, when every
             // entry came from the marketplace.
-            if (!isunchecked)
+            if (!hasChecked)
             {
                 propList = MergeTaobaoProp.GetMergeTaobaoProp(propList as HashObjectList);
             }
