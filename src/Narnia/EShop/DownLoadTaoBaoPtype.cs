@@ -174,7 +174,7 @@ namespace Narnia.EShop
                                 proptype=(HashObject)obj;
                                 if (proptype.ContainsKey("checked") && (bool)proptype["checked"])
                                 {
-                                    if (((object)proptype["cid"]).ToString().Equals(((IDictionary<string, object>)astype)["id"].ToString()))
+                                    if (proptype["cid"].ToString().Equals(((IDictionary<string, object>)astype)["id"].ToString()))
                                     {
                                         ((IDictionary<string, object>)proptype)["cid"] = ((IDictionary<string, object>)astype)["newid"];
                                         ((IDictionary<string, object>)proptype)["partypeid"] = ((IDictionary<string, object>)astype)["typeid"];

@@ -429,7 +429,7 @@ namespace Narnia.EShop
                 data = taobao_cdata;
                 cid = data.GetValue<string>("id");
                 // A category with no service-rate row gets a rate of 0.
-                data["technicalservicerate"] = configData.Find("taobao_cid", data.GetValue<long>("id")) != null ? configData.Find("taobao_cid", data.GetValue<long>("id")).GetValue<decimal>("technicalservicerate") : (decimal)0;
+                data["technicalservicerate"] = configData.Find("taobao_cid", data.GetValue<long>("id")) != null ? configData.Find("taobao_cid", data.GetValue<long>("id")).GetValue<decimal>("technicalservicerate") : 0;
             }
 
             try
@@ -1198,7 +1198,7 @@ namespace Narnia.EShop
             PTypeEditHelper pagehelper = new PTypeEditHelper(dbHelper);
             // Without parent keys the product goes under the root "00000" with parent id 0.
             string partypeid = ((HashObject)data).Keys.Contains("partypeid") ? ((HashObject)data)["partypeid"].ToString() : "00000";
-            ulong parid = (ulong)(((HashObject)data).Keys.Contains("parid") ? data.GetValue<ulong>("parid") : 0);
+            ulong parid = ((HashObject)data).Keys.Contains("parid") ? data.GetValue<ulong>("parid") : 0;
             try
             {
                 pagehelper.InsertPType(ptype, partypeid, parid, partypeid);

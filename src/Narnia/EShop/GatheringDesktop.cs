@@ -28,7 +28,7 @@ namespace Narnia.EShop
         [WebMethod]
         public void UpdateItemChecked(string pagerid, bool selected, string id)
         {
-            var datasource = ((IHashObjectList)((GatheringDesktopDataSource)GetPagerDataSource(pagerid)).GetDataSourece());
+            var datasource = ((GatheringDesktopDataSource)GetPagerDataSource(pagerid)).GetDataSourece();
            
             if (string.IsNullOrEmpty(id))
             {
@@ -64,7 +64,7 @@ namespace Narnia.EShop
         {
             UserLimitPower.CheckLoginUserPower(LimitName.GatheringBill, LimitAction.Post, "你没有收款单过账的权限，要想对网上订单生成收款单请确保你有【销售类业务-收款单】过账的权限。");
 
-            var datasource = ((IHashObjectList)((GatheringDesktopDataSource)GetPagerDataSource(pagerid)).GetDataSourece());
+            var datasource = ((GatheringDesktopDataSource)GetPagerDataSource(pagerid)).GetDataSourece();
             var sourcedata = new HashObjectList();
             foreach (HashObject i in datasource)
             {
@@ -82,7 +82,7 @@ namespace Narnia.EShop
         public bool Check(string pagerid)
         {
             UserLimitPower.CheckLoginUserPower(LimitName.GatheringBill, LimitAction.Post, "你没有收款单过账的权限，要想对网上订单生成收款单请确保你有【销售类业务-收款单】过账的权限。");
-            var goods = ((IHashObjectList)((GatheringDesktopDataSource)GetPagerDataSource(pagerid)).GetDataSourece());
+            var goods = ((GatheringDesktopDataSource)GetPagerDataSource(pagerid)).GetDataSourece();
             var service = new GatheringDesktopHelper(DbHelper);
             return service.Check(goods);  
         }

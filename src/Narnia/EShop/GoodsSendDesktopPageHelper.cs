@@ -671,9 +671,9 @@ namespace Narnia.EShop
             foreach (HashObject item in ptypeList)
             {
                 sql = string.Empty;
-                ulong prop1 = ((object)item["prop1"]).ToString() == "" ? 0ul : ulong.Parse(((object)item["prop1"]).ToString());
-                ulong prop2 = ((object)item["prop2"]).ToString() == "" ? 0ul : ulong.Parse(((object)item["prop2"]).ToString());
-                ulong prop3 = ((object)item["prop3"]).ToString() == "" ? 0ul : ulong.Parse(((object)item["prop3"]).ToString());
+                ulong prop1 = item["prop1"].ToString() == "" ? 0ul : ulong.Parse(item["prop1"].ToString());
+                ulong prop2 = item["prop2"].ToString() == "" ? 0ul : ulong.Parse(item["prop2"].ToString());
+                ulong prop3 = item["prop3"].ToString() == "" ? 0ul : ulong.Parse(item["prop3"].ToString());
                 if (prop1 == 0 && prop2 == 0 && prop3 == 0)
                 {
                     sql = @"select qty from goodsstocks

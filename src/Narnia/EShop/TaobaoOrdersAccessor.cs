@@ -134,7 +134,7 @@ namespace Narnia.EShop
 			for (int i = 1; i <= count; i++)
 			{
 				TaskParam param = new TaskParam();
-				param.tempData = (object)status;//附加信息
+				param.tempData = status;//附加信息
 				param.requestParam = new TradesSoldGetRequest()
 				{
 					Fields = @"seller_nick, buyer_nick, title, type, created, tid, seller_rate, buyer_rate, status, 

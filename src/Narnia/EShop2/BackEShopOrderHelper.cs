@@ -249,7 +249,7 @@ namespace Narnia.EShop2
 
         public void FilterData(IHashObject data)
         {
-            HashObjectList details = new HashObjectList() as HashObjectList;
+            HashObjectList details = new HashObjectList();
             foreach (object o in data.GetValue<object[]>("details"))
             {
                 HashObject ele = (HashObject)o;

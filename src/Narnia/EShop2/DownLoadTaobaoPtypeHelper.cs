@@ -86,7 +86,7 @@ namespace Narnia.EShop2
             IHashObject dicForLoadTaobaoClass = new HashObject();
             foreach (var t in allItems)
             {
-                EShopPType item = (EShopPType)t;
+                EShopPType item = t;
                 // Builds a comma-separated list of distinct category ids for a single category
                 // download. It keeps a trailing comma, for example "11,12,".
                 if (!string.IsNullOrEmpty(item.Cid) && !dicForLoadTaobaoClass.ContainsKey(item.Cid))
@@ -98,7 +98,7 @@ namespace Narnia.EShop2
             var cats = gateway.DownLoadTaobaoClass(sb.ToString());
             foreach (var t in allItems)
             {
-                EShopPType item = (EShopPType)t;
+                EShopPType item = t;
                 // Cid is parsed as a number to match taobao_cid. An item whose category is not
                 // returned gets an empty category name.
                 item.Cname = cats.Find("taobao_cid", long.Parse(item.Cid)) == null ? "" : ((HashObject)cats.Find("taobao_cid", long.Parse(item.Cid)))["taobao_cname"].ToString();
@@ -161,7 +161,7 @@ namespace Narnia.EShop2
                     string pidvids = ((HashObject)cidObject).GetValue<string>("pidvid");
                     foreach (var sku in items)
                     {
-                        EShopPTypeSku skuitem = (EShopPTypeSku)sku;
+                        EShopPTypeSku skuitem = sku;
                         // The pidvid string is checked as a whole, so a property string already
                         // contained in it is not appended a second time.
                         if (!pidvids.Contains(skuitem.Properties))
@@ -176,7 +176,7 @@ namespace Narnia.EShop2
                     string pidvids = string.Empty;
                     foreach (var sku in items)
                     {
-                        EShopPTypeSku skuitem = (EShopPTypeSku)sku;
+                        EShopPTypeSku skuitem = sku;
                         pidvids += skuitem.Properties + ";";
                     }
                     // Joins every sku property string of the first item seen in a category. For

@@ -86,7 +86,7 @@ namespace Narnia.EShop2
         public override Int32 GetItemCount()
         {
             // Reads the cache directly; it is null until QueryData has been read at least once.
-            return (int)queryCache.Count;
+            return queryCache.Count;
         }
 
         private IHashObjectList GetResultList(IHashObjectList table, Int32 first, Int32 count)
@@ -94,7 +94,7 @@ namespace Narnia.EShop2
             IHashObjectList newlist = new HashObjectList();
             // The end is clamped to the list size, e.g. first=40, count=20 on 50 rows copies rows
             // 40 to 49.
-            for (int i = Math.Min(first + count, (int)table.Count), j = first; j < i; j++)
+            for (int i = Math.Min(first + count, table.Count), j = first; j < i; j++)
                 newlist.Add(table[j]);
             return newlist;
         }

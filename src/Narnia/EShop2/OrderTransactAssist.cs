@@ -200,9 +200,9 @@ namespace Narnia.EShop2
                     decimal malFee = Convert.ToDecimal(temp0["mallfee"]);
 
                     object cVchcode = temp0["vchcode"] == null ? ((IDictionary)dataList[i])["vchcode"] : temp0["vchcode"];
-                    object dlyorder = temp0["dlyorder"] == null ? (object)DbHelper.NewCuid() : temp0["dlyorder"];
+                    object dlyorder = temp0["dlyorder"] == null ? DbHelper.NewCuid() : temp0["dlyorder"];
                     object date = temp0["date"] == null ? ((IDictionary)dataList[i])["date"] : temp0["date"];
-                    object vchtype = temp0["vchtype"] == null ? (object)8 : temp0["vchtype"];
+                    object vchtype = temp0["vchtype"] == null ? 8 : temp0["vchtype"];
                     object memo = temp0["memo"] == null ? "" : temp0["memo"];
                     object profileid = AppUtils.GetProfileId();
                     object eshopId = temp0["eshopid"] == null ? ((IDictionary)dataList[i])["eshopid"] : temp0["eshopid"];

@@ -62,7 +62,7 @@ namespace Narnia.EShop2
                 {
                     foreach (HashObject sku in (IHashObjectList)ho["skus"])
                     {
-                        sku["localqty"] = AppUtils.Round(decimal.Parse(sku["localqty"].ToString()) * (decimal)factorNumber, 0);
+                        sku["localqty"] = AppUtils.Round(decimal.Parse(sku["localqty"].ToString()) * factorNumber, 0);
                     }
                 }
                 newData.Add(ho);
@@ -99,7 +99,7 @@ namespace Narnia.EShop2
                         HashObject s = new HashObject();
                         s["skuid"] = sku["skuid"];
                         s["outerskuid"] = sku["outerskuid"];
-                        s["localqty"] = AppUtils.Round(decimal.Parse(sku["localqty"].ToString()) * (decimal)factorNumber, 0);
+                        s["localqty"] = AppUtils.Round(decimal.Parse(sku["localqty"].ToString()) * factorNumber, 0);
                         skus.Add(s);
                     }
                     // The SKU list is turned into an array here, matching the shape of the rows

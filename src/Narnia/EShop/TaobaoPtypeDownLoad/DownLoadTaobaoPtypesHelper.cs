@@ -755,7 +755,7 @@ namespace Narnia.EShop.TaobaoPtypeDownLoad
       PTypeEditHelper pEditHelper = new PTypeEditHelper(dbHelper);
       // Without parent keys the product goes under the root group.
       string partypeId = data.Keys.Contains("partypeid") ? data["partypeid"].ToString() : "00000";
-      ulong parid = (ulong)(data.Keys.Contains("parid") ? data.GetValue<ulong>("parid") : 0);
+      ulong parid = data.Keys.Contains("parid") ? data.GetValue<ulong>("parid") : 0;
 
       try {
         pEditHelper.InsertPType(insertData, partypeId, parid, partypeId);

@@ -250,7 +250,7 @@ namespace Narnia.EShop.TaobaoPtypeDownLoad
                     string cid = cdata.GetValue<string>("taobao_cid");
                     if (cid == "" || cid == "0")
                         continue;
-                    IHashObjectList property = result[cid] as IHashObjectList;
+                    IHashObjectList property = result[cid];
                     HashObject result0 = BuildTaobaoClass(cdata, propsList, taobaoPropList, property);
                     TaobaoClassHelper.InsertPTypeTaobaoClass(result0);
                     foreach (HashObject c in property)
