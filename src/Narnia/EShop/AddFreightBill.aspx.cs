@@ -36,8 +36,7 @@ namespace Narnia.EShop
         {
             // The stored default falls back to 0 when no carrier has been saved, so the page can
             // treat 0 as "no default".
-            ulong id = AppUtils.GetSysData<ulong>(base.DbHelper, "defaultFreightBTypeId", "0");
-            return id;
+            return AppUtils.GetSysData<ulong>(base.DbHelper, "defaultFreightBTypeId", "0");
         }
 
         //获得所有物流往来单位
@@ -51,8 +50,7 @@ namespace Narnia.EShop
             using (DbHelper dbhelper = AppUtils.CreateDbHelper())
             {
                 dbhelper.AddParameter("@profileid", AppUtils.GetProfileId());
-                IHashObjectList result = dbhelper.Select(sql);
-                return result;
+                return dbhelper.Select(sql);
             }
         }
 

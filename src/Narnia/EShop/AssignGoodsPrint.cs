@@ -95,8 +95,7 @@ namespace Narnia.EShop
             string sql = @"select id,fullname as name from btype where isfreight = 1 and isstop = 0 and sonnum = 0 and leveal<>0 
                         and deleted = 0 and profileid=@profileid";
             dbHelper.AddParameter("@profileid", AppUtils.GetProfileId());
-            IHashObjectList billList = dbHelper.Select(sql);
-            return billList;
+            return dbHelper.Select(sql);
         }
 
         [WebMethod]
@@ -110,8 +109,7 @@ namespace Narnia.EShop
         {
             this.DbHelper.AddParameter("@profileid", AppUtils.GetProfileId());
             string sql = TotalQuery(billCodes);
-            IHashObjectList totalList = this.DbHelper.Select(sql);
-            return totalList;
+            return this.DbHelper.Select(sql);
 
         }
         #region 明细合计打印

@@ -76,9 +76,7 @@ namespace Narnia.EShop
 			using (DbHelper dbHelper = AppUtils.CreateDbHelper())
 			{
 				DownLoadCatHelper helper = new DownLoadCatHelper(dbHelper);
-				DataTable table = helper.GetStandardCat(cid);
-
-				return table;
+				return helper.GetStandardCat(cid);
 			}
 		}
 	}

@@ -375,8 +375,7 @@ namespace Narnia.EShop
                 cidtxt.Add(dr["id"].ToString());
             }
             string[] cids = cidtxt.ToArray();
-            GetTaobaoClassPropsResult result = pageHelper.GetTaobaoClassProps(cids);
-            return result;
+            return pageHelper.GetTaobaoClassProps(cids);
         }
         private void Save(DataTable table, GetTaobaoClassPropsResult result, PTypeConfigHelper pageHelper)
         {
@@ -908,8 +907,7 @@ namespace Narnia.EShop
         {
             dbHelper.AddParameter("@profileid", AppUtils.GetProfileId());
             string SQL = "select taobao_cid,taobao_cname from ptype_taobaoclass where profileid=@profileid";
-            IHashObjectList taobaoClasses = dbHelper.Select(SQL);
-            return taobaoClasses;
+            return dbHelper.Select(SQL);
         }
         /// <summary>
         /// 增加商品对应属性  插入ptype_ptypepropvalues  和 ptype_propvalues
@@ -1068,9 +1066,7 @@ namespace Narnia.EShop
 
             taobaoGateway.TaobaoAccount = eshopInfo.GetValue<string>("shopaccount");
             taobaoGateway.TaobaoSessionKey = eshopInfo.GetValue<string>("taobao_sessionkey");
-            List<EShopPType> pTypeList = taobaoGateway.DownloadPTypes(ids);
-
-            return pTypeList;
+            return taobaoGateway.DownloadPTypes(ids);
         }
 
         /// <summary>

@@ -84,8 +84,7 @@ namespace Narnia.EShop
 			using (DbHelper dbHelper = AppUtils.CreateDbHelper())
 			{
 				DownLoadTaobaoPtypesHelper helper = new DownLoadTaobaoPtypesHelper(dbHelper);								
-				IHashObjectList listData = helper.GetListData(queryParams);
-				return listData;
+				return helper.GetListData(queryParams);
 			}
 		}
 		#endregion

@@ -1572,8 +1572,7 @@ namespace Narnia.EShop
 			// literals.
 			sql = sql.Replace('\'', '"');
 			if (!string.IsNullOrEmpty(elseCondition)) sql += elseCondition;
-			IHashObjectList result = dbHelper.Select(sql);
-			return result;
+			return dbHelper.Select(sql);
 		}
 
 		private int GetTradeStatusId(string status)

@@ -76,8 +76,7 @@ namespace Narnia.EShop
             // state is empty for an active stock and '停用' otherwise. A deleted stock, or one from
             // another profile, yields no row.
             string sqlStr = "SELECT s.*,(CASE s.isstop WHEN 0 THEN '' ELSE '停用' END) AS state FROM stock s WHERE deleted=0 AND profileid=@profileid AND id=@id";
-            IHashObject values = DbHelper.SelectFirstRow(sqlStr);
-            return values;
+            return DbHelper.SelectFirstRow(sqlStr);
         }
 
         #endregion 保存相关

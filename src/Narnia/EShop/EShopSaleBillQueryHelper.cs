@@ -413,8 +413,7 @@ namespace Narnia.EShop
         private IHashObjectList GetBillInfo(string masterSql)
         {
             dbHelper.AddParameter("@profileid", AppUtils.GetProfileId());
-            IHashObjectList master = dbHelper.Select(masterSql);
-            return master;
+            return dbHelper.Select(masterSql);
         }
 
 

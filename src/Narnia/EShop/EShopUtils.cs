@@ -138,8 +138,7 @@ namespace Narnia.EShop
             dbHelper.AddParameter("@propid", propId);
             dbHelper.AddParameter("@cid", cid);
             dbHelper.AddParameter("@profileid", AppUtils.GetProfileId());
-            var taobaoProp = dbHelper.SelectFirstRow(sql);
-            return taobaoProp;
+            return dbHelper.SelectFirstRow(sql);
         }
 
         public static IHashObject GetTaobaoSessionInfo(DbHelper dbHelper, ulong eshopId)

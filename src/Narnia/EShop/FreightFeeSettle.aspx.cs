@@ -165,10 +165,7 @@ namespace Narnia.EShop
                 sql += @"  and (n.freightbillno like @filterstr or n.receiver like @filterstr or 
                         n.receiverPhone like @filterstr or n.receiverMobile like @filterstr) ";
             }
-            DataTable tbl = dbHelper.ExecuteSQL(sql);
-        
-
-            return tbl;
+            return dbHelper.ExecuteSQL(sql);
         }
 
         public override void AddSummaryItems(SummaryItemCollection items)

@@ -72,8 +72,7 @@ namespace Narnia.EShop
                     sourcedata.Add(i);
             }
             var service = new GatheringDesktopHelper(DbHelper);
-            var msg = service.CreateGatheringBill(sourcedata, etypeid, deptid, eshopid, efullname);
-            return msg;
+            return service.CreateGatheringBill(sourcedata, etypeid, deptid, eshopid, efullname);
         }
 
 

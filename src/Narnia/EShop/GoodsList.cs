@@ -31,8 +31,7 @@ namespace Narnia.EShop
         {
             DbHelper.AddParameter("@profileid", AppUtils.GetProfileId().ToString());
             string sqlStr = "select FullName,id from eshop where profileid = @profileid and deleted=0";
-            IHashObjectList list = DbHelper.Select(sqlStr);
-            return list;
+            return DbHelper.Select(sqlStr);
         }
         /// <summary>
         /// 载入仓库
@@ -43,8 +42,7 @@ namespace Narnia.EShop
             // Only warehouses that are not deleted, not stopped and have a level other than 0 are
             // offered.
             string sqlStr = "select FullName,id from stock where profileid = @profileid and deleted=0 and isstop=0 and leveal<>0 group by rowindex";
-            IHashObjectList list = DbHelper.Select(sqlStr);
-            return list;
+            return DbHelper.Select(sqlStr);
         }
         /// <summary>
         /// 设置宝贝的下架方式
@@ -98,8 +96,7 @@ namespace Narnia.EShop
             eshopId = eshopId.Substring(0, eshopId.Length - 1);
             string sql = @"select DISTINCT e.shopKTypeId as id,s.FullName as pfullname from eshop e left join stock s on s.id = e.shopKTypeId and s.profileid = @profileid
                             where e.profileid = @profileid and e.deleted = 0 and e.id in (" + eshopId + ")";
-            IHashObjectList list = DbHelper.Select(sql);
-            return list;
+            return DbHelper.Select(sql);
         }
     }
 }

@@ -267,8 +267,7 @@ namespace Narnia.EShop
             GoodsSendDesktopPageHelper helper = new GoodsSendDesktopPageHelper(DbHelper);
             SaleBillHelper billHelper = new SaleBillHelper(DbHelper);
 
-            IHashObjectList result = helper.GetStockInfo(ktypeid.ToString(), list);
-            return result;
+            return helper.GetStockInfo(ktypeid.ToString(), list);
 
         }
         [WebMethod]
@@ -325,8 +324,7 @@ namespace Narnia.EShop
         public DataTable GetUnSendBill(EShopSaleBillQueryParams param)
         {
             EShopSaleBillQueryHelper helper = new EShopSaleBillQueryHelper(DbHelper);
-            DataTable dt = DbHelper.ExecuteSQL(helper.QueryBillInfos(param));
-            return dt;
+            return DbHelper.ExecuteSQL(helper.QueryBillInfos(param));
         }
        
         #endregion

@@ -59,8 +59,7 @@ namespace Narnia.EShop
                 ids = ids.Substring(0, ids.Length - 1);
                 Sql = Sql + " AND gs.ptypeid IN (" + ids + ")";
             }
-            IHashObjectList listhash = dbHelper.Select(Sql);
-            return listhash;
+            return dbHelper.Select(Sql);
         }
     }
 }

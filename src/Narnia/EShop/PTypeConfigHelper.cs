@@ -537,14 +537,12 @@ namespace Narnia.EShop
         public IHashObjectList LoadPTypeProps()
         {
             dbHelper.AddParameter("@profileid", AppUtils.GetProfileId());
-            IHashObjectList list = dbHelper.Select("select * from ptype_prop where profileid=@profileid");
-            return list;
+            return dbHelper.Select("select * from ptype_prop where profileid=@profileid");
         }
         public IHashObjectList LoadPTypeProp_TaobaoProps()
         {
             dbHelper.AddParameter("@profileid", AppUtils.GetProfileId());
-            IHashObjectList list = dbHelper.Select("select * from ptype_prop_taobaoprop where profileid=@profileid");
-            return list;
+            return dbHelper.Select("select * from ptype_prop_taobaoprop where profileid=@profileid");
         }
         /// <summary>
         /// Slots whose title is missing from the new list are cleared, but only when no product

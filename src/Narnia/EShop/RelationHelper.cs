@@ -221,8 +221,7 @@ namespace Narnia.EShop {
                       from ptype_suitedetail sd
                       left join ptype p on sd.ptypeid=p.id
                       where sd.profileid=@profileid and suiteid=@suiteid;"; 
-            var list = dbHelper.Select(sql);
-            return list;
+            return dbHelper.Select(sql);
         }
 
         private string GetTaobaoItemKey(string taobao_iid, string taobao_pids, string taobao_vids)

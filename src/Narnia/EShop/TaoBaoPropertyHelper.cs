@@ -87,8 +87,7 @@ namespace Narnia.EShop
                 sh.AddParameter("@profileid", AppUtils.GetProfileId());
                 sh.AddParameter("@pid", pid);
                 sh.AddParameter("@vid", vid);
-                IHashObject rv = sh.SelectFirstRow("select propid from ptype_propvalue where profileid=@profileid and taobao_pid=@pid and taobao_vid=@vid order by ptypeid desc");
-                return rv;
+                return sh.SelectFirstRow("select propid from ptype_propvalue where profileid=@profileid and taobao_pid=@pid and taobao_vid=@vid order by ptypeid desc");
             }
         }
     }

@@ -328,8 +328,7 @@ namespace Narnia.EShop
                     throw new Exception("公司数据重复！请与蓝鲸科技联系。");
                 if (dt.Rows.Count == 1)
                 {
-                    DataRow row = dt.Rows[0];
-                    return row;
+                    return dt.Rows[0];
                 }
                 else
                     return null;

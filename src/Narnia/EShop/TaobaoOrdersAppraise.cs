@@ -194,8 +194,7 @@ namespace Narnia.EShop
 				TaskDispatcher td = new TaskDispatcher(ThreadDownOrders, taskArray.ToArray());
 				td.Execute();
 			}
-            List<EShopOrder> list = ReBuildTrades();
-            return list;
+            return ReBuildTrades();
 
         }
 

@@ -84,8 +84,7 @@ namespace Narnia.EShop2
             dbHelper.AddParameter("@profileid", profileid);
             string SQL = @"select * from ptype_taobaoclass  where profileid=@profileid ";
 
-            IHashObjectList List = dbHelper.Select(SQL);
-            return List;
+            return dbHelper.Select(SQL);
         }
 
         public IHashObjectList GetPtypesList()
@@ -93,8 +92,7 @@ namespace Narnia.EShop2
             dbHelper.AddParameter("@profileid", profileid);
             string SQL = @"select id,typeid,partypeid from ptype where profileid=@profileid and deleted=0 and sonnum=0";
 
-            IHashObjectList List = dbHelper.Select(SQL);
-            return List;
+            return dbHelper.Select(SQL);
         }
 
         public IHashObject Download(ulong eshopId, DateTime beginDate, DateTime endDate,

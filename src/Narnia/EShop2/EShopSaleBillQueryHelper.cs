@@ -576,8 +576,7 @@ namespace Narnia.EShop2
         private IHashObjectList GetBillInfo(string masterSql)
         {
             dbHelper.AddParameter("@profileid", AppUtils.GetProfileId());
-            IHashObjectList masterLista = dbHelper.Select(masterSql);
-            return masterLista;
+            return dbHelper.Select(masterSql);
         }
 
         /// <summary>

@@ -172,8 +172,7 @@ namespace Narnia.EShop2
             using (var dbhelper = AppUtils.CreateDbHelper())
             {
                 dbhelper.AddParameter("@profileid", AppUtils.GetProfileId());
-                var list = dbhelper.Select(strSql);
-                return list;
+                return dbhelper.Select(strSql);
             } 
         }
 

@@ -37,9 +37,7 @@ namespace Narnia.EShop2
             // parallel.
             int taskcount = GetOrderRatesTaskCount(rateType, role, result, startTime, endTime);
 
-            List<TradeRate> res = DownloadRate(rateType, role, result, startTime, endTime, taskcount);
-
-            return res;
+            return DownloadRate(rateType, role, result, startTime, endTime, taskcount);
         }
         private int GetOrderRatesTaskCount(string rateType, string role, string result, DateTime startTime, DateTime endTime)
         {

@@ -61,8 +61,7 @@ namespace Narnia.EShop2
                     builder.Append('&');
                 builder.Append(string.Format("{0}={1}", item.Key, item.Value));
             }
-            string url = "http://container.api.taobao.com/container/logoff?" + builder.ToString();
-            return url;
+            return "http://container.api.taobao.com/container/logoff?" + builder.ToString();
         }
         /// <summary>
         /// 验证淘宝登录时候的散列值是否正确

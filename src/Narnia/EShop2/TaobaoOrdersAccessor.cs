@@ -628,8 +628,7 @@ namespace Narnia.EShop2
             refundRequest.StartModified = Convert.ToDateTime(begindate);
             // One request with no page number or size, so only the first page of refunds is used
             // by the older BuildTradeList path.
-            PageList<Refund> getpage = topClient.RefundsReceiveGet(refundRequest, SessionKey);
-            return getpage;
+            return topClient.RefundsReceiveGet(refundRequest, SessionKey);
         }
 
         /// <summary>

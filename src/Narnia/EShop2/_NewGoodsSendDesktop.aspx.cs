@@ -190,8 +190,7 @@ namespace Narnia.EShop2
             using (DbHelper dbHelper = AppUtils.CreateDbHelper())
             {
                 dbHelper.AddParameter("@profileid", AppUtils.GetProfileId());
-                IHashObjectList list = dbHelper.Select(cmdText);
-                return list;
+                return dbHelper.Select(cmdText);
             }
         }
 
@@ -285,8 +284,7 @@ namespace Narnia.EShop2
         public decimal GetFreightFee(ulong freightbtypeid,decimal weight,string toAddress,object vchcode)
         {
             HashObject hobj = new HashObject();
-            decimal feeinfo = AppUtils.GetFreightFee(freightbtypeid,weight,toAddress);
-            return feeinfo;
+            return AppUtils.GetFreightFee(freightbtypeid,weight,toAddress);
         }
         [WebMethod]
         public void SaveSendComment(ulong dlyorder, string comment)

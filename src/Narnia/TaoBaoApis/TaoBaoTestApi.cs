@@ -91,8 +91,7 @@ namespace Narnia.TaoBaoApis{
                     dbHepler.AddParameter("@type", type);
                 }
 
-                IHashObjectList list = dbHepler.Select(sql);
-                return list;
+                return dbHepler.Select(sql);
             }
         }
 
@@ -671,9 +670,7 @@ namespace Narnia.TaoBaoApis{
             using (DbHelper dbHepler = CreateDbHelper())
             {
                 dbHepler.AddParameter("@pid", parent_id);
-                DataTable dt = dbHepler.ExecuteSQL("select cid as id,name,par_cid as parentid,false as is_used,false as checked, is_parent as  haschild from sellercat where par_cid=@pid");
-               
-                return dt;
+                return dbHepler.ExecuteSQL("select cid as id,name,par_cid as parentid,false as is_used,false as checked, is_parent as  haschild from sellercat where par_cid=@pid");
             }
         }
         public IHashObjectList GetChildCatSkuProperty(long cid, long pid)
@@ -681,8 +678,7 @@ namespace Narnia.TaoBaoApis{
             using (DbHelper dbHepler = CreateDbHelper())
             {
                 dbHepler.AddParameter("@pid", pid);
-                IHashObjectList ss = dbHepler.Select("select * from propervalue where pid=@pid");
-                return ss;
+                return dbHepler.Select("select * from propervalue where pid=@pid");
             }
         }
         public IHashObjectList GetChildCatSkuProperty(long cid)

@@ -244,8 +244,7 @@ namespace Narnia.EShop.TaobaoPtypeDownLoad
       var tinfo = EShopUtils.GetTaobaoSessionInfo(this.dbHelper, eshopId);
       gateWay.TaobaoAccount = tinfo.GetValue<string>("shopaccount");
       gateWay.TaobaoSessionKey = tinfo.GetValue<string>("taobao_sessionkey");
-      var eshopPTypeList = gateWay.DownloadPTypes(iids, nick, out errorMsg);
-      return eshopPTypeList;
+      return gateWay.DownloadPTypes(iids, nick, out errorMsg);
     }
 
     public List<EShopPType> DownloadEShopPTypeList(IHashObjectList list, ulong eshopId) {
@@ -429,8 +428,7 @@ namespace Narnia.EShop.TaobaoPtypeDownLoad
       }
       string[] ids = cids.ToArray();
       TaobaoPtypeClassAndPropHelper pageHelper = new TaobaoPtypeClassAndPropHelper(AppUtils.CreateDbHelper());
-      TaobaoProp result = pageHelper.GetTaobaoClassProps(ids);
-      return result;
+      return pageHelper.GetTaobaoClassProps(ids);
     }
 
     private IHashObjectList GetRelationInfo(ulong eshopId) {
@@ -567,8 +565,7 @@ namespace Narnia.EShop.TaobaoPtypeDownLoad
       var tinfo = EShopUtils.GetTaobaoSessionInfo(this.dbHelper, eshopId);
       gateWay.TaobaoAccount = tinfo.GetValue<string>("shopaccount");
       gateWay.TaobaoSessionKey = tinfo.GetValue<string>("taobao_sessionkey");
-      var eshopPTypeProps = gateWay.DownloadPTypesProp(iids);
-      return eshopPTypeProps;
+      return gateWay.DownloadPTypesProp(iids);
     }
 
     /// <summary>
@@ -801,8 +798,7 @@ namespace Narnia.EShop.TaobaoPtypeDownLoad
     private IHashObjectList GetTaobaoClasses() {
       dbHelper.AddParameter("@profileid", AppUtils.GetProfileId());
       string sql = "select taobao_cid,taobao_cname from ptype_taobaoclass where profileid=@profileid";
-      IHashObjectList taobaoClasses = dbHelper.Select(sql);
-      return taobaoClasses;
+      return dbHelper.Select(sql);
     }
 
     /// <summary>

@@ -153,16 +153,14 @@ namespace Narnia.EShop.TaobaoPtypeDownLoad {
         /// </summary>
         public IHashObjectList GetManagePTypeProps() {
             dbHelper.AddParameter("@profileid", AppUtils.GetProfileId());
-            IHashObjectList data = dbHelper.Select(@"select * from ptype_prop where profileid=@profileid");
-            return data;
+            return dbHelper.Select(@"select * from ptype_prop where profileid=@profileid");
         }
         /// <summary>
         /// 获取淘宝属性与属性的对应关系
         /// </summary>
         public IHashObjectList GetManagePtypeTaobaoProps() {
             dbHelper.AddParameter("@profileid", AppUtils.GetProfileId());
-            IHashObjectList data = dbHelper.Select(@"select * from ptype_prop_taobaoprop where profileid=@profileid");
-            return data;
+            return dbHelper.Select(@"select * from ptype_prop_taobaoprop where profileid=@profileid");
         }
         /// <summary>
         /// 获取已下载的淘宝属性值

@@ -135,8 +135,7 @@ namespace Narnia.EShop.TaobaoPtypeDownLoad
         public IHashObjectList GetCachePtype(string pagerId)
         {
             var pagerInfo = (DownLoadTaobaoPtypesPagerSource)GetPagerDataSource(pagerId);
-            IHashObjectList data = pagerInfo.GetDataSourece();
-            return data;
+            return pagerInfo.GetDataSourece();
         }
         /// <summary>
         /// 删除卖家分类
