@@ -285,7 +285,7 @@ namespace Narnia.EShop
 					int linktype = relation.GetValue<int>("linktype");
 					// linktype 1 is a single product (ptypeid set); any other value is a bundle,
 					// as LoadPTypeRelations decides.
-					if (linktype == 1) {
+					if (linktype == (int)PTypeLinkType.Normal) {
 						//单品
 						IHashObject localOrderDetail = BuildLocalOrderPTypeDetail(eshopId, ktypeId, vchcode,
 							eshopDetail, eshoppfullname, relation, qtyfactor, manualOrderTids, needReloadPtypes, needEnablePropPtypes, out ignoreOrder, eshopOrder.TradeId);
@@ -1291,7 +1291,7 @@ namespace Narnia.EShop
 			result["tradeid"] = eshopOrder.TradeId;
 			result["createtime"] = eshopOrder.TradeCreateTime;
 			result["Date"] = DateTime.Today;
-			result["number"] = Narnia.Bill.BillUtils.GetAutoVchNumber(144);
+			result["number"] = Narnia.Bill.BillUtils.GetAutoVchNumber(Narnia.Bill.BillType.DLYORDER);
 			result["createtype"] = 0;
 			result["sendtype"] = 0;
 			result["isMergeSrc"] = 0;

@@ -91,7 +91,7 @@ namespace Narnia.EShop
                     else
                     {
                         int tosendstatus = fetchBill.GetValue<int>("tosendstatus");
-                        if (tosendstatus == 15) //称重
+                        if (tosendstatus == (int)SendStatus.PackageWeigh) //称重
                         {
                             //获取运费
                             string area = fetchBill.GetValue<string>("customerprovince") + fetchBill.GetValue<string>("customercity")

@@ -495,7 +495,7 @@ namespace Narnia.EShop2
             bill["sendtype"] = 0;//买家申请快递方式，本订单，买家选择的物流公司
             bill["sendremark"] = "[" + BuildBackReason(back.reason) + "]补发";
             bill["comment"] = "[" + BuildBackReason(back.reason) + "]补发";
-            bill["number"] = BillUtils.GetAutoVchNumber(144);
+            bill["number"] = BillUtils.GetAutoVchNumber(BillType.DLYORDER);
             bill["createtime"] = DateTime.Now;
             bill["customerfreightfee"] = 0;//本单客户邮费订单
             bill["createdvchcode"] = 0;
