@@ -20,15 +20,15 @@ namespace Narnia
             bool flag = !string.IsNullOrEmpty(str);
             if (flag)
             {
-                string str2 = base.Request["AgentId"];
-                string str3 = base.Request["Version"];
-                string str4 = base.Request["Timestamp"];
-                string str5 = base.Request["Sign"];
-                AppUtils.CheckInvokeParams(str2, str3, str4, str, str5);
+                string agentId = base.Request["AgentId"];
+                string version = base.Request["Version"];
+                string timestamp = base.Request["Timestamp"];
+                string sign = base.Request["Sign"];
+                AppUtils.CheckInvokeParams(agentId, version, timestamp, str, sign);
                 str = NarniaUtils.EncryptUtils.RSADecrypt(str, "YOUR_RSA_PRIVATE_KEY_XML");
                 var dictionary = NarniaUtils.UrlParamsUtils.ParseCustomUrlParams(str);
                 this.LoginOp(dictionary["CompanyName"], dictionary["UserName"], dictionary["Password"], true);
-                base.Session["LoginUserAgentId"] = str2;
+                base.Session["LoginUserAgentId"] = agentId;
                 base.Redirect("~/Main.gspx?DirectLogin=true");
             }
             else
