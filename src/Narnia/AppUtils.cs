@@ -242,7 +242,7 @@ namespace Narnia
 
         public static DbHelper CreateDbHelper(IHashObject profile)
         {
-            DbHelper dbHelper = new DbHelper(
+            return new DbHelper(
                 string.Format(
                         "Server={0};User Id={1};Password={2};Database={3};OldSyntax=true;Character Set=utf8;Port={4}",
                         profile["hostaddress"],
@@ -250,7 +250,6 @@ namespace Narnia
                         profile["password"],
                         profile["databasename"],
                         profile["port"]));
-            return dbHelper;
         }
 
         public static string MasterConnectionString
@@ -745,8 +744,7 @@ namespace Narnia
 
             // The state is stored as the enum's integer value, the same form SetProfileState
             // writes. A missing row means Normal, which is the only state that allows changes.
-            int ip = int.Parse(row["subvalue"].ToString());
-            return (ProfileState)ip;
+            return (ProfileState)int.Parse(row["subvalue"].ToString());
         }
 
         public static void SetProfileState(ProfileState state)
@@ -1081,8 +1079,7 @@ namespace Narnia
         {
             try
             {
-                string result = StringUtils.GetPinyinCode(text);
-                return result;
+                return StringUtils.GetPinyinCode(text);
             }
             catch
             {

@@ -281,8 +281,7 @@ namespace Narnia
         private static DataTable ReadBillConfigsFromDb(DbHelper dbHelper)
         {
             dbHelper.AddParameter("@profileid", AppUtils.GetProfileId());
-            DataTable dt = dbHelper.ExecuteSQL("select `order`,name,stats,`number` from syscon where  profileid=@profileid order by `order`");
-            return dt;
+            return dbHelper.ExecuteSQL("select `order`,name,stats,`number` from syscon where  profileid=@profileid order by `order`");
         }
         private static void SaveSystem(DbHelper dbHelper, KeyValuePair<string, object> pair)
         {

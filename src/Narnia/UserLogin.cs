@@ -17,8 +17,7 @@ namespace Narnia
         {
             base.Initialize();
             string str = base.Request["p"];
-            bool flag = !string.IsNullOrEmpty(str);
-            if (flag)
+            if (!string.IsNullOrEmpty(str))
             {
                 string agentId = base.Request["AgentId"];
                 string version = base.Request["Version"];
