@@ -242,15 +242,15 @@ namespace Narnia
             }
             // The header row keeps price and total. The detail row drops them and zeros
             // prop1..prop3 before it goes into inigoodsstocks_detail.
-            foreach (IHashObject comissionValue in stockValues)
+            foreach (IHashObject stockValue in stockValues)
             {
-                dbHelper.Insert("inigoodsstocks", comissionValue);
-                comissionValue.Remove("price");
-                comissionValue.Remove("total");
-                comissionValue["prop1"] = 0;
-                comissionValue["prop2"] = 0;
-                comissionValue["prop3"] = 0;
-                dbHelper.Insert("inigoodsstocks_detail", comissionValue);
+                dbHelper.Insert("inigoodsstocks", stockValue);
+                stockValue.Remove("price");
+                stockValue.Remove("total");
+                stockValue["prop1"] = 0;
+                stockValue["prop2"] = 0;
+                stockValue["prop3"] = 0;
+                dbHelper.Insert("inigoodsstocks_detail", stockValue);
             }
         }
 
@@ -338,12 +338,12 @@ namespace Narnia
 
             for (int i = 1; i <= 3; i++)
             {
-                string prop1name = string.Format(@"prop{0}name", i);
-                string prop1pidvid = string.Format(@"prop{0}pidvid", i);
+                string propXname = string.Format(@"prop{0}name", i);
+                string propXpidvid = string.Format(@"prop{0}pidvid", i);
                 string propX = string.Format(@"prop{0}", i);
                 if (descartPtype.GetValue<ulong>(propX) != 0)
                 {
-                    properties += descartPtype[prop1pidvid] + ";";
+                    properties += descartPtype[propXpidvid] + ";";
                 }
             }
             // Assumes vids has at least as many entries as pids. A shorter vids list throws
@@ -554,13 +554,13 @@ namespace Narnia
                     string oldFullname = ptype["fullname"].ToString();
                     for (int i = 1; i <= 3; i++)
                     {
-                        string prop1name = string.Format(@"prop{0}name", i);
-                        string prop1pidvid = string.Format(@"prop{0}pidvid", i);
+                        string propXname = string.Format(@"prop{0}name", i);
+                        string propXpidvid = string.Format(@"prop{0}pidvid", i);
                         string propX = string.Format(@"prop{0}", i);
                         if (sku.GetValue<ulong>(propX) != 0)
                         {
                             ifPtypeProp = true;
-                            oldFullname = oldFullname + "_" + sku[prop1name].ToString();
+                            oldFullname = oldFullname + "_" + sku[propXname].ToString();
                         }
                     }
                     IHashObjectList tempUnits1 = new HashObjectList();
@@ -1104,11 +1104,11 @@ namespace Narnia
             foreach (IHashObject descartPtype in descartPtypes)
             {
                 IHashObject descart = descartPtype;
-                IHashObject factPtypeidToUse = taobaoPtypes.Find("ptypeid", ulong.Parse(descart["ptypeid"].ToString()));
-                if (factPtypeidToUse == null)
+                IHashObject taobaoPtype = taobaoPtypes.Find("ptypeid", ulong.Parse(descart["ptypeid"].ToString()));
+                if (taobaoPtype == null)
                     descart["relations"] = new HashObjectList();
                 else
-                    descart["relations"] = factPtypeidToUse["relations"];
+                    descart["relations"] = taobaoPtype["relations"];
             
             }
         }

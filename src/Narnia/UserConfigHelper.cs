@@ -287,8 +287,8 @@ namespace Narnia
         {
             dbHelper.AddParameter("@profileid", AppUtils.GetProfileId());
             dbHelper.AddParameter("@subname", pair.Key);
-            object var = dbHelper.ExecuteScalerSQL("select subvalue from sysdata where subname=@subname and profileid=@profileid");
-            if (var == null)// insert new Record
+            object storedValue = dbHelper.ExecuteScalerSQL("select subvalue from sysdata where subname=@subname and profileid=@profileid");
+            if (storedValue == null)// insert new Record
             {
                 dbHelper.AddParameter("@profileid", AppUtils.GetProfileId());
                 dbHelper.AddParameter("@subname", pair.Key);
@@ -297,7 +297,7 @@ namespace Narnia
                     " values(@subname, @subvalue, @profileid)");
 
             }
-            else if (var.ToString() != pair.Value.ToString())
+            else if (storedValue.ToString() != pair.Value.ToString())
             {
                 dbHelper.AddParameter("@profileid", AppUtils.GetProfileId());
                 dbHelper.AddParameter("@subname", pair.Key);
