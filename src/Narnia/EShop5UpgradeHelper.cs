@@ -1138,9 +1138,9 @@ namespace Narnia
         private IHashObjectList BuildSku(ulong ptypeId,  IList values1, IList values2, IList values3, IList units,string usercode)
         {
             HashObjectList tempDescartPtypeList = new HashObjectList();
-            tempDescartPtypeList = Descartes((IList)tempDescartPtypeList, values1, "value", "name", "prop1", "prop1name","prop1pidvid");
-            tempDescartPtypeList = Descartes((IList)tempDescartPtypeList, values2, "value", "name", "prop2", "prop2name", "prop2pidvid");
-            tempDescartPtypeList = Descartes((IList)tempDescartPtypeList, values3, "value", "name", "prop3", "prop3name", "prop3pidvid");
+            tempDescartPtypeList = Descartes(tempDescartPtypeList, values1, "value", "name", "prop1", "prop1name","prop1pidvid");
+            tempDescartPtypeList = Descartes(tempDescartPtypeList, values2, "value", "name", "prop2", "prop2name", "prop2pidvid");
+            tempDescartPtypeList = Descartes(tempDescartPtypeList, values3, "value", "name", "prop3", "prop3name", "prop3pidvid");
             ulong profileid = AppUtils.GetProfileId();
             foreach (IHashObject descardPtype in tempDescartPtypeList)
             {
