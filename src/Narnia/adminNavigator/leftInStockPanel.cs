@@ -33,37 +33,37 @@ namespace Narnia.adminNavigator
                 decimal paytotaladd = AppUtils.FetchValue<decimal>(temp, "paytotaladd");
                 if (buytotaladd < 0)
                 {
-                    Context["buytotaladd"] = Convert.ToString(Convert.ToDecimal(Math.Abs(buytotaladd)).ToString("#0.##")) + "%";
+                    Context["buytotaladd"] = Math.Abs(buytotaladd).ToString("#0.##") + "%";
                     Context["buytotaltext"] = "环比减少: ";
                     Context["buytotalcolor"] = "green";
                 }
                 else
                 {
-                    Context["buytotaladd"] = Convert.ToString(Convert.ToDecimal(Math.Abs(buytotaladd)).ToString("#0.####")) + "%";
+                    Context["buytotaladd"] = Math.Abs(buytotaladd).ToString("#0.####") + "%";
                     Context["buytotaltext"] = "环比增加: ";
                     Context["buytotalcolor"] = "red";
                 }
                 if (paymoneyadd < 0)
                 {
-                    Context["paymoneyadd"] = Convert.ToString(Convert.ToDecimal(Math.Abs(paymoneyadd)).ToString("#0.####")) + "%";
+                    Context["paymoneyadd"] = Math.Abs(paymoneyadd).ToString("#0.####") + "%";
                     Context["paymoneytext"] = "环比减少: ";
                     Context["paymoneycolor"] = "green";
                 }
                 else
                 {
-                    Context["paymoneyadd"] = Convert.ToString(Convert.ToDecimal(Math.Abs(paymoneyadd)).ToString("#0.####")) + "%";
+                    Context["paymoneyadd"] = Math.Abs(paymoneyadd).ToString("#0.####") + "%";
                     Context["paymoneytext"] = "环比增加: ";
                     Context["paymoneycolor"] = "red";
                 }
                 if (paytotaladd < 0)
                 {
-                    Context["paytotalsadd"] = Convert.ToString(Convert.ToDecimal(Math.Abs(paytotaladd)).ToString("#0.####")) + "%";
+                    Context["paytotalsadd"] = Math.Abs(paytotaladd).ToString("#0.####") + "%";
                     Context["paytotalstext"] = "环比减少: ";
                     Context["paytotalscolor"] = "green";
                 }
                 else
                 {
-                    Context["paytotalsadd"] = Convert.ToString(Convert.ToDecimal(Math.Abs(paytotaladd)).ToString("#0.####")) + "%";
+                    Context["paytotalsadd"] = Math.Abs(paytotaladd).ToString("#0.####") + "%";
                     Context["paytotalstext"] = "环比增加: ";
                     Context["paytotalscolor"] = "red";
                 }

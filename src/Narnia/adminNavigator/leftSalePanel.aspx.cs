@@ -29,7 +29,7 @@ namespace Narnia.adminNavigator
                 Context["saletotal"] = Convert.ToDecimal(Info["saletotal"].ToString()).ToString("0.##");
                 Context["backmoney"] = Convert.ToDecimal(Info["backmoney"].ToString()).ToString("0.##");
                 // The net figure is sales minus returns, e.g. 1200 - 200 gives "1000".
-                Context["backtotals"] = Convert.ToDecimal((Convert.ToDecimal(Info["saletotal"].ToString())) 
+                Context["backtotals"] = (Convert.ToDecimal(Info["saletotal"].ToString()) 
                                         - Convert.ToDecimal(Info["backmoney"].ToString())).ToString("0.##");
                 
                 Context["aptotal"] = Convert.ToDecimal(Helper.QueryArtotal()["total"]).ToString("0.##");
@@ -43,13 +43,13 @@ namespace Narnia.adminNavigator
                 if (saletotaladd < 0)
                 {
                     // "#0.####" keeps up to four decimals, so -3.125 shows as "3.125%".
-                    Context["saletotaladd"] = Convert.ToString(Convert.ToDecimal(Math.Abs(saletotaladd)).ToString("#0.####")) + "%";
+                    Context["saletotaladd"] = Math.Abs(saletotaladd).ToString("#0.####") + "%";
                     Context["saletotaltext"] = "环比减少: ";
                     Context["saletotalcolor"] = "green";
                 }
                 else
                 {
-                    Context["saletotaladd"] = Convert.ToString(Convert.ToDecimal(Math.Abs(saletotaladd)).ToString("#0.####")) + "%";
+                    Context["saletotaladd"] = Math.Abs(saletotaladd).ToString("#0.####") + "%";
                     Context["saletotaltext"] = "环比增加: ";
                     Context["saletotalcolor"] = "red";
 
@@ -57,13 +57,13 @@ namespace Narnia.adminNavigator
 
                 if (backmoneyadd < 0)
                 {
-                    Context["backmoneyadd"] = Convert.ToString(Convert.ToDecimal(Math.Abs(backmoneyadd)).ToString("#0.####")) + "%";
+                    Context["backmoneyadd"] = Math.Abs(backmoneyadd).ToString("#0.####") + "%";
                     Context["backmoneytext"] = "环比减少: ";
                     Context["backmoneycolor"] = "green";
                 }
                 else
                 {
-                    Context["backmoneyadd"] = Convert.ToString(Convert.ToDecimal(Math.Abs(backmoneyadd)).ToString("#0.####")) + "%";
+                    Context["backmoneyadd"] = Math.Abs(backmoneyadd).ToString("#0.####") + "%";
                     Context["backmoneytext"] = "环比增加: ";
                     Context["backmoneycolor"] = "red";
 
@@ -71,13 +71,13 @@ namespace Narnia.adminNavigator
 
                 if (backtotaladd < 0)
                 {
-                    Context["backtotalsadd"] = Convert.ToString(Convert.ToDecimal(Math.Abs(backtotaladd)).ToString("#0.####")) + "%";
+                    Context["backtotalsadd"] = Math.Abs(backtotaladd).ToString("#0.####") + "%";
                     Context["backtotalstext"] = "环比减少: ";
                     Context["backtotalscolor"] = "green";
                 }
                 else
                 {
-                    Context["backtotalsadd"] = Convert.ToString(Convert.ToDecimal(Math.Abs(backtotaladd)).ToString("#0.####")) + "%";
+                    Context["backtotalsadd"] = Math.Abs(backtotaladd).ToString("#0.####") + "%";
                     Context["backtotalstext"] = "环比增加: ";
                     Context["backtotalscolor"] = "red";
 
