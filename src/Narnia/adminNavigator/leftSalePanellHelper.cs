@@ -175,13 +175,13 @@ namespace Narnia.adminNavigator
 
             IHashObjectList list = dbHelper.Select(sql);
 
-            decimal a1 = Convert.ToDecimal(b["total"]);
+            decimal total = Convert.ToDecimal(b["total"]);
 
             foreach (HashObject h in list)
             {
                 // When total sales are 0, proportion keeps the 0 that the query returned.
-                if(a1!=0)
-                    h["proportion"] = AppUtils.Round(Convert.ToDecimal(h["total"]) / a1 * 100, 2);
+                if(total!=0)
+                    h["proportion"] = AppUtils.Round(Convert.ToDecimal(h["total"]) / total * 100, 2);
             }
 
             return list;
@@ -204,12 +204,12 @@ namespace Narnia.adminNavigator
 
             IHashObjectList list = dbHelper.Select(sql);
 
-            decimal a1 = Convert.ToDecimal(b["total"]);
+            decimal total = Convert.ToDecimal(b["total"]);
 
             foreach (HashObject h in list)
             {
-                if (a1 != 0)
-                    h["proportion"] = AppUtils.Round(Convert.ToDecimal(h["total"]) / a1 * 100, 2);
+                if (total != 0)
+                    h["proportion"] = AppUtils.Round(Convert.ToDecimal(h["total"]) / total * 100, 2);
             }
 
             return list;
@@ -235,11 +235,11 @@ namespace Narnia.adminNavigator
             dbHelper.AddParameter("@profileid", AppUtils.GetProfileId());
             IHashObjectList list = dbHelper.Select(sql);
             // The share is measured against the total receivable of the leaf rows.
-            decimal a1 = Convert.ToDecimal(a["artotal"]);
+            decimal total = Convert.ToDecimal(a["artotal"]);
             foreach (HashObject h in list)
             {
-                if (a1 != 0)
-                    h["proportion"] = AppUtils.Round(Convert.ToDecimal(h["artotal"]) / a1 * 100, 2);
+                if (total != 0)
+                    h["proportion"] = AppUtils.Round(Convert.ToDecimal(h["artotal"]) / total * 100, 2);
             }
 
             return list;
@@ -287,11 +287,11 @@ namespace Narnia.adminNavigator
             dbHelper.AddParameter("@profileid", AppUtils.GetProfileId());
 
             IHashObjectList list = dbHelper.Select(sql);
-            decimal a1 = Convert.ToDecimal(a["artotal"]);
+            decimal total = Convert.ToDecimal(a["artotal"]);
             foreach (HashObject h in list)
             {
-                if (a1 != 0)
-                    h["proportion"] = Convert.ToDecimal(h["artotal"]) / a1 * 100;
+                if (total != 0)
+                    h["proportion"] = Convert.ToDecimal(h["artotal"]) / total * 100;
             }
 
             return list;
@@ -324,12 +324,12 @@ namespace Narnia.adminNavigator
 
             // The sum is empty when there are no sales rows, so it is treated as 0. proportion
             // then stays 0.
-            decimal a1 = b["qty"].ToString() == "" ? 0 : Convert.ToDecimal(b["qty"]);
+            decimal total = b["qty"].ToString() == "" ? 0 : Convert.ToDecimal(b["qty"]);
 
             foreach (HashObject h in list)
             {
-                if (a1 != 0)
-                    h["proportion"] = AppUtils.Round(Convert.ToDecimal(h["qty"]) / (a1) * 100, 2);
+                if (total != 0)
+                    h["proportion"] = AppUtils.Round(Convert.ToDecimal(h["qty"]) / (total) * 100, 2);
             }
 
             return list;
@@ -352,12 +352,12 @@ namespace Narnia.adminNavigator
 
             IHashObjectList list = dbHelper.Select(sql);
 
-            decimal a1 = b["qty"].ToString()==""?0:Convert.ToDecimal(b["qty"]);
+            decimal total = b["qty"].ToString()==""?0:Convert.ToDecimal(b["qty"]);
 
             foreach (HashObject h in list)
             {
-                if (a1 != 0)
-                    h["proportion"] = AppUtils.Round(Convert.ToDecimal(h["qty"]) / (a1) * 100, 2);
+                if (total != 0)
+                    h["proportion"] = AppUtils.Round(Convert.ToDecimal(h["qty"]) / (total) * 100, 2);
             }
 
             return list;

@@ -284,7 +284,7 @@ namespace Narnia.adminNavigator
         /// </summary>
         public IHashObjectList QueryBuyBtype() 
         {
-            string total2= @"select sum(k.qty) qty,sum(k.total) total from (
+            string totalsql= @"select sum(k.qty) qty,sum(k.total) total from (
                                     select sum(d.qty) qty, sum(d.dptotal) total,ifnull(ktypeid,0) ktypeid from dlybuy d 
                                                                             where d.profileid=@profileid and ktypeid!=3 
                                     union
@@ -294,7 +294,7 @@ namespace Narnia.adminNavigator
                                       ) k ";
             dbHelper.AddParameter("@profileid", AppUtils.GetProfileId());  
 
-            IHashObject total = dbHelper.SelectFirstRow(total2);
+            IHashObject total = dbHelper.SelectFirstRow(totalsql);
 
             string sql = @" select sum(k.qty) qty,sum(k.total) total,k.ptypeid,k.fullname,k.id,0 proportion from (
                                     select sum(d.qty) qty, sum(d.dptotal) total, d.ptypeid,b.FullName,b.id from dlybuy d left join ptype b
@@ -314,12 +314,12 @@ namespace Narnia.adminNavigator
             
             // An empty total leaves every proportion at 0. Otherwise the share is worked out as in
             // QueryGoodsSale. For example, 40 / 160 * 100 gives 25.00.
-            decimal total3 = total["total"].ToString() == "" ? 0 : Convert.ToDecimal(total["total"]);
+            decimal total2 = total["total"].ToString() == "" ? 0 : Convert.ToDecimal(total["total"]);
             foreach (HashObject row in list)
             {
 
-                if (total3 != 0)
-                    row["proportion"] = AppUtils.Round(Convert.ToDecimal(row["total"]) / total3 * 100, 2);
+                if (total2 != 0)
+                    row["proportion"] = AppUtils.Round(Convert.ToDecimal(row["total"]) / total2 * 100, 2);
 
             }
 
