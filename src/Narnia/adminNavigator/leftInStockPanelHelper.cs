@@ -28,8 +28,7 @@ namespace Narnia.adminNavigator {
             this.dbHelper.AddParameter("@profileid", AppUtils.GetProfileId());
             this.dbHelper.AddParameter("@begin", System.DateTime.Now.AddDays(-days));
             this.dbHelper.AddParameter("@end", System.DateTime.Now);
-            string payTotal = Convert.ToDecimal(this.dbHelper.ExecuteScalerSQL(sql)).ToString("0.####");
-            return payTotal;
+            return Convert.ToDecimal(this.dbHelper.ExecuteScalerSQL(sql)).ToString("0.####");
         }
 
         /// <summary>
@@ -43,8 +42,7 @@ namespace Narnia.adminNavigator {
             this.dbHelper.AddParameter("@profileid", AppUtils.GetProfileId());
             this.dbHelper.AddParameter("@begin", System.DateTime.Now.AddDays(-days));
             this.dbHelper.AddParameter("@end", System.DateTime.Now);
-            IHashObject obj = this.dbHelper.SelectSingleRow(sql);
-            return obj;
+            return this.dbHelper.SelectSingleRow(sql);
         }
 
         public IHashObject QueryInStockQty(int days) {
@@ -56,8 +54,7 @@ namespace Narnia.adminNavigator {
             this.dbHelper.AddParameter("@profileid", AppUtils.GetProfileId());
             this.dbHelper.AddParameter("@begin", System.DateTime.Now.AddDays(-days));
             this.dbHelper.AddParameter("@end", System.DateTime.Now);
-            IHashObject obj = this.dbHelper.SelectSingleRow(sql);
-            return obj;
+            return this.dbHelper.SelectSingleRow(sql);
         }
 
         public IHashObject QueryMonthMoney() {
@@ -359,8 +356,7 @@ namespace Narnia.adminNavigator {
         public IHashObject QueryAptotal() {
             string sql = @"select total from atype where typeid='0000200001' and profileid=@profileid";
             this.dbHelper.AddParameter("@profileid", AppUtils.GetProfileId());
-            IHashObject totalObj = this.dbHelper.SelectFirstRow(sql);
-            return totalObj;
+            return this.dbHelper.SelectFirstRow(sql);
         }
 
     }
