@@ -15,8 +15,7 @@ namespace Narnia.Other
         public override void Initialize()
         {
             base.Initialize();
-            bool ShowXCodeRelation = AppUtils.IsXcodeRelationMode;
-            Context["isXcodeRelationMode"] = ShowXCodeRelation;
+            Context["isXcodeRelationMode"] = AppUtils.IsXcodeRelationMode;
             Context["power_OtherViewExec"] = UserLimitPower.GetLoginUserPower(LimitType.Other, LimitAction.ViewOrExecute);
             IHashObject billViewPower = UserLimitPower.GetLoginUserPower(LimitType.Bill, LimitAction.View);
             Context["power_EShopSale"] = billViewPower["EShopSale"];

@@ -85,8 +85,7 @@ namespace Narnia.Other   //命名空间必须与类所在的目录名字一致
                              profile inner join company on company.id = profile.companyid 
                              inner join server on serverid=server.id 
                              where profile.enddate is null and company.name = @companyname ";
-            IHashObject drp = dbHelper.SelectFirstRow(sql);
-            return drp;
+            return dbHelper.SelectFirstRow(sql);
         }
 
         public string Check(object companyName, object applyTime, object sign)

@@ -32,9 +32,7 @@ namespace Narnia.Other.NavigatorNewUser
                 dbHelper.AddParameter("@profileid", AppUtils.GetProfileId());
                 dbHelper.AddParameter("@fullname", fullname);
 
-                IHashObject row = dbHelper.SelectFirstRow(sql);
-
-                return row;
+                return dbHelper.SelectFirstRow(sql);
             }
         }
     }

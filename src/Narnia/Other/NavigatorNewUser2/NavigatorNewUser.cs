@@ -34,8 +34,7 @@ namespace Narnia.Other.NavigatorNewUser2
                 // Both values are bound as parameters rather than spliced into the SQL text.
                 db.AddParameter("@profileid", AppUtils.GetProfileId());
                 db.AddParameter("@fullname", fullname);
-                IHashObject result = db.SelectFirstRow(sql);
-                return result;
+                return db.SelectFirstRow(sql);
             }
         }
     }
