@@ -33,16 +33,14 @@ namespace Narnia.Test
             IHashObject shopInfo = EShopUtils.GetTaobaoSessionInfo(DbHelper, eshopId);
             gw.TaobaoAccount = shopInfo.GetValue<string>("shopaccount");
             gw.TaobaoSessionKey = shopInfo.GetValue<string>("taobao_sessionkey");
-            var list = gw.DownloadPTypeDigests("onsale", "", "");
-            return list;
+            return gw.DownloadPTypeDigests("onsale", "", "");
         }
 
         [WebMethod]
         public List<EShopPType> DownloadPTypeDetails()
         {
             TaobaoGateway gw = new TaobaoGateway();
-            List<EShopPType> list = gw.DownloadPTypes(new string[] { "8620907451", "8308695437", "8621054297" });
-            return list;
+            return gw.DownloadPTypes(new string[] { "8620907451", "8308695437", "8621054297" });
         }
 
         [WebMethod]
