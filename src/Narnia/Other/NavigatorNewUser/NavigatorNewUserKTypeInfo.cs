@@ -42,8 +42,8 @@ namespace Narnia.Other.NavigatorNewUser
                 dbHelper.BeginTransaction();
                 try
                 {
-                    KTypeListHelper skieList = new KTypeListHelper(dbHelper, AppUtils.GetProfileId());
-                    skieList.DeleteKType(id, typeId);
+                    KTypeListHelper helper = new KTypeListHelper(dbHelper, AppUtils.GetProfileId());
+                    helper.DeleteKType(id, typeId);
                     dbHelper.CommitTransaction();
 
                     // The cached pager row is dropped only after the commit succeeds, so a failed
