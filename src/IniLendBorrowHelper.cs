@@ -12,14 +12,14 @@ public class IniLendBorrowHelper
 
     public DataTable Query(IniLendBorrowParams queryParams)
     {
-        string atypeid = "";
+        string ktypeid = "";
         if (queryParams.mode == "Lend")
-            atypeid = "9999999999";
+            ktypeid = "9999999999";
         else
-            atypeid ="9999999998";
+            ktypeid ="9999999998";
         string strSql = "select l.id,b.id btypeid,b.fullname bfullname,\r\n                                  p.id ptypeid,p.fullname pfullname,l.qty,l.price,l.total\r\n                           from lendborrow00 l,btype b,ptype p \r\n                           where l.btypeid = b.id and l.ptypeid = p.id \r\n                           and l.profileid = @profileid and ktypeid =@ktypeid";
         dbHelper.AddParameter("@profileid", Narnia.AppUtils.GetProfileId());
-        dbHelper.AddParameter("@ktypeid", atypeid);
+        dbHelper.AddParameter("@ktypeid", ktypeid);
         return dbHelper.ExecuteSQL(strSql);
     }
 }
