@@ -419,11 +419,10 @@ namespace Narnia
                     {
                         foreach (EShopPType eshopPtype in tponLinePtypes)
                         {
-                            EShopPType eshop = eshopPtype;
-                            if (eshop.Num_Iid == relation["taobao_iid"].ToString())
+                            if (eshopPtype.Num_Iid == relation["taobao_iid"].ToString())
                             {
                                 bool ifFind = false;
-                                List<EShopPTypeSku> skus = eshop.Skus;
+                                List<EShopPTypeSku> skus = eshopPtype.Skus;
                                 if (skus == null)
                                 {
                                     break;
@@ -549,7 +548,6 @@ namespace Narnia
                 IHashObjectList descartPtypelist = (IHashObjectList)descartPtypeWrapper["descartptypes"];
                 foreach (IHashObject descartPtype in descartPtypelist)
                 {
-                    IHashObject sku = descartPtype;
                     bool ifPtypeProp = false;
                     string oldFullname = ptype["fullname"].ToString();
                     for (int i = 1; i <= 3; i++)
@@ -557,28 +555,28 @@ namespace Narnia
                         string propXname = string.Format(@"prop{0}name", i);
                         string propXpidvid = string.Format(@"prop{0}pidvid", i);
                         string propX = string.Format(@"prop{0}", i);
-                        if (sku.GetValue<ulong>(propX) != 0)
+                        if (descartPtype.GetValue<ulong>(propX) != 0)
                         {
                             ifPtypeProp = true;
-                            oldFullname = oldFullname + "_" + sku[propXname].ToString();
+                            oldFullname = oldFullname + "_" + descartPtype[propXname].ToString();
                         }
                     }
                     IHashObjectList tempUnits1 = new HashObjectList();
-                    foreach (IHashObject unit in (IHashObjectList)sku["units"])
+                    foreach (IHashObject unit in (IHashObjectList)descartPtype["units"])
                     {
                         IHashObject xcodeUnit = unit.Clone();
                         xcodeUnit["xcode"] = DbHelper.NewCuid();
                         tempUnits1.Add(xcodeUnit);
                     }
-                    sku["xcodeUnits"] = tempUnits1;
+                    descartPtype["xcodeUnits"] = tempUnits1;
                     // A combination with all props at zero means the product has no properties.
                     // Its coded units go onto the product itself, and the loop ends.
                     if (!ifPtypeProp)
                     {
-                        ptype["units"] = sku["xcodeUnits"];
+                        ptype["units"] = descartPtype["xcodeUnits"];
                         break;
                     }
-                    BuildSon(tempUnits1, ptype, sku, oldFullname, sons);
+                    BuildSon(tempUnits1, ptype, descartPtype, oldFullname, sons);
                 }
                 // Any product that gains sons is un-stopped, but each son inherits the original
                 // isstop value in BuildSon.
@@ -1059,14 +1057,13 @@ namespace Narnia
             }
             foreach (IHashObject ptype in ptypes)
             {
-                IHashObject relatedProp = ptype;
-                ulong ulptypeid = ulong.Parse(relatedProp["ptypeid"].ToString());
+                ulong ulptypeid = ulong.Parse(ptype["ptypeid"].ToString());
                 IHashObject findptypeInPropValues = propvalues.Find("ptypeid", ulptypeid);
                 if (findptypeInPropValues == null)
                 {
-                    relatedProp["prop1values"] = new HashObjectList();
-                    relatedProp["prop2values"] = new HashObjectList();
-                    relatedProp["prop3values"] = new HashObjectList();
+                    ptype["prop1values"] = new HashObjectList();
+                    ptype["prop2values"] = new HashObjectList();
+                    ptype["prop3values"] = new HashObjectList();
 
                 }
                 else
@@ -1074,7 +1071,7 @@ namespace Narnia
                     for (int i = 1; i <= 3; i++)
                     {
                         string propXvalues = string.Format("prop{0}values", i);
-                        relatedProp[propXvalues] = findptypeInPropValues[propXvalues];
+                        ptype[propXvalues] = findptypeInPropValues[propXvalues];
                     }
 
 
@@ -1103,12 +1100,11 @@ namespace Narnia
             }
             foreach (IHashObject descartPtype in descartPtypes)
             {
-                IHashObject descart = descartPtype;
-                IHashObject taobaoPtype = taobaoPtypes.Find("ptypeid", ulong.Parse(descart["ptypeid"].ToString()));
+                IHashObject taobaoPtype = taobaoPtypes.Find("ptypeid", ulong.Parse(descartPtype["ptypeid"].ToString()));
                 if (taobaoPtype == null)
-                    descart["relations"] = new HashObjectList();
+                    descartPtype["relations"] = new HashObjectList();
                 else
-                    descart["relations"] = taobaoPtype["relations"];
+                    descartPtype["relations"] = taobaoPtype["relations"];
             
             }
         }
