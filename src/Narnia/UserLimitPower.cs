@@ -699,11 +699,9 @@ namespace Narnia
         private void SetStrToLimitItem(string key, List<LimitItem> list)
         {
             if (list.Count == 0) return;
-            string temp = string.Empty;
             foreach (LimitItem item in list)
             {
-                temp = key.Substring((item.BuildIndex - 1) * 4, 4);
-                item.SetLimit(temp);
+                item.SetLimit(key.Substring((item.BuildIndex - 1) * 4, 4));
             }
         }
 
