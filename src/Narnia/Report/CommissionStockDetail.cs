@@ -291,7 +291,7 @@ namespace Narnia.Report
             dbHelper.AddParameter("@profileid", AppUtils.GetProfileId());
                 dbHelper.AddParameter("@begin", queryParams.begindate); 
                 dbHelper.AddParameter("@end", queryParams.enddate);
-                /*--------bug20037--增加农产收货手工批发dlyndx.vchtype in(28,31)-----------------*/
+                /*--------增加农产收货手工批发dlyndx.vchtype in(28,31)-----------------*/
                 String dlyQueryString = String.Format(
                     @"select * from ( select dlyndx.Number,dlyndx.redold,ptype.FullName pfullname,ptype.UserCode,ptype.Standard,ptype.Type,ptype.Unit1 ,
                                                         if(dlyndx.vchtype=51,0,dlyother.Qty) qty,dlyother.total,btype.fullname bfullname,dlyndx.vchcode,dlyndx.vchtype vchtypeid,
@@ -365,7 +365,7 @@ namespace Narnia.Report
             }
 
             //查询进价计算的时间节点余额
-            /*--20130417增加生产类型余额取值--bug18977--*/
+            /*--20130417增加生产类型余额取值--*/
             decimal lastmoney = new CommissionStockDetailsHelper(dbHelper).QueryPreMoney(queryParams.begindate, queryParams.ptypeid);
             if (table.Rows.Count > 0)
             {
