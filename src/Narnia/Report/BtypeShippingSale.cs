@@ -84,7 +84,7 @@ namespace Narnia.Report
                                         on tab1.freightBTypeId = tab2.freightBTypeId) as tab
                                 left join btype as b on tab.freightBTypeId = b.id";
             dbHelper.AddParameter("@profileid", AppUtils.GetProfileId());
-            dbHelper.AddParameter("@begin", Convert.ToDateTime(queryParams.begindate).ToShortDateString().ToString());
+            dbHelper.AddParameter("@begin", Convert.ToDateTime(queryParams.begindate).ToShortDateString());
             // The end date is widened to 23:59:59 of the given day, so orders sent during the last
             // day are included.
             dbHelper.AddParameter("@end", Convert.ToDateTime(queryParams.enddate).AddDays(1).AddSeconds(-1).ToString());

@@ -16,14 +16,14 @@ namespace Narnia.Report
         {
             dbHelper.AddParameter("@id", id);
 
-            return (IHashObject)dbHelper.SelectFirstRow("select * from currentaccountpub where id=@id");
+            return dbHelper.SelectFirstRow("select * from currentaccountpub where id=@id");
         }
 
         public IHashObject QueryCompany(string id)
         {
             string sql = "select subvalue from sysdata where subname ='corpabbreviation' and profileid =@profileid";
             dbHelper.AddParameter("@profileid", id);
-            return (IHashObject)dbHelper.SelectFirstRow(sql);
+            return dbHelper.SelectFirstRow(sql);
         }
     }
 }

@@ -17,8 +17,8 @@ namespace Narnia.Report
             Context["canPrint"] = UserLimitPower.GetLoginUserPower(LimitName.DetailReport, LimitAction.Print);
             ulong bid = ulong.Parse(Request["bid"]);
             ulong eid = ulong.Parse(Request["eid"]);
-            string bfullname = (string)Request["bfullname"];
-            string efullname = (string)Request["efullname"];
+            string bfullname = Request["bfullname"];
+            string efullname = Request["efullname"];
             DateTime beginDate = DateTime.Parse(Request["begindate"]);
             DateTime endDate = DateTime.Parse(Request["enddate"]);
             Context["bfullname"] = bfullname;

@@ -200,21 +200,21 @@ namespace Narnia.Report
                 DataRow[] tempdrs = null;
 
                 //针对时间不完全补齐
-                tempdrs = monthMoneyDt.Select(string.Format(" id='{0}'", ((Object)item["id"]).ToString()));
+                tempdrs = monthMoneyDt.Select(string.Format(" id='{0}'", item["id"].ToString()));
 
                 if (tempdrs.Length < 12)
                 {
                     for (int i = 1; i <= 12; i++)
                     {
-                        tempdrs = monthMoneyDt.Select(string.Format("period='{0}' and id='{1}'", i, ((Object)item["id"]).ToString()));
+                        tempdrs = monthMoneyDt.Select(string.Format("period='{0}' and id='{1}'", i, item["id"].ToString()));
 
                         if (tempdrs.Length == 0)
                         {
                             //补一一空行
                             DataRow dr = monthMoneyDt.NewRow();
                             dr["period"] = i;
-                            dr["id"] = ((Object)item["id"]).ToString();
-                            dr["fullname"] = ((Object)item["fullname"]).ToString();
+                            dr["id"] = item["id"].ToString();
+                            dr["fullname"] = item["fullname"].ToString();
                             dr["cashtotal"] = 0.00;
                             dr["isshow"] = "1";
                             monthMoneyDt.Rows.InsertAt(dr, i - 1);
@@ -223,7 +223,7 @@ namespace Narnia.Report
                 }
 
 
-                tempdrs = monthMoneyDt.Select(string.Format(" id='{0}'", ((Object)item["id"]).ToString()), "period");
+                tempdrs = monthMoneyDt.Select(string.Format(" id='{0}'", item["id"].ToString()), "period");
 
                 for (int i = 1; i <= tempdrs.Length; i++)
                 {
@@ -254,21 +254,21 @@ namespace Narnia.Report
                 DataRow[] tempdrs = null;
                 
                 //针对时间不完全补齐
-                tempdrs = monthMoneyDt.Select(string.Format(" id='{0}'", ((Object)item["id"]).ToString()));
+                tempdrs = monthMoneyDt.Select(string.Format(" id='{0}'", item["id"].ToString()));
 
                 if (tempdrs.Length < 12)
                 {
                     for (int i = 1; i <= 12; i++)
                     {
-                        tempdrs = monthMoneyDt.Select(string.Format("period='{0}' and id='{1}'", i, ((Object)item["id"]).ToString()));
+                        tempdrs = monthMoneyDt.Select(string.Format("period='{0}' and id='{1}'", i, item["id"].ToString()));
 
                         if (tempdrs.Length == 0)
                         {
                             //补一一空行
                             DataRow dr = monthMoneyDt.NewRow();
                             dr["period"] = i;
-                            dr["id"] = ((Object)item["id"]).ToString();
-                            dr["fullname"] = ((Object)item["fullname"]).ToString();
+                            dr["id"] = item["id"].ToString();
+                            dr["fullname"] = item["fullname"].ToString();
                             dr["cashtotal"] = 0.00;
                             dr["isshow"] = "1";
                             monthMoneyDt.Rows.InsertAt(dr,i-1);
@@ -276,7 +276,7 @@ namespace Narnia.Report
                     }
                 }
 
-                tempdrs = monthMoneyDt.Select(string.Format(" id='{0}'", ((Object)item["id"]).ToString()), "period");
+                tempdrs = monthMoneyDt.Select(string.Format(" id='{0}'", item["id"].ToString()), "period");
 
                 for (int i = 1; i <= tempdrs.Length; i++)
                 {

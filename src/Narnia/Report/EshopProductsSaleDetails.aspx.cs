@@ -29,7 +29,7 @@ namespace Narnia.Report
             param.Add("EndDate", pageParams["EndDate"]);
             param.Add("fullname", pageParams["pfullname"]);
             // A missing eshopId falls back to "0".
-            string eshopId = pageParams.ContainsKey("eshopId") ? pageParams["eshopId"].ToString().ToString() : "0";
+            string eshopId = pageParams.ContainsKey("eshopId") ? pageParams["eshopId"].ToString() : "0";
             param.Add("eshopId", eshopId);
             param.Add("eshopfullname", pageParams["eshopfullname"]);
             Context["params"] = param;
