@@ -40,9 +40,7 @@ namespace Narnia.Report
 
 			IHashObjectList dataList = QueryDlyaData(queryParam);
 
-			DataTable table = AssemblyData(atypeList, xtypeList, dataList);
-
-			return table;
+			return AssemblyData(atypeList, xtypeList, dataList);
 		}
 
 		#region 组装动态表格
@@ -248,8 +246,7 @@ namespace Narnia.Report
 			dbHelper.AddParameter("@begindate", queryParam.beginDate);
 			dbHelper.AddParameter("@enddate", queryParam.endDate);
 
-			IHashObjectList list = dbHelper.Select(sqlsum);
-			return list;
+			return dbHelper.Select(sqlsum);
 		}
 
 		private IHashObjectList QueryXTypes()
@@ -264,8 +261,7 @@ namespace Narnia.Report
 
 			dbHelper.AddParameter("@profileid", AppUtils.GetProfileId());
 
-			IHashObjectList xrows = dbHelper.Select(sqlEmplyee);
-			return xrows;
+			return dbHelper.Select(sqlEmplyee);
 		}
 
 		/// <summary>
@@ -282,8 +278,7 @@ namespace Narnia.Report
 
 			dbHelper.AddParameter("@profileid", AppUtils.GetProfileId());
 
-			IHashObjectList atypeRows = dbHelper.Select(sqlATypes);
-			return atypeRows;
+			return dbHelper.Select(sqlATypes);
 		}
 
 		private string otherName;

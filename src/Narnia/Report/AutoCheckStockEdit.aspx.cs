@@ -52,8 +52,7 @@ namespace Narnia.Report
                 db.AddParameter("@ptypeid", ptypeid);
                 db.AddParameter("@ktypeid", ktypeid);
 
-                DataTable res = db.ExecuteSQL(sql);
-                return res;
+                return db.ExecuteSQL(sql);
             }
         }
 
@@ -87,12 +86,11 @@ namespace Narnia.Report
             // Cross join of the three value lists gives every combination; a disabled attribute
             // contributes one row (name '', id 0), so it does not multiply the count. Example: 3
             // values for attribute 1, 2 for attribute 2, none enabled for 3 gives 3×2×1 = 6 rows.
-            string sql = string.Format(@"select a.name as prop1name,a.id as prop1,b.name as prop2name,b.id as prop2,c.name as prop3name,c.id as prop3 from 
+            return string.Format(@"select a.name as prop1name,a.id as prop1,b.name as prop2name,b.id as prop2,c.name as prop3name,c.id as prop3 from 
                         ({0}) a,
                         ({1}) b,
                         ({2}) c
                         order by a.id,b.id,c.id", sql1, sql2, sql3);
-            return sql;
         }
 
     }

@@ -337,8 +337,7 @@ namespace Narnia.Report
                 dbHelper.AddParameter("@ptypeid", ptypeid);
                 // The flags are cast to bool later, so the product must exist and the flags must
                 // not be null.
-                var dt = dbHelper.SelectFirstRow(sql);
-                return dt;
+                return dbHelper.SelectFirstRow(sql);
             }
         }
        /// <summary>
@@ -379,13 +378,12 @@ namespace Narnia.Report
            }
             // The three subqueries are cross-joined, e.g. 3 colours × 4 sizes with prop3 off gives
             // 12 rows.
-            string sql = string.Format(@"select a.name as prop1name,a.id as prop1,b.name as prop2name,b.id as prop2,c.name as prop3name,c.id as prop3," + left +
+            return string.Format(@"select a.name as prop1name,a.id as prop1,b.name as prop2name,b.id as prop2,c.name as prop3name,c.id as prop3," + left +
                 @"ptypeid from 
                         ({0}) a,
                         ({1}) b,
                         ({2}) c
                         order by a.id,b.id,c.id", dkr1, dkr2, dkr3);
-           return sql;
        }
     }
 

@@ -291,8 +291,7 @@ namespace Narnia.Report
             }
             for (int i = 0; i < dlyType.Length; i++)
                 strlst += varr[Convert.ToInt16(dlyType[i])].ToString() + ",";
-            strlst = strlst.Remove(strlst.Length - 1);
-            return strlst;
+            return strlst.Remove(strlst.Length - 1);
         }
     }
 }

@@ -316,8 +316,7 @@ namespace Narnia.Report
             dbHelper.AddParameter("@end", queryParams.end);
             dbHelper.AddParameter("@bidtypeid", queryParams.btypeid ?? "");
             dbHelper.AddParameter("@eidtypeid", queryParams.etypeid ?? "");
-            DataTable dt = dbHelper.ExecuteSQL(sql);
-            return dt;
+            return dbHelper.ExecuteSQL(sql);
         }
 
         private DataTable getIniData(DbHelper dbHelper)
@@ -363,8 +362,7 @@ namespace Narnia.Report
             // The prefix like pattern on typeid limits opening rows to the selected partner node
             // and its descendants.
             dbHelper.AddParameter("@btypeid", AppUtils.GetLeftLikeStr(queryParams.btypeid));
-            DataTable dt = dbHelper.ExecuteSQL(iniSql1);
-            return dt;
+            return dbHelper.ExecuteSQL(iniSql1);
         }
     }
     #endregion

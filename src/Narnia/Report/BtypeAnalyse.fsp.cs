@@ -132,8 +132,7 @@ namespace Narnia.Report {
                 StringBuilder filterId = new StringBuilder("0");
                 for (int i = 0; i <= dataTable.Rows.Count - 1; i++)
                 {
-                    string str = string.Concat(",", dataTable.Rows[i]["id"].ToString());
-                    filterId.Append(str);
+                    filterId.Append(string.Concat(",", dataTable.Rows[i]["id"].ToString()));
                 }
                 queryParams.filterid = filterId.ToString();
             }
@@ -312,8 +311,7 @@ namespace Narnia.Report {
                 sqlSentence += " where profileid = " + AppUtils.GetProfileId().ToString() + " and id =" + id.ToString();
             else
             {
-                string codition = getcodition(queryParams, true);
-                sqlSentence += codition;
+                sqlSentence += getcodition(queryParams, true);
             }
             this.dbHelper.ExecuteNonQuerySQL(sqlSentence);
         }
@@ -323,8 +321,7 @@ namespace Narnia.Report {
             // R_UP and P_UP give the amount above a positive warning limit, e.g. 1500 receivable
             // over limit 1000 gives 500, otherwise NULL.
             string sqlSentence = "SELECT a.id,a.typeId, a.usercode,  a.fullname fullname,\r\n                            a.leveal, a.sonnum,SUM(b.artotal)  AS artotal,SUM(b.aptotal) aptotal, \r\n                            SUM(b.r_warnup) r_warnup, SUM(b.p_warnup) p_warnup,\r\n                            CASE WHEN (SUM(b.arTotal)>SUM(b.r_warnup)) AND (SUM(b.r_warnup) > 0) THEN (SUM(b.arTotal)-SUM(b.r_warnup)) ELSE NULL END R_UP, \r\n                            CASE WHEN (SUM(b.apTotal)>SUM(b.p_warnup)) AND SUM((b.p_warnup) > 0) THEN (SUM(b.apTotal)- SUM(b.p_warnup)) ELSE NULL END P_UP\r\n                            FROM (SELECT * FROM Btype WHERE deleted<>1 AND profileid=@profileid) a,    \r\n                            (SELECT parid,typeid,artotal,aptotal,r_warnup,p_warnup FROM btype \r\n                                        WHERE deleted<>1 AND sonnum=0 AND profileid =@profileid) b ";
-            string codition = getcodition(queryParams, false);
-            sqlSentence += codition;
+            sqlSentence += getcodition(queryParams, false);
             // a.id is selected but absent from GROUP BY; the statement relies on the database
             // allowing that.
             sqlSentence += " GROUP BY a.typeId, a.usercode, a.fullname, a.leveal, a.sonnum ";

@@ -151,8 +151,7 @@ namespace Narnia.Report
             dbHelper.AddParameter("@account", queryParams.account);
             // Parameters are added just before execution so they apply to whichever SQL was
             // chosen.
-            DataTable list = dbHelper.ExecuteSQL(sqlstr);
-            return list;
+            return dbHelper.ExecuteSQL(sqlstr);
         }
     }
 }

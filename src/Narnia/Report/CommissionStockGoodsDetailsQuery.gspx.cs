@@ -66,8 +66,7 @@ namespace Narnia.Report
                 dbHelper.AddParameter("@profileid", AppUtils.GetProfileId());
                 dbHelper.AddParameter("@ptypeid", ptypeid);
                 dbHelper.AddParameter("@type", type);
-                DataTable data = dbHelper.ExecuteSQL(sql);
-                return data;
+                return dbHelper.ExecuteSQL(sql);
 
             }
         }

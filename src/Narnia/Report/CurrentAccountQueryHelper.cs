@@ -42,8 +42,7 @@ namespace Narnia.Report{
             }
             // The top bit is cleared so the value stays within the non-negative int range.
             r.GetBytes(buffer);
-            string StrPass = Convert.ToString(BitConverter.ToUInt32(buffer, 0) & 0x7FFFFFFF);//生成随机数得到密码
-            return StrPass;
+            return Convert.ToString(BitConverter.ToUInt32(buffer, 0) & 0x7FFFFFFF);//生成随机数得到密码
         }
         /// <summary>
         /// 通过typeId考到数据库中的id

@@ -60,8 +60,7 @@ namespace Narnia.Report
             CurrentAccountQueryHelper helper = new CurrentAccountQueryHelper(dbHelper);
             // The pager's current sort is copied in before each query, so the helper can apply it.
             queryParams.orderstr = GetDataViewSort();
-            DataTable dt = helper.Query(queryParams);
-            return dt;
+            return helper.Query(queryParams);
         }
     }
 }

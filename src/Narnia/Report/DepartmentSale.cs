@@ -17,9 +17,7 @@ namespace Narnia.Report
 			System.Object endDate =	Request.QueryString["enddate"];
 			Context["beginDate"] = beginDate.ToString();
 			Context["endDate"] = endDate.ToString();
-			DepartmentSalePagerSource datasource = new DepartmentSalePagerSource(beginDate.ToString(), endDate.ToString());
-
-			Context["datasource"] = datasource;
+			Context["datasource"] = new DepartmentSalePagerSource(beginDate.ToString(), endDate.ToString());
 		}
 	}
 

@@ -25,8 +25,7 @@ namespace Narnia.Report
             this.Context["beginDate"] = startDate;
             this.Context["endDate"] = endDate;
 
-            EShopSalePagerSource data = new EShopSalePagerSource(startDate.ToString(), endDate.ToString());
-            this.Context["datasource"] = data;
+            this.Context["datasource"] = new EShopSalePagerSource(startDate.ToString(), endDate.ToString());
             Context["detailReport"] = UserLimitPower.GetLoginUserPower(LimitName.DetailReport, LimitAction.View);
             base.Initialize();
         }

@@ -50,8 +50,7 @@ namespace Narnia.Report
             dbHelper.AddParameter("@end", queryParams.endDate);
            
 
-            DataTable dt = dbHelper.ExecuteSQL(sql);
-            return dt;
+            return dbHelper.ExecuteSQL(sql);
         }
     }
 }

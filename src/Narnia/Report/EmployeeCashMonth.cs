@@ -172,9 +172,7 @@ namespace Narnia.Report
 
             dbHelper.AddParameter("@profileid", AppUtils.GetProfileId());
             dbHelper.AddParameter("@cashid", cashId);
-            DataTable dt = dbHelper.ExecuteSQL(str);
-
-            return dt;
+            return dbHelper.ExecuteSQL(str);
         }
 
         /// <summary>
@@ -289,11 +287,9 @@ namespace Narnia.Report
 
         public IHashObjectList QueryEmployees()
         {
-            IHashObjectList row;
             string strName = "select fullname,id ,1 isshow from employee right join dlyndx on employee.id=dlyndx.inputno where  deleted=0  and  dlyndx.profileid=@profileid group by id";
             dbHelper.AddParameter("@profileid", AppUtils.GetProfileId());
-            row = dbHelper.Select(strName);
-            return row;
+            return dbHelper.Select(strName);
         }
     }
 }

@@ -15,8 +15,7 @@ namespace Narnia.Report
             Context["beginDate"] = System.DateTime.Today.ToShortDateString();
             Context["endDate"] = System.DateTime.Today.ToShortDateString();
 
-            EmployeeRecvedCashPagerDataSource dataSource = new EmployeeRecvedCashPagerDataSource();
-            Context["datasource"] = dataSource;
+            Context["datasource"] = new EmployeeRecvedCashPagerDataSource();
         }
 
         #endregion
