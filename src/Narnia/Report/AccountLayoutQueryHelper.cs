@@ -252,16 +252,16 @@ namespace Narnia.Report
 		private IHashObjectList QueryXTypes()
 		{
 			//查询职员
-			string sqlEmplyee = @"select id {1},fullname from {2} where profileid=@profileid and sonnum=0 and deleted=0
+			string sqlXTypes = @"select id {1},fullname from {2} where profileid=@profileid and sonnum=0 and deleted=0
 		                union all
 		                select 0, '{0}'";
 			// The extra row with id 0 and otherName becomes the 'other' column. Only leaf records
 			// that are not deleted get their own column.
-			sqlEmplyee = string.Format(sqlEmplyee, otherName, typeidFieldName, typeTable);
+			sqlXTypes = string.Format(sqlXTypes, otherName, typeidFieldName, typeTable);
 
 			dbHelper.AddParameter("@profileid", AppUtils.GetProfileId());
 
-			return dbHelper.Select(sqlEmplyee);
+			return dbHelper.Select(sqlXTypes);
 		}
 
 		/// <summary>

@@ -51,14 +51,14 @@ namespace Narnia.Report
 
                 string typeid = "";
 
-                string blockTypeid = "";
+                string btypeTypeid = "";
 
                 decimal preTotal = 0;
 
                 bool isNode = false;
 
                 //判断是否是末级节点
-                isNode = queryHelper.IsNode(id, "atype", out typeid) & queryHelper.IsNode(bid, "btype", out blockTypeid);
+                isNode = queryHelper.IsNode(id, "atype", out typeid) & queryHelper.IsNode(bid, "btype", out btypeTypeid);
 
                 ulong arid = 0;
 
@@ -84,7 +84,7 @@ namespace Narnia.Report
 
                 Context["preTotal"] = AppUtils.DecimalToStr(preTotal);
 
-                Context["datasource"] = new AtypeAccountDetailQueryPagerSource(AppUtils.ConnectionString, id, typeid, bid, blockTypeid, beginDate, endDate, preTotal);
+                Context["datasource"] = new AtypeAccountDetailQueryPagerSource(AppUtils.ConnectionString, id, typeid, bid, btypeTypeid, beginDate, endDate, preTotal);
             }
 
             base.Initialize();

@@ -28,11 +28,11 @@ namespace Narnia.Report
                 // Built before the enabled check, but replaced when no attribute is enabled.
                 string sql = CreatDKR(PropertysEnable);
                 // True when at least one of the three attributes is enabled.
-                bool ItemControl = !(!(bool)PropertysEnable["prop1_enabled"]
+                bool anyPropEnabled = !(!(bool)PropertysEnable["prop1_enabled"]
                    && !(bool)PropertysEnable["prop2_enabled"]
                    && !(bool)PropertysEnable["prop3_enabled"]);
 
-                if(!ItemControl)
+                if(!anyPropEnabled)
                 {
                     // Without enabled attributes the row comes from total stock, so no row is
                     // returned when the product has no stock record in this warehouse.

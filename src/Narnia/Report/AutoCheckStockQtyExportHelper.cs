@@ -312,12 +312,12 @@ namespace Narnia.Report
         private IHashObjectList BuildDetais(IHashObjectList list)
         {         
             IHashObjectList result = new HashObjectList();
-            IHashObjectList qty;
+            IHashObjectList details;
             
             foreach (HashObject main in list)
             {
-                qty = main.GetValue<IHashObjectList>("details");             //查处该类商品下所有属性明细
-                foreach (HashObject item in qty)
+                details = main.GetValue<IHashObjectList>("details");             //查处该类商品下所有属性明细
+                foreach (HashObject item in details)
                 {
                     HashObject row = new HashObject();               
                     #region 基础信息

@@ -16,7 +16,7 @@ namespace Narnia.Report
 
         public DataTable BTypeQuery(BTypeInSaleQueryParams queryParams)
         {
-            string vchCode = string.Empty;
+            string typeWhere = string.Empty;
             string filter = string.Empty;
             string strsql = string.Empty;
             string dlyTable = string.Empty;
@@ -29,7 +29,7 @@ namespace Narnia.Report
             if (queryParams.pTypeId != null)
             {
                 dbHelper.AddParameter("@ptypeid", AppUtils.GetLeftLikeStr(queryParams.pTypeId.ToString()));
-                vchCode += " and p.typeid like @ptypeid ";
+                typeWhere += " and p.typeid like @ptypeid ";
                 strfrom += "  inner join ptype p on  a.ptypeid = p.id and a.profileid = p.profileid ";
             }
             if (queryParams.bTypeId != null)
@@ -40,13 +40,13 @@ namespace Narnia.Report
             if (queryParams.eTypeId != null)
             {
                 dbHelper.AddParameter("@etypeid", AppUtils.GetLeftLikeStr(queryParams.eTypeId.ToString()));
-                vchCode += " and e.typeid like @etypeid ";
+                typeWhere += " and e.typeid like @etypeid ";
                 strfrom += "   inner join employee e on a.etypeid = e.id and a.profileid = e.profileid ";
             }
             if (queryParams.kTypeId != null)
             {
                 dbHelper.AddParameter("@ktypeid", AppUtils.GetLeftLikeStr(queryParams.kTypeId.ToString()));
-                vchCode += " and k.typeid like @ktypeid ";
+                typeWhere += " and k.typeid like @ktypeid ";
                 strfrom += "   inner join stock k on a.ktypeid = k.id and a.profileid = k.profileid ";
             }
             if (queryParams.filter == 1)
@@ -127,7 +127,7 @@ namespace Narnia.Report
                                                              and a.vchtype in({0}) group by left(b.typeid,@leveal*5)
                                                     )a
                                                     right join btype b on a.typeid = b.typeId where b.leveal = @leveal  and b.isfreight=0 and  b.deleted=0 and b.typeid<>'00000'
-                                                    and b.profileid = @profileid{4}", strvchtype, dlyTable, strfrom, vchCode, strsql);
+                                                    and b.profileid = @profileid{4}", strvchtype, dlyTable, strfrom, typeWhere, strsql);
             DataTable dt = dbHelper.ExecuteSQL(sql + CheckOrderStr(queryParams.orderstr));
             if (queryParams.queryType == 0)
             {
@@ -138,32 +138,32 @@ namespace Narnia.Report
         }
         public DataTable BTypeQueryList(BTypeInSaleQueryParams queryParams)
         {
-            string vchCode = string.Empty;
+            string typeWhere = string.Empty;
             string filter = string.Empty;
-            string strsql = string.Empty;
             string strfrom = string.Empty;
+            string dlyTable = string.Empty;
 
             dbHelper.AddParameter("@profileid", AppUtils.GetProfileId());
             dbHelper.AddParameter("@startdate", queryParams.startDate.ToShortDateString());
             dbHelper.AddParameter("@enddate", queryParams.endDate.ToShortDateString());
-            string strvchtype = GetVchType(queryParams.queryType, queryParams.dlyType, ref strfrom);
+            string strvchtype = GetVchType(queryParams.queryType, queryParams.dlyType, ref dlyTable);
             if (queryParams.pTypeId != null)
             {
                 dbHelper.AddParameter("@ptypeid", AppUtils.GetLeftLikeStr(queryParams.pTypeId.ToString()));
-                vchCode += " and  p.typeid like @ptypeid ";
-                strsql += "  inner join ptype p on  a.ptypeid = p.id and a.profileid = p.profileid ";
+                typeWhere += " and  p.typeid like @ptypeid ";
+                strfrom += "  inner join ptype p on  a.ptypeid = p.id and a.profileid = p.profileid ";
             }
             if (queryParams.eTypeId != null)
             {
                 dbHelper.AddParameter("@etypeid", AppUtils.GetLeftLikeStr(queryParams.eTypeId.ToString()));
-                vchCode += " and e.typeid like @etypeid ";
-                strsql += "   inner join employee e on a.etypeid = e.id and a.profileid = e.profileid ";
+                typeWhere += " and e.typeid like @etypeid ";
+                strfrom += "   inner join employee e on a.etypeid = e.id and a.profileid = e.profileid ";
             }
             if (queryParams.kTypeId != null)
             {
                 dbHelper.AddParameter("@ktypeid", AppUtils.GetLeftLikeStr(queryParams.kTypeId.ToString()));
-                vchCode += " and k.typeid like @ktypeid ";
-                strsql += "     left join stock k on a.ktypeid = k.id and a.profileid = k.profileid  ";
+                typeWhere += " and k.typeid like @ktypeid ";
+                strfrom += "     left join stock k on a.ktypeid = k.id and a.profileid = k.profileid  ";
             }
 
             if (queryParams.bTypeId != null)
@@ -250,7 +250,7 @@ namespace Narnia.Report
                                                      inner join (select * from btype where profileid=@profileid and typeid like @btypeid)  b on a.btypeid = b.id and a.profileid = b.profileid 
                                                      and a.vchtype in ({0}) and a.date between @startdate and @enddate {3}
                                                      where  b.profileid=@profileid  and b.deleted=0 and b.sonnum = 0 and b.typeid<>'00000'
-                                                     group by b.id,a.btypeid ", strvchtype, strfrom, strsql, vchCode);
+                                                     group by b.id,a.btypeid ", strvchtype, dlyTable, strfrom, typeWhere);
             DataTable dt = dbHelper.ExecuteSQL(strsql1 + CheckOrderStr(queryParams.orderstr));
             if (queryParams.queryType == 0)
             {

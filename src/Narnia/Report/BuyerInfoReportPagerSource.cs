@@ -143,15 +143,15 @@ namespace Narnia.Report
                 dbHelper.AddParameter("@profileid", AppUtils.GetProfileId());
                 // Every outer column uses ifnull, so the row is expected even for a buyer with no
                 // orders, and all four values are then zero.
-                var table = dbHelper.SelectFirstRow(sql);
-                if (table != null)
+                var totals = dbHelper.SelectFirstRow(sql);
+                if (totals != null)
                 {
-                    item["monthsaletotal"] = AppUtils.FetchValue<decimal>(table, "monthtotal", 0);
+                    item["monthsaletotal"] = AppUtils.FetchValue<decimal>(totals, "monthtotal", 0);
                     // The counts are stored as decimal even though the placeholder columns were
                     // declared as integer zeros.
-                    item["monthsalecount"] = AppUtils.FetchValue<decimal>(table, "monthcount", 0);
-                    item["alltotal"] = AppUtils.FetchValue<decimal>(table, "total", 0);
-                    item["totalsalecount"] = AppUtils.FetchValue<decimal>(table, "count", 0);
+                    item["monthsalecount"] = AppUtils.FetchValue<decimal>(totals, "monthcount", 0);
+                    item["alltotal"] = AppUtils.FetchValue<decimal>(totals, "total", 0);
+                    item["totalsalecount"] = AppUtils.FetchValue<decimal>(totals, "count", 0);
                 }
             }
         }

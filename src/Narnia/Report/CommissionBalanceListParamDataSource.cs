@@ -163,11 +163,11 @@ namespace Narnia.Report
             {
                 // Matches by product id. Only an exact single match is updated, and products
                 // missing from the first list are skipped.
-                DataRow[] newrow = dt.Select("id=" + dr["ptypeid"].ToString());
-                if (newrow.Length == 1)
+                DataRow[] matchedRows = dt.Select("id=" + dr["ptypeid"].ToString());
+                if (matchedRows.Length == 1)
                 {
-                    newrow[0]["preqty"] = dr["qty"];
-                    newrow[0]["pretotal"] = dr["total"];
+                    matchedRows[0]["preqty"] = dr["qty"];
+                    matchedRows[0]["pretotal"] = dr["total"];
                 }
             }
 
@@ -181,11 +181,11 @@ namespace Narnia.Report
             pdt = dbHelper.ExecuteSQL(sql);
             foreach (DataRow dr in pdt.Rows)
             {
-                DataRow[] newrow = dt.Select("id=" + dr["ptypeid"].ToString());
-                if (newrow.Length == 1)
+                DataRow[] matchedRows = dt.Select("id=" + dr["ptypeid"].ToString());
+                if (matchedRows.Length == 1)
                 {
-                    newrow[0]["preqty"] = Convert.ToDecimal(newrow[0]["preqty"]) + Convert.ToDecimal(dr["qty"]);
-                    newrow[0]["pretotal"] = Convert.ToDecimal(newrow[0]["pretotal"]) + Convert.ToDecimal(dr["taxtotal"]);
+                    matchedRows[0]["preqty"] = Convert.ToDecimal(matchedRows[0]["preqty"]) + Convert.ToDecimal(dr["qty"]);
+                    matchedRows[0]["pretotal"] = Convert.ToDecimal(matchedRows[0]["pretotal"]) + Convert.ToDecimal(dr["taxtotal"]);
                 }
             }
 
@@ -200,12 +200,12 @@ namespace Narnia.Report
             pdt=dbHelper.ExecuteSQL(sql);
             foreach (DataRow dr in pdt.Rows)
             {
-              DataRow[] newrow=dt.Select("id="+dr["ptypeid"].ToString());
-              if (newrow.Length == 1)
+              DataRow[] matchedRows=dt.Select("id="+dr["ptypeid"].ToString());
+              if (matchedRows.Length == 1)
               {
-                newrow[0]["inqty"] = dr["qty"];
-                 newrow[0]["avgprice"]=dr["avgprice"];
-                 newrow[0]["total"]=dr["total"];
+                matchedRows[0]["inqty"] = dr["qty"];
+                 matchedRows[0]["avgprice"]=dr["avgprice"];
+                 matchedRows[0]["total"]=dr["total"];
               }
             }
 
@@ -219,16 +219,16 @@ namespace Narnia.Report
            pdt = dbHelper.ExecuteSQL(sql);
            foreach (DataRow dr in pdt.Rows)
             {
-              DataRow[] newrow = dt.Select("id=" + dr["ptypeid"].ToString());
-              if (newrow.Length == 1)
+              DataRow[] matchedRows = dt.Select("id=" + dr["ptypeid"].ToString());
+              if (matchedRows.Length == 1)
               {
                   // vchtype 51 intake adds only value. Its quantity is not added to inqty, so the
                   // average is recomputed from the raised total.
-                  newrow[0]["total"] = Convert.ToDecimal(newrow[0]["total"]) + Convert.ToDecimal(dr["total"]);
+                  matchedRows[0]["total"] = Convert.ToDecimal(matchedRows[0]["total"]) + Convert.ToDecimal(dr["total"]);
                   // The average is skipped when the intake quantity is zero, which avoids a
                   // division by zero. Zero is matched by value, whatever its scale.
-                  if (Convert.ToDecimal(newrow[0]["inqty"]) != 0)
-                      newrow[0]["avgprice"] = Convert.ToDecimal(newrow[0]["total"])/Convert.ToDecimal(newrow[0]["inqty"]);
+                  if (Convert.ToDecimal(matchedRows[0]["inqty"]) != 0)
+                      matchedRows[0]["avgprice"] = Convert.ToDecimal(matchedRows[0]["total"])/Convert.ToDecimal(matchedRows[0]["inqty"]);
               }
             }
 
@@ -242,11 +242,11 @@ namespace Narnia.Report
            pdt = dbHelper.ExecuteSQL(sql);
            foreach (DataRow dr in pdt.Rows)
             {
-              DataRow[] newrow = dt.Select("id=" + dr["ptypeid"].ToString());
-              if (newrow.Length == 1)
+              DataRow[] matchedRows = dt.Select("id=" + dr["ptypeid"].ToString());
+              if (matchedRows.Length == 1)
               {
-                newrow[0]["backqty"] = dr["qty"];
-                newrow[0]["backtotal"] = dr["total"];
+                matchedRows[0]["backqty"] = dr["qty"];
+                matchedRows[0]["backtotal"] = dr["total"];
               }
             }
 
@@ -261,12 +261,12 @@ namespace Narnia.Report
             pdt = dbHelper.ExecuteSQL(sql);
             foreach (DataRow dr in pdt.Rows)
             {
-              DataRow[] newrow = dt.Select("id=" + dr["ptypeid"].ToString());
-              if (newrow.Length == 1)
+              DataRow[] matchedRows = dt.Select("id=" + dr["ptypeid"].ToString());
+              if (matchedRows.Length == 1)
               {
-                newrow[0]["balanceqty"] = dr["qty"];
-                newrow[0]["balancetotal"] = dr["total"];
-                newrow[0]["avgbalancetotal"] = dr["avgprice"];
+                matchedRows[0]["balanceqty"] = dr["qty"];
+                matchedRows[0]["balancetotal"] = dr["total"];
+                matchedRows[0]["avgbalancetotal"] = dr["avgprice"];
               }
             }
 

@@ -244,48 +244,48 @@ namespace Narnia.Report
             //商品进销存的情况
             System.Data.DataTable dlyTable = new System.Data.DataTable();
 
-            String dateFilter = String.Empty;
-            String dateFilterSale = String.Empty;
+            String dlyotherFilter = String.Empty;
+            String dlybuyFilter = String.Empty;
             // With no ptypeid, no item or partner filter is added; the query then only limits by
             // date and profile.
             if (!String.IsNullOrEmpty(queryParams.ptypeid))
             {
                 if(queryParams.showreport == "1" || queryParams.showreport == "2")
                 {
-                    dateFilter = " and dlyother.ptypeid in (select id from ptype where typeid like @typeid )";
-                    dateFilterSale = " and dlybuy.ptypeid in (select id from ptype where typeid like @typeid )";
+                    dlyotherFilter = " and dlyother.ptypeid in (select id from ptype where typeid like @typeid )";
+                    dlybuyFilter = " and dlybuy.ptypeid in (select id from ptype where typeid like @typeid )";
                     // typeid is matched as a prefix, so "0001" also covers "000101" and deeper
                     // levels of the tree.
                     dbHelper.AddParameter("@typeid", queryParams.typeid + "%");
                     // "" or "0" means no single partner, so the btypeid filter is not added.
                     if (queryParams.btypeid != "" && queryParams.btypeid != "0")
                     {
-                        dateFilter = dateFilter + " and dlyother.btypeid =@btypeid";
-                        dateFilterSale = dateFilterSale + " and dlybuy.btypeid =@btypeid";
+                        dlyotherFilter = dlyotherFilter + " and dlyother.btypeid =@btypeid";
+                        dlybuyFilter = dlybuyFilter + " and dlybuy.btypeid =@btypeid";
                         dbHelper.AddParameter("@btypeid", queryParams.btypeid);
                     }
                 }
                 else if(queryParams.showreport == "3")
                 {
-                    dateFilter = " and dlyother.btypeid in(select id from btype where typeid like @typeid)";
-                    dateFilterSale = " and dlybuy.btypeid in(select id from btype where typeid like @typeid)";
+                    dlyotherFilter = " and dlyother.btypeid in(select id from btype where typeid like @typeid)";
+                    dlybuyFilter = " and dlybuy.btypeid in(select id from btype where typeid like @typeid)";
                     dbHelper.AddParameter("@typeid", queryParams.typeid + "%");
                 }
                 else if (queryParams.showreport == "4")
                 {
-                    dateFilter = " and dlyother.btypeid in(select id from btype where typeid like @typeid)";
-                    dateFilterSale = " and dlybuy.btypeid in(select id from btype where typeid like @typeid)";
+                    dlyotherFilter = " and dlyother.btypeid in(select id from btype where typeid like @typeid)";
+                    dlybuyFilter = " and dlybuy.btypeid in(select id from btype where typeid like @typeid)";
                     dbHelper.AddParameter("@typeid", queryParams.typeid + "%");
-                    dateFilter = dateFilter + " and dlyother.ptypeid =@ptypeid";
-                    dateFilterSale = dateFilterSale + " and dlybuy.ptypeid =@ptypeid";
+                    dlyotherFilter = dlyotherFilter + " and dlyother.ptypeid =@ptypeid";
+                    dlybuyFilter = dlybuyFilter + " and dlybuy.ptypeid =@ptypeid";
                     dbHelper.AddParameter("@ptypeid", queryParams.ptypeid);
                 }
             }
             //显示含红单已审核和只显示已审核
             if (queryParams.showtype == "1")
             {
-                dateFilter += " and dlyndx.redold!=1 ";
-                dateFilterSale += " and dlyndx.redold!=1 ";
+                dlyotherFilter += " and dlyndx.redold!=1 ";
+                dlybuyFilter += " and dlyndx.redold!=1 ";
             }
 
             dbHelper.AddParameter("@profileid", AppUtils.GetProfileId());
@@ -329,7 +329,7 @@ namespace Narnia.Report
                                                         left join stock on dlyndx.ktypeid=stock.id
                                                          where dlyndx.profileid=@profileid and dlybuy.profileid=@profileid and ptype.profileid=@profileid and btype.profileid=@profileid
                                                          and dlyndx.vchtype in(27,28,31,51) and dlyndx.date between @begin and @end and dlybuy.ktypeid='3' {1} ) k 
-                                        ", dateFilter,dateFilterSale);
+                                        ", dlyotherFilter,dlybuyFilter);
                 // Rows are sorted by date and then vchcode so the running totals below build up in
                 // voucher order.
                 dlyTable = dbHelper.ExecuteSQL(dlyQueryString + " order by k.date  ,k.vchcode ");

@@ -110,9 +110,9 @@ namespace Narnia.Report
             }
             dbHelper.AddParameter("@parid", parid);
             dbHelper.AddParameter("@profileid", AppUtils.GetProfileId());
-            string findptype = @"select a.* from ptype a where a.leveal<>0 and a.deleted=0 and a.parid =@parid  and a.profileid=@profileid  
+            string sql = @"select a.* from ptype a where a.leveal<>0 and a.deleted=0 and a.parid =@parid  and a.profileid=@profileid  
                             group by a.id,a.usercode,a.fullname,a.type,a.area,a.unit1,a.sonnum";
-            temp = dbHelper.ExecuteSQL(findptype);
+            temp = dbHelper.ExecuteSQL(sql);
             // 扫描商品表 填充datasource
             foreach (DataRow ptyperow in temp.Rows)
             {
@@ -156,7 +156,7 @@ namespace Narnia.Report
             // rows added to dlyother rows for the same product. Products that appear only in
             // dlysale are left out, because the query starts from the dlyother side and left-joins
             // dlysale onto it.
-            findptype = string.Format(@"select (ifnull(a.qty,0)+ifnull(b.qty,0)) qty,(ifnull(a.costtotal,0)+ifnull(b.costtotal,0)) costtotal,(ifnull(a.total,0)+ifnull(b.total,0)) total,a.ptypeid,ptype.typeid from 
+            sql = string.Format(@"select (ifnull(a.qty,0)+ifnull(b.qty,0)) qty,(ifnull(a.costtotal,0)+ifnull(b.costtotal,0)) costtotal,(ifnull(a.total,0)+ifnull(b.total,0)) total,a.ptypeid,ptype.typeid from 
                             (select sum(if (vchtype=50,0, qty))  qty,ptypeid,sum(total) total,sum(costtotal) costtotal from  dlyother where profileid=@profileid and date <@begin  and ktypeid='2' {0} group by ptypeid) a
                             left join (select sum(qty) qty,ptypeid,sum(total) total,sum(costtotal) costtotal  from dlysale where profileid=@profileid and date <@begin  and ktypeid='2' {0} group by ptypeid)b
                             on a.ptypeid=b.ptypeid left join ptype on ptype.id=a.ptypeid and ptype.profileid=@profileid", btypefilter);
@@ -164,7 +164,7 @@ namespace Narnia.Report
             dbHelper.AddParameter("@begin", queryParams.begindate);
             dbHelper.AddParameter("@profileid", AppUtils.GetProfileId());
             AddBtypeParameter(dbHelper);
-            temp = dbHelper.ExecuteSQL(findptype);
+            temp = dbHelper.ExecuteSQL(sql);
             // 扫描商品表 填充datasource
             foreach (DataRow ptyperow in datasource.Rows)
             {
@@ -181,7 +181,7 @@ namespace Narnia.Report
             }
             // 统计
             // 期初
-            findptype = string.Format(@"select inicommission.ptypeid,inicommission.btypeid,sum(inicommission.qty) qty,inicommission.type,sum(inicommission.taxtotal) taxtotal
+            sql = string.Format(@"select inicommission.ptypeid,inicommission.btypeid,sum(inicommission.qty) qty,inicommission.type,sum(inicommission.taxtotal) taxtotal
                           ,sum(inicommission.costtotal) costtotal
                           ,ptype.typeid from inicommission left join ptype on inicommission.ptypeid=ptype.id 
                          where inicommission.profileid=@profileid and ptype.profileid=@profileid
@@ -192,7 +192,7 @@ namespace Narnia.Report
             // steps.
             dbHelper.AddParameter("@profileid", AppUtils.GetProfileId());
             AddBtypeParameter(dbHelper);
-            temp = dbHelper.ExecuteSQL(findptype);
+            temp = dbHelper.ExecuteSQL(sql);
             // 扫描商品表 填充datasource
             foreach (DataRow ptyperow in datasource.Rows)
             {
@@ -205,14 +205,14 @@ namespace Narnia.Report
                 }
             }
             //统计 收货 
-            findptype = string.Format(@"select ifnull(sum(qty),0) qty,ptypeid,ifnull((sum(price)/count(*)),0) avgprice,ifnull(sum(total),0) total ,sum(dlyother.costtotal) costtotal,ptype.typeid 
+            sql = string.Format(@"select ifnull(sum(qty),0) qty,ptypeid,ifnull((sum(price)/count(*)),0) avgprice,ifnull(sum(total),0) total ,sum(dlyother.costtotal) costtotal,ptype.typeid 
                                                from dlyother left join ptype on ptype.id=dlyother.ptypeid  where dlyother.profileid=@profileid and ptype.profileid=@profileid and date between @begin and @end 
                                                    and vchtype=25  and ktypeid='2' {0} group by ptypeid ", btypefilter);
             dbHelper.AddParameter("@profileid", AppUtils.GetProfileId());
             dbHelper.AddParameter("@begin", queryParams.begindate);
             dbHelper.AddParameter("@end", queryParams.enddate);
             AddBtypeParameter(dbHelper);
-            temp = dbHelper.ExecuteSQL(findptype);
+            temp = dbHelper.ExecuteSQL(sql);
             // 扫描商品表 填充datasource
             foreach (DataRow ptyperow in datasource.Rows)
             {
@@ -232,7 +232,7 @@ namespace Narnia.Report
             }
 
             //统计 收消售退
-            findptype = string.Format(@"select sum(qty) qty,ptypeid,(sum(total)/sum(qty)) avgprice,sum(total) total ,sum(dlyother.costtotal) costtotal,ptype.typeid 
+            sql = string.Format(@"select sum(qty) qty,ptypeid,(sum(total)/sum(qty)) avgprice,sum(total) total ,sum(dlyother.costtotal) costtotal,ptype.typeid 
                                                from dlyother left join ptype on ptype.id=dlyother.ptypeid  where dlyother.profileid=@profileid and ptype.profileid=@profileid and date between @begin and @end 
                                                    and vchtype=50  and ktypeid='2' {0} group by ptypeid ", btypefilter);
             dbHelper.AddParameter("@profileid", AppUtils.GetProfileId());
@@ -240,7 +240,7 @@ namespace Narnia.Report
             dbHelper.AddParameter("@end", queryParams.enddate);
             AddBtypeParameter(dbHelper);
 
-            temp = dbHelper.ExecuteSQL(findptype);
+            temp = dbHelper.ExecuteSQL(sql);
             // 扫描商品表 填充datasource
             foreach (DataRow ptyperow in datasource.Rows)
             {
@@ -257,14 +257,14 @@ namespace Narnia.Report
             }
 
             //统计 退货 
-            findptype = string.Format(@"select -sum(qty) qty,ptypeid,-sum(total) total,ptype.typeid,sum(dlyother.costtotal) costtotal  from dlyother   left join ptype on ptype.id=dlyother.ptypeid 
+            sql = string.Format(@"select -sum(qty) qty,ptypeid,-sum(total) total,ptype.typeid,sum(dlyother.costtotal) costtotal  from dlyother   left join ptype on ptype.id=dlyother.ptypeid 
                                                   where ptype.profileid=@profileid and dlyother.profileid=@profileid and date between @begin and @end and vchtype=30
                                                        and ktypeid='2' {0} group by ptypeid ", btypefilter);
             dbHelper.AddParameter("@profileid", AppUtils.GetProfileId());
             dbHelper.AddParameter("@begin", queryParams.begindate);
             dbHelper.AddParameter("@end", queryParams.enddate);
             AddBtypeParameter(dbHelper);
-            temp = dbHelper.ExecuteSQL(findptype);
+            temp = dbHelper.ExecuteSQL(sql);
             // 扫描商品表 填充datasource
             foreach (DataRow ptyperow in datasource.Rows)
             {
@@ -278,7 +278,7 @@ namespace Narnia.Report
             }
 
             //统计 结售
-            findptype = string.Format(@"select -sum(qty) qty,ptypeid,ifnull((sum(price)/count(*)),0) avgprice,-sum(total) total,ptype.typeid ,sum(dlysale.costtotal ) costtotal 
+            sql = string.Format(@"select -sum(qty) qty,ptypeid,ifnull((sum(price)/count(*)),0) avgprice,-sum(total) total,ptype.typeid ,sum(dlysale.costtotal ) costtotal 
                                                from dlysale left join ptype on ptype.id=dlysale.ptypeid where ptype.profileid=@profileid and dlysale.profileid=@profileid and date between @begin and @end and vchtype=26 
                                                    and ktypeid='2' {0} group by ptypeid", btypefilter);
 
@@ -287,7 +287,7 @@ namespace Narnia.Report
             dbHelper.AddParameter("@end", queryParams.enddate);
             AddBtypeParameter(dbHelper);
 
-            temp = dbHelper.ExecuteSQL(findptype);
+            temp = dbHelper.ExecuteSQL(sql);
             // 扫描商品表 填充datasource
             foreach (DataRow ptyperow in datasource.Rows)
             {

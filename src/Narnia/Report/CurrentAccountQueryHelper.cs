@@ -307,16 +307,16 @@ namespace Narnia.Report{
         string getExplain(DataRow dataRow)
         {
             int vchType = Convert.ToInt16(dataRow["vchtype"]);
-            string vchTypeStr = dataRow["atypeRealId"].ToString();
+            string atypeRealId = dataRow["atypeRealId"].ToString();
             // The test matches on the start of the string, so sub-accounts under these type ids
             // count as bank accounts too.
-            bool isBankAcount = vchTypeStr.IndexOf("0000100003") == 0 || vchTypeStr.IndexOf("0000100004") == 0;//--银行账户id
+            bool isBankAcount = atypeRealId.IndexOf("0000100003") == 0 || atypeRealId.IndexOf("0000100004") == 0;//--银行账户id
             decimal qty = Math.Abs(Convert.ToDecimal(dataRow["qty"]));
             decimal price = Math.Abs(Convert.ToDecimal(dataRow["price"]));
 
             string pfullName = dataRow["pfullname"].ToString();
             string afullName = dataRow["afullname"].ToString();
-            bool isAsset = vchTypeStr.IndexOf("000040000300005") == 0;
+            bool isAsset = atypeRealId.IndexOf("000040000300005") == 0;
 
             string strTitle = "";
             string strSummary = "";

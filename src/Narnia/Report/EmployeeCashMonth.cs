@@ -181,18 +181,18 @@ namespace Narnia.Report
         /// </summary>
         public IHashObjectList QueryEmployeeByEtypeid()
         {
-            IHashObjectList row;
+            IHashObjectList employees;
             string strName = "select fullname,id ,1 isshow from employee where  deleted=0 and  sonnum=0 and  profileid=@profileid";
             dbHelper.AddParameter("@profileid", AppUtils.GetProfileId());
-            row = dbHelper.Select(strName);
+            employees = dbHelper.Select(strName);
             //加个其它
             IHashObject o = new HashObject();
             o.Add("fullname", "其它");
             o.Add("id", "0");//表示其它
             o.Add("isshow", "1");
-            row.Add(o);
+            employees.Add(o);
             DataTable monthMoneyDt = QueryMonthMoney();
-            foreach (HashObject item in row)
+            foreach (HashObject item in employees)
             {
 
                 DataRow[] tempdrs = null;
@@ -229,7 +229,7 @@ namespace Narnia.Report
                 }                
             }
 
-            return row;
+            return employees;
         }
 
         /// <summary>
@@ -238,15 +238,15 @@ namespace Narnia.Report
         /// </summary>
         public IHashObjectList QueryEmployeeByInputno()
         {
-            IHashObjectList row;
+            IHashObjectList employees;
             string strName = "select fullname,id ,1 isshow from employee right join dlyndx on employee.id=dlyndx.inputno where  deleted=0  and  dlyndx.profileid=@profileid group by id";
             dbHelper.AddParameter("@profileid", AppUtils.GetProfileId());
-            row = dbHelper.Select(strName);           
+            employees = dbHelper.Select(strName);           
 
             DataTable monthMoneyDt = QueryMonthMoney();
 
             //  动态构造数据，一种一种来
-            foreach (HashObject item in row)
+            foreach (HashObject item in employees)
             {
 
                 DataRow[] tempdrs = null;
@@ -282,7 +282,7 @@ namespace Narnia.Report
                 }                
             }
 
-            return row;
+            return employees;
         }
 
         public IHashObjectList QueryEmployees()

@@ -393,9 +393,9 @@ namespace Narnia.Report
             // The cost and profit columns are passed through AppUtils.FormatCostPrice before
             // sorting. Sorting is applied through DefaultView, so the row order of the table
             // itself stays the same.
-            DataTable query = AppUtils.FormatCostPrice(table, "cost", "profit", "currentprofit");
-            query.DefaultView.Sort = queryParams.orderstr;
-            return query;
+            DataTable result = AppUtils.FormatCostPrice(table, "cost", "profit", "currentprofit");
+            result.DefaultView.Sort = queryParams.orderstr;
+            return result;
         }
     }
 }
