@@ -358,27 +358,27 @@ namespace Narnia.Report
            var dkr3 = nullResult;
            // ptypeid is taken from the first enabled attribute's subquery, because the blank
            // placeholder has no ptypeid column.
-           string left = "";//里面包含来自哪个属性名称表
+           string ptypeidAlias = "";//里面包含来自哪个属性名称表
            if ((bool)enableList["prop1_enabled"])
            {
-               left = "a.";
+               ptypeidAlias = "a.";
                dkr1 = selectSql + "1";
            }
            if ((bool)enableList["prop2_enabled"])
            {
-               if (left == "")
-                   left = "b.";
+               if (ptypeidAlias == "")
+                   ptypeidAlias = "b.";
                dkr2 = selectSql + "2";
            }
            if ((bool)enableList["prop3_enabled"])
            {
-               if (left == "")
-                   left = "c.";
+               if (ptypeidAlias == "")
+                   ptypeidAlias = "c.";
                dkr3 = selectSql + "3";
            }
             // The three subqueries are cross-joined, e.g. 3 colours × 4 sizes with prop3 off gives
             // 12 rows.
-            return string.Format(@"select a.name as prop1name,a.id as prop1,b.name as prop2name,b.id as prop2,c.name as prop3name,c.id as prop3," + left +
+            return string.Format(@"select a.name as prop1name,a.id as prop1,b.name as prop2name,b.id as prop2,c.name as prop3name,c.id as prop3," + ptypeidAlias +
                 @"ptypeid from 
                         ({0}) a,
                         ({1}) b,

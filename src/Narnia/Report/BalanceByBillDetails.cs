@@ -253,12 +253,12 @@ namespace Narnia.Report
             check["processes"] = processes;
 
             // This sum covers only the settlement rows and leaves out the discount.
-            decimal total1 = 0;
+            decimal gatheringTotal = 0;
             foreach (IHashObject item in processes)
             {
-                total1 += AppUtils.FetchValue<decimal>(item, "total");
+                gatheringTotal += AppUtils.FetchValue<decimal>(item, "total");
             }
-            check["gatheringtotal"] = total1;
+            check["gatheringtotal"] = gatheringTotal;
 
             
             return check;

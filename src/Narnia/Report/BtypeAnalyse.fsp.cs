@@ -169,21 +169,21 @@ namespace Narnia.Report {
         /// </summary>
         private string getcodition(BtypeAnalyseParameter queryParams,bool isUpdate )
         {
-            string temp = string.Empty;
+            string condition = string.Empty;
             if( isUpdate )
-                temp = " where deleted = 0 and profileid = @profileid and typeid<>'00000' and arTotal between @recbegin and @recend and apTotal between @paybegin and @payend";
+                condition = " where deleted = 0 and profileid = @profileid and typeid<>'00000' and arTotal between @recbegin and @recend and apTotal between @paybegin and @payend";
             else 
             {
                 // The self-join matches every leaf row b whose typeid starts with a.typeid, so
                 // each a row sums all its descendants.
-                temp = " WHERE b.typeid LIKE CONCAT(a.typeid,'%') AND a.deleted = 0  AND a.profileid =@profileid\r\n                         and a.arTotal between @recbegin and @recend and a.apTotal between @paybegin and @payend ";
+                condition = " WHERE b.typeid LIKE CONCAT(a.typeid,'%') AND a.deleted = 0  AND a.profileid =@profileid\r\n                         and a.arTotal between @recbegin and @recend and a.apTotal between @paybegin and @payend ";
                 // parid 0 lists top-level rows, whose partypeid is '00000'; otherwise only the
                 // children of parid are listed.
                 if( queryParams.parid == 0 )
-                    temp += " and a.partypeid = '00000'";
+                    condition += " and a.partypeid = '00000'";
                 else
                  {
-                    temp += " and a.parid = @parid ";
+                    condition += " and a.parid = @parid ";
                     dbHelper.AddParameter("@parid", queryParams.parid.ToString());
                  }
             }                
@@ -191,69 +191,69 @@ namespace Narnia.Report {
             // Hiding zero balances tests the leaf totals b, so a parent stays when any matching
             // leaf has a nonzero balance.
             if( !queryParams.showzero )
-                temp += " and (b.arTotal<>0 or b.apTotal<>0) ";
+                condition += " and (b.arTotal<>0 or b.apTotal<>0) ";
             // showtype 1 keeps partners with purchase records, 2 with sale records, 3 with both, 4
             // with neither; other values add no filter.
             if (queryParams.showtype == 1)
             {
-                temp += " and id in (select distinct btypeid from dlybuy where profileid=@profileid  ) ";
+                condition += " and id in (select distinct btypeid from dlybuy where profileid=@profileid  ) ";
             }
             else if (queryParams.showtype == 2)
             {
-                temp += " and id in (select distinct btypeid from dlysale where profileid=@profileid ) ";
+                condition += " and id in (select distinct btypeid from dlysale where profileid=@profileid ) ";
             }
             else if (queryParams.showtype == 3)
             {
-                temp += " and id in (select distinct btypeid from dlysale where profileid=@profileid ) and id in(select distinct btypeid from dlybuy where profileid=@profileid  ) ";
+                condition += " and id in (select distinct btypeid from dlysale where profileid=@profileid ) and id in(select distinct btypeid from dlybuy where profileid=@profileid  ) ";
             }
             else if (queryParams.showtype == 4)
             {
-                temp += " and id not in (select distinct btypeid from dlysale where profileid=@profileid  ) and id not in(select distinct btypeid from dlybuy where profileid=@profileid  ) ";
+                condition += " and id not in (select distinct btypeid from dlysale where profileid=@profileid  ) and id not in(select distinct btypeid from dlybuy where profileid=@profileid  ) ";
             }
             if (queryParams.fullname != String.Empty)
             {
-                temp += " and fullname like @fullname";
+                condition += " and fullname like @fullname";
                 dbHelper.AddParameter("@fullname", AppUtils.GetLikeStr(queryParams.fullname));
             }
             if (queryParams.name != String.Empty)
             {
-                temp += " and name like @name";
+                condition += " and name like @name";
                 dbHelper.AddParameter("@name", AppUtils.GetLikeStr(queryParams.name));
             }
             if (queryParams.area != String.Empty)
             {
-                temp += " and area like @area";
+                condition += " and area like @area";
                 dbHelper.AddParameter("@area", AppUtils.GetLikeStr(queryParams.area));
             }
             if (queryParams.bankandacount != String.Empty)
             {
-                temp += " and bankandacount like @bankandacount";
+                condition += " and bankandacount like @bankandacount";
                 dbHelper.AddParameter("@bankandacount", AppUtils.GetLikeStr(queryParams.bankandacount));
             }
             if (queryParams.comment != String.Empty)
             {
-                temp += " and comment like @comment";
+                condition += " and comment like @comment";
                 dbHelper.AddParameter("@comment", AppUtils.GetLikeStr(queryParams.comment));
             }
             if (queryParams.person != String.Empty)
             {
-                temp += " and person like @person";
+                condition += " and person like @person";
                 dbHelper.AddParameter("@person", AppUtils.GetLikeStr(queryParams.person));
             }
             if (queryParams.telandaddress != String.Empty)
             {
-                temp += " and phone like @telandaddress";
+                condition += " and phone like @telandaddress";
                 dbHelper.AddParameter("@telandaddress", AppUtils.GetLikeStr(queryParams.telandaddress));
             }
             if (queryParams.usercode != String.Empty)
             {
-                temp += " and usercode like @usercode";
+                condition += " and usercode like @usercode";
                 dbHelper.AddParameter("@usercode", AppUtils.GetLikeStr(queryParams.usercode));
             }
             // filterid is concatenated into the SQL, so it passes through ToIdList, which keeps
             // only numeric ids.
             if( queryParams.filterid != String.Empty )
-                temp += " and id in (" + ToIdList(queryParams.filterid) + ")";
+                condition += " and id in (" + ToIdList(queryParams.filterid) + ")";
             if (queryParams.relation != -1)
             {
                 string realtion = "";
@@ -269,12 +269,12 @@ namespace Narnia.Report {
                 if (queryParams.relation == 0)
                     realtion = " not ";
                 realtion += " exists ";
-                temp += " and " + realtion +"(select * from dlyndx where btypeid = " + (isUpdate ? "b.id" : "a.id");
-                temp += " and date between @begin and @end";
-                temp += " and profileid = @profileid";
+                condition += " and " + realtion +"(select * from dlyndx where btypeid = " + (isUpdate ? "b.id" : "a.id");
+                condition += " and date between @begin and @end";
+                condition += " and profileid = @profileid";
                 if (strId != "0")
-                    temp += " and vchtype in (" + strId + ")";
-                temp += ") ";
+                    condition += " and vchtype in (" + strId + ")";
+                condition += ") ";
                 dbHelper.AddParameter("@begin", queryParams.begin.ToShortDateString());
                 dbHelper.AddParameter("@end", queryParams.end.ToShortDateString());
             }
@@ -285,7 +285,7 @@ namespace Narnia.Report {
             dbHelper.AddParameter("@recend", queryParams.recend.ToString());
             dbHelper.AddParameter("@paybegin", queryParams.paybegin.ToString());
             dbHelper.AddParameter("@payend", queryParams.payend.ToString());
-            return temp;
+            return condition;
         }
 
         private string ToIdList(string ids)

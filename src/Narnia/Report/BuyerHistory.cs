@@ -38,9 +38,9 @@ namespace Narnia.Report
         }
         protected override DataTable DoQuery(DbHelper dbHelper)
         {
-            BuyerHistoryQueryHelper xqueryHelper = new BuyerHistoryQueryHelper(dbHelper);
+            BuyerHistoryQueryHelper queryHelper = new BuyerHistoryQueryHelper(dbHelper);
             base.queryParams.sortClause = base.GetDataViewSort();
-            return xqueryHelper.Query(base.queryParams);
+            return queryHelper.Query(base.queryParams);
         }
         #endregion
     }

@@ -29,8 +29,8 @@ namespace Narnia.Report
             Context["gridHeight"] = (gridHeight/2);
             Context["gridHistoryHeight"] = gridHeight/2;
             // The comment area is half the height minus 185, clamped to at least 1: 555 gives 92.
-            int hi = (clientHeight/2) - 185;
-            Context["commentHeight"] = hi < 0 ? 1 : hi;
+            int commentHeight = (clientHeight/2) - 185;
+            Context["commentHeight"] = commentHeight < 0 ? 1 : commentHeight;
 
             Context["canPrint"] = UserLimitPower.GetLoginUserPower(
                 LimitName.BuyerInfoAnalyse, LimitAction.Print);

@@ -21,8 +21,8 @@ namespace Narnia.Report
 
             // "type" must be present in the request. Request[...] returns null when a key is
             // missing, and calling ToString on it throws.
-            string str = Request["type"].ToString();
-            if (str == "1")
+            string type = Request["type"].ToString();
+            if (type == "1")
             {
                 UserLimitPower.CheckLoginUserPower(LimitName.ConsignBTypeAndPTypeQuery, LimitAction.View);
                 Context["canPrint"] = UserLimitPower.GetLoginUserPower(LimitName.ConsignBTypeAndPTypeQuery, LimitAction.Print);
@@ -32,13 +32,13 @@ namespace Narnia.Report
                 UserLimitPower.CheckLoginUserPower(LimitName.CommissionBTypeAndPTypeQuery, LimitAction.View);
                 Context["canPrint"] = UserLimitPower.GetLoginUserPower(LimitName.CommissionBTypeAndPTypeQuery, LimitAction.Print);
             }
-            Context["initype"] = str;
+            Context["initype"] = type;
 
 
             // The title and column captions switch on type alone, so they must agree with the
             // permission branch above.
-            Context["title"] = str == "1" ? "委托客户商品查询" : "受托供应商商品查询";
-            if (str == "1")
+            Context["title"] = type == "1" ? "委托客户商品查询" : "受托供应商商品查询";
+            if (type == "1")
             {
                 Context["nowqty"] = "本期委托库存数";
                 Context["nowtotal"] = "本期委托库金额";
@@ -75,12 +75,12 @@ namespace Narnia.Report
                                                       Request["ptypeid"].ToString(),
                                                       Request["beginDate"].ToString(),
                                                       Request["endDate"].ToString(),
-                                                      str);
+                                                      type);
             Context["propEnabled"] = AppUtils.PTypePropInfos.GetPropEnabled();
             Context["lookCostPrice"] = UserLimitPower.GetLoginUserPower(LimitName.LookCostPrice, LimitAction.ViewOrExecute);
             // Only type "5" turns filtering on in the page. Every other value leaves isNotFilter
             // true.
-            if (str == "5")
+            if (type == "5")
             {
                 Context["isNotFilter"] = false;
             }

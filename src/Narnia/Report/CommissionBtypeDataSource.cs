@@ -50,7 +50,7 @@ namespace Narnia.Report
             // An empty or "0" parid means starting from the root of the btype tree.
             if (string.IsNullOrEmpty(queryParams.parid)||queryParams.parid=="0")
                 queryParams.parid = AppUtils.GetBaseInfoRootId(dbHelper, "btype").ToString();
-            string sqlC = string.Empty;
+            string rowFilter = string.Empty;
 
             dbHelper.AddParameter("@parid", queryParams.parid);
             dbHelper.AddParameter("@profileid", AppUtils.GetProfileId());
@@ -79,13 +79,13 @@ namespace Narnia.Report
                 }
             }
             if (queryParams.showtype == "1")
-                sqlC = " total <>'0' ";
+                rowFilter = " total <>'0' ";
             else if (queryParams.showtype == "2")
-                sqlC = "  total ='0' ";
+                rowFilter = "  total ='0' ";
             // Cost masking is applied to a new table, and the row filter is set on dt's default
             // view.
             DataTable dtNew = AppUtils.FormatCostPrice(dt, new string[] { "costtotal", "total" });
-            dt.DefaultView.RowFilter = sqlC;
+            dt.DefaultView.RowFilter = rowFilter;
             return dtNew;
         }
     }

@@ -34,10 +34,10 @@ namespace Narnia.Report
             }
             Context["list"] = new CommissionStockListDataSource(initype, btypeid, Request["listtype"].ToString(), Request["partypeid"].ToString());
             Context["initype"] = initype;
-            var isX = initype == "1";
-            Context["title"] = isX ? "委托库存查询列表" : "受托库存查询列表";
+            var isconsign = initype == "1";
+            Context["title"] = isconsign ? "委托库存查询列表" : "受托库存查询列表";
             Context["propEnabled"] = AppUtils.PTypePropInfos.GetPropEnabled();
-            Context["isCommission"] = isX;
+            Context["isCommission"] = isconsign;
             Context["lookCostPrice"] = Narnia.UserLimitPower.GetLoginUserPower(LimitName.LookCostPrice, LimitAction.ViewOrExecute);
         }
     }

@@ -21,8 +21,8 @@ namespace Narnia.Report
             DateTime end = DateTime.Parse(this.Request["endDate"]);
             this.Context["daterange"] = "查询时间: " + Request["beginDate"].ToString() + " 至 " + Request["endDate"].ToString();
             this.Context["departinfo"] = "部门信息: " + Request["fullname"];
-            string i = (Request["deptid"]) == "null" ? "0" : Request["deptid"].ToString();
-            ulong deptid = ulong.Parse(i);
+            string deptidText = (Request["deptid"]) == "null" ? "0" : Request["deptid"].ToString();
+            ulong deptid = ulong.Parse(deptidText);
             this.Context["datasource"] = new DepartmentReceivableByBtypePagerSource(AppUtils.ConnectionString, begin, end,deptid);
         }
     }

@@ -25,7 +25,7 @@ namespace Narnia.Report
             dbHelper.AddParameter("@begin", queryParams.beginDate.ToShortDateString());
             dbHelper.AddParameter("@end", queryParams.endDate.ToShortDateString());
             dbHelper.AddParameter("@profileid", AppUtils.GetProfileId());
-            DataTable temp = dbHelper.ExecuteSQL(sqlStr);
+            DataTable deptTotals = dbHelper.ExecuteSQL(sqlStr);
 
             sqlStr = "select e.id,e.usercode,e.fullname,0.0000 artotal,0.0000 aptotal from department e where deleted = 0 and sonnum = 0 and e.profileid =@profileid and e.typeid<>'00000'";
             if (queryParams.fullname != "")
@@ -62,7 +62,7 @@ namespace Narnia.Report
                 // Each department row looks up its summed totals by id; departments with no
                 // activity in the range, or more than one match, keep the zeros from the second
                 // query.
-                rows = temp.Select(string.Format("deptid='{0}'", d["id"].ToString()));
+                rows = deptTotals.Select(string.Format("deptid='{0}'", d["id"].ToString()));
                 if (rows.Length == 1)
                 {
                     d["artotal"] = rows[0]["artotal"];

@@ -152,7 +152,7 @@ namespace Narnia.Report
             //  1、得到所有现金类科目
             string cashAtypeIds = AppUtils.GetATypeIds(dbHelper, new string[] { "0000100004" });
 
-            string str = string.Format(
+            string sql = string.Format(
                 @"SELECT e.usercode, IFNULL(e.fullname,'其它') fullname, IFNULL(t.cashtotal,0) cashtotal, t.period, e.profileid, IFNULL(t.etypeid,0) id, 1 isshow
                             FROM (SELECT *
                                   FROM employee
@@ -172,7 +172,7 @@ namespace Narnia.Report
 
             dbHelper.AddParameter("@profileid", AppUtils.GetProfileId());
             dbHelper.AddParameter("@cashid", cashId);
-            return dbHelper.ExecuteSQL(str);
+            return dbHelper.ExecuteSQL(sql);
         }
 
         /// <summary>

@@ -302,7 +302,7 @@ namespace Narnia.Report
             // Settlement vouchers of gathering type 2 that point to another voucher are found, and
             // the rebate and policy accounts on them are totalled. Type 28 counts as positive and
             // all others as negative.
-            string test = @"
+            string gatheringSql = @"
                 SELECT SUM(IF(dlya.vchtype=28,(dlya.total),-dlya.total)) total,dlya.etypeid FROM 
                 ( 
                     select dlyndx.* from dlyndx where profileid=@profileid and  date between @begin and @end and
@@ -312,7 +312,7 @@ namespace Narnia.Report
                 ) n 
                 LEFT JOIN dlya ON n.vchcode=dlya.vchcode
                  WHERE dlya.atypeid IN ({0}) and dlya.usedtype = 1 GROUP BY dlya.etypeid";
-            sql = string.Format(test, AppUtils.GetATypeIds(dbHelper, "0000100003", "0000100004"));
+            sql = string.Format(gatheringSql, AppUtils.GetATypeIds(dbHelper, "0000100003", "0000100004"));
             dbHelper.AddParameter("@profileid", AppUtils.GetProfileId());
             dbHelper.AddParameter("@begin", queryParams.beginDate.ToShortDateString());
             dbHelper.AddParameter("@end", queryParams.endDate.ToShortDateString());
@@ -352,7 +352,7 @@ namespace Narnia.Report
             dtbuy.Clear(); dtbuy = dbHelper.ExecuteSQL(sql);
             // Same as the purchase settlement query, for gathering type 1, with no sign change by
             // voucher type.
-            test = @"
+            gatheringSql = @"
                 SELECT SUM(dlya.total) total,n.etypeid FROM 
                 ( 
                      select dlyndx.* from dlyndx where profileid=@profileid and  (date between @begin and @end) and
@@ -363,7 +363,7 @@ namespace Narnia.Report
                 LEFT JOIN dlya ON n.vchcode=dlya.vchcode
                  WHERE dlya.atypeid IN ({0}) and dlya.usedtype = 1 GROUP BY n.etypeid
                 ";
-            sql = string.Format(test, AppUtils.GetATypeIds(dbHelper, "0000100003", "0000100004"));
+            sql = string.Format(gatheringSql, AppUtils.GetATypeIds(dbHelper, "0000100003", "0000100004"));
             dbHelper.AddParameter("@profileid", AppUtils.GetProfileId());
             dbHelper.AddParameter("@begin", queryParams.beginDate.ToShortDateString());
             dbHelper.AddParameter("@end", queryParams.endDate.ToShortDateString());
