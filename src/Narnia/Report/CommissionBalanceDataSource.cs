@@ -141,9 +141,8 @@ namespace Narnia.Report
                 // Each category row takes every product row whose typeid starts with its own
                 // typeid, so each category total is the sum over its whole subtree of products.
                 DataRow[] itemss = dt.Select("typeid like '" + item["typeid"].ToString() + "%'");
-                foreach (DataRow items in itemss)
+                foreach (DataRow row in itemss)
                 {
-                    DataRow row = items;
                     item["pretotal"] = Convert.ToDecimal(item["pretotal"]) + Convert.ToDecimal(row["total"]);
                     item["preqty"] = Convert.ToDecimal(item["preqty"]) + Convert.ToDecimal(row["qty"]);
                 }
@@ -162,9 +161,8 @@ namespace Narnia.Report
             foreach (DataRow item in dtResult.Rows)
             {
                 DataRow[] itemss = dt.Select("typeid like '" + item["typeid"].ToString() + "%'");
-                foreach (DataRow items in itemss)
+                foreach (DataRow row in itemss)
                 {
-                    DataRow row = items;
                     item["pretotal"] = Convert.ToDecimal(item["pretotal"]) + Convert.ToDecimal(row["taxtotal"]);
                     item["preqty"] = Convert.ToDecimal(item["preqty"]) + Convert.ToDecimal(row["qty"]);
                 }
@@ -184,9 +182,8 @@ namespace Narnia.Report
             foreach (DataRow item in dtResult.Rows)
             {
                 DataRow[] itemss = dt.Select("typeid like '" + item["typeid"].ToString() + "%'");
-                foreach (DataRow items in itemss)
+                foreach (DataRow row in itemss)
                 {
-                    DataRow row = items;
                     item["total"] = Convert.ToDecimal(item["total"]) + Convert.ToDecimal(row["total"]);
                     item["inqty"] = Convert.ToDecimal(item["inqty"]) + Convert.ToDecimal(row["qty"]);
                 }
@@ -210,9 +207,8 @@ namespace Narnia.Report
             foreach (DataRow item in dtResult.Rows)
             {
                 DataRow[] itemss = dt.Select("typeid like '" + item["typeid"].ToString() + "%'");
-                foreach (DataRow items in itemss)
+                foreach (DataRow row in itemss)
                 {
-                    DataRow row = items;
                     item["total"] = Convert.ToDecimal(item["total"]) + Convert.ToDecimal(row["total"]);
                 }
                 if (Convert.ToDecimal(item["inqty"]) != 0)
@@ -234,9 +230,8 @@ namespace Narnia.Report
             foreach (DataRow item in dtResult.Rows)
             {
                 DataRow[] itemss = dt.Select("typeid like '" + item["typeid"].ToString() + "%'");
-                foreach (DataRow items in itemss)
+                foreach (DataRow row in itemss)
                 {
-                    DataRow row = items;
                     item["backtotal"] = Convert.ToDecimal(item["backtotal"]) + Convert.ToDecimal(row["total"]);
                     item["backqty"] = Convert.ToDecimal(item["backqty"]) + Convert.ToDecimal(row["qty"]);
                 }
@@ -256,9 +251,8 @@ namespace Narnia.Report
             foreach (DataRow item in dtResult.Rows)
             {
                 DataRow[] itemss = dt.Select("typeid like '" + item["typeid"].ToString() + "%'");
-                foreach (DataRow items in itemss)
+                foreach (DataRow row in itemss)
                 {
-                    DataRow row = items;
                     item["balancetotal"] = Convert.ToDecimal(item["balancetotal"]) + Convert.ToDecimal(row["total"]);
                     item["balanceqty"] = Convert.ToDecimal(item["balanceqty"]) + Convert.ToDecimal(row["qty"]);
                 }

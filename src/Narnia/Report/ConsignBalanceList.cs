@@ -176,18 +176,16 @@ namespace Narnia.Report
                 dbHelper.AddParameter("@btypeid", queryParams.btypeid);
             tabl = dbHelper.ExecuteSQL(sql);
 
-            DataRow sr;
             DataRow[] drs;
             foreach (DataRow dr in tabl.Rows)
             {
-                sr = dr;
                 // A product id with no matching row, or more than one, is skipped without notice.
-                drs = newtable.Select("id=" + sr["ptypeid"].ToString());
+                drs = newtable.Select("id=" + dr["ptypeid"].ToString());
                 if (drs.Length == 1)
                 {
-                    drs[0]["preqty"] = sr["qty"];
-                    drs[0]["pretotal"] = sr["total"];
-                    drs[0]["nowcosttotal"] = Convert.ToDecimal(drs[0]["nowcosttotal"]) + Convert.ToDecimal(sr["costtotal"]);
+                    drs[0]["preqty"] = dr["qty"];
+                    drs[0]["pretotal"] = dr["total"];
+                    drs[0]["nowcosttotal"] = Convert.ToDecimal(drs[0]["nowcosttotal"]) + Convert.ToDecimal(dr["costtotal"]);
                 }
             }
 
@@ -204,13 +202,12 @@ namespace Narnia.Report
 
             foreach (DataRow dr in tabl.Rows)
             {
-                sr = dr;
-                drs = newtable.Select("id=" + sr["ptypeid"].ToString());
+                drs = newtable.Select("id=" + dr["ptypeid"].ToString());
                 if (drs.Length == 1)
                 {
-                    drs[0]["preqty"] = Convert.ToDecimal(drs[0]["preqty"]) + Convert.ToDecimal(sr["qty"]);
-                    drs[0]["pretotal"] = Convert.ToDecimal(drs[0]["pretotal"]) + Convert.ToDecimal(sr["taxtotal"]);
-                    drs[0]["nowcosttotal"] = Convert.ToDecimal(drs[0]["nowcosttotal"]) + Convert.ToDecimal(sr["costtotal"]);
+                    drs[0]["preqty"] = Convert.ToDecimal(drs[0]["preqty"]) + Convert.ToDecimal(dr["qty"]);
+                    drs[0]["pretotal"] = Convert.ToDecimal(drs[0]["pretotal"]) + Convert.ToDecimal(dr["taxtotal"]);
+                    drs[0]["nowcosttotal"] = Convert.ToDecimal(drs[0]["nowcosttotal"]) + Convert.ToDecimal(dr["costtotal"]);
                 }
             }
 
@@ -227,14 +224,13 @@ namespace Narnia.Report
             tabl = dbHelper.ExecuteSQL(sql);
             foreach (DataRow dr in tabl.Rows)
             {
-                sr = dr;
-                drs = newtable.Select("id=" + sr["ptypeid"].ToString());
+                drs = newtable.Select("id=" + dr["ptypeid"].ToString());
                 if (drs.Length == 1)
                 {
-                    drs[0]["inqty"] = sr["qty"];
-                    drs[0]["avgprice"] = sr["avgprice"];
-                    drs[0]["total"] = sr["total"];
-                    drs[0]["nowcosttotal"] = Convert.ToDecimal(drs[0]["nowcosttotal"]) + Convert.ToDecimal(sr["costtotal"]);
+                    drs[0]["inqty"] = dr["qty"];
+                    drs[0]["avgprice"] = dr["avgprice"];
+                    drs[0]["total"] = dr["total"];
+                    drs[0]["nowcosttotal"] = Convert.ToDecimal(drs[0]["nowcosttotal"]) + Convert.ToDecimal(dr["costtotal"]);
                 }
             }
 
@@ -251,12 +247,11 @@ namespace Narnia.Report
             tabl = dbHelper.ExecuteSQL(sql);
             foreach (DataRow dr in tabl.Rows)
             {
-                sr = dr;
-                drs = newtable.Select("id=" + sr["ptypeid"].ToString());
+                drs = newtable.Select("id=" + dr["ptypeid"].ToString());
                 if (drs.Length == 1)
                 {
-                    drs[0]["total"] = Convert.ToDecimal(drs[0]["total"]) + Convert.ToDecimal(sr["total"]);
-                    drs[0]["nowcosttotal"] = Convert.ToDecimal(drs[0]["nowcosttotal"]) + Convert.ToDecimal(sr["costtotal"]);
+                    drs[0]["total"] = Convert.ToDecimal(drs[0]["total"]) + Convert.ToDecimal(dr["total"]);
+                    drs[0]["nowcosttotal"] = Convert.ToDecimal(drs[0]["nowcosttotal"]) + Convert.ToDecimal(dr["costtotal"]);
                     // The value is tested, so a zero of any scale, such as "0.00", skips the
                     // division.
                     if (Convert.ToDecimal(drs[0]["inqty"]) != 0)
@@ -275,13 +270,12 @@ namespace Narnia.Report
             tabl = dbHelper.ExecuteSQL(sql);
             foreach (DataRow dr in tabl.Rows)
             {
-                sr = dr;
-                drs = newtable.Select("id=" + sr["ptypeid"].ToString());
+                drs = newtable.Select("id=" + dr["ptypeid"].ToString());
                 if (drs.Length == 1)
                 {
-                    drs[0]["backqty"] = sr["qty"];
-                    drs[0]["backtotal"] = sr["total"];
-                    drs[0]["nowcosttotal"] = Convert.ToDecimal(drs[0]["nowcosttotal"]) + Convert.ToDecimal(sr["costtotal"]);
+                    drs[0]["backqty"] = dr["qty"];
+                    drs[0]["backtotal"] = dr["total"];
+                    drs[0]["nowcosttotal"] = Convert.ToDecimal(drs[0]["nowcosttotal"]) + Convert.ToDecimal(dr["costtotal"]);
                 }
             }
 
@@ -296,14 +290,13 @@ namespace Narnia.Report
             tabl = dbHelper.ExecuteSQL(sql);
             foreach (DataRow dr in tabl.Rows)
             {
-                sr = dr;
-                drs = newtable.Select("id=" + sr["ptypeid"].ToString());
+                drs = newtable.Select("id=" + dr["ptypeid"].ToString());
                 if (drs.Length == 1)
                 {
-                    drs[0]["balanceqty"] = sr["qty"];
-                    drs[0]["balancetotal"] = sr["total"];
-                    drs[0]["avgbalancetotal"] = sr["avgprice"];
-                    drs[0]["nowcosttotal"] = Convert.ToDecimal(drs[0]["nowcosttotal"]) + Convert.ToDecimal(sr["costtotal"]);
+                    drs[0]["balanceqty"] = dr["qty"];
+                    drs[0]["balancetotal"] = dr["total"];
+                    drs[0]["avgbalancetotal"] = dr["avgprice"];
+                    drs[0]["nowcosttotal"] = Convert.ToDecimal(drs[0]["nowcosttotal"]) + Convert.ToDecimal(dr["costtotal"]);
                 }
             }
 
