@@ -140,8 +140,8 @@ namespace Narnia.Report
             {
                 // Each category row takes every product row whose typeid starts with its own
                 // typeid, so each category total is the sum over its whole subtree of products.
-                DataRow[] itemss = dt.Select("typeid like '" + item["typeid"].ToString() + "%'");
-                foreach (DataRow row in itemss)
+                DataRow[] matchedRows = dt.Select("typeid like '" + item["typeid"].ToString() + "%'");
+                foreach (DataRow row in matchedRows)
                 {
                     item["pretotal"] = Convert.ToDecimal(item["pretotal"]) + Convert.ToDecimal(row["total"]);
                     item["preqty"] = Convert.ToDecimal(item["preqty"]) + Convert.ToDecimal(row["qty"]);
@@ -160,8 +160,8 @@ namespace Narnia.Report
             dt = dbHelper.ExecuteSQL(sql);
             foreach (DataRow item in dtResult.Rows)
             {
-                DataRow[] itemss = dt.Select("typeid like '" + item["typeid"].ToString() + "%'");
-                foreach (DataRow row in itemss)
+                DataRow[] matchedRows = dt.Select("typeid like '" + item["typeid"].ToString() + "%'");
+                foreach (DataRow row in matchedRows)
                 {
                     item["pretotal"] = Convert.ToDecimal(item["pretotal"]) + Convert.ToDecimal(row["taxtotal"]);
                     item["preqty"] = Convert.ToDecimal(item["preqty"]) + Convert.ToDecimal(row["qty"]);
@@ -181,8 +181,8 @@ namespace Narnia.Report
             dt = dbHelper.ExecuteSQL(sql);
             foreach (DataRow item in dtResult.Rows)
             {
-                DataRow[] itemss = dt.Select("typeid like '" + item["typeid"].ToString() + "%'");
-                foreach (DataRow row in itemss)
+                DataRow[] matchedRows = dt.Select("typeid like '" + item["typeid"].ToString() + "%'");
+                foreach (DataRow row in matchedRows)
                 {
                     item["total"] = Convert.ToDecimal(item["total"]) + Convert.ToDecimal(row["total"]);
                     item["inqty"] = Convert.ToDecimal(item["inqty"]) + Convert.ToDecimal(row["qty"]);
@@ -206,8 +206,8 @@ namespace Narnia.Report
             dt = dbHelper.ExecuteSQL(sql);
             foreach (DataRow item in dtResult.Rows)
             {
-                DataRow[] itemss = dt.Select("typeid like '" + item["typeid"].ToString() + "%'");
-                foreach (DataRow row in itemss)
+                DataRow[] matchedRows = dt.Select("typeid like '" + item["typeid"].ToString() + "%'");
+                foreach (DataRow row in matchedRows)
                 {
                     item["total"] = Convert.ToDecimal(item["total"]) + Convert.ToDecimal(row["total"]);
                 }
@@ -229,8 +229,8 @@ namespace Narnia.Report
             dt = dbHelper.ExecuteSQL(sql);
             foreach (DataRow item in dtResult.Rows)
             {
-                DataRow[] itemss = dt.Select("typeid like '" + item["typeid"].ToString() + "%'");
-                foreach (DataRow row in itemss)
+                DataRow[] matchedRows = dt.Select("typeid like '" + item["typeid"].ToString() + "%'");
+                foreach (DataRow row in matchedRows)
                 {
                     item["backtotal"] = Convert.ToDecimal(item["backtotal"]) + Convert.ToDecimal(row["total"]);
                     item["backqty"] = Convert.ToDecimal(item["backqty"]) + Convert.ToDecimal(row["qty"]);
@@ -250,8 +250,8 @@ namespace Narnia.Report
             dt = dbHelper.ExecuteSQL(sql);
             foreach (DataRow item in dtResult.Rows)
             {
-                DataRow[] itemss = dt.Select("typeid like '" + item["typeid"].ToString() + "%'");
-                foreach (DataRow row in itemss)
+                DataRow[] matchedRows = dt.Select("typeid like '" + item["typeid"].ToString() + "%'");
+                foreach (DataRow row in matchedRows)
                 {
                     item["balancetotal"] = Convert.ToDecimal(item["balancetotal"]) + Convert.ToDecimal(row["total"]);
                     item["balanceqty"] = Convert.ToDecimal(item["balanceqty"]) + Convert.ToDecimal(row["qty"]);
