@@ -4,6 +4,7 @@ using System.Web;
 using Carpa.Web.Script;
 using Carpa.Utility;
 using Narnia;
+using Narnia.Bill;
 
 namespace Narnia.Report
 {
@@ -32,17 +33,17 @@ namespace Narnia.Report
                 UserLimitPower.CheckLoginUserPower(LimitName.StockOrderReport, LimitAction.View);
                 Context["canPrint"] = UserLimitPower.GetLoginUserPower(LimitName.StockOrderReport, LimitAction.Print);
                 // A flag of -1 matches neither filter branch, so orders are counted whatever their
-                // close state. The purchase branch passes 7 as the voucher type.
-                Context["datasource"] = new BTypeSaleOrderStatisticPagerSource(AppUtils.ConnectionString, Convert.ToDateTime(pageParams["startDate"]), Convert.ToDateTime(pageParams["endDate"]), -1, 7);
+                // close state. The purchase branch passes the stock-order voucher type.
+                Context["datasource"] = new BTypeSaleOrderStatisticPagerSource(AppUtils.ConnectionString, Convert.ToDateTime(pageParams["startDate"]), Convert.ToDateTime(pageParams["endDate"]), -1, (int)VchType.StockOrder);
                 Context["title"] = "进货订单统计";
             }
             else
             {
                 UserLimitPower.CheckLoginUserPower(LimitName.SaleOrderReport, LimitAction.View);
                 Context["canPrint"] = UserLimitPower.GetLoginUserPower(LimitName.SaleOrderReport, LimitAction.Print);
-                // The sales branch passes 8 as the voucher type. It uses the same -1 flag, so
+                // The sales branch passes the sale-order voucher type. It uses the same -1 flag, so
                 // orders are unfiltered.
-                Context["datasource"] = new BTypeSaleOrderStatisticPagerSource(AppUtils.ConnectionString, Convert.ToDateTime(pageParams["startDate"]), Convert.ToDateTime(pageParams["endDate"]), -1, 8);
+                Context["datasource"] = new BTypeSaleOrderStatisticPagerSource(AppUtils.ConnectionString, Convert.ToDateTime(pageParams["startDate"]), Convert.ToDateTime(pageParams["endDate"]), -1, (int)VchType.SaleOrder);
                 Context["title"] = "销售订单统计";
             }
         }

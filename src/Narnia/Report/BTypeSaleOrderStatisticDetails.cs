@@ -5,6 +5,7 @@ using Carpa.Web.Ajax;
 using System.Data;
 using System.Web.Services.Protocols;
 using Narnia.Common.Models;
+using Narnia.Bill;
 
 namespace Narnia.Report
 {
@@ -32,7 +33,7 @@ namespace Narnia.Report
                 base.Context["canPrint"] = UserLimitPower.GetLoginUserPower(LimitName.StockOrderReport, LimitAction.Print);
                 this.Context["datasource"] = new BTypeSaleOrderStatisticDetailsPagerSource(AppUtils.ConnectionString, Convert.ToDateTime(pageParams["startDate"]),
                     Convert.ToDateTime(pageParams["endDate"]), Convert.ToInt16(pageParams["isCompleteFlag"]), 
-                    this.pageParams["typeid"], 7);
+                    this.pageParams["typeid"], (int)VchType.StockOrder);
                 this.Context["title"] = "进货订单统计列表";
             }
             else
@@ -41,7 +42,7 @@ namespace Narnia.Report
                 base.Context["canPrint"] = UserLimitPower.GetLoginUserPower(LimitName.SaleOrderReport, LimitAction.Print);
                 this.Context["datasource"] = new BTypeSaleOrderStatisticDetailsPagerSource(AppUtils.ConnectionString, Convert.ToDateTime(pageParams["startDate"]),
                     Convert.ToDateTime(pageParams["endDate"]), Convert.ToInt16(pageParams["isCompleteFlag"]),
-                    this.pageParams["typeid"], 8);
+                    this.pageParams["typeid"], (int)VchType.SaleOrder);
                 this.Context["title"] = "销售订单统计列表";
             }
         }

@@ -5,6 +5,7 @@ using System.Data;
 using RalrarixWeb.UI.Controls.ReportGrid;
 using RalrarixWeb.UI.Controls;
 using Narnia.UI.Controls;
+using Narnia.Bill;
 
 namespace Narnia.Report
 {
@@ -35,7 +36,7 @@ namespace Narnia.Report
                 this.Context["datasource"] = new ETypeSaleOrderStatisticPagerSource(AppUtils.ConnectionString,
                                                                                                   Convert.ToDateTime(pageParams["startDate"]),
                                                                                                   Convert.ToDateTime(pageParams["endDate"]),
-                                                                                                  -1, 7);
+                                                                                                  -1, (int)VchType.StockOrder);
                 this.Context["title"] = "进货订单统计";
 
             }
@@ -46,7 +47,7 @@ namespace Narnia.Report
                 this.Context["datasource"] = new ETypeSaleOrderStatisticPagerSource(AppUtils.ConnectionString,
                                                                                                   Convert.ToDateTime(pageParams["startDate"]),
                                                                                                   Convert.ToDateTime(pageParams["endDate"]),
-                                                                                                  -1, 8);
+                                                                                                  -1, (int)VchType.SaleOrder);
                 this.Context["title"] = "销售订单统计";
             }
         }
