@@ -224,14 +224,14 @@ namespace Narnia.Assistant
                 || !IsSafeFormula(data, "edSalediscount", "edCalcuSalediscount", "txtSalediscount"))
                 return "公式设置有误！请修改公式!";
             //校验折扣
-            string cueck = CheckFormulaDiscount(data, dbHelper, dt);
-            if (cueck != "")
-                return cueck;
+            string discountError = CheckFormulaDiscount(data, dbHelper, dt);
+            if (discountError != "")
+                return discountError;
 
             string strSelect = CreateSelectString(data);
-            string cueck1 = CheckPrice(strSelect, data, dt);
-            if (cueck1 != "")
-                return cueck1;
+            string priceError = CheckPrice(strSelect, data, dt);
+            if (priceError != "")
+                return priceError;
             UpdatePrice(strUpdate, data, dt);
             return "";
         }
