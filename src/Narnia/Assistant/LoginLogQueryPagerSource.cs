@@ -64,8 +64,8 @@ namespace Narnia.Assistant
         /// </summary>
         protected override void DoPrepare(DbHelper dbHelper, SqlPagerParams pagerParams)
         {
-            var bill_hiddenHelper = new LoginLogQueryHelper(dbHelper);
-            pagerParams.SelectClause = bill_hiddenHelper.PrepareQueryLoginLogsSQL(queryParams);
+            var helper = new LoginLogQueryHelper(dbHelper);
+            pagerParams.SelectClause = helper.PrepareQueryLoginLogsSQL(queryParams);
         }
 
     };
@@ -82,13 +82,13 @@ namespace Narnia.Assistant
         {
             // type 0 is shown as a login and type 1 as a logout. Other values give a null
             // typename.
-            string ppql = @"select l.type,l.etypeid,e.fullname, e.usercode,l.datetime,l.ip,
+            string sql = @"select l.type,l.etypeid,e.fullname, e.usercode,l.datetime,l.ip,
                 (case l.type when 0 then '登陆' when 1 then '退出' end) as typename
                 from log l
                 join employee e on l.etypeid=e.id 
                 where e.profileid=@profileid and l.profileid=@profileid ";
 
-            ppql += " and l.datetime between @beginDate and @endDate ";
+            sql += " and l.datetime between @beginDate and @endDate ";
             dbHelper.AddParameter("@beginDate", queryParams.beginDate);
             // The end bound is moved one day later so that entries made during the whole end day
             // fall inside the inclusive BETWEEN.
@@ -98,21 +98,21 @@ namespace Narnia.Assistant
             // through the like pattern.
             if (!String.IsNullOrEmpty(queryParams.fullname))
             {
-                ppql += " and e.fullname like @fullname ";
+                sql += " and e.fullname like @fullname ";
                 dbHelper.AddParameter("@fullname", AppUtils.GetLikeStr(queryParams.fullname));
             }
 
             if (!String.IsNullOrEmpty(queryParams.usercode))
             {
-                ppql += " and e.usercode like @usercode ";
+                sql += " and e.usercode like @usercode ";
                 dbHelper.AddParameter("@usercode", AppUtils.GetLikeStr(queryParams.usercode));
             }
 
-            ppql += "order by l.datetime ";
+            sql += "order by l.datetime ";
 
            dbHelper.AddParameter("@profileid", AppUtils.GetProfileId());
 
-            return ppql;
+            return sql;
         }
     }
 }
