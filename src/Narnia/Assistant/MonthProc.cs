@@ -206,15 +206,15 @@ namespace Narnia.Assistant
         }
 
         /// <summary>
-        /// The startDate parameter is the closing date: leaf account snapshots become total minus
-        /// the dlya amounts dated after it, up to the last non-draft document.
+        /// Leaf account snapshots become total minus the dlya amounts dated after closingDate, up
+        /// to the last non-draft document.
         /// </summary>
-        private void AdjustATypeTTL(int period, DateTime startDate)
+        private void AdjustATypeTTL(int period, DateTime closingDate)
         {
             ulong profileid = AppUtils.GetProfileId(); //登陆帐套
             dbHelper.AddParameter("@profileid", profileid);
             DateTime endDate = (DateTime)dbHelper.ExecuteScalerSQL("select  max(date) from dlyndx where profileid=@profileid and draft=0");
-            if (endDate > startDate)
+            if (endDate > closingDate)
             {
                 string col = "TTL" + period.ToString("00");
 
@@ -228,7 +228,7 @@ namespace Narnia.Assistant
                 foreach (IHashObject row in rows)
                 {
                     dbHelper.AddParameter("@profileid", profileid);
-                    dbHelper.AddParameter("@startdate", startDate);
+                    dbHelper.AddParameter("@startdate", closingDate);
                     dbHelper.AddParameter("@enddate", endDate);
                     dbHelper.AddParameter("@atypeid", ((IDictionary<string, object>)row)["id"]);
                     string sql = @"update atype set {0}=total-(

@@ -93,8 +93,8 @@ namespace Narnia.Assistant
                 {
 
                     dbHelper.AddParameter("@profileid", AppUtils.GetProfileId());
-                    IHashObjectList sonBillTypes = dbHelper.Select("SELECT etypeid FROM loginuser WHERE deleted=0 AND profileid=@profileid");
-                    foreach (var item in sonBillTypes)
+                    IHashObjectList loginUsers = dbHelper.Select("SELECT etypeid FROM loginuser WHERE deleted=0 AND profileid=@profileid");
+                    foreach (var item in loginUsers)
                     {
                         GridConfig.RemoveGridConfig<OrderTransact>(item.GetValue<string>("etypeid"), "c_grid_Audit");
                     }

@@ -714,12 +714,11 @@ namespace Narnia.Assistant
             curList = dbHelper.Select("select * from vipcards where profileid=@profileid");
             foreach (IHashObject o in curList)
             {
-                // Despite the variable name, this is the new card id, not a card type id.
-                ulong newCardTypeId = DbHelper.NewCuid();
-                vipCardChange.Add((ulong)o["cardid"], newCardTypeId);
+                ulong newCardId = DbHelper.NewCuid();
+                vipCardChange.Add((ulong)o["cardid"], newCardId);
                 
                 o["profileid"] = newProfileId;
-                o["cardid"] = newCardTypeId;
+                o["cardid"] = newCardId;
                 UpdateDataRef(o, "cardtypeid", vipCardTypeChange);
                 UpdateDataRef(o, "btypeid", btypeChange);
                 newProfileDbHelper.Insert("vipcards", o);

@@ -78,7 +78,7 @@ namespace Narnia.Assistant.Promotion
         //终止和取消终止,返回当前促销单状态
         public IHashObject StopOrUnStop(HashObject bill, int stopType, string pagerId)
         {
-            PromotionBillHelper ConvertRef = new PromotionBillHelper();
+            PromotionBillHelper helper = new PromotionBillHelper();
             // A copy under the camel-case key is added, apparently for the key casing
             // PromotionBillUtils uses.
             bill["promoMode"] = bill["promomode"];
@@ -87,7 +87,7 @@ namespace Narnia.Assistant.Promotion
 
                 // Mode 2 turns the weekday string into a weeks array.
                 case 2:
-                    ((Dictionary<string, object>)(bill)).Add("weeks", ConvertRef.GetWeeksArray(bill["weekspromo"].ToString()));
+                    ((Dictionary<string, object>)(bill)).Add("weeks", helper.GetWeeksArray(bill["weekspromo"].ToString()));
                     break;
                 // Mode 3 means a day of the month, so someday takes daypromo and someweek is zero.
                 case 3:
@@ -100,7 +100,7 @@ namespace Narnia.Assistant.Promotion
                 // the first entry of the weeks array as the weekday.
                 case 4:
                     ((Dictionary<string, object>)(bill)).Add("some", Convert.ToInt16(bill["daypromo"]));
-                    ((Dictionary<string, object>)(bill)).Add("someweek", ConvertRef.GetWeeksArray(bill["weekspromo"].ToString())[0]);
+                    ((Dictionary<string, object>)(bill)).Add("someweek", helper.GetWeeksArray(bill["weekspromo"].ToString())[0]);
                     ((Dictionary<string, object>)(bill)).Add("someday", 0);
 
                     break;

@@ -27,19 +27,19 @@ namespace Narnia.Assistant.Promotion
             // The rule is stored as one comma-joined string, for example "1,0,9.5", which the
             // reload query splits back on commas.
             string strPriceExpress = prePriceValue.ToString() + "," + signValue.ToString() + "," + discount.ToString();
-            using (DbHelper sql = AppUtils.CreateDbHelper())
+            using (DbHelper dbHelper = AppUtils.CreateDbHelper())
             {
-                AppUtils.SetSysData(sql, "PromoPriceExpress", strPriceExpress);
+                AppUtils.SetSysData(dbHelper, "PromoPriceExpress", strPriceExpress);
             }
         }
         private object GetPromoPriceExpress(int value)
         {
-            using (DbHelper sql = AppUtils.CreateDbHelper())
+            using (DbHelper dbHelper = AppUtils.CreateDbHelper())
             {
-                sql.AddParameter("@profileid", AppUtils.GetProfileId());
+                dbHelper.AddParameter("@profileid", AppUtils.GetProfileId());
                 // The middle part is taken as the first of the last two fields, which only works
                 // when the string holds exactly three fields.
-                HashObject oHashObj = (HashObject)sql.SelectFirstRow(
+                HashObject oHashObj = (HashObject)dbHelper.SelectFirstRow(
                     @"select SUBSTRING_INDEX(subvalue,',',1) as prepricevalue,
                                                                SUBSTRING_INDEX(SUBSTRING_INDEX(subvalue,',',-2),',',1) as signvalue,
                                                                 SUBSTRING_INDEX(subvalue,',',-1) as discount 

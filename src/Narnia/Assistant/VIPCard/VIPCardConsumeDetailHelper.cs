@@ -97,23 +97,23 @@ namespace Narnia.Assistant.VIPCard
         /// </summary>
         public string GetCardState(int state)
         {
-            string strXTypeName = string.Empty;
+            string stateName = string.Empty;
             switch (state)
             {
                 case 0:  //使用
-                    strXTypeName = "使用";
+                    stateName = "使用";
                     break;
                 case 1:  //停用
-                    strXTypeName = "停用";
+                    stateName = "停用";
                     break;
                 case 2:  //挂失
-                    strXTypeName = "挂失";
+                    stateName = "挂失";
                     break;
                 default:
-                    strXTypeName = "";
+                    stateName = "";
                     break;
             }
-            return strXTypeName;
+            return stateName;
         }
     }
 
