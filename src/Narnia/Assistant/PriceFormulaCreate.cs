@@ -13,8 +13,8 @@ namespace Narnia.Assistant
 		{
 			base.Initialize();
 			//是否允许查看成本价
-			bool flag = UserLimitPower.GetLoginUserPower(LimitName.LookCostPrice, LimitAction.ViewOrExecute);
-			Context["costPriceEnabled"] = flag;
+			bool costPriceEnabled = UserLimitPower.GetLoginUserPower(LimitName.LookCostPrice, LimitAction.ViewOrExecute);
+			Context["costPriceEnabled"] = costPriceEnabled;
 
 			//自动读取和设置一些公式配置数据
 			string strConfig = AppUtils.GetSysData(DbHelper, "PriceCreatorConfig","",AppUtils.GetProfileId());
@@ -27,7 +27,7 @@ namespace Narnia.Assistant
 			HashObject priceList = new HashObject();
 			priceList.Add("", "（无公式）");
 			// Cost-based price sources are offered only to users who may see cost prices.
-			if (flag)
+			if (costPriceEnabled)
 			{
 				priceList.Add("recprice", "最近进价");
 				priceList.Add("costprice", "商品成本");

@@ -1013,11 +1013,11 @@ namespace Narnia.Assistant.Promotion
                     // or before the weekday wanted, the first match is in week one, so N is
                     // reduced by one. For example, if the 1st is a Tuesday (2), the 2nd Thursday
                     // (4) is 1 + 7*1 + 4 - 2 = day 10.
-                    int temSome = some;
+                    int weeksToAdd = some;
                     int day = (int)firstdate.DayOfWeek;
                     if (day <= someweek)
-                        temSome--;
-                    tempdate = firstdate.AddDays((7 * temSome) + someweek - day);
+                        weeksToAdd--;
+                    tempdate = firstdate.AddDays((7 * weeksToAdd) + someweek - day);
                 }
 
                 // A high N can run past the month end into the next month. Such a date is not

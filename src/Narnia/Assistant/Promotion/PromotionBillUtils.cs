@@ -113,7 +113,7 @@ namespace Narnia.Assistant.Promotion
         public static void CheckSaveBill(HashObject bill)
         {
             DateTime curDate = DateTime.Today;
-            DateTime bendtate = Convert.ToDateTime(bill["promoEndDate"]);
+            DateTime endDate = Convert.ToDateTime(bill["promoEndDate"]);
             if ((bool)bill["audit"] && DateTime.Today > Convert.ToDateTime(bill["promoEndDate"]))
             {
                 throw new Exception("单据已经过了执行时间，不能进行审核、反审核、终止、恢复等操作");
@@ -626,9 +626,9 @@ namespace Narnia.Assistant.Promotion
             int result = 0;
             dbHelper.AddParameter("@billname", billName);
             dbHelper.AddParameter("@profileid", AppUtils.GetProfileId());
-            // A missing bill gives a null scalar here, and p.ToString() then throws.
-            object p = dbHelper.ExecuteScalerSQL(string.Format(@"select vchcode from promondx where billname = @billname and profileid = @profileid"));
-            dbHelper.AddParameter("@vchcode", p.ToString());
+            // A missing bill gives a null scalar here, and vchcode.ToString() then throws.
+            object vchcode = dbHelper.ExecuteScalerSQL(string.Format(@"select vchcode from promondx where billname = @billname and profileid = @profileid"));
+            dbHelper.AddParameter("@vchcode", vchcode.ToString());
             dbHelper.AddParameter("@profileid", AppUtils.GetProfileId());
             result = dbHelper.ExecuteNonQuerySQL(string.Format(
                                                                 @"delete from promondx where vchcode = @vchcode and profileid =@profileid;

@@ -44,13 +44,13 @@ namespace Narnia.Assistant.VIPCard
             }
             
             Stream fs = singlefile.InputStream;
-            byte[] setByte;
+            byte[] fileBytes;
 
             try
             {
                 int filelengthorigin = (int)fs.Length;            //先获取原始待版POST过来的附件的长度     
-                setByte= new byte[filelengthorigin]; 
-                fs.Read(setByte, 0, filelengthorigin); //读取提交的文件
+                fileBytes= new byte[filelengthorigin]; 
+                fs.Read(fileBytes, 0, filelengthorigin); //读取提交的文件
             }
             finally
             {
@@ -72,7 +72,7 @@ namespace Narnia.Assistant.VIPCard
             // FileMode.Create truncates any existing file, so the old content is fully replaced.
             using (FileStream fsstream = new FileStream(filepath, FileMode.Create))
             {
-                fsstream.Write(setByte, 0, setByte.Length);        //最后将文件写到目标位置 
+                fsstream.Write(fileBytes, 0, fileBytes.Length);        //最后将文件写到目标位置 
             }
             
             // The session id is returned so the client can find the saved picture.

@@ -32,11 +32,11 @@ namespace Narnia.Assistant.VIPCard
 
         protected override DataTable DoQuery(Carpa.Web.Script.DbHelper dbHelper)
         {
-            VIPCardConsumeHelper md = new VIPCardConsumeHelper(dbHelper);
+            VIPCardConsumeHelper helper = new VIPCardConsumeHelper(dbHelper);
             // An empty sort string is replaced by card number order inside the helper.
             string orderStr = GetOrderClause();
 
-            return md.DoQuery(orderStr);
+            return helper.DoQuery(orderStr);
         }
     }
 }

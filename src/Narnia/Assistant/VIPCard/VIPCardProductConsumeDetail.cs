@@ -24,10 +24,10 @@ namespace Narnia.Assistant.VIPCard
             Context["cardno"] = pageParams["cardno"];
             using (DbHelper db = AppUtils.CreateDbHelper())//创建数据库对象
             {
-                VIPCardConsumeDetailHelper md2 = new VIPCardConsumeDetailHelper(db);
+                VIPCardConsumeDetailHelper helper = new VIPCardConsumeDetailHelper(db);
                 // A missing cardstate becomes 0 through Convert.ToInt32, so the header then shows
                 // the state for code 0 rather than failing.
-                Context["cardstate"] = md2.GetCardState(Convert.ToInt32(pageParams["cardstate"]));
+                Context["cardstate"] = helper.GetCardState(Convert.ToInt32(pageParams["cardstate"]));
             }
             Context["holdername"] = pageParams["holdername"];
 
@@ -76,11 +76,11 @@ namespace Narnia.Assistant.VIPCard
 
         protected override DataTable DoQuery(Carpa.Web.Script.DbHelper dbHelper)
         {
-            VIPCardProductConsumeDetailHelper md = new VIPCardProductConsumeDetailHelper(dbHelper);
+            VIPCardProductConsumeDetailHelper helper = new VIPCardProductConsumeDetailHelper(dbHelper);
             // The sort clause is fetched on each query so that a sort change on the grid takes
             // effect on the next page load.
             queryParams.orderStr = GetOrderClause();
-            DataTable dt = md.DoQuery(queryParams);
+            DataTable dt = helper.DoQuery(queryParams);
 
             return dt;
         }

@@ -75,28 +75,28 @@ namespace Narnia.Assistant.VIPCard
         /// </summary>
         public DataTable DoQuery(VIPCardProductDetailParam queryParam)
         {
-            String str1 = string.Empty;
+            String cardFilter = string.Empty;
             if (string.IsNullOrEmpty(queryParam.orderStr))
                 queryParam.orderStr = " order by fullname ";
             // A null or empty card id means every card: only sales with a non-zero vipcardid on
             // both the line and its voucher header are kept.
             if (queryParam.cardid == null || queryParam.cardid.ToString() == "")
             {
-                str1 = " and sale.vipcardid<>0 and ndx.vipcardid<>0 ";
+                cardFilter = " and sale.vipcardid<>0 and ndx.vipcardid<>0 ";
             }
             else
             {
                 dbHelper.AddParameter("@cardid", queryParam.cardid);
                 // The card filter is applied to both sale and ndx, so the line and its voucher
                 // must carry the same card.
-                str1 = " and sale.vipcardid=@cardid and ndx.vipcardid=@cardid ";
+                cardFilter = " and sale.vipcardid=@cardid and ndx.vipcardid=@cardid ";
             }
-            string str = string.Format(
+            string sql = string.Format(
                                 @" select ndx.vchcode,ndx.vchtype,ndx.redold,number,ndx.date, ptypeid,UserCode,fullname,Standard,p.Type,Area,Unit1,(-qty) as qty,round(dpprice,4) as dpprice,round((-dptotal) ,2) as dptotal,discount,round(tpprice,4) as price,round((-sale.tptotal),2) as total,cardno,holdername
                                  from dlysale sale left join (select * from dlyndx where profileid=@profileid) ndx on sale.vchcode=ndx.vchcode
                                                    left join (select * from ptype where profileid=@profileid) p on sale.ptypeid=p.id
                                                    left join (select * from vipcards where profileid=@profileid) c on sale.vipcardid=c.cardid
-                                where  ndx.date BETWEEN @begindate and @enddate and sale.profileid=@profileid and ptypeid=@ptypeid" + str1 + "");
+                                where  ndx.date BETWEEN @begindate and @enddate and sale.profileid=@profileid and ptypeid=@ptypeid" + cardFilter + "");
 
             // The parameters are added after the SQL text is built but before it runs. All three
             // joined tables are filtered by the same @profileid.
@@ -104,7 +104,7 @@ namespace Narnia.Assistant.VIPCard
             dbHelper.AddParameter("@begindate", queryParam.begindate);
             dbHelper.AddParameter("@enddate", queryParam.enddate);
             dbHelper.AddParameter("@ptypeid", queryParam.ptypeid);
-            return dbHelper.ExecuteSQL(str + queryParam.orderStr);
+            return dbHelper.ExecuteSQL(sql + queryParam.orderStr);
         }
     }
 }

@@ -42,7 +42,7 @@ namespace Narnia.Assistant.VIPCard
         }
         public HashObject Save(HashObject data)
         {
-            bool b;
+            bool permit;
             HashObject cardObj = new HashObject();             
             HashObject imgObj = new HashObject();
 
@@ -56,9 +56,9 @@ namespace Narnia.Assistant.VIPCard
                 {
                     using (FileStream fs = new FileStream(path, FileMode.Open))
                     {
-                        int cc = (int)fs.Length;
-                        glyph = new byte[cc];
-                        fs.Read(glyph, 0, cc);
+                        int length = (int)fs.Length;
+                        glyph = new byte[length];
+                        fs.Read(glyph, 0, length);
                     }
                 }
             }
@@ -78,8 +78,8 @@ namespace Narnia.Assistant.VIPCard
             #endregion             
             if (data["cardid"] == null)
             {
-                b = UserLimitPower.GetLoginUserPower(LimitName.VIPCardEmit, LimitAction.ViewOrExecute);
-                if (!b)
+                permit = UserLimitPower.GetLoginUserPower(LimitName.VIPCardEmit, LimitAction.ViewOrExecute);
+                if (!permit)
                     throw new Exception("您没有新增的权限！");
                 CheckSameName(0, data["cardno"].ToString());
                 cardObj["cardid"] = Cuid.NewCuid();
@@ -111,8 +111,8 @@ namespace Narnia.Assistant.VIPCard
             }
             else
             {
-                b = UserLimitPower.GetLoginUserPower(LimitName.VIPCardManage, LimitAction.ModifyOrDelete);
-                if (!b)
+                permit = UserLimitPower.GetLoginUserPower(LimitName.VIPCardManage, LimitAction.ModifyOrDelete);
+                if (!permit)
                     throw new Exception("您没有修改的权限！");
                 CheckSameName(data["cardid"], data["cardno"]);
                 cardObj["cardid"] = data["cardid"];

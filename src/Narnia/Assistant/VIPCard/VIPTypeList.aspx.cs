@@ -129,8 +129,8 @@ namespace Narnia.Assistant.VIPCard
                                 and type.profileid=@profileid and v.cardtypeid=@cardtypeid and v.nowtotal>0 and type.integral=1 limit 1";
             dbHelper.AddParameter("@profileid", AppUtils.GetProfileId());
             dbHelper.AddParameter("@cardtypeid", cardtypeid);
-            IHashObject s1 = dbHelper.SelectFirstRow(querySql);
-            if (s1 != null)
+            IHashObject usedCard = dbHelper.SelectFirstRow(querySql);
+            if (usedCard != null)
                 return false;
 
             return true;
