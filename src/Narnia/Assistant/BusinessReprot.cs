@@ -86,26 +86,26 @@ namespace Narnia.Assistant
             // an increase. For example, -12.5 becomes "12.5%" with the decrease text.
             if (buytotaladd < 0)
             {
-                result["buytotaladd"] = Convert.ToString(Convert.ToDecimal(Math.Abs(buytotaladd)).ToString("#0.##")) + "%";
+                result["buytotaladd"] = Math.Abs(buytotaladd).ToString("#0.##") + "%";
                 result["buytotaltext"] = "环比减少: ";
                 result["buytotalcolor"] = "green";
             }
             else
             {
-                result["buytotaladd"] = Convert.ToString(Convert.ToDecimal(Math.Abs(buytotaladd)).ToString("#0.##")) + "%";
+                result["buytotaladd"] = Math.Abs(buytotaladd).ToString("#0.##") + "%";
                 result["buytotaltext"] = "环比增加: ";
                 result["buytotalcolor"] = "red";
             }
 
             if (paytotaladd < 0)
             {
-                result["paytotalsadd"] = Convert.ToString(Convert.ToDecimal(Math.Abs(paytotaladd)).ToString("#0.##")) + "%";
+                result["paytotalsadd"] = Math.Abs(paytotaladd).ToString("#0.##") + "%";
                 result["paytotalstext"] = "环比减少: ";
                 result["paytotalscolor"] = "green";
             }
             else
             {
-                result["paytotalsadd"] = Convert.ToString(Convert.ToDecimal(Math.Abs(paytotaladd)).ToString("#0.##")) + "%";
+                result["paytotalsadd"] = Math.Abs(paytotaladd).ToString("#0.##") + "%";
                 result["paytotalstext"] = "环比增加: ";
                 result["paytotalscolor"] = "red";
             }
@@ -130,43 +130,43 @@ namespace Narnia.Assistant
             result["backmoney"] = Convert.ToDecimal(result["backmoney"].ToString()).ToString("0.##");
             // Net figure, sales minus returns, worked out from the already rounded values. For
             // example, "100.5" minus "20.25" gives "80.25".
-            result["backtotals"] = Convert.ToDecimal(Convert.ToDecimal(result["saletotal"].ToString()) - Convert.ToDecimal(result["backmoney"].ToString())).ToString("0.##");
+            result["backtotals"] = (Convert.ToDecimal(result["saletotal"].ToString()) - Convert.ToDecimal(result["backmoney"].ToString())).ToString("0.##");
             var saletotaladd = AppUtils.FetchValue<Decimal>(result, "saletotaladd");
             var backmoneyadd = AppUtils.FetchValue<Decimal>(result, "backmoneyadd");
             var backtotaladd = AppUtils.FetchValue<Decimal>(result, "backtotaladd");
             if (saletotaladd < 0)
             {
-                result["saletotaladd"] = Convert.ToString(Convert.ToDecimal(Math.Abs(saletotaladd)).ToString("#0.##")) + "%";
+                result["saletotaladd"] = Math.Abs(saletotaladd).ToString("#0.##") + "%";
                 result["saletotaltext"] = "环比减少: ";
                 result["saletotalcolor"] = "green";
             }
             else
             {
-                result["saletotaladd"] = Convert.ToString(Convert.ToDecimal(Math.Abs(saletotaladd)).ToString("#0.##")) + "%";
+                result["saletotaladd"] = Math.Abs(saletotaladd).ToString("#0.##") + "%";
                 result["saletotaltext"] = "环比增加: ";
                 result["saletotalcolor"] = "red";
             }
             if (backmoneyadd < 0)
             {
-                result["backmoneyadd"] = Convert.ToString(Convert.ToDecimal(Math.Abs(backmoneyadd)).ToString("#0.##")) + "%";
+                result["backmoneyadd"] = Math.Abs(backmoneyadd).ToString("#0.##") + "%";
                 result["backmoneytext"] = "环比减少: ";
                 result["backmoneycolor"] = "green";
             }
             else
             {
-                result["backmoneyadd"] = Convert.ToString(Convert.ToDecimal(Math.Abs(backmoneyadd)).ToString("#0.##")) + "%";
+                result["backmoneyadd"] = Math.Abs(backmoneyadd).ToString("#0.##") + "%";
                 result["backmoneytext"] = "环比增加: ";
                 result["backmoneycolor"] = "red";
             }
             if (backtotaladd < 0)
             {
-                result["backtotalsadd"] = Convert.ToString(Convert.ToDecimal(Math.Abs(backtotaladd)).ToString("#0.##")) + "%";
+                result["backtotalsadd"] = Math.Abs(backtotaladd).ToString("#0.##") + "%";
                 result["backtotalstext"] = "环比减少: ";
                 result["backtotalscolor"] = "green";
             }
             else
             {
-                result["backtotalsadd"] = Convert.ToString(Convert.ToDecimal(Math.Abs(backtotaladd)).ToString("#0.##")) + "%";
+                result["backtotalsadd"] = Math.Abs(backtotaladd).ToString("#0.##") + "%";
                 result["backtotalstext"] = "环比增加: ";
                 result["backtotalscolor"] = "red";
             }

@@ -92,7 +92,7 @@ namespace Narnia.Assistant
             dbHelper.AddParameter("@beginDate", queryParams.beginDate);
             // The end bound is moved one day later so that entries made during the whole end day
             // fall inside the inclusive BETWEEN.
-            dbHelper.AddParameter("@endDate", Convert.ToDateTime(queryParams.endDate).AddDays(1));
+            dbHelper.AddParameter("@endDate", queryParams.endDate.AddDays(1));
 
             // Name and code filters are added only when they are non-empty. Both match partially
             // through the like pattern.

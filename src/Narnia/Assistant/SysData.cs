@@ -20,10 +20,10 @@ namespace Narnia.Assistant
         /// </summary>
         public void saveStatus(HashObject hashValue)
         {
-            string begin = ((Object)hashValue["begin"]).ToString();
-            string end = ((Object)hashValue["end"]).ToString();
+            string begin = hashValue["begin"].ToString();
+            string end = hashValue["end"].ToString();
             string flag = "";
-            if ((Boolean)((Object)hashValue["saveDate"]))
+            if ((Boolean)hashValue["saveDate"])
             {
                 flag = "1";
             }

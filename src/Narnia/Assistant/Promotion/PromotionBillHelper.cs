@@ -205,11 +205,11 @@ namespace Narnia.Assistant.Promotion
             ret.Add("promoStartTime", string.Format("00:00:00"));
             ret.Add("promoEndTime", string.Format("23:59:59"));
 
-            ret.Add("callbillandprice", (bool)true);
-            ret.Add("weeksvisible", (bool)false);
-            ret.Add("monthvisible", (bool)false);
+            ret.Add("callbillandprice", true);
+            ret.Add("weeksvisible", false);
+            ret.Add("monthvisible", false);
             ret.Add("datasource", null);
-            ret.Add("enabledvalue", (bool)true);
+            ret.Add("enabledvalue", true);
 
             ret.Add("canaudit", canAudit);
             ret.Add("canstop", canStop);
@@ -304,28 +304,28 @@ namespace Narnia.Assistant.Promotion
             switch (promomode)
             {
                 case 1:
-                    ret.Add("weeksvisible", (bool)false);
-                    ret.Add("monthvisible", (bool)false);
-                    ret.Add("rbtnmonth1", (bool)false);
-                    ret.Add("rbtnmonth2", (bool)false);
+                    ret.Add("weeksvisible", false);
+                    ret.Add("monthvisible", false);
+                    ret.Add("rbtnmonth1", false);
+                    ret.Add("rbtnmonth2", false);
                     break;
                 case 2:
-                    ret.Add("weeksvisible", (bool)true);
-                    ret.Add("monthvisible", (bool)false);
-                    ret.Add("rbtnmonth1", (bool)false);
-                    ret.Add("rbtnmonth2", (bool)false);
+                    ret.Add("weeksvisible", true);
+                    ret.Add("monthvisible", false);
+                    ret.Add("rbtnmonth1", false);
+                    ret.Add("rbtnmonth2", false);
                     break;
                 case 3: 
-                    ret.Add("weeksvisible", (bool)false);
-                    ret.Add("monthvisible", (bool)true);
-                    ret.Add("rbtnmonth1", (bool)true);
-                    ret.Add("rbtnmonth2", (bool)false);
+                    ret.Add("weeksvisible", false);
+                    ret.Add("monthvisible", true);
+                    ret.Add("rbtnmonth1", true);
+                    ret.Add("rbtnmonth2", false);
                     break;
                 case 4:
-                    ret.Add("weeksvisible", (bool)false);
-                    ret.Add("monthvisible", (bool)true);
-                    ret.Add("rbtnmonth1", (bool)false);
-                    ret.Add("rbtnmonth2", (bool)true);
+                    ret.Add("weeksvisible", false);
+                    ret.Add("monthvisible", true);
+                    ret.Add("rbtnmonth1", false);
+                    ret.Add("rbtnmonth2", true);
                     break;
             }
 
@@ -361,39 +361,39 @@ namespace Narnia.Assistant.Promotion
 
             // A history bill is opened as an editable template. Actions stay on and the current
             // rights apply, unlike the modify view.
-            ret.Add("callbillandprice", (bool)true);
+            ret.Add("callbillandprice", true);
             ret.Add("auditname", "审核人：");
             ret.Add("stopname", "终止人");
 
             switch (promomode)
             {
                 case 1:
-                    ret.Add("weeksvisible", (bool)false);
-                    ret.Add("monthvisible", (bool)false);
-                    ret.Add("rbtnmonth1", (bool)false);
-                    ret.Add("rbtnmonth2", (bool)false);
+                    ret.Add("weeksvisible", false);
+                    ret.Add("monthvisible", false);
+                    ret.Add("rbtnmonth1", false);
+                    ret.Add("rbtnmonth2", false);
                     break;
                 case 2:
-                    ret.Add("weeksvisible", (bool)true);
-                    ret.Add("monthvisible", (bool)false);
-                    ret.Add("rbtnmonth1", (bool)false);
-                    ret.Add("rbtnmonth2", (bool)false);
+                    ret.Add("weeksvisible", true);
+                    ret.Add("monthvisible", false);
+                    ret.Add("rbtnmonth1", false);
+                    ret.Add("rbtnmonth2", false);
                     break;
                 case 3: 
-                    ret.Add("weeksvisible", (bool)false);
-                    ret.Add("monthvisible", (bool)true);
-                    ret.Add("rbtnmonth1", (bool)true);
-                    ret.Add("rbtnmonth2", (bool)false);
+                    ret.Add("weeksvisible", false);
+                    ret.Add("monthvisible", true);
+                    ret.Add("rbtnmonth1", true);
+                    ret.Add("rbtnmonth2", false);
                     break;
                 case 4:
-                    ret.Add("weeksvisible", (bool)false);
-                    ret.Add("monthvisible", (bool)true);
-                    ret.Add("rbtnmonth1", (bool)false);
-                    ret.Add("rbtnmonth2", (bool)true);
+                    ret.Add("weeksvisible", false);
+                    ret.Add("monthvisible", true);
+                    ret.Add("rbtnmonth1", false);
+                    ret.Add("rbtnmonth2", true);
                     break;
             }
 
-            ret.Add("enabledvalue", (bool)true);
+            ret.Add("enabledvalue", true);
             ret.Add("readmode", false);
             ret.Add("canaudit", canAudit);
             ret.Add("canstop", canStop);
