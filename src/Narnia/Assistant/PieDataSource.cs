@@ -141,8 +141,7 @@ namespace Narnia.Assistant
                 // source and cannot be replaced.
                 foreach (ChartItem q in chart.ChartItems)
                 {
-                    ChartItem i = q;
-                    this.ChartItems.Add(i);
+                    this.ChartItems.Add(q);
                 }
             }
             else
@@ -151,8 +150,7 @@ namespace Narnia.Assistant
                 // this loop would throw in that case.
                 foreach (ChartItem q in list)
                 {
-                    ChartItem i = q;
-                    this.ChartItems.Add(i);
+                    this.ChartItems.Add(q);
                 }
             }
         }

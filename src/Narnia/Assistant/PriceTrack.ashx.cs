@@ -304,8 +304,7 @@ namespace Narnia.Assistant
             // @filter is always bound, even when no condition in ucodeCond uses it.
             dbHelper.AddParameter("@filter", this.queryParams.ucodefilter);
             dbHelper.AddParameter("@profileid", AppUtils.GetProfileId().ToString());
-            DataTable dt = dbHelper.ExecuteSQL(sqlStr + this.GetOrderClause());
-            return dt;
+            return dbHelper.ExecuteSQL(sqlStr + this.GetOrderClause());
         }
 
         /// <summary>

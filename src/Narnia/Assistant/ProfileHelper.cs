@@ -98,9 +98,8 @@ namespace Narnia.Assistant
             dbHelper.AddParameter("@id", profileId);
             // The left join gives null server fields when the server row is missing, which
             // produces an incomplete connection string.
-            IHashObject profile = dbHelper.SelectFirstRow(@"select a.*,b.hostaddress servername,b.username,b.password,b.port from profile a 
+            return dbHelper.SelectFirstRow(@"select a.*,b.hostaddress servername,b.username,b.password,b.port from profile a 
                 left join server b on a.serverid=b.id where a.id=@id");
-            return profile;
         }
 
         public string GetConnectionString(IHashObject profile)

@@ -64,16 +64,14 @@ namespace Narnia.Assistant
                 // The queried items are added to this source's own collection.
                 foreach (ChartItem q in chart.ChartItems)
                 {
-                    ChartItem i = q;
-                    this.ChartItems.Add(i);
+                    this.ChartItems.Add(q);
                 }
             }
             else
             {
                 foreach (ChartItem q in list)
                 {
-                    ChartItem i = q;
-                    this.ChartItems.Add(i);
+                    this.ChartItems.Add(q);
                 }
             }
         }

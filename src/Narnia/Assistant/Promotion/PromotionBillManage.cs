@@ -285,7 +285,7 @@ namespace Narnia.Assistant.Promotion
 
                 // distinct is needed because the product join gives one row per detail line of a
                 // bill.
-                string sql = string.Format(@"select distinct a.billdate,a.number,e.fullname as efullname,a.billname,k.fullname as kfullname,b.fullname as bfullname,
+                return string.Format(@"select distinct a.billdate,a.number,e.fullname as efullname,a.billname,k.fullname as kfullname,b.fullname as bfullname,
 	                                        concat(cast(a.promostartdate as Char),'至',cast(a.promoenddate as char)) as promodate ,a.promoStartDate,a.promoEndDate,
                                             concat(cast(a.promostarttime as Char),'至',cast(a.promoendtime as char)) as promotime,a.promostarttime , a.promoendtime,
 	                                        a.promocyc,promocount,a.audittime,a.unaudittime,a.stoptime,unstoptime,summary,a.btypeid,a.ktypeid,    
@@ -309,7 +309,6 @@ namespace Narnia.Assistant.Promotion
                                             left join employee e4 on a.UnAuditNo = e4.id and a.profileid = e4.profileid 
                                             left join employee e5 on a.UnStopNo = e5.id and a.profileid = e5.profileid 
                                             where a.profileid = {0}", AppUtils.GetProfileId());
-                return sql;
             }
 
 

@@ -139,8 +139,7 @@ namespace Narnia.Assistant.Promotion
                                                     order by ucode) u on (a.ptypeid = u.ptypeid AND a.ucode=u.ucode) 
                                             where a.vchcode = (select vchcode from promondx where billname = @billname and profileid = @profileid) and a.profileid = p.profileid and 
                                             a.profileid = @profileid");
-                IHashObjectList details = dbHelper.Select(sql);
-                return details;
+                return dbHelper.Select(sql);
             }
         }
 
@@ -640,7 +639,7 @@ namespace Narnia.Assistant.Promotion
 
         private static string GetSqlAllBillList()
         {
-            string sql = string.Format(@"select distinct a.billdate,a.number,e.fullname as efullname,a.billname,k.fullname as kfullname,b.fullname as bfullname,
+            return string.Format(@"select distinct a.billdate,a.number,e.fullname as efullname,a.billname,k.fullname as kfullname,b.fullname as bfullname,
                                                   concat(cast(a.promostartdate as Char),'至',cast(a.promoenddate as char)) as promodate ,a.promostartdate,a.promoenddate,
                                                   concat(cast(a.promostarttime as Char),'至',cast(a.promoendtime as char)) as promotime,a.promostarttime,a.promoendtime,
                                                  a.promocyc,promocount,a.audittime,a.unaudittime,a.stoptime,unstoptime,summary,a.btypeid,a.ktypeid,       
@@ -677,7 +676,6 @@ namespace Narnia.Assistant.Promotion
                                                             select distinct a.UnStopNo,e.FullName as unstopname   from promondx a inner join employee e on a.unstopno    = e.id
                                                             where a.profileid = e.profileid and  e.profileid = @profileid  and billname = @billname                                           
                                                             ) usp on a.UnStopNo = usp.UnStopNo where a.profileid = @profileid and billname = @billname");
-            return sql;
         }
     }
 }

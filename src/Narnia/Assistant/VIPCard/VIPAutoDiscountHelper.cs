@@ -45,8 +45,7 @@ namespace Narnia.Assistant.VIPCard
             string sql = @"select vipcardtypes.cardtypename from  ( select cardtypeid,sum(discountbegin) as begin ,(sum(discountend)-max(discountend)) as end from vipcardautodiscounts where profileid=@profileid group by cardtypeid ) a
                               inner join vipcardtypes on a.cardtypeid=vipcardtypes.cardtypeid where begin!=end and vipcardtypes.profileid=@profileid";
             dbHelper.AddParameter("@profileid", AppUtils.GetProfileId());
-            IHashObject result = dbHelper.SelectFirstRow(sql);
-            return result;
+            return dbHelper.SelectFirstRow(sql);
         }
     }
 }

@@ -88,8 +88,7 @@ namespace Narnia.Assistant.VIPCard
             dbHelper.AddParameter("@cardid", queryParams.cardid);
 
             FormatColumn(tbTable);
-            DataTable result = dbHelper.ExecuteSQL(strSql);
-            return result;
+            return dbHelper.ExecuteSQL(strSql);
         }
 
         /// <summary>

@@ -80,9 +80,7 @@ namespace Narnia.Assistant.VIPCard
             // The sort clause is fetched on each query so that a sort change on the grid takes
             // effect on the next page load.
             queryParams.orderStr = GetOrderClause();
-            DataTable dt = helper.DoQuery(queryParams);
-
-            return dt;
+            return helper.DoQuery(queryParams);
         }
     }
 }

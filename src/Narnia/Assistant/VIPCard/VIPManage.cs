@@ -111,8 +111,7 @@ namespace Narnia.Assistant.VIPCard
             VIPManageHelper helper = new VIPManageHelper(dbHelper);
             // Sorting follows the column picked in the pager.
             string orderClause = this.GetOrderClause();
-            DataTable dt = helper.DoQuery(orderClause);
-            return dt;
+            return helper.DoQuery(orderClause);
         }
     }
 }

@@ -22,8 +22,7 @@ namespace Narnia.Assistant.VIPCard
 
         public void DeleteImage()
         {
-            string sessId = sessionId;
-            string filePath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "data\\" + sessId + ".jpeg");
+            string filePath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "data\\" + sessionId + ".jpeg");
             if (File.Exists(filePath))
                 File.Delete(filePath);
         }
@@ -181,8 +180,7 @@ namespace Narnia.Assistant.VIPCard
         {
             string sqlStr = "select discount,autodiscount,extend,integral,pertotal,integralqty from vipcardtypes where profileid=@profileid limit 1";
             dbHelper.AddParameter("@profileid", AppUtils.GetProfileId());
-            IHashObject result= dbHelper.SelectFirstRow(sqlStr);
-            return result;
+            return dbHelper.SelectFirstRow(sqlStr);
         }
         public void CheckCardType()
         {

@@ -62,8 +62,7 @@ namespace Narnia.Assistant.VIPCard
             string orderClause = GetOrderClause();
             // The order clause is appended directly after the profile filter, so it must be empty
             // or start with its own " order by".
-            DataTable resultTable = helper.DoQuery(orderClause);
-            return resultTable;
+            return helper.DoQuery(orderClause);
         }
     }
     #endregion
@@ -113,8 +112,7 @@ namespace Narnia.Assistant.VIPCard
             string sql = "select 1 from vipcards where profileid=@profileid and cardtypeid=@cardtypeid";
             dbHelper.AddParameter("@profileid", AppUtils.GetProfileId());
             dbHelper.AddParameter("@cardtypeid", cardtypeid);
-            IHashObject result = dbHelper.SelectFirstRow(sql);
-            return result;
+            return dbHelper.SelectFirstRow(sql);
         }
 
         /// <summary>
