@@ -114,9 +114,6 @@ namespace Narnia.Assistant
             IHashObjectList curList = dbHelper.Select(
                 string.Format("select * from `{0}` where profileid=@profileid and deleted=0", table));
             Dictionary<ulong, ulong> ids = new Dictionary<ulong, ulong>();
-            // Not read anywhere further on; the atype balance reset is passed in as the handler
-            // instead.
-            bool handleChange = table == "atype";
 
             foreach (IHashObject o in curList)
             {

@@ -615,9 +615,6 @@ namespace Narnia.Assistant.Promotion
             bill["profileid"] = Profileid;
             bill["inputno"] = InputNo;
 
-            string promostartdate = string.Empty;
-            string promoenddate = string.Empty;
-
             //处理促销周期
             bill["promocyc"] = GetPromoCyc(bill);
 

@@ -112,9 +112,8 @@ namespace Narnia.Assistant.Promotion
         /// </summary>
         public static void CheckSaveBill(HashObject bill)
         {
-            DateTime curDate = DateTime.Today;
             DateTime endDate = Convert.ToDateTime(bill["promoEndDate"]);
-            if ((bool)bill["audit"] && DateTime.Today > Convert.ToDateTime(bill["promoEndDate"]))
+            if ((bool)bill["audit"] && DateTime.Today > endDate)
             {
                 throw new Exception("单据已经过了执行时间，不能进行审核、反审核、终止、恢复等操作");
             }

@@ -116,7 +116,6 @@ namespace Narnia.Assistant.VIPCard
 
         public IHashObject QueryVIPCardInfo(string card, int vchtype)
         {
-            string sql = string.Empty;
             IHashObject ho = null;
             IHashObjectList list = GetCard(card);
             if (list.Count == 2) return null; 
@@ -126,7 +125,6 @@ namespace Narnia.Assistant.VIPCard
 
         public IHashObject GetVIPCardInfo(ulong cardid, int vchtype)
         {
-            string sql = string.Empty;
             IHashObject data = GetCard(cardid);
             return GetSelectedCardInfo(data, vchtype);
         }
