@@ -5,6 +5,7 @@ using Carpa.Data;
 using Carpa.Data.Linq;
 using Carpa.Web;
 using Carpa.Web.Script;
+using Narnia.Bill;
 
 namespace Narnia.Assistant.VIPCard
 {
@@ -94,11 +95,11 @@ namespace Narnia.Assistant.VIPCard
             int vchtype = AppUtils.FetchValue<int>(data, "vchtype");
             bool redword = AppUtils.FetchValue<bool>(data, "redword");
 
-            if (vchtype == 11 && !redword)
+            if (vchtype == MTVchType.SaleBill && !redword)
                 UpdateSaleInfo(data);
             else
             {
-                if (vchtype == 11 && redword) 
+                if (vchtype == MTVchType.SaleBill && redword) 
                     sql = @"update vipcards set nowtotal=nowtotal+@total ,nowdiscounttotal=nowdiscounttotal+@discounttotal where profileid=@profileid and cardid=@vipcardid";
                 if (vchtype == 45 && redword) 
                     sql = @"update vipcards set nowtotal=nowtotal+@total ,nowdiscounttotal=nowdiscounttotal+@discounttotal where profileid=@profileid and cardid=@vipcardid";
@@ -139,7 +140,7 @@ namespace Narnia.Assistant.VIPCard
             CheckCardValid(data);
 
             if (Convert.ToInt16(data["autodiscount"]) == 1) CheckAutoDiscount(data);
-            if (vchtype == 11) Check(data);
+            if (vchtype == MTVchType.SaleBill) Check(data);
 
             string sql = @"select (case b.Integral when 1 then (floor(floor(a.NowTotal) / b.PerTotal * b.IntegralQTY)-UsedIntegral ) else 0 end) as integral,
                                 ifnull(case when b.autodiscount=0 then b.discount 
