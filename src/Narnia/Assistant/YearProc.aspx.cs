@@ -22,13 +22,13 @@ namespace Narnia.Assistant
 
                 // The flag arrives as deletedraft, so it is negated: deleting drafts means not
                 // keeping them.
-                bool _saveproc = !(bool)config["deletedraft"];
-                bool _iniprofile = (bool)config["autoiniover"];
-                int _promotionIntoSub = (int)config["promotionbilloption"];
+                bool exportDraft = !(bool)config["deletedraft"];
+                bool autoIniOver = (bool)config["autoiniover"];
+                int promotionBillOption = (int)config["promotionbilloption"];
                 // Allows up to 180 seconds per command, because the year close can run long
                 // statements.
                 dbHelper.CommandTimeout = 180;
-                YearProcHelper yearproc = new YearProcHelper(dbHelper, _saveproc, _iniprofile, _promotionIntoSub);
+                YearProcHelper yearproc = new YearProcHelper(dbHelper, exportDraft, autoIniOver, promotionBillOption);
 
                 yearproc.Execute(config["name"] as string);
             }

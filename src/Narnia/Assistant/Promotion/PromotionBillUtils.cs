@@ -460,8 +460,8 @@ namespace Narnia.Assistant.Promotion
             }
             if(Convert.ToInt16(bill["stoptype"]) == 0)
             {
-                PromotionBillHelper p = new PromotionBillHelper();
-                p.CheckGoodsStatus(dbHelper, bill);
+                PromotionBillHelper helper = new PromotionBillHelper();
+                helper.CheckGoodsStatus(dbHelper, bill);
             }
         }
 

@@ -31,11 +31,11 @@ namespace Narnia.Assistant.VIPCard
                 try
                 {
                     UseIntegralHelper helper = new UseIntegralHelper(dbHelper);
-                    HashObject temp= helper.DealIntegral(data);
+                    HashObject result= helper.DealIntegral(data);
                     ModifyRowInPagerDataSourceCache(pagerId, "cardid",data);
 
                     dbHelper.CommitTransaction();
-                    return temp;
+                    return result;
                 }
                 catch
                 {
