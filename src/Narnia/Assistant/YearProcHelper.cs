@@ -905,10 +905,6 @@ namespace Narnia.Assistant
             foreach (HashObject o in dlyDetail)
             {
                 o["dlyorder"] = dlyOrderChange[o.GetValue<ulong>("dlyorder")];
-                // These three lines assign each value back to itself.
-                o["assqty"] = o["assqty"];
-                o["qty"] = o["qty"];
-                o["toqty"] = o["toqty"];
                 o["profileid"] = newProfileId;
                 UpdateDataRef(o, "prop1", ptype_propvalueChange);
                 UpdateDataRef(o, "prop2", ptype_propvalueChange);
