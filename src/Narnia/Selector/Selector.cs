@@ -10,8 +10,7 @@ namespace Narnia.Selector
     public class PTypeSelector : FilterSupportedSelector
     {
         /// <summary>
-        /// 2012-11-05:bug3098-实现查找替代功能的字段.
-        /// 标识查询完毕后需要返回查询结果中的那个字段.
+        /// 会话中记录上次选取位置ParId的键.
         /// </summary>
         protected override string LastSelectedParId_Key
         {
@@ -22,8 +21,7 @@ namespace Narnia.Selector
         }
 
         /// <summary>
-        /// 2012-11-05:bug3098-实现查找替代功能的字段.
-        /// 标识查询完毕后需要返回查询结果中的那个字段.
+        /// 会话中记录上次选取位置ParTypeId的键.
         /// </summary>
         protected override string LastSelectedParTypeId_Key
         {
@@ -33,7 +31,6 @@ namespace Narnia.Selector
             }
         }
 
-        // 2012-12-11 BUG3124-进销存-[高级打印设置]-F11调启动[常用物品]-没有限制使用时间-改为[限制调用]
         public override void Initialize()
         {
             this.Context["canInsertOrCopy"] = UserLimitPower.GetLoginUserPower(LimitName.PTypeBaseInfo, LimitAction.InsertOrCopy);
@@ -89,7 +86,7 @@ namespace Narnia.Selector
             //判断商品基础信息的属性是否可以输入
             this.Context["inputProps"] = Convert.ToBoolean(Request["InputProps"]);
 
-            //2013-03-14添加参数控制是否显示全选按钮
+            //参数控制是否显示全选按钮
             this.Context["showSelectAll"] = Convert.ToBoolean(this.Request.Params["SelectAll"]);
             // 查询商品时,此外仅对部份单据类型参照款号,其它单据类型一律参照商品名称,参考过滤器注释
             this.Context["xcodeRelationMode"] = AppUtils.IsXcodeRelationMode;
