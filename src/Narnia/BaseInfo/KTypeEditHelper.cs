@@ -30,7 +30,7 @@ namespace Narnia.BaseInfo
             // leaves nothing locked or changed.
             AppUtils.CheckProfileCanModify(dbHelper);
             //先检查是否全名重复，再检查父类是否已经被停用了
-            this.CheckKTypeName((ulong)0, (string)KType["fullname"]);
+            this.CheckKTypeName(0, (string)KType["fullname"]);
             AreaEditHelper.CheckUsercode(dbHelper, 0, (string)KType["usercode"], "stock");
             DataTable dtPar;
             if (parId != 0)

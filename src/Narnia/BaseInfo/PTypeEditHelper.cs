@@ -193,7 +193,7 @@ namespace Narnia.BaseInfo{
 			ptype["parid"] = parId;
             ptype["profileid"] = AppUtils.GetProfileId();
             if (ptype.GetValue<int>("createtype") == 0)
-                ptype["createtype"] = (int)0;
+                ptype["createtype"] = 0;
             FillBaseUnitInfo(ptype);
             // Without a selected sibling the new row goes after soncount - 1, so the third child
             // gets rowindex 3; with one it goes directly after that sibling.
@@ -578,17 +578,17 @@ namespace Narnia.BaseInfo{
                 IHashObjectList ret = dbHelper.Select(sql); ;
                 foreach(HashObject v in ret){
 					int ucode = v.GetValue<int>("ucode");
-					((IList<IHashObject>)unitPrices)[ucode - 1]["ucode"] = v["ucode"];
-					((IList<IHashObject>)unitPrices)[ucode - 1]["urate"] = v["urate"];
-					((IList<IHashObject>)unitPrices)[ucode - 1]["uname"] = v["uname"];
-					((IList<IHashObject>)unitPrices)[ucode - 1]["barcode"] = v["barcode"];
-					((IList<IHashObject>)unitPrices)[ucode - 1]["preprice"] = v["preprice"];
-					((IList<IHashObject>)unitPrices)[ucode - 1]["preprice2"] = v["preprice2"];
-					((IList<IHashObject>)unitPrices)[ucode - 1]["preprice3"] = v["preprice3"];
-					((IList<IHashObject>)unitPrices)[ucode - 1]["preprice4"] = v["preprice4"];
-					((IList<IHashObject>)unitPrices)[ucode - 1]["recprice1"] = v["recprice1"];
-					((IList<IHashObject>)unitPrices)[ucode - 1]["recprice"] = v["recprice"];
-					((IList<IHashObject>)unitPrices)[ucode - 1]["minprice"] = v["minprice"];
+					unitPrices[ucode - 1]["ucode"] = v["ucode"];
+					unitPrices[ucode - 1]["urate"] = v["urate"];
+					unitPrices[ucode - 1]["uname"] = v["uname"];
+					unitPrices[ucode - 1]["barcode"] = v["barcode"];
+					unitPrices[ucode - 1]["preprice"] = v["preprice"];
+					unitPrices[ucode - 1]["preprice2"] = v["preprice2"];
+					unitPrices[ucode - 1]["preprice3"] = v["preprice3"];
+					unitPrices[ucode - 1]["preprice4"] = v["preprice4"];
+					unitPrices[ucode - 1]["recprice1"] = v["recprice1"];
+					unitPrices[ucode - 1]["recprice"] = v["recprice"];
+					unitPrices[ucode - 1]["minprice"] = v["minprice"];
 				}
 			}
 			return unitPrices;

@@ -124,7 +124,7 @@ namespace Narnia.BaseInfo
             // leveSum is the signed shift applied to the whole subtree: moving from level 4 to
             // level 2 gives -2.
             short oLeveal = (short)dt.Rows[0]["leveal"];
-            int leveSum = (int)targetLeveal - oLeveal;
+            int leveSum = targetLeveal - oLeveal;
             string oTypeId = dt.Rows[0]["typeid"].ToString();
             // Descendants are renumbered after the node itself, using its old typeid as the prefix
             // to find them.

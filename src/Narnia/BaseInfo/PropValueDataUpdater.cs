@@ -86,7 +86,7 @@ namespace Narnia.BaseInfo
             if (old_valueid != 0)
                 sql += string.Format(" and prop{0}=@oldvalue ", propid);
 
-            foreach (IHashObject row in (IEnumerable<IHashObject>)pl)
+            foreach (IHashObject row in pl)
             {
                 // Parameters are added again on every loop pass, because each executed statement
                 // consumes them.

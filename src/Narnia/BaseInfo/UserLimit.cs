@@ -244,9 +244,9 @@ namespace Narnia.BaseInfo
         {
             DataTable table = (DataTable)this["billList"];
 
-            foreach (HashObject row in (List<IHashObject>)list)
+            foreach (HashObject row in list)
             {
-                DataRow[] rows = table.Select(string.Format("name='{0}'", ((object)row["name"]).ToString()));
+                DataRow[] rows = table.Select(string.Format("name='{0}'", row["name"].ToString()));
                 // A name that matches no row, or more than one, is ignored.
                 if (rows.Length == 1)
                 {
@@ -267,7 +267,7 @@ namespace Narnia.BaseInfo
         public void SaveToBillRowState(HashObject data)
         {
             DataTable table = (DataTable)this["billList"];
-            DataRow[] rows = table.Select(string.Format("name='{0}'", ((object)data["name"]).ToString()));
+            DataRow[] rows = table.Select(string.Format("name='{0}'", data["name"].ToString()));
             if (rows.Length == 1)
             {
                 rows[0]["view"] = data["view"];
@@ -284,9 +284,9 @@ namespace Narnia.BaseInfo
         {
             DataTable table = (DataTable)this["reportList"];
 
-            foreach (HashObject row in (List<IHashObject>)list)
+            foreach (HashObject row in list)
             {
-                DataRow[] rows = table.Select(string.Format("name='{0}'", ((object)row["name"]).ToString()));
+                DataRow[] rows = table.Select(string.Format("name='{0}'", row["name"].ToString()));
                 if (rows.Length == 1)
                 {
                     rows[0]["view"] = row["view"];
@@ -305,7 +305,7 @@ namespace Narnia.BaseInfo
         public void SaveToReportRowState(HashObject data)
         {
             DataTable table = (DataTable)this["reportList"];
-            DataRow[] rows = table.Select(string.Format("name='{0}'", ((object)data["name"]).ToString()));
+            DataRow[] rows = table.Select(string.Format("name='{0}'", data["name"].ToString()));
             if (rows.Length == 1)
             {
                 rows[0]["view"] = data["view"];
@@ -325,9 +325,9 @@ namespace Narnia.BaseInfo
             DataTable table = (DataTable)this["otherList"];
 
             int buildIndex;
-            foreach (HashObject row in (List<IHashObject>)list)
+            foreach (HashObject row in list)
             {
-                DataRow[] rows = table.Select(string.Format("name='{0}'", ((object)row["name"]).ToString()));
+                DataRow[] rows = table.Select(string.Format("name='{0}'", row["name"].ToString()));
                 if (rows.Length == 0) continue;
 
                 //会员卡模式移除'会员管理'权限
@@ -358,7 +358,7 @@ namespace Narnia.BaseInfo
         public void SaveToOtherRowState(HashObject data)
         {
             DataTable table = (DataTable)this["otherList"];
-            DataRow[] rows = table.Select(string.Format("name='{0}'", ((object)data["name"]).ToString()));
+            DataRow[] rows = table.Select(string.Format("name='{0}'", data["name"].ToString()));
             if (rows.Length == 1)
             {
                 rows[0]["view"] = data["view"];
