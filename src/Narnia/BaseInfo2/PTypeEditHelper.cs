@@ -144,7 +144,7 @@ namespace Narnia.BaseInfo2
         public HashObjectList CheckPropCanModify(ulong ptypeid,ulong propid, HashObjectList values)
         {
             
-            foreach (IHashObject value in (List<IHashObject>)values)
+            foreach (IHashObject value in values)
             {
                 value["used"] = PTypePropValueCheckUsed(ptypeid, propid, value.GetValue<ulong>("id"));
             }
@@ -164,9 +164,9 @@ namespace Narnia.BaseInfo2
             {
                 // Parameters are added again on every loop pass because each query takes its own
                 // parameter set.
-                dbHelper.AddParameter("@ptypeid", (ulong)ptypeid);
-                dbHelper.AddParameter("@value", (ulong)value);
-                dbHelper.AddParameter("@profileid", (ulong)profileid);
+                dbHelper.AddParameter("@ptypeid", ptypeid);
+                dbHelper.AddParameter("@value", value);
+                dbHelper.AddParameter("@profileid", profileid);
                 DataTable dt = dbHelper.ExecuteSQL(string.Format(@"select 1 from {0}_detail d 
                       join {0} dly on dly.dlyorder=d.dlyorder
                       where dly.profileid=@profileid and d.profileid=@profileid and
@@ -177,9 +177,9 @@ namespace Narnia.BaseInfo2
             string[] stables = selfTableNames.Split(',');
             foreach (var stable in stables)
             {
-                dbHelper.AddParameter("@ptypeid", (ulong)ptypeid);
-                dbHelper.AddParameter("@value", (ulong)value);
-                dbHelper.AddParameter("@profileid", (ulong)profileid);
+                dbHelper.AddParameter("@ptypeid", ptypeid);
+                dbHelper.AddParameter("@value", value);
+                dbHelper.AddParameter("@profileid", profileid);
                 DataTable dt = dbHelper.ExecuteSQL(string.Format(@"select 1 from {0}
                       where profileid=@profileid and
                             ptypeid=@ptypeid and prop{1}=@value limit 1", stable, propid));
@@ -189,9 +189,9 @@ namespace Narnia.BaseInfo2
             string[] utables = stockTableNames.Split(',');
             foreach (var utable in utables)
             {
-                dbHelper.AddParameter("@ptypeid", (ulong)ptypeid);
-                dbHelper.AddParameter("@value", (ulong)value);
-                dbHelper.AddParameter("@profileid", (ulong)profileid);
+                dbHelper.AddParameter("@ptypeid", ptypeid);
+                dbHelper.AddParameter("@value", value);
+                dbHelper.AddParameter("@profileid", profileid);
                 DataTable dt = dbHelper.ExecuteSQL(string.Format(@"select 1 from {0}_detail 
                       where profileid=@profileid and
                             ptypeid=@ptypeid and prop{1}=@value limit 1", utable, propid));
