@@ -96,7 +96,7 @@ namespace Narnia.Selector
                 IHashObject item1 = record;
                 // The column field name is the value id as a string, so cells are keyed by that
                 // id.
-                expandInfo.DataFields.Add((string)item1["id"].ToString());
+                expandInfo.DataFields.Add(item1["id"].ToString());
                 expandInfo.Captions.Add((string)item1["name"]);
             }
 
