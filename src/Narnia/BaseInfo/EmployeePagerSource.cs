@@ -40,9 +40,7 @@ namespace Narnia.BaseInfo
             dbHelper.AddParameter("@parid", queryParams.parid);
             dbHelper.AddParameter("@profileid", AppUtils.GetProfileId());
 
-            DataTable dt = dbHelper.ExecuteSQL(sql);
-
-            return dt;
+            return dbHelper.ExecuteSQL(sql);
         }
     }
 }

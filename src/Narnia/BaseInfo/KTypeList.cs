@@ -110,8 +110,7 @@ namespace Narnia.BaseInfo
         protected override DataTable DoQuery(DbHelper dbHelper)
         {
             KTypeListHelper helper = new KTypeListHelper(dbHelper, AppUtils.GetProfileId());
-            DataTable dt = helper.QueryKTypeList(queryParams);
-            return dt;
+            return helper.QueryKTypeList(queryParams);
         }
   }
 
@@ -168,8 +167,7 @@ namespace Narnia.BaseInfo
                 queryParams.parid = AppUtils.GetBaseInfoRootId(dbHelper, "stock");
             dbHelper.AddParameter("@parId", queryParams.parid);
             dbHelper.AddParameter("@profileid", profileId);
-            DataTable dt = dbHelper.ExecuteSQL(sqlText);
-            return dt;
+            return dbHelper.ExecuteSQL(sqlText);
         }
         private void DeleteKTypeCheckRef(ulong id, string tableName)
         {

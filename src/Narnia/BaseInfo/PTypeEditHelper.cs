@@ -340,11 +340,10 @@ namespace Narnia.BaseInfo{
 			dbHelper.AddParameter("@ptypeid", ptypeId);
             dbHelper.AddParameter("@taobao_pid", taobao_pid);
 			dbHelper.AddParameter("@taobao_vid", taobao_vid);
-			IHashObject ret = dbHelper.SelectFirstRow(
+			return dbHelper.SelectFirstRow(
               @"select * from ptype_propvalue 
                               where profileid=@profileid and ptypeid=@ptypeid and 
                                     taobao_vid=@taobao_vid and taobao_pid=@taobao_pid");
-			return ret;
 		}
 		private void UpdatePropValueName(string newName, ulong newId){
 			dbHelper.AddParameter("@profileid", AppUtils.GetProfileId());

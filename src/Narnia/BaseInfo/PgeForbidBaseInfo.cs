@@ -199,10 +199,8 @@ namespace Narnia.BaseInfo
         [WebMethod]
         public bool SaveForbidList(string xtype, string userId,IList<ForbidLimit> forbidLimits)
         {
-            bool result = false;
             BaseInfoType baseType = BaseInfoLimitPower.ConvertToBaseInfoType(xtype);
-            result = new SetBaseInfoForbidPageHelper(userId, AppUtils.GetProfileId(), baseType).SaveBaseInfoLimit(forbidLimits);
-            return result;
+            return new SetBaseInfoForbidPageHelper(userId, AppUtils.GetProfileId(), baseType).SaveBaseInfoLimit(forbidLimits);
         }
     }
 }

@@ -406,9 +406,7 @@ namespace Narnia.BaseInfo
         {
             UserLimitPower userlimits = new UserLimitPower(userid);
 
-            DataTable table = userlimits.GetLimitTable(type, limitClass);
-
-            return table;
+            return userlimits.GetLimitTable(type, limitClass);
         }
     }
 

@@ -383,10 +383,9 @@ namespace Narnia.BaseInfo
             OtherList = G3UserLimitHelper.QueryBillLimitTable(DbHelper.ParseCuid(_userid), 100, LimitType.Other);
             MergePower(userPowers, BillList, ReportList, OtherList);
 
-            string userid = _userid;
-            UserLimitPower.UpdateLimit(BillList, userid, LimitType.Bill);
-            UserLimitPower.UpdateLimit(ReportList, userid, LimitType.Report);
-            UserLimitPower.UpdateLimit(OtherList, userid, LimitType.Other);
+            UserLimitPower.UpdateLimit(BillList, _userid, LimitType.Bill);
+            UserLimitPower.UpdateLimit(ReportList, _userid, LimitType.Report);
+            UserLimitPower.UpdateLimit(OtherList, _userid, LimitType.Other);
         }
     }
 }
