@@ -38,8 +38,7 @@ namespace Narnia.BaseInfo2
             DbHelper.AddParameter("@propid", propId);
             DbHelper.AddParameter("@profileid", AppUtils.GetProfileId());
 
-            IHashObjectList list = DbHelper.Select(sSQL);
-            return list;
+            return DbHelper.Select(sSQL);
         }
     }
 }

@@ -19,10 +19,9 @@ namespace Narnia.BaseInfo2
             DbHelper.AddParameter("profileid", AppUtils.GetProfileId());
 
             // Every enabled property starts unchecked. The page sets the checked flags itself.
-            IHashObjectList result = DbHelper.Select(
+            return DbHelper.Select(
                 @"select id as propId, title as propTitle, 0 as checked 
                 from ptype_prop where profileid=@profileid && enabled=1");
-            return result;
         }
     }
 }

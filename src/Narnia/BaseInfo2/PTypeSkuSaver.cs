@@ -92,7 +92,6 @@ namespace Narnia.BaseInfo2
                 propbarcodes["barcodes3"] = LoadPropValueBarcodes(values3, "id");
 
                 StringBuilder builder;
-                char bar;
                 IHashObject unit;
                 IHashObjectList barcodes;
                 IHashObject barcode;
@@ -106,8 +105,7 @@ namespace Narnia.BaseInfo2
                     // unit barcode.
                     foreach (char c in bartype)
                     {
-                        bar = c;
-                        switch (bar)
+                        switch (c)
                         {
                             case '8':
                                 // Units passed in must contain every ucode used by the skus,
@@ -118,8 +116,8 @@ namespace Narnia.BaseInfo2
                             default:
                                 // A character other than '1', '2', '3' or '8' finds no list under
                                 // that key and throws.
-                                barcodes = (IHashObjectList)(propbarcodes["barcodes" + bar.ToString()]);
-                                barcode = barcodes.Find("id", sku.GetValue<ulong>("prop" + bar.ToString()));
+                                barcodes = (IHashObjectList)(propbarcodes["barcodes" + c.ToString()]);
+                                barcode = barcodes.Find("id", sku.GetValue<ulong>("prop" + c.ToString()));
                                 // A slot of 0 (no values for that property) finds nothing and adds
                                 // no segment.
                                 if (barcode != null) builder.Append(barcode.GetValue<string>("barcode"));
@@ -282,7 +280,6 @@ namespace Narnia.BaseInfo2
             skuList = Descartes(skuList, values3, "id", "prop3");
             skuList = Descartes(skuList, units, "ucode", "unit");
 
-            ulong profileid = this.profileid;
             foreach (IHashObject sku in skuList)
             {
                 sku["ptypeid"] = ptypeId;

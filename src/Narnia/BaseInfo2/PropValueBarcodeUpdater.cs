@@ -60,9 +60,7 @@ namespace Narnia.BaseInfo2
             dbHelper.AddParameter("@profileid", AppUtils.GetProfileId());
             dbHelper.AddParameter("@valueid", valueId);
 
-            IHashObjectList skuList = dbHelper.Select(sql);
-
-            return skuList;
+            return dbHelper.Select(sql);
         }
 
         private void CreateFullBarcode(IHashObjectList skuList)

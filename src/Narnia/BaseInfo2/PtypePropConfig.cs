@@ -122,8 +122,7 @@ namespace Narnia.BaseInfo2 {
         protected IHashObjectList GetPropList(DbHelper dbHelper) {
             string sql = "select * from ptype_prop where  profileid = @profileid and id in(1,2)";
             dbHelper.AddParameter("@profileid", AppUtils.GetProfileId());
-            IHashObjectList list = dbHelper.Select(sql);
-            return list;
+            return dbHelper.Select(sql);
         }
         /// <summary>
         /// Property rows and the stored mode are written in one transaction; any failure rolls back
