@@ -93,11 +93,10 @@ namespace Narnia.Selector
 
             foreach (IHashObject record in item.Value)
             {
-                IHashObject item1 = record;
                 // The column field name is the value id as a string, so cells are keyed by that
                 // id.
-                expandInfo.DataFields.Add(item1["id"].ToString());
-                expandInfo.Captions.Add((string)item1["name"]);
+                expandInfo.DataFields.Add(record["id"].ToString());
+                expandInfo.Captions.Add((string)record["name"]);
             }
 
             item = valuesList.Pop();
@@ -108,10 +107,9 @@ namespace Narnia.Selector
 
             foreach (IHashObject record in item.Value)
             {
-                IHashObject item1 = record;
                 IHashObject item2 = new HashObject();
-                item2["leftname"] = item1["name"];
-                item2["leftvalue"] = item1["id"];
+                item2["leftname"] = record["name"];
+                item2["leftvalue"] = record["id"];
                 list.Add(item2);
             }
         }
