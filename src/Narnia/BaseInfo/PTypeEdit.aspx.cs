@@ -10,54 +10,54 @@ namespace Narnia.BaseInfo
         public override void Initialize()
         {
             UserLimitPower.CheckLoginUserPower(LimitName.PTypeBaseInfo, LimitAction.ViewOrExecute);
-            string str = base.Request.QueryString["Mode"];
-            string str2 = base.Request.QueryString["type"];
+            string mode = base.Request.QueryString["Mode"];
+            string type = base.Request.QueryString["type"];
             // A missing Mode is treated as Add, so opening the page without parameters creates a
             // new product.
-            if (string.IsNullOrEmpty(str))
+            if (string.IsNullOrEmpty(mode))
             {
-                str = "Add";
+                mode = "Add";
             }
-            base.Context["mode"] = str;
-            ulong num = 0L;
-            bool flag = true;
-            string str3 = string.Empty;
-            PTypeEditHelper paramHelper = new PTypeEditHelper(base.DbHelper);
-            if (str == "Add")
+            base.Context["mode"] = mode;
+            ulong id = 0L;
+            bool taobaoClassEnabled = true;
+            string taobaoClassHint = string.Empty;
+            PTypeEditHelper helper = new PTypeEditHelper(base.DbHelper);
+            if (mode == "Add")
             {
                 base["ParId"] = DbHelper.ParseCuid(base.Request.QueryString["ParId"]);
                 base["ParTypeId"] = base.Request.QueryString["ParTypeId"];
-                if (str2 == "copyadd")
+                if (type == "copyadd")
                 {
                     // Copying needs an id; a missing or non-numeric value makes ulong.Parse throw,
                     // so the page fails to load.
-                    num = ulong.Parse(base.Request.QueryString["id"]);
+                    id = ulong.Parse(base.Request.QueryString["id"]);
                 }
-                else if (str2 == "class")
+                else if (type == "class")
                 {
                     // A class entry starts from id 0, the same as a plain add, so no existing
                     // product is read.
-                    num = 0L;
+                    id = 0L;
                 }
             }
-            if (str == "Modify")
+            if (mode == "Modify")
             {
-                num = ulong.Parse(base.Request.QueryString["id"]);
+                id = ulong.Parse(base.Request.QueryString["id"]);
                 // The marketplace category stays editable only while the product has no
                 // online-item mapping and has not been used; either one locks it.
-                flag = !paramHelper.HaveRelation(num) && !paramHelper.PTypeIsUsed(num);
-                if (!flag)
+                taobaoClassEnabled = !helper.HaveRelation(id) && !helper.PTypeIsUsed(id);
+                if (!taobaoClassEnabled)
                 {
-                    str3 = "已经建立和网上商品的对应关系或已经被使用，不能修改对应淘宝类目！";
+                    taobaoClassHint = "已经建立和网上商品的对应关系或已经被使用，不能修改对应淘宝类目！";
                 }
             }
-            base.Context["taobaoClassEnabled"] = flag;
-            base.Context["taobaoClassHint"] = str3;
+            base.Context["taobaoClassEnabled"] = taobaoClassEnabled;
+            base.Context["taobaoClassHint"] = taobaoClassHint;
             // Passing false for copyadd makes GetPtype read the source product's row as-is; the id
             // is cleared afterwards so the copy saves as a new record.
-            IHashObject ptype = paramHelper.GetPtype(num, str2 != "copyadd");
-            ptype["units"] = paramHelper.ReadUnitPrices(num, str2);
-            if (str2 == "copyadd")
+            IHashObject ptype = helper.GetPtype(id, type != "copyadd");
+            ptype["units"] = helper.ReadUnitPrices(id, type);
+            if (type == "copyadd")
             {
                 ptype["id"] = 0;
             }
@@ -72,42 +72,42 @@ namespace Narnia.BaseInfo
         [WebMethod]
         public IHashObjectList GetUnits(ulong ptypeid)
         {
-            using (DbHelper helper = AppUtils.CreateDbHelper())
+            using (DbHelper dbHelper = AppUtils.CreateDbHelper())
             {
-                PTypeEditHelper helper2 = new PTypeEditHelper(helper);
+                PTypeEditHelper helper = new PTypeEditHelper(dbHelper);
                 // An empty type string reads the units of an existing product, not those of a
                 // copy.
-                return helper2.ReadUnitPrices(ptypeid, "");
+                return helper.ReadUnitPrices(ptypeid, "");
             }
         }
 
         [WebMethod]
         public string InsertPType(HashObject ptype, string selectedTypeId)
         {
-            bool loginUserPower = UserLimitPower.GetLoginUserPower(LimitName.PTypeBaseInfo, LimitAction.InsertOrCopy);
-            if (!loginUserPower)
+            bool canInsert = UserLimitPower.GetLoginUserPower(LimitName.PTypeBaseInfo, LimitAction.InsertOrCopy);
+            if (!canInsert)
             {
                 throw new Exception("您没有新增的权限！");
             }
-            using (DbHelper helper = AppUtils.CreateDbHelper())
+            using (DbHelper dbHelper = AppUtils.CreateDbHelper())
             {
                 // Insert and update each run in one transaction, so a failure in any step rolls
                 // back every row written by the helper before the exception is rethrown to the
                 // caller.
-                helper.BeginTransaction();
+                dbHelper.BeginTransaction();
                 try
                 {
-                    PTypeEditHelper helper2 = new PTypeEditHelper(helper);
+                    PTypeEditHelper helper = new PTypeEditHelper(dbHelper);
                     // ParId and ParTypeId come from page state set by Initialize in Add mode; in
                     // Modify mode they are never set, so the casts depend on the page having been
                     // opened for adding.
-                    string str = helper2.InsertPType(ptype, selectedTypeId, (ulong) base["ParId"], (string) base["ParTypeId"]);
-                    helper.CommitTransaction();
-                    return str;
+                    string typeid = helper.InsertPType(ptype, selectedTypeId, (ulong) base["ParId"], (string) base["ParTypeId"]);
+                    dbHelper.CommitTransaction();
+                    return typeid;
                 }
                 catch
                 {
-                    helper.RollbackTransaction();
+                    dbHelper.RollbackTransaction();
                     throw;
                 }
             }
@@ -116,23 +116,23 @@ namespace Narnia.BaseInfo
         [WebMethod]
         public void UpdatePType(HashObject ptype)
         {
-            bool loginUserPower = UserLimitPower.GetLoginUserPower(LimitName.PTypeBaseInfo, LimitAction.ModifyOrDelete);
-            if (!loginUserPower)
+            bool canModify = UserLimitPower.GetLoginUserPower(LimitName.PTypeBaseInfo, LimitAction.ModifyOrDelete);
+            if (!canModify)
             {
                 throw new Exception("您没有修改的权限！");
             }
-            using (DbHelper helper = AppUtils.CreateDbHelper())
+            using (DbHelper dbHelper = AppUtils.CreateDbHelper())
             {
-                helper.BeginTransaction();
+                dbHelper.BeginTransaction();
                 try
                 {
-                    PTypeEditHelper helper2 = new PTypeEditHelper(helper);
-                    helper2.UpdatePType(ptype);
-                    helper.CommitTransaction();
+                    PTypeEditHelper helper = new PTypeEditHelper(dbHelper);
+                    helper.UpdatePType(ptype);
+                    dbHelper.CommitTransaction();
                 }
                 catch
                 {
-                    helper.RollbackTransaction();
+                    dbHelper.RollbackTransaction();
                     throw;
                 }
             }
@@ -141,20 +141,20 @@ namespace Narnia.BaseInfo
         [WebMethod]
         public bool CheckCanModify(ulong ptypeid, int ucode)
         {
-            using (DbHelper helper = AppUtils.CreateDbHelper())
+            using (DbHelper dbHelper = AppUtils.CreateDbHelper())
             {
-                PTypeEditHelper helper2 = new PTypeEditHelper(helper);
-                return helper2.CheckCanModify(ptypeid, ucode);
+                PTypeEditHelper helper = new PTypeEditHelper(dbHelper);
+                return helper.CheckCanModify(ptypeid, ucode);
             }
         }
 
         [WebMethod]
         public HashObjectList CheckPropCanModify(ulong ptypeid, ulong propid, HashObjectList values)
         {
-            using (DbHelper helper = AppUtils.CreateDbHelper())
+            using (DbHelper dbHelper = AppUtils.CreateDbHelper())
             {
-                PTypeEditHelper helper2 = new PTypeEditHelper(helper);
-                return helper2.CheckPropCanModify(ptypeid, propid, values);
+                PTypeEditHelper helper = new PTypeEditHelper(dbHelper);
+                return helper.CheckPropCanModify(ptypeid, propid, values);
             }
         }
     }
