@@ -46,11 +46,11 @@ namespace Narnia.BaseInfo
                 throw new UnauthorizedAccessException("Unknown account group.");
             }
 
-            using (DbHelper hdc = AppUtils.CreateDbHelper())
+            using (DbHelper dbHelper = AppUtils.CreateDbHelper())
             {
-                hdc.AddParameter("@profileid", AppUtils.GetProfileId());
-                hdc.AddParameter("@typeid", initParTypeId);
-                initParId = (UInt64)hdc.ExecuteScalerSQL("select id from atype where profileid=@profileid and typeid=@typeid");
+                dbHelper.AddParameter("@profileid", AppUtils.GetProfileId());
+                dbHelper.AddParameter("@typeid", initParTypeId);
+                initParId = (UInt64)dbHelper.ExecuteScalerSQL("select id from atype where profileid=@profileid and typeid=@typeid");
             }
 
             ATypeListParams sourceParams = new ATypeListParams();
@@ -64,20 +64,20 @@ namespace Narnia.BaseInfo
         [WebMethod]
         public void DeleteType(string pagerId, UInt64 id, string typeId)
         {
-            using (DbHelper hdc = AppUtils.CreateDbHelper())
+            using (DbHelper dbHelper = AppUtils.CreateDbHelper())
             {
-                hdc.BeginTransaction();
+                dbHelper.BeginTransaction();
                 try
                 {
-                    ATypeListHelper helper = new ATypeListHelper(hdc, AppUtils.GetProfileId());
+                    ATypeListHelper helper = new ATypeListHelper(dbHelper, AppUtils.GetProfileId());
                     helper.DeleteAType(id, typeId);
 
-                    hdc.CommitTransaction();
+                    dbHelper.CommitTransaction();
                     DeleteRowInPagerDataSourceCache(pagerId, "id", id);
                 }
                 catch
                 {
-                    hdc.RollbackTransaction();
+                    dbHelper.RollbackTransaction();
                     throw;
                 }
             }
@@ -86,9 +86,9 @@ namespace Narnia.BaseInfo
         [WebMethod]
         public void CheckCanBeClassed(UInt64 id)
         {
-            using (DbHelper hdc = AppUtils.CreateDbHelper())
+            using (DbHelper dbHelper = AppUtils.CreateDbHelper())
             {
-                ATypeListHelper helper = new ATypeListHelper(hdc, AppUtils.GetProfileId());
+                ATypeListHelper helper = new ATypeListHelper(dbHelper, AppUtils.GetProfileId());
                 helper.CheckCanBeClassed(id);
             }
         }

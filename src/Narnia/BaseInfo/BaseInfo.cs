@@ -647,12 +647,12 @@ namespace Narnia.BaseInfo
 			// a parent "00003" with soncount 2 gives "0000300003". The root "00000" adds no
 			// prefix, so its third child becomes "00003".
 			soncount++;
-			string nextnxt = soncount.ToString("00000");
+			string childNumber = soncount.ToString("00000");
 			if (typeid == "00000")
 			{
 				typeid = "";
 			}
-            return typeid + nextnxt;
+            return typeid + childNumber;
 		}
 	}
 }

@@ -129,11 +129,11 @@ namespace Narnia.BaseInfo
             {
                 db.AddParameter("@profileId", profileId);
                 db.AddParameter("@userName", userName);
-                object ojv = db.ExecuteScalerSQL(sql);
+                object idValue = db.ExecuteScalerSQL(sql);
 
-                if (ojv != null)
+                if (idValue != null)
                 {
-                    id = ulong.Parse(ojv.ToString());
+                    id = ulong.Parse(idValue.ToString());
                 }
             }
             

@@ -253,21 +253,21 @@ namespace Narnia.BaseInfo
             ArrayList ids = new ArrayList();
             ArrayList classNames = new ArrayList();
 
-            StringBuilder sbuuilder = new StringBuilder();
+            StringBuilder paramBuilder = new StringBuilder();
 
             string[] tids = AppUtils.SplitTypeId(parTypeId);
             string strTypeIds = string.Empty;
             if (parTypeId != "00000")
             {
-                sbuuilder.Append("@typeid0");
+                paramBuilder.Append("@typeid0");
 
                 foreach (string tid in tids)
                 {
                     typeIds.Add(tid);
-                    sbuuilder.Append(",@typeid" + (typeIds.Count - 1));
+                    paramBuilder.Append(",@typeid" + (typeIds.Count - 1));
                 }
 
-                strTypeIds = sbuuilder.ToString();
+                strTypeIds = paramBuilder.ToString();
             }
             else
             {

@@ -21,9 +21,9 @@ namespace Narnia.BaseInfo
         private ulong valueid;
         private ulong old_valueid;
 
-        public PropValueDataUpdater(DbHelper dbHelepr)
+        public PropValueDataUpdater(DbHelper dbHelper)
         {
-            this.dbHelper = dbHelepr;
+            this.dbHelper = dbHelper;
         }
 
         /// <summary>
