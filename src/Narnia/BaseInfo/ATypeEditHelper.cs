@@ -54,8 +54,8 @@ namespace Narnia.BaseInfo
             dbHelper.AddParameter("@partypeid", parTypeId);
             dbHelper.AddParameter("@fullname", AType["fullname"]);
             dbHelper.AddParameter("@profileid", AppUtils.GetProfileId());
-            string key = "SELECT COUNT(0) FROM atype WHERE profileid = @profileid and partypeid like concat(left(@partypeid,10),'%')  AND FullName = @fullname And deleted = 0";
-            bool isRepeat = !(0 == dbHelper.ExecuteIntSQL(key));
+            string sql = "SELECT COUNT(0) FROM atype WHERE profileid = @profileid and partypeid like concat(left(@partypeid,10),'%')  AND FullName = @fullname And deleted = 0";
+            bool isRepeat = !(0 == dbHelper.ExecuteIntSQL(sql));
             AppUtils.CheckError(isRepeat, "科目全名重复");
 
 
@@ -128,8 +128,8 @@ namespace Narnia.BaseInfo
             dbHelper.AddParameter("@fullname", AType["fullname"]);
             dbHelper.AddParameter("@id", AType["id"]);
             dbHelper.AddParameter("@profileid", AppUtils.GetProfileId());
-            string key = "SELECT COUNT(0) FROM atype WHERE profileid = @profileid and partypeid like concat(left(@partypeid,10),'%')  AND FullName = @fullname And deleted = 0 and id <> @id";
-            bool isRepeat = !(0 == dbHelper.ExecuteIntSQL(key));
+            string sql = "SELECT COUNT(0) FROM atype WHERE profileid = @profileid and partypeid like concat(left(@partypeid,10),'%')  AND FullName = @fullname And deleted = 0 and id <> @id";
+            bool isRepeat = !(0 == dbHelper.ExecuteIntSQL(sql));
             AppUtils.CheckError(isRepeat, "科目全名重复");
            
             string[] fieldNames = new string[]

@@ -22,8 +22,8 @@ namespace Narnia.BaseInfo
         }
         protected override DataTable DoQuery(DbHelper dbHelper)
         {
-            ATypeListHelper stypeListHandler = new ATypeListHelper(dbHelper,AppUtils.GetProfileId());
-            return stypeListHandler.QueryATypeList(this.queryParams);
+            ATypeListHelper atypeListHelper = new ATypeListHelper(dbHelper,AppUtils.GetProfileId());
+            return atypeListHelper.QueryATypeList(this.queryParams);
         }
     }
 }

@@ -66,14 +66,14 @@ namespace Narnia.BaseInfo
                 ulong Id = DbHelper.ParseCuid(Request["Id"]);
 
                 BTypeInfoHelper helper = new BTypeInfoHelper();
-                IHashObject orderreminder = helper.GetBTypeInfo(Id);
-                Context["btypeinfo"] = orderreminder;
-                if (Convert.ToBoolean(orderreminder["issys"]) && Convert.ToBoolean(orderreminder["isfreight"]))
+                IHashObject btypeInfo = helper.GetBTypeInfo(Id);
+                Context["btypeinfo"] = btypeInfo;
+                if (Convert.ToBoolean(btypeInfo["issys"]) && Convert.ToBoolean(btypeInfo["isfreight"]))
                 {
                     Context["freightcanmodify"] = false;
                     Context["usercodecanmodify"] = false;
                 }
-                else if (Convert.ToBoolean(orderreminder["issys"]) && !Convert.ToBoolean(orderreminder["isfreight"]))
+                else if (Convert.ToBoolean(btypeInfo["issys"]) && !Convert.ToBoolean(btypeInfo["isfreight"]))
                 {
                     Context["freightcanmodify"] = false;
                     Context["usercodecanmodify"] = true;

@@ -207,8 +207,8 @@ using Narnia.Common;
             if (isStop)
             {
                 ctl_BaseInfo<BTypeFields> ctl_bt = new ctl_BaseInfo<BTypeFields>(dbHelper);
-                ulong txnId;
-                ctl_bt.BTypeCheck(id, false, "停用", out txnId);
+                ulong parid;
+                ctl_bt.BTypeCheck(id, false, "停用", out parid);
             }
 
             dbHelper.AddParameter("@id", id);

@@ -31,8 +31,8 @@ namespace Narnia.BaseInfo
                     try
                     {
                         dbHelper.BeginTransaction();
-                        BTypeMoveToHelper btypeCopyHandler = new BTypeMoveToHelper(dbHelper);
-                        param = btypeCopyHandler.MoveTotarget(ulong.Parse(((HashObject)item)["id"].ToString()), parId, parTypeId);
+                        BTypeMoveToHelper moveToHelper = new BTypeMoveToHelper(dbHelper);
+                        param = moveToHelper.MoveTotarget(ulong.Parse(((HashObject)item)["id"].ToString()), parId, parTypeId);
                         dbHelper.CommitTransaction();
                     }
                     catch (Exception ex)
@@ -67,8 +67,8 @@ namespace Narnia.BaseInfo
                     dbHelper.BeginTransaction();
                     try
                     {
-                        BTypeMoveToHelper btypeCopyHandler = new BTypeMoveToHelper(dbHelper);
-                        param = btypeCopyHandler.MoveToTop(ulong.Parse(((HashObject)item)["id"].ToString()));
+                        BTypeMoveToHelper moveToHelper = new BTypeMoveToHelper(dbHelper);
+                        param = moveToHelper.MoveToTop(ulong.Parse(((HashObject)item)["id"].ToString()));
                         dbHelper.CommitTransaction();
                     }
                     catch (Exception ex)

@@ -54,7 +54,7 @@ namespace Narnia.BaseInfo
         [WebMethod]
         public string SaveETypeInfo(HashObject hashValue, string selectedTypeId)
         {
-            var obj = new ETypeInfoHelper();           
+            var helper = new ETypeInfoHelper();           
             // The permission checked depends on the mode stored at Initialize. Add needs
             // InsertOrCopy, and every other mode needs ModifyOrDelete.
             ulong parid = ulong.Parse(this["ParId"].ToString());
@@ -81,7 +81,7 @@ namespace Narnia.BaseInfo
                     checker.DeptCheckUsed(hashValue.GetValue<ulong>("deptid", 0), "");
                 }
             }
-            return obj.Save(hashValue, sKindOfRight, selectedTypeId, parid, parTypeid);
+            return helper.Save(hashValue, sKindOfRight, selectedTypeId, parid, parTypeid);
         }
     }
 

@@ -35,8 +35,8 @@ namespace Narnia.BaseInfo
             if (isstop)
             {
                 ctl_BaseInfo<EmployeeFields> ctl = new ctl_BaseInfo<EmployeeFields>(dbHelper);
-                UInt64 tmpid;
-                ctl.EmployeeCheck(id, out tmpid);
+                UInt64 parid;
+                ctl.EmployeeCheck(id, out parid);
             }
 
             dbHelper.AddParameter("@id", id);

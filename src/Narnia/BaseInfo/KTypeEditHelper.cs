@@ -66,18 +66,18 @@ namespace Narnia.BaseInfo
             // "00013".
             int soncount = (int)dtPar.Rows[0]["soncount"];
             soncount++;
-            string name = soncount.ToString("00000");
+            string typeid = soncount.ToString("00000");
 
             // "00000" is the root code. Children of the root get the bare five digits, and deeper
             // nodes get the parent code as a prefix, so level n has 5n characters. For example,
             // "00002" + "00013" gives "0000200013".
             if (parTypeId != "00000")
             {
-                name = parTypeId + name;
+                typeid = parTypeId + typeid;
             }
 
             KType["id"] = DbHelper.NewCuid();
-            KType["typeid"] = name;
+            KType["typeid"] = typeid;
             KType["leveal"] = leveal;
             KType["partypeid"] = parTypeId;
             KType["parid"] = parId;
@@ -112,7 +112,7 @@ namespace Narnia.BaseInfo
             // The parent's counters are only raised after the insert succeeds. soncount must go up
             // here or the next child would get the same typeid.
             dbHelper.ExecuteNonQuerySQL(" update Stock set sonnum=sonnum+1, soncount=soncount+1 where id=@id");
-            return name;
+            return typeid;
         }
 
         public void UpdateKType(HashObject KType)

@@ -165,20 +165,20 @@ namespace Narnia.BaseInfo
             dbHelper.AddParameter("@profileid", profileid);
             DataTable rootDt = dbHelper.ExecuteSQL("select id,soncount from ptype where typeid='00000' and profileid=@profileid for update");
 
-            ulong rootTypeid;
+            ulong rootId;
             int soncount = (int)rootDt.Rows[0]["soncount"];
-            rootTypeid = (ulong)rootDt.Rows[0]["id"];
+            rootId = (ulong)rootDt.Rows[0]["id"];
             soncount++;
 
             string newTid = soncount.ToString("00000");
 
             dbHelper.AddParameter("@profileid", AppUtils.GetProfileId());
-            dbHelper.AddParameter("rootid", rootTypeid);
+            dbHelper.AddParameter("rootid", rootId);
             object oIndex = dbHelper.ExecuteScalerSQL("select max(rowindex) as rowidnex from ptype where profileid=@profileid and deleted=0 and parid=@rootid");
             oIndex = (oIndex == DBNull.Value) ? 0 : oIndex;
 
             dbHelper.AddParameter("@typeid", newTid);
-            dbHelper.AddParameter("@rootid", rootTypeid);
+            dbHelper.AddParameter("@rootid", rootId);
             dbHelper.AddParameter("@leveal", targetLeveal);
             dbHelper.AddParameter("@id", id);
             dbHelper.AddParameter("@rowindex",(int)oIndex+1);
