@@ -44,11 +44,11 @@ namespace Narnia.BaseInfo
         /// <summary>
         /// 构造方法
         /// </summary>
-        public ImportData( DbHelper dbhelper, Stream file, HashObjectList hasList)
+        public ImportData( DbHelper dbhelper, Stream file, HashObjectList errorList)
         {
             dbHelper = dbhelper;
             fileExcel = file;
-            hasErrorList = hasList;
+            hasErrorList = errorList;
         }
 
         #endregion
@@ -142,11 +142,11 @@ namespace Narnia.BaseInfo
             XTypeType curType = new XTypeType();
             // The root is the record with typeid "00000" for the current profile. It must already
             // exist, and ClearTable keeps it.
-            HashObject hasRootBType = (HashObject)dbHelper.SelectFirstRow(string.Format("select * from {0} where profileid = {1} and typeid = '00000'", xType, AppUtils.GetProfileId().ToString()));
-            curType.Id = hasRootBType.FetchValue<ulong>("id");
-            curType.FullName = hasRootBType.FetchValue<string>("fullname");
-            curType.TypeId = hasRootBType.FetchValue<string>("typeid");
-            curType.Leveal = hasRootBType.FetchValue<int>("leveal");
+            HashObject rootRow = (HashObject)dbHelper.SelectFirstRow(string.Format("select * from {0} where profileid = {1} and typeid = '00000'", xType, AppUtils.GetProfileId().ToString()));
+            curType.Id = rootRow.FetchValue<ulong>("id");
+            curType.FullName = rootRow.FetchValue<string>("fullname");
+            curType.TypeId = rootRow.FetchValue<string>("typeid");
+            curType.Leveal = rootRow.FetchValue<int>("leveal");
             curType.Parent = null;
 
             return curType;
@@ -742,7 +742,7 @@ namespace Narnia.BaseInfo
         /// Inserts one record. A failure is turned into a row error instead of being thrown, so the
         /// rest of the import continues.
         /// </summary>
-        private void InsertDb(HashObject hasType)
+        private void InsertDb(HashObject record)
         {
             string [] settingsTypeField;
             HashObject settingSkuField;
@@ -759,21 +759,21 @@ namespace Narnia.BaseInfo
                             ,"soncount"
                             ,"p_bartype"
                             };
-                    dbHelper.Insert(xType, settingsTypeField, hasType);
+                    dbHelper.Insert(xType, settingsTypeField, record);
                     // A SKU row with default properties and unit 1 is added only when soncount is
                     // 0. That covers goods, and also categories with nothing under them.
-                    if (DbHelper.ParseCuid(hasType["soncount"]) == 0)
+                    if (DbHelper.ParseCuid(record["soncount"]) == 0)
                 {
                         settingSkuField = new HashObject();
                         settingSkuField["id"] = DbHelper.NewCuid();
-                        settingSkuField["ptypeid"] = hasType["id"];
+                        settingSkuField["ptypeid"] = record["id"];
                         settingSkuField["prop1"] = 0;
                         settingSkuField["prop2"] = 0;
                         settingSkuField["prop3"] = 0;
                         settingSkuField["unit"] = 1;
                         settingSkuField["fullbarcode"] = DBNull.Value;
                         settingSkuField["xcode"] = DBNull.Value;
-                        settingSkuField["profileid"] = hasType["profileid"];
+                        settingSkuField["profileid"] = record["profileid"];
                         dbHelper.Insert("ptype_sku", settingSkuField);
                     }
                 }
@@ -784,19 +784,19 @@ namespace Narnia.BaseInfo
                             "comment","person","leveal","parid","profileid","rowindex","phone","namepy","taxnumber",
                             "isstop","artotal","aptotal","artotal00","aptotal00","deleted" ,"sonnum" ,"soncount"
                             };
-                    dbHelper.Insert(xType, settingsTypeField, hasType);
+                    dbHelper.Insert(xType, settingsTypeField, record);
                 }
             }
             catch (Exception)
             {
-                HashObject hasError = new HashObject();
-                hasError["type"] = xType == "ptype" ? "商品" : "往来单位";
-                hasError["fullname"] = hasType.GetValue<string>("fullname");
-                hasError["row"] = hasType.GetValue<int>("iRow");
+                HashObject errorItem = new HashObject();
+                errorItem["type"] = xType == "ptype" ? "商品" : "往来单位";
+                errorItem["fullname"] = record.GetValue<string>("fullname");
+                errorItem["row"] = record.GetValue<int>("iRow");
                 // Column letter is 'A' + iCol. For example, iCol 5 gives 'F'.
-                hasError["col"] = (char)(65 + hasType.GetValue<int>("iCol"));
-                hasError["error"] = "Excel文件中第【" + hasType.GetValue<string>("iRow") + "】行数据存在字符编码问题！";
-                hasErrorList.Add(hasError);
+                errorItem["col"] = (char)(65 + record.GetValue<int>("iCol"));
+                errorItem["error"] = "Excel文件中第【" + record.GetValue<string>("iRow") + "】行数据存在字符编码问题！";
+                hasErrorList.Add(errorItem);
             }
         }
 
@@ -808,13 +808,13 @@ namespace Narnia.BaseInfo
             for (int jCol = iCol + 1; jCol <= 4; jCol ++)
                 if (!string.IsNullOrEmpty(row["leveal" + jCol.ToString()].ToString().Trim()))
                 {
-                    HashObject hasError = new HashObject();
-                    hasError["type"] = xType == "ptype" ? "商品" : "往来单位";
-                    hasError["row"] = iRow; 
-                    hasError["col"] = (char)(65 + iCol);
-                    hasError["fullname"] = row["leveal" + jCol.ToString()].ToString();
-                    hasError["error"] = "级别不能越级输入";
-                    hasErrorList.Add(hasError);
+                    HashObject errorItem = new HashObject();
+                    errorItem["type"] = xType == "ptype" ? "商品" : "往来单位";
+                    errorItem["row"] = iRow; 
+                    errorItem["col"] = (char)(65 + iCol);
+                    errorItem["fullname"] = row["leveal" + jCol.ToString()].ToString();
+                    errorItem["error"] = "级别不能越级输入";
+                    hasErrorList.Add(errorItem);
                     return true;
                 }
             return false;
@@ -832,13 +832,13 @@ namespace Narnia.BaseInfo
             }
             catch
             {
-                HashObject hasError = new HashObject();
-                hasError["type"] = xType == "ptype" ? "商品" : "往来单位";
-                hasError["fullname"] = fullname;
-                hasError["row"] = iRow;
-                hasError["col"] = (char)(65 + iCol);
-                hasError["error"] = describe + "应为数字类型";
-                hasErrorList.Add(hasError);
+                HashObject errorItem = new HashObject();
+                errorItem["type"] = xType == "ptype" ? "商品" : "往来单位";
+                errorItem["fullname"] = fullname;
+                errorItem["row"] = iRow;
+                errorItem["col"] = (char)(65 + iCol);
+                errorItem["error"] = describe + "应为数字类型";
+                hasErrorList.Add(errorItem);
             }
             return amount;
         }
@@ -847,13 +847,13 @@ namespace Narnia.BaseInfo
         {
             if (indexes.ContainsKey(fullname.Trim()))
             {
-                HashObject hasError = new HashObject();
-                hasError["type"] = xType == "ptype" ? "商品" : "往来单位";
-                hasError["fullname"] = fullname;
-                hasError["row"] = iRow; 
-                hasError["col"] = (char)(65 + iCol);
-                hasError["error"] = "命名重复";
-                hasErrorList.Add(hasError);
+                HashObject errorItem = new HashObject();
+                errorItem["type"] = xType == "ptype" ? "商品" : "往来单位";
+                errorItem["fullname"] = fullname;
+                errorItem["row"] = iRow; 
+                errorItem["col"] = (char)(65 + iCol);
+                errorItem["error"] = "命名重复";
+                hasErrorList.Add(errorItem);
                 return true;
             } else return false;
         }
@@ -864,13 +864,13 @@ namespace Narnia.BaseInfo
             if (usercode == "") return false;
             if (indexUserCode.ContainsKey(usercode))
             {
-                HashObject hasError = new HashObject();
-                hasError["type"] = xType == "ptype" ? "商品" : "往来单位";
-                hasError["fullname"] = usercode;
-                hasError["row"] = iRow;
-                hasError["col"] = (char)(65 + iCol - 1);
-                hasError["error"] = "商品编码重复";
-                hasErrorList.Add(hasError);
+                HashObject errorItem = new HashObject();
+                errorItem["type"] = xType == "ptype" ? "商品" : "往来单位";
+                errorItem["fullname"] = usercode;
+                errorItem["row"] = iRow;
+                errorItem["col"] = (char)(65 + iCol - 1);
+                errorItem["error"] = "商品编码重复";
+                hasErrorList.Add(errorItem);
                 return true;
             }
             else
@@ -882,13 +882,13 @@ namespace Narnia.BaseInfo
             if (unitCode == "") return false;
             if (indexUnitCode.ContainsKey(unitCode))
             {
-                HashObject hasError = new HashObject();
-                hasError["type"] = xType == "ptype" ? "商品" : "往来单位";
-                hasError["fullname"] = unitCode;
-                hasError["row"] = iRow;
-                hasError["col"] = (char)(65 + iCol - 1);
-                hasError["error"] = "往来单位编码重复";
-                hasErrorList.Add(hasError);
+                HashObject errorItem = new HashObject();
+                errorItem["type"] = xType == "ptype" ? "商品" : "往来单位";
+                errorItem["fullname"] = unitCode;
+                errorItem["row"] = iRow;
+                errorItem["col"] = (char)(65 + iCol - 1);
+                errorItem["error"] = "往来单位编码重复";
+                hasErrorList.Add(errorItem);
                 return true;
             }
             else
@@ -900,13 +900,13 @@ namespace Narnia.BaseInfo
             // The value is trimmed first, so a name made only of spaces counts as empty.
             if (string.IsNullOrEmpty(fullname.ToString().Trim()))
             {
-                HashObject hasError = new HashObject();
-                hasError["type"] = xType == "ptype" ? "商品" : "往来单位";
-                hasError["row"] = iRow;
-                hasError["col"] = (char)(65 + 5);               
-                hasError["fullname"] = "空值";
-                hasError["error"] = "命名不能为空";
-                hasErrorList.Add(hasError);
+                HashObject errorItem = new HashObject();
+                errorItem["type"] = xType == "ptype" ? "商品" : "往来单位";
+                errorItem["row"] = iRow;
+                errorItem["col"] = (char)(65 + 5);               
+                errorItem["fullname"] = "空值";
+                errorItem["error"] = "命名不能为空";
+                hasErrorList.Add(errorItem);
                 return true;
             }
             else
@@ -919,13 +919,13 @@ namespace Narnia.BaseInfo
             if (field.Trim().Length > size)
             {
                 string type = xType == "ptype" ? "商品" : "往来单位";
-                HashObject hasError = new HashObject();
-                hasError["type"] = type;
-                hasError["fullname"] = fullname;
-                hasError["row"] = iRow; 
-                hasError["col"] = (char)(65 + jCol);               
-                hasError["error"] = type + fieldname + "不能超过" + size.ToString() + "个字符";
-                hasErrorList.Add(hasError);
+                HashObject errorItem = new HashObject();
+                errorItem["type"] = type;
+                errorItem["fullname"] = fullname;
+                errorItem["row"] = iRow; 
+                errorItem["col"] = (char)(65 + jCol);               
+                errorItem["error"] = type + fieldname + "不能超过" + size.ToString() + "个字符";
+                hasErrorList.Add(errorItem);
                 return true;
             }
             else
