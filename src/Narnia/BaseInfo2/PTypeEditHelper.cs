@@ -486,9 +486,9 @@ namespace Narnia.BaseInfo2
         private void CheckPropEnabled(HashObject ptype)
         {
             dbHelper.AddParameter("@ptypeid", ptype["id"]);
-            IHashObject propEnabled = dbHelper.SelectSingleRow($"select prop1_enabled,prop2_enabled from ptype where id=@ptypeid");
-            bool oldProp1Enabled = propEnabled.GetValue<bool>("prop1_enabled");
-            bool oldProp2Enabled = propEnabled.GetValue<bool>("prop2_enabled");
+            IHashObject storedFlags = dbHelper.SelectSingleRow($"select prop1_enabled,prop2_enabled from ptype where id=@ptypeid");
+            bool oldProp1Enabled = storedFlags.GetValue<bool>("prop1_enabled");
+            bool oldProp2Enabled = storedFlags.GetValue<bool>("prop2_enabled");
             ulong ptypeid = ptype.GetValue<ulong>("id");
             // Only turning prop1 or prop2 on from off is guarded: a product that already has
             // business data cannot have those properties switched on. Other changes are not
@@ -527,20 +527,20 @@ namespace Narnia.BaseInfo2
             const string init_sql = @"select * from ptype_ptypepropvalues 
                            where profileid=@profileid and ptypeid=@ptypeid and propid=@propid {0}";
             string name = string.Format("prop{0}values",propid);
-            StringBuilder newProp1Values = new StringBuilder();
+            StringBuilder keptValueIds = new StringBuilder();
             // Builds the ids the user kept. The query then returns the stored values outside that
             // list, which are the ones being removed. An empty list returns every stored value for
             // the property.
             foreach (IHashObject item in (System.Collections.IList)ptype[name])
             {
-                if (newProp1Values.Length > 0)
-                     newProp1Values.Append(",");
-                newProp1Values.Append(Convert.ToUInt64(item["id"]));
+                if (keptValueIds.Length > 0)
+                     keptValueIds.Append(",");
+                keptValueIds.Append(Convert.ToUInt64(item["id"]));
             }
             string filter = string.Empty;
-            if (newProp1Values.Length > 0)
+            if (keptValueIds.Length > 0)
             {
-                filter = string.Format(" and value not in ({0})", newProp1Values.ToString());
+                filter = string.Format(" and value not in ({0})", keptValueIds.ToString());
                 filter = string.Format(init_sql, filter);
             }
             else
@@ -759,7 +759,7 @@ namespace Narnia.BaseInfo2
         /// </summary>
         internal bool CheckCanModify(ulong ptypeid, int ucode)
         {
-            bool flag = true;
+            bool canModify = true;
             string usedsql = @" select 1 from bakdly where profileid=@profileid and ptypeid=@ptypeid and unit=@ucode union
                                 select 1 from bakdlyorder where profileid=@profileid and ptypeid=@ptypeid and unit=@ucode union
                                 select 1 from dlysale where profileid=@profileid and ptypeid=@ptypeid and unit=@ucode union
@@ -769,8 +769,8 @@ namespace Narnia.BaseInfo2
             dbHelper.AddParameter("@ptypeid", ptypeid);
             dbHelper.AddParameter("@ucode", ucode);
             IHashObject used = dbHelper.SelectFirstRow(usedsql);
-            if (used != null) flag = false;
-            return flag;
+            if (used != null) canModify = false;
+            return canModify;
         }
 
         /// <summary>

@@ -214,9 +214,9 @@ namespace Narnia.BaseInfo2
             IHashObject parType = dbHelper.SelectSingleRow("select id, sonnum, typeid from ptype where typeid=@partypeid and profileid=@profileid");
             if (parType.GetValue<int>("sonnum") == 0 && parType.GetValue<string>("typeid") != "00000")
             {
-                ulong parTypeId = parType.GetValue<ulong>("id");
+                ulong parId = parType.GetValue<ulong>("id");
                 PTypeSkuSaver saver = new PTypeSkuSaver(dbHelper);
-                saver.RebuildPTypeSkus(parTypeId);
+                saver.RebuildPTypeSkus(parId);
             }
         }
         public HashObject ModifyStatus(HashObject data)

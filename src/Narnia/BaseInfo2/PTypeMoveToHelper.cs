@@ -245,7 +245,7 @@ namespace Narnia.BaseInfo2{
             typeIds.Add("00000");
             ArrayList ids = new ArrayList();
             ArrayList classNames = new ArrayList();
-            string isDesc = string.Empty;
+            string typeIdParams = string.Empty;
             StringBuilder sb = new StringBuilder();
             // Each prefix segment becomes its own parameter @t1..@tn, added to @t0 for the root.
             string[] types = AppUtils.SplitTypeId(parTypeId);
@@ -259,15 +259,15 @@ namespace Narnia.BaseInfo2{
                     index++;
                     typeIds.Add(type);
                 }
-                isDesc = sb.ToString();
+                typeIdParams = sb.ToString();
             }
             else {
-                isDesc = "@t0";
+                typeIdParams = "@t0";
             }
 
             dbHelper.AddParameter("@profileid", AppUtils.GetProfileId());
             // Rows are ordered by parid, so ids and classNames follow that order.
-            IHashObjectList objs = dbHelper.Select(string.Format("select id,fullname,parid from ptype where typeid in ({0}) and profileid=@profileid order by parid asc", isDesc));
+            IHashObjectList objs = dbHelper.Select(string.Format("select id,fullname,parid from ptype where typeid in ({0}) and profileid=@profileid order by parid asc", typeIdParams));
             foreach (IHashObject ret in objs) {
                 ids.Add(ret["id"]);
                 if ((ulong)ret["parid"] != 0) {
