@@ -153,7 +153,7 @@ namespace Narnia.Selector
         {
             string sql = string.Empty;
 
-            int tempLevel;
+            int level;
 
             if (!queryParams.isfilter)
             {
@@ -172,11 +172,11 @@ namespace Narnia.Selector
                         queryParams.partypeid = "00000";
                 }
 
-                tempLevel = AppUtils.GetTypeIdLevel(queryParams.partypeid);
+                level = AppUtils.GetTypeIdLevel(queryParams.partypeid);
 
                 dbHelper.AddParameter("@profileid", AppUtils.GetProfileId());
                 dbHelper.AddParameter("@parid", queryParams.parid);
-                dbHelper.AddParameter("@level", tempLevel);
+                dbHelper.AddParameter("@level", level);
             }
             else
             {

@@ -28,9 +28,9 @@ namespace Narnia.Selector
         {
             base.Initialize();
             object show_Add = Request.Params["Add"];
-            object hide_SelectClass = Request.Params["SelectClass"];
+            object show_SelectClass = Request.Params["SelectClass"];
             Context["showAdd"] = (show_Add != null) && (show_Add.ToString().ToLower() == "true");
-            Context["showSelectClass"] = (hide_SelectClass != null) && (hide_SelectClass.ToString().ToLower() == "true");
+            Context["showSelectClass"] = (show_SelectClass != null) && (show_SelectClass.ToString().ToLower() == "true");
         }
 
         /// <summary>
