@@ -64,11 +64,11 @@ namespace Narnia.Common
 
         private void CheckBaseInfo(ulong id, string errMsg, string baseInfoName, string baseInfoTable, bool checkSonum, bool checkStop)
         {
-            string andWhere = string.Empty;
-            if (checkSonum) andWhere = ",sonnum";
+            string sonnumColumn = string.Empty;
+            if (checkSonum) sonnumColumn = ",sonnum";
             this.dbHelper.AddParameter("@profileid", AppUtils.GetProfileId());
             this.dbHelper.AddParameter("@id", id);
-            IHashObject row = this.dbHelper.SelectFirstRow(string.Format("select deleted{2},fullname{1} from {0} where id=@id and profileid=@profileid", baseInfoTable, andWhere, checkStop ? ",isstop" : ""));
+            IHashObject row = this.dbHelper.SelectFirstRow(string.Format("select deleted{2},fullname{1} from {0} where id=@id and profileid=@profileid", baseInfoTable, sonnumColumn, checkStop ? ",isstop" : ""));
             string fullname = row == null ? null : (string)row["fullname"];
             if (string.IsNullOrEmpty(errMsg)) errMsg = "不能进行当前操作";
             if (row == null)
