@@ -68,4 +68,4 @@ namespace Narnia.BaseInfo
 
     #endregion//分页的数据源定义
    
-}//Ralrarix.BaseInfo
+}//Narnia.BaseInfo

@@ -19,4 +19,4 @@ namespace Narnia.Report
             base.Initialize(); 
         }
     }    
-}//Ralrarix.Report
+}//Narnia.Report
