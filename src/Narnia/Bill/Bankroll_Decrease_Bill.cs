@@ -50,20 +50,20 @@ namespace Narnia.Bill
         /// </summary>
         protected override void WriteBakdly(HashObject bill)
         {
-            decimal tomp = 0;
+            decimal total = 0;
             decimal amount;
             foreach (IDictionary<string, object> detials in (IList)((HashObject)bill)["details"])
             {
                 amount = 0;
                 amount = decimal.Parse(detials["total"].ToString());
                 InsertBakDly((IHashObject)bill, ulong.Parse(detials["atypeid"].ToString()), amount, detials["comment"].ToString(), 1); 
-                tomp = tomp + decimal.Parse(detials["total"].ToString());
+                total = total + decimal.Parse(detials["total"].ToString());
             }
             // With no head account, only the detail rows are written and the bill is left
             // unbalanced.
             if (((HashObject)bill)["atypeid"] != null)
             {
-                InsertBakDly((IHashObject)bill, ulong.Parse(((HashObject)bill)["atypeid"].ToString()), -tomp);
+                InsertBakDly((IHashObject)bill, ulong.Parse(((HashObject)bill)["atypeid"].ToString()), -total);
             }
         }
 
@@ -72,18 +72,18 @@ namespace Narnia.Bill
         /// </summary>
         protected override void WriteDlya(HashObject bill)
         {
-            decimal tomp = 0;
+            decimal total = 0;
             decimal amount;
             foreach (IDictionary<string, object> detials in (IList)((HashObject)bill)["details"])
             {
                 amount = 0;
                 amount = decimal.Parse(detials["total"].ToString());
                 accountPoster.PrepareDlya((IHashObject)bill, ulong.Parse(detials["atypeid"].ToString()), detials["atypetypeid"].ToString(), amount, detials["comment"].ToString(), 1);
-                tomp = tomp + decimal.Parse(detials["total"].ToString());
+                total = total + decimal.Parse(detials["total"].ToString());
             }
             if (((HashObject)bill)["atypeid"] != null)
             {
-                accountPoster.PrepareDlya((IHashObject)bill, ulong.Parse(((HashObject)bill)["atypeid"].ToString()), ((HashObject)bill)["atypetypeid"].ToString(), - tomp);
+                accountPoster.PrepareDlya((IHashObject)bill, ulong.Parse(((HashObject)bill)["atypeid"].ToString()), ((HashObject)bill)["atypetypeid"].ToString(), - total);
             }
         }
 

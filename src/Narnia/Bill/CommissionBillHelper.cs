@@ -109,7 +109,7 @@ namespace Narnia.Bill {
 
         protected override ulong DoRedword(ulong vchcode) {
             //处理红冲
-            ulong dlyorder = base.DoRedword(vchcode);
+            ulong redwordVchcode = base.DoRedword(vchcode);
 
             //出库
             IHashObjectList dlyotherdetails = BillUtils.LoadDlyCommisstionPriceOther(dbHelper, vchcode);
@@ -123,7 +123,7 @@ namespace Narnia.Bill {
             //写dlyother
             foreach (IHashObject dlyrow in dlyotherdetails) {
                 //写dly
-                IHashObject newdlyother = BillUtils.WriteRedwordDly(dbHelper, dlyorder, dlyrow, true, "dlyother");
+                IHashObject newdlyother = BillUtils.WriteRedwordDly(dbHelper, redwordVchcode, dlyrow, true, "dlyother");
                 BillUtils.WriteDlyDetails(dbHelper, newdlyother.GetValue<ulong>("dlyorder"), (IHashObjectList)dlyrow["propdetails"], true, "dlyother");
 
                 ulong ptypeid = dlyrow.FetchValue<ulong>("ptypeid");
@@ -141,7 +141,7 @@ namespace Narnia.Bill {
                 }
             }
 
-            return dlyorder;
+            return redwordVchcode;
         }
 
         private void ModifyAccount(IHashObject bill, decimal costTotal_all) {

@@ -41,7 +41,7 @@ namespace Narnia.Bill
         /// </summary>
         protected override void WriteBakdly(HashObject bill)
         {
-            decimal taxTotal = 0;
+            decimal total = 0;
 
             decimal subtotal;
             foreach (IDictionary<string, object> detail in (IList)bill["details"])
@@ -52,13 +52,13 @@ namespace Narnia.Bill
                 // example, lines of 100 and 50 post -100, -50 and +150.
                 subtotal = -decimal.Parse(detail["total"].ToString());
                 InsertBakDly(bill, ulong.Parse(detail["atypeid"].ToString()), subtotal, detail["comment"].ToString(), 1);
-                taxTotal += decimal.Parse(detail["total"].ToString());
+                total += decimal.Parse(detail["total"].ToString());
             }
-            InsertBakDly(bill, "000040000300002", taxTotal);
+            InsertBakDly(bill, "000040000300002", total);
         }
         protected override void WriteDlya(HashObject bill)
         {
-            decimal taxTotal = 0;
+            decimal total = 0;
 
             decimal subtotal;
 
@@ -67,9 +67,9 @@ namespace Narnia.Bill
                 subtotal = 0;
                 subtotal = -decimal.Parse(detail["total"].ToString());
                 accountPoster.PrepareDlya(bill, ulong.Parse(detail["atypeid"].ToString()), detail["atypetypeid"].ToString(), subtotal, detail["comment"].ToString(), 1);
-                taxTotal += decimal.Parse(detail["total"].ToString());
+                total += decimal.Parse(detail["total"].ToString());
             }
-            accountPoster.PrepareDlya(bill, "000040000300002", taxTotal);
+            accountPoster.PrepareDlya(bill, "000040000300002", total);
         }
 
     }

@@ -364,8 +364,8 @@ namespace Narnia.Bill
                 StockOutProp(detail, ktypeid);
 
                 //写出入库记录
-                var zdly = WriteRedwordDly(new_vchcode, detail, true);
-                var dlyorder = (UInt64)zdly["dlyorder"];
+                var redDetail = WriteRedwordDly(new_vchcode, detail, true);
+                var dlyorder = (UInt64)redDetail["dlyorder"];
                 var propDetails = (IHashObjectList)detail["propdetails"];
                 WriteDlyDetails(dlyorder, propDetails, true);
             }
@@ -401,8 +401,8 @@ namespace Narnia.Bill
 
 
                 //写出入库记录
-                var zdly = WriteRedwordDly(new_vchcode, detail, false);
-                var dlyorder = (UInt64)zdly["dlyorder"];
+                var redDetail = WriteRedwordDly(new_vchcode, detail, false);
+                var dlyorder = (UInt64)redDetail["dlyorder"];
                 var propDetails = (IHashObjectList)detail["propdetails"];
                 WriteDlyDetails(dlyorder, propDetails, false);
             }
@@ -451,8 +451,8 @@ namespace Narnia.Bill
                 StockOutProp(detail, ktypeid);
 
                 //写出入库记录
-                var zdly = WriteRedwordDly(new_vchcode, detail, true);
-                var dlyorder = (UInt64)zdly["dlyorder"];
+                var redDetail = WriteRedwordDly(new_vchcode, detail, true);
+                var dlyorder = (UInt64)redDetail["dlyorder"];
                 var propDetails = (IHashObjectList)detail["propdetails"];
                 WriteDlyDetails(dlyorder, propDetails, true);
             }
@@ -466,8 +466,8 @@ namespace Narnia.Bill
                 StockInProp(detail, ktypeid);
 
                 //写出入库记录
-                var zdly = WriteRedwordDly(new_vchcode, detail, false);
-                var dlyorder = (UInt64)zdly["dlyorder"];
+                var redDetail = WriteRedwordDly(new_vchcode, detail, false);
+                var dlyorder = (UInt64)redDetail["dlyorder"];
                 var propDetails = (IHashObjectList)detail["propdetails"];
                 WriteDlyDetails(dlyorder, propDetails, false);
             }
@@ -512,7 +512,7 @@ namespace Narnia.Bill
 
 
                 //写出入库记录
-                var zdly = WriteRedwordDly(new_vchcode, detail, true);
+                var redDetail = WriteRedwordDly(new_vchcode, detail, true);
             }
 
 
@@ -525,7 +525,7 @@ namespace Narnia.Bill
                 ulong ktypeid = detail.GetValue<ulong>("ktypeid");
 
                 //写出入库记录
-                var zdly = WriteRedwordDly(new_vchcode, detail, false);
+                var redDetail = WriteRedwordDly(new_vchcode, detail, false);
             }
         }
 

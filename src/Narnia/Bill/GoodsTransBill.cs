@@ -8,7 +8,7 @@ namespace Narnia.Bill
 	[NeedLogin]
 	public class GoodsTransBill : GoodsBill
 	{
-        string replayText = string.Empty;
+        string replaceText = string.Empty;
 
 		public override void Initialize()
 		{
@@ -58,8 +58,8 @@ namespace Narnia.Bill
 			// Users without the cost-price right see "***" in place of cost figures.
 			if (!canView)
 			{
-				replayText = "***";
-				Context["costPriceReplaceText"] = replayText;
+				replaceText = "***";
+				Context["costPriceReplaceText"] = replaceText;
 			}
 
 			Context["Op_IsShowDept"] = ProductController.SupportOp( ProductOp.DepartmentInfo);
@@ -118,12 +118,12 @@ namespace Narnia.Bill
 			//权限
 			UserLimitPower.CheckLoginUserPower(LimitName.GoodsTransBill, LimitAction.Post);
 
-			GoodsBillPostChecker posterHelper = new GoodsBillPostChecker(dbHelper, this);
+			GoodsBillPostChecker checker = new GoodsBillPostChecker(dbHelper, this);
 			
 			//检查非负库存
-			posterHelper.CheckNegStock(bill, "outDetails", "ktypeid", 0);
+			checker.CheckNegStock(bill, "outDetails", "ktypeid", 0);
 			//检查在途商品要录入成本价(转出检查 对日后操作的汇总成本无关 可以放静态检查里面做)
-			posterHelper.CheckInputCostPrice(bill, "outDetails", "ktypeid", 1);
+			checker.CheckInputCostPrice(bill, "outDetails", "ktypeid", 1);
 
 			// The index row is written before posting stock and accounts.
 			BillUtils.WriteDlyndx(dbHelper, bill, VCHTYPE);

@@ -37,7 +37,7 @@ namespace Narnia.Bill
         /// </summary>
         protected override void WriteBakdly(HashObject bill)
         {
-            decimal taxTotal = 0;
+            decimal total = 0;
 
             decimal subtotal;
             foreach (IDictionary<string, object> detail in (IList)bill["details"])
@@ -47,13 +47,13 @@ namespace Narnia.Bill
                 // fixed account. For example, 30 and 20 post +30, +20 and -50.
                 subtotal = decimal.Parse(detail["total"].ToString());
                 InsertBakDly(bill, ulong.Parse(detail["atypeid"].ToString()), subtotal, detail["comment"].ToString(), 1);
-                taxTotal += decimal.Parse(detail["total"].ToString());
+                total += decimal.Parse(detail["total"].ToString());
             }
-            InsertBakDly(bill, "0000100007", -taxTotal);
+            InsertBakDly(bill, "0000100007", -total);
         }
         protected override void WriteDlya(HashObject bill)
         {
-            decimal taxTotal = 0;
+            decimal total = 0;
 
             decimal subtotal;
 
@@ -62,9 +62,9 @@ namespace Narnia.Bill
                 subtotal = 0;
                 subtotal = decimal.Parse(detail["total"].ToString());
                 accountPoster.PrepareDlya(bill, ulong.Parse(detail["atypeid"].ToString()), detail["atypetypeid"].ToString(), subtotal, detail["comment"].ToString(), 1);
-                taxTotal += decimal.Parse(detail["total"].ToString());
+                total += decimal.Parse(detail["total"].ToString());
             }
-            accountPoster.PrepareDlya(bill, "0000100007", -taxTotal);
+            accountPoster.PrepareDlya(bill, "0000100007", -total);
         }
     }
 }

@@ -104,22 +104,22 @@ namespace Narnia.Bill
         {
             // The first pop takes the higher propid, which becomes the columns. Each column's data
             // field is the value id as text.
-            KeyValuePair<ulong, IHashObjectList> twoPropertyListItem = valuesList.Pop();
-            data["top_propid"] = twoPropertyListItem.Key;
-            result.CornerTitle = AppUtils.PTypePropInfos.GetPropTitle(twoPropertyListItem.Key);
-            foreach (IHashObject row in twoPropertyListItem.Value)
+            KeyValuePair<ulong, IHashObjectList> topPropertyItem = valuesList.Pop();
+            data["top_propid"] = topPropertyItem.Key;
+            result.CornerTitle = AppUtils.PTypePropInfos.GetPropTitle(topPropertyItem.Key);
+            foreach (IHashObject row in topPropertyItem.Value)
             {
                 IHashObject obj = row;
                 expandInfo.DataFields.Add(obj["id"].ToString());
                 expandInfo.Captions.Add((string)obj["name"]);
             }
 
-            KeyValuePair<ulong, IHashObjectList> leftPropertyButtonItem = valuesList.Pop();
-            data["left_propid"] = leftPropertyButtonItem.Key;
+            KeyValuePair<ulong, IHashObjectList> leftPropertyItem = valuesList.Pop();
+            data["left_propid"] = leftPropertyItem.Key;
             // The corner title reads row title, then a backslash, then column title. For example,
             // with colour rows and size columns it is "颜色\尺码".
-            result.CornerTitle = AppUtils.PTypePropInfos.GetPropTitle(leftPropertyButtonItem.Key) + @"\" + result.CornerTitle;
-            foreach (IHashObject row in leftPropertyButtonItem.Value)
+            result.CornerTitle = AppUtils.PTypePropInfos.GetPropTitle(leftPropertyItem.Key) + @"\" + result.CornerTitle;
+            foreach (IHashObject row in leftPropertyItem.Value)
             {
                 IHashObject obj = row;
                 IHashObject leftValueRow = new HashObject();

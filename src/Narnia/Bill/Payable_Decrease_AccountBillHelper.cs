@@ -33,9 +33,9 @@ namespace Narnia.Bill {
             // for minus the sum, so the entries net to zero.
             foreach (IDictionary<string, object> detail in (System.Collections.IList)bill["details"])
             {
-                decimal pc_scountTotal = 0;
-                pc_scountTotal = decimal.Parse(detail["total"].ToString());
-                InsertBakDly(bill, ulong.Parse(detail["atypeid"].ToString()), pc_scountTotal, detail["comment"].ToString(), 1);
+                decimal detailTotal = 0;
+                detailTotal = decimal.Parse(detail["total"].ToString());
+                InsertBakDly(bill, ulong.Parse(detail["atypeid"].ToString()), detailTotal, detail["comment"].ToString(), 1);
                 total += decimal.Parse(detail["total"].ToString());
             }
             InsertBakDly(bill, "0000200001", -total);
@@ -49,10 +49,10 @@ namespace Narnia.Bill {
             var total = 0M;
             foreach (IDictionary<string, object> detail in (System.Collections.IList)bill["details"])
             {
-                decimal pc_scountTotal = 0;
-                pc_scountTotal = decimal.Parse(detail["total"].ToString());
+                decimal detailTotal = 0;
+                detailTotal = decimal.Parse(detail["total"].ToString());
                 accountPoster.PrepareDlya(bill, ulong.Parse(detail["atypeid"].ToString()),
-                    detail["atypetypeid"].ToString(), pc_scountTotal, detail["comment"].ToString(), 1); 
+                    detail["atypetypeid"].ToString(), detailTotal, detail["comment"].ToString(), 1); 
                 total += decimal.Parse(detail["total"].ToString());
             }
             accountPoster.PrepareDlya(bill, "0000200001", -total);

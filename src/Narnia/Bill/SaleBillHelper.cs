@@ -576,17 +576,17 @@ namespace Narnia.Bill
         #region override methods
         protected override IHashObject DoNew()
         {
-            var er = base.DoNew();
+            var bill = base.DoNew();
 
-            er["dlytype"] = 0;
-            er["freighttype"] = 0;
-            er["deliverytype"] = 0;
-            er["customerfreightfee"] = null;
-            er["freightfee"] = null;
-            er["createtype"] = 0;
-            er["mallfee"] = 0;
-            er["freightatypetotal"] = null;
-            return er;
+            bill["dlytype"] = 0;
+            bill["freighttype"] = 0;
+            bill["deliverytype"] = 0;
+            bill["customerfreightfee"] = null;
+            bill["freightfee"] = null;
+            bill["createtype"] = 0;
+            bill["mallfee"] = 0;
+            bill["freightatypetotal"] = null;
+            return bill;
         }
         #endregion
 

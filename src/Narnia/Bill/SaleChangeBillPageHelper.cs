@@ -63,10 +63,10 @@ namespace Narnia.Bill
 			BillUtils.WriteDlyndx(dbHelper, bill, VCHTYPE);
 
 			//更改库存状态
-			CostTotals mt = DoCreateStockPoster().PostOutIn(bill);
+			CostTotals costTotals = DoCreateStockPoster().PostOutIn(bill);
 
 			//更改账户状态：汇款
-            ModifyAccount(bill, mt.TotalOut, mt.TotalIn);
+            ModifyAccount(bill, costTotals.TotalOut, costTotals.TotalIn);
 
             //更改往来客户账款
 			BillUtils.WriteGatheringDly_BizBill(this.dbHelper, bill, 1, false);
