@@ -52,18 +52,18 @@ namespace Narnia.Bill
         {
             decimal total = 0;
             decimal amount;
-            foreach (IDictionary<string, object> detials in (IList)((HashObject)bill)["details"])
+            foreach (IDictionary<string, object> detials in (IList)bill["details"])
             {
                 amount = 0;
                 amount = decimal.Parse(detials["total"].ToString());
-                InsertBakDly((IHashObject)bill, ulong.Parse(detials["atypeid"].ToString()), amount, detials["comment"].ToString(), 1); 
+                InsertBakDly(bill, ulong.Parse(detials["atypeid"].ToString()), amount, detials["comment"].ToString(), 1); 
                 total = total + decimal.Parse(detials["total"].ToString());
             }
             // With no head account, only the detail rows are written and the bill is left
             // unbalanced.
-            if (((HashObject)bill)["atypeid"] != null)
+            if (bill["atypeid"] != null)
             {
-                InsertBakDly((IHashObject)bill, ulong.Parse(((HashObject)bill)["atypeid"].ToString()), -total);
+                InsertBakDly(bill, ulong.Parse(bill["atypeid"].ToString()), -total);
             }
         }
 
@@ -74,16 +74,16 @@ namespace Narnia.Bill
         {
             decimal total = 0;
             decimal amount;
-            foreach (IDictionary<string, object> detials in (IList)((HashObject)bill)["details"])
+            foreach (IDictionary<string, object> detials in (IList)bill["details"])
             {
                 amount = 0;
                 amount = decimal.Parse(detials["total"].ToString());
-                accountPoster.PrepareDlya((IHashObject)bill, ulong.Parse(detials["atypeid"].ToString()), detials["atypetypeid"].ToString(), amount, detials["comment"].ToString(), 1);
+                accountPoster.PrepareDlya(bill, ulong.Parse(detials["atypeid"].ToString()), detials["atypetypeid"].ToString(), amount, detials["comment"].ToString(), 1);
                 total = total + decimal.Parse(detials["total"].ToString());
             }
-            if (((HashObject)bill)["atypeid"] != null)
+            if (bill["atypeid"] != null)
             {
-                accountPoster.PrepareDlya((IHashObject)bill, ulong.Parse(((HashObject)bill)["atypeid"].ToString()), ((HashObject)bill)["atypetypeid"].ToString(), - total);
+                accountPoster.PrepareDlya(bill, ulong.Parse(bill["atypeid"].ToString()), bill["atypetypeid"].ToString(), - total);
             }
         }
 

@@ -48,8 +48,8 @@ namespace Narnia.Bill {
                 BillUtils.WriteDlyDetails(dbHelper, (ulong)detail["dlyorder"], (IHashObjectList)detail["propdetails"], false, "dlyother");
 
                 // 修改出入库记录
-                ptypeid = AppUtils.FetchValue<ulong>((IDictionary<string, object>)detail, "ptypeid");
-                btypeid = AppUtils.FetchValue<ulong>((IDictionary<string, object>)detail, "btypeid");
+                ptypeid = AppUtils.FetchValue<ulong>(detail, "ptypeid");
+                btypeid = AppUtils.FetchValue<ulong>(detail, "btypeid");
                 poster.StockIn(1, ptypeid, btypeid,
                     AppUtils.FetchValue<decimal>(detail, "qty"),
                     AppUtils.FetchValue<decimal>(detail, "costtotal"),
@@ -109,12 +109,12 @@ namespace Narnia.Bill {
                 BillUtils.WriteDlyDetails(dbHelper, row.GetValue<ulong>("dlyorder"), (IHashObjectList)detail["propdetails"], true, "dlyother");
 
                 // 反写出入库记录
-                ulong ptypeid = AppUtils.FetchValue<ulong>((IDictionary<string, object>)detail, "ptypeid");
-                ulong btypeid = AppUtils.FetchValue<ulong>((IDictionary<string, object>)detail, "btypeid");
+                ulong ptypeid = AppUtils.FetchValue<ulong>(detail, "ptypeid");
+                ulong btypeid = AppUtils.FetchValue<ulong>(detail, "btypeid");
                 poster.StockOut(1, ptypeid, btypeid,
-                    AppUtils.FetchValue<decimal>((IDictionary<string, object>)detail, "qty"),
-                    AppUtils.FetchValue<decimal>((IDictionary<string, object>)detail, "costtotal"),
-                    AppUtils.FetchValue<decimal>((IDictionary<string, object>)detail, "total"),
+                    AppUtils.FetchValue<decimal>(detail, "qty"),
+                    AppUtils.FetchValue<decimal>(detail, "costtotal"),
+                    AppUtils.FetchValue<decimal>(detail, "total"),
                     (string)detail["ptypecode"], (string)detail["pfullname"]);
 
                 foreach (IHashObject prop in (IList)detail["propdetails"]) {

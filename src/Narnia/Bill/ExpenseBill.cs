@@ -59,7 +59,7 @@ namespace Narnia.Bill
                 baldebit = new Decimal(0);
                 baldebit = Decimal.Parse(row["total"].ToString());
                 InsertBakDly(bill, UInt64.Parse(row["atypeid"].ToString()),
-                    baldebit, row["comment"].ToString(), (short)1);
+                    baldebit, row["comment"].ToString(), 1);
                 alldebit = alldebit + Decimal.Parse(row["total"].ToString());
             }
             Decimal uncredit = new Decimal(0, 0, 0, false, 2);
@@ -94,7 +94,7 @@ namespace Narnia.Bill
 
                 accountPoster.PrepareDlya(bill,
                         UInt64.Parse(row["atypeid"].ToString()),row["atypetypeid"].ToString(),
-                        baldebit, row["comment"].ToString(), (short)1);
+                        baldebit, row["comment"].ToString(), 1);
                 alldebit = alldebit + Decimal.Parse(row["total"].ToString());
             }
 

@@ -163,7 +163,7 @@ namespace Narnia.Bill
             bill["vchcode"] = "0";
             bill["vchtype"] = VCHTYPE;
             bill["canmodify"] = true;
-            bill["type"] = (int)0;
+            bill["type"] = 0;
             bill["outDetails"] = new ArrayList();
             bill["inDetails"] = new ArrayList();
             bill["allowChangeTotal"] = 0;
