@@ -67,8 +67,7 @@ namespace Narnia.Bill {
                  where ptypeid=@ptypeid and btypeid=@btypeid and profileid=@profileid and type=@type and
                        prop1=@prop1 and prop2=@prop2 and prop3=@prop3 ";
             this.BuildPropParameters(type, ptypeid, btypeid, prop1, prop2, prop3, 0);
-            IHashObject commission_detailInfo = dbHelper.SelectFirstRow(sql);
-            return commission_detailInfo;
+            return dbHelper.SelectFirstRow(sql);
         }
 
         private void BuildPropParameters(int type, ulong ptypeid, ulong btypeid, ulong prop1, ulong prop2, ulong prop3, decimal qty) {

@@ -76,8 +76,7 @@ namespace Narnia.Bill
         [WebMethod]
         public bool CheckUserPower()
         {
-            bool canView = UserLimitPower.GetLoginUserPower(LimitName.LookCostPrice, LimitAction.ViewOrExecute);
-            return canView;
+            return UserLimitPower.GetLoginUserPower(LimitName.LookCostPrice, LimitAction.ViewOrExecute);
         }
 	}
 

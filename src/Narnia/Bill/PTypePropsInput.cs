@@ -109,9 +109,8 @@ namespace Narnia.Bill
             result.CornerTitle = AppUtils.PTypePropInfos.GetPropTitle(topPropertyItem.Key);
             foreach (IHashObject row in topPropertyItem.Value)
             {
-                IHashObject obj = row;
-                expandInfo.DataFields.Add(obj["id"].ToString());
-                expandInfo.Captions.Add((string)obj["name"]);
+                expandInfo.DataFields.Add(row["id"].ToString());
+                expandInfo.Captions.Add((string)row["name"]);
             }
 
             KeyValuePair<ulong, IHashObjectList> leftPropertyItem = valuesList.Pop();
@@ -121,10 +120,9 @@ namespace Narnia.Bill
             result.CornerTitle = AppUtils.PTypePropInfos.GetPropTitle(leftPropertyItem.Key) + @"\" + result.CornerTitle;
             foreach (IHashObject row in leftPropertyItem.Value)
             {
-                IHashObject obj = row;
                 IHashObject leftValueRow = new HashObject();
-                leftValueRow["leftname"] = obj["name"];
-                leftValueRow["leftvalue"] = obj["id"];
+                leftValueRow["leftname"] = row["name"];
+                leftValueRow["leftvalue"] = row["id"];
                 list.Add(leftValueRow);
             }
         }

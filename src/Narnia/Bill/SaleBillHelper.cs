@@ -261,8 +261,7 @@ namespace Narnia.Bill
         {
             dbHelper.AddParameter("@profileid", AppUtils.GetProfileId());
             dbHelper.AddParameter("@vchcode", saleBillVchcode);
-            IHashObject iho = dbHelper.SelectSingleRow("select * from dlyndx_eshoporder_send where profileid=@profileid and createdVchcode=@vchcode");
-            return iho;
+            return dbHelper.SelectSingleRow("select * from dlyndx_eshoporder_send where profileid=@profileid and createdVchcode=@vchcode");
         }
 
         /// <summary>
