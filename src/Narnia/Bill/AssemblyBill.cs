@@ -126,8 +126,8 @@ namespace Narnia.Bill
             this.DeleteSavedDraft(bill);
 
             BillUtils.WriteDlyndx(dbHelper, bill, this.VCHTYPE);
-            WriteBakdly(bill, "outDetails", 0, true);
-            WriteBakdly(bill, "inDetails", 1, false, "ktypeid2");
+            WriteBakdly(bill, "outDetails", (int)StockIoType.StockOut, true);
+            WriteBakdly(bill, "inDetails", (int)StockIoType.StockIn, false, "ktypeid2");
         }
 
         protected override IHashObject DoNew()

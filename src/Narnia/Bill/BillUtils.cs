@@ -1034,12 +1034,12 @@ namespace Narnia.Bill
             {
                 int vchtype = AppUtils.FetchValue<int>(bill, "vchtype");
                 int redFactor = 1;
-                if (vchtype == 11 && redword)
+                if (vchtype == MTVchType.SaleBill && redword)
                     redFactor = -1;
 
                 decimal total_ = GetBillDetailsSum(bill, "total") * redFactor;
                 decimal discountTotal = GetBillDetailsSum(bill, "dptotal") * redFactor - GetBillDetailsSum(bill, "tptotal") * redFactor;
-                if (vchtype == 0)
+                if (vchtype == (int)VchType.None)
                     throw new Exception("修改会员卡信息时，缺少vchtype!");
 
                 HashObject param = new HashObject();

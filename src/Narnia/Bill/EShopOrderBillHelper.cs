@@ -9,9 +9,9 @@ namespace Narnia.Bill
     public class EShopOrderBillHelper : OrderBillHelper
     {
         /// <summary>
-        /// 144 is passed to the base as this bill's type.
+        /// BillType.DLYORDER is passed to the base as this bill's type.
         /// </summary>
-        public EShopOrderBillHelper(DbHelper dbHelper) : base(dbHelper, 144)
+        public EShopOrderBillHelper(DbHelper dbHelper) : base(dbHelper, BillType.DLYORDER)
         {
         }
         /// <summary>

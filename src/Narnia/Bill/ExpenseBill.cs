@@ -114,7 +114,7 @@ namespace Narnia.Bill
             if (uncredit != 0)
                 accountPoster.PrepareDlya(bill,
                  "0000200001", uncredit);
-            BillUtils.WriteGatheringDly_BizBill(this.dbHelper, bill, 2, true, "paytotal");
+            BillUtils.WriteGatheringDly_BizBill(this.dbHelper, bill, (int)BizBillType.FirstAccount, true, "paytotal");
         }
 
         /// <summary>

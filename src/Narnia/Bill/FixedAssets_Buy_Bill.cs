@@ -84,7 +84,7 @@ namespace Narnia.Bill
             }
             if (debtAmount != 0)
                 this.accountPoster.PrepareDlya(bill, "0000200001", debtAmount);
-            BillUtils.WriteGatheringDly_BizBill(dbHelper, bill, 2, true, "paytotal");
+            BillUtils.WriteGatheringDly_BizBill(dbHelper, bill, (int)BizBillType.FirstAccount, true, "paytotal");
         }
     }
 }

@@ -298,7 +298,7 @@ namespace Narnia.Bill
              // Balancing credit to accounts receivable for the sum of all detail lines, so the
              // draft nets to zero.
              InsertBakDly(bill, "0000100005", -dlyaTotal); //应收帐款
-             BillUtils.WriteBakdlyPreference(this.dbHelper, bill, false, 2);
+             BillUtils.WriteBakdlyPreference(this.dbHelper, bill, false, (int)BizBillType.FirstAccount);
 
              if  (SysData.BalanceMode == BalanceMode.Bill)
                  BillUtils.WriteGatheringDly_MonyeBill(this.dbHelper, bill, "bakgathering", true);

@@ -173,10 +173,10 @@ namespace Narnia.Bill
 			BillUtils.WriteDlyndx(dbHelper, bill, VCHTYPE);
 
 			//保存转出明细
-			WriteBakdly(bill, "outDetails", 0, true);
+			WriteBakdly(bill, "outDetails", (int)StockIoType.StockOut, true);
 
 			//保存转入明细
-			WriteBakdly(bill, "inDetails", 1, false, "ktypeid2");
+			WriteBakdly(bill, "inDetails", (int)StockIoType.StockIn, false, "ktypeid2");
 		}
 
         /// <summary>

@@ -20,7 +20,7 @@ namespace Narnia.Bill
         protected override void DoSaveDraft(IHashObject bill)
         {
             base.DoSaveDraft(bill);
-            BillUtils.WriteBakdlyPreference(dbHelper, bill, true, 2);
+            BillUtils.WriteBakdlyPreference(dbHelper, bill, true, (int)BizBillType.FirstAccount);
         }
 
         protected override Narnia.Bill.GoodsStocksPoster DoCreateStockPoster()

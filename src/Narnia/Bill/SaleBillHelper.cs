@@ -13,7 +13,7 @@ namespace Narnia.Bill
     /// </summary>
     public class SaleBillHelper : GoodsBillHelper
     {
-        public SaleBillHelper(DbHelper dbHelper) : base(dbHelper, 11) { }
+        public SaleBillHelper(DbHelper dbHelper) : base(dbHelper, MTVchType.SaleBill) { }
 
         protected override IHashObject DoLoad(ulong vchcode)
         {
@@ -55,8 +55,8 @@ namespace Narnia.Bill
             base.DoSaveDraft(bill);
             // Preference and freight reference rows are written after the base draft save so that
             // they refer to the saved bill.
-            BillUtils.WriteBakdlyPreference(dbHelper, bill, false, 2);
-            BillUtils.WriteBakdlyFreight(dbHelper, bill, 3);
+            BillUtils.WriteBakdlyPreference(dbHelper, bill, false, (int)BizBillType.FirstAccount);
+            BillUtils.WriteBakdlyFreight(dbHelper, bill, (int)BizBillType.FreightAccount);
         }
 
         protected override GoodsStocksPoster DoCreateStockPoster()

@@ -125,7 +125,7 @@ namespace Narnia.Bill
 
             //保存草稿单据明细表
 			WriteBakdly(bill, "outDetails");
-			WriteBakdly(bill, "inDetails", 1);
+			WriteBakdly(bill, "inDetails", (int)StockIoType.StockIn);
 
             //保存客户的账。
 			WriteATypeTotal(bill, 2);

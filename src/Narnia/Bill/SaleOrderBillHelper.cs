@@ -7,13 +7,13 @@ using System.Collections;
 namespace Narnia.Bill
 {
     /// <summary>
-    /// Helper for sale order bills; the value 8 passed to the base is the voucher type used when
-    /// the order header is written.
+    /// Helper for sale order bills; VchType.SaleOrder passed to the base is the voucher type used
+    /// when the order header is written.
     /// </summary>
     public class SaleOrderBillHelper : OrderBillHelper
     {
         public SaleOrderBillHelper(DbHelper dbHelper)
-            : base(dbHelper, 8)
+            : base(dbHelper, (int)VchType.SaleOrder)
         {
         }
 

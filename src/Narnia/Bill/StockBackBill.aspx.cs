@@ -99,7 +99,7 @@ namespace Narnia.Bill
 			// A stock-out poster, because returning goods to the supplier takes them out of stock.
 			decimal total_all = DoCreateStockPoster ().Post (bill);
 			this.ModifyAccount (bill, total_all);
-			BillUtils.WriteGatheringDly_BizBill (dbHelper, bill, 2, false);
+			BillUtils.WriteGatheringDly_BizBill (dbHelper, bill, (int)BizBillType.FirstAccount, false);
 			this.CheckPTypes (Check_bill, "details");
 		}
 
@@ -137,7 +137,7 @@ namespace Narnia.Bill
 		{
 			// The base draft save runs first, then the preference is written to the draft as well.
 			base.DoSaveDraft (bill);
-			BillUtils.WriteBakdlyPreference (dbHelper, bill, false, 2);
+			BillUtils.WriteBakdlyPreference (dbHelper, bill, false, (int)BizBillType.FirstAccount);
 		}
 
 		protected override IHashObject DoNew ()

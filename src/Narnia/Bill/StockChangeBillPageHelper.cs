@@ -80,7 +80,7 @@ namespace Narnia.Bill
             // Account postings use the poster's actual cost totals, so they must come after the
             // stock posting.
             ModifyAccount(bill, costTotals.TotalOut, costTotals.TotalIn);
-            BillUtils.WriteGatheringDly_BizBill(dbHelper, bill, 2, true);
+            BillUtils.WriteGatheringDly_BizBill(dbHelper, bill, (int)BizBillType.FirstAccount, true);
             // Both line lists are checked after posting, incoming lines first.
             CheckPTypes(Check_bill, "inDetails");
             CheckPTypes(Check_bill, "outDetails");
@@ -152,7 +152,7 @@ namespace Narnia.Bill
             DeleteSavedDraft(bill);
             BillUtils.WriteDlyndx(dbHelper, bill, VCHTYPE);
             WriteBakdly(bill, "outDetails");
-            WriteBakdly(bill, "inDetails", 1);
+            WriteBakdly(bill, "inDetails", (int)StockIoType.StockIn);
             WriteATypeTotal(bill, 2);
             BillUtils.WriteBakdlyPreference(dbHelper, bill, true, 3);
         }

@@ -8,13 +8,13 @@ using Carpa.Web.Script;
 namespace Narnia.Bill
 {
     /// <summary>
-    /// Helper for purchase order bills; the value 7 passed to the base is the voucher type used
-    /// when the order header is written.
+    /// Helper for purchase order bills; VchType.StockOrder passed to the base is the voucher type
+    /// used when the order header is written.
     /// </summary>
     public class StockOrderBillHelper : OrderBillHelper
     {
         public StockOrderBillHelper(DbHelper dbHelper)
-            : base(dbHelper, 7)
+            : base(dbHelper, (int)VchType.StockOrder)
         {
         }
 
