@@ -638,9 +638,9 @@ namespace Narnia.Bill
             if (isDraft)
             {
                 obj["details"] = LoadBakdly(dbHelper, vchcode);
-                atype = LoadBakDlyMoney(dbHelper, vchcode, 1);
-                preference = LoadBakdlyPreference(dbHelper, vchcode, 2);
-                atypeFreight = LoadBakDlyMoney(dbHelper, vchcode, 3);
+                atype = LoadBakDlyMoney(dbHelper, vchcode, (int)BakDlyaUsedType.Total);
+                preference = LoadBakdlyPreference(dbHelper, vchcode, (int)BizBillType.FirstAccount);
+                atypeFreight = LoadBakDlyMoney(dbHelper, vchcode, (int)BizBillType.FreightAccount);
             }
             else
             {
@@ -728,7 +728,7 @@ namespace Narnia.Bill
             if (isDraft)
             {
                 obj["details"] = LoadBakdly(dbHelper, vchcode);
-                atype = LoadBakDlyMoney(dbHelper, vchcode, 1);
+                atype = LoadBakDlyMoney(dbHelper, vchcode, (int)BakDlyaUsedType.Total);
             }
             else
             {
@@ -774,7 +774,7 @@ namespace Narnia.Bill
             if (isDraft)
             {
                 obj["details"] = LoadBakdly(dbHelper, vchcode);
-                atype = LoadBakDlyMoney(dbHelper, vchcode, 1);
+                atype = LoadBakDlyMoney(dbHelper, vchcode, (int)BakDlyaUsedType.Total);
             }
 
             else
@@ -816,9 +816,9 @@ namespace Narnia.Bill
             if (isDraft)
             {
                 obj["details"] = LoadBakdly(dbHelper, vchcode);
-                atype = LoadBakDlyMoney(dbHelper, vchcode, 1);
-                preference = LoadBakdlyPreference(dbHelper, vchcode, 2);
-                atypeFreight = LoadBakDlyMoney(dbHelper, vchcode, 3);
+                atype = LoadBakDlyMoney(dbHelper, vchcode, (int)BakDlyaUsedType.Total);
+                preference = LoadBakdlyPreference(dbHelper, vchcode, (int)BizBillType.FirstAccount);
+                atypeFreight = LoadBakDlyMoney(dbHelper, vchcode, (int)BizBillType.FreightAccount);
             }
             else
             {
@@ -2382,7 +2382,7 @@ namespace Narnia.Bill
 
         private static IHashObject LoadBakDlyMoney(DbHelper dbHelper, ulong vchcode)
         {
-            return LoadBakDlyMoney(dbHelper, vchcode, 1);
+            return LoadBakDlyMoney(dbHelper, vchcode, (int)BakDlyaUsedType.Total);
         }
 
         private static IHashObject LoadBakDlyMoney(DbHelper dbHelper, ulong vchcode, int usedtype)

@@ -246,7 +246,7 @@ namespace Narnia.Bill
             bool redword = (bool)bill["redword"];
              // Drafts keep their discount line in the backup tables, so they are read from there.
              if (draft)
-                 dlya = BillUtils.LoadBakdlyPreference(dbHelper, vchcode, 2);
+                 dlya = BillUtils.LoadBakdlyPreference(dbHelper, vchcode, (int)BizBillType.FirstAccount);
              else
                  dlya = BillUtils.LoadDlyaPreference(dbHelper, vchcode);
 
