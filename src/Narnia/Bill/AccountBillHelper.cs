@@ -207,15 +207,15 @@ namespace Narnia.Bill
         {
         }
 
-        protected void InsertBakDly(IHashObject bill, string aTypeId, decimal total)
+        protected void InsertBakDly(IHashObject bill, string aTypeTypeId, decimal total)
         {
             string sql = "select id from atype where typeid = @typeid and profileid=@profileid";
-            this.dbHelper.AddParameter("@typeid", aTypeId);
+            this.dbHelper.AddParameter("@typeid", aTypeTypeId);
             this.dbHelper.AddParameter("@profileid", AppUtils.GetProfileId());
             // Rows[0] assumes the typeid exists for this profile; if it does not, an exception is
             // thrown.
-            ulong aTypeCode = ulong.Parse(this.dbHelper.ExecuteSQL(sql).Rows[0]["id"].ToString());
-            InsertBakDly(bill, aTypeCode, total);
+            ulong aTypeId = ulong.Parse(this.dbHelper.ExecuteSQL(sql).Rows[0]["id"].ToString());
+            InsertBakDly(bill, aTypeId, total);
         }
 
         protected void InsertBakDly(IHashObject bill, ulong aTypeId, decimal total)

@@ -1211,12 +1211,12 @@ namespace Narnia.Bill
             decimal qty = 0;
             decimal qty1 = 0;
 
-            IHashObject r = LoadCommissionGoodsStocks(dbHelper, ptypeid, btypeid, true);
+            IHashObject stock = LoadCommissionGoodsStocks(dbHelper, ptypeid, btypeid, true);
             qty1 = _qty;
-            if (r != null)
+            if (stock != null)
             {
-                qty = Convert.ToDecimal(r["qty"]);
-                total = Convert.ToDecimal(r["total"]);
+                qty = Convert.ToDecimal(stock["qty"]);
+                total = Convert.ToDecimal(stock["total"]);
             }
 
             if (qty != 0) costPrice = AppUtils.Round(total / qty);
@@ -1224,10 +1224,10 @@ namespace Narnia.Bill
             costTotal = AppUtils.Round(total - (qty - qty1) * costPrice, 2);
             costPrice = costTotal / qty1;
             costPrice = AppUtils.Round(costPrice); //根据系统参数【商品单价保留小数位数】保留成本价
-            IHashObject d = new HashObject();
-            d["costprice"] = costPrice;
-            d["costtotal"] = costTotal;
-            return d;
+            IHashObject result = new HashObject();
+            result["costprice"] = costPrice;
+            result["costtotal"] = costTotal;
+            return result;
         }
 
         private static IHashObject LoadCommissionGoodsStocks(DbHelper dbHelper, ulong ptypeid, ulong btypeid, bool forUpdate)

@@ -133,14 +133,14 @@ namespace Narnia.Bill
 
             IHashObjectList dlyOtherList = BillUtils.LoadDlyConsignPriceOther(dbHelper, vchcode);
             CommissionPoster commissionPoster = new CommissionPoster(dbHelper);
-            foreach (IHashObject headobj in dlyOtherList)
+            foreach (IHashObject detail in dlyOtherList)
             {
                 // Each stored line is rewritten under the new vchcode as a reversal row in
                 // dlyother.
-                BillUtils.WriteRedwordDly(dbHelper, newvchcode, headobj, true, "dlyother");
-                commissionPoster.StockOut(1, AppUtils.FetchValue<UInt64>(headobj, "ptypeid"),
-                    AppUtils.FetchValue<UInt64>(headobj, "btypeid"), 0, 0,
-                    AppUtils.FetchValue<decimal>(headobj, "total"), (string)headobj["ptypecode"], (string)headobj["pfullname"]);
+                BillUtils.WriteRedwordDly(dbHelper, newvchcode, detail, true, "dlyother");
+                commissionPoster.StockOut(1, AppUtils.FetchValue<UInt64>(detail, "ptypeid"),
+                    AppUtils.FetchValue<UInt64>(detail, "btypeid"), 0, 0,
+                    AppUtils.FetchValue<decimal>(detail, "total"), (string)detail["ptypecode"], (string)detail["pfullname"]);
             }
             // Callers get the vchcode of the reversing bill, not the original.
             return newvchcode;
@@ -199,7 +199,7 @@ namespace Narnia.Bill
 
         protected override void WriteBakdly(HashObject bill)
         {
-            decimal taxTotal = 0;
+            decimal total = 0;
 
             decimal subtotal;
             foreach (IDictionary<string, object> detail in (IList)bill["details"])
@@ -209,13 +209,13 @@ namespace Narnia.Bill
                 // to the fixed account. WriteBakdly and WriteDlya must match.
                 subtotal = decimal.Parse(detail["total"].ToString());
                 InsertBakDly(bill, ulong.Parse(detail["atypeid"].ToString()), subtotal, detail["comment"].ToString(), 1);
-                taxTotal += decimal.Parse(detail["total"].ToString());
+                total += decimal.Parse(detail["total"].ToString());
             }
-            InsertBakDly(bill, "0000200001", taxTotal);
+            InsertBakDly(bill, "0000200001", total);
         }
         protected override void WriteDlya(HashObject bill)
         {
-            decimal taxTotal = 0;
+            decimal total = 0;
 
             decimal subtotal;
 
@@ -224,9 +224,9 @@ namespace Narnia.Bill
                 subtotal = 0;
                 subtotal = decimal.Parse(detail["total"].ToString());
                 accountPoster.PrepareDlya(bill, ulong.Parse(detail["atypeid"].ToString()), detail["atypetypeid"].ToString(), subtotal, detail["comment"].ToString(), 1);
-                taxTotal += decimal.Parse(detail["total"].ToString());
+                total += decimal.Parse(detail["total"].ToString());
             }
-            accountPoster.PrepareDlya(bill, "0000200001", taxTotal);
+            accountPoster.PrepareDlya(bill, "0000200001", total);
         }
     }
 }

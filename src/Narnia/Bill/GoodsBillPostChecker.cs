@@ -216,12 +216,12 @@ namespace Narnia.Bill
                 }
             }
 
-            IHashObjectList iHashObjectList = new HashObjectList();
+            IHashObjectList mergedBills = new HashObjectList();
             foreach (IHashObject bill in dict.Values)
             {
-                iHashObjectList.Add(bill);
+                mergedBills.Add(bill);
             }
-            return iHashObjectList;
+            return mergedBills;
         }
 
         /// <summary>

@@ -418,13 +418,13 @@ namespace Narnia.Bill
                 int unit = AppUtils.FetchValue<int>(row, "unit");
                 // Promotional prices are not tracked, so they never become a customer's remembered
                 // price or the suggested retail price.
-                var promovchcode = AppUtils.FetchValue<ulong>(row, "promovchcode") != 0;
+                var hasPromotion = AppUtils.FetchValue<ulong>(row, "promovchcode") != 0;
                 // Rows with pstatus set or with a promotion are left out of all three tracking
                 // ledgers.
                 if (pstatus)
                     continue;
                 // 1  促销产品不处理
-                if (promovchcode)
+                if (hasPromotion)
                     continue;
 
                 // 2  写入价格追踪账

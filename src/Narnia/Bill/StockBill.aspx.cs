@@ -150,7 +150,7 @@ namespace Narnia.Bill
             bool priceTrack = AppUtils.GetUserConfig(this.dbHelper, UserConfigTypes.CustomerPriceTrack);
             bool discountTrack = AppUtils.GetUserConfig(this.dbHelper, UserConfigTypes.CustomerDiscountTrack);
             // The partner id from btypeid is used as the party for price and discount tracking.
-            ulong etypeId = DbHelper.ParseCuid(bill["btypeid"]);
+            ulong btypeId = DbHelper.ParseCuid(bill["btypeid"]);
             foreach (IDictionary<string, object> item in (IList)bill["details"])
             {
                 ulong ptypeId = DbHelper.ParseCuid(item["ptypeid"]);
@@ -165,8 +165,8 @@ namespace Narnia.Bill
                     continue;
                 }
 
-                if (priceTrack) BillUtils.WriteBuyPriceTrack(this.dbHelper, ptypeId, etypeId, suitDpprice, unit);
-                if (discountTrack) BillUtils.WriteBuyDiscountTrack(this.dbHelper, ptypeId, etypeId, discount, unit);
+                if (priceTrack) BillUtils.WriteBuyPriceTrack(this.dbHelper, ptypeId, btypeId, suitDpprice, unit);
+                if (discountTrack) BillUtils.WriteBuyDiscountTrack(this.dbHelper, ptypeId, btypeId, discount, unit);
 
                 //写商品档案近期成交价
                 decimal asstpprice = AppUtils.FetchValue<decimal>(item, "asstpprice");
