@@ -62,8 +62,7 @@ namespace Narnia.IniPeriod
         /// </summary>
         private bool CheckUserPower()
         {
-            bool retval = UserLimitPower.GetLoginUserPower(LimitName.LookCostPrice, LimitAction.ViewOrExecute);
-            return  retval;
+            return UserLimitPower.GetLoginUserPower(LimitName.LookCostPrice, LimitAction.ViewOrExecute);
         }
 
         public void GetIniKtypeInfo()

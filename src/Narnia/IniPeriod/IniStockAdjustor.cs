@@ -117,7 +117,7 @@ namespace Narnia.IniPeriod
             // Both the running total and the opening total move by the same amount.
             System.Text.StringBuilder sql = new System.Text.StringBuilder("update atype set total=total+@total,total00 = total00 + @total");
             //根据账本期数修改期初信息
-            int period = int.Parse(Convert.ToInt32(AppUtils.GetSysData(dbHelper, "period", "1")).ToString());
+            int period = Convert.ToInt32(AppUtils.GetSysData(dbHelper, "period", "1"));
             if (period > 1)
             {
                 // Every period column before the current one also gets the change, e.g. period 3

@@ -82,7 +82,7 @@ namespace Narnia.IniPeriod {
             decimal total = Convert.ToDecimal(data["total"]);
             ulong profileid = AppUtils.GetProfileId();
 
-            string ptypename = ((object)data["fullname"]).ToString();
+            string ptypename = data["fullname"].ToString();
 
             BaseInfoUseChecker useChecker = new BaseInfoUseChecker(dbHelper);
             // Opening quantity and price may not change once the product has been used, so this
