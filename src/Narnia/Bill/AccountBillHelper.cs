@@ -125,7 +125,7 @@ namespace Narnia.Bill
         {
             IHashObject bill = BillUtils.LoadDlyndx(this.dbHelper, vchcode);
             // Remembers whether the loaded bill is a red reversal.
-            redword = (AppUtils.FetchValue<int>(bill, "redword") == 1 ? 1 : 0) == 1;
+            redword = AppUtils.FetchValue<int>(bill, "redword") == 1;
 
             //单据的明细统一获取为正值，当日后掌柜中需要特别的反映内容时，再实现单据的特定实现中
             bool draft = (bool)bill["draft"];

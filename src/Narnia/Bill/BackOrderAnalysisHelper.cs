@@ -137,7 +137,7 @@ namespace Narnia.Bill
                 {
                     for (int i = 0; i < 10 - result.Count; i++)
                     {
-                        item.AddCoordinate("", Convert.ToDouble(0));
+                        item.AddCoordinate("", 0d);
                     }
                 }
                 return tempSource;

@@ -43,9 +43,7 @@ namespace Narnia.Bill
 
             outBillClone["details"] = GetStockOutDelta(outBillDetails, inBillDetails);
             
-            IHashObjectList returnData = DoCheckNegStock(outBillClone);
-            
-            return returnData;
+            return DoCheckNegStock(outBillClone);
         }
 
         /// <summary>
