@@ -570,8 +570,8 @@ namespace Narnia.Bill
             if (costprice == 0)
             {
                 var hasneedInputPrice = AppUtils.FetchValue<bool>(detail, "needinputcostprice");
-                var isDelay = detail.ContainsKey("pstatus") && Convert.ToInt32(detail["pstatus"]) == 1;
-                if (hasneedInputPrice && isDelay)
+                var isGift = detail.ContainsKey("pstatus") && Convert.ToInt32(detail["pstatus"]) == 1;
+                if (hasneedInputPrice && isGift)
                     costprice = 0;
                 else
                     costprice = BillUtils.LoadCostPrice(dbHelper, ptypeid, ktypeid);
