@@ -21,10 +21,10 @@ namespace Narnia.IniPeriod {
         private IDictionary<string, object> indexes = new Dictionary<string, object>();
         private HashObject indexUserCode = new HashObject();
 
-        public ImportData(DbHelper dbhelper, Stream file, HashObjectList hasList) {
+        public ImportData(DbHelper dbhelper, Stream file, HashObjectList errorList) {
             dbHelper = dbhelper;
             fileExcel = file;
-            hasErrorList = hasList;
+            hasErrorList = errorList;
         }
 
         public void Import(string ktypeid) {
