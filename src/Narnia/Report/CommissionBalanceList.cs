@@ -13,7 +13,7 @@ namespace Narnia.Report
         public override void Initialize()
         {
             base.Initialize();
-            UserLimitPower.GetLoginUserPower(LimitName.DetailReport, LimitAction.View);
+            UserLimitPower.CheckLoginUserPower(LimitName.DetailReport, LimitAction.View);
             
             this.Context["canDetails"] = UserLimitPower.GetLoginUserPower(LimitName.DetailReport, LimitAction.View);
             this.Context["canPrint"] = UserLimitPower.GetLoginUserPower(LimitName.CommissionBalanceQuery, LimitAction.Print);
