@@ -33,9 +33,9 @@ namespace Narnia.Report
 
         }
 
-        private double getRowIndex(string typeid)
+        private decimal getRowIndex(string typeid)
         {
-            return AppUtils.FetchValue<double>(parentRowIndexTable, typeid);
+            return AppUtils.FetchValue<decimal>(parentRowIndexTable, typeid);
         }
 
         /// <summary>
@@ -45,7 +45,7 @@ namespace Narnia.Report
         /// 3·100000^3 + 7·100000^2. A top-level code uses only its own rowindex·100000^4. Rowindex values
         /// must stay below 100000 for the order to hold.
         /// </summary>
-        private double getTotalIndexValue(string typeid, double rowindex)
+        private decimal getTotalIndexValue(string typeid, decimal rowindex)
         {
             //大类=>typeid=abcde rowindex=abcde 返回rowindex*math.pow(100000,4);
             //绝对排序=typeid: abcde+fghij rowindex=fghij return getrowindex(typeid.subtring(abcde))
@@ -53,18 +53,18 @@ namespace Narnia.Report
 
             int classlevel = typeid.Length / 5;
 
-            double totalRowIndexValue = 0; //排序后的rowindex值
+            decimal totalRowIndexValue = 0; //排序后的rowindex值
             if (classlevel == 1)
             {
-                return rowindex * Math.Pow(100000, 4);
+                return rowindex * (decimal)Math.Pow(100000, 4);
             }
             else
             {
                 for (int i = 1; i < classlevel; i++)
                 {
-                    totalRowIndexValue += getRowIndex(typeid.Substring(0, i * 5)) * Math.Pow(100000, 5 - i);
+                    totalRowIndexValue += getRowIndex(typeid.Substring(0, i * 5)) * (decimal)Math.Pow(100000, 5 - i);
                 }
-                totalRowIndexValue += rowindex * Math.Pow(100000, 5 - classlevel);
+                totalRowIndexValue += rowindex * (decimal)Math.Pow(100000, 5 - classlevel);
                 return totalRowIndexValue;
             }
         }
@@ -78,7 +78,7 @@ namespace Narnia.Report
             foreach (DataRow rowsJson in table.Rows)
             {
                 rowsJson["sortindex"] = getTotalIndexValue((string) rowsJson["typeid"],
-                                                           Convert.ToDouble(rowsJson["rowindex"]));
+                                                           Convert.ToDecimal(rowsJson["rowindex"]));
             }
             table.DefaultView.Sort = " sortindex asc";
             return table;
