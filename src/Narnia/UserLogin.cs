@@ -88,6 +88,7 @@ namespace Narnia
         [WebMethod]
         public string Login(string companyName, string userName, string password, string verifycode, bool max)
         {
+            AppUtils.CheckVerifyCode(verifycode);
             return this.LoginOp(companyName, userName, password, max);
             
         }

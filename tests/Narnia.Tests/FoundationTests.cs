@@ -48,6 +48,8 @@ namespace Narnia.Tests
 		{
 			Client registered = host.NewCompany();
 			Client c = host.NewClient();
+			c.VerificationCode();
+			Assert.Equal("验证码不正确", c.CallError("UserLogin.gspx", "Login", new { companyName = registered.CompanyName, userName = registered.AdminName, password = registered.Password, verifycode = "wrong", max = false }));
 			string wrong = c.CallError("Login.gspx", "UserLogin", new { user = new { corpname = registered.CompanyName, name = registered.AdminName, password = "bad", verificationCode = c.VerificationCode() } });
 			Assert.Equal("密码不正确！", wrong);
 			c.Call("Login.gspx", "UserLogin", new { user = new { corpname = registered.CompanyName, name = registered.AdminName, password = registered.Password, verificationCode = c.VerificationCode() } });
