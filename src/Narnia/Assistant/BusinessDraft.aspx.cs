@@ -62,11 +62,15 @@ namespace Narnia.Assistant
             {
                 AppUtils.CheckProfileCanModify(DbHelper);
 
-                bool canModifyOrDelete = UserLimitPower.GetLoginUserPower(
+                DbHelper.AddParameter("@vchcode", vchcode);
+                DbHelper.AddParameter("@profileid", AppUtils.GetProfileId());
+                HashObject draft = DbHelper.SelectFirstRow("select vchtype,etypeid,inputno from dlyndx where vchcode=@vchcode and profileid=@profileid and draft=1");
+                //他人的草稿按修改他人草稿的权限检查
+                bool canModifyOrDelete = draft != null ? CheckUserPower(draft) : UserLimitPower.GetLoginUserPower(
                 LimitName.BusinessDraft, LimitAction.ModifyOrDelete);
                 AppUtils.CheckError(!canModifyOrDelete, "您没有删除业务草稿的权限！");
 
-                if (!BillUtils.DeleteDraft(DbHelper, vchcode))
+                if (draft == null || !BillUtils.DeleteDraft(DbHelper, vchcode))
                     throw new Exception("删除草稿失败，草稿已经过账或已被删除！");
                 if (pagerId != null)
                 {
