@@ -949,7 +949,9 @@ namespace Narnia
             // The signature is MD5 over agentId, version, timestamp, p and the agent's key,
             // concatenated in that exact order with no separators. Callers must build the string
             // the same way.
-            string data = agentId + version + timestamp + p + GetSignKey(agentId);
+            string signKey = GetSignKey(agentId);
+            if (string.IsNullOrEmpty(signKey)) throw new Exception("无效的方法调用！");
+            string data = agentId + version + timestamp + p + signKey;
             string sign2 = NarniaUtils.EncryptUtils.MD5(data);
             if (sign2 != sign) throw new Exception("无效的方法调用！");
 
