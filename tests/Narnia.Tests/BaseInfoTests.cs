@@ -240,6 +240,10 @@ namespace Narnia.Tests
 			Assert.True((bool)config["prop1check"]);
 			Assert.Equal("颜色", (string)config["ptypepropinfo"]["prop1"]);
 
+			c.Call("BaseInfo2/PTypeCustomFeature.gspx", "SaveFeatureName", new { featurename = "customfeature1", featurevalue = "款式" });
+			Assert.Equal("款式", (string)c.Open("BaseInfo2/PTypeList.gspx")["customfeature1"]);
+			Assert.Equal("只能修改商品特征的名称！", c.CallError("BaseInfo2/PTypeCustomFeature.gspx", "SaveFeatureName", new { featurename = "ptype_proptype", featurevalue = "0" }));
+			Assert.True((bool)c.Open("BaseInfo2/PtypePropConfig.gspx")["prop1check"]);
 			c.Call("BaseInfo2/PTypePropValueEdit.gspx", "Save", new { data = new { name = "红", barcode = "R1", remark = "" }, propid = 1, mode = 1 });
 			c.Call("BaseInfo2/PTypePropValueEdit.gspx", "Save", new { data = new { name = "蓝", barcode = "B1", remark = "" }, propid = 1, mode = 1 });
 			Assert.Equal("已存在相同的属性名称,不允许重复!", c.CallError("BaseInfo2/PTypePropValueEdit.gspx", "Save", new { data = new { name = "红", barcode = "R2", remark = "" }, propid = 1, mode = 1 }));

@@ -21,6 +21,7 @@ public class PTypeCustomFeature:Page
         [WebMethod]
         public void SaveCustomFeature(string feature1, string feature2)
         {
+            UserLimitPower.CheckLoginUserPower(LimitName.PTypeBaseInfo, LimitAction.ModifyOrDelete);
             using (DbHelper helper = AppUtils.CreateDbHelper())
             {
                 AppUtils.SetSysData(helper, "customfeature1", feature1);
@@ -32,6 +33,8 @@ public class PTypeCustomFeature:Page
         [WebMethod]
         public void SaveFeatureName(string featurename, string featurevalue)
         {
+            AppUtils.CheckError(featurename != "customfeature1" && featurename != "customfeature2", "只能修改商品特征的名称！");
+            UserLimitPower.CheckLoginUserPower(LimitName.PTypeBaseInfo, LimitAction.ModifyOrDelete);
 
             using (DbHelper helper = AppUtils.CreateDbHelper())
             {
