@@ -169,6 +169,7 @@ namespace Narnia.BaseInfo
         }
     }
 
+    [NeedLogin]
     public class SetBaseInfoForbid : Carpa.Web.Script.Page
     {
         public override void Initialize()
@@ -199,6 +200,8 @@ namespace Narnia.BaseInfo
         [WebMethod]
         public bool SaveForbidList(string xtype, string userId,IList<ForbidLimit> forbidLimits)
         {
+            AppUtils.CheckLoginUserIsAdmin();
+            AppUtils.CheckProfileCanModify();
             BaseInfoType baseType = BaseInfoLimitPower.ConvertToBaseInfoType(xtype);
             return new SetBaseInfoForbidPageHelper(userId, AppUtils.GetProfileId(), baseType).SaveBaseInfoLimit(forbidLimits);
         }

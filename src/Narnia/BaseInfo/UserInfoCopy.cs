@@ -23,6 +23,7 @@ namespace Narnia.BaseInfo
 		[WebMethod]
 		public void Save(string id, string copyid)
 		{
+			AppUtils.CheckLoginUserIsAdmin();
 			using (DbHelper dbHelper = AppUtils.CreateDbHelper())
 			{
 				AppUtils.CheckProfileCanModify(dbHelper);

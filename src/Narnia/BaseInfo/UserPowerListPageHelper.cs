@@ -375,6 +375,7 @@ namespace Narnia.BaseInfo
         {
             // Runs before any table is loaded or written.
             AppUtils.CheckProfileCanModify();
+            AppUtils.CheckLoginUserIsAdmin();
             HttpRequest request = HttpContext.Current.Request;
 
             // All three tables must be loaded before MergePower, which writes into each of them.
