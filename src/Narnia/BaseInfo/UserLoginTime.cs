@@ -18,6 +18,8 @@ namespace Narnia.BaseInfo
         [WebMethod]
         public string Save(HashObject data)
         {
+            AppUtils.CheckLoginUserIsAdmin();
+            AppUtils.CheckProfileCanModify(DbHelper);
             DbHelper.AddParameter("@profileid", AppUtils.GetProfileId());
             DbHelper.AddParameter("@etypeid", data["id"]);
 
