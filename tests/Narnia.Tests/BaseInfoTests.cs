@@ -334,6 +334,26 @@ namespace Narnia.Tests
 			Assert.Equal(new[] { "赵六" }, Rows(c, c.Open("Selector/ETypeSelector.gspx?FilterStr=" + Uri.EscapeDataString("赵"))).Select(r => (string)r["fullname"]).ToArray());
 		}
 
+		[Fact]
+		public void AHistoricalAccountSetKeepsItsWrappersAndUserSettings()
+		{
+			Client c = host.NewCompany();
+			c.Call("BaseInfo/WrapperEdit.gspx", "InsertWrapper", new { Wrapper = new { name = "纸箱", weight = 1, remark = "" } });
+			c.Call("IniPeriod/IniOver.gspx", "SetIniOver", new { over = true, iniDate = DateTime.Today.AddDays(-40).ToString("yyyy-MM-dd") });
+			c.Call("Assistant/YearProc.gspx", "YearProcExecute", new { config = new { deletedraft = true, autoiniover = true, promotionbilloption = 0, name = "上年账套" } });
+			JToken last = ((JArray)c.Open("Assistant/ProfileList.gspx")["list"]).First(p => (string)p["name"] == "上年账套");
+			c.Call("Assistant/ProfileList.gspx", "SwitchProfile", new { profileId = last["id"] });
+			const string historical = "当前账套为历史账套，不能做任何数据修改！";
+			JObject wrapper = (JObject)Rows(c, c.Open("BaseInfo/WrapperList.gspx")).Single();
+			Assert.Equal(historical, c.CallError("BaseInfo/WrapperList.gspx", "DeleteWrapper", new { wrapperid = (string)wrapper["id"] }));
+			string admin = (string)c.Pager((string)c.Open("BaseInfo/UserPowerInfo.gspx")["datasource"])["rows"].Single()["id"];
+			object loginTime = new { id = admin, login_starttime = "08:00", login_endtime = "20:00", loginx_monday = true, loginx_tuesday = false, loginx_wednesday = false, loginx_thursday = false, loginx_friday = false, loginx_saturday = false, loginx_sunday = false };
+			Assert.Equal(historical, c.CallError("BaseInfo/UserLoginTime.gspx", "Save", new { data = loginTime }));
+			JArray stores = (JArray)c.Open("BaseInfo/SetBaseInfoForbid.gspx?xtype=0&fullname=admin&userid=" + admin)["datasource"];
+			stores[0]["forbid"] = true;
+			Assert.Equal(historical, c.CallError("BaseInfo/SetBaseInfoForbid.gspx", "SaveForbidList", new { xtype = "0", userId = admin, forbidLimits = stores }));
+		}
+
 		internal static byte[] Workbook(string sheetName, string[] headers, params string[][] rows)
 		{
 			HSSFWorkbook book = new HSSFWorkbook();

@@ -24,7 +24,7 @@ namespace Narnia.BaseInfo
        {
            using (DbHelper dbhelper = AppUtils.CreateDbHelper())
            {
-
+               AppUtils.CheckProfileCanModify(dbhelper);
                dbhelper.AddParameter("@id", wrapperid);
                dbhelper.AddParameter("@profileid", AppUtils.GetProfileId());
                dbhelper.ExecuteSQL("delete from wrapper where id = @id and profileid = @profileid");
