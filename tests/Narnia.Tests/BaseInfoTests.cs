@@ -133,6 +133,9 @@ namespace Narnia.Tests
 			list = c.Open("BaseInfo/BTypeList.gspx");
 			Assert.Equal("停用", (string)Row(Rows(c, list), "甲有限公司")["state"]);
 
+			c.Call("BaseInfo/BtypeSetMail.gspx", "Save", new { data = new { id = (string)first["id"], mail = "jia@mail.test", phone = "456" } });
+			host.NewCompany().Call("BaseInfo/BtypeSetMail.gspx", "Save", new { data = new { id = (string)first["id"], mail = "other@mail.test", phone = "789" } });
+			Assert.Equal("jia@mail.test", (string)c.Open("BaseInfo/BtypeSetMail.gspx?id=" + first["id"])["mail"]["mail"]);
 			Assert.True((bool)c.Call("BaseInfo/BTypeList.gspx", "DeleteType", new { pagerId = (string)list["dataSource"], id = (string)first["id"], typeid = (string)first["typeid"] }));
 			Assert.Equal("该往来单位已经被删除，操作失败，请刷新数据后再操作！", c.CallError("BaseInfo/BTypeList.gspx", "DeleteType", new { pagerId = (string)list["dataSource"], id = (string)first["id"], typeid = (string)first["typeid"] }));
 			list = c.Open("BaseInfo/BTypeList.gspx");

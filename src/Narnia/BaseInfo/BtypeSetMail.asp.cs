@@ -18,12 +18,14 @@ namespace Narnia.BaseInfo
         [WebMethod]
         public void Save(HashObject data)
         {
+               UserLimitPower.CheckLoginUserPower(LimitName.BTypeBaseInfo, LimitAction.ModifyOrDelete);
                using (DbHelper dbHelper = AppUtils.CreateDbHelper())
                {
                    dbHelper.AddParameter("@mail", data["mail"]);
                    dbHelper.AddParameter("@phone",data["phone"]);
                    dbHelper.AddParameter("@id", data["id"]);
-                   dbHelper.ExecuteNonQuerySQL("update btype set email=@mail,TelAndAddress=@phone where id=@id");                     
+                   dbHelper.AddParameter("@profileid", AppUtils.GetProfileId());
+                   dbHelper.ExecuteNonQuerySQL("update btype set email=@mail,TelAndAddress=@phone where id=@id and profileid=@profileid");                     
                }
         }
     }
@@ -38,7 +40,8 @@ namespace Narnia.BaseInfo
         public IHashObject QueryMail(string id)
         {
             dbHelper.AddParameter("@id", id);
-            return dbHelper.SelectSingleRow("select id,email as mail,TelAndAddress phone from btype where id=@id");
+            dbHelper.AddParameter("@profileid", AppUtils.GetProfileId());
+            return dbHelper.SelectSingleRow("select id,email as mail,TelAndAddress phone from btype where id=@id and profileid=@profileid");
         }
     }
 }
