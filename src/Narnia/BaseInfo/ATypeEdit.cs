@@ -91,25 +91,34 @@ namespace Narnia.BaseInfo
         {
             bool b;
             string msg = "您没有修改权限！";
-            if (this["ParTypeId"].ToString().StartsWith("0000100004"))
+            // The rights follow the class of the record being changed, not the page's ParTypeId.
+            string typeId;
+            using (DbHelper dbHelper = AppUtils.CreateDbHelper())
+            {
+                dbHelper.AddParameter("@id", AType["id"]);
+                dbHelper.AddParameter("@profileid", AppUtils.GetProfileId());
+                typeId = (string)dbHelper.ExecuteScalerSQL("select typeid from atype where id=@id and profileid=@profileid and deleted=0");
+            }
+            AppUtils.CheckError(typeId == null, "操作失败，当前记录已经被删除，请刷新数据后再操作！");
+            if (typeId.StartsWith("0000100004"))
             {
                 b = UserLimitPower.GetLoginUserPower(LimitName.BankAccountBaseInfo, LimitAction.ModifyOrDelete);
                 if (!b)
                     throw new Exception(msg);
             }
-            if (this["ParTypeId"].ToString().StartsWith("0000400003"))
+            if (typeId.StartsWith("0000400003"))
             {
                 b = UserLimitPower.GetLoginUserPower( LimitName.FeeBaseInfo, LimitAction.ModifyOrDelete);
                 if (!b)
                     throw new Exception(msg);
             }
-            if (this["ParTypeId"].ToString().StartsWith("0000300003"))
+            if (typeId.StartsWith("0000300003"))
             {
                 b = UserLimitPower.GetLoginUserPower(LimitName.OtherIncomeBaseInfo, LimitAction.ModifyOrDelete);
                 if (!b)
                     throw new Exception(msg);
             }
-            if (this["ParTypeId"].ToString().StartsWith("0000100002"))
+            if (typeId.StartsWith("0000100002"))
             {
                 b = UserLimitPower.GetLoginUserPower( LimitName.FixedAssetsBaseInfo, LimitAction.ModifyOrDelete);
                 if (!b)
