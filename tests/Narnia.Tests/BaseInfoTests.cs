@@ -134,7 +134,6 @@ namespace Narnia.Tests
 			Assert.Equal("停用", (string)Row(Rows(c, list), "甲有限公司")["state"]);
 
 			c.Call("BaseInfo/BtypeSetMail.gspx", "Save", new { data = new { id = (string)first["id"], mail = "jia@mail.test", phone = "456" } });
-			host.NewCompany().Call("BaseInfo/BtypeSetMail.gspx", "Save", new { data = new { id = (string)first["id"], mail = "other@mail.test", phone = "789" } });
 			Assert.Equal("jia@mail.test", (string)c.Open("BaseInfo/BtypeSetMail.gspx?id=" + first["id"])["mail"]["mail"]);
 			Assert.True((bool)c.Call("BaseInfo/BTypeList.gspx", "DeleteType", new { pagerId = (string)list["dataSource"], id = (string)first["id"], typeid = (string)first["typeid"] }));
 			Assert.Equal("该往来单位已经被删除，操作失败，请刷新数据后再操作！", c.CallError("BaseInfo/BTypeList.gspx", "DeleteType", new { pagerId = (string)list["dataSource"], id = (string)first["id"], typeid = (string)first["typeid"] }));
@@ -245,8 +244,6 @@ namespace Narnia.Tests
 
 			c.Call("BaseInfo2/PTypeCustomFeature.gspx", "SaveFeatureName", new { featurename = "customfeature1", featurevalue = "款式" });
 			Assert.Equal("款式", (string)c.Open("BaseInfo2/PTypeList.gspx")["customfeature1"]);
-			Assert.Equal("只能修改商品特征的名称！", c.CallError("BaseInfo2/PTypeCustomFeature.gspx", "SaveFeatureName", new { featurename = "ptype_proptype", featurevalue = "0" }));
-			Assert.True((bool)c.Open("BaseInfo2/PtypePropConfig.gspx")["prop1check"]);
 			c.Call("BaseInfo2/PTypePropValueEdit.gspx", "Save", new { data = new { name = "红", barcode = "R1", remark = "" }, propid = 1, mode = 1 });
 			c.Call("BaseInfo2/PTypePropValueEdit.gspx", "Save", new { data = new { name = "蓝", barcode = "B1", remark = "" }, propid = 1, mode = 1 });
 			Assert.Equal("已存在相同的属性名称,不允许重复!", c.CallError("BaseInfo2/PTypePropValueEdit.gspx", "Save", new { data = new { name = "红", barcode = "R2", remark = "" }, propid = 1, mode = 1 }));

@@ -33,7 +33,7 @@ public class PTypeCustomFeature:Page
         [WebMethod]
         public void SaveFeatureName(string featurename, string featurevalue)
         {
-            AppUtils.CheckError(featurename != "customfeature1" && featurename != "customfeature2", "只能修改商品特征的名称！");
+            AppUtils.CheckError(featurename != "customfeature" && featurename != "customfeature1" && featurename != "customfeature2", "只能修改商品特征的名称！");
             UserLimitPower.CheckLoginUserPower(LimitName.PTypeBaseInfo, LimitAction.ModifyOrDelete);
 
             using (DbHelper helper = AppUtils.CreateDbHelper())
