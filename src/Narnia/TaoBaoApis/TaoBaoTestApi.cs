@@ -22,7 +22,7 @@ using Narnia;
 using Narnia.Express;
 namespace Narnia.TaoBaoApis{
     public sealed class TaoBaoTestApi : IEshopApi {
-        static string connstr = "Server=db.example;User Id=root;Password=<password>;Database=taobaodata;OldSyntax=true";
+        static string connstr = ConfigurationManager.ConnectionStrings["taobaodata_connstr"].ConnectionString;
 
         public TaoBaoTestApi() {
 
