@@ -191,12 +191,11 @@ namespace Narnia.Common
         {
             get
             {
-                // Reads and writes the same "PriceCreatorConfig" key as PriceCreatorConfig.
-                return GetSysData<string>("PriceCreatorConfig", "");
+                return GetSysData<string>("PriceTrackCreatorConfig", "");
             }
             set
             {
-                SetSysData("PriceCreatorConfig", value);
+                SetSysData("PriceTrackCreatorConfig", value);
             }
         }
 
