@@ -7,28 +7,26 @@ namespace Narnia.EShop
     public class LocalStockGoodsInfo
     {
         /// <summary>
-        /// This field is static and shared, and it is never assigned here. It must be set before
-        /// either method is used.
-        /// </summary>
-        static DbHelper dbHelper;
-        /// <summary>
         /// 根据ptypeid获取库存量
         /// </summary>
         /// <param name="ptypeId"></param>
         /// <returns></returns>
         public static decimal GetQtyByPtypeId(ulong ptypeId)
         {
-            dbHelper.AddParameter("@profileid", AppUtils.GetProfileId());
-            dbHelper.AddParameter("@ptypeid", ptypeId);
-            string Sql = @"select qty from goodsstocks where profileid=@profileid and 
+            using (DbHelper dbHelper = AppUtils.CreateDbHelper())
+            {
+                dbHelper.AddParameter("@profileid", AppUtils.GetProfileId());
+                dbHelper.AddParameter("@ptypeid", ptypeId);
+                string Sql = @"select qty from goodsstocks where profileid=@profileid and 
                         ptypeid=@ptypeid";
-            object _qty = dbHelper.ExecuteScalerSQL(Sql);
+                object _qty = dbHelper.ExecuteScalerSQL(Sql);
 
-            // A product with no stock row yields 0.
-            if (_qty == null || _qty == DBNull.Value)
-                return 0;
-            else
-                return (decimal)_qty;
+                // A product with no stock row yields 0.
+                if (_qty == null || _qty == DBNull.Value)
+                    return 0;
+                else
+                    return (decimal)_qty;
+            }
         }
         /// <summary>
         /// 根据ptypeids获取库存量
@@ -37,29 +35,32 @@ namespace Narnia.EShop
         /// <returns></returns>
         public static IHashObjectList GetQtyByPtypeId(HashObject[] ptypeIds)
         {
-            // With an empty array no IN clause is added, so every stock row of the profile is
-            // returned.
-            dbHelper.AddParameter("@profileid", AppUtils.GetProfileId().ToString());
-            string ids = "";
-            string Sql = @"SELECT gs.ptypeid,gs.qty,pr.taobao_iid FROM goodsstocks gs LEFT JOIN ptype_relation pr 
+            using (DbHelper dbHelper = AppUtils.CreateDbHelper())
+            {
+                // With an empty array no IN clause is added, so every stock row of the profile is
+                // returned.
+                dbHelper.AddParameter("@profileid", AppUtils.GetProfileId().ToString());
+                string ids = "";
+                string Sql = @"SELECT gs.ptypeid,gs.qty,pr.taobao_iid FROM goodsstocks gs LEFT JOIN ptype_relation pr 
                                 ON gs.PtypeId = pr.ptypeid AND pr.profileid =@profileid
                                 WHERE gs.profileid=@profileid";
 
-            int index = 0;
-            foreach (HashObject ptypeId in ptypeIds)
-            {
-                // Each id is passed as its own numbered parameter, for example
-                // @ptypeid0,@ptypeid1, so no value text is ever spliced into the SQL.
-                string paramName = "@ptypeid" + index++;
-                dbHelper.AddParameter(paramName, ptypeId["ptypeid"]);
-                ids += paramName + ",";
+                int index = 0;
+                foreach (HashObject ptypeId in ptypeIds)
+                {
+                    // Each id is passed as its own numbered parameter, for example
+                    // @ptypeid0,@ptypeid1, so no value text is ever spliced into the SQL.
+                    string paramName = "@ptypeid" + index++;
+                    dbHelper.AddParameter(paramName, ptypeId["ptypeid"]);
+                    ids += paramName + ",";
+                }
+                if (ids.Length > 0)
+                {
+                    ids = ids.Substring(0, ids.Length - 1);
+                    Sql = Sql + " AND gs.ptypeid IN (" + ids + ")";
+                }
+                return dbHelper.Select(Sql);
             }
-            if (ids.Length > 0)
-            {
-                ids = ids.Substring(0, ids.Length - 1);
-                Sql = Sql + " AND gs.ptypeid IN (" + ids + ")";
-            }
-            return dbHelper.Select(Sql);
         }
     }
 }
