@@ -27,10 +27,11 @@ namespace Narnia.EShop2
         /// <returns></returns>
         public List<Address> GetSellerAddress(global::Taobao.Top.Api.Domain.AddressType type)
         {
-            // The type argument is not passed on; the request is sent as built here.
             AddressRequst request = new AddressRequst();
-            PageList<Address> resp = topClient.GetSellerAddress(request);
+            request.Type = type;
+            PageList<Address> resp = topClient.GetSellerAddress(request, SessionKey);
             List<Address> addressList = new List<Address>();
+            if (resp.Content == null) return addressList;
             foreach (Address iData in resp.Content)
             {
                 addressList.Add(iData);

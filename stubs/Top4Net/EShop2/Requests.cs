@@ -1,5 +1,7 @@
 // Stand-in for the Taobao SDK: the requests the newer shop module (EShop2) sends besides those of
 // the shop module (their parameters only; the REST client answers them from the local shop store).
+using Taobao.Top.Api.Domain;
+
 namespace Taobao.Top.Api.Request
 {
 	public class ItemsListGetRequest
@@ -37,5 +39,6 @@ namespace Taobao.Top.Api.Request
 
 	public class AddressRequst
 	{
+		public AddressType Type { get; set; }
 	}
 }

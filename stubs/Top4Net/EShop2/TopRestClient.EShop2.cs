@@ -97,10 +97,11 @@ namespace Taobao.Top.Api
 			});
 		}
 
-		/// <summary>The seller's address book; it needs the seller's session, which the call doesn't carry, so the platform refuses it.</summary>
-		public PageList<Address> GetSellerAddress(AddressRequst request)
+		/// <summary>The seller's address book (the shop's "addresses", each with its "type", send or get): those of the type asked for, all for all.</summary>
+		public PageList<Address> GetSellerAddress(AddressRequst request, string session)
 		{
-			return ShopStore.Read(store => All<Address>(ShopStore.List(ShopStore.Shop(store, null), "addresses").OfType<JObject>(), null));
+			return ShopStore.Read(store => All<Address>(ShopStore.List(ShopStore.Shop(store, session), "addresses").OfType<JObject>()
+				.Where(a => request.Type == AddressType.all || Same(a["type"], request.Type.ToString())), null));
 		}
 	}
 }
