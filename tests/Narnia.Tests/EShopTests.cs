@@ -285,6 +285,23 @@ namespace Narnia.Tests
 		}
 
 		[Fact]
+		public void OrderDetailsShowEachLineOnceInItsUnit()
+		{
+			string eshopId;
+			Client c = Shop(Store(Trade(8151, "buyer1", "WAIT_SELLER_SEND_GOODS", Today.AddDays(-1), Line(81511, false, 2))), out eshopId);
+			DownloadProducts(c, eshopId);
+			c.Call("EShop/DownloadTaobaoOrders.gspx", "Download", new { eshopId = eshopId, begin = Time(Today.AddDays(-7)), end = Time(Today.AddDays(1)), orderStatus = 2, reseiver = "0", reseivermobile = "0", reseivereshopaccount = "0", reseiveraddress = "0" });
+			JObject order = (JObject)c.Pager((string)c.Open("EShop2/OrderTransact.gspx")["auditOrderList"], 0, 50, new { begin = Time(Today.AddDays(-3)), end = Time(Today), needQuery = true, ifaudit = "1", iscod = "-1", hasmemo = -1 })["rows"].Single();
+			// the trousers get two more units: the order's line stays one, in its own unit
+			JObject trousers = (JObject)c.Open("BaseInfo/PTypeEdit.gspx?Mode=Modify&id=" + order["details"].Single()["ptypeid"])["ptypeinfo"];
+			trousers["units"][1]["uname"] = "包"; trousers["units"][1]["urate"] = 2; trousers["units"][2]["uname"] = "箱"; trousers["units"][2]["urate"] = 10;
+			c.Call("BaseInfo/PTypeEdit.gspx", "UpdatePType", new { ptype = trousers });
+			JObject details = c.Open("EShop/TaoBaoOrderDetails.gspx", new { vchcode = order["vchcode"], postpage = false, tradeid = "8151", customershopaccount = "buyer1", receiver = "", receiverphone = "", customerfreightfee = 0, createtime = "", receivermobile = "" });
+			JArray lines = (JArray)c.Pager((string)details["datasource"])["rows"];
+			Assert.Equal(new[] { "长裤/" + trousers["unit1"] + "/2/160" }, lines.Select(l => l["pfullname"] + "/" + l["ptypeunit"] + "/" + (decimal)l["qty"] + "/" + (decimal)l["total"]));
+		}
+
+		[Fact]
 		public void CashOnDeliveryTradeIsNotMergedIntoAnotherTradeOfTheBuyer()
 		{
 			JObject cod = Trade(8202, "buyer1", "WAIT_SELLER_SEND_GOODS", Today.AddDays(-2), Line(82021, false, 2));
