@@ -68,7 +68,8 @@ namespace Narnia.Report
                 db.AddParameter("@mail", mail);
                 db.AddParameter("@phone", phone);
                 db.AddParameter("@id",id);
-                string sql = "update btype set email=@mail,TelAndAddress=@phone where id=@id";
+                db.AddParameter("@profileid", AppUtils.GetProfileId());
+                string sql = "update btype set email=@mail,TelAndAddress=@phone where id=@id and profileid=@profileid";
                 db.ExecuteNonQuerySQL(sql);
             }
         }
