@@ -1043,10 +1043,9 @@ namespace Narnia
             foreach (IHashObject row in dataList)
             {
                 IHashObject destRow = (IHashObject)indexes[row[idField2].ToString()];
-                // The loop stops at the first data row with no matching destination row, so later
-                // rows are not filled even if they would match. A missing id field in a data row
-                // throws.
-                if (destRow == null) break;
+                // A data row with no matching destination row is skipped. A missing id field in a
+                // data row throws.
+                if (destRow == null) continue;
 
                 // With no field list, every data field except the id is copied. With a list,
                 // absent fields are written as null.

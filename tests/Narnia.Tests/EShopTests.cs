@@ -194,10 +194,28 @@ namespace Narnia.Tests
 			JArray found = (JArray)c.Pager((string)page["taobaoPtypeSource"], 0, 50, new { eshopId = eshopId, status = "onsale", name = "长", outerId = "", sellerCName = "", filterDownloaded = false })["rows"];
 			Assert.Equal(new[] { "长裤/男装/裤子" }, found.Select(r => r["name"] + "/" + r["cname"] + "/" + r["sellername"]));
 
+			// a product of the company holds the next automatic code: the download says so, and the next one goes past it
+			c.Open("BaseInfo/PTypeEdit.gspx?Mode=Add&ParTypeId=00000");
+			c.Call("BaseInfo/PTypeEdit.gspx", "InsertPType", new { ptype = new { fullname = "帽子", name = "帽子", usercode = "p1", namepy = "", standard = "", type = "", area = "", supplyinfo = "", comment = "", prop1_enabled = false, prop2_enabled = false, prop3_enabled = false,
+				taobao_cid = 0, createtype = 0, pic_url = "", unit1 = "个", preprice = 0, units = new object[] { new { ucode = 1, uname = "个", urate = 1, barcode = "", preprice = 0, preprice2 = 0, preprice3 = 0, preprice4 = 0 } } }, selectedTypeId = "" });
+			Assert.Equal("编号不能完全相同，请修改！", Assert.Throws<PageException>(() => DownloadProducts(c, eshopId)).Message);
 			DownloadProducts(c, eshopId);
 			JArray relations = (JArray)c.Pager((string)c.Open("EShop/DownLoadTaobaoPtypes.gspx", new { isptypeinfo = 1 })["ptypeList"], 0, 50, new { eshopId = eshopId })["rows"];
 			Assert.Equal(new[] { "1001:28340:T恤_白色", "1001:28341:T恤_黑色", "1002::长裤" }, relations.Select(r => r["taobao_iid"] + ":" + r["taobao_vids"] + ":" + r["pname"]).OrderBy(s => s));
 			Assert.Empty(c.Pager((string)page["taobaoPtypeSource"], 0, 50, new { eshopId = eshopId, status = "onsale", name = "", outerId = "", sellerCName = "", filterDownloaded = true })["rows"]);
+		}
+
+		[Fact]
+		public void PropertySettingsAreSavedWithABlankRowLeftOut()
+		{
+			string eshopId;
+			Client c = Shop(Store(), out eshopId);
+			const string page = "EShop/PTypeConfig.gspx";
+			c.Open(page);
+			c.Call(page, "SaveConfig", new { taobao_cdataList = new[] { new { id = "50", taobao_cname = "女装" }, new { id = "", taobao_cname = "" } },
+				propDataList = new[] { new { title = "颜色", taobao_pnamelist = new[] { new { taobao_pname = "颜色" } } }, new { title = "", taobao_pnamelist = new[] { new { taobao_pname = "尺码" } } } } });
+			JArray props = (JArray)c.Call(page, "GetTaobaoClassProps", new { cids = new[] { "50" } })["Props"];
+			Assert.Equal(new[] { "颜色:颜色" }, props.Select(p => p["title"] + ":" + p["taobao_pnames"]));
 		}
 
 		[Fact]

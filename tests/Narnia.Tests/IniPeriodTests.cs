@@ -198,6 +198,10 @@ namespace Narnia.Tests
 			OpenBooks(c);
 			JArray rows = (JArray)c.Open("Report/CommissionStockGoodsDetailsQuery.gspx", new { ptypeid = shirt, btypeid = agent, type = 1, usercode = "S1", pfullname = "T恤" })["datasource"];
 			Assert.Equal(3m, (decimal)rows.Single()["qty"]);
+			// the agent's goods detail closes on the opening quantity and value
+			string today = DateTime.Today.ToString("yyyy-MM-dd");
+			JObject detail = (JObject)c.Open("Report/CommissionBtypeAndPtypeGoodsDetails.gspx", new { ptypeid = shirt, btypeid = agent, type = "1", begindate = today, enddate = today, usercode = "S1", pfullname = "T恤" })["datasource"].Single();
+			Assert.Equal("3/30", (decimal)detail["endqty"] + "/" + (decimal)detail["endtotal"]);
 		}
 
 		[Fact]

@@ -92,6 +92,9 @@ namespace Narnia.Tests
 			JToken btypeid = BType(c, "Bill/SaleBill.gspx")["id"];
 			JObject detail = c.Open("Report/AtypeAccountDetail.gspx?id=" + screen["recAtypeid"] + "&btypeid=" + btypeid + "&begindate=" + D0 + "&enddate=" + D1);
 			Assert.Equal(new[] { -62m, -32m }, Rows(c, detail["datasource"]).Select(r => (decimal)r["total"]));
+			// from tomorrow on, the customer's receivable detail opens on the balance the bills left
+			string tomorrow = DateTime.Today.AddDays(1).ToString("yyyy-MM-dd");
+			Assert.Equal("-32", (string)c.Open("Report/AccountDetail.gspx?id=" + screen["recAtypeid"] + "&btypeid=" + btypeid + "&begindate=" + tomorrow + "&enddate=" + tomorrow + "&op=ar&direct=ar")["preTotal"]);
 		}
 
 		[Fact]
@@ -252,7 +255,10 @@ namespace Narnia.Tests
 			JObject cash = BillTests.Account(c, "Bill/GatheringBill.gspx", "现金", "Money");
 			BillTests.MoneyBill(c, "Bill/GatheringBill.gspx", 0, cash, 20m);
 			JObject biller = c.Open("Report/BillerBackMoney.gspx?beginDate=" + D0 + "&endDate=" + D1);
-			Assert.Equal(20m, (decimal)c.Pager((string)biller["datasource"])["summary"]["total"]);
+			JObject billers = c.Pager((string)biller["datasource"]);
+			Assert.Equal(20m, (decimal)billers["summary"]["total"]);
+			// every account column has its footer sum
+			Assert.All(((JObject)billers["rows"][0]).Properties().Where(p => p.Name.EndsWith("__total")), p => Assert.NotNull(billers["summary"][p.Name]));
 			JObject employees = c.Pager((string)c.Open("Report/EmployeeRecvedCash.gspx")["datasource"], 0, 50, new { begindate = D0, enddate = D1 });
 			Assert.Equal(20m, (decimal)employees["summary"]["total" + cash["id"]]);
 			Assert.Equal(20m, (decimal)c.Pager((string)c.Open("Report/EmployeeBackMoney.gspx?beginDate=" + D0 + "&endDate=" + D1)["datasource"])["summary"]["cashtotal"]);

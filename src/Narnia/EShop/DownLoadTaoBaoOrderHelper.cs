@@ -107,6 +107,7 @@ namespace Narnia.EShop
                             item["pstatus"] = 0;
                             item["comment"] = item["buyer_memo"];
                             item["createtype"] = 1;
+                            item["propdetails"] = new HashObjectList();
                         }
                         catch (Exception ex)
                         {
@@ -122,6 +123,7 @@ namespace Narnia.EShop
                     if (flag) continue;
                     try
                     {
+                        new SaleOrderBillHelper(dbHelper).Save(orderObj, false);
                         dbHelper.CommitTransaction();
                     }
                     catch (Exception ex)

@@ -1201,9 +1201,10 @@ namespace Narnia.EShop
             }
             catch (Exception ex)
             {
-                // Duplicate name or code errors are turned into null so the caller can fall back
-                // to the existing product; any other error is rethrown.
-                if (ex.Message.Contains("商品全名不能重复") || ex.Message.Contains("编号不能完全相同"))
+                // Duplicate name errors, and duplicate code errors when the outer id is the code,
+                // are turned into null so the caller can fall back to the existing product; any
+                // other error is rethrown.
+                if (ex.Message.Contains("商品全名不能重复") || (combineOuterId && ex.Message.Contains("编号不能完全相同")))
                     return null;
                 throw;
             }

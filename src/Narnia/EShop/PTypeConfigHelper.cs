@@ -615,10 +615,11 @@ namespace Narnia.EShop
             {
                 IHashObject prop = newPropDataList[i];
                 string propName = prop.GetValue<string>("title");
+                // An empty title was skipped above and so has no slot.
+                if (string.IsNullOrEmpty(propName))
+                    continue;
 
                 IHashObject oldPropData = propList.Find("title", propName);
-                // This fails if the request carried an empty title, because that title was skipped
-                // above and so has no slot.
                 ulong propId = oldPropData.GetValue<ulong>("id");
 
                 foreach (IHashObject ptp in (IList)prop["taobao_pnamelist"])

@@ -319,12 +319,13 @@ namespace Narnia.EShop
                 }
                 catch (Exception e)
                 {
-                    // Any failure in task setup or dispatch is logged, and the items collected so
-                    // far are still returned.
+                    // Any failure in task setup or dispatch is logged and recorded in errors, and
+                    // the items collected so far are still returned.
                     Log.Info(e);
+                    errors.Add(e);
                 }
                 // The caller receives the accessor's own errors collection, which holds the
-                // per-item failures from the threads.
+                // per-item failures from the threads and any setup failure.
                 errorMsg = this.errors;
                 return done;
             }

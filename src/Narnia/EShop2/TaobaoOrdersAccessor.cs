@@ -248,8 +248,9 @@ namespace Narnia.EShop2
                 //组装订单
                 List<EShopOrder> list = BuildTradeList(tradeList, refundTrades,dbHelper,profileid);
 
-                // Worker errors are not rethrown on this path. Trades that fail to build are
-                // reported through orderloadagent.ErrorTradeList instead.
+                // Trades that fail to build are reported through orderloadagent.ErrorTradeList; a
+                // failed trade or refund download fails the whole call, as on the other paths.
+                if (errors.Count > 0) throw (Exception)errors[0];
                 return list;
             }
             catch (Exception e)

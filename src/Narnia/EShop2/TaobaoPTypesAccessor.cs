@@ -615,6 +615,8 @@ namespace Narnia.EShop2
                 dispatcher.Execute();
                 Log.Info(string.Format("实际下载商品数量{0}", tempTaoBaoData.Count));
             }
+            // A page that failed with a non-retryable error fails the whole download.
+            if (errors.Count > 0) throw (Exception)errors[0];
 
             // The shared store and the running count must agree. If they differ, an item was added
             // without being counted, or the other way round, and the download is abandoned.
@@ -833,6 +835,7 @@ namespace Narnia.EShop2
                 dispatcher.Execute();
                 Log.Info(string.Format("实际下载商品数量{0}", tempTaoBaoData.Count));
             }
+            if (errors.Count > 0) throw (Exception)errors[0];
 
             // This is the same store-versus-count agreement as the on-sale path. Items downloaded
             // for earlier banners stay in tempTaoBaoData and in resultCount, so the list returned

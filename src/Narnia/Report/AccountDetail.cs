@@ -51,9 +51,9 @@ namespace Narnia.Report
                 {
                     AccountReceivablePageHelper ARRpt = new AccountReceivablePageHelper(dbHelper);
                     ARRpt.GetRecivePayment(out arid, out apid);
-                    // With a customer selected, the opening balance is dropped when the account is
-                    // either the receivable or the payable account returned by GetRecivePayment.
-                    if (!(id !=arid && id != apid) && isnode)
+                    // With a customer selected, the opening balance is kept only when the account is
+                    // the receivable or the payable account returned by GetRecivePayment.
+                    if ((id !=arid && id != apid) && isnode)
                         isnode = false;
                 }
 

@@ -48,7 +48,7 @@ namespace Narnia.Report
         {
             items.Add("total");
             items.Add("littletotal");
-            for (int i = 5; i < temptable.Columns.Count - 1; i++)
+            for (int i = 5; i < temptable.Columns.Count; i++)
             {
                 items.Add(temptable.Columns[i].ColumnName);
             }

@@ -150,6 +150,7 @@ namespace Narnia.Report
                 {
                     // Opening rows that share one property combination are added together.
                     row["endqty"] = Convert.ToDecimal(row["endqty"]) + Convert.ToDecimal(row1["qty"]);
+                    row["endtotal"] = Convert.ToDecimal(row["endtotal"]) + Convert.ToDecimal(row1["taxtotal"]);
                 }
             }
         }

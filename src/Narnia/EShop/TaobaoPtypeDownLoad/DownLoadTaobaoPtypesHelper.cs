@@ -758,9 +758,9 @@ namespace Narnia.EShop.TaobaoPtypeDownLoad
         pEditHelper.InsertPType(insertData, partypeId, parid, partypeId);
       }
       catch (Exception ex) {
-        // A duplicate full name or code returns null instead of throwing. WritePTypeInfos then
-        // looks up the existing product by full name, then by user code.
-        if (ex.Message.Contains("商品全名不能重复") || ex.Message.Contains("编号不能完全相同")) return null;
+        // A duplicate full name, or a duplicate outer id used as the code, returns null instead of
+        // throwing. WritePTypeInfos then looks up the existing product by full name, then by user code.
+        if (ex.Message.Contains("商品全名不能重复") || (combineOuterId && ex.Message.Contains("编号不能完全相同"))) return null;
         throw;
       }
 
